@@ -1,0 +1,10 @@
+namespace Obtalix.Core.RoofStructure;
+
+/// <summary>A presentation note tied to a sketch point.</summary>
+public sealed record RsNote(bool Blocking, string Text);
+
+/// <summary>A planar cut on one member end, in that member's own local frame.</summary>
+public sealed record RsCut(RsPt At, double NX, double NY);
+
+/// <summary>A node of the build graph: a structural joint with a key and a point.</summary>
+public sealed record RsNode(string Key, RsPt At);

@@ -1,0 +1,10 @@
+namespace Obtalix.Core.SitePlan;
+
+/// <summary>
+/// Raised or lowered text within a site plan label.
+/// </summary>
+public enum TextSpanStyle
+{
+    Superscript,
+    Subscript
+}

@@ -1,0 +1,30 @@
+namespace Obtalix.Core.VicinityMap;
+
+/// <summary>
+/// Landmark symbols placed on the vicinity map.
+/// </summary>
+public enum Landmark
+{
+    Temple,
+    Hospital,
+    School,
+    Government,
+    Fuel,
+    Residence,
+    Convenience,
+    Hotel,
+    Mall,
+    Monument,
+    Police
+}
+
+public enum MapKind
+{
+    MainRoad,
+    LocalRoad,
+    River,
+    Bridge,
+    Temple,
+    Place,
+    Project
+}

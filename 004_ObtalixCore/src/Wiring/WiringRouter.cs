@@ -1,0 +1,30 @@
+namespace Obtalix.Core.Wiring;
+
+public readonly record struct Pt(double X, double Y)
+{
+    public override string ToString() => $"({X:0.#},{Y:0.#})";
+}
+
+/// <summary>ช่วงเส้นตรง</summary>
+public sealed record WiringSegment(Pt A, Pt B);
+
+/// <summary>
+/// Start and End let a route chain lines and hops by their end points alone.
+/// </summary>
+public abstract record WiringPiece
+{
+    public abstract Pt Start { get; }
+    public abstract Pt End { get; }
+}
+
+/// <summary>ช่วงเส้นตรง</summary>
+public sealed record WiringLine(Pt A, Pt B) : WiringPiece
+{
+    public override Pt Start => A;
+    public override Pt End => B;
+}
+
+/// <summary>
+/// Mid is a third point that fixes the arc between Start and End.
+/// </summary>
+public sealed record WiringHop(Pt Start, Pt End, Pt Mid) : WiringPiece;

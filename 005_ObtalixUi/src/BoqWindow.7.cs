@@ -1,0 +1,5 @@
+namespace Obtalix.Ui;
+
+public static partial class BoqWindow
+{
+}
