@@ -61,17 +61,17 @@ public static class RoomDimensionPlanner
             // Chain from the corner with prev to the corner with next, each
             // opening collapsed to its own Left/Right stations in place.
             var targets = new List<RoomTarget>();
-            targets.Add(new RoomTarget(RoomTargetKind.RunEnd, prev.Edges[^1].WallId, run.Start));
+            targets.Add(new RoomTarget(RoomTargetKind.Wall, prev.Edges[^1].WallId, run.Start));
             foreach (EdgeOpening o in members)
             {
                 RoomTarget[] pair = [
-                    new RoomTarget(RoomTargetKind.OpeningLeft, o.Id, o.Left),
-                    new RoomTarget(RoomTargetKind.OpeningRight, o.Id, o.Right)];
+                    new RoomTarget(RoomTargetKind.Left, o.Id, o.Left),
+                    new RoomTarget(RoomTargetKind.Right, o.Id, o.Right)];
                 // Left and Right may lie either way along the run, so each pair is ordered by
                 // station to keep the chain monotonic.
                 targets.AddRange(pair.OrderBy(t => Along(run, t.At)));
             }
-            targets.Add(new RoomTarget(RoomTargetKind.Face, next.Edges[0].WallId, run.End));
+            targets.Add(new RoomTarget(RoomTargetKind.Wall, next.Edges[0].WallId, run.End));
 
             // Left normal of the run direction, turned by sign. For direction (1,0) with sign 1
             // this is (0,1).

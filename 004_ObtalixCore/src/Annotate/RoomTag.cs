@@ -9,7 +9,7 @@ public sealed record RoomEdge(string WallId, Point2 Start, Point2 End);
 public sealed record EdgeOpening(string Id, string WallId, Point2 Left, Point2 Right);
 
 /// A room dimension target: the element it refers to and the point it aims at.
-public enum RoomTargetKind { Wall, Door, Window }
+public enum RoomTargetKind { Wall, Left, Right }
 /// <summary>
 /// At is the point the dimension line measures to, one per wall face, door or window it crosses.
 /// </summary>

@@ -79,15 +79,15 @@ public sealed class TagSettings
     private static TagSetting Fallback(AnnotateKind kind) => kind switch
     {
         AnnotateKind.Room =>
-            new(kind, Enabled: true, Type: null, Horizontal: false, TagTurn.Horizontal, 0),
+            new(kind, Enabled: true, Type: null, Leader: false, TagTurn.Horizontal, 0),
         AnnotateKind.Floor =>
-            new(kind, Enabled: true, Type: null, Horizontal: true, TagTurn.Horizontal, 900),
+            new(kind, Enabled: true, Type: null, Leader: true, TagTurn.Horizontal, 900),
         AnnotateKind.Spot =>
-            new(kind, Enabled: true, Type: null, Horizontal: false, TagTurn.Horizontal, 600),
+            new(kind, Enabled: true, Type: null, Leader: false, TagTurn.Horizontal, 600),
         AnnotateKind.Dimension =>
-            new(kind, Enabled: true, Type: null, Horizontal: false, TagTurn.Horizontal, 600),
+            new(kind, Enabled: true, Type: null, Leader: false, TagTurn.Horizontal, 600),
         _ =>
-            new(kind, Enabled: true, Type: null, Horizontal: false, TagTurn.Horizontal, 300),
+            new(kind, Enabled: true, Type: null, Leader: false, TagTurn.Horizontal, 300),
     };
 
     /// <summary>

@@ -103,7 +103,7 @@ namespace Obtalix.Core.Colorizer
 
         static IEnumerable<ColorizeItem> InScope(IEnumerable<ColorizeItem> items, ColorizeScope scope)
         {
-            return scope == ColorizeScope.Selection ? items.Where(item => item.Selected) : items;
+            return scope == ColorizeScope.SelectedElements ? items.Where(item => item.Selected) : items;
         }
     }
 }

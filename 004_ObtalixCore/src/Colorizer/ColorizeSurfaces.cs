@@ -1,3 +1,5 @@
+using Obtalix.Core.Views;
+
 namespace Obtalix.Core.Colorizer
 {
     /// <summary>ค่า override ของพื้นผิวและรอยตัด</summary>

@@ -1,6 +1,5 @@
 using System.Text.RegularExpressions;
 using Obtalix.Core.Feedback;
-using Obtalix.Core.Source;
 
 namespace Obtalix.Core.Diagnostics;
 

@@ -17,10 +17,10 @@ public sealed record CreateGridDimensionOperation(
     string KhElementId) : ChangeOperation
 {
     /// <summary>
-    /// Only Segment reads as gap by gap; every other Kind value, including any added later, is
+    /// Only Chain reads as gap by gap; every other Kind value, including any added later, is
     /// described as an overall run, and ViewName is shown unquoted.
     /// </summary>
     public override string Describe() =>
-        $"ใส่มิติกริด" + (Kind == DimensionKind.Segment ? "ทีละช่อง" : "ระยะรวม") +
+        $"ใส่มิติกริด" + (Kind == DimensionKind.Chain ? "ทีละช่อง" : "ระยะรวม") +
         $" ในวิว {ViewName}";
 }

@@ -2,11 +2,11 @@ using Obtalix.Core.Drafting;
 
 namespace Obtalix.Core.Dimensions;
 
-public enum WallDimensionKind { Overall, Opening, Component }
+public enum WallDimensionKind { Openings, Walls }
 
-public enum DimensionSide { Inside, Outside }
+public enum DimensionSide { Top, Bottom, Left, Right }
 
-public enum DimensionTargetKind { Wall, Opening }
+public enum DimensionTargetKind { WallFace, WallStart, WallEnd, Grid, OpeningLeft, OpeningRight }
 
 public sealed record WallOpening(string GlobalId, Point2 Left, Point2 Right);
 

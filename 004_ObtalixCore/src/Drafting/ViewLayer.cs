@@ -1,3 +1,4 @@
+using Obtalix.Core.Abstractions;
 using Obtalix.Core.Changes;
 using Obtalix.Core.Wiring;
 

@@ -2,7 +2,7 @@ namespace Obtalix.Core.Estimate;
 
 public sealed record BoqProductLine(
     string CostCode, string Name, string Unit, decimal Qty, decimal MatRate, decimal LabRate,
-    decimal WastePct, string Remark, bool Priced, bool Percent, string Problem,
+    decimal WastePct, string Remark, bool Priced, bool Percent, string? Problem = null,
     bool TypeEdited = false, string? ManualId = null, bool ProjectEdited = false,
     IReadOnlyList<LengthPart>? Parts = null)
 {

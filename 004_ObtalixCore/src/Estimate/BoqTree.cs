@@ -393,7 +393,7 @@ public static class BoqTree
         var priced = children.Where(c => c.Kind != BoqNodeKind.Manual).ToList();
         if (priced.Count == 0 || priced.Any(c => c.Primary is null)) return null;
         var units = priced.Select(c => c.Primary!.Value.Unit).Distinct(StringComparer.Ordinal).ToList();
-        return units.Count == 1 ? (priced.Sum(c => c.Primary!.Value.Count), units[0]) : null;
+        return units.Count == 1 ? (priced.Sum(c => c.Primary!.Value.Qty), units[0]) : null;
     }
 
     /// <summary>

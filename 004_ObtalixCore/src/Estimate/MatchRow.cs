@@ -20,5 +20,5 @@ public sealed record MatchRow(
     IReadOnlyList<TypeCheck> Checks)
 {
     /// <summary>Whether the row's <see cref="MatchSource"/> confirms the extension.</summary>
-    public bool Confirmed => Source is MatchSource.Custom or MatchSource.Vendor;
+    public bool Confirmed => Source is MatchSource.Saved or MatchSource.Remembered;
 }

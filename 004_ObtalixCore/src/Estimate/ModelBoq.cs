@@ -179,18 +179,18 @@ public sealed class ModelBoq
                 MatRate: m.MatRate, LabRate: m.LabRate, WastePct: m.WastePct,
                 Remark: m.Remark,
                 Priced: m.MatRate + m.LabRate > 0,
-                Fabricated: false,
+                Percent: false,
                 Problem: m.CostCode.Length > 0
                     ? "ไม่พบรหัสนี้ในคลัง Cost แล้ว — ใช้ชื่อและราคาที่กรอกไว้" : null,
                 TypeEdited: false,
-                ItemId: m.Id)
+                ManualId: m.Id)
             : new BoqProductLine(
                 CostCode: cost.Code,
                 Name: cost.Name, Unit: cost.Unit, Qty: m.Qty,
                 MatRate: cost.MatRate, LabRate: cost.LabRate, WastePct: m.WastePct,
                 Remark: m.Remark,
-                Priced: true, Fabricated: false,
-                ItemId: m.Id);
+                Priced: true, Percent: false,
+                ManualId: m.Id);
     }
 
     // ─── 1. จำนวนจริงของ Revit → รหัส → หัวหมวด ───
@@ -217,7 +217,7 @@ public sealed class ModelBoq
                   catalog.ToDictionary(c => c.Code, StringComparer.Ordinal), catalog);
 
     /// <summary>โหมดเสนอรหัส (Dashboard) ไม่เก็บ ModelCode ที่ไม่ตรงคลัง · โหมดประมาณการ (BOQ) ต้องคงไว้</summary>
-    static (string, CodeSource) CodeOf(ScanCategory category, string family, string type,
+    static (string Code, CodeSource Source) CodeOf(ScanCategory category, string family, string type,
                                        string modelCode,
                                        IReadOnlyDictionary<string, UniFormatCode> codes,
                                        IReadOnlyList<UniFormatCode> catalog,
@@ -392,7 +392,7 @@ public sealed class ModelBoq
                 WastePct: waste,
                 Remark: why,
                 Priced: cost is not null,
-                Fabricated: false,
+                Percent: false,
                 Problem: problem,
                 TypeEdited: edited,
                 Parts: parts));
@@ -414,7 +414,7 @@ public sealed class ModelBoq
                 WastePct: 0,
                 Remark: item.Remark,
                 Priced: true,
-                Fabricated: true));
+                Percent: true));
 
         return lines;
     }

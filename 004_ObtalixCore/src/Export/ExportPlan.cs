@@ -21,4 +21,4 @@ public sealed record ExportRequest(
     bool CombinePdf,
     bool Dwg,
     string? RevisionNumber = null,
-    PdfEngine PdfEngine = PdfEngine.Microsoft);
+    PdfEngine PdfEngine = PdfEngine.MicrosoftPrintToPdf);

@@ -128,7 +128,7 @@ public static class PlankLayouts
         // An entered start overhang wins over Align and is clamped to 0..excess, so mx plus over
         // always equals the excess.
         double mx = (overStartMm is double oe) ? Math.Clamp(oe, 0, excess)           // ป้อนเอง (ชนะ Align)
-                  : (s.Align == PlankAlign.Center ? excess / 2 : 0);                 // 0 = ชิดขอบ
+                  : (s.Align == PlankAlign.Centre ? excess / 2 : 0);                 // 0 = ชิดขอบ
         double over = excess - mx;
         double n0s = n0 - mx;
 

@@ -55,7 +55,7 @@ public static class FramingProfiles
                 .Where(s => s.Family == family)
                 .Select(s => new FramingSection(shape, s.Height, s.Width,
                     LorrivanSteelSections.Properties.FirstOrDefault(p => p.Family == family && p.Type == s.Type).Thickness,
-                    type: s.Type))
+                    Type: s.Type))
                 .OrderBy(s => s.HMm).ThenBy(s => s.BMm).ThenBy(s => s.TMm)
                 .ToList();
         }

@@ -7,7 +7,7 @@ public sealed record FramingSection(
     FramingShape Shape,
     double HMm,
     double BMm,
-    double TMm,
+    double TMm = 0,
     double LipMm = 0,
     string? Type = null)
 {

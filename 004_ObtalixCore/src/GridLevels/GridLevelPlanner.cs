@@ -125,10 +125,10 @@ namespace Obtalix.Core.GridLevels
             // otherwise stretched out to the overhang.
             bool lifted = extent.Low <= across.X + GridGeometry.SameMm && extent.High >= across.Y - GridGeometry.SameMm;
             (double Low, double High) stretched = lifted ? extent : (Math.Min(extent.Low, range.Low), Math.Max(extent.High, range.High));
-            // Keep needs both tests to pass: the grid already spans the other axis and sits within
+            // Leave needs both tests to pass: the grid already spans the other axis and sits within
             // 0.5 mm of the listed position; otherwise it is Move.
             bool positioned = Math.Abs(across_ - line.PositionMm) <= GridGeometry.SameMm;
-            return Row(lifted && positioned ? GridLevelAction.Keep : GridLevelAction.Move, stretched, grid.GlobalId);
+            return Row(lifted && positioned ? GridLevelAction.Leave : GridLevelAction.Move, stretched, grid.GlobalId);
 
             // Y grids are written from High to Low, so their Start is the larger X; X grids run
             // from Low to High.
@@ -163,7 +163,7 @@ namespace Obtalix.Core.GridLevels
                 // A model level within 0.5 mm of the listed height is kept; a farther one is
                 // moved; a missing one is created.
                 GridLevelAction action = level is null ? GridLevelAction.Create
-                    : Math.Abs(level.ElevationMm - line.PositionMm) <= GridGeometry.SameMm ? GridLevelAction.Keep
+                    : Math.Abs(level.ElevationMm - line.PositionMm) <= GridGeometry.SameMm ? GridLevelAction.Leave
                     : GridLevelAction.Move;
                 return new LevelRow(name, line.PositionMm, action, level?.GlobalId);
             }).ToList();

@@ -40,11 +40,11 @@ public static class LinkCopyPlanner
             return new LinkCopyRow(level, GridLevelAction.Create, null, 0);
 
         var dz = Math.Abs(hit.ElevationMm - level.ElevationMm);
-        // Differences up to 0.5 mm count as Unchanged, so 0.4 mm is left alone while 0.6 mm
+        // Differences up to 0.5 mm count as Leave, so 0.4 mm is left alone while 0.6 mm
         // becomes a Move.
         return dz > 0.5
             ? new LinkCopyRow(level, GridLevelAction.Move, hit.GlobalId, dz)
-            : new LinkCopyRow(level, GridLevelAction.Unchanged, hit.GlobalId, 0);
+            : new LinkCopyRow(level, GridLevelAction.Leave, hit.GlobalId, 0);
     }
 
     private static LinkCopyRow PlanGrid(LinkDatum grid, List<ExistingGrid> existing)
@@ -81,7 +81,7 @@ public static class LinkCopyPlanner
         double gap = Math.Abs((hit.Start.X - grid.Start.X) * dy - (hit.Start.Y - grid.Start.Y) * dx) / lg;
         return gap > 0.5
             ? new LinkCopyRow(grid, GridLevelAction.Move, hit.GlobalId, gap)
-            : new LinkCopyRow(grid, GridLevelAction.Unchanged, hit.GlobalId, 0);
+            : new LinkCopyRow(grid, GridLevelAction.Leave, hit.GlobalId, 0);
     }
 
     /// <summary>
@@ -93,7 +93,7 @@ public static class LinkCopyPlanner
 
         var operations = new List<ChangeOperation>();
 
-        // All level operations are added before any grid operation; Unchanged and Skip rows add
+        // All level operations are added before any grid operation; Leave and Skip rows add
         // nothing.
         foreach (var row in rows.Where(r => r.Source.Kind == LinkDatumKind.Level))
         {
@@ -143,7 +143,7 @@ public static class LinkCopyPlanner
 
         Add("สร้าง", GridLevelAction.Create);
         Add("ย้าย", GridLevelAction.Move);
-        Add("ไม่เปลี่ยน", GridLevelAction.Unchanged);
+        Add("ไม่เปลี่ยน", GridLevelAction.Leave);
         Add("ข้าม", GridLevelAction.Skip);
         // Only non-zero counts appear, always in the order create, move, unchanged, skip.
         return string.Join(" · ", parts);

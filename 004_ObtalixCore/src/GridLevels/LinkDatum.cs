@@ -3,8 +3,8 @@ namespace Obtalix.Core.GridLevels
     /// <summary>What part of the linked model a point of measure is: a level's top, or a grid's line.</summary>
     public enum LinkDatumKind
     {
-        LevelTop,
-        GridLine,
+        Level,
+        Grid,
     }
 
     /// <summary>

@@ -45,13 +45,13 @@ public static class LinkDatumHiding
                 continue;
             }
 
-            var grids = view.Kind is DatumViewKind.FloorPlan ? choice.PlanGrids : choice.ElevationGrids;
+            var grids = view.Kind is DatumViewKind.Plan ? choice.PlanGrids : choice.ElevationGrids;
             // Null means "leave as is": the view already matches, so no change is recorded for
             // grids.
             bool? hideGrids = grids == view.GridsHidden ? null : grids;
 
             // Floor plans never get a level change; only their grids follow the plan-grid choice.
-            bool? hideLevels = view.Kind is DatumViewKind.FloorPlan
+            bool? hideLevels = view.Kind is DatumViewKind.Plan
                 ? null
                 : choice.ElevationLevels == view.LevelsHidden ? null : choice.ElevationLevels;
 
@@ -143,7 +143,7 @@ public static class LinkDatumHiding
         static string Dot(bool hidden) => hidden ? "○" : "●";
 
         // Plans list grids only, matching Plan, which never touches their levels.
-        return view.Kind is DatumViewKind.FloorPlan
+        return view.Kind is DatumViewKind.Plan
             ? $"กริด {Dot(view.GridsHidden)}"
             : $"กริด {Dot(view.GridsHidden)} ระดับ {Dot(view.LevelsHidden)}";
     }

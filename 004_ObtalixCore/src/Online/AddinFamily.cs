@@ -111,7 +111,7 @@ public static class AddinFamilies
         // The checks run in order and the first match wins, so a name matching two prefixes gets
         // the earlier command.
         if (LorrivanNames.StartsWith(name, "Tie", StringComparison.OrdinalIgnoreCase)) return "เอ็นผนัง";
-        if (name.Is("SitePin") || name.Is("NorthArrow")) return "ผังบริเวณ";
+        if (LorrivanNames.Is(name, "SitePin") || LorrivanNames.Is(name, "NorthArrow")) return "ผังบริเวณ";
         if (name.StartsWith("KH_Map_", StringComparison.OrdinalIgnoreCase)) return "แผนที่โดยสังเขป";
         if (LorrivanNames.StartsWith(name, "PrecastPlank", StringComparison.OrdinalIgnoreCase)) return "Precast Slab";
         if (LorrivanNames.StartsWith(name, "SlabEdge", StringComparison.OrdinalIgnoreCase)) return "Topping";

@@ -12,6 +12,6 @@ public sealed record ApiResult<T>(T? Value, ApiError? Error, string? Message)
 
     public static ApiResult<T> Success(T value) => new(value, null, null);
 
-    public static ApiResult<T> Failure(ApiError error, string message) =>
+    public static ApiResult<T> Failure(ApiError error, string? message = null) =>
         new(default, error, message);
 }

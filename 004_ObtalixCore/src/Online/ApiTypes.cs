@@ -16,13 +16,6 @@ public enum ApiError
     Credentials       // sign-in did not give us a token (site too old or changed)
 }
 
-public enum AccountState
-{
-    NotConnected,
-    Connected,
-    Offline
-}
-
 public enum LicenseAction
 {
     None,

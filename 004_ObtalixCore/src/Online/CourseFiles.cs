@@ -233,7 +233,7 @@ public sealed class CourseFiles
 
         switch (kind)
         {
-            case LibraryItemKind.Project or LibraryItemKind.Template:
+            case LibraryItemKind.Model or LibraryItemKind.Template:
                 await _model.OpenAsync(item);
                 break;
             case LibraryItemKind.Family:
@@ -246,7 +246,7 @@ public sealed class CourseFiles
                     break;
                 }
 
-                var loaded = await _model.LoadFilesAsync([item], expand: true);
+                var loaded = await _model.LoadFilesAsync([item], place: true);
                 Message = loaded.Failures.Count > 0 ? string.Join(" · ", loaded.Failures) : null;
                 Raise();
                 break;

@@ -39,7 +39,7 @@ public sealed class CoursesSession
     /// The newest enrolment, shown first. FirstOrDefault() is null on none; the view hides
     /// it then.
     /// </summary>
-    public EnrolledCourse? Latest => Courses.FirstOrDefault(c => c.PendingTasks is not null);
+    public EnrolledCourse? Latest => Courses.FirstOrDefault(c => c.NextLesson is not null);
 
     /// <summary>
     /// The rest of the library, in the same newest-first order. LINQ's Where preserves

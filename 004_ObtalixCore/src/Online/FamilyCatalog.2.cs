@@ -57,7 +57,7 @@ public interface IFamilyFiles
     /// </summary>
     string CachedRfa(CatalogFamily family);
 
-    Task<string> DownloadRfaAsync(string token, CatalogFamily family, IProgress<double> progress, CancellationToken cancellationToken);
+    Task<string> DownloadRfaAsync(string token, CatalogFamily family, IProgress<double> progress, CancellationToken cancellationToken = default);
 
     Task<string> ImageAsync(CatalogFamily family);
 }

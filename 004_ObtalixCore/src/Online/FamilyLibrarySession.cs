@@ -1,5 +1,4 @@
 using System.IO;
-using Obtalix.Core.Api;
 
 namespace Obtalix.Core.Online;
 
@@ -214,7 +213,7 @@ public sealed class FamilyLibrarySession
             Raise();
             // A family is placed only when exactly one was asked for and it actually reached the
             // load list. Otherwise the families are loaded without placing.
-            var result = await _model.LoadAsync(loads, placeOne: place && families.Count == 1 && loads.Count == 1);
+            var result = await _model.LoadAsync(loads, place: place && families.Count == 1 && loads.Count == 1);
             loaded = result.Loaded;
             failures.AddRange(result.Failures);   // the reasons reported by the model
         }

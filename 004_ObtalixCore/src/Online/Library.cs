@@ -7,7 +7,9 @@ public enum LibraryItemKind
     Template,
     Model,
     Backup,
-    Other
+    Other,
+    SketchupModel,
+    PdfFile
 }
 
 /// <summary>
@@ -81,7 +83,7 @@ public interface IPurchaseFiles
     /// <summary>
     /// Progress reports text rather than a fraction.
     /// </summary>
-    Task<ProductIndex> DownloadAsync(string token, PurchasedProduct product, PurchasedFile file, IProgress<string> progress, CancellationToken cancellationToken);
+    Task<ProductIndex> DownloadAsync(string token, PurchasedProduct product, PurchasedFile file, IProgress<string> progress, CancellationToken cancellationToken = default);
 
     Task<string> PreviewAsync(LibraryItem item);
 

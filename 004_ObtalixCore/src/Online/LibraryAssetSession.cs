@@ -401,11 +401,11 @@ public sealed class LibraryAssetSession
 
     private AssetCard Card(CatalogFamily family)
     {
-        // Locked comes first, so a locked family never shows Downloading or Use.
-        AssetCardKind kind = Library.IsLocked(family) ? AssetCardKind.NotFound
+        // Locked comes first, so a locked family never shows Downloading or Ready.
+        AssetCardKind kind = Library.IsLocked(family) ? AssetCardKind.Locked
             : _downloading.ContainsKey(family.Id) ? AssetCardKind.Downloading
-            : Library.CachedPath(family) is not null ? AssetCardKind.Use
-            : AssetCardKind.Download;
+            : Library.CachedPath(family) is not null ? AssetCardKind.Ready
+            : AssetCardKind.NotDownloaded;
         return new AssetCard(family, kind, Library.StatusOf(family), IsFavourite(family.Id),
             _downloading.GetValueOrDefault(family.Id));
     }
@@ -418,8 +418,8 @@ public sealed class LibraryAssetSession
         {
             Type = type,
             InModel = _index!.InModel(type)
-                ? card.InModel == FamilyInModel.Outdated ? FamilyInModel.Outdated : FamilyInModel.Yes
-                : FamilyInModel.No,
+                ? card.InModel == FamilyInModel.Outdated ? FamilyInModel.Outdated : FamilyInModel.Current
+                : FamilyInModel.Absent,
         };
     }
 

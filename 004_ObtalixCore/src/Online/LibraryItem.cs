@@ -27,10 +27,9 @@ public static class LibraryItemKinds
             ".rfa" => LibraryItemKind.Family,
             ".rte" => LibraryItemKind.Template,
             ".rvt" => LibraryItemKind.Model,
+            ".skp" => LibraryItemKind.SketchupModel,
+            ".pdf" => LibraryItemKind.PdfFile,
             _ => LibraryItemKind.Other,
         };
     }
 }
-
-/// <summary>One folder of the library, with its index and full name.</summary>
-public sealed record LibraryFolder(int Index, string Name, string FullName);

@@ -1,5 +1,3 @@
-using Obtalix.Core.Api;
-
 namespace Obtalix.Core.Online;
 
 /// <summary>One outline section, as the window shows it: its name and its lessons. Pure view-model —

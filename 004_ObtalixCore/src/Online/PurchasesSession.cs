@@ -42,7 +42,7 @@ public sealed class PurchasesSession
 
             var words = Search.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             return CurrentIndex.Items
-                .Where(i => i.Kind is LibraryItemKind.RevitFamily or LibraryItemKind.SketchupModel or LibraryItemKind.PdfFile)
+                .Where(i => i.Kind is LibraryItemKind.Family or LibraryItemKind.SketchupModel or LibraryItemKind.PdfFile)
                 .Where(i => FolderIndex is not { } f || i.Folder == f)
                 .Where(i => words.All(w => i.Name.Contains(w, StringComparison.OrdinalIgnoreCase)))
                 .ToList();
@@ -54,7 +54,7 @@ public sealed class PurchasesSession
     // True when the family is already loaded into the open project, matched by
     // name. Only an approximation: the user can rename a family after loading
     public bool InModel(LibraryItem item) =>
-        item.Kind == LibraryItemKind.RevitFamily &&
+        item.Kind == LibraryItemKind.Family &&
         _inModel.Contains(Path.GetFileNameWithoutExtension(item.Name));
 
     public Task<string?> PreviewAsync(LibraryItem item) => _files.PreviewAsync(item);
@@ -245,7 +245,7 @@ public sealed class PurchasesSession
     {
         // Filtering through Visible means selected paths hidden by the current folder or search
         // are not loaded.
-        var chosen = Visible.Where(i => i.Kind == LibraryItemKind.RevitFamily && _selected.Contains(i.Path)).ToList();
+        var chosen = Visible.Where(i => i.Kind == LibraryItemKind.Family && _selected.Contains(i.Path)).ToList();
         if (chosen.Count == 0)
             return;
 
@@ -267,7 +267,7 @@ public sealed class PurchasesSession
         if (fresh.Count > 0)
         {
             // The single flag is set only when exactly one family is being loaded.
-            var result = await _model.LoadFilesAsync(fresh, single: fresh.Count == 1);
+            var result = await _model.LoadFilesAsync(fresh, place: fresh.Count == 1);
             loaded = result.Loaded;
             failures.AddRange(result.Failures);
         }

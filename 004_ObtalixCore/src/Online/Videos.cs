@@ -229,7 +229,7 @@ public sealed class VideosSession
                     // message.
                     Message = loaded.Failures.Count > 0 ? string.Join(" · ", loaded.Failures) : null;
                     break;
-                case LibraryItemKind.Project:
+                case LibraryItemKind.Model:
                 case LibraryItemKind.Template:
                     await _model.OpenAsync(item);
                     break;

@@ -8,7 +8,7 @@ public sealed record PermitField(
     string Section,
     string Label,
     FieldInput Input = FieldInput.Text,
-    IReadOnlyList<(string Value, string Text)>? Options = null,
+    IReadOnlyList<(string Value, string Label)>? Options = null,
     string? SameAsKey = null,
     string? SameAsText = null);
 

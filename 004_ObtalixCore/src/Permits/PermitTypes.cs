@@ -27,15 +27,6 @@ public enum SlotKind
     Check
 }
 
-public interface IPeopleLibrary
-{
-    IReadOnlyList<Professional> List();
-
-    void Save(Professional person);
-
-    void Delete(Guid id);
-}
-
 /// <summary>
 /// Values stored in saved permit data; changing them breaks forms already saved.
 /// </summary>

@@ -1,5 +1,4 @@
 using Clipper2Lib;
-using CoreRs = Obtalix.Core.Abstractions.Strings;
 
 namespace Obtalix.Core.Pond;
 

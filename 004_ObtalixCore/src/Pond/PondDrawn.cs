@@ -30,7 +30,7 @@ public static class PondDrawn
     public static double Inset(IReadOnlyList<PondTier> tiers, PondEdge edge)
     {
         // A cut pond's drawn line is the toe itself, so nothing is drawn in.
-        if (edge == PondEdge.Cut) return 0;
+        if (edge == PondEdge.Bottom) return 0;
 
         var rim = RimRow(tiers);
         var inset = 0.0;

@@ -57,6 +57,28 @@ public sealed class PondProfile
     /// </summary>
     public static IReadOnlyList<PondTier> ByLevel(IEnumerable<PondTier> tiers) => tiers.OrderBy(t => t.Level).ToList();
 
+    /// <summary>
+    /// The profile of tiers given bottom first: the first level at offset zero, then each rise to
+    /// the next tier run out at the slope of the tier it leaves, and that tier's flat. The last
+    /// tier's flat is the road; <see cref="RoadFrom"/> is its inner edge.
+    /// </summary>
+    public static PondProfile From(IReadOnlyList<PondTier> tiers)
+    {
+        var breaks = new List<ProfileBreak> { new(0, tiers[0].Level) };
+        var offset = tiers[0].Flat;
+        // A flat of zero adds no second break at the same offset.
+        if (offset > 0) breaks.Add(new(offset, tiers[0].Level));
+        var roadFrom = 0.0;
+        for (var i = 1; i < tiers.Count; i++)
+        {
+            offset += Math.Abs(tiers[i].Level - tiers[i - 1].Level) * tiers[i - 1].Slope;
+            breaks.Add(new(offset, tiers[i].Level));
+            roadFrom = offset;
+            if (tiers[i].Flat > 0) breaks.Add(new(offset += tiers[i].Flat, tiers[i].Level));
+        }
+        return new PondProfile(breaks, roadFrom);
+    }
+
     public double LevelAt(double offset)
     {
         // Negative offsets clamp to the first level rather than extrapolating.

@@ -1,16 +1,5 @@
 namespace Obtalix.Core.ProjectInfo;
 
-/// <summary>
-/// Compares a value kept in the project library with the one in the model.
-/// </summary>
-public enum FieldSyncStatus
-{
-    InSync,
-    OnlyInStorage,
-    OnlyInModel,
-    Conflict
-}
-
 public enum ProjectInfoField
 {
     ProjectCode,

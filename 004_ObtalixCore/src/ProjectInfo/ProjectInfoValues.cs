@@ -1,5 +1,3 @@
-using CoreRs = Obtalix.Core.Abstractions.Strings;
-
 namespace Obtalix.Core.ProjectInfo;
 
 /// <summary>

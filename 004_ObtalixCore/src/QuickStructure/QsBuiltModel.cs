@@ -4,13 +4,13 @@ namespace Obtalix.Core.QuickStructure;
 /// One structural member of a built model: its key, its kind, the coordinates of both ends and,
 /// optionally, the values for the analytical check.
 /// </summary>
-/// <param name="Analytical">(Diameter, Fcd, Ftd, Area, Ned, Med), or null when there are none.</param>
+/// <param name="Analytical">The analytical line, start (sx, sy, sz) to end (ex, ey, ez), or null when there is none.</param>
 public sealed record QsBuilt(
     string Key,
     QsKind Kind,
     double X1, double Y1, double Z1,
     double X2, double Y2, double Z2,
-    (double Diameter, double Fcd, double Ftd, double Area, double Ned, double Med)? Analytical);
+    (double sx, double sy, double sz, double ex, double ey, double ez)? Analytical);
 
 /// <summary>One checked node: the model node (X, Y, Z) and whether it is connected.</summary>
 public sealed record QsBuiltNode(double X, double Y, double Z, bool Connected);

@@ -36,7 +36,7 @@ public sealed record QsMember(QsKind Kind, string Key, string LevelId,
     public bool Skipped => Existing != null;
 
     /// <summary>True mid-section centreline the SAP model uses.</summary>
-    public (double X1, double Y1, double Z1, double X2, double Y2, double Z2) Analytical
+    public (double sx, double sy, double sz, double ex, double ey, double ez) Analytical
         => Kind is QsKind.Beam ? (X1, Y1, Z1 - Type.HeightMm, X2, Y2, Z2 - Type.HeightMm)
                                : (X1, Y1, Z1, X2, Y2, Z2);
 }

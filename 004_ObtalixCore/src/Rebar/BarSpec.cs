@@ -2,7 +2,7 @@ using System;
 
 namespace Obtalix.Core.Rebar;
 
-public sealed record BarSpec(bool On, FtBar Bar, bool ByCount, double Spacing, int Count,
+public sealed record BarSpec(bool On, FtBar Bar, bool ByCount, double Spacing, int Count = 0,
                       double HookStart = 0, double HookEnd = 0)
 {
     /// <summary>

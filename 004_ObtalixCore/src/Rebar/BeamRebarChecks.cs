@@ -44,9 +44,9 @@ public static class BeamRebarChecks
         // Effective depth runs to the centre of the bottom bar, hence half its diameter.
         var dEff = line.H - line.CoverBottom - tie - s.Main.Bottom.Bar.D / 2;
         var limit = Math.Min(dEff / 2, 600);
-        // End mode uses only the end-zone spacing; otherwise the widest of the three zones
+        // Uniform mode uses only the S0 spacing; otherwise the widest of the three zones
         // decides.
-        var worst = (s.Ties.Mode == BmTieMode.End ? new[] { s.Ties.S0 } : new[] { s.Ties.S0, s.Ties.S1, s.Ties.S2 })
+        var worst = (s.Ties.Mode == BmTieMode.Uniform ? new[] { s.Ties.S0 } : new[] { s.Ties.S0, s.Ties.S1, s.Ties.S2 })
             .Max(z => z.Spacing);
         checks.Add(new(worst <= limit + 0.5, $"ระยะปลอกสูงสุด @{worst:0} (ไม่เกิน d/2 = {dEff / 2:0} และ 600)"));
 

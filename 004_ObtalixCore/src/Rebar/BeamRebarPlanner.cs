@@ -233,7 +233,7 @@ public static class BeamRebarPlanner
         {
             (double a, double b) = spans[i];
             double len = b - a, off = tie.FirstOffset;
-            if (tie.Mode == BmTieMode.Whole)
+            if (tie.Mode == BmTieMode.Uniform)
                 runs.Add(Run(i, "กลาง", tie.S0.Bar.D, loop(tie.S0.Bar.D), a + off, Math.Max(0, len - 2 * off), tie.S0.Over(Math.Max(0, len - 2 * off))) with { Key = "S0" });
             else
             {

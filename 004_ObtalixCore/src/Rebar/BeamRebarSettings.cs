@@ -23,25 +23,25 @@ public sealed record BeamRebarSettings (
   // Shared defaults. Cover is an empty cover (all three values null).
   public static BeamRebarSettings Default { get; } = new(
       Main: new BmMain(
-          Bottom: new BmLayer(new FtBar("DB", 16), 2),    // soffit mat
-          Top:    new BmLayer(new FtBar("DB", 16), 2)),
+          Bottom: new BmLayer([new BmRow(new FtBar("DB", 16), 2)]),    // soffit mat
+          Top:    new BmLayer([new BmRow(new FtBar("DB", 16), 2)])),
       Extra: new BmExtra(
-          Bottom: false,
-          BottomSize:   new FtBar("DB", 16), BottomExtraLayers:   2, BottomBarsPerRow:  1,
-          BottomDown:   0.25, BottomSpacing: 0.25, BottomNearStock: false,
-          Top: false,
-          TopSize:      new FtBar("DB", 16), TopExtraLayers:      1, TopBarsPerRow:     2,
-          TopDown:      0.16666666666666666, TopSpacing: 0.125, TopNear: 1.5),
+          BottomOn: false,
+          BottomBar:    new FtBar("DB", 16), BottomRow:   2, BottomCount:  1,
+          CutFrac:      0.25,
+          TopOn: false,
+          TopBar:       new FtBar("DB", 16), TopRow:      1, TopCount:     2,
+          InteriorFrac: 0.16666666666666666, EndFrac: 0.125, CantileverBack: 1.5),
       Ends: new BmEnds(
-          Cover: 12, Length: 40, Stock: 0, Anchor: false, EndAnchorLapStraight: false,
-          ContinuousStock: 16, StockForAnchor: false, SpliceMin: 65,
-          InsideColumnCage: true, LapMethod: BmLapKind.Straight, LapSplice: 6, RootAnchor: true),
+          LegD: 12, LapD: 40, Stock: 0, TopUnder: false, BottomOver: false,
+          CrossD: 16, ColumnCage: 65,
+          InsideColumnCage: true, Anchor: true, Lap: BmLapKind.Straight, Crank: 6, Stagger: true),
       Ties: new BmTies(
-          Code: "M_T1", Name: "Stirrup/Tie Seismic - 135 deg.", Mode: BmTieMode.Zoned,
-          Close: new BmTieZone(BmTiePattern.Single, new FtBar("RB", 9), 200, null),   // start stirrup
-          A:     new BmTieZone(BmTiePattern.Single, new FtBar("RB", 9), 100, BmZoneLength.TwoH),
-          B:     new BmTieZone(BmTiePattern.Single, new FtBar("RB", 9), 100, BmZoneLength.TwoH),
-          Secondary: 50),
+          Shape: "M_T1", Hook: "Stirrup/Tie Seismic - 135 deg.", Mode: BmTieMode.Zoned,
+          S0:    new BmTieZone(BmTiePattern.Single, new FtBar("RB", 9), 200, null),   // start stirrup
+          S1:    new BmTieZone(BmTiePattern.Single, new FtBar("RB", 9), 100, BmZoneLength.TwoH),
+          S2:    new BmTieZone(BmTiePattern.Single, new FtBar("RB", 9), 100, BmZoneLength.TwoH),
+          FirstOffset: 50),
       Cover: new CrCover(null, null, null));
 
   // Per-beam-type preset = Default with the handful of differing knobs, so the

@@ -1,6 +1,5 @@
 namespace Obtalix.Core.Rebar;
 
-using Obtalix.Core.Models;
 
 public sealed record BmCantEnds(
     BmTopRoot TopRoot = BmTopRoot.Bend,

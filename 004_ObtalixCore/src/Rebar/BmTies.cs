@@ -8,8 +8,8 @@ namespace Obtalix.Core.Rebar;
 /// Denser tie zones of a beam, in three slots keyed "S0", "S1" and "S2".
 ///
 /// Mode decides how many are used:
-///   • TwoLevel: S0 alone;
-///   • ThreeLevel: S0, S1 and S2.
+///   • Uniform: S0 alone;
+///   • Zoned: S0, S1 and S2.
 /// </summary>
 /// <param name="FirstOffset">C/C distance (mm) from a column face to the first tie of a span.</param>
 public sealed record BmTies(string Shape, string Hook, BmTieMode Mode,
@@ -30,7 +30,7 @@ public sealed record BmTies(string Shape, string Hook, BmTieMode Mode,
     public BmTieZone Of(string key) => key == End ? S1 : key == Inner ? S2 : S0;
 
     /// <summary>The largest-diameter tie bar among the zones in use.</summary>
-    public FtBar Outer => (Mode == BmTieMode.TwoLevel
+    public FtBar Outer => (Mode == BmTieMode.Uniform
             ? new[] { S0 }
             : new[] { S0, S1, S2 })
         .Select(z => z.Bar).OrderByDescending(b => b.D).First();

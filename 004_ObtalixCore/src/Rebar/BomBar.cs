@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using BendingDraft;
+using static Obtalix.Core.Rebar.BendingDraft;
 
 namespace Obtalix.Core.Rebar;
 

@@ -69,5 +69,5 @@ public sealed record BomRow(
 
     /// <summary>The flat drawing footprint as (m, m), unfolded from the legs
     /// in the plane of <see cref="Normal"/>.</summary>
-    public IReadOnlyList<(double x, double y)> Outline => BendingDraft.Unfold(Legs, Normal);
+    public IReadOnlyList<(double X, double Y)> Outline => BendingDraft.Unfold(Legs, Normal);
 }

@@ -1,16 +1,5 @@
 namespace Obtalix.Core.Rebar;
 
-/// <summary>What the cutting plan should favour.</summary>
-public enum CutGoal
-{
-    /// <summary>Cheapest: the fewest bars.</summary>
-    FewestBars = 0,
-    /// <summary>Least waste: the least metal thrown away.</summary>
-    LeastWaste = 1,
-    /// <summary>Fewest cuts.</summary>
-    FewestCuts = 2,
-}
-
 /// <summary>A remembered offcut - leftovers written back as real stock.</summary>
 public sealed record CutOffcut(string Id, string Group, double LengthMm, int Quantity);
 

@@ -65,7 +65,7 @@ public static class FoSheet
         return sets.Select(m =>
         {
             var kind = Kind(m.Role);
-            var layer = kind == "ring" ? FrSet.Binder : kind.StartsWith("top") ? FrSet.Top : FrSet.Footing;
+            var layer = kind == "ring" ? FrSet.Tie : kind.StartsWith("top") ? FrSet.Top : FrSet.Bottom;
             // The x way maps to Short and y to Long. Kinds with neither suffix have no direction.
             FrDir? dir = kind.EndsWith("-x") ? FrDir.Short : kind.EndsWith("-y") ? FrDir.Long : null;
             var word = (kind, bottom, top) switch

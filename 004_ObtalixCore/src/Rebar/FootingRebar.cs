@@ -1,4 +1,3 @@
-using Obtalix.Core.Extraction;
 
 namespace Obtalix.Core.Rebar;
 
@@ -43,7 +42,7 @@ public sealed record FoType(
             new FoMid(false, db12, 300, 1, 0, 0, false, 5),    // ระยะหลวม 5
             new FoHead(false, db12, 100, 1.5, 0, 0, false, 4),    // ระยะหลวม 1.5
             new FoBand(tri, db16, 4, 0, 0, false, 100),          // 4 ชั้น
-            tri ? FoPattern.Orthogonal : FoPattern.Parallel,
+            tri ? FoPattern.Fan : FoPattern.Parallel,
             FoVertical.Off);
     }
 

@@ -150,7 +150,7 @@ public static class FootingRebarPlanner
         double cz = yB + (yT_ - yB) * li / (t.Mid.Layers + 1) - d;
         for (int dirI = 0; dirI < 2; dirI++)
         {
-          var s = Mesh(cap, inset, t.Mid.Bar, t.Mid.Spacing, dirI, cz + d / 2 + dirI * d, FoEnd.Orthogonal, 0, true,
+          var s = Mesh(cap, inset, t.Mid.Bar, t.Mid.Spacing, dirI, cz + d / 2 + dirI * d, FoEnd.Straight, 0, true,
             $"mid-{(dirI == 0 ? "x" : "y")} {li}", t.Mid.ByCount ? t.Mid.Count : 0);
           if (s is not null) { bars.Add(Hooked(s, t.Mid.HookStart, t.Mid.HookEnd, true)); }
         }

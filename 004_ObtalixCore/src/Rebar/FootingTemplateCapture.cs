@@ -48,7 +48,7 @@ public static class FootingTemplateCapture
                 b.HookStart, b.HookEnd,
                 Layer: Math.Max(0, LayerOf(b.BottomMm)),
                 Along: b.Along,
-                Legs: b.LegsToTop ? FtLegs.ToTop : FtLegs.None,
+                Legs: b.LegsToTop ? FtLegs.TopCover : FtLegs.None,
                 Span: FtSpan.CoverToCover))
             .OrderBy(s => s.Layer)
             .ToList();
@@ -56,9 +56,9 @@ public static class FootingTemplateCapture
         sets.AddRange(bars.Where(b => b.Tie)
             .GroupBy(b => b.Role).Select(g => g.First())
             .Select(b => new FtSet(
-                b.Role, FtKind.Transverse, b.Bar, b.Layout, b.Shape,
+                b.Role, FtKind.Ring, b.Bar, b.Layout, b.Shape,
                 b.HookStart, b.HookEnd,
-                Span: b.BottomMm > OnCover ? FtSpan.TopMatToTop : FtSpan.CoverToCover)));
+                Span: b.BottomMm > OnCover ? FtSpan.AboveBottomBars : FtSpan.CoverToCover)));
 
         return new FtTemplate(id, name, "บันทึกจากโมเดล", [piles], plan, sets);
     }

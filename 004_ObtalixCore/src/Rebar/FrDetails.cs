@@ -39,7 +39,7 @@ public static class FrDetails
 
         foreach (var run in plan.Runs.Where(r => r.Set != FrSet.Tie))
         {
-            var ink = run.Set == FrSet.Top ? FrInk.Top : FrInk.Bottom;
+            var ink = run.Set == FrSet.Top ? FrInk.Bar : FrInk.Hidden;
             foreach (var bar in run.Bars)
                 strokes.Add(new FrStroke(
                     bar.Select(p => (p.X, p.Y)).Distinct().ToList(),
@@ -180,7 +180,7 @@ public static class FrDetails
         void HLine(double yy) => lines.Add(new RsDrawLine(new (double, double)[] { (x0, yy), (x0 + width, yy) }, false, RsInk.Thin));
 
         // ชื่อตาราง + เส้นหัวตาราง
-        labels.Add(new RsDrawLabel(null, (x0, y0 + P(6)), "Rebar Cut-list (Bending Detail) · รายการตัดเหล็ก", Bold: true));
+        labels.Add(new RsDrawLabel(null, (x0, y0 + P(6)), "Rebar Cut-list (Bending Detail) · รายการตัดเหล็ก", Title: true));
         // The bottom edge is found first so the column lines can run the full height: the header
         // row, one headH band per bar mark and the total row. With no rows it is only two rh bands
         // deep.

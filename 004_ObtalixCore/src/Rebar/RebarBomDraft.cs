@@ -1,4 +1,3 @@
-using Obtalix.Core.Bom;
 
 using LineSeg = Obtalix.Core.Rebar.BendingDraft.Line;
 using TextDraw = Obtalix.Core.Rebar.BendingDraft.Text;

@@ -98,7 +98,8 @@ public enum CdPart
 public enum CrDowelLeg
 {
     Straight,
-    Diagonal
+    Diagonal,
+    Tangent
 }
 
 public enum CrEnd
@@ -125,7 +126,7 @@ public enum CrSet
 
 public enum CrShape
 {
-    Rectangle,
+    Rect,
     Round
 }
 
@@ -172,15 +173,6 @@ public enum CutGoal
     FewestBars,
     LeastScrap,
     OffcutsFirst
-}
-
-public enum DlWork
-{
-    Footing,
-    Column,
-    Beam,
-    Slab,
-    Stair
 }
 
 /// <summary>
@@ -369,7 +361,7 @@ public enum StStepShape
 /// </summary>
 public enum StSupport
 {
-    Free,
+    None,
     Floor,
     Beam,
     Landing,

@@ -7,7 +7,7 @@ public sealed record FrCutRow(int Mark, FrSet Set, FrDir? Dir, string Bar, doubl
     /// <summary>
     /// Defaults to empty so a row built without an outline never holds null.
     /// </summary>
-    public IReadOnlyList<(double, double)> Outline { get; init; } = Array.Empty<(double, double)>();
+    public IReadOnlyList<(double X, double Y)> Outline { get; init; } = Array.Empty<(double X, double Y)>();
 
     public bool Closed { get; init; }
 }

@@ -133,8 +133,8 @@ public static class SlabBays
             SbSide bottom = SideAtY(BeamAtY(y0, x0, x1));
             SbSide top = SideAtY(BeamAtY(y1, x0, x1));
             bays.Add(new SbBay(bays.Count + 1, x0, y0, x1, y1,
-                left is null ? SbEdge.Open : SbEdge.Beam, right is null ? SbEdge.Open : SbEdge.Beam,
-                bottom is null ? SbEdge.Open : SbEdge.Beam, top is null ? SbEdge.Open : SbEdge.Beam,
+                left is null ? SbEdge.Free : SbEdge.Beam, right is null ? SbEdge.Free : SbEdge.Beam,
+                bottom is null ? SbEdge.Free : SbEdge.Beam, top is null ? SbEdge.Free : SbEdge.Beam,
                 left, right, bottom, top));
         }
         // Panels are renumbered top to bottom, then left to right, so the running number given in

@@ -56,7 +56,7 @@ public static class SlabRebarPlanner
                         Vis(t.BottomShort), Vis(t.BottomLong),
                         mesh ? Vis(t.TopShort) : null, mesh ? Vis(t.TopLong) : null,
                         0, false, false, SbLevel.Bottom));
-                    if (t.Kind == SbKind.WithTop) AddTopReinf();
+                    if (t.Kind == SbKind.OnBeams) AddTopReinf();
                     break;
                 }
             }
@@ -335,7 +335,7 @@ public static class SlabRebarPlanner
             var q = new SbPt(p.X + (e1.X + e2.X) * 10, p.Y + (e1.Y + e2.Y) * 10);
             var t = typeAt(q, out var bay);
             if (t is null || bay is null || !t.Corner.On ||
-                t.Kind is not (SbKind.WithTop or SbKind.Topping))
+                t.Kind is not (SbKind.OnBeams or SbKind.Topping))
                 continue;
             if (!bay.TwoWay) continue;
 
@@ -505,7 +505,7 @@ public static class SlabRebarPlanner
                 warnings.Add($"ช่อง {bay.No} {name} @{l.Spacing:0} เกิน 3t ({3 * thickness:0}) / 450 มม.");
         }
 
-        if (t.Kind == SbKind.WithTop && !bay.TwoWay)
+        if (t.Kind == SbKind.OnBeams && !bay.TwoWay)
             warnings.Add($"ช่อง {bay.No} พื้นทางเดียว (ยาว/สั้น {bay.Long / bay.Short:0.0}) — เหล็กทางยาวเป็นเหล็กกันร้าว");
 
         return warnings;

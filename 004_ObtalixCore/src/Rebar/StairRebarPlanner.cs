@@ -626,7 +626,7 @@ public static partial class StairRebarPlanner
             double level = f.Flat is { } fl && u < Meet(f, deep, fl + cover + dm + d / 2) ? fl + cover + dm + d / 2 : double.MinValue;
             return Math.Max(f.Slope * u - deep, level);
         }
-        if (t.StepShape == StepShape.Zigzag)
+        if (t.StepShape == StStepShape.Crossed)
         {
             for (int k = 1; k < f.Risers; k++)
             {
@@ -693,7 +693,7 @@ public static partial class StairRebarPlanner
         double m = cover + hoopD / 2, e = cover + hoopD + diagD / 2;
         // Corners the diagonal bars run through.
         var corners = new List<StPt>();
-        if (t.FoldShape == FoldedShape.Links)
+        if (t.FoldShape == StFoldShape.Links)
         {
             // A closed link around each tread's flight zone and each riser's landing zone.
             var runs = new List<(double, double, double, double)>();
@@ -943,6 +943,26 @@ public static partial class StairRebarPlanner
         hooked.AddRange(path);
         hooked.AddRange(end.Skip(1));
         return hooked;
+    }
+
+    /// <summary>
+    /// One end's hook as points from the bar's end: the bend (2.5d, as in <see cref="HookReach"/>)
+    /// turning by the angle toward <paramref name="side"/>, then the extension, 8d and at least 60.
+    /// No angle, no length or no side gives the end alone.
+    /// </summary>
+    private static List<StPt> Hook(double angle, StPt end, StPt before, StPt side, double d)
+    {
+        var hook = new List<StPt> { end };
+        double len = Math.Sqrt((end.U - before.U) * (end.U - before.U) + (end.Z - before.Z) * (end.Z - before.Z));
+        if (angle <= 0 || len < 1e-9 || side == default) return hook;
+        double uu = (end.U - before.U) / len, uz = (end.Z - before.Z) / len;
+        double bend = 2.5 * d, extension = Math.Max(8 * d, 60), rad = angle * Math.PI / 180;
+        var turned = new StPt(end.U + uu * bend * Math.Sin(rad) + side.U * bend * (1 - Math.Cos(rad)),
+                              end.Z + uz * bend * Math.Sin(rad) + side.Z * bend * (1 - Math.Cos(rad)));
+        hook.Add(turned);
+        hook.Add(new StPt(turned.U + (uu * Math.Cos(rad) + side.U * Math.Sin(rad)) * extension,
+                          turned.Z + (uz * Math.Cos(rad) + side.Z * Math.Sin(rad)) * extension));
+        return hook;
     }
 
     /// <summary>Pulls each hooked end back along its bar by the hook's reach.</summary>

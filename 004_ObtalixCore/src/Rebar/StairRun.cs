@@ -19,7 +19,7 @@ public sealed record StEnd(
     public double UnderBeam { get; init; }
 
     /// <summary>ช่วงภายในความกว้างปลาย หักระยะหุ้มสองข้าง</summary>
-    public (double Left, double Right) Inside(double cover)
+    public (double Lo, double Hi) Inside(double cover)
         => (At - Width / 2 + cover, At + Width / 2 - cover);
 }
 

@@ -90,12 +90,12 @@ public sealed record CrTies
         "ล่าง" => Bottom,
         "กลาง" => Middle,
         "บน" => Top,
-        "ฐาน" => Mode == CrTieMode.Single ? All : Bottom,
+        "ฐาน" => Mode == CrTieMode.Uniform ? All : Bottom,
         _ => All
     };
 
     /// <summary>Tie bar for the column's outer loop: the biggest across the whole height.</summary>
-    public FtBar Outer => Mode == CrTieMode.Single
+    public FtBar Outer => Mode == CrTieMode.Uniform
         ? All.Bar
         : new[] { Bottom, Middle, Top }.MaxBy(z => z.Bar.D)!.Bar;
 }

@@ -74,7 +74,7 @@ public static class RoofCoveringPlanner
             // from adding a piece.
             int n = Math.Max(1, (int)Math.Ceiling(len / maxMm - 1e-9));
             double sliceLength = len / n;
-            var part = l.Kind == RoofLineKind.Hip ? CoverPart.Jip : CoverPart.Rif;
+            var part = l.Kind == RoofLineKind.Hip ? CoverPart.HipEnd : CoverPart.RidgeEnd;
             var normal = Out(l.Up) * offsetMm;
             for (int j = 0; j < n; j++)
             {

@@ -86,7 +86,7 @@ public static class RoofAnalyzer
             for (var j = i + 1; j < segs.Count && mate < 0; j++)
                 if (!used[j] && segs[j].Face != fa && Same(segs[j].A, segs[j].B, a, b)) mate = j;
             bool level = Math.Abs(b.Z - a.Z) <= TolMm;
-            if (mate < 0) { edges.Add(new(level ? RsEdgeKind.Eaves : RsEdgeKind.RoofEdge, a, b, [fa])); continue; }
+            if (mate < 0) { edges.Add(new(level ? RsEdgeKind.Eave : RsEdgeKind.Verge, a, b, [fa])); continue; }
 
             used[mate] = true;
             var (fb, _, _) = segs[mate];

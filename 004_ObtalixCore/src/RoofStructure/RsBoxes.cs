@@ -9,8 +9,8 @@ public static class RsBoxes
 {
     public static RsPt[] Corners(RsMember m)
     {
-        // ชิ้นทั่วไป = กล่องตั้งที่จุด A หมุนรอบแกนดิ่งตาม RollRad, สูงเท่าความลึกหน้าตัด.
-        if (m.Role is RsRole.Ordinary)
+        // แผ่นรอง = กล่องตั้งที่จุด A หมุนรอบแกนดิ่งตาม RollRad, สูงเท่าความลึกหน้าตัด.
+        if (m.Role is RsRole.Plate)
         {
             // Half-length along the rolled axis falls back to half-width when the type has no
             // length, giving a square footprint.
@@ -65,8 +65,8 @@ public static class RsBoxes
     private static IEnumerable<RsPt[]> PartsUncut(RsMember m)
     {
         var section = Section(m.Type);
-        // ชิ้นทั่วไป หรือหน้าตัดที่อ่านชื่อไม่ได้ = กล่องตันกล่องเดียว
-        if (m.Role is RsRole.Ordinary || section is null) { yield return Corners(m); yield break; }
+        // แผ่นรอง หรือหน้าตัดที่อ่านชื่อไม่ได้ = กล่องตันกล่องเดียว
+        if (m.Role is RsRole.Plate || section is null) { yield return Corners(m); yield break; }
 
         var a = m.A; var b = m.B;
         var d = Unit(b - a);

@@ -200,10 +200,10 @@ public static class RsDetails
         // sheet's callouts and the bill's rows can never disagree.
         var marks = Marks(visible);
 
-        // Dimension edges are drawn thin and every other edge as chalk.
+        // Outline edges (eaves, verges) are drawn thin and ridges, hips and valleys as centre lines.
         foreach (var e in plan.Edges)
             lines.Add(new(new[] { (e.A.X, e.A.Y), (e.B.X, e.B.Y) }, false,
-                           e.Kind == RsEdgeKind.ExternalDim || e.Kind == RsEdgeKind.SubDim ? RsInk.Thin : RsInk.Chalk));
+                           e.Kind == RsEdgeKind.Eave || e.Kind == RsEdgeKind.Verge ? RsInk.Thin : RsInk.Centre));
         foreach (var m in visible)
         {
             if (m.Role == RsRole.KingPost)

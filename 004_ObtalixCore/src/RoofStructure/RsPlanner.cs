@@ -31,6 +31,21 @@ public static partial class RsPlanner
         return g != null && g.Value > 0 ? g.Value : ValleyGapMm;
     }
 
+    /// The name of a role, English with the Thai in parentheses, e.g. "Purlin(แป)".
+    public static string Name(RsRole role) => role switch
+    {
+        RsRole.Plate => "Plate(แผ่นรอง)",
+        RsRole.RingBeam => "Ring Beam(อะเส)",
+        RsRole.KingPost => "King Post(ดั้ง)",
+        RsRole.RidgeBeam => "Ridge Beam(อกไก่)",
+        RsRole.HipRafter => "Hip Rafter(ตะเฆ่สัน)",
+        RsRole.ValleyRafter => "Valley Rafter(ตะเฆ่ราง)",
+        RsRole.ValleyGutter => "Valley Gutter(รางน้ำตะเฆ่ราง)",
+        RsRole.Rafter => "Rafter(จันทัน)",
+        RsRole.Purlin => "Purlin(แป)",
+        _ => "Rafter Support(เหล็กรับจันทัน)",
+    };
+
     /// The TOP storey — the highest column ring.
     public static List<RsColumn> TopStorey(IReadOnlyList<RsColumn> columns)
     {

@@ -84,7 +84,7 @@ public static class SectionProfile
     /// <c>IfcPile|HP 360x20.99</c>. The catalogue is verified unique on it.
     /// </summary>
     public static string Key(string family, string type)
-        => family.Bare() + "|" + Section(type);
+        => LorrivanNames.Bare(family) + "|" + Section(type);
 
     /// <summary>
     /// The shipped OBTALIX steel sections — the family rows' dimensions
@@ -103,7 +103,7 @@ public static class SectionProfile
                 var (_, _, thicknessMm, areaCm2, weightKgM) =
                     props.GetValueOrDefault((s.Family, s.Type));
                 return new SpType(SpCategory.Framing, s.Family, s.Type,
-                    WidthMm: s.WidthMm, HeightMm: s.HeightMm,
+                    WidthMm: s.Width, HeightMm: s.Height,
                     ThicknessMm: thicknessMm, AreaCm2: areaCm2, WeightKgM: weightKgM);
             })
             .ToList();

@@ -259,10 +259,10 @@ public static class Standards
     public static ObtalixStandards Defaults { get; } = new(
         new Dictionary<TextRole, TextStyle>
         {
-            [TextRole.Heading] = new("Tahoma", SizeMm: 3.5, Bold: true, Italics: false, Underline: false, null),
-            [TextRole.Subheading] = new("Tahoma", SizeMm: 2.5, Bold: true, Italics: false, Underline: false, null),
-            [TextRole.Detail] = new("Tahoma", SizeMm: 1.8, Bold: false, Italics: false, Underline: false, null),
-            [TextRole.MinorDetail] = new("Tahoma", SizeMm: 1.5, Bold: false, Italics: false, Underline: false, null),
+            [TextRole.Heading] = new("Tahoma", SizeMm: 3.5, Bold: true, Italic: false, Underline: false, null),
+            [TextRole.Subheading] = new("Tahoma", SizeMm: 2.5, Bold: true, Italic: false, Underline: false, null),
+            [TextRole.Detail] = new("Tahoma", SizeMm: 1.8, Bold: false, Italic: false, Underline: false, null),
+            [TextRole.MinorDetail] = new("Tahoma", SizeMm: 1.5, Bold: false, Italic: false, Underline: false, null),
         },
         new Dictionary<DimensionRole, DimensionStyle>
         {

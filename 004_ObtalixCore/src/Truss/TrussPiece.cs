@@ -4,6 +4,9 @@ public sealed partial record TrussPiece(string Id, TrussRole Role, double Ax, do
     IReadOnlyList<string> Members, double? Mx = null, double? My = null,
     (double X, double Y)? Lead = null, (double X, double Y)? Tail = null)
 {
+    /// <summary>A bent piece: it runs through its mid point Mx,My.</summary>
+    public bool Arc => Mx is not null && My is not null;
+
     /// <summary>Cut length: straight chord, or the arc length through Mx,My, plus the trim joggles.</summary>
     public double Length => (Lead is null ? 0 : Math.Sqrt(((Ax - Lead.Value.X) * (Ax - Lead.Value.X) + (Ay - Lead.Value.Y) * (Ay - Lead.Value.Y)))) +
                             (Tail is null ? 0 : Math.Sqrt(((Tail.Value.X - Bx) * (Tail.Value.X - Bx) + (Tail.Value.Y - By) * (Tail.Value.Y - By)))) + Bent;

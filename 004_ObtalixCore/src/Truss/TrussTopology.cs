@@ -412,7 +412,7 @@ public static class TrussTopology
             var apex = model.Nodes.OrderByDescending(n => n.Y).First();
             pieces.RemoveAll(p => p.Role == TrussRole.TopChord);
             pieces.Insert(0, new TrussPiece(chords[0].Id, TrussRole.TopChord, chords[0].Ax, chords[0].Ay, chords[^1].Bx, chords[^1].By,
-                [.. chords.SelectMany(p => p.Members)], LiftX: apex.X, LiftY: apex.Y));
+                [.. chords.SelectMany(p => p.Members)], Mx: apex.X, My: apex.Y));
         }
         // An arch chord is one bent piece between the supports, together with the wing pieces joining its ends;
         // the far ends of those wing pieces are kept so the bend can be told from the straight parts

@@ -23,7 +23,7 @@ public static class MapChangeSet
 
     public static readonly LayerFill RoadFill = new("KH_แผนที่ ถนน", 223, 227, 232);
     public static readonly LayerLineStyle RoadEdge = new("KH_แผนที่ ขอบถนน", 30, 41, 59, 2);
-    public static readonly LayerLineStyle RiverBank = new("KH_แผนที่ แม่น้ำ", 31, 93, 168, 2, LayerDash.Dash, 2, 1);
+    public static readonly LayerLineStyle RiverBank = new("KH_แผนที่ แม่น้ำ", 31, 93, 168, 2, LayerDash.Dashed, 2, 1);
     public static readonly LayerLineStyle BridgeRail = new("KH_แผนที่ สะพาน", 15, 39, 64, 4);
     public static readonly LayerLineStyle FrameEdge = new("KH_แผนที่ กรอบ", 0, 0, 0, 4);
 
@@ -128,7 +128,7 @@ public static class MapChangeSet
             // close it.
             ops.Add(new DrawLayerLinesOperation(Layer, viewId, FrameSource,
                 new[] { new[] { a, new Pt(b.X, a.Y), b, new Pt(a.X, b.Y), a } },
-                FrameEdge, closed: false));
+                FrameEdge, Smooth: false));
             // OpenStreetMap's attribution is not optional.
             if (after.FromOsm)
                 ops.Add(Text(viewId, FrameSource, OsmNotice,
@@ -190,7 +190,7 @@ public static class MapChangeSet
                     var banks = Cut(new[] { left, right }, map.Frame);
                     // The banks go behind the other drawing on the layer.
                     if (banks.Count > 0) yield return new DrawLayerLinesOperation(Layer, view, item.Id,
-                        banks, RiverBank, closed: true, LayerOrder.Back);
+                        banks, RiverBank, Smooth: true, LayerOrder.Back);
                     if (Name(view, item, scale) is { } named) yield return named;
                 }
                 break;
@@ -208,7 +208,7 @@ public static class MapChangeSet
                     MapScale.ToModel(1, scale));
                 rails = Cut(rails, map.Frame);
                 if (rails.Count > 0) yield return new DrawLayerLinesOperation(Layer, view, item.Id,
-                    rails, BridgeRail, closed: false);
+                    rails, BridgeRail, Smooth: false);
                 break;
             case MapKind.Temple or MapKind.Place or MapKind.Project:
                 // A symbol is placed at its first point, so without a point nothing is drawn.

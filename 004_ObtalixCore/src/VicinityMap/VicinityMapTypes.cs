@@ -17,14 +17,3 @@ public enum Landmark
     Monument,
     Police
 }
-
-public enum MapKind
-{
-    MainRoad,
-    LocalRoad,
-    River,
-    Bridge,
-    Temple,
-    Place,
-    Project
-}

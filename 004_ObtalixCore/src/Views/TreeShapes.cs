@@ -96,7 +96,7 @@ public static class TreeShapes
         }
 
         return new TreeDrawing(
-            Fills: [new TreeFill(Wavy(1, [(3, 0.02)], 72, 5), Fill: false, Fold: false)],
+            Fills: [new TreeFill(Wavy(1, [(3, 0.02)], 72, 5), Dark: false, Edge: false)],
             Lines: lines,
             Dot: 0.05);
     }
@@ -129,7 +129,7 @@ public static class TreeShapes
                 leaf.Add(new TreePoint(t * len, -0.17 * Math.Sin(Math.PI * t) * (1 - 0.3 * t)));
             }
 
-            fills.Add(new TreeFill([.. leaf.Select(p => Turn(p, a))], Fill: false, Fold: true));
+            fills.Add(new TreeFill([.. leaf.Select(p => Turn(p, a))], Dark: false, Edge: true));
             lines.Add([new TreePoint(0, 0), Turn(new TreePoint(len * 0.92, 0), a)]);
         }
 
@@ -158,7 +158,7 @@ public static class TreeShapes
         }
 
         return new TreeDrawing(
-            Fills: [new TreeFill(Wavy(0.92, [(8, 0.07)], 96, 3), Fill: false, Fold: false)],
+            Fills: [new TreeFill(Wavy(0.92, [(8, 0.07)], 96, 3), Dark: false, Edge: false)],
             Lines: lines,
             Dot: 0.04);
     }
@@ -169,7 +169,7 @@ public static class TreeShapes
         var rand = Random(41);
         var fills = new List<TreeFill>
         {
-            new(Wavy(0.95, [(5, 0.04), (11, 0.025), (23, 0.015)], 120, 4), Fill: false, Fold: true),
+            new(Wavy(0.95, [(5, 0.04), (11, 0.025), (23, 0.015)], 120, 4), Dark: false, Edge: true),
         };
 
         var blobs = new[]
@@ -182,7 +182,7 @@ public static class TreeShapes
             fills.Add(new TreeFill(
                 [.. Wavy(r, [(3, r * 0.35), (5, r * 0.2)], 28, (int)Math.Floor(rand() * 99)).Select(p =>
                     new TreePoint(p.X * 1.6 + x, p.Y * 0.8 + y))],
-                Fill: true, Fold: false));
+                Dark: true, Edge: false));
         }
 
         return new TreeDrawing(fills, [], 0);
@@ -203,7 +203,7 @@ public static class TreeShapes
         {
             fills.Add(new TreeFill(
                 [.. Wavy(r, [(7, r * 0.08), (13, r * 0.05)], 60, (int)Math.Floor(rand() * 99)).Select(p => new TreePoint(p.X + x, p.Y + y))],
-                Fill: false, Fold: true));
+                Dark: false, Edge: true));
             for (int k = 0; k < 3; k++)
             {
                 // rand() 2 ครั้งต่อ k สายเดียว — ห้ามย้ายลำดับประกอบ
@@ -212,7 +212,7 @@ public static class TreeShapes
                 double s = r * 0.18;
                 facets.Add(new TreeFill(
                     [new TreePoint(cx, cy - s), new TreePoint(cx + s, cy + s * 0.7), new TreePoint(cx - s, cy + s * 0.6)],
-                    Fill: true, Fold: false));
+                    Dark: true, Edge: false));
             }
         }
 
@@ -227,7 +227,7 @@ public static class TreeShapes
         var rand = Random(63);
         var fills = new List<TreeFill>
         {
-            new(Wavy(0.95, [(36, 0.035), (17, 0.02)], 180, 6), Fill: false, Fold: true),
+            new(Wavy(0.95, [(36, 0.035), (17, 0.02)], 180, 6), Dark: false, Edge: true),
         };
         for (int i = 0; i < 34; i++)
         {
@@ -247,7 +247,7 @@ public static class TreeShapes
             double size = 0.025 + (rand() * 0.015);
             fills.Add(new TreeFill(
                 [.. Wavy(size, [], 8, 1).Select(p => new TreePoint(p.X + x, p.Y + y))],
-                Fill: true, Fold: false));
+                Dark: true, Edge: false));
         }
 
         return new TreeDrawing(fills, [], 0.03);
@@ -285,7 +285,7 @@ public static class TreeShapes
         }
 
         return new TreeDrawing(
-            Fills: [new TreeFill(Scallop(1, 7, 0.16, 140, 7), Fill: false, Fold: true)],
+            Fills: [new TreeFill(Scallop(1, 7, 0.16, 140, 7), Dark: false, Edge: true)],
             Lines: lines, Dot: 0);
     }
 
@@ -318,7 +318,7 @@ public static class TreeShapes
         }
 
         return new TreeDrawing(
-            Fills: [new TreeFill(Scallop(0.92, 10, 0.20, 140, 8), Fill: false, Fold: true)],
+            Fills: [new TreeFill(Scallop(0.92, 10, 0.20, 140, 8), Dark: false, Edge: true)],
             Lines: polylines, Dot: 0.03);
     }
 

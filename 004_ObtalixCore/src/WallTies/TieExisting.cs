@@ -17,31 +17,6 @@ public sealed record TieExisting(string Key, string ElementGlobalId, TieMember R
     public string WallId => Placed?.WallId ?? Key[..Math.Max(0, Key.IndexOf(':'))];
 }
 
-/// <summary>What the reconcile step found needs to be done, and nothing more.</summary>
-public enum TieActionKind
-{
-    /// <summary>Recorded and still present — leave it exactly as found.</summary>
-    Unchanged,
-
-    /// <summary>The model has this member but no record of it — adopt it,
-    /// never draw a rival copy.</summary>
-    Adopt,
-
-    /// <summary>New requirement, nothing there — draw it.</summary>
-    Create,
-
-    /// <summary>Requirement grew past what the recorded member covers.</summary>
-    Grow,
-
-    /// <summary>Present but the user resized it — report it and move on,
-    /// never fight the edit.</summary>
-    SkipEdited,
-
-    /// <summary>Requirement still equals what was drawn, but the wall slid
-    /// underneath it.</summary>
-    Reposition,
-}
-
 /// <summary>
 /// One member's slot in the reconcile: what the model holds under its key and
 /// what the plan wants there (null where the plan no longer asks anything).

@@ -18,10 +18,10 @@ public sealed record TieMember(string Key, TieKind Kind, double StartMm, double 
     double BottomMm, double TopMm)
 {
     /// <summary>
-    /// For Mid members the length is vertical (Top minus Bottom), so Start/End are ignored; e.g.
+    /// For Column members the length is vertical (Top minus Bottom), so Start/End are ignored; e.g.
     /// Bottom 0, Top 2800 gives 2800.
     /// </summary>
-    public double LengthMm => Kind == TieKind.Mid ? TopMm - BottomMm : EndMm - StartMm;
+    public double LengthMm => Kind == TieKind.Column ? TopMm - BottomMm : EndMm - StartMm;
 }
 
 public sealed record TieNote(string WallId, string Text, bool IsProblem);

@@ -24,12 +24,12 @@ public static class WallTieChangeSet
         // A Replace action adds both a removal of the old element here and an add below, so an
         // existing tie is swapped out rather than kept.
         var removes = sync.Actions
-            .Where(a => a.Kind is TieActionKind.Stale or TieActionKind.Replace)
+            .Where(a => a.Kind is TieActionKind.Remove or TieActionKind.Replace)
             .Select(a => a.Existing.ElementGlobalId).ToList();
         // The indexer throws if a planned key has no matching placement, so the sync must be
         // computed from these same placements.
         var adds = sync.Actions
-            .Where(a => a.Kind is TieActionKind.Add or TieActionKind.Replace)
+            .Where(a => a.Kind is TieActionKind.Create or TieActionKind.Replace)
             .Select(a => byKey[a.Planned.Key]).ToList();
 
         // Removals go in before placements so the old ties are gone before new ones land. Either

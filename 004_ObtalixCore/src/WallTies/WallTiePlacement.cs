@@ -2,7 +2,7 @@ namespace Obtalix.Core.WallTies;
 
 /// <summary>
 /// แปลง "ชิ้นเอ็นกึ่ง-ญาติ" (<see cref="TieMember"/>) เป็นพิกัดจริงบนกำแพง — ระยะตามแนวผนังตามแกนผนัง
-/// + ค้างขึ้นจาก Z พื้น. "เสา" วางแนวตั้งที่จุดกลาง; ชิ้นอื่น (เช่น "คาน" <see cref="TieMemberKind.Beam"/>) วางเป็น
+/// + ค้างขึ้นจาก Z พื้น. "เสา" วางแนวตั้งที่จุดกลาง; ชิ้นอื่น (เช่น "คาน" <see cref="TieKind.Beam"/>) วางเป็น
 /// แนวนอน.
 /// </summary>
 public static class WallTiePlacement
@@ -25,7 +25,7 @@ public static class WallTiePlacement
 
         (double X, double Y) Pt(double along) => (frame.StartX + (ux * along), frame.StartY + (uy * along));
 
-        if (member.Kind == TieMemberKind.Post)
+        if (member.Kind == TieKind.Column)
         {
             // A post sits at the middle of its span. For example, StartMm 1000 and EndMm 1400 put
             // it 1200 along the wall axis.
@@ -58,7 +58,7 @@ public static class WallTiePlacement
         var mine = list.Select(w => w.Wall.Id).ToHashSet();
         // Occupied posts from walls in this batch are dropped because those walls are planned
         // again below. Only other walls' posts can block.
-        var others = occupied.Where(o => o.Member.Kind == TieMemberKind.Post && !mine.Contains(o.WallId)).ToList();
+        var others = occupied.Where(o => o.Member.Kind == TieKind.Column && !mine.Contains(o.WallId)).ToList();
 
         var all = new List<TiePlacement>();
         // Walls are processed in order, so at a shared joint the earlier wall keeps its post and
@@ -75,15 +75,15 @@ public static class WallTiePlacement
                 // distance is less than the larger depth. For example, depths of 0.5 and 0.8 mean
                 // any centre closer than 0.8 is skipped. Posts on the same wall never block each
                 // other.
-                if (member.Kind == TieMemberKind.Post
-                    && all.Concat(others).Any(o => o.Member.Kind == TieMemberKind.Post
+                if (member.Kind == TieKind.Column
+                    && all.Concat(others).Any(o => o.Member.Kind == TieKind.Column
                                                    && o.WallId != wall.Id
                                                    && Math.Abs(o.StartZ - p.StartZ) < 1.0
                                                    && Distance(o, p) < Math.Max(o.DepthMm, p.DepthMm)))
                 {
                     // The skipped post still gets a note so the shared use is visible. It is
-                    // marked non-manual because nothing needs to be done by hand.
-                    notes.Add(new TieNote(wall.Id, "ใช้เสาเอ็นร่วมกับผนังที่ต่อกัน", Manual: false));
+                    // not marked a problem because nothing needs to be done by hand.
+                    notes.Add(new TieNote(wall.Id, "ใช้เสาเอ็นร่วมกับผนังที่ต่อกัน", IsProblem: false));
                     continue;
                 }
                 all.Add(p);

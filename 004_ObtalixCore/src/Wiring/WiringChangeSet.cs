@@ -27,8 +27,8 @@ public static class WiringChangeSet
 
     public static ChangeSet Preview(string viewGlobalId, WiringRoute route)
         => new(
-            Title: "ดูเส้นทาง Auto Wiring 2D",
-            Operations:
+            description: "ดูเส้นทาง Auto Wiring 2D",
+            operations:
             [
                 new ClearWiringPreviewOperation(viewGlobalId),
                 new DrawWiringOperation(viewGlobalId, route.Pieces, PreviewStyle),
@@ -40,8 +40,8 @@ public static class WiringChangeSet
     /// </summary>
     public static ChangeSet Create(string viewGlobalId, WiringRoute route, string lineStyle)
         => new(
-            Title: "Auto Wiring 2D",
-            Operations:
+            description: "Auto Wiring 2D",
+            operations:
             [
                 new ClearWiringPreviewOperation(viewGlobalId),
                 new DrawWiringOperation(viewGlobalId, route.Pieces, lineStyle),
@@ -52,6 +52,6 @@ public static class WiringChangeSet
     /// </summary>
     public static ChangeSet Clear(string viewGlobalId)
         => new(
-            Title: "ลบเส้นตัวอย่าง Auto Wiring 2D",
-            Operations: [new ClearWiringPreviewOperation(viewGlobalId)]);
+            description: "ลบเส้นตัวอย่าง Auto Wiring 2D",
+            operations: [new ClearWiringPreviewOperation(viewGlobalId)]);
 }

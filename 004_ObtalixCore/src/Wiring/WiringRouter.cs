@@ -13,15 +13,15 @@ public sealed record WiringSegment(Pt A, Pt B);
 /// </summary>
 public abstract record WiringPiece
 {
-    public abstract Pt Start { get; }
-    public abstract Pt End { get; }
+    public abstract Pt Start { get; init; }
+    public abstract Pt End { get; init; }
 }
 
 /// <summary>ช่วงเส้นตรง</summary>
 public sealed record WiringLine(Pt A, Pt B) : WiringPiece
 {
-    public override Pt Start => A;
-    public override Pt End => B;
+    public override Pt Start { get => A; init => A = value; }
+    public override Pt End { get => B; init => B = value; }
 }
 
 /// <summary>

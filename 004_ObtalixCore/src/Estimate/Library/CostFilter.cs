@@ -12,7 +12,7 @@ public static class CostFilter
         var words = (query ?? string.Empty).Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         return items
             .Where(i => showRetired || i.Active)
-            .Where(i => wbs is null || i.Wbs.Any(w => Obtalix.Core.Estimate.Wbs.IsUnder(w, wbs)))
+            .Where(i => wbs is null || i.Wbs.Any(w => Obtalix.Core.Estimate.Library.Wbs.IsUnder(w, wbs)))
             .Where(i => prefix is null || i.Code.StartsWith(prefix, StringComparison.Ordinal))
             .Where(i => words.All(word =>
                 i.Code.Contains(word, StringComparison.OrdinalIgnoreCase)
@@ -30,7 +30,7 @@ public static class CostFilter
         // Duplicate codes in the tree make ToDictionary throw.
         var active = items.Where(i => i.Active).ToList();
         return tree.ToDictionary(w => w.Code, w =>
-            active.Count(i => i.Wbs.Any(c => Obtalix.Core.Estimate.Wbs.IsUnder(c, w.Code))), StringComparer.Ordinal);
+            active.Count(i => i.Wbs.Any(c => Obtalix.Core.Estimate.Library.Wbs.IsUnder(c, w.Code))), StringComparer.Ordinal);
     }
 
     /// <summary>Why an item cannot be filed, or null when it can - a problem stops the form from saving.</summary>

@@ -22,7 +22,7 @@ public static class QuantityTakeoff
             List<ScanElement> inCategory = scan.Elements
                 .Where(e => e.Category == category.Key)
                 .ToList();
-            // Demolished elements are dropped here but still counted, so HiddenElementCount
+            // Demolished elements are dropped here but still counted, so Demolished
             // reports how many were left out.
             List<ScanElement> elements = inCategory
                 .Where(e => !e.Demolished)
@@ -121,7 +121,7 @@ public static class QuantityTakeoff
                             .Distinct()
                             .ToList(),
                         Openings: Openings(group),
-                        ByVariable: AllOf(group.Select(e => every[e]).ToList(), all));
+                        All: AllOf(group.Select(e => every[e]).ToList(), all));
                 })
                 .OrderBy(t => t.TypeName, StringComparer.CurrentCulture)
                 .ThenBy(t => t.FamilyName, StringComparer.CurrentCulture)
@@ -140,7 +140,7 @@ public static class QuantityTakeoff
                         || !types.Any(t => t.Values[column] is not null)
                             ? (double?)null : types.Sum(t => t.Values[column] ?? 0))
                     .ToList(),
-                HiddenElementCount: inCategory.Count - elements.Count));
+                Demolished: inCategory.Count - elements.Count));
         }
 
         return result;

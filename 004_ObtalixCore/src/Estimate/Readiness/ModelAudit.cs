@@ -42,6 +42,6 @@ public sealed record TypeCheck(ModelType Type, TypeStatus Status, string Reason,
     UniFormatCode Suggestion, IReadOnlyList<string> Wbs,
     double Quantity, IReadOnlyList<string> ElementIds, int Problems, string Matched = null)
 {
-    /// <summary>จัดรหัสแล้ว (ครบ หรือ ใส่มือ)</summary>
-    public bool Coded => Status is TypeStatus.Covered or TypeStatus.Manual;
+    /// <summary>จัดรหัสแล้ว (พร้อม หรือ รหัสถูกแต่ยังไม่ผูก WBS)</summary>
+    public bool Coded => Status is TypeStatus.Ready or TypeStatus.NoWbs;
 }

@@ -62,10 +62,10 @@ public static class ScanCategories
         // records area while still being measured by length.
         void H(ScanCategory key, string builtIn, string en, string th, ScanShape shape, string code, string[] groups) =>
             list.Add(new ScanCategoryInfo(key, builtIn, en, th, discipline, shape, code,
-                length: shape is ScanShape.Line or ScanShape.Run, area: shape == ScanShape.Surface || key == ScanCategory.Ducts, volume: false,
-                measure: shape is ScanShape.Line or ScanShape.Run ? Readiness.Measure.Length
+                Length: shape is ScanShape.Line or ScanShape.Run, Area: shape == ScanShape.Surface || key == ScanCategory.Ducts, Volume: false,
+                Measure: shape is ScanShape.Line or ScanShape.Run ? Readiness.Measure.Length
                        : shape == ScanShape.Surface ? Readiness.Measure.Area : Readiness.Measure.Count,
-                groups: groups));
+                Groups: groups));
 
         // Architecture.
         F(ScanCategory.Walls, "OST_Walls", "Walls", "ผนัง", "WALL", true, true, true, Readiness.Measure.Area, ["C10", "C20", "A50"]);

@@ -75,14 +75,14 @@ public static class ScanTree
                         AssemblyCode: all.Select(e => e.AssemblyCode).FirstOrDefault(c => c.Length > 0) ?? string.Empty,
                         Levels: all.Select(e => e.LevelName).Distinct().ToList(),
                         Totals: ScanTotals.Of(all),
-                        Members: all,
+                        Elements: all,
                         Added: all.Count(e => diff.Of(e.UniqueId)?.Kind == ScanChangeKind.Added),
                         Changed: all.Count(e => diff.Of(e.UniqueId)?.Kind == ScanChangeKind.Changed),
                         Demolished: all.Count(e => e.Demolished),
-                        Hidden: all.Count(e => e.Link != null),
-                        Mark: all.Select(e => e.TypeMark).FirstOrDefault(m => m.Length > 0) ?? string.Empty,
+                        Linked: all.Count(e => e.Link != null),
+                        TypeMark: all.Select(e => e.TypeMark).FirstOrDefault(m => m.Length > 0) ?? string.Empty,
                         Description: all.Select(e => e.Description).FirstOrDefault(d => d.Length > 0) ?? string.Empty,
-                        Placeholders: all.Count(e => e.Host != null));
+                        Nested: all.Count(e => e.Host != null));
                 })
                 .OrderBy(t => t.TypeName, StringComparer.CurrentCulture)
                 .ThenBy(t => t.FamilyName, StringComparer.CurrentCulture)

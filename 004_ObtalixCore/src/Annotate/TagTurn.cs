@@ -1,0 +1,4 @@
+namespace Obtalix.Core.Annotate;
+
+/// <summary>Which way a tag's leader break is drawn.</summary>
+public enum TagTurn { Horizontal, Vertical }

@@ -1,0 +1,11 @@
+namespace Obtalix.Core.Estimate.Scan;
+
+/// <summary>The discipline a scanned category belongs to.</summary>
+public enum ScanDiscipline
+{
+    Architecture,
+    Structure,
+    Electrical,
+    Plumbing,
+    Mechanical,
+}
