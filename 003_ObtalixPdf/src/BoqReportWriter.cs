@@ -6,6 +6,7 @@ using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 
 using Obtalix.Core.Estimate;
+using Library = Obtalix.Core.Estimate.Library;
 
 namespace Obtalix.Pdf;
 
@@ -290,9 +291,9 @@ public sealed class BoqReportWriter
                     // page.
                     Need(21);
                     var primary = assembly.Primary is { } p
-                        ? $"  ·  {Money(p.Amount)} {p.UnitName}" : string.Empty;
+                        ? $"  ·  {Money(p.Item1)} {p.Item2}" : string.Empty;
                     Text(_g, Fit($"{assembly.Code}  {assembly.Name}{primary}"
-                        + (assembly.Source == CodeSource.Guess ? "  (เดาจาก Category)" : string.Empty), Edge[2] - Margin - 70, 9),
+                        + (assembly.Source == CodeSource.Guessed ? "  (เดาจาก Category)" : string.Empty), Edge[2] - Margin - 70, 9),
                         Edge[0] + 30, _y + 2, 9, _medium, Deep);
                     TextRight(_g, Fit(string.Join(" · ", assembly.Types.Select(t => t.TypeName)), 250, 7.5),
                         Edge[8] - 4, _y + 3, 7.5, _regular, Muted);

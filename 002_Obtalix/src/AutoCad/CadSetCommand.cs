@@ -42,7 +42,7 @@ public sealed class CadSetCommand {
       new CadSetMerge(job).Run();
       Trail.Write("done");
       File.WriteAllText(job.OutputPath + ".result", "ok");
-    } catch (Exception exception) {
+    } catch (System.Exception exception) {
       // AutoCAD runs in its own window, so the result file is the only way to tell the
       // exporter that the job failed.
       string returned = job?.OutputPath ?? jobPath;

@@ -8,6 +8,41 @@ namespace Obtalix.AutoCad;
 /// Replaces dimensions with the plain entities they are drawn with.
 /// </summary>
 public sealed class FlattenDimensionsCommand {
+  /// <summary>
+  /// The <c>KHFLATDIMS</c> command: Export CAD types it in each drawing before it exports the
+  /// drawing's first paper layout as the page.
+  /// </summary>
+  /// <remarks>
+  /// That layout's own dimensions and those of model space, which its viewports show, are all
+  /// replaced in one transaction.
+  /// </remarks>
+  [CommandMethod("KHFLATDIMS")]
+  public static void Run() {
+    Database? db = Application.DocumentManager.MdiActiveDocument?.Database;
+    if (db is null)
+      return;
+
+    using Transaction tr = db.TransactionManager.StartTransaction();
+    List<ObjectId> spaces = [SymbolUtilityServices.GetBlockModelSpaceId(db)];
+    // The first paper layout is the one the exporter makes current, as (car (layoutlist)) names it.
+    foreach (DBDictionaryEntry entry in (DBDictionary)tr.GetObject(db.LayoutDictionaryId, OpenMode.ForRead)) {
+      if (tr.GetObject(entry.Value, OpenMode.ForRead) is Layout { ModelType: false } layout) {
+        spaces.Add(layout.BlockTableRecordId);
+        break;
+      }
+    }
+
+    foreach (ObjectId spaceId in spaces) {
+      BlockTableRecord space = (BlockTableRecord)tr.GetObject(spaceId, OpenMode.ForWrite);
+      // The ids are taken first because Replace adds the pieces to the same space.
+      foreach (ObjectId id in space.Cast<ObjectId>().ToList()) {
+        if (tr.GetObject(id, OpenMode.ForWrite) is Dimension dimension)
+          Replace(dimension, space, tr);
+      }
+    }
+    tr.Commit();
+  }
+
   /// <summary>Keeps a dimension's committed geometry but removes its display logic.</summary>
   /// <remarks>
   /// The pieces are added to <paramref name="space"/> and the dimension itself is erased.

@@ -1,0 +1,4 @@
+namespace Obtalix.Core.Colorizer;
+
+/// <summary>The colour sets groups are painted from.</summary>
+public enum ColorPalette { Soft, Vivid, Earth, Cool }
