@@ -15,3 +15,12 @@ public partial class ElementSet : IEnumerable
 public partial class Element
 {
 }
+
+public partial class ElementArray : IEnumerable
+{
+    private readonly List<Element> _items = new();
+    public int Size => _items.Count;
+    public bool IsEmpty => _items.Count == 0;
+    public void Append(Element element) => _items.Add(element);
+    public IEnumerator GetEnumerator() => _items.GetEnumerator();
+}

@@ -3,13 +3,13 @@ namespace Autodesk.Revit.UI;
 
 public enum Result { Failed = -1, Succeeded = 0, Cancelled = 1 }
 
-public interface IExternalApplication
+public partial interface IExternalApplication
 {
     Result OnStartup(UIControlledApplication application);
     Result OnShutdown(UIControlledApplication application);
 }
 
-public interface IExternalCommand
+public partial interface IExternalCommand
 {
     Result Execute(ExternalCommandData commandData, ref string message, Autodesk.Revit.DB.ElementSet elements);
 }

@@ -53,7 +53,7 @@ public partial class RibbonPanel
     }
 }
 
-public abstract class RibbonItemData(string name)
+public abstract partial class RibbonItemData(string name)
 {
     public string Name { get; } = name;
     public string Text { get; set; } = name;
@@ -62,13 +62,13 @@ public abstract class RibbonItemData(string name)
     public ImageSource? LargeImage { get; set; }
 }
 
-public class ButtonData(string name, string text) : RibbonItemData(name)
+public partial class ButtonData(string name, string text) : RibbonItemData(name)
 {
     public new string Text { get => base.Text; set => base.Text = value; }
     internal string InitialText { get; } = text;
 }
 
-public class PushButtonData : ButtonData
+public partial class PushButtonData : ButtonData
 {
     public PushButtonData(string name, string text, string assemblyName, string? className) : base(name, text)
     {
@@ -81,12 +81,12 @@ public class PushButtonData : ButtonData
     public string ClassName { get; set; }
 }
 
-public class PulldownButtonData : ButtonData
+public partial class PulldownButtonData : ButtonData
 {
     public PulldownButtonData(string name, string text) : base(name, text) { Text = text; }
 }
 
-public class RibbonItem(string name, string text)
+public partial class RibbonItem(string name, string text)
 {
     public string Name { get; } = name;
     public string ItemText { get; set; } = text;
@@ -95,7 +95,7 @@ public class RibbonItem(string name, string text)
     public bool Visible { get; set; } = true;
 }
 
-public class PushButton : RibbonItem
+public partial class PushButton : RibbonItem
 {
     internal PushButton(PushButtonData data) : base(data.Name, data.Text)
     {
@@ -112,7 +112,7 @@ public class PushButton : RibbonItem
     public ImageSource? LargeImage { get; set; }
 }
 
-public class PulldownButton : RibbonItem
+public partial class PulldownButton : RibbonItem
 {
     private readonly List<PushButton> _buttons = new();
 

@@ -1,0 +1,96 @@
+// Stand-in for Revit (the host), which can't be had here: rooms, stairs, railings and topography
+// hold their data; areas, point tests and boundaries compute from it.
+namespace Autodesk.Revit.DB.Architecture;
+
+public partial class Room : Element
+{
+    // The room's outline in plan at its level, and its height above the level.
+    internal List<XYZ> Boundary { get; set; } = new();
+    internal double Height { get; set; } = 10;
+
+    public Level? Level => Document.GetElement(LevelId) as Level;
+
+    // Shoelace area of the plan outline.
+    public double Area => Math.Abs(Enumerable.Range(0, Boundary.Count)
+        .Sum(i => Boundary[i].X * Boundary[(i + 1) % Boundary.Count].Y - Boundary[(i + 1) % Boundary.Count].X * Boundary[i].Y)) / 2;
+
+    // Inside the outline in plan (even-odd rule) and between the level and the room's top.
+    public bool IsPointInRoom(XYZ point)
+    {
+        var bottom = Level?.Elevation ?? 0;
+        if (point.Z < bottom || point.Z > bottom + Height) return false;
+        bool inside = false;
+        for (int i = 0, j = Boundary.Count - 1; i < Boundary.Count; j = i++)
+        {
+            XYZ a = Boundary[i], b = Boundary[j];
+            if ((a.Y > point.Y) != (b.Y > point.Y) && point.X < (b.X - a.X) * (point.Y - a.Y) / (b.Y - a.Y) + a.X) inside = !inside;
+        }
+        return inside;
+    }
+
+    internal override IEnumerable<XYZ> ExtentPoints() =>
+        Boundary.Select(p => new XYZ(p.X, p.Y, Level?.Elevation ?? 0)).Concat(Boundary.Select(p => new XYZ(p.X, p.Y, (Level?.Elevation ?? 0) + Height)));
+}
+
+public partial class RoomTag : Element
+{
+    public ElementId TaggedLocalRoomId { get; internal set; } = ElementId.InvalidElementId;
+    public Room? Room => Document.GetElement(TaggedLocalRoomId) as Room;
+}
+
+public partial class Stairs : Element
+{
+    public double BaseElevation { get; internal set; }
+    public ICollection<ElementId> GetStairsRuns() => Document.Elements.OfType<StairsRun>().Where(r => r.StairsId == Id).Select(r => r.Id).ToList();
+    public ICollection<ElementId> GetStairsLandings() => Document.Elements.OfType<StairsLanding>().Where(l => l.StairsId == Id).Select(l => l.Id).ToList();
+}
+
+public partial class StairsRun : Element
+{
+    internal ElementId StairsId { get; set; } = ElementId.InvalidElementId;
+    internal override bool DependsOn(ElementId id) => base.DependsOn(id) || StairsId == id;
+}
+
+public partial class StairsLanding : Element
+{
+    internal ElementId StairsId { get; set; } = ElementId.InvalidElementId;
+    internal override bool DependsOn(ElementId id) => base.DependsOn(id) || StairsId == id;
+}
+
+public partial class Railing : Element
+{
+    internal List<Curve> Path { get; set; } = new();
+    public IList<Curve> GetPath() => Path.Select(c => c.Clone()).ToList();
+    internal override IEnumerable<XYZ> ExtentPoints() => Path.SelectMany(c => c.Tessellate());
+}
+
+public partial class RailingType : ElementType
+{
+}
+
+public partial class TopographySurface : Element
+{
+    internal List<XYZ> Points { get; set; } = new();
+
+    // The points on the surface's outline: their convex hull in plan, anticlockwise.
+    public IList<XYZ> GetBoundaryPoints()
+    {
+        var sorted = Points.OrderBy(p => p.X).ThenBy(p => p.Y).ToList();
+        if (sorted.Count < 3) return sorted;
+        static double Turn(XYZ o, XYZ a, XYZ b) => (a.X - o.X) * (b.Y - o.Y) - (a.Y - o.Y) * (b.X - o.X);
+        var hull = new List<XYZ>();
+        foreach (var pass in new[] { sorted, Enumerable.Reverse(sorted).ToList() })
+        {
+            int start = hull.Count;
+            foreach (var p in pass)
+            {
+                while (hull.Count >= start + 2 && Turn(hull[^2], hull[^1], p) <= 0) hull.RemoveAt(hull.Count - 1);
+                hull.Add(p);
+            }
+            hull.RemoveAt(hull.Count - 1);
+        }
+        return hull;
+    }
+
+    internal override IEnumerable<XYZ> ExtentPoints() => Points;
+}

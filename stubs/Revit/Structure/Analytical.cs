@@ -1,0 +1,71 @@
+// Stand-in for Revit (the host), which can't be had here: analytical members and panels, their
+// links to physical elements, and framing end joins, held as data.
+using System.Runtime.CompilerServices;
+
+namespace Autodesk.Revit.DB.Structure;
+
+public enum AnalyticalStructuralRole { StructuralRoleUnset = 0, StructuralRoleBeam, StructuralRoleColumn, StructuralRoleMember, StructuralRoleFloor, StructuralRoleWall, StructuralRoleFoundation }
+
+public partial class AnalyticalMember : Element
+{
+    private Curve _curve = null!;
+
+    public static AnalyticalMember Create(Document document, Curve curve) => document.Add(new AnalyticalMember { _curve = curve.Clone() });
+
+    public Curve GetCurve() => _curve.Clone();
+    public void SetCurve(Curve curve) { var old = _curve; _curve = curve.Clone(); Document?.Changed(() => _curve = old); }
+    public bool IsSingleCurve() => true;
+    public ElementId SectionTypeId { get; set; } = ElementId.InvalidElementId;
+    public bool IsValidSectionTypeId(ElementId sectionTypeId) => Document.GetElement(sectionTypeId) is FamilySymbol;
+    public AnalyticalStructuralRole StructuralRole { get; set; } = AnalyticalStructuralRole.StructuralRoleMember;
+    public bool IsValidStructuralRole(AnalyticalStructuralRole role) => role is AnalyticalStructuralRole.StructuralRoleBeam
+        or AnalyticalStructuralRole.StructuralRoleColumn or AnalyticalStructuralRole.StructuralRoleMember or AnalyticalStructuralRole.StructuralRoleUnset;
+    internal override IEnumerable<XYZ> ExtentPoints() => _curve.Tessellate();
+}
+
+public partial class AnalyticalPanel : Element
+{
+    private CurveLoop _contour = null!;
+
+    public static AnalyticalPanel Create(Document aDoc, CurveLoop curveLoop) => aDoc.Add(new AnalyticalPanel { _contour = CurveLoop.CreateViaCopy(curveLoop) });
+
+    public void SetOuterContour(CurveLoop curveLoop) { var old = _contour; _contour = CurveLoop.CreateViaCopy(curveLoop); Document?.Changed(() => _contour = old); }
+    public double Thickness { get; set; }
+    public AnalyticalStructuralRole StructuralRole { get; set; } = AnalyticalStructuralRole.StructuralRoleUnset;
+    public bool IsValidStructuralRole(AnalyticalStructuralRole role) => role is AnalyticalStructuralRole.StructuralRoleFloor
+        or AnalyticalStructuralRole.StructuralRoleWall or AnalyticalStructuralRole.StructuralRoleFoundation or AnalyticalStructuralRole.StructuralRoleUnset;
+    internal override IEnumerable<XYZ> ExtentPoints() => _contour.SelectMany(c => c.Tessellate());
+}
+
+// One manager per document: each analytical element is linked to one physical element, both ways.
+public partial class AnalyticalToPhysicalAssociationManager
+{
+    private static readonly ConditionalWeakTable<Document, AnalyticalToPhysicalAssociationManager> Managers = new();
+    private readonly Dictionary<ElementId, ElementId> _links = new();
+    private Document _document = null!;
+
+    public static AnalyticalToPhysicalAssociationManager GetAnalyticalToPhysicalAssociationManager(Document doc) =>
+        Managers.GetValue(doc, d => new AnalyticalToPhysicalAssociationManager { _document = d });
+
+    public void AddAssociation(ElementId analyticalElementId, ElementId physicalElementId)
+    {
+        if (_links.ContainsKey(analyticalElementId) || _links.ContainsKey(physicalElementId))
+            throw new Autodesk.Revit.Exceptions.ArgumentException("The element already has an association.");
+        _links[analyticalElementId] = physicalElementId;
+        _links[physicalElementId] = analyticalElementId;
+        _document.Changed(() => { _links.Remove(analyticalElementId); _links.Remove(physicalElementId); });
+    }
+
+    // The element linked to this one, while both are still in the document.
+    public ElementId? GetAssociatedElementId(ElementId elementId) =>
+        _links.TryGetValue(elementId, out var other) && _document.GetElement(other) is not null && _document.GetElement(elementId) is not null ? other : null;
+}
+
+public static partial class StructuralFramingUtils
+{
+    private static readonly ConditionalWeakTable<FamilyInstance, bool[]> Disallowed = new();
+
+    public static void DisallowJoinAtEnd(FamilyInstance familyInstance, int end) => Disallowed.GetValue(familyInstance, _ => new bool[2])[Check(end)] = true;
+    public static void AllowJoinAtEnd(FamilyInstance familyInstance, int end) => Disallowed.GetValue(familyInstance, _ => new bool[2])[Check(end)] = false;
+    private static int Check(int end) => end is 0 or 1 ? end : throw new Autodesk.Revit.Exceptions.ArgumentException("end must be 0 or 1.");
+}
