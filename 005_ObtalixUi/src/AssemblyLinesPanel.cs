@@ -113,7 +113,7 @@ internal sealed class AssemblyLinesPanel
                 .Where(c => group is not null && c.Groups.Contains(group))
                 .OrderBy(c => c.Groups.ToList().IndexOf(group!))
                 .ThenBy(c => code!.NameTh.Contains(c.NameTh) ? 0 : 1)
-                .FirstOrDefault()?.Key ?? ScanCategory.Arbitrary;
+                .FirstOrDefault()?.Key ?? ScanCategory.GenericModels;
             // The selection only changes when the category differs or nothing is selected yet.
             // When it changes, SelectionChanged refills A/B/C and calls Show(), so returning here
             // avoids drawing twice. _code must be set before that, because Show reads it.
@@ -148,7 +148,7 @@ internal sealed class AssemblyLinesPanel
     }
 
     private ScanCategory SampleCategory() =>
-        (_sampleKind.SelectedItem as ComboBoxItem)?.Tag is ScanCategory category ? category : ScanCategory.Arbitrary;
+        (_sampleKind.SelectedItem as ComboBoxItem)?.Tag is ScanCategory category ? category : ScanCategory.GenericModels;
 
     /// <summary>
     /// A blank or invalid dimension counts as 0, so the sample always evaluates, even if it
@@ -210,10 +210,10 @@ internal sealed class AssemblyLinesPanel
         // a percent of material only. Example: material 1,000 and labour 400 with one SubTotal
         // line of Factor 5 gives 1,400 + 0.05 × 1,000 = 1,450. Lines that are off appear in the
         // table but never add to this total.
-        var cost = items.Zip(calcs).Where(p => p.First.On && p.First.Base != RecipeBase.SubTotal)
+        var cost = items.Zip(calcs).Where(p => p.First.On && p.First.Base != RecipeBase.PercentOfMaterial)
             .Sum(p => p.Second.Money.Mat + p.Second.Money.Lab)
-            + items.Where(i => i.On && i.Base == RecipeBase.SubTotal).Sum(i => i.Factor) / 100m
-                * items.Zip(calcs).Where(p => p.First.On && p.First.Base != RecipeBase.SubTotal)
+            + items.Where(i => i.On && i.Base == RecipeBase.PercentOfMaterial).Sum(i => i.Factor) / 100m
+                * items.Zip(calcs).Where(p => p.First.On && p.First.Base != RecipeBase.PercentOfMaterial)
                     .Sum(p => p.Second.Money.Mat);
 
         _body.Children.Add(Head(code, items, from, cost));
@@ -355,7 +355,7 @@ internal sealed class AssemblyLinesPanel
         var item = items[index];
         // A SubTotal line has no quantity of its own; its Factor is a percent of the other lines'
         // material. For that reason its code, waste and money cells show a dash.
-        var main = item.Base == RecipeBase.SubTotal;
+        var main = item.Base == RecipeBase.PercentOfMaterial;
         var product = _costByCode.GetValueOrDefault(item.CostCode);
         var grid = _cols.Grid();
 
@@ -499,7 +499,7 @@ internal sealed class AssemblyLinesPanel
             }
         }
 
-        if (item.Base == RecipeBase.SubTotal)
+        if (item.Base == RecipeBase.PercentOfMaterial)
         {
             TextBox factor = Num(item.Factor.ToString("0.####", Inv), 70);
             factor.IsEnabled = editable;
@@ -741,7 +741,7 @@ internal sealed class AssemblyLinesPanel
         {
             var target = (own.Count > 0 ? own : used).ToList();
             var added = Recipes.WithCost(
-                new RecipeItem(NewId(target), c.Name, "", RecipeBase.Quantity, 1, "m³", "", 0, target.Count == 0, true, "", "", 0m, 0m, false), c);
+                new RecipeItem(NewId(target), c.Name, "", RecipeBase.Volume, 1, "m³", "", 0, target.Count == 0, true, "", "", 0m, 0m, false), c);
             target.Add(added);
             _open = added.Id;
             Set(code.Code, target);
@@ -947,15 +947,15 @@ internal sealed class AssemblyLinesPanel
         {
             switch (info.Shape)
             {
-                case ScanShape.Slab:
+                case ScanShape.Run:
                     return info.Area
                         ? ("6.00", "0.30", "1.60")
                         : ("6.00", "0.025", "0");
-                case ScanShape.Linear:
+                case ScanShape.Line:
                     return ("6.00", "0.025", "0");
-                case ScanShape.Parapet:
+                case ScanShape.Surface:
                     return ("4.00", "5.00", "0");
-                case ScanShape.Element:
+                case ScanShape.Piece:
                     return ("0.60", "0.60", "0");
             }
         }
@@ -964,12 +964,12 @@ internal sealed class AssemblyLinesPanel
         // Anything unmatched gets the same values as the initial sample boxes.
         return category switch
         {
-            ScanCategory.Stand => ("4.00", "3.00", "0.10"),
-            ScanCategory.Step => ("4.00", "5.00", "0.10"),
-            ScanCategory.Tile => ("0.20", "0.20", "3.00"),
-            ScanCategory.Stud => ("1.20", "1.20", "0.30"),
-            ScanCategory.Shapeless => ("0.90", "2.00", "0"),
-            ScanCategory.Curb => ("1.20", "1.10", "0"),
+            ScanCategory.Walls => ("4.00", "3.00", "0.10"),
+            ScanCategory.Floors => ("4.00", "5.00", "0.10"),
+            ScanCategory.StructuralColumns => ("0.20", "0.20", "3.00"),
+            ScanCategory.StructuralFoundation => ("1.20", "1.20", "0.30"),
+            ScanCategory.Doors => ("0.90", "2.00", "0"),
+            ScanCategory.Windows => ("1.20", "1.10", "0"),
             _ => ("0.25", "0.50", "4.00"),
         };
     }

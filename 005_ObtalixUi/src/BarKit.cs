@@ -173,7 +173,7 @@ public static class BarKit
 	{
 		// The empty text is replaced straight away by the icon, so only the secondary styling is
 		// kept.
-		var button = GlassWindow.SecondaryButton("", compact: false);
+		var button = GlassWindow.SecondaryButton("", isCancel: false);
 		button.Content = Icons.Shape(icon, 17, Arctic.Brush("Text"), 1.6);
 		// MinWidth is cleared so the 36-unit square is not widened by the style's minimum.
 		button.MinWidth = 0;
@@ -225,7 +225,7 @@ public static class BarKit
 	/// A small text button for a floating bar, primary or secondary, optionally in the danger colour.
 	public static Button Small(string text, System.Action click, bool primary = false, bool danger = false)
 	{
-		var button = primary ? GlassWindow.PrimaryButton(text) : GlassWindow.SecondaryButton(text, compact: false);
+		var button = primary ? GlassWindow.PrimaryButton(text) : GlassWindow.SecondaryButton(text, isCancel: false);
 		button.MinWidth = 0;
 		button.Height = 30;
 		button.Padding = new Thickness(12, 0, 12, 0);

@@ -210,7 +210,7 @@ public sealed class BeamDetailBar
             b.Click += delegate { OpenSheet?.Invoke(line.Partition); };
             tag = b;
         }
-        else tag = Kit.Tag(hasBars ? "แผ่นใหม่" : "ไม่มีเหล็ก", hasBars ? TagKind.Ok : TagKind.Muted);
+        else tag = Kit.Tag(hasBars ? "แผ่นใหม่" : "ไม่มีเหล็ก", hasBars ? TagKind.Done : TagKind.Plain);
 
         tag.VerticalAlignment = VerticalAlignment.Center;
         var main = new DockPanel { LastChildFill = true };
@@ -289,8 +289,8 @@ public sealed class BeamDetailBar
 
         var title = new Dictionary<BdPart, string>
         {
-            [BdPart.Elevation] = "01 รูปด้าน", [BdPart.CrossSection] = "02 รูปตัด", [BdPart.Rebar3d] = "03 3D",
-            [BdPart.BarTable] = "04 Rebar Shape", [BdPart.Schedule] = "05 Schedule",
+            [BdPart.Elevation] = "01 รูปด้าน", [BdPart.Sections] = "02 รูปตัด", [BdPart.Iso] = "03 3D",
+            [BdPart.Schedule] = "04 Rebar Shape", [BdPart.Schedule] = "05 Schedule",
         };
         var ink = Color.FromRgb(0x55, 0x65, 0x7A);
         var red = Color.FromRgb(0xE2, 0x4B, 0x4A);
@@ -317,7 +317,7 @@ public sealed class BeamDetailBar
         // Bottom and top bar lines drawn 3 mm inside the beam outline.
         L(bx + 2, by + bh - 3, bx + bw - 2, by + bh - 3, red, 0.8);
         L(bx + 2, by + 3, bx + bw - 2, by + 3, red, 0.8);
-        var sect = slot[BdPart.CrossSection];
+        var sect = slot[BdPart.Sections];
         // Cross-section box count: 3 per span minus 1 per inner support, so 1 span gives 3, 2 give
         // 5, 3 give 7; capped at 9 and at least 1 so zero spans still draws one box.
         var bars = Math.Min(9, Math.Max(1, line.Spans * 3 - (line.Spans - 1)));
@@ -382,7 +382,7 @@ public sealed class BeamDetailBar
         AutomationProperties.SetName(_prefixBox, "คำนำหน้าเลขที่แผ่น");
         AutomationProperties.SetName(_startBox, "เลขเริ่ม");
 
-        var paper = Kit.Dropdown([.. FrSheet.Papers.Select(p => p.Size)], _paper.Size, 90);
+        var paper = Kit.Dropdown(FrSheet.Papers.Select(p => p.Size).ToArray(), _paper.Size, 90);
         AutomationProperties.SetName(paper, "ขนาดกระดาษ");
         paper.SelectionChanged += delegate
         {

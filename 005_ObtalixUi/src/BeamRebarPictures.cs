@@ -23,7 +23,7 @@ namespace Obtalix.Ui
             if (key is "preset" or "summary" or "check")
                 return ColumnRebarPictures.Category(key == "check" ? "summary" : key, size);
             if (key == "root")
-                return Root(BmRoot.CutAndJoin, size * 0.7);
+                return Root(BmRoot.Beam, size * 0.7);
 
             DrawingGroup d = new();
             // An unknown key falls through every case and yields an empty picture at the normal
@@ -74,7 +74,7 @@ namespace Obtalix.Ui
             RP.Fill(d, Concrete, Edge, "M7 2 H33 V38 H7 Z");
             // Pipe draws two overlapping ties, the second in the special colour. Every other
             // pattern draws a single closed tie.
-            if (pattern == BmTiePattern.Pipe)
+            if (pattern == BmTiePattern.Double)
             {
                 RP.Stroke(d, Tie, 1.6, "M10 5 H22.5 V35 H10 Z");
                 RP.Stroke(d, Special, 1.6, "M17.5 5.8 H30 V34.2 H17.5 Z");
@@ -124,11 +124,11 @@ namespace Obtalix.Ui
             Color c = Color.FromRgb(201, 210, 220), mol = Color.FromRgb(228, 233, 239);
             switch (root)
             {
-                case BmRoot.FieldBend:
+                case BmRoot.Column:
                     Box(d, 8, 6, 8, 32, 4, 3, c);
                     Box(d, 16, 12, 40, 9, 4, 3, mol);
                     break;
-                case BmRoot.CutAndJoin:
+                case BmRoot.Beam:
                     RP.Fill(d, c, Edge, "M4 26 L20 14 H26 L10 26 Z"); // 上向きの切り口
                     RP.Fill(d, Color.FromRgb(184, 195, 207), Edge, "M4 26 H10 V33 H4 Z M10 26 L26 14 V21 L10 33 Z"); // 下向きの切り口
                     Box(d, 17, 15, 39, 9, 4, 3, mol);
@@ -141,11 +141,11 @@ namespace Obtalix.Ui
             }
             // Start x of the upper bar: 19 for cut-and-join, 4 for through, and 12 for the other
             // cases.
-            double top = root == BmRoot.CutAndJoin ? 19 : root == BmRoot.Through ? 4 : 12;
+            double top = root == BmRoot.Beam ? 19 : root == BmRoot.Midspan ? 4 : 12;
             RP.Stroke(d, Main, 1.4, FormattableString.Invariant($"M{top} 14.5 H54 V19"));
             // For through, the lower bar starts at x = 26 whatever the upper start is. Otherwise
             // it starts 4 to the right of the upper bar.
-            RP.Stroke(d, Main, 1.4, FormattableString.Invariant($"M{(root == BmRoot.Through ? 26 : top + 4)} 19 H54"));
+            RP.Stroke(d, Main, 1.4, FormattableString.Invariant($"M{(root == BmRoot.Midspan ? 26 : top + 4)} 19 H54"));
             RP.Stroke(d, Tie, 1, "M40 13.5 V20 M45 13.5 V20 M50 13.5 V20");
             return RP.Picture(d, size * 1.6, size);
         }

@@ -60,16 +60,16 @@ public sealed partial class BeamRebarPreview
     {
         var full = set switch
         {
-            BmSet.Primary or BmSet.PrimaryBot => BeamRebarPictures.Main,
-            BmSet.Extra or BmSet.ExtraBot => BeamRebarPictures.Extra,
-            BmSet.Special => BeamRebarPictures.Special,
+            BmSet.Top or BmSet.Bottom => BeamRebarPictures.Main,
+            BmSet.TopExtra or BmSet.BottomExtra => BeamRebarPictures.Extra,
+            BmSet.SpecialTies => BeamRebarPictures.Special,
             _ => BeamRebarPictures.Tie,
         };
         // A lit main or extra set also lights its bottom counterpart, so the top and bottom of the
         // set highlight together.
         var lit = _lit is null || _lit == set
-            || (_lit == BmSet.Primary && set == BmSet.PrimaryBot)
-            || (_lit == BmSet.Extra && set == BmSet.ExtraBot);
+            || (_lit == BmSet.Top && set == BmSet.Bottom)
+            || (_lit == BmSet.TopExtra && set == BmSet.BottomExtra);
         return lit ? full
             : Color.FromRgb((byte)(full.R + (255 - full.R) * 0.55), (byte)(full.G + (255 - full.G) * 0.55), (byte)(full.B + (255 - full.B) * 0.55));
     }
@@ -162,7 +162,7 @@ public sealed partial class BeamRebarPreview
         // Every tie run: one stroke per tie, across the height of its loop.
         foreach (var run in plan.Ties)
         {
-            var c = new SolidColorBrush(ColourOf(BmSet.Tie));
+            var c = new SolidColorBrush(ColourOf(BmSet.Ties));
             for (var k = 0; k < run.Count; k++)
             {
                 var x = run.X0 + k * run.Spacing;
@@ -171,7 +171,7 @@ public sealed partial class BeamRebarPreview
         }
 
         // Each tie zone's extent, dimensioned once at mid-depth with its key.
-        foreach (var run in plan.Ties.Where(r => r.Set == BmSet.Tie && r.Count > 0)
+        foreach (var run in plan.Ties.Where(r => r.Set == BmSet.Ties && r.Count > 0)
             .GroupBy(r => (r.Span, r.Zone)).Select(g => g.First()))
         {
             // Extent of the run: the position of its last tie, with the count held at 1 or more so
@@ -190,13 +190,13 @@ public sealed partial class BeamRebarPreview
             .Select(g => g.First()))
         {
             Poly(canvas, BmHooks.Shape(grp, new BmPt((line.Start + line.End) / 2, 0, line.H / 2), Bends).Select(OP), new SolidColorBrush(ColourOf(grp.Set)),
-                grp.Set is BmSet.Extra or BmSet.ExtraBot ? 2.2 : 2);
+                grp.Set is BmSet.TopExtra or BmSet.BottomExtra ? 2.2 : 2);
         }
 
         // Where consecutive main bars of one layer lap, the overlap is marked and its length written once.
         var lapDone = new List<Point>();
-        foreach (var grp in plan.Bars.Where(b => b.Set is BmSet.Primary or BmSet.PrimaryBot)
-            .GroupBy(b => (b.Set, y: Math.Round(b.Points[0].Y), z: Math.Round(b.Points.Min(p => b.Set == BmSet.Primary ? -p.Z : p.Z)))))
+        foreach (var grp in plan.Bars.Where(b => b.Set is BmSet.Top or BmSet.Bottom)
+            .GroupBy(b => (b.Set, y: Math.Round(b.Points[0].Y), z: Math.Round(b.Points.Min(p => b.Set == BmSet.Top ? -p.Z : p.Z)))))
         {
             var bars = grp.OrderBy(b => b.Points.Min(p => p.X)).ToList();
             for (var k = 0; k + 1 < bars.Count; k++)
@@ -207,11 +207,11 @@ public sealed partial class BeamRebarPreview
                 var r0 = bars[k + 1].Points.Min(p => p.X);
                 var r1 = bars[k].Points.Max(p => p.X);
                 if (r1 <= r0) continue;
-                var zMark = grp.Key.Set == BmSet.Primary ? bars[k].Points.Max(p => p.Z) : bars[k].Points.Min(p => p.Z);
+                var zMark = grp.Key.Set == BmSet.Top ? bars[k].Points.Max(p => p.Z) : bars[k].Points.Min(p => p.Z);
                 var a = Ob(r0, zMark);
                 var b = Ob(r1, zMark);
                 canvas.Children.Add(new Line { X1 = a.X, Y1 = a.Y, X2 = b.X, Y2 = b.Y, Stroke = new SolidColorBrush(Color.FromArgb(150, 208, 69, 58)), StrokeThickness = 6 });
-                var anchor = new Point((a.X + b.X) / 2 - 22, grp.Key.Set == BmSet.Primary ? a.Y - 20 : a.Y + 5);
+                var anchor = new Point((a.X + b.X) / 2 - 22, grp.Key.Set == BmSet.Top ? a.Y - 20 : a.Y + 5);
                 // A lap label within 52 px horizontally and 14 px vertically of one already
                 // written is skipped, so stacked layers do not print the same length twice.
                 if (lapDone.Any(l => Math.Abs(l.X - anchor.X) < 52 && Math.Abs(l.Y - anchor.Y) < 14)) continue;
@@ -227,7 +227,7 @@ public sealed partial class BeamRebarPreview
         // end; with both or neither, nothing is dimensioned.
         if (sups.Count == 2 && sups[0].Width < 1 != sups[1].Width < 1)
         {
-            var main = plan.Bars.FirstOrDefault(b => b.Set == BmSet.Primary);
+            var main = plan.Bars.FirstOrDefault(b => b.Set == BmSet.Top);
             if (main is not null)
             {
                 // The real support is the one whose width is 1 or more.
@@ -301,13 +301,13 @@ public sealed partial class BeamRebarPreview
                     .OrderBy(k => Math.Abs(P(k) - end)).FirstOrDefault();
                 // Ends at the same rounded position are dimensioned once per row.
                 if (done.Add((long)Math.Round(end)))
-                    Dim(canvas, Ob(P(near), 0).X, Ob(end, 0).X, y, Tied(end, near, set == BmSet.Extra), Red);
+                    Dim(canvas, Ob(P(near), 0).X, Ob(end, 0).X, y, Tied(end, near, set == BmSet.TopExtra), Red);
             }
         }
         for (var i = 0; i < sup.Count - 1; i++)
             Dim(canvas, Ob(P(i), 0).X, Ob(P(i + 1), 0).X, Ob(0, -line.H * 0.85).Y, $"L{i + 1} = {(P(i + 1) - P(i)) / 1000:0.00} ม.", Ink);
-        Row(BmSet.Extra, Ob(0, line.H + line.H * 0.3).Y);
-        Row(BmSet.ExtraBot, Ob(0, -line.H * 0.4).Y);
+        Row(BmSet.TopExtra, Ob(0, line.H + line.H * 0.3).Y);
+        Row(BmSet.BottomExtra, Ob(0, -line.H * 0.4).Y);
 
         // Cut stations.
         foreach (var (label, col, x) in Cuts(plan))
@@ -351,8 +351,8 @@ public sealed partial class BeamRebarPreview
         Rect(canvas, Op(line.B / 2, line.H), Op(-line.B / 2, 0), Concrete, Grey);
 
         // The tie zone at the cut, or else the nearest one; every run of that zone is drawn.
-        var near = plan.Ties.Where(t => t.Set == BmSet.Tie).FirstOrDefault(t => x >= t.X0 - 1 && x <= t.X0 + t.Spacing * Math.Max(0, t.Count - 1) + 1)
-            ?? plan.Ties.Where(t => t.Set == BmSet.Tie).OrderBy(t => Math.Abs(t.X0 - x)).FirstOrDefault();
+        var near = plan.Ties.Where(t => t.Set == BmSet.Ties).FirstOrDefault(t => x >= t.X0 - 1 && x <= t.X0 + t.Spacing * Math.Max(0, t.Count - 1) + 1)
+            ?? plan.Ties.Where(t => t.Set == BmSet.Ties).OrderBy(t => Math.Abs(t.X0 - x)).FirstOrDefault();
         foreach (var t in plan.Ties.Where(t => near is not null && t.Span == near.Span && t.Zone == near.Zone))
         {
             Shape shape = t.Closed ? new Polygon() : new Polyline();
@@ -371,7 +371,7 @@ public sealed partial class BeamRebarPreview
             // Only bars that span the cut, within 1 either way, are drawn.
             if (x < minX - 1 || x > maxX + 1) continue;
             // A bar shows as a dot at its outermost point: the highest for top bars, the lowest for bottom bars.
-            var at = pts.OrderByDescending(p => bar.Set is BmSet.Primary or BmSet.Extra ? p.Z : -p.Z).First();
+            var at = pts.OrderByDescending(p => bar.Set is BmSet.Top or BmSet.TopExtra ? p.Z : -p.Z).First();
             var r = Math.Max(2.2, bar.D * k / 2);
             var dot = new Ellipse { Width = 2 * r, Height = 2 * r, Fill = new SolidColorBrush(ColourOf(bar.Set)) };
             var pos = Op(at.Y, at.Z);
@@ -454,11 +454,56 @@ public sealed partial class BeamRebarPreview
 /// <summary>Switches between the plan and the live 3-D model in the same frame.</summary>
 public sealed partial class BeamRebarPreview
 {
+    /// <summary>The 2-D plan: the elevation over the three cross-sections.</summary>
+    private readonly Grid _body = new();
+
+    /// <summary>
+    /// The title, a 2D/3D switch, and the plan with the 3-D view in its place when chosen; each
+    /// drawing is drawn again when its canvas changes size.
+    /// </summary>
+    public BeamRebarPreview()
+    {
+        _body.RowDefinitions.Add(new RowDefinition { Height = new GridLength(3, GridUnitType.Star) });
+        _body.RowDefinitions.Add(new RowDefinition { Height = new GridLength(2, GridUnitType.Star) });
+        _elevation.SizeChanged += OnElevationSizeChanged;
+        _body.Children.Add(_elevation);
+        var sections = new Grid { Margin = new Thickness(0, 8, 0, 0) };
+        Grid.SetRow(sections, 1);
+        for (var i = 0; i < 3; i++)
+        {
+            sections.ColumnDefinitions.Add(new ColumnDefinition());
+            var cell = new Grid { Margin = new Thickness(i == 0 ? 0 : 8, 0, 0, 0), Children = { _sections[i], _captions[i] } };
+            Grid.SetColumn(cell, i);
+            sections.Children.Add(cell);
+            // The index is copied so each handler redraws its own section.
+            var at = i;
+            _sections[i].SizeChanged += (_, _) => DrawSection(at);
+        }
+        _body.Children.Add(sections);
+
+        _view3D = new Rebar3DView { Visibility = Visibility.Collapsed };
+        var modes = new Theme.KitSwitch(new[] {
+            ("2d", (UIElement)new TextBlock { Text = "2D", VerticalAlignment = VerticalAlignment.Center }),
+            ("3d", (UIElement)new TextBlock { Text = "3D", VerticalAlignment = VerticalAlignment.Center }) }, "2d", ShowRange);
+        modes.Element.HorizontalAlignment = HorizontalAlignment.Right;
+        modes.Element.Margin = new Thickness(0, 0, 0, 6);
+        var top = new DockPanel();
+        DockPanel.SetDock(modes.Element, Dock.Right);
+        top.Children.Add(modes.Element);
+        top.Children.Add(_title);
+        var frame = new Grid { MinHeight = 420, Children = { _body, _view3D } };
+        var panel = new DockPanel();
+        DockPanel.SetDock(top, Dock.Top);
+        panel.Children.Add(top);
+        panel.Children.Add(frame);
+        Element = panel;
+    }
+
     private void ShowRange(string key)
     {
         _in3D = key == "3d";
-        body.Visibility = _in3D ? Visibility.Collapsed : Visibility.Visible;
-        view3D.Visibility = _in3D ? Visibility.Visible : Visibility.Collapsed;
+        _body.Visibility = _in3D ? Visibility.Collapsed : Visibility.Visible;
+        _view3D.Visibility = _in3D ? Visibility.Visible : Visibility.Collapsed;
         // Switching to 3-D assumes a plan has already been shown.
         if (_in3D) _view3D.Show(BeamScene.Of(_plan!, Bends));
     }

@@ -22,7 +22,7 @@ public sealed class BeamRebarWindow
     {
         return kind switch
         {
-            BmKind.SimpleSpan => new("", new BmLine(
+            BmKind.Single => new("", new BmLine(
                 250, 500, [new(0, 250, false), new(5250, 5500, false)], 40, 40, 40),
                 "ตัวอย่างเบื้องต้น — คานช่วงเดียว 250×500 · 5.25 ม. (ยังไม่ได้เลือกคาน)"),
             BmKind.Cantilever => CantileverDemo(BmRoot.Column),
@@ -38,10 +38,10 @@ public sealed class BeamRebarWindow
     [
         ("preset", "แบบมาตรฐานที่บันทึกไว้", "ชุดเหล็กเสริมที่บันทึกไว้ ใช้ซ้ำกับคานหลายแนว", null),
         ("section", "รูปหน้าตัดและระยะหุ้ม", "หน้าตัด ช่วงคาน และเสาจากโมเดล · ระยะหุ้มคอนกรีต", null),
-        ("main", "เหล็กแกนหลักบน-ล่าง", "การ์ดเหล็กบน · การ์ดเหล็กล่าง · + เพิ่มแถว", BmSet.Main),
-        ("extra", "เหล็กเสริมพิเศษ", "เหล็กบนเสริมที่หัวเสา · เหล็กล่างเสริมกลางช่วง", BmSet.Extra),
+        ("main", "เหล็กแกนหลักบน-ล่าง", "การ์ดเหล็กบน · การ์ดเหล็กล่าง · + เพิ่มแถว", BmSet.Top),
+        ("extra", "เหล็กเสริมพิเศษ", "เหล็กบนเสริมที่หัวเสา · เหล็กล่างเสริมกลางช่วง", BmSet.TopExtra),
         ("ties", "เหล็กปลอก + ปลอกพิเศษ", "เท่ากันตลอดช่วง | กำหนดช่วง · S0 กลางช่วง · S1 ริมเสาริม · S2 ริมเสาใน", BmSet.Ties),
-        ("ends", "ยึดปลาย · ทาบ · หลบเหล็ก", "ยึดปลาย (คานยื่น) · ต่อทาบ · หลบเหล็กเสาและคานที่ตัด", BmSet.Main),
+        ("ends", "ยึดปลาย · ทาบ · หลบเหล็ก", "ยึดปลาย (คานยื่น) · ต่อทาบ · หลบเหล็กเสาและคานที่ตัด", BmSet.Top),
         ("check", "ตรวจสอบและสร้างแบบ", "ตรวจระยะ · สรุป · รายการเหล็ก · สร้าง", null),
     ];
 
@@ -89,7 +89,7 @@ public sealed class BeamRebarWindow
         _bars = bars;
         _coverTypes = coverTypes;
         _folder = folder;
-        _sample = Theme.Kit.Dropdown([], null, 380);
+        _sample = Theme.Kit.Dropdown(Array.Empty<string>(), null, 380);
         _sample.ToolTip = "แนวคานที่ใช้แสดงตัวอย่าง";
         // The dropdown fires SelectionChanged while SetLines swaps its items. The _filling guard
         // keeps that swap from causing a second rebuild, and SetLines calls Fill itself once the
@@ -150,7 +150,7 @@ public sealed class BeamRebarWindow
 
     static string KindName(BmKind kind) => kind switch
     {
-        BmKind.SimpleSpan => "คานช่วงเดียว",
+        BmKind.Single => "คานช่วงเดียว",
         BmKind.Cantilever => "คานยื่น",
         _ => "คานต่อเนื่อง",
     };
@@ -163,7 +163,7 @@ public sealed class BeamRebarWindow
             BmRoot.Beam => new Picked("", new BmLine(250, 500,
                 [new(0, 250, false), new(1625, 1625, false)], 40, 40, 40),
                 "ตัวอย่างเบื้องต้น — ยื่นจากคาน 1.5 ม. ต่อจากคานแนวเดียวกันผ่านเสา (ยังไม่ได้เลือกคาน)"),
-            BmRoot.Mid => new Picked("", new BmLine(250, 500,
+            BmRoot.Midspan => new Picked("", new BmLine(250, 500,
                 [new(0, 300, true), new(1650, 1650, false)], 40, 40, 40),
                 "ตัวอย่างเบื้องต้น — ยื่นกลางคาน 1.5 ม. จากคานขวาง 300 (ยังไม่ได้เลือกคาน)"),
             _ => new Picked("", new BmLine(250, 500,
@@ -430,7 +430,7 @@ public sealed class BeamRebarWindow
         // spans. Each bar shows as the point of its own nearest to that x.
         var x = line.Spans.Count > 0 ? (line.Spans[0].From + line.Spans[0].To) / 2 : 0.0;
         var dots = plan.Bars
-            .Where(b => b.Set is BmSet.Main or BmSet.Side)
+            .Where(b => b.Set is BmSet.Top or BmSet.Bottom)
             .Select(b =>
             {
                 // First() assumes every planned bar has at least one point.
@@ -449,19 +449,19 @@ public sealed class BeamRebarWindow
         var roots = new Theme.KitSwitch(
             [
                 ("column", RebarForm.Tile(BeamRebarPictures.Root(BmRoot.Column, 66), "ยื่นจากเสา")),
-                ("mid", RebarForm.Tile(BeamRebarPictures.Root(BmRoot.Mid, 66), "ยื่นกลางคาน")),
+                ("mid", RebarForm.Tile(BeamRebarPictures.Root(BmRoot.Midspan, 66), "ยื่นกลางคาน")),
                 ("beam", RebarForm.Tile(BeamRebarPictures.Root(BmRoot.Beam, 66), "ยื่นจากคาน")),
             ],
-            _s.Root switch { BmRoot.Beam => "beam", BmRoot.Mid => "mid", _ => "column" },
+            _s.Root switch { BmRoot.Beam => "beam", BmRoot.Midspan => "mid", _ => "column" },
             k =>
             {
-                var root = k switch { "beam" => BmRoot.Beam, "mid" => BmRoot.Mid, _ => BmRoot.Column };
+                var root = k switch { "beam" => BmRoot.Beam, "mid" => BmRoot.Midspan, _ => BmRoot.Column };
                 // With no cantilever ends set yet, this starts from 40d Ld with 600 mm. A column
                 // root anchors top bars in the column; the mid and beam roots anchor them into the
                 // beam.
-                var cant = (_s.Cant ?? new BmCantEnds(BmTopRoot.Column, BmLd.Lo, 600)) with
+                var cant = (_s.Cant ?? new BmCantEnds(BmTopRoot.Bend, BmLd.D40, 600)) with
                 {
-                    TopRoot = root == BmRoot.Column ? BmTopRoot.Column : BmTopRoot.Beam,
+                    TopRoot = root == BmRoot.Column ? BmTopRoot.Bend : BmTopRoot.Into,
                 };
                 Set(_s with { Root = root, Cant = cant }, rebuild: true);
             }, true);
@@ -475,7 +475,7 @@ public sealed class BeamRebarWindow
         group.Children.Add(RebarForm.Note((_s.Root switch
         {
             BmRoot.Beam => "ยื่นจากคาน: ต่อออกจากคานแนวเดียวกันผ่านเสา — เหล็กบนวิ่งกลับเข้าคานด้านใน · เหล็กของคานยื่นแยกจากคานด้านใน",
-            BmRoot.Mid => "ยื่นกลางคาน: ยื่นออกจากกลางคานที่ขวางอยู่ — คานนั้นเป็นจุดรองรับแทนเสา",
+            BmRoot.Midspan => "ยื่นกลางคาน: ยื่นออกจากกลางคานที่ขวางอยู่ — คานนั้นเป็นจุดรองรับแทนเสา",
             _ => "ยื่นจากเสา: เสาที่โคนคานเป็นจุดรองรับ",
         }) + " · ปลายเปิด = ปลายที่ไม่มีเสาหรือคานรองรับ อ่านจากโมเดลเอง ไม่ต้องคลิก · คลิกเฉพาะคานยื่น"));
         page.Children.Add(RebarForm.Group(n + ".1", "รูปแบบคานยื่น", group));
@@ -599,7 +599,7 @@ public sealed class BeamRebarWindow
         };
         // Simple spans have no interior support, so they get no inner top row. On a cantilever,
         // that row sits over the root support.
-        if (_kind != BmKind.SimpleSpan)
+        if (_kind != BmKind.Single)
             rows.Add(new RebarForm.BarRow(_kind == BmKind.Cantilever ? "เหนือเสา" : "กลางเสา",
                 new BarSpec(x.InnerOn, x.InnerBar, !x.InnerBySpacing,
                     x.InnerSpacing, x.InnerCount, x.TopInnerStartAngle, x.TopInnerEndAngle),
@@ -627,14 +627,14 @@ public sealed class BeamRebarWindow
                 "เท่าระยะยื่น", v => Set(_s with
                 {
                     Extra = _s.Extra with { CantileverBack = v },
-                }, rebuild: false), 150, fit: false), 104));
+                }, rebuild: false), 150, allowZero: false), 104));
             near.Children.Add(RebarForm.Row("หรืออย่างน้อย", RebarForm.Fraction(x.InteriorFrac,
                 f => Set(_s with
                 {
                     Extra = _s.Extra with { InteriorFrac = f },
                 }, rebuild: true)), 104));
         }
-        else if (_kind == BmKind.SimpleSpan)
+        else if (_kind == BmKind.Single)
             near.Children.Add(RebarForm.Row("ยาวจากกริด", RebarForm.Line(RebarForm.Fraction(x.EndFrac,
                 f => Set(_s with
                 {
@@ -659,7 +659,7 @@ public sealed class BeamRebarWindow
                 Extra = _s.Extra with { TopRow = v },
             }, rebuild: true)), 104));
         near.Children.Add(RebarForm.Note(
-            _kind == BmKind.SimpleSpan
+            _kind == BmKind.Single
                 ? "วัดจากกริด (กึ่งกลางเสา) · L/4 ทั้งสองปลาย งอลงในเสา · ตามหนังสือคานช่วงเดียวรับโมเมนต์"
                   + "บวก — ปิดไว้ตั้งต้น ใส่เมื่อต้องการ"
                 : _kind == BmKind.Cantilever
@@ -692,7 +692,7 @@ public sealed class BeamRebarWindow
                 }, "เส้น", BmHooks.Angles, false, false, null, null),
         });
         far.Children.Add(table2);
-        if (_kind == BmKind.SimpleSpan)
+        if (_kind == BmKind.Single)
         {
             far.Children.Add(RebarForm.Row("หยุดก่อนกริด", RebarForm.Line(RebarForm.Fraction(x.EndCutFrac,
                 f => Set(_s with
@@ -719,7 +719,7 @@ public sealed class BeamRebarWindow
                 Extra = _s.Extra with { BottomRow = v },
             }, rebuild: true)), 104));
         far.Children.Add(RebarForm.Note(
-            (_kind == BmKind.SimpleSpan
+            (_kind == BmKind.Single
                 ? "วัดจากกริด · หยุดก่อนกริดทั้งสองปลาย L/8"
                 : "วัดจากกริด · หยุดก่อนเสาใน L/6 · ก่อนเสาริม L/8")
             + (_kind == BmKind.Cantilever ? " · ไม่มีในช่วงคานยื่น" : "")));
@@ -753,13 +753,13 @@ public sealed class BeamRebarWindow
                 v => Set(_s with
                 {
                     Ties = _s.Ties with { FirstOffset = v },
-                }), 110, fit: false), 130));
+                }), 110, allowZero: false), 130));
         page.Children.Add(RebarForm.Group(n + ".1", "รูปแบบช่วงเหล็กปลอก", modePage));
         var keys = ties.Mode == BmTieMode.Uniform
             ? new[] { ("S0", "S0 ตลอดช่วง", "ทั้งช่วง จากปลอกแรกถึงปลอกสุดท้าย") }
             : _kind == BmKind.Cantilever
             ? [("S0", "S0 กลางช่วง", "ที่เหลือ ถึงปลายยื่น"), ("S2", "S2 ที่โคนคาน", "")]
-            : _kind == BmKind.SimpleSpan
+            : _kind == BmKind.Single
             ? [("S0", "S0 กลางช่วง", "ที่เหลือระหว่าง S1 ทั้งสองข้าง"), ("S1", "S1 ริมเสา", "")]
             : new[]
             {
@@ -824,10 +824,10 @@ public sealed class BeamRebarWindow
     {
         // Only the L/4, L/6 and L/8 fractions map to tiles, within 1e-6. Any other DivL value
         // shows as "set", with the fraction in the mm field.
-        var kind = len.Kind == BmLenKind.D ? "2h"
-            : len.Kind == BmLenKind.DivL && Math.Abs(len.Value - 0.25) < 1e-6 ? "4"
-            : len.Kind == BmLenKind.DivL && Math.Abs(len.Value - 1.0 / 6) < 1e-6 ? "6"
-            : len.Kind == BmLenKind.DivL && Math.Abs(len.Value - 0.125) < 1e-6 ? "8"
+        var kind = len.Kind == BmLenKind.TwoH ? "2h"
+            : len.Kind == BmLenKind.Fraction && Math.Abs(len.Value - 0.25) < 1e-6 ? "4"
+            : len.Kind == BmLenKind.Fraction && Math.Abs(len.Value - 1.0 / 6) < 1e-6 ? "6"
+            : len.Kind == BmLenKind.Fraction && Math.Abs(len.Value - 0.125) < 1e-6 ? "8"
             : "set";
         var box = new StackPanel { Orientation = Orientation.Horizontal };
         box.Children.Add(new Theme.KitSwitch(
@@ -840,15 +840,15 @@ public sealed class BeamRebarWindow
             ], kind, k => set(k switch
             {
                 "2h" => BmZoneLength.TwoH,
-                "4" => new BmZoneLength(BmLenKind.DivL, 0.25),
-                "6" => new BmZoneLength(BmLenKind.DivL, 1.0 / 6),
-                "8" => new BmZoneLength(BmLenKind.DivL, 0.125),
-                _ => new BmZoneLength(BmLenKind.Set, len.Kind == BmLenKind.Set ? len.Value : 2 * h),
+                "4" => new BmZoneLength(BmLenKind.Fraction, 0.25),
+                "6" => new BmZoneLength(BmLenKind.Fraction, 1.0 / 6),
+                "8" => new BmZoneLength(BmLenKind.Fraction, 0.125),
+                _ => new BmZoneLength(BmLenKind.Fixed, len.Kind == BmLenKind.Fixed ? len.Value : 2 * h),
             }), false).Element);
         if (kind == "set")
         {
             var field = RebarForm.Num(len.Value, "มม.", v => set(
-                new BmZoneLength(BmLenKind.Set, v)), 100, fit: false);
+                new BmZoneLength(BmLenKind.Fixed, v)), 100, allowZero: false);
             field.Margin = new Thickness(8, 0, 0, 0);
             box.Children.Add(field);
         }
@@ -902,7 +902,7 @@ public sealed class BeamRebarWindow
         anchor.Children.Add(RebarForm.Num(e.LegD, "d", v => Set(_s with
         {
             Ends = _s.Ends with { LegD = v },
-        }, rebuild: true), 110, fit: false));
+        }, rebuild: true), 110, allowZero: false));
         anchor.Children.Add(RebarForm.Value(
             $"  = {e.LegD * bar:0} มม. ({_s.Main.Top.Bar})"));
         model.Children.Add(RebarForm.Row("ขางอ 90° ในเสาริม", anchor, 130));
@@ -917,7 +917,7 @@ public sealed class BeamRebarWindow
         lapRow.Children.Add(RebarForm.Num(e.LapD, "d", v => Set(_s with
         {
             Ends = _s.Ends with { LapD = v },
-        }, rebuild: true), 110, fit: false));
+        }, rebuild: true), 110, allowZero: false));
         lapRow.Children.Add(RebarForm.Value($"  = {e.LapD * bar:0} มม."));
         lap.Children.Add(RebarForm.Row("ความยาวต่อทาบ", lapRow, 130));
         lap.Children.Add(RebarForm.Row("ความยาวเหล็กเส้น", RebarForm.Stock(e.Stock, v => Set(_s with
@@ -980,7 +980,7 @@ public sealed class BeamRebarWindow
                 "มม.", v => Set(_s with
                 {
                     Ends = _s.Ends with { ColumnCage = v },
-                }, rebuild: true), 110, fit: false), 130));
+                }, rebuild: true), 110, allowZero: false), 130));
         avoid.Children.Add(RebarForm.Note(e.InsideColumnCage
             ? "ปลายเหล็กคานหยุดในกรงเหล็กเสา ถัดจากผิวเสาเท่า Cover + ปลอก + เหล็กยืนของเสา ไม่ชนเหล็กยืน"
             : "ปลายเหล็กคานวิ่งถึงผิวเสาด้านไกลหัก Cover"));
@@ -994,7 +994,7 @@ public sealed class BeamRebarWindow
     {
         // This is the same default as on the root page, so both pages show one starting value
         // until the user sets one.
-        var x = _s.Cant ?? new BmCantEnds(BmTopRoot.Column, BmLd.Lo, 600);
+        var x = _s.Cant ?? new BmCantEnds(BmTopRoot.Bend, BmLd.D40, 600);
         var bar = _s.Main.Top.Bar.D;
 
         void Put(BmCantEnds next) => Set(_s with
@@ -1009,7 +1009,7 @@ public sealed class BeamRebarWindow
             RebarForm.Line(BeamRebarPictures.CantTop(model, 44), RebarForm.Value(model
                 ? "ตัว L (M_17A) — งอลงในเสายาว Ld"
                 : "เส้นตรง (M_00) — ยาวเลยกริดเข้าคานด้านใน Ld")), 104));
-        var pageLd = x.Ld == BmLd.Extra ? "4" : x.Ld == BmLd.Set ? "set" : "40";
+        var pageLd = x.Ld == BmLd.Quarter ? "4" : x.Ld == BmLd.Fixed ? "set" : "40";
         var pass = new StackPanel { Orientation = Orientation.Horizontal };
         var group0 = new Theme.KitSwitch(
             [
@@ -1018,7 +1018,7 @@ public sealed class BeamRebarWindow
                 ("set", new TextBlock { Text = "กำหนดเอง", VerticalAlignment = VerticalAlignment.Center }),
             ], pageLd, k => Put(x with
             {
-                Ld = k switch { "4" => BmLd.Extra, "set" => BmLd.Set, _ => BmLd.Lo },
+                Ld = k switch { "4" => BmLd.Quarter, "set" => BmLd.Fixed, _ => BmLd.D40 },
             }), false);
         pass.Children.Add(group0.Element);
         var spans = Sample.Line.Supports;
@@ -1029,10 +1029,10 @@ public sealed class BeamRebarWindow
                 : spans[1].Width < 1 ? 0
                 : (spans[1].From + spans[1].To) / 2 - spans[0].From
             : 0;
-        if (x.Ld == BmLd.Set)
+        if (x.Ld == BmLd.Fixed)
         {
             var custom = RebarForm.Num(x.LdMm, "มม.", v => Put(x with { LdMm = v }),
-                110, fit: false);
+                110, allowZero: false);
             custom.Margin = new Thickness(8, 0, 0, 0);
             pass.Children.Add(custom);
         }
@@ -1089,7 +1089,7 @@ public sealed class BeamRebarWindow
         Facts("เหล็กบน", Label(s.Main.Top));
         Facts("เหล็กล่าง", Label(s.Main.Bottom));
         Facts("บนเสริม", !s.Extra.TopOn ? "ไม่ใช้"
-            : $"ริมเสา {s.Extra.TopCount}-{s.Extra.TopBar}{(_kind == BmKind.SimpleSpan ? "" : $" · กลางเสา {s.Extra.InnerCount}-{s.Extra.InnerBar}")} แถว {s.Extra.TopRow}");
+            : $"ริมเสา {s.Extra.TopCount}-{s.Extra.TopBar}{(_kind == BmKind.Single ? "" : $" · กลางเสา {s.Extra.InnerCount}-{s.Extra.InnerBar}")} แถว {s.Extra.TopRow}");
         Facts("ล่างเสริม", s.Extra.BottomOn ? $"{s.Extra.BottomCount}-{s.Extra.BottomBar} แถว {s.Extra.BottomRow}" : "ไม่ใช้");
         // The check summary sets Cantilever from the window kind. Summary instead sets it from
         // whether Cant is present.

@@ -34,21 +34,21 @@ public static class BeamScene
                 // Spacing=150 puts tie 3 at 350). Every loop point's X is overwritten with it.
                 var x = run.X0 + k * run.Spacing;
                 tubes.Add(new RebarTube(
-                    run.Loop.Select(p => { p.X = x; return new global::Obtalix.Core.Rebar.FrPt(p.X, p.Y, p.Z); }).ToList(),
+                    run.Loop.Select(p => new global::Obtalix.Core.Rebar.FrPt(x, p.Y, p.Z)).ToList(),
                     run.D, run.Closed, Colour(run.Set)));
 
                 // Hooks are only added to closed loops; open runs get the bare polyline, which is
                 // already drawn open.
                 if (run.Closed)
                     foreach (var hook in BmHooks.TieHooks(run.Loop, run.D, bends))
-                        tubes.Add(new RebarTube(hook.Select(p => { p.X = x; return new global::Obtalix.Core.Rebar.FrPt(p.X, p.Y, p.Z); }).ToList(), run.D, false, Colour(run.Set)));
+                        tubes.Add(new RebarTube(hook.Select(p => new global::Obtalix.Core.Rebar.FrPt(x, p.Y, p.Z)).ToList(), run.D, false, Colour(run.Set)));
             }
 
         // Beam + supports
         var boxes = new List<RebarBox>
         {
             new(new global::Obtalix.Core.Rebar.FrPt(b.Start, -b.B / 2, 0), new global::Obtalix.Core.Rebar.FrPt(b.End, b.B / 2, b.H),
-                Color.FromArgb(34, 154, 168, 182), Wire: true),
+                Color.FromArgb(34, 154, 168, 182), Edges: true),
         };
         // Supports of width 1 or less are skipped, so point supports draw no box.
         foreach (var sup in b.Supports.Where(s => s.Width > 1))
@@ -65,9 +65,9 @@ public static class BeamScene
     // Same palette as BmPlanSvg / the beam schedule pictures.
     static Color Colour(BmSet set) => set switch
     {
-        BmSet.Bottom or BmSet.TopMiddle => BeamRebarPictures.Main,
-        BmSet.TopExtraL or BmSet.TopExtraR => BeamRebarPictures.Extra,
-        BmSet.Special => BeamRebarPictures.Special,
+        BmSet.Top or BmSet.Bottom => BeamRebarPictures.Main,
+        BmSet.TopExtra or BmSet.BottomExtra => BeamRebarPictures.Extra,
+        BmSet.SpecialTies => BeamRebarPictures.Special,
         _ => BeamRebarPictures.Tie,
     };
 }

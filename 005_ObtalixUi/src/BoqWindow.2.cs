@@ -21,7 +21,7 @@ public static partial class BoqWindow
     private static readonly double[] Widths = [-1, 110, 80, 100, 110, 100, 110, 120, 84];
 
     /// <summary>The chosen sort order.</summary>
-    private static BoqSort KeptSort = BoqSort.ByWbs;
+    private static BoqSort KeptSort = BoqSort.Code;
 
     /// <summary>The seven value columns: id, column and header.</summary>
     private static readonly (int Id, BoqColumn Column, string Header)[] ScreenColumns =
@@ -238,7 +238,7 @@ public static partial class BoqWindow
 
     /// <summary>The keys of every heading node, searched depth first.</summary>
     internal static IEnumerable<string> Headings(IEnumerable<BoqNode> nodes) => nodes.SelectMany(n =>
-        n.Kind == BoqNodeKind.Heading ? new[] { n.Key } : Headings(n.Children));
+        n.Kind == BoqNodeKind.Wbs ? new[] { n.Key } : Headings(n.Children));
 
     /// <summary>Unit cost = money ÷ qty; null when qty is not positive.</summary>
     internal static decimal? unitCost(decimal money, decimal? qty) => qty is > 0 ? money / qty.Value : null;

@@ -45,7 +45,7 @@ public static partial class BoqWindow
                     var heading = Heading(n.Key.Replace("|manual", string.Empty, StringComparison.Ordinal));
                     if (heading is not null)
                         foreach (var line in heading.Manual)
-                            rows.Add(() => LineRow(line, depth + 1));
+                            rows.Add(() => ProductRow(line, depth + 1));
                 }
             }
 

@@ -245,7 +245,7 @@ public static partial class BoqWindow
             if (!navReady)
             {
                 navReady = true;
-                foreach (var k in BoqTree.OpenTo(tree, BoqNodeKind.WbsSection))
+                foreach (var k in BoqTree.OpenTo(tree, BoqNodeKind.Wbs))
                     navOpen.Add(k);
             }
             foreach (var node in tree)
@@ -256,9 +256,9 @@ public static partial class BoqWindow
         {
             // Only WBS sections become navigation branches. Below them is the
             // tree's business to open on demand.
-            if (node.Kind != BoqNodeKind.WbsSection) return;
+            if (node.Kind != BoqNodeKind.Wbs) return;
 
-            var kids = node.Children.Where(c => c.Kind == BoqNodeKind.WbsSection).ToList();
+            var kids = node.Children.Where(c => c.Kind == BoqNodeKind.Wbs).ToList();
             nav.Children.Add(NavRow(node.Key,
                 (node.Code.Length > 0 ? Short(node.Code) + " " : string.Empty) + node.Name,
                 node.Money?.Total ?? 0, node.Depth, kids.Count > 0 ? navOpen.Contains(node.Key) : null));
@@ -352,17 +352,17 @@ public static partial class BoqWindow
             // one.
             details.Clear();
             if (types) foreach (var t in AssemblyTypes(tree)) details.Add(t);
-            Fill();
+            Redraw();
         }
 
         internal void ExpandToPositions(object sender, RoutedEventArgs e)
         {
-            Reexpand(BoqNodeKind.Position, true);
+            Reexpand(BoqNodeKind.Element, true);
         }
 
         internal void Collapse(object sender, RoutedEventArgs e)
         {
-            Reexpand(BoqNodeKind.WbsSection, false);
+            Reexpand(BoqNodeKind.Wbs, false);
         }
 
         internal void ExpandToTypes(object sender, RoutedEventArgs e)
@@ -392,7 +392,7 @@ public static partial class BoqWindow
             // trimmed query is empty.
             searchHint.Visibility = search.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
             query = search.Text.Trim();
-            Fill();
+            Redraw();
         }
 
         internal void OnColumnsClick(object sender, RoutedEventArgs e)

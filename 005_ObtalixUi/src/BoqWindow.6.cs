@@ -13,8 +13,30 @@ namespace Obtalix.Ui;
 
 public static partial class BoqWindow
 {
-    private sealed partial class Scope
+    private sealed partial class Session
     {
+        /// <summary>
+        /// The sheet's outline in schedule order: before each heading, the WBS codes above it that
+        /// have not been printed yet (their money rolled up from every heading under them), then
+        /// the heading itself. An item carries either Parent or Heading, never both.
+        /// </summary>
+        static IEnumerable<BoqOutlineItem> Outline(ModelBoq boq, IReadOnlyList<WbsCode> wbs)
+        {
+            var rows = BoqReport.Rollup(boq, wbs, int.MaxValue).ToDictionary(r => r.Wbs, StringComparer.Ordinal);
+            var printed = new HashSet<string>(StringComparer.Ordinal);
+            foreach (var heading in boq.Headings)
+            {
+                var above = new List<string>();
+                for (var c = heading.Wbs.Length == 0 ? null : Wbs.Parent(heading.Wbs); c is not null; c = Wbs.Parent(c))
+                    above.Add(c);
+                above.Reverse();
+                foreach (var code in above)
+                    if (printed.Add(code) && rows.TryGetValue(code, out var row))
+                        yield return new BoqOutlineItem(row, null!);
+                yield return new BoqOutlineItem(null!, heading);
+            }
+        }
+
         internal void ExportExcel()
         {
             var file = new SaveFileDialog
@@ -64,7 +86,7 @@ public static partial class BoqWindow
             // sheet; part rows and subtotal rows do not take a number.
             int seq = 0;
 
-            foreach (var item in BoqReport.Outline(boq, library.Wbs()))
+            foreach (var item in Outline(boq, library.Wbs()))
             {
                 // A parent outline item prints only its own totals row; its assemblies and manual
                 // lines come from the child headings that follow it.
@@ -104,7 +126,7 @@ public static partial class BoqWindow
                             h.Wbs, asm.Code, null, asm.Name,
                             string.Join(" · ", asm.Types.Select(t => t.TypeName)),
                             asm.Primary?.Item1, asm.Primary?.Item2,
-                            BoqWindow.AccOverRequired(asm.Money.Mat, asm.Primary?.Item1), BoqWindow.AccOverRequired(asm.Money.Lab, asm.Primary?.Item1),
+                            BoqWindow.unitCost(asm.Money.Mat, asm.Primary?.Item1), BoqWindow.unitCost(asm.Money.Lab, asm.Primary?.Item1),
                             null,
                             asm.Money.Mat, asm.Money.Lab, asm.Money.Total, null,
                         });
@@ -227,7 +249,7 @@ public static partial class BoqWindow
                 new global::Obtalix.Pdf.BoqReportWriter(baseDir).Write(input, path);
                 status.Foreground = Arctic.Brush("Muted");
                 status.Text       = "บันทึกรายงานแล้ว — " + Path.GetFileName(path);
-                Reveal(path);
+                OpenFile(path);
                 // Returns false only for file-access failures, letting callers skip recording a
                 // PDF path that was never written.
                 return true;
@@ -326,7 +348,7 @@ public static partial class BoqWindow
                     ToolTip   = existsAndOpen ? "เปิด " + Path.GetFileName(r.PdfPath!) : "ไม่พบไฟล์ PDF — กด พิมพ์ซ้ำ",
                     IsEnabled = existsAndOpen };
                 AutomationProperties.SetName(open, "เปิด PDF " + r.Label);
-                open.Click += delegate { Reveal(r.PdfPath!); };
+                open.Click += delegate { OpenFile(r.PdfPath!); };
                 var reprint = new Button { Style = Arctic.Style("Kh.Button.Icon"), Width = 28, Height = 28,
                     Content   = Icons.Shape("M12 4v12 M7 11l5 5 5-5 M5 20h14", 13, Arctic.Brush("Accent"), 1.6),
                     ToolTip   = "พิมพ์ซ้ำ " + r.Label + " จากใบที่เก็บไว้",
@@ -377,11 +399,11 @@ public static partial class BoqWindow
         public BoqType type = null!;
         public BoqAssembly of = null!;
         public BoqProductLine line = null!;
-        public Scope scope = null!;
+        public Session scope = null!;
 
         internal void OpenClicked(object sender, RoutedEventArgs e)
         {
-            scope.Navigate(scope.open, node.Key);
+            scope.Toggle(scope.open!, node.Key);
         }
 
         internal bool IsOwnCode(CodePick p)

@@ -22,7 +22,12 @@ public static partial class BoqWindow
     /// below is read from the store once, and the closures defined here capture it, so every
     /// handler sees the same locals.
     /// </summary>
-    internal static Window Build(EstimateStore store, LibraryStore library, BoqHost host, ScanResult first, IntPtr owner)
+    internal static Window Build(EstimateStore store, LibraryStore library, BoqHost host, ScanResult first, IntPtr owner) =>
+        new Session { store = store, library = library, host = host }.Build(first, owner);
+
+    private sealed partial class Session
+    {
+    internal Window Build(ScanResult first, IntPtr owner)
     {
         // One builder for the report menu's entries.
         static MenuItem Item(string header, string tip, Action run)
@@ -33,12 +38,9 @@ public static partial class BoqWindow
             item.Click += (_, _) => run();
             return item;
         }
-        BoqNode[] tree;
-        string? open;
-        HashSet<string> details, navOpen;
 
         // The shell — the same GlassWindow every other OBTALIX window wears.
-        var glass = new GlassWindow("BOQ — ประมาณราคา", string.Empty,
+        glass = new GlassWindow("BOQ — ประมาณราคา", string.Empty,
             "M5 3h10l4 4v14H5z M15 3v4h4 M8 11h8 M8 14h8 M8 17h5",
             1_760, 900, owner, false);
         // The minimum width matches the sum of the fixed pane minimums: a 140 nav column, a 12
@@ -48,34 +50,32 @@ public static partial class BoqWindow
         glass.Window.MinHeight = 600;
 
         // ─────────────── STATE ───────────────
-        var rules = Array.Empty<QuantityRule>();
-        var catalog = Array.Empty<UniFormatCode>();
-        var result = first;
+        rules = Array.Empty<QuantityRule>();
+        catalog = Array.Empty<UniFormatCode>();
+        result = first;
 
         // These are snapshots taken from the store when the window opens. Handlers that change
         // them also write back through the store, as the level toggle does with SetByLevel.
-        var finance = store.Finance();
-        bool byLevel = store.ByLevel();
-        var overrides = store.Overrides();
-        var manual = store.ManualLines();
-        var codePicks = store.CodePicks();
-        var costEdits = store.CostEdits();
-        var lineFormulas = store.LineFormulas();
-        // The last BOQ the screen drew — what its Excel export writes.
-        BoqDocument? boq = null;
-        TextBlock status = GlassWindow.Note(string.Empty);
-        var rows = new VirtualRows();
-        var cols = new ResizableColumns("boq-tree", Widths, removable: true);
-        var headerHost = new Border
+        finance = store.Finance();
+        byLevel = store.ByLevel();
+        overrides = store.Overrides();
+        manual = store.ManualLines();
+        codePicks = store.CodePicks();
+        costEdits = store.CostEdits();
+        lineFormulas = store.LineFormulas();
+        status = GlassWindow.Note(string.Empty);
+        rows = new VirtualRows();
+        cols = new ResizableColumns("boq-tree", Widths, onDark: true);
+        headerHost = new Border
         {
             Background = Arctic.Brush("Accent"),
             CornerRadius = new CornerRadius(8),
             Padding = new Thickness(0, 7, 0, 7),
             Margin = new Thickness(0, 0, 0, 2),
         };
-        var money = new StackPanel();
-        var companies = new FileCompanyLibrary(FileCompanyLibrary.DefaultDirectory);
-        var settings = store.ReportSettings();
+        money = new StackPanel();
+        companies = new FileCompanyLibrary(FileCompanyLibrary.DefaultDirectory);
+        settings = store.ReportSettings();
 
         // One Center still missing from any project's choice: the project's
         // Organization — the workspace this file was opened in. When a Company
@@ -88,17 +88,17 @@ public static partial class BoqWindow
             // Center. Only the first match is used when several companies share a name. A
             // CompanyId already saved is never replaced.
             Company? matched = companies.List().FirstOrDefault(c
-                => string.Equals(c.Name.Trim(), host.Organization.Trim(), StringComparison.OrdinalIgnoreCase));
+                => string.Equals(c.NameTh.Trim(), host.Organization.Trim(), StringComparison.OrdinalIgnoreCase));
             // Only the local copy gains the Company here. Nothing in this method writes it back to
             // the store.
             if (matched is not null) settings = settings with { CompanyId = matched.Id };
         }
-        var reportBox = new StackPanel { Margin = new Thickness(0, 18, 0, 0) };
-        var revisionsBox = new StackPanel { Margin = new Thickness(0, 18, 0, 0) };
+        reportBox = new StackPanel { Margin = new Thickness(0, 18, 0, 0) };
+        revisionsBox = new StackPanel { Margin = new Thickness(0, 18, 0, 0) };
         var clientHost = new ClientCodeHost(store.ClientCodes, store.SetClientCode, store.CodeSet, store.SaveCodeSet);
         // ─────────────── THE TABLE ───────────────
-        var nav = new StackPanel();
-        var crumb = new TextBlock
+        nav = new StackPanel();
+        crumb = new TextBlock
         {
             FontSize = 14, FontWeight = FontWeights.SemiBold,
             TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center,
@@ -106,7 +106,7 @@ public static partial class BoqWindow
         // The breadcrumb's far-side companion: the open page's Amount, always
         // on screen so chasing a total needs no mouse travel out to the report
         // card.
-        var crumbMoney = new TextBlock
+        crumbMoney = new TextBlock
         {
             FontSize = 14, FontWeight = FontWeights.SemiBold,
             Foreground = Arctic.Brush("Accent"), VerticalAlignment = VerticalAlignment.Center,
@@ -121,16 +121,16 @@ public static partial class BoqWindow
         // distinct.
         details = new(StringComparer.Ordinal);
         navOpen = new(StringComparer.Ordinal);
-        bool navReady = false; // navOpen seeded from the saved location yet?
-        string? navKey = null; // the source the open page belongs to
-        var sort = KeptSort;
-        var query = string.Empty;
+        navReady = false; // navOpen seeded from the saved location yet?
+        navKey = null; // the source the open page belongs to
+        sort = KeptSort;
+        query = string.Empty;
         // Holds the child pieces per node key so they are computed once and not on every redraw.
-        var pieceCache = new Dictionary<string, IReadOnlyList<BoqNode>>(StringComparer.Ordinal);
+        pieceCache = new Dictionary<string, IReadOnlyList<BoqNode>>(StringComparer.Ordinal);
 
-        var search = new TextBox { VerticalContentAlignment = VerticalAlignment.Center };
+        search = new TextBox { VerticalContentAlignment = VerticalAlignment.Center };
         AutomationProperties.SetName(search, "ค้นหา รหัส / ชื่อ / Type");
-        var searchHint = new TextBlock
+        searchHint = new TextBlock
         {
             Text = "ค้นหา รหัส / ชื่อ / Type", Foreground = Arctic.Brush("Muted"),
             IsHitTestVisible = false, Margin = new Thickness(10, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center,
@@ -149,7 +149,7 @@ public static partial class BoqWindow
         var manualButton = Tool("กรอกเอง", "M12 5v14 M5 12h14");
         manualButton.ToolTip = "เพิ่มรายการเอง — บรรทัดที่ไม่ได้มาจากโมเดล — เลือกหัวข้อ WBS แล้วเลือก Product จากคลัง Cost หรือพิมพ์ชื่อเอง · ปริมาณกรอกเอง";
         manualButton.Click += (_, _) => NewManualLine();
-        var pdfButton = GlassWindow.PrimaryButton("ส่งจัดทำรายงาน");
+        pdfButton = GlassWindow.PrimaryButton("ส่งจัดทำรายงาน");
         pdfButton.IsDefault = false;
         pdfButton.Margin = new Thickness(0);
         pdfButton.ToolTip = "เก็บใบ BOQ ตอนนี้เป็นฉบับถัดไป (Rev.01, Rev.02 …) ในไฟล์ .obtalix.db แล้วทำรายงาน PDF ของฉบับนั้น — แก้ใบภายหลังไม่กระทบฉบับที่ส่งแล้ว";
@@ -184,12 +184,12 @@ public static partial class BoqWindow
 
         var toolRow = new StackPanel { Orientation = Orientation.Horizontal };
         toolRow.Children.Add(formulasButton);
-        var readyPercent = new TextBlock
+        readyPercent = new TextBlock
         {
             Text = "…", FontSize = 22, FontWeight = FontWeights.SemiBold, Foreground = Arctic.Brush("Muted"),
             VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 10, 0),
         };
-        var readyNote = new TextBlock { Text = "กำลังตรวจ…", FontSize = 11.5, Foreground = Arctic.Brush("Muted") };
+        readyNote = new TextBlock { Text = "กำลังตรวจ…", FontSize = 11.5, Foreground = Arctic.Brush("Muted") };
         var readyText = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
         readyText.Children.Add(new TextBlock { Text = "ความพร้อมโมเดล", FontSize = 13, FontWeight = FontWeights.SemiBold });
         readyText.Children.Add(readyNote);
@@ -237,7 +237,7 @@ public static partial class BoqWindow
             Redraw();
         });
         levels.Element.Margin = new Thickness(8, 0, 8, 0);
-        onLevels = delegate (bool split) { store.SetByLevel(split); };
+        onLevels = delegate (bool split) { store.SaveByLevel(split); };
         toolRow.Children.Add(levels.Element);
         exportRow2.Children.Add(toolRow);
         formulasButton.Click += (_, _) => OpenFormulas();
@@ -245,15 +245,15 @@ public static partial class BoqWindow
 
         var expandAll = Tool("กางทั้งหมด", "M6 9l6 6 6-6");
         expandAll.ToolTip = "กางทุกชั้นจนถึงชิ้นงาน";
-        expandAll.Click += (_, _) => ExpandAll();
+        expandAll.Click += ExpandToPositions;
         var collapseWbs = Tool("ยุบถึง WBS", "M9 6l6 6-6 6");
-        collapseWbs.Click += (_, _) => CollapseToWbs();
+        collapseWbs.Click += Collapse;
         var collapseType = Tool("ยุบถึง Type", "M9 6l6 6-6 6");
         collapseType.ToolTip = "กางถึง Assembly Code และแสดง Type ทุกรหัส (ยังไม่แสดงชิ้น)";
-        collapseType.Click += (_, _) => CollapseToType();
+        collapseType.Click += ExpandToTypes;
 
-        Action<BoqSort> onSort = _ => { };
-        var sorter = new KitSegmented(
+        onSort = _ => { };
+        sorter = new KitSegmented(
         [
             new("Code", "ตามรหัส", null, "เรียง Assembly Code ตามรหัส"),
             new("Name", "ตามชื่อ · ขนาด", null, "เรียงตามชื่อ — ตัวเลขในชื่อเทียบเป็นตัวเลข (350×350 มาก่อน 400×400) · รหัสไม่เปลี่ยน"),
@@ -294,7 +294,7 @@ public static partial class BoqWindow
         columnsButton.FontSize = 12; columnsButton.MinHeight = 0; columnsButton.MinWidth = 0;
         columnsButton.Padding = new Thickness(9, 3, 10, 3); columnsButton.Margin = new Thickness(0, 0, 8, 0);
         columnsButton.ToolTip = "เลือกคอลัมน์ที่จะแสดง";
-        var columnsMenu = new ContextMenu { PlacementTarget = columnsButton, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom, StaysOpen = true };
+        columnsMenu = new ContextMenu { PlacementTarget = columnsButton, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom, StaysOpen = true };
         foreach (var (column, _, header) in ScreenColumns)
         {
             // StaysOpenOnClick keeps the menu up so several columns can be toggled in one visit.
@@ -303,7 +303,7 @@ public static partial class BoqWindow
             var item = new MenuItem { Header = header, IsCheckable = true, IsChecked = cols.IsShown(column), StaysOpenOnClick = true };
             item.Click += (_, _) =>
             {
-                cols.Toggle(column);
+                cols.Show(column, !cols.IsShown(column));
                 item.IsChecked = cols.IsShown(column);
                 Redraw();
             };
@@ -350,7 +350,7 @@ public static partial class BoqWindow
         sheet.Children.Add(cols.Sheet(headerHost, rows.View, () => Redraw()));
 
         var panes = new Grid();
-        var navColumn = new ColumnDefinition
+        navColumn = new ColumnDefinition
         {
             Width = KeptNavWidth is double navWidth ? new GridLength(navWidth) : GridLength.Auto,
             MinWidth = 140,
@@ -371,7 +371,7 @@ public static partial class BoqWindow
         };
         // The width is saved only when a drag ends, not on every move. ActualWidth also records
         // the result of any clamping.
-        splitter.DragCompleted += (_, _) => KeepNavWidth(navColumn.ActualWidth);
+        splitter.DragCompleted += KeepNavWidth;
         Grid.SetColumn(splitter, 1);
         panes.Children.Add(splitter);
         var sheetBorder = new Border
@@ -410,5 +410,6 @@ public static partial class BoqWindow
         ShowReport();
         Redraw();
         return glass.Window;
+    }
     }
 }

@@ -162,7 +162,7 @@ public static class CalculatedValueWindow
             {
                 // Copied into a local so each button's handler captures its own rule code.
                 var code = rule.Code;
-                var button = Theme.Kit.Secondary(rule.Kind == QuantityKind.Helper ? rule.Label + " · ค่าช่วย" : rule.Label, false);
+                var button = Theme.Kit.Secondary(rule.Kind == QuantityKind.Other ? rule.Label + " · ค่าช่วย" : rule.Label, false);
                 button.Margin = new Thickness(0, 0, 6, 6);
                 button.ToolTip = "= " + rule.Formula;
                 // Switching on an existing value skips formula validation entirely and closes at

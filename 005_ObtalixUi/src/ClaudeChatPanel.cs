@@ -76,7 +76,7 @@ public sealed class ClaudeChatPanel
         var quick = new WrapPanel { Margin = new Thickness(0, 0, 0, 6) };
         foreach (var q in new[] { "ดูแผ่นนี้", "แก้ตามที่เลือก", "สรุปงานวันนี้" })
         {
-            var b = Kit.Secondary(q, small: false);
+            var b = Kit.Secondary(q, isCancel: false);
             b.MinWidth = 0;
             b.Height = 26;
             b.Padding = new Thickness(8, 0, 8, 0);
@@ -199,7 +199,7 @@ public sealed class ClaudeChatPanel
             _outAt = outCur;
             foreach (var line in outbox)
             {
-                _messages.Children.Add(Bubble(line, mine: false));
+                _messages.Children.Add(Bubble(line, me: false));
                 // A reply carrying Re clears that message from the pending set, which is what
                 // turns off the "waiting for Claude" status; a reply without Re leaves the count
                 // unchanged.
@@ -212,7 +212,7 @@ public sealed class ClaudeChatPanel
             // Lines this panel appended are already on screen from Send, so only inbox lines with
             // ids not yet shown are drawn, such as ones another writer added.
             foreach (var line in inbox.Where(l => !_shown.Contains(l.Id)))
-                _messages.Children.Add(Bubble(line, mine: true));
+                _messages.Children.Add(Bubble(line, me: true));
         }
         catch (IOException)
         {
@@ -221,7 +221,7 @@ public sealed class ClaudeChatPanel
 
         // The status is worked out after the file reads, even when a read failed, so the
         // connection line updates on every tick.
-        var state = ClaudeStatus.Source?.Invoke().state;
+        var state = ClaudeStatus.Source?.Invoke().State;
         // A missing status source counts the same as not started or stale, so the warning shows
         // until a live state is reported.
         var claudeDown = state is null or ClaudeLinkState.NotStarted or ClaudeLinkState.Stale;
@@ -248,7 +248,7 @@ public sealed class ClaudeChatPanel
         // nothing is drawn or marked pending and the typed text stays in the box.
         _shown.Add(line.Id);
         _pending.Add(line.Id);
-        _messages.Children.Add(Bubble(line, mine: true));
+        _messages.Children.Add(Bubble(line, me: true));
         _box.Clear();
         _scroll.ScrollToEnd();
     }

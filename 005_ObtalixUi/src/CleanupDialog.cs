@@ -319,7 +319,7 @@ public static class CleanupDialog
             deleteValue.Text = model is null ? "—" : count.ToString();
             // The "other" figure is derived by subtraction, e.g. 40 approved with 25 views and 10
             // tables gives 5; it assumes Count per group counts approved items only.
-            deleteSub.Text = $"วิว {plan.Count(CleanupGroup.Views)} · ตาราง {plan.Count(CleanupGroup.Tables)} · อื่น ๆ {count - plan.Count(CleanupGroup.Views) - plan.Count(CleanupGroup.Tables)}";
+            deleteSub.Text = $"วิว {plan.Count(CleanupGroup.View)} · ตาราง {plan.Count(CleanupGroup.ScheduleLegend)} · อื่น ๆ {count - plan.Count(CleanupGroup.View) - plan.Count(CleanupGroup.ScheduleLegend)}";
             keepValue.Text = model is null ? "—" : plan.Keep.Count.ToString();
             // Keep reasons are collapsed to short labels and the three most frequent shown, e.g.
             // "บนชีต 12 · ใช้อยู่ 4 · อื่น ๆ 1".
@@ -757,10 +757,10 @@ public static class CleanupDialog
 
     static readonly (CleanupGroup Group, string Name)[] GroupNames =
     [
-        (CleanupGroup.Views, "วิว"),
-        (CleanupGroup.Tables, "ตาราง/Legend"),
-        (CleanupGroup.Templates, "Template"),
-        (CleanupGroup.Filters, "Filter"),
+        (CleanupGroup.View, "วิว"),
+        (CleanupGroup.ScheduleLegend, "ตาราง/Legend"),
+        (CleanupGroup.Template, "Template"),
+        (CleanupGroup.Filter, "Filter"),
         (CleanupGroup.Purge, "Purge"),
     ];
 

@@ -37,7 +37,7 @@ public static class CodePickWindow
         var used = CodePick.Apply(recipe, current).Where(i => i.On).Select(i => i.Id).ToHashSet(StringComparer.Ordinal);
         // Percentage items get an empty preview because their money depends on which other items
         // are ticked; the total works it out in Render instead.
-        var preview = recipe.ToDictionary(i => i.Id, i => i.Base == RecipeBase.Pct
+        var preview = recipe.ToDictionary(i => i.Id, i => i.Base == RecipeBase.PercentOfMaterial
             ? (IReadOnlyList<BoqProductLine>)Array.Empty<BoqProductLine>()
             : ModelBoq.LinesOf(assembly.Types, i, rules, costs, overrides, primary));
         // Stays as no save and no library request if the dialog is closed from the window itself.
@@ -62,7 +62,7 @@ public static class CodePickWindow
             // only, so ticking or unticking any material line changes them. Example: material
             // 10,000 with a 3% item adds 300.00 to the total.
             decimal plus = recipe.Where(i => used.Contains(i.Id))
-                .Sum(i => i.Base == RecipeBase.Pct ? material * i.Factor / 100 : preview[i.Id].Sum(l => l.Money.Total));
+                .Sum(i => i.Base == RecipeBase.PercentOfMaterial ? material * i.Factor / 100 : preview[i.Id].Sum(l => l.Money.Total));
             summary.Text = $"ติ๊กแล้ว {used.Count:N0} จาก {recipe.Count:N0} · รวม {plus:#,##0.00} บาท";
         }
         Sw.FrameworkElement Item(RecipeItem item)
@@ -96,7 +96,7 @@ public static class CodePickWindow
             Place(grid, 2, nameCell);
             // Custom items show their own formula text; other quantity items show the base label
             // times the factor, with up to six decimals.
-            string formula = item.Base != RecipeBase.Pct
+            string formula = item.Base != RecipeBase.PercentOfMaterial
                 ? (item.Custom ? item.Formula : $"{Recipes.Label(item.Base)} × {item.Factor:0.######}")
                 : $"{item.Factor:0.##}% ของค่าวัสดุ";
             Place(grid, 3, new Swc.Border { Background = Arctic.Brush("Ground"), CornerRadius = new Sw.CornerRadius(4), Padding = new Sw.Thickness(6, 1, 6, 2),
@@ -109,7 +109,7 @@ public static class CodePickWindow
             // never has preview lines) or "no quantity" otherwise; two or more show only the line
             // count.
             string qtyText = lines.Count == 1 ? $"{lines[0].ShownQty:#,##0.##} {lines[0].Unit}"
-                : lines.Count <= 1 ? (item.Base == RecipeBase.Pct ? "—" : "ไม่มีปริมาณ") : $"{lines.Count:N0} บรรทัด";
+                : lines.Count <= 1 ? (item.Base == RecipeBase.PercentOfMaterial ? "—" : "ไม่มีปริมาณ") : $"{lines.Count:N0} บรรทัด";
             Place(grid, 5, new Swc.TextBlock { Text = qtyText, Foreground = fore,
                 HorizontalAlignment = Sw.HorizontalAlignment.Right, Margin = new Sw.Thickness(4, 0, 8, 0) });
             string moneyText = lines.Count > 0 ? lines.Sum(l => l.Money.Total).ToString("#,##0.00") : "—";

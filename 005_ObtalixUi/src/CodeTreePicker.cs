@@ -230,7 +230,7 @@ internal static class CodeTreePicker
         body.Children.Add(Parts.Card(new ScrollViewer { Content = rows, VerticalScrollBarVisibility = ScrollBarVisibility.Auto }));
         glass.Body = body;
 
-        var cancel = GlassWindow.SecondaryButton("ยกเลิก", accent: true);
+        var cancel = GlassWindow.SecondaryButton("ยกเลิก", isCancel: true);
         cancel.Click += (_, _) => glass.Close();
         if (add is not null)
         {

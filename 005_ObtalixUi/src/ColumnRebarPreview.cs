@@ -84,8 +84,9 @@ public sealed class ColumnRebarPreview
         view3D.Visibility = Visibility.Collapsed;
         Grid.SetColumnSpan(view3D, 2);
 
-        var toggle = new Obtalix.Ui.Components.Box { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new System.Windows.Thickness(0, 0, 0, 6), HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
-        toggle.Add(Obtalix.Ui.Components.Button.View("มุมมอง", "2มิติ", "3d"), k =>
+        var toggle = new Theme.KitSwitch(new[] {
+            ("2d", (UIElement)new TextBlock { Text = "2มิติ", VerticalAlignment = VerticalAlignment.Center }),
+            ("3d", (UIElement)new TextBlock { Text = "3D", VerticalAlignment = VerticalAlignment.Center }) }, "2d", k =>
         {
             _in3D = k == "3d";
             grid.Visibility = _in3D ? Visibility.Collapsed : Visibility.Visible;
@@ -99,7 +100,9 @@ public sealed class ColumnRebarPreview
         outer.Children.Add(grid);
         outer.Children.Add(view3D);
         _view3D = view3D;
-        Element = new StackPanel { Children = { toggle, outer } };
+        toggle.Element.HorizontalAlignment = HorizontalAlignment.Right;
+        toggle.Element.Margin = new Thickness(0, 0, 0, 6);
+        Element = new StackPanel { Children = { toggle.Element, outer } };
     }
 
     private readonly Rebar3DView _view3D;
@@ -123,7 +126,7 @@ public sealed class ColumnRebarPreview
         var source = set switch
         {
             CrSet.Main => ColumnRebarPictures.Main,
-            CrSet.Tie => ColumnRebarPictures.Tie,
+            CrSet.Ties => ColumnRebarPictures.Tie,
             CrSet.Cross => ColumnRebarPictures.Cross,
             _ => ColumnRebarPictures.Dowel
         };
@@ -143,7 +146,7 @@ public sealed class ColumnRebarPreview
     /// of the height.
     /// </summary>
     private static double CutAt(CrPlan plan, string zone) =>
-        plan.Ties.FirstOrDefault(t => t.Set == CrSet.Tie && t.Zone == zone) is { } run
+        plan.Ties.FirstOrDefault(t => t.Set == CrSet.Ties && t.Zone == zone) is { } run
             ? run.Z0 + run.Spacing * Math.Max(0, run.Count - 1) / 2
             : zone switch
             {
@@ -221,7 +224,7 @@ public sealed class ColumnRebarPreview
             Poly(canvas, bar.Points.Select(p => P(p.X, p.Z)), new SolidColorBrush(ColourOf(CrSet.Main)), Math.Max(1.6, bar.D * k));
 
         // the dowels: one representative per position, drawn just beside the mains
-        var foot = ColourOf(CrSet.Dowel);
+        var foot = ColourOf(CrSet.Dowels);
         // Dowels are shifted by 1.3 bar diameters so they do not sit on top of the mains they lap.
         foreach (var bar in plan.Dowels.GroupBy(b => Math.Round(b.Points[0].X)).Select(g => g.First()))
             Poly(canvas, CrHooks.WithStart(bar).Select(p => P(p.X + bar.D * 1.3, p.Z)), new SolidColorBrush(foot), Math.Max(1.6, bar.D * k));
@@ -230,7 +233,7 @@ public sealed class ColumnRebarPreview
         double topX = P(column.B / 2, 0).X + 14;
         // Only the first Tie run of each zone is dimensioned, so a zone with two loops gets one
         // label.
-        foreach (var run in plan.Ties.Where(t => t.Set == CrSet.Tie).GroupBy(t => t.Zone).Select(g => g.First()))
+        foreach (var run in plan.Ties.Where(t => t.Set == CrSet.Ties).GroupBy(t => t.Zone).Select(g => g.First()))
         {
             var top = P(0, run.Z0);
             var bottom = P(0, run.Z0 + run.Spacing * Math.Max(0, run.Count - 1));
@@ -280,7 +283,7 @@ public sealed class ColumnRebarPreview
         if (width < 40 || height < 40) return;
 
         var column = plan.Column;
-        double xyExtent = column.Shape == CrShape.Circle ? column.B : column.H;
+        double xyExtent = column.Shape == CrShape.Round ? column.B : column.H;
         // The 36 px margin and 24 px right strip leave room for the dimension labels; a circle
         // uses its diameter in both directions.
         double k = Math.Min((width - 36 - 24) / column.B, (height - 36) / xyExtent);
@@ -288,7 +291,7 @@ public sealed class ColumnRebarPreview
         Point P(double x, double y) => new(cx + x * k, height / 2 - y * k);
 
         // the concrete section and, for a rectangle, the core inside the cover
-        if (column.Shape == CrShape.Circle)
+        if (column.Shape == CrShape.Round)
         {
             var circle = new Ellipse { Width = column.B * k, Height = column.B * k, Fill = Concrete, Stroke = Grey };
             Canvas.SetLeft(circle, P(-column.B / 2, 0).X);
@@ -343,14 +346,14 @@ public sealed class ColumnRebarPreview
         }
 
         // dims
-        Text(canvas, column.Shape == CrShape.Circle ? $"Ø{column.B:0}" : $"{column.B:0}", P(0, (column.Shape == CrShape.Circle ? column.B : column.H) / 2) + new Vector(-12, -16), Ink, 10.5);
+        Text(canvas, column.Shape == CrShape.Round ? $"Ø{column.B:0}" : $"{column.B:0}", P(0, (column.Shape == CrShape.Round ? column.B : column.H) / 2) + new Vector(-12, -16), Ink, 10.5);
         if (column.Shape == CrShape.Rect) Text(canvas, $"{column.H:0}", P(column.B / 2, 0) + new Vector(4, -7), Ink, 10.5);
 
         // the caption line under the figure: spacing and what is special
-        var central = RunsAt(plan, zone).FirstOrDefault(t => t.Set == CrSet.Tie);
+        var central = RunsAt(plan, zone).FirstOrDefault(t => t.Set == CrSet.Ties);
         if (central is not null)
             Text(canvas, $"@{central.Spacing:0}" +
-                (RunsAt(plan, zone).Any(t => t.Set == CrSet.Cross) ? " · ปลอกเพชร" : RunsAt(plan, zone).Count(t => t.Set == CrSet.Tie) > 1 ? " · ปลอกสองวง" : ""),
+                (RunsAt(plan, zone).Any(t => t.Set == CrSet.Cross) ? " · ปลอกเพชร" : RunsAt(plan, zone).Count(t => t.Set == CrSet.Ties) > 1 ? " · ปลอกสองวง" : ""),
                 new Point(4, height - 16), Ink, 10.5);
     }
 

@@ -63,7 +63,7 @@ public sealed class ColumnRebarWindow
     static readonly Color Accent = Color.FromRgb(0x1B, 0x5E, 0xA6);
 
     /// <summary>เสาสาธิต — ใช้แสดงตัวอย่างเมื่อยังไม่ได้เลือกเสา.</summary>
-    static readonly Picked Demo = new("", new CrColumn(CrShape.Rectangular, 300, 300, 3000, 40, 40, 40),
+    static readonly Picked Demo = new("", new CrColumn(CrShape.Rect, 300, 300, 3000, 40, 40, 40),
         "ตัวอย่างเบื้องต้น — เสา 300×300 สูง 3000 (ยังไม่ได้เลือกเสา)");
 
     public ColumnRebarWindow(IReadOnlyList<FtBar> bars, IReadOnlyList<string> hooks,
@@ -76,7 +76,7 @@ public sealed class ColumnRebarWindow
         _couplers = couplers;
         _folder = folder;
         _glass = new("OBTALIX Column Reinforcement", "เหล็กเสริมเสา (Column Rebar) — ตั้งค่าซ้าย · หน้าตัดและรูปด้านขวา · 3D ดูในวิว (เสาที่เลือกโปร่งแสง)",
-            "M3 8h18v12H3z M5 4h14v4 M9 13h6", 1360, 820, owner, resizable: true);
+            "M3 8h18v12H3z M5 4h14v4 M9 13h6", 1360, 820, owner);
         _glass.Window.MinWidth = 1100;
         _glass.Window.MinHeight = 640;
         _sample = Theme.Kit.Dropdown(Array.Empty<string>(), null, 330);
@@ -186,7 +186,7 @@ public sealed class ColumnRebarWindow
     }
 
     /// <summary>หน้าตัดเสาตัวอย่าง.</summary>
-    public CrShape Shape => Sample?.Column.Shape ?? CrShape.Rectangular;
+    public CrShape Shape => Sample?.Column.Shape ?? CrShape.Rect;
     public void Show() => _glass.Show();
     public void Close() => _glass.Close();
     public void Hide() => _glass.Window.Hide();
@@ -515,7 +515,7 @@ public sealed class ColumnRebarWindow
             (e, d) => Set(_s with { Main = _s.Main with { Bottom = e, BottomD = d } }, rebuild: e != _s.Main.Bottom))));
         // The depth into the footing applies only to a bent bottom end, so the row exists only for
         // that choice.
-        if (m.Bottom == CrEnd.Bent)
+        if (m.Bottom == CrEnd.Bend)
             ends.Children.Add(Row("ลึกลงฐาน", Num(m.BottomDepth, "มม.", v => Set(_s with { Main = _s.Main with { BottomDepth = v } }),
                 width: 110)));
         ends.Children.Add(Note("ปลายบน = บนสุดของเสาที่เลือกซ้อนกัน · ปลายล่าง = ล่างสุด · ระหว่างเสาที่ซ้อนกันใช้การต่อทาบ (05)"));
@@ -534,9 +534,9 @@ public sealed class ColumnRebarWindow
                 ("floor", Tile(ColumnRebarPictures.SpliceAt("floor", 40), "แบ่งชั้น")),
                 ("mid", Tile(ColumnRebarPictures.SpliceAt("mid", 40), "กลางช่วง")),
             ],
-            s.Mode == CrSpliceMode.Continuous ? "cont" : s.Mode == CrSpliceMode.Mid ? "mid" : "floor",
+            s.Mode == CrSpliceMode.Continuous ? "cont" : s.Mode == CrSpliceMode.MidSpan ? "mid" : "floor",
             k => Set(_s with { Splice = _s.Lap with { Mode = k == "cont" ? CrSpliceMode.Continuous
-                : k == "mid" ? CrSpliceMode.Mid : CrSpliceMode.Floor } }, rebuild: true));
+                : k == "mid" ? CrSpliceMode.MidSpan : CrSpliceMode.AtFloor } }, rebuild: true));
         where.Children.Add(Row("ตำแหน่งต่อ", mode.Element));
         // With continuous bars there is no splice kind or length, so the page stops after the mode
         // switch.
@@ -639,10 +639,10 @@ public sealed class ColumnRebarWindow
         {
             Cell(r, 0, new TextBlock { Text = name, Foreground = Theme.Kit.Brush("Mute"), FontSize = 13 });
             // รูปแบบ — เสากลมมีแค่ปลอกเดี่ยว
-            var pattern = Shape == CrShape.Round ? "single" : host.Pattern switch { CrTiePattern.Cross => "two", CrTiePattern.Diamond => "diamond", _ => "single" };
+            var pattern = Shape == CrShape.Round ? "single" : host.Pattern switch { CrTiePattern.TwoTies => "two", CrTiePattern.Diamond => "diamond", _ => "single" };
             Cell(r, 1, PatternPicker(pattern, Shape == CrShape.Round, v =>
             {
-                var kind = v switch { "two" => CrTiePattern.Cross, "diamond" => CrTiePattern.Diamond, _ => CrTiePattern.Single };
+                var kind = v switch { "two" => CrTiePattern.TwoTies, "diamond" => CrTiePattern.Diamond, _ => CrTiePattern.Single };
                 // The zone is reread from the current _s instead of using host. host is captured
                 // when the form is built, and reading it here would drop edits made since then
                 // that did not rebuild the form, such as a bar size change.
@@ -677,7 +677,7 @@ public sealed class ColumnRebarWindow
         var rows = new List<(string Key, string Value)> { ("เสาที่เลือก", $"{_picked.Count} ต้น" + (_footings > 0 ? $" · ฐานราก {_footings} ฐาน" : "")) };
         rows.Add(("เหล็กยืน", $"{ColumnRebarPlanner.Label(Shape, s.Main)} · ปลายบน {EndName(s.Main.Top, true, s.Main.TopD)} · ปลายล่าง {EndName(s.Main.Bottom, false, s.Main.BottomD)}"));
         rows.Add(("การต่อทาบ", s.Lap.Mode == CrSpliceMode.Continuous ? "ไม่แบ่งชั้น (ยาวตลอด)"
-            : (s.Lap.Mode == CrSpliceMode.Mid ? "กลางช่วง" : "แบ่งชั้น") + " · " + (s.Lap.Kind == CrLapKind.Straight ? $"แบบตรง ทาบ {s.Lap.LapD:0}d" : s.Lap.Kind == CrLapKind.Coupler ? "Coupler " + (s.Lap.Coupler ?? "Sleeve ตามขนาดเหล็ก") : $"แบบเยื้องเข้า 1:{s.Lap.Crank:0} ทาบ {s.Lap.LapD:0}d")));
+            : (s.Lap.Mode == CrSpliceMode.MidSpan ? "กลางช่วง" : "แบ่งชั้น") + " · " + (s.Lap.Kind == CrLapKind.Straight ? $"แบบตรง ทาบ {s.Lap.LapD:0}d" : s.Lap.Kind == CrLapKind.Coupler ? "Coupler " + (s.Lap.Coupler ?? "Sleeve ตามขนาดเหล็ก") : $"แบบเยื้องเข้า 1:{s.Lap.Crank:0} ทาบ {s.Lap.LapD:0}d")));
         foreach (var (zone, name) in s.Ties.Mode == CrTieMode.Uniform ? new[] { (s.Ties.All, "ปลอกตลอด") } : new[] { (s.Ties.Top, "ปลอกช่วงบน"), (s.Ties.Middle, "ปลอกช่วงกลาง"), (s.Ties.Bottom, "ปลอกช่วงล่าง") })
             rows.Add((name, $"{PatternName(zone.Pattern)} {zone.Bar} @{zone.Spacing:0}" + (zone.Length > 0 && (name == "ปลอกช่วงบน" || name == "ปลอกช่วงล่าง") ? $" ยาว {zone.Length:0}" : "")));
         rows.Add(("เหล็กเดือย", !s.Dowels.On ? "ไม่ใช้" : $"{s.DowelBar} ขาพับ{(s.Dowels.Leg == CrDowelLeg.Diagonal ? "แทยงมุม" : "ตรง")} {s.Dowels.LegD:0}d" + (s.Dowels.Hook > 0 ? $" · Hook ปลายล่าง {s.Dowels.Hook:0}°" : "") + $" · ทาบ {s.Dowels.LapD:0}d"));
@@ -712,12 +712,12 @@ public sealed class ColumnRebarWindow
             card.Children.Add(new TextBlock { Text = caption, FontSize = 11.5, TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 0) });
             details.Children.Add(card);
         }
-        if (Shape == CrShape.Rectangular)
+        if (Shape == CrShape.Rect)
             Card(FacesNamed(s.Main.Nb, s.Main.Nh), "แปลนจัดเหล็กยืน " + ColumnRebarPlanner.Label(Shape, s.Main));
         // Distinct yields one detail card per tie pattern in use. Three zones that all use single
         // ties give one card, not three.
         foreach (var p in (s.Ties.Mode == CrTieMode.Uniform ? new[] { s.Ties.All } : new[] { s.Ties.Top, s.Ties.Middle, s.Ties.Bottom }).Select(z => z.Pattern).Distinct())
-            Card(ColumnRebarPictures.CrossKind(p == CrTiePattern.Cross ? "two" : p == CrTiePattern.Diamond ? "diamond" : "single", 90), PatternName(p) + " ขอ 135°");
+            Card(ColumnRebarPictures.CrossKind(p == CrTiePattern.TwoTies ? "two" : p == CrTiePattern.Diamond ? "diamond" : "single", 90), PatternName(p) + " ขอ 135°");
         if (s.Lap.Mode != CrSpliceMode.Continuous)
             Card(s.Lap.Kind == CrLapKind.Coupler ? ColumnRebarPictures.LapKind("coupler", 90) : ColumnRebarPictures.Lap(90),
                 s.Lap.Kind == CrLapKind.Coupler ? "รอยต่อ Coupler" : $"ต่อทาบ {s.Lap.LapD:0}d = {s.Lap.LapD * s.Main.Bar.D:0} มม.");
@@ -783,10 +783,10 @@ public sealed class ColumnRebarWindow
     }
 
     private static string PatternName(CrTiePattern p)
-        => p == CrTiePattern.Cross ? "ปลอกสองวง" : p == CrTiePattern.Diamond ? "ปลอกเพชร" : "ปลอกเดี่ยว";
+        => p == CrTiePattern.TwoTies ? "ปลอกสองวง" : p == CrTiePattern.Diamond ? "ปลอกเพชร" : "ปลอกเดี่ยว";
 
     private static string EndName(CrEnd e, bool top, double d)
-        => e == CrEnd.Lap ? (top ? "ยื่นขึ้น " : "ยื่นลง ") + $"{d:0}d" : e == CrEnd.Bent ? (top ? "งอเข้า " : "งอเข้าฐาน ") + $"{d:0}d" : "ชน Cover";
+        => e == CrEnd.Lap ? (top ? "ยื่นขึ้น " : "ยื่นลง ") + $"{d:0}d" : e == CrEnd.Bend ? (top ? "งอเข้า " : "งอเข้าฐาน ") + $"{d:0}d" : "ชน Cover";
 
     /// <summary>แผงแสดง n_b n_h — ตัวเลขสีแดงเน้นจำนวนเหล็กแต่ละด้าน.</summary>
     static UIElement FacesNamed(int nb, int nh)
@@ -954,8 +954,8 @@ public sealed class ColumnRebarWindow
                 ("cover", Tile(ColumnRebarPictures.End(top, "cover", 40), "ชน Cover")),
                 ("bend", Tile(ColumnRebarPictures.End(top, "bend", 40), top ? "งอเข้า" : "งอเข้าฐาน")),
                 ("lap", Tile(ColumnRebarPictures.End(top, "lap", 40), top ? "ยื่นขึ้น" : "ยื่นลง")),
-            ], end == CrEnd.Cover ? "cover" : end == CrEnd.Bent ? "bend" : "lap",
-            k => set(k == "lap" ? CrEnd.Lap : k == "bend" ? CrEnd.Bent : CrEnd.Cover, d));
+            ], end == CrEnd.Cover ? "cover" : end == CrEnd.Bend ? "bend" : "lap",
+            k => set(k == "lap" ? CrEnd.Lap : k == "bend" ? CrEnd.Bend : CrEnd.Cover, d));
         box.Children.Add(picker.Element);
         if (end != CrEnd.Cover)
         {
@@ -1026,7 +1026,7 @@ public sealed class ColumnRebarWindow
         // Only I/O and access errors are reported in the status line. Any other exception passes
         // to the caller.
         try { ColumnStandards.Save(_folder, std); }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
         {
             SetStatus("บันทึกไม่ได้ — " + ex.Message, true);
             return;

@@ -34,8 +34,8 @@ public static class ColumnScene
             }
         double hx, hy;
         // A square column ignores H and uses B for both half-widths.
-        if (c.Shape != CrShape.Square) { hx = c.B / 2; hy = c.H / 2; } else { hx = hy = c.B / 2; }
-        var boxes = new List<RebarBox> { new(new FrPt(-hx, -hy, 0), new FrPt(hx, hy, c.Height), System.Windows.Media.Color.FromArgb(34, 154, 168, 182), Solid: true) };
+        if (c.Shape != CrShape.Round) { hx = c.B / 2; hy = c.H / 2; } else { hx = hy = c.B / 2; }
+        var boxes = new List<RebarBox> { new(new FrPt(-hx, -hy, 0), new FrPt(hx, hy, c.Height), System.Windows.Media.Color.FromArgb(34, 154, 168, 182), Edges: true) };
         var everything = tubes.SelectMany(t => t.Path).ToList();
         // DefaultIfEmpty(0) keeps Min from throwing when there are no tubes, so the bounds then
         // fall back to the box alone.
@@ -67,5 +67,5 @@ public static class ColumnScene
     /// <summary>
     /// Any set other than Main, Tie or Cross is drawn in the dowel colour.
     /// </summary>
-    static System.Windows.Media.Color Colour(CrSet set) => set switch { CrSet.Main => ColumnRebarPictures.Main, CrSet.Tie => ColumnRebarPictures.Tie, CrSet.Cross => ColumnRebarPictures.Cross, _ => ColumnRebarPictures.Dowel };
+    static System.Windows.Media.Color Colour(CrSet set) => set switch { CrSet.Main => ColumnRebarPictures.Main, CrSet.Ties => ColumnRebarPictures.Tie, CrSet.Cross => ColumnRebarPictures.Cross, _ => ColumnRebarPictures.Dowel };
 }

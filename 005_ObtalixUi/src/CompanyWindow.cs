@@ -36,7 +36,7 @@ public static class CompanyWindow
         System.Func<Company?> shown;
         var glass = new GlassWindow("คลังบริษัท",
             "ข้อมูลบริษัทบนหัวรายงาน BOQ · กรอกครั้งเดียวใช้ทุกโครงการ · เพิ่มได้หลายบริษัท",
-            "M3 8h18v12H3z M5 4h14v4 M9 13h6", 980, 800, owner, labeled: false);
+            "M3 8h18v12H3z M5 4h14v4 M9 13h6", 980, 800, owner);
 
         var status = Note(string.Empty);
         // The lambda defers reading glass.Window until a dialog is opened.

@@ -74,7 +74,7 @@ public sealed class ContourBar
 		_create.Margin = new Thickness(0, 0, 8, 0);		// the gear keeps a small gap, so Update sits closer to it
 		_create.ToolTip = "ตั้งเส้นชั้นของ Revit ใน Toposolid Type ที่เลือก — ทุกก้อนที่ใช้ Type นั้นเปลี่ยนตาม · Ctrl+Z ย้อนได้";
 		_create.Click += (_, _) => Create?.Invoke();
-		var gear = GlassWindow.SecondaryButton("⚙", cta: false);
+		var gear = GlassWindow.SecondaryButton("⚙", isCancel: false);
 		gear.MinWidth = 0;
 		gear.Width = 38;
 		gear.Padding = new Thickness(0);

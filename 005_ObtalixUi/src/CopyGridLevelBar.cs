@@ -19,7 +19,7 @@ public sealed class CopyGridLevelBar
     private readonly Border _badgeBox;
     private readonly ToolButton _pick = new(MapToolIcons.Get("Select"),
         "คลิกเลือก", "คลิกกริด (ในผัง) หรือระดับ (ในรูปด้าน/รูปตัด) ของลิงก์ทีละเส้น · คลิกเส้นที่เลือกแล้ว = เอาออก · กดปุ่มนี้อีกครั้ง หรือ Esc = หยุดเลือก");
-    private readonly ToolButton _clear = new(WallTieBar.ClearIcon(), "ล้างที่เลือก", "ล้างกริดและระดับที่เลือกทั้งหมด");
+    private readonly ToolButton _clear = new(ClearIcon(), "ล้างที่เลือก", "ล้างกริดและระดับที่เลือกทั้งหมด");
     private readonly Button _finish, _cancel;
     private readonly TextBlock _badge = new() { FontSize = 11, FontWeight = System.Windows.FontWeights.SemiBold, Foreground = Brushes.White },
         _status = new() { FontSize = 12, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(4, 6, 0, 0) };
@@ -129,7 +129,7 @@ public sealed class CopyGridLevelBar
     private static Button EndButton(string icon, string text, Color color, string tip)
     {
         var content = new StackPanel { Orientation = Orientation.Horizontal };
-        content.Children.Add(Icons.Shape(icon, size: 16, new SolidColorBrush(color), stroke: 1.6));
+        content.Children.Add(Icons.Shape(icon, size: 16, new SolidColorBrush(color), thickness: 1.6));
         content.Children.Add(new TextBlock { Text = text, Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center });
 
         var button = Theme.GlassWindow.SecondaryButton("");   // the soft neutral pill; the glyph carries the colour
@@ -146,5 +146,17 @@ public sealed class CopyGridLevelBar
         // that screen readers can't name.
         System.Windows.Automation.AutomationProperties.SetName(button, text);
         return button;
+    }
+    /// <summary>The clear button's picture: a red cross on the same 32-unit pad as the map tools.</summary>
+    private static ImageSource ClearIcon()
+    {
+        var pen = new Pen(new SolidColorBrush(Color.FromRgb(0xC8, 0x32, 0x1F)), 4) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round };
+        var scene = new DrawingGroup();
+        scene.Children.Add(new GeometryDrawing(Brushes.Transparent, null, new RectangleGeometry(new Rect(0, 0, 32, 32))));
+        scene.Children.Add(new GeometryDrawing(null, pen, Geometry.Parse("M9,9 L23,23 M23,9 L9,23")));
+        scene.Freeze();
+        var image = new DrawingImage(scene);
+        image.Freeze();
+        return image;
     }
 }

@@ -4,12 +4,9 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using Obtalix.Core.Estimate;
-using Obtalix.Core.Estimate.Cost;
 using Obtalix.Core.Estimate.Library;
-using Obtalix.Core.Model;
 using static Obtalix.Ui.Theme.Kit;
 using Obtalix.Ui.Theme;
-using LibCat = Obtalix.Core.Parsing.LibraryCatalog;
 
 using Button = System.Windows.Controls.Button;
 using CheckBox = System.Windows.Controls.CheckBox;

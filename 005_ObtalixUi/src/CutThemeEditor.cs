@@ -49,8 +49,7 @@ public sealed class CutThemeEditor
             "M3 8h18v12H3z M5 4h14v4 M9 13h6",
             width: 460,
             height: 480,
-            owner: owner,
-            poolRaw: false
+            owner: owner
         );
         _glass.SetHeaderIcon(RibbonIcons.Draw("CutFill"));
         // A new scheme starts as a copy of start with a suffix added to its name; an edit keeps
@@ -140,14 +139,14 @@ public sealed class CutThemeEditor
         var problem = CutThemes.Problem(_name.Text, _own, _editing);
         if (problem != null)
         {
-            _note.Problem(problem);
+            Parts.Problem(_note, problem);
             return;
         }
         foreach (var box in new[] { _fill, _line })
         {
             if (!Rgb.TryParse(box.Text, out _))
             {
-                _note.Problem("รหัสสีไม่ถูกต้อง: " + box.Text + " (เช่น #2E3A6E)");
+                Parts.Problem(_note, "รหัสสีไม่ถูกต้อง: " + box.Text + " (เช่น #2E3A6E)");
                 return;
             }
         }

@@ -190,7 +190,7 @@ public sealed class DetailLayoutWindow
         _tabs.Content = new KitSwitch(
             Enum.GetValues<DlWork>().Select(w => (w.ToString(),
                 (UIElement)new TextBlock { Text = DetailLayout.WorkName(w), VerticalAlignment = VerticalAlignment.Center })).ToList(),
-            _layout.Work.ToString(), k => SwitchWork(Enum.Parse<DlWork>(k)), accent: false).Element;
+            _layout.Work.ToString(), k => SwitchWork(Enum.Parse<DlWork>(k)), tiles: false).Element;
 
         UseButton.Content = "ใช้เป็นค่าตั้งต้นของงาน" + DetailLayout.WorkName(_layout.Work);
         BuildLeft();
@@ -224,7 +224,7 @@ public sealed class DetailLayoutWindow
             var orient = new KitSwitch(
                 [("land", (UIElement)new TextBlock { Text = "แนวนอน", VerticalAlignment = VerticalAlignment.Center }),
                  ("port", (UIElement)new TextBlock { Text = "แนวตั้ง", VerticalAlignment = VerticalAlignment.Center })],
-                _landscape ? "land" : "port", k => { _landscape = k == "land"; BuildLeft(); }, accent: false).Element;
+                _landscape ? "land" : "port", k => { _landscape = k == "land"; BuildLeft(); }, tiles: false).Element;
             orient.Margin = new Thickness(0, 6, 0, 0);
             g.Children.Add(orient);
             stack.Children.Add(Group("1 กระดาษ · Title Block", g));
@@ -246,7 +246,7 @@ public sealed class DetailLayoutWindow
                     // invariant culture, so GridText is expected to write invariant text.
                     if (k != "set") { _layout = _layout with { Grid = double.Parse(k, System.Globalization.CultureInfo.InvariantCulture) }; Draw(); }
                     BuildLeft();
-                }, accent: false).Element;
+                }, tiles: false).Element;
             g.Children.Add(grid);
             var custom = Kit.Field(DetailLayout.GridText(_layout.Grid), 52);
             custom.Margin = new Thickness(6, 0, 4, 0);
@@ -422,7 +422,7 @@ public sealed class DetailLayoutWindow
             // handler also checks IsInside, because MouseLeftButtonUp still bubbles up.
             e.Handled = true;
             try { DetailLayout.Delete(_folder, saved); SetStatus($"ลบ {saved.Name} แล้ว", false); }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
             { SetStatus($"ลบไม่ได้: {ex.Message}", true); }
             BuildLeft();
         };
@@ -838,7 +838,7 @@ public sealed class DetailLayoutWindow
             // The list is rebuilt so the saved layout shows up and the ★ moves to the new default.
             BuildLeft();                                        // ★ เปลี่ยนที่แถว
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { SetStatus($"บันทึกไม่ได้: {ex.Message}", problem: true); }
+        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException) { SetStatus($"บันทึกไม่ได้: {ex.Message}", problem: true); }
     }
 
     void SetStatus(string text, bool problem)

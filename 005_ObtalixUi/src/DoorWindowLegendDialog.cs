@@ -498,7 +498,7 @@ public static class DoorWindowLegendDialog
             // The close is always cancelled first. Closing only happens again through the choice
             // made, with leaving set so it passes this check.
             e.Cancel = true;
-            const MessageKind warning = MessageKind.Warning;
+            const MessageKind warning = MessageKind.Question;
             string choice = MessageWindow.Choose(new System.Windows.Interop.WindowInteropHelper(glass.Window).Handle, warning, "ประตูหน้าต่าง",
                 $"มีค่าที่แก้ {Distinct(unsaved)} type ยังไม่ได้บันทึกลง Revit",
                 "บันทึก = เขียนลง type ตอนนี้ · ทิ้ง = ใช้ค่าเดิมใน Revit · กลับไปแก้ต่อ = ไม่ปิดหน้าต่าง",
@@ -531,7 +531,7 @@ public static class DoorWindowLegendDialog
                 Theme.Parts.Problem(note, "ยังไม่ได้ติ๊ก type — ติ๊กอย่างน้อยหนึ่งตัวในตาราง");
                 return;
             }
-            var how = LegendPlacement.New;
+            var how = LegendPlacement.NewPage;
             // The placement question is only asked when the last set was made the same way, either
             // as one view or as separate views. Otherwise a new set is made.
             if (lastSet != null && lastSet.Separate == separate)
@@ -545,8 +545,8 @@ public static class DoorWindowLegendDialog
                 // When the prompt is dismissed without a choice, nothing is run and the window
                 // stays open.
                 if (ask == null) return;
-                how = ask == "แทนที่หน้าเดิม" ? LegendPlacement.Replace
-                    : ask == "ต่อท้ายชุดเดิม" ? LegendPlacement.Append : LegendPlacement.New;
+                how = ask == "แทนที่หน้าเดิม" ? LegendPlacement.ThisSet
+                    : ask == "ต่อท้ายชุดเดิม" ? LegendPlacement.ThisSetNewSheet : LegendPlacement.NewPage;
             }
             // Unsaved edits are handed to onRun rather than prompted for, so leaving is set before
             // Close to skip that prompt.
@@ -841,7 +841,7 @@ public static class DoorWindowLegendDialog
         {
             var block = AddText(canvas, text.Text, At(text.X, text.Y), settings.Height(text.Role) * 4, ink,
                 settings.WidthFactor(text.Role, text.Bold) > 1);
-            if (text.Align == TextAlign.Center)
+            if (text.Align == TextAlign.Centre)
             {
                 // Centred text is measured first, so it can be moved left by half its width.
                 block.Measure(new System.Windows.Size(double.PositiveInfinity, double.PositiveInfinity));

@@ -17,7 +17,7 @@ public sealed class DrawingDetailBar
     public static string UnitOf(DlWork work) => work switch
     {
         DlWork.Footing => "ต่อ Type",
-        DlWork.ColumnType => "ต่อ Type ในช่วงชั้นที่เลือก",
+        DlWork.Column => "ต่อ Type ในช่วงชั้นที่เลือก",
         DlWork.Beam => "ต่อแนว",
         DlWork.Slab => "ต่อ Mark",
         _ => "ต่อตัว",                                       // บันได
@@ -27,7 +27,7 @@ public sealed class DrawingDetailBar
     public static string PrefixOf(DlWork work) => work switch
     {
         DlWork.Footing => "F-",
-        DlWork.ColumnType => "C-",
+        DlWork.Column => "C-",
         DlWork.Beam => "B-",
         DlWork.Slab => "S-",
         _ => "ST-",
@@ -37,7 +37,7 @@ public sealed class DrawingDetailBar
 
     // งานเรียงตามขั้นตอนเขียนแบบ — ฐานราก → เสา → คาน → พื้น → บันได.
     public static readonly DlWork[] Works =
-        { DlWork.Footing, DlWork.ColumnType, DlWork.Beam, DlWork.Slab, DlWork.Stair };
+        { DlWork.Footing, DlWork.Column, DlWork.Beam, DlWork.Slab, DlWork.Stair };
     // งานละ **ชุด Layout** — ชื่อ Layout เรียงตามลำดับแผ่น. **ว่าง = แผ่นในตัว** (สร้างตามกระดาษอัตโนมัติ).
     static readonly Dictionary<DlWork, List<string>> Sets = new();
     /// <summary>

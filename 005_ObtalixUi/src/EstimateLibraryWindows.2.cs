@@ -104,14 +104,14 @@ public static partial class EstimateLibraryWindows
             EnableRowVirtualization = true,
         };
         grid.Columns.Add(PictureColumn());
-        grid.Columns.Add(Column("รหัสสินค้า", "Code", 206, auto: false, numeric: false));
-        grid.Columns.Add(Column("ชื่อสินค้า", "Name", width: 0, auto: true, numeric: false));
-        grid.Columns.Add(Column("แบรนด์", "Brand", width: 120, auto: false, numeric: false));
-        grid.Columns.Add(Column("หน่วย", "Unit", width: 84, auto: false, numeric: false));
-        grid.Columns.Add(Column("ราคาวัสดุ", "Mat", width: 92, auto: false, numeric: true));
-        grid.Columns.Add(Column("ค่าแรง", "Lab", width: 84, auto: false, numeric: true));
-        grid.Columns.Add(Column("วันที่ราคา", "Date", width: 112, auto: false, numeric: false));
-        grid.Columns.Add(Column("WBS", "Wbs", width: 130, auto: false, numeric: false));
+        grid.Columns.Add(Column("รหัสสินค้า", "Code", 206, star: false, right: false));
+        grid.Columns.Add(Column("ชื่อสินค้า", "Name", width: 0, star: true, right: false));
+        grid.Columns.Add(Column("แบรนด์", "Brand", width: 120, star: false, right: false));
+        grid.Columns.Add(Column("หน่วย", "Unit", width: 84, star: false, right: false));
+        grid.Columns.Add(Column("ราคาวัสดุ", "Mat", width: 92, star: false, right: true));
+        grid.Columns.Add(Column("ค่าแรง", "Lab", width: 84, star: false, right: true));
+        grid.Columns.Add(Column("วันที่ราคา", "Date", width: 112, star: false, right: false));
+        grid.Columns.Add(Column("WBS", "Wbs", width: 130, star: false, right: false));
 
         var status = GlassWindow.Note(string.Empty);
 
@@ -128,59 +128,45 @@ public static partial class EstimateLibraryWindows
         retired.Click += (_, _) => Render();
         addRow.Click += (_, _) =>
         {
-            // The WBS list and the recent codes are read again on each click so the editor sees
-            // the store's current state; the double-click editor reuses the tree loaded when the
-            // window opened.
-            var codes = store.Wbs();
-            var recent = GreenFill.RecentCodes(store);
-            var item = store.CreateCost();
-            if (Editors.Cost(window.Window, item, codes, FormatPicker(formats, item.MasterFormat,
-                window.Window), recent))
-            {
-                // A new item is always stored as active, whatever the editor left in the flag.
-                item.Active = true;
-                store.UpsertCost(item);
-                // Only the first WBS code the editor returned is saved; when nothing was picked,
-                // FirstOrDefault gives null and that is passed through CostFilter.N before being
-                // stored.
-                store.SetCostWbs(item.Code,
-                    CostFilter.N(Editors.LastPicked.FirstOrDefault()));
-                Populate();
-                Render();
-            }
+            // The editor writes the new item itself; the lists are read again so the tree counts
+            // and the table show it.
+            var (code, _) = ItemEditor(null, formats, ProductCode.Ordered(store.Brands()), store, false, window.Window);
+            if (code is null) return;
+            items = store.Costs();
+            formatCounts = CostFilter.CountsUnder(formats, items);
+            Populate();
+            Render();
         };
         // ดับเบิลคลิก = แก้รายการที่เลือก
         grid.MouseDoubleClick += (_, _) =>
         {
-            if (CostFilter.Selected(grid) is { } c)
+            if (grid.SelectedItem is not CostRow { Item: var c }) return;
+            var (code, changed) = ItemEditor(c, formats, ProductCode.Ordered(store.Brands()), store, false, window.Window);
+            items = store.Costs();
+            // "Copy for editing" hands back the same code with nothing written; the copy opens next.
+            if (changed && code == c.Code && items.FirstOrDefault(i => i.Code == code) is { } stored && stored.SameAs(c))
             {
-                if (Editors.Cost(window.Window, c, codes: tree,
-                    FormatPicker(formats, c.MasterFormat, window.Window),
-                    GreenFill.RecentCodes(store)))
-                {
-                    // Edits are written to the item returned by the grid selection and then
-                    // upserted by code; Populate runs before Render so the tree counts and the
-                    // selection are rebuilt before the rows are.
-                    store.UpsertCost(c);
-                    store.SetCostWbs(c.Code, CostFilter.N(Editors.LastPicked.FirstOrDefault()));
-                    Populate();
-                    Render();
-                }
+                ItemEditor(c, formats, ProductCode.Ordered(store.Brands()), store, true, window.Window);
+                items = store.Costs();
             }
+            formatCounts = CostFilter.CountsUnder(formats, items);
+            Populate();
+            Render();
         };
         grid.KeyDown += (_, ev) =>
         {
-            // Nothing happens unless Delete is pressed with a row selected; the deletion itself
-            // waits for OK in the confirmation box.
-            if (ev.Key != Key.Delete || CostFilter.Selected(grid) is not { } c)
+            // Nothing happens unless Delete is pressed with a row selected; the item is retired,
+            // not removed, once OK is pressed, so BOQ sheets that use it still read it.
+            if (ev.Key != Key.Delete || grid.SelectedItem is not CostRow { Item: var c })
             {
                 return;
             }
             if (System.Windows.MessageBox.Show(window.Window,
-                $"ลบรายการต้นทุน {c.Code}?", "WBS",
+                $"เลิกใช้รายการต้นทุน {c.Code}?", "Cost",
                 MessageBoxButton.OKCancel) == MessageBoxResult.OK)
             {
-                store.DeleteCost(c.Code);
+                store.SetCostActive(c.Code, false, System.DateTimeOffset.Now);
+                items = store.Costs();
                 Populate();
                 Render();
             }
@@ -233,27 +219,30 @@ public static partial class EstimateLibraryWindows
             {
                 // Only an IOException is caught here, so a locked or unreadable file shows as a
                 // failed status; any other exception raised by the import escapes this handler.
-                var result = CostExchange.Import(store, dlg.FileName);
+                var read = LibrarySheets.ReadCosts(Obtalix.Core.Estimate.SheetFile.ReadTable(dlg.FileName), items, System.IO.Path.GetFileName(dlg.FileName));
+                if (!ConfirmImport(window.Window, "นำเข้า Cost", System.IO.Path.GetFileName(dlg.FileName), read.Items.Count, read.Problems))
+                {
+                    return;
+                }
+                var result = store.ImportCosts(read.Items, System.DateTimeOffset.Now);
+                items = store.Costs();
+                formatCounts = CostFilter.CountsUnder(formats, items);
                 Populate();
                 Render();
-                // Per-row errors do not stop the import; only their number is shown, and that part
-                // is left off when there are none.
-                window.SetStatus(
-                    $": {result.Added}    {result.Updated}    "
-                    + $" {result.Skipped}"
-                    + (result.Errors.Count == 0
-                        ? string.Empty
-                        : $" {result.Errors.Count}"));
+                // Rows the sheet could not read do not stop the import; only their number is
+                // shown, and that part is left off when there are none.
+                window.SetStatus("นำเข้าแล้ว · " + result.Summary
+                    + (read.Problems.Count == 0 ? string.Empty : $" · ข้าม {read.Problems.Count:N0} แถว"));
             }
-            catch (IOException e)
+            catch (System.Exception e) when (Obtalix.Core.Estimate.SheetFile.IsFileProblem(e))
             {
-                window.SetStatus(e.Message, Good: false);
+                window.SetStatus(e.Message, good: false);
             }
         };
 
         // export
         exportButton.Click += (_, _) =>
-            SaveCostsAs(window.Owner);
+            SaveCostsAs(store, window.Window, status);
 
         // footer: สถานะ + ปุ่มนำเข้า/ส่งออก
         window.SetFooter(status, importButton, exportButton);
@@ -270,7 +259,7 @@ public static partial class EstimateLibraryWindows
             (treeList.Items as System.Collections.IList)?.Clear();
             void Add(FormatRow row) => treeList.Items.Add(TreeLine(
                 row.Depth, row.HasChildren, row.Expanded, row.Code, row.Text,
-                row.Count, () =>
+                formatCounts.GetValueOrDefault(row.Code), () =>
                 {
                     // HashSet.Add returns false when the code is already open, so one click either
                     // opens a collapsed category or closes an open one; the tree is then rebuilt
@@ -284,7 +273,7 @@ public static partial class EstimateLibraryWindows
             // The "all" row is added first and always at depth 0, so Items[0] exists for the
             // fallback selection below even when the store has no categories.
             Add(new FormatRow(new MasterFormatCode(
-                MasterFormat.Root, MasterFormat.AllName), 0,
+                string.Empty, "ทุกหมวด"), 0,
                 false, false));
             foreach (var row in FormatRows(formats, formatOpen))
             {
@@ -298,6 +287,20 @@ public static partial class EstimateLibraryWindows
                 .FirstOrDefault(item => string.Equals(item.Tag as string, format,
                     System.StringComparison.Ordinal))
                 ?? treeList.Items[0];
+        }
+
+        // The table: the items of the chosen category that match the search, retired ones only
+        // on request; the chip names the category while it filters.
+        void Render()
+        {
+            format = (treeList.SelectedItem as FrameworkElement)?.Tag as string is { Length: > 0 } picked ? picked : null;
+            var shown = CostFilter.Apply(items, search.Text, null, retired.IsChecked == true, format);
+            grid.ItemsSource = shown.Select(c => new CostRow(c)).ToList();
+            chip.Visibility = format is null ? Visibility.Collapsed : Visibility.Visible;
+            chipText.Text = format is null ? string.Empty
+                : MasterFormat.Display(format) + " " + formats.FirstOrDefault(f => f.Code == format)?.Name;
+            status.Foreground = Arctic.Brush("Muted");
+            status.Text = $"{shown.Count:N0} จาก {items.Count:N0} รายการ";
         }
     }
 

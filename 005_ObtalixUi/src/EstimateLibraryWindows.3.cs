@@ -13,7 +13,6 @@ using Microsoft.Win32;
 using Obtalix.Core.Estimate;
 using Obtalix.Core.Estimate.Library;
 using Obtalix.Core.Estimate.Readiness;
-using Obtalix.Pdf.Picture;
 using Obtalix.Ui.Theme;
 
 /// <summary>หน้าต่าง Estimate Library และตัวแก้รายการที่ใช้ในนั้น.</summary>
@@ -259,7 +258,7 @@ public static partial class EstimateLibraryWindows
         // Only IO and access errors are turned into a message on the status line and a false
         // result; any other exception escapes to the caller.
         try { write(); return true; }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
         {
             Parts.Problem(status, "บันทึกไฟล์ไม่ได้ — ไฟล์อาจเปิดอยู่ใน Excel (" + ex.Message + ")");
             return false;
@@ -297,6 +296,9 @@ public static partial class EstimateLibraryWindows
         glass.Window.ShowDialog();
         return go;
     }
+
+    /// <summary>What to do with a project's own Assembly Code table when the library's goes in.</summary>
+    private enum TableChoice { Replace, Append, Cancel }
 
     /// <summary>โปรเจกต์มีตารางอยู่แล้ว — นำเข้าแล้วจะเอา OBTALIX ไปแทน หรือเก็บของเดิมไว้ด้วย.</summary>
     static TableChoice AskReplaceOrAppend(Window owner, string project, ProjectTableAsk ask)
@@ -436,5 +438,10 @@ public static partial class EstimateLibraryWindows
         return files[0];
     }
 
-    private sealed partial record FormatRow(MasterFormatCode Item, int Depth, bool HasChildren, bool Open);
+    private sealed partial record FormatRow(MasterFormatCode Item, int Depth, bool HasChildren, bool Open)
+    {
+        public string Code => Item.Code;
+        public string Text => Item.Name;
+        public bool Expanded => Open;
+    }
 }

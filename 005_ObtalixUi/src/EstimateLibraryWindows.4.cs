@@ -6,6 +6,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Obtalix.Core.Estimate;
 using Obtalix.Core.Estimate.Library;
+using Library = Obtalix.Core.Estimate.Library;
 using Obtalix.Ui.Theme;
 using Microsoft.Win32;
 
@@ -17,12 +18,6 @@ namespace Obtalix.Ui;
 /// </summary>
 public static partial class EstimateLibraryWindows
 {
-    /// <summary>
-    /// One line of the format picker tree: the code, how deep it sits, and whether it can open and
-    /// is open.
-    /// </summary>
-    private sealed record FormatRow(MasterFormatCode Item, int Depth, bool HasChildren, bool Open);
-
     /// <summary>A pick-list entry: what is shown and what it stands for.</summary>
     private sealed record Choice(string Code, string Text)
     {
@@ -154,7 +149,7 @@ public static partial class EstimateLibraryWindows
         GlassWindow glass = null!;
         (string? Code, bool Changed)? result = null;
         ProductImages images = new(ProductImages.DefaultDirectory);
-        IReadOnlyList<Library.CostItem> all = store.CostItems();
+        IReadOnlyList<Library.CostItem> all = store.Costs();
 
         // The currently picked format code.
         string? chosenFormat = source?.MasterFormat;
@@ -188,7 +183,7 @@ public static partial class EstimateLibraryWindows
         // longer offered, the pick stays empty and Save refuses until a brand is chosen.
         if (source?.Brand is not null && brands.FirstOrDefault(b => b.Name == source.Brand) is { } current)
         {
-            SelectBrandByCode(brandBox, current.Code);
+            SelectChoice(brandBox, current.Code);
         }
 
         // The brand behind the pick, when it is still on the list.
@@ -232,7 +227,7 @@ public static partial class EstimateLibraryWindows
                 // saved brand.
                 brands = Library.ProductCode.Ordered(store.Brands());
                 RebuildBrandPick();
-                SelectBrandByCode(brandBox, next.Code);
+                SelectChoice(brandBox, next.Code);
             }
         };
 
@@ -276,7 +271,7 @@ public static partial class EstimateLibraryWindows
             // An inactive WBS code never shows — but one already ticked on this
             // row stays visible so saving changes nothing.
             var rows = tree.Where(w => w.Active || ticked.Contains(w.Code))
-                .Where(w => Library.Wbs.TextMatches(w.Code, w.Name, words))
+                .Where(w => words.All(word => Library.Wbs.Matches(w, word)))
                 .OrderBy(w => ticked.Contains(w.Code) ? 0 : 1).ThenBy(w => w.Code, StringComparer.Ordinal)
                 .Take(80);
             foreach (var w in rows)
@@ -383,15 +378,15 @@ public static partial class EstimateLibraryWindows
         frame.DragOver += (_, e) =>
         {
             // Only drags that PictureFrom accepts show the copy cursor and the accent border.
-            e.Effects = PictureFrom(e) is null ? System.Windows.DragDropEffects.None : System.Windows.DragDropEffects.Copy;
-            frame.BorderBrush = Arctic.Brush(PictureFrom(e) is null ? "Hairline" : "Accent");
+            e.Effects = DroppedPicture(e) is null ? System.Windows.DragDropEffects.None : System.Windows.DragDropEffects.Copy;
+            frame.BorderBrush = Arctic.Brush(DroppedPicture(e) is null ? "Hairline" : "Accent");
             e.Handled = true;
         };
         frame.DragLeave += (_, _) => frame.BorderBrush = Arctic.Brush("Hairline");
         frame.Drop += (_, e) =>
         {
             frame.BorderBrush = Arctic.Brush("Hairline");
-            string? file = PictureFrom(e);
+            string? file = DroppedPicture(e);
             if (file is null)
             {
                 return;
@@ -503,76 +498,65 @@ public static partial class EstimateLibraryWindows
         RefreshPreview();
         RefreshPicture();
 
-        glass = new()
+        // The form in its groups: what the item is classed as, its price, the item itself, its
+        // picture, the extras, then the WBS ticks behind the advanced button.
+        FrameworkElement Group(string header, string description, params (string? Label, UIElement? Control, UIElement? Trailing)[] rows)
         {
-            Title = adding ? "เพิ่มรายการต้นทุน" : "รายละเอียดรายการ",
-            Width = 600,
-            Sections =
+            StackPanel card = new();
+            card.Children.Add(new TextBlock { Text = header, FontSize = 13.5, FontWeight = FontWeights.Medium });
+            card.Children.Add(new TextBlock { Text = description, FontSize = 11.5, Foreground = Arctic.Brush("Muted"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 0, 6) });
+            foreach (var (label, control, trailing) in rows)
             {
-                new SectionHeader
+                DockPanel row = new() { Margin = new Thickness(0, 3, 0, 3) };
+                if (label is not null)
                 {
-                    Title = adding ? "เพิ่มรายการต้นทุน" : "รายละเอียดรายการ",
-                    Subtitle = adding ? "รหัสมาตรย่อสองหลักซึ่งไม่เท่ากันไม่มีประวัติเกิน 99 หลัง — ซ้ำแล้วต่อแบบ B001–B099" : null,
-                },
-                new GroupCard
+                    TextBlock caption = new() { Text = label, Width = 110, VerticalAlignment = VerticalAlignment.Center, Foreground = Arctic.Brush("Muted") };
+                    DockPanel.SetDock(caption, Dock.Left);
+                    row.Children.Add(caption);
+                }
+                if (trailing is not null)
                 {
-                    Header = "จำแนก — หมวดต้นทุนและแบรนด์",
-                    Description = "แบรนด์คือผู้ผลิตจริง — ร้านที่ขายและของปลอม (No name / AA) อยู่ในรหัส BC แทน",
-                    Rows =
-                    {
-                        new FieldRow { Label = "หมวดต้นทุน", Control = formatBox, Trailing = Parts.StackH(formatPick, addCode) },
-                        new FieldRow { Label = "แบรนด์", Control = brandBox, Trailing = brandEdit },
-                        new FieldRow { Label = "รหัส 6 หลัก", Control = preview },
-                    },
-                },
-                new GroupCard
-                {
-                    Header = "ราคา",
-                    Description = "ราคาเข้าเป็นจำนวนเต็มก่อน — มาตรย่อ 8 หลักไม่ใส่ทศนิยม (§12.2); เงินเป็น decimal",
-                    Rows =
-                    {
-                        new FieldRow { Label = "ค่าวัสดุ", Control = mat, Trailing = Parts.Caption("บาท / หน่วยนับ", 138) },
-                        new FieldRow { Label = "ค่าแรง", Control = lab, Trailing = Parts.Caption("บาท / หน่วยนับ", 138) },
-                        new FieldRow { Label = "วันที่ราคา?", Control = date, Trailing = Parts.Caption("เว้นไว้ = ไม่ระบุ", 138) },
-                    },
-                },
-                new GroupCard
-                {
-                    Header = "รายการ",
-                    Description = "หน่วยนับ — ภาษาไทย เช่น ตร.ม. / ท่อน / แผ่น / ชุด",
-                    Rows =
-                    {
-                        new FieldRow { Label = "ชื่อ", Control = name },
-                        new FieldRow { Label = "หน่วยนับ", Control = unit },
-                        new FieldRow { Label = "แหล่งซื้อ", Control = shop },
-                        new FieldRow { Label = "หมายเหตุ?", Control = remark },
-                    },
-                },
-                new GroupCard
-                {
-                    Header = "รูปสินค้า?",
-                    Description = "ลากมาวาง หรือเลือกจากเครื่อง — รูปที่ร้านควรซื้อ ไม่ใช่ภาพ stock",
-                    Rows =
-                    {
-                        new FieldRow { Label = "รูป", Trailing = pickImage, Control = Parts.StackH(clearPicture) },
-                        new FieldRow { Control = frame },
-                    },
-                },
-                new GroupCard
-                {
-                    Header = "เพิ่มเติม?",
-                    Description = "ไว้ค้นหา/แลกเปลี่ยนข้อมูล — ไม่เห็นก็บันทึกต่อได้",
-                    Rows =
-                    {
-                        new FieldRow { Label = "บาร์โค้ด", Control = barcode },
-                        new FieldRow { Label = "คำอธิบาย", Control = description },
-                    },
-                },
-                new FieldRow { Control = advanced },
+                    DockPanel.SetDock(trailing, Dock.Right);
+                    row.Children.Add(trailing);
+                }
+                if (control is not null) row.Children.Add(control);
+                card.Children.Add(row);
+            }
+            return new Border { Child = Parts.Card(card), Margin = new Thickness(0, 0, 0, 10) };
+        }
+        StackPanel sections = new()
+        {
+            Children =
+            {
+                Group("จำแนก — หมวดต้นทุนและแบรนด์",
+                    "แบรนด์คือผู้ผลิตจริง — ร้านที่ขายและของปลอม (No name / AA) อยู่ในรหัส BC แทน",
+                    ("หมวดต้นทุน", formatBox, Parts.StackH(formatPick, addCode)),
+                    ("แบรนด์", brandBox, brandEdit),
+                    ("รหัส 6 หลัก", preview, null)),
+                Group("ราคา",
+                    "ราคาเข้าเป็นจำนวนเต็มก่อน — มาตรย่อ 8 หลักไม่ใส่ทศนิยม (§12.2); เงินเป็น decimal",
+                    ("ค่าวัสดุ", mat, Parts.Caption("บาท / หน่วยนับ", 138)),
+                    ("ค่าแรง", lab, Parts.Caption("บาท / หน่วยนับ", 138)),
+                    ("วันที่ราคา?", date, Parts.Caption("เว้นไว้ = ไม่ระบุ", 138))),
+                Group("รายการ",
+                    "หน่วยนับ — ภาษาไทย เช่น ตร.ม. / ท่อน / แผ่น / ชุด",
+                    ("ชื่อ", name, null), ("หน่วยนับ", unit, null), ("แหล่งซื้อ", shop, null), ("หมายเหตุ?", remark, null)),
+                Group("รูปสินค้า?",
+                    "ลากมาวาง หรือเลือกจากเครื่อง — รูปที่ร้านควรซื้อ ไม่ใช่ภาพ stock",
+                    ("รูป", Parts.StackH(clearPicture), pickImage),
+                    (null, frame, null)),
+                Group("เพิ่มเติม?",
+                    "ไว้ค้นหา/แลกเปลี่ยนข้อมูล — ไม่เห็นก็บันทึกต่อได้",
+                    ("บาร์โค้ด", barcode, null), ("คำอธิบาย", description, null)),
+                advanced,
                 new WrapPanel { Children = { wbsPanel } },
-                note,
             },
-            HandleCancel = false,
+        };
+        glass = new GlassWindow(adding ? "เพิ่มรายการต้นทุน" : "รายละเอียดรายการ",
+            adding ? "รหัสมาตรย่อสองหลักซึ่งไม่เท่ากันไม่มีประวัติเกิน 99 หลัง — ซ้ำแล้วต่อแบบ B001–B099" : string.Empty,
+            "M12 3a9 9 0 1 0 .01 0z M9 9h4a2 2 0 0 1 0 4H9V8 M9 13h5a2 2 0 0 1 0 4H9z M11 6v2 M11 17v2", 600, 860)
+        {
+            Body = new ScrollViewer { Content = sections, VerticalScrollBarVisibility = ScrollBarVisibility.Auto },
         };
         glass.Window.Owner = owner;
 
@@ -590,18 +574,23 @@ public static partial class EstimateLibraryWindows
                 Parts.Problem(note, "ต้องเลือกแบรนด์");
                 return;
             }
-            // Existing codes come from the list read when the dialog opened. Items saved elsewhere
-            // since then are not considered.
-            string code = Library.ProductCode.Generate(formats, chosenFormat, brand.Code, all.Select(i => i.Code));
-            if (Build(code) is not { } candidate)
+            // A new item takes the next free code under its format and brand, given by the store
+            // inside the same transaction as the insert; an edited one keeps its code. Both log the
+            // price when it changed.
+            if (Build(adding ? "NEW" : item!.Code) is not { } candidate)
             {
                 return;
             }
-            // The picture is stored under the new code before the row is written.
+            if (CostFilter.Problem(candidate, all.ToList(), adding ? null : item!.Code, tree.ToList()) is { } problem)
+            {
+                Parts.Problem(note, problem);
+                return;
+            }
+            string code = adding
+                ? store.AddCost(candidate, chosenFormat, brand.Code, DateTimeOffset.Now).Code
+                : candidate.Code;
+            if (!adding) store.SaveCost(candidate, DateTimeOffset.Now);
             SettlePicture(code);
-            store.SaveCostItem(candidate);
-            // Every save adds a price-history entry, even when the prices are unchanged.
-            store.RecordPrice(code, candidate.MatRate, candidate.LabRate, candidate.PriceDate, DateTimeOffset.Now);
             result = (code, true);
             glass.Close();
         };
@@ -630,7 +619,7 @@ public static partial class EstimateLibraryWindows
                 glass.Close();
             };
         }
-        glass.SectionsPanel.Children.Add(Parts.StackH(retire, copy, cancel, done));
+        glass.SetFooter(note, new UIElement?[] { retire, copy, cancel, done }.OfType<UIElement>().ToArray());
         glass.Window.ShowDialog();
         // Closing by the window's own button leaves result unset, which gives (null, false).
         return result ?? (null, false);

@@ -13,95 +13,6 @@ namespace Obtalix.Ui;
 /// <summary>Maintenance and browsing windows for the cost library.</summary>
 public static partial class EstimateLibraryWindows
 {
-    sealed partial class CostEditor
-    {
-        internal void Save(object sender, RoutedEventArgs e)
-        {
-            if (adding)
-            {
-                var format = FormatCode();
-                Brand? brand;
-                // The brand is picked only when a format is already chosen, because the check
-                // stops early. Both are needed, since the new product code is built from the two.
-                if (format is null || (brand = PickedBrand()) is null)
-                {
-                    Parts.Problem(note, "เลือกหมวดต้นทุน (MasterFormat) และแบรนด์ก่อน — รหัสสินค้าสร้างจากสองอย่างนี้");
-                    return;
-                }
-                var draft = Collect("NEW");
-                if (draft is null) return;
-                // Passing null as the code to skip means no stored item is exempt from the
-                // duplicate checks. A new item must not clash with any existing item.
-                var problem = CostFilter.Problem(draft, all.ToList(), null, tree.ToList());
-                if (problem is not null)
-                {
-                    Parts.Problem(note, problem);
-                    return;
-                }
-                var added = store.AddCost(draft, format, brand.Code, DateTimeOffset.Now);
-                Remember(added.Code);
-                result = (added.Code, false);
-            }
-            else
-            {
-                var changed = Collect(item.Code);
-                if (changed is null) return;
-                // The item's own code is passed so its stored copy is not counted as a clash with
-                // the edited version.
-                var problem = CostFilter.Problem(changed, all.ToList(), item.Code, tree.ToList());
-                if (problem is not null)
-                {
-                    Parts.Problem(note, problem);
-                    return;
-                }
-                store.SaveCost(changed, DateTimeOffset.Now);
-                Remember(changed.Code);
-                result = (changed.Code, false);
-            }
-            glass.Close();
-        }
-
-        internal void FocusFirst(object sender, RoutedEventArgs e)
-        {
-            // Focus goes to the first empty required input. In add mode that is the format picker
-            // until a format is chosen, then the name. In edit mode it is the material.
-            UIElement target = adding && FormatCode() is null ? formatPick : adding ? name : mat;
-            target.Focus();
-        }
-    }
-
-    sealed class WbsFilter
-    {
-        public string[] words = [];
-        public CostEditor Owner = null!;
-
-        /// <summary>
-        /// A ticked code always matches, so typing a search never hides something already selected.
-        /// Otherwise every search word must appear, in the code (case-sensitive) or the name
-        /// (case-insensitive). With no words, every row matches.
-        /// </summary>
-        internal bool Matches(WbsCode w) =>
-            Owner.ticked.Contains(w.Code) || words.All(word =>
-                w.Code.Contains(word, StringComparison.Ordinal) || w.Name.Contains(word, StringComparison.OrdinalIgnoreCase));
-    }
-
-    sealed class WbsTick
-    {
-        public WbsCode w = null!;
-        public CheckBox box = null!;
-        public WbsFilter Filter = null!;
-
-        internal void Toggle(object sender, RoutedEventArgs e)
-        {
-            if (box.IsChecked == true)
-            {
-                Filter.Owner.ticked.Add(w.Code);
-                return;
-            }
-            Filter.Owner.ticked.Remove(w.Code);
-        }
-    }
-
     sealed class WbsManager
     {
         public IReadOnlyList<WbsCode> all = [];
@@ -159,7 +70,7 @@ public static partial class EstimateLibraryWindows
             // Every ancestor of the selected code is expanded so the row is visible after
             // reloading. Expanded codes are added and never removed, so the user's open branches
             // stay open.
-            for (var parent = select is null ? null : Wbs.Parent(select); parent is not null; parent = Wbs.Parent(parent))
+            for (var parent = select is null ? null : Obtalix.Core.Estimate.Library.Wbs.Parent(select); parent is not null; parent = Obtalix.Core.Estimate.Library.Wbs.Parent(parent))
                 expanded.Add(parent);
             Render();
         }
@@ -337,7 +248,7 @@ public static partial class EstimateLibraryWindows
             store.SaveUniFormatPrimary(saved.Code, chosen);
             // Lines are refreshed only when no draft edits are pending, so unsaved assembly-line
             // changes are not thrown away.
-            if (lines?.Draft?.Changed is not { Count: > 0 }) RefreshLines();
+            if (lines?.Draft?.Changed is not { Count: > 0 }) NewLines();
             Reload(saved.Code);
             // The lines panel is pointed at the reloaded item, not the one saved before.
             lines?.Select(Current());

@@ -16,12 +16,12 @@ namespace Obtalix.Ui;
 
 public static partial class EstimateLibraryWindows
 {
-    private sealed partial class AssemblyScreen
+    sealed partial class AssemblyManager
     {
         internal void Drop(object sender, DragEventArgs e)
         {
-            DropTarget();
-            if (DropCode(e) is not { } target || e.Data.GetData("kh-assembly-code") is not string moving) return;
+            ClearDropMark();
+            if (DropTarget(e) is not { } target || e.Data.GetData("kh-assembly-code") is not string moving) return;
             // Ordering children rewrites every descendant code, so a half-typed edit on this very node
             // would be rewritten too. Demand a clean draft first.
             if (lines?.Draft is { Changed.Count: > 0 })
@@ -51,33 +51,33 @@ public static partial class EstimateLibraryWindows
             var fresh = siblings[order.IndexOf(moving)];
             // The lines panel is rebuilt before selecting, because the panel holds the code list
             // it was built with and those codes have just been renumbered.
-            NewLines(); Select(fresh);
-            lines?.Select(Selected());
+            NewLines(); Reload(fresh);
+            lines?.Select(Current());
             status.Foreground = Arctic.Brush("Muted");
             status.Text = $"จัดลำดับแล้ว · {moving} → {fresh} · เลขรหัสใหม่ {touched:N0} รหัส (รวมรหัสย่อยและรายการประกอบ) — โมเดลที่ใส่รหัสเดิมไว้ต้องใส่ใหม่";
         }
 
-        internal void SearchChanged(object sender, TextChangedEventArgs e) => Refresh();
+        internal void SearchChanged(object sender, TextChangedEventArgs e) => Render();
 
-        internal void FilterChanged(object sender, RoutedEventArgs e) => Refresh();
+        internal void FilterChanged(object sender, RoutedEventArgs e) => Render();
 
         internal void Add(object sender, RoutedEventArgs e) => Edit(null, null);
 
         internal void AddSub(object sender, RoutedEventArgs e)
         {
-            var c = Selected();
+            var c = Current();
             if (c != null) Edit(null, c.Code);
         }
 
         internal void EditSelected(object sender, RoutedEventArgs e)
         {
-            var c = Selected();
+            var c = Current();
             if (c != null) Edit(c, null);
         }
 
         internal void Copy(object sender, RoutedEventArgs e)
         {
-            var c = Selected();
+            var c = Current();
             // Only level 4 codes can be duplicated. Other levels ignore the command.
             if (c is { Level: 4 }) DuplicateCode(c);
         }
@@ -91,30 +91,30 @@ public static partial class EstimateLibraryWindows
             // keeps them as well as the store.
             var fresh = DuplicateAssemblyCode(store, item, sources, glass.Window, (code, items) => lines?.Draft.Kept(code, items));
             if (fresh == null) return;
-            Select(fresh);
-            lines?.Select(Selected());
+            Reload(fresh);
+            lines?.Select(Current());
             status.Text = $"Duplicate {item.Code} → {fresh} แล้ว (หัวรหัส + รายการประกอบ)";
         }
 
         internal void Disable(object sender, RoutedEventArgs e)
         {
-            var c = Selected(); if (c == null) return;
+            var c = Current(); if (c == null) return;
             // The toggle is based on the value read before the call, so the status wording below
             // still uses the old state of c.Active.
             var changed = store.SetUniFormatActive(c.Code, !c.Active);
-            Select(c.Code);
+            Reload(c.Code);
             // Retiring leaves existing BOQ sheets able to reference the code, so this is a flag
             // change, not a removal.
             status.Text = c.Active ? $"เลิกใช้ {changed} รหัส (รวมรหัสย่อย) · ใบ BOQ เก่ายังอ้างอิงได้" : $"ใช้อีกครั้ง {changed} รหัส";
         }
 
-        internal void Changed() => Refresh();
+        internal void Changed() => Render();
 
         internal void NewLines()
         {
             // Any save from the panel reloads the code list and refreshes the tree, so both views
             // stay in step.
-            lines = new AssemblyLinesPanel(store, all, () => glass.Window, () => { Reload(); Refresh(); });
+            lines = new AssemblyLinesPanel(store, all, () => glass.Window, () => Reload(selected));
             linesHost.Content = lines.Element;
         }
 
@@ -142,7 +142,7 @@ public static partial class EstimateLibraryWindows
             var result = store.ImportUniFormats(read.Items);
             // Reselects by the remembered code, because the import may have replaced the objects
             // in the list.
-            Select(selected);
+            Reload(selected);
             status.Text = "นำเข้าแล้ว · " + result.Summary;
         }
 
@@ -157,7 +157,7 @@ public static partial class EstimateLibraryWindows
         {
             // Returns how many codes had their items written. Zero means nothing was changed.
             var recipe = lines.Save();
-            Select(selected);
+            Reload(selected);
             status.Foreground = Arctic.Brush("Muted");
             status.Text = recipe > 0
                 ? $"บันทึกรายการประกอบ {recipe:N0} รหัสแล้ว · ใช้กับ BOQ ครั้งถัดไป"
@@ -171,14 +171,14 @@ public static partial class EstimateLibraryWindows
             // HashSet.Remove returns false when the code is absent, so one call both collapses an
             // expanded node and expands a collapsed one.
             if (!expanded.Remove(row.Item.Code)) expanded.Add(row.Item.Code);
-            Refresh();
+            Render();
         }
     }
 
     private sealed class ProjectPush
     {
         public Button toProject = null!;
-        public AssemblyScreen screen = null!;
+        public AssemblyManager screen = null!;
 
         internal void Load(IReadOnlyList<TableRow> rows)
         {
@@ -297,7 +297,13 @@ public static partial class EstimateLibraryWindows
             var panel = new StackPanel();
             // Words the user removed while this dialog is open are filtered out, along with words
             // the word host hides.
-            foreach (var w in UniFormat.DisplayUnits(k, codes, kept, unitWords?.Hidden(k)).Where(w => !gone.Contains((k, w))))
+            // The kind's own words, then every word a code of this kind shows, less the hidden ones.
+            var hidden = unitWords?.Hidden(k) ?? new HashSet<string>();
+            var shown = UniFormat.DisplayUnits(k).Concat(codes
+                    .Where(c => (kept.TryGetValue(c.Code, out var known) ? known : UniFormat.KindFromUnit(c.Unit)) == k)
+                    .Select(c => c.Unit.Trim()))
+                .Where(w => w.Length > 0 && !hidden.Contains(w)).Distinct(StringComparer.Ordinal);
+            foreach (var w in shown.Where(w => !gone.Contains((k, w))))
             {
                 var row = new Button
                 {
@@ -318,7 +324,7 @@ public static partial class EstimateLibraryWindows
                     x.Margin = new Thickness(6, 0, 2, 0);
                     x.Click += (_, _) =>
                     {
-                        unitWords.Hide(k, w);
+                        unitWords.Remove(k, w);
                         // Resets the field to the primary word so it never keeps showing a word
                         // that was just hidden.
                         shownText.Text = UniFormat.PrimaryUnit(k);
@@ -356,7 +362,7 @@ public static partial class EstimateLibraryWindows
             var c = code.Text.Trim();
             // The code's own old value is passed as the exception so an edit does not clash with
             // itself in the duplicate check.
-            if (UniFormat.Problem(c, nameTh.Text, all.ToList(), item?.Code) is { } problem) { Parts.Problem(note, problem); return; }
+            if (Problem(c, nameTh.Text, all.ToList(), item?.Code) is { } problem) { Parts.Problem(note, problem); return; }
             string unitWord;
             QuantityKind? kindToSave;
             // With a kind chosen, the store normalises the word. Without one, the typed text is
@@ -378,6 +384,18 @@ public static partial class EstimateLibraryWindows
         {
             (adding && copyOf == null ? code : nameTh).Focus();
             if (copyOf != null) nameTh.SelectAll();
+        }
+
+        /// <summary>Why this code can't be saved (null = it can): its shape, a name, no duplicate, and its parent first.</summary>
+        private static string? Problem(string code, string name, IReadOnlyCollection<UniFormatCode> all, string? editing)
+        {
+            if (UniFormat.LevelOf(code) == 0) return "รหัสต้องเป็นรูปแบบ UniFormat เช่น C, C10, C1001, C1001001";
+            if (string.IsNullOrWhiteSpace(name)) return "ใส่ชื่อหมวด";
+            // When editing, the code's own current value does not count as a duplicate.
+            if (!string.Equals(code, editing, StringComparison.Ordinal) && all.Any(c => c.Code == code))
+                return "รหัส " + code + " มีอยู่แล้ว";
+            var parent = UniFormat.ParentOf(code);
+            return parent.Length > 0 && all.All(c => c.Code != parent) ? "ยังไม่มีหมวดแม่ " + parent : null;
         }
     }
 }

@@ -154,7 +154,7 @@ public static partial class EstimateLibraryWindows
         var code = new TextBox { Text = item?.Code ?? UniFormat.NextChild(parent, all.Select(c => c.Code)) ?? "", IsReadOnly = !adding, MaxLength = 8 };
         var nameTh = new TextBox { Text = from?.NameTh ?? "" };
         var nameEn = new TextBox { Text = from?.NameEn ?? "" };
-        var kinds = UniFormat.PrimaryKinds;
+        var kinds = QuantityRules.Kinds;
 
         var shownUnit = from?.Unit.Trim() ?? "";
         // A stored Primary wins; otherwise the kind is read from the unit.
@@ -191,27 +191,30 @@ public static partial class EstimateLibraryWindows
             PlacementTarget = shownText, Placement = PlacementMode.Bottom,
             StaysOpen = false, AllowsTransparency = true,
         };
+        // The dialog's state and its handlers.
+        var d = new CodeDialog
+        {
+            parent = parent ?? "", unit = unit, kinds = kinds, codes = codes, kept = kept, unitWords = unitWords, gone = gone,
+            shownText = shownText, words = words, glass = w, note = note, code = code, nameTh = nameTh, nameEn = nameEn,
+            all = all, item = item, from = from, adding = adding, copyOf = copyOf,
+        };
         caret.Click += (_, _) =>
         {
-            // The caret toggles the list: it opens the suggestions with an empty filter, or closes
-            // them if they are already open.
-            if (words?.IsOpen != true) UnitSuggest("");
-            else words.IsOpen = false;
+            // The caret toggles the list: it opens the words of the chosen kind, or closes them if
+            // they are already open.
+            if (words.IsOpen) { words.IsOpen = false; return; }
+            d.ShowWords();
+            words.IsOpen = true;
         };
         // Read on lost focus rather than on every keystroke.
-        shownText.LostKeyboardFocus += (_, _) => EstimateLibraryWindows.Read();
+        shownText.LostKeyboardFocus += d.UnitLeft;
         shownText.ToolTip = "พิมพ์คำใหม่ได้ · ▾ เลือกคำที่ใช้บ่อยหรือที่เคยพิมพ์ · "
             + "ลบจนว่าง = หน่วยของ Primary";
 
-        // Changes to the drop are read only once the window has rendered.
-        var ready = false;
         // The dropdown fires SelectionChanged while its initial value is being set. Gating on
-        // ready keeps that first change from triggering Read before the window has rendered.
-        w.Window.ContentRendered += (_, _) => ready = true;
-        unit.SelectionChanged += (_, _) =>
-        {
-            if (ready) Read();
-        };
+        // the window having rendered keeps that first change from overwriting the unit text.
+        w.Window.ContentRendered += d.UnitLoaded;
+        unit.SelectionChanged += d.UnitChanged;
 
         var codeField = Parts.Field("รหัส", code, null);
         var unitField = Parts.Field("หน่วย (Primary)", unit, null);
@@ -241,136 +244,16 @@ public static partial class EstimateLibraryWindows
           Parts.Field("ชื่องาน (สเปกกลาง · มิติเป็น มม.)", nameTh, null), Parts.Gap(6),
           Parts.Field("ชื่ออังกฤษ (ว่างได้)", nameEn, null) } };
 
-        UniFormatCode? saved = null;
-        QuantityKind? chosen = null;
         var cancel = GlassWindow.SecondaryButton("ยกเลิก", isCancel: true);
-        cancel.Click += (_, _) => w.Close();
+        cancel.Click += d.Close;
         var save = GlassWindow.PrimaryButton("บันทึก");
-        save.Click += (_, _) =>
-        {
-            // The code is trimmed and upper-cased before any check, so "d20 " is tested and saved
-            // as "D20".
-            var cd = code.Text.Trim().ToUpperInvariant();
-            if (!Regex.IsMatch(cd, UniFormatCode.Pattern))
-            {
-                note.Text = "รูปแบบรหัส: ตัวอักษร 1 ตัว + ตัวเลข เช่น D · D20 · D2001 · D2001001"; note.Foreground = Arctic.Brush("Danger"); return;
-            }
-            // When editing, the code must keep the level of the stored item. When adding, it is
-            // compared with the level computed from the parent code, or from an empty string when
-            // there is no parent.
-            if (UniFormat.LevelOf(cd) != (item?.Level ?? UniFormat.LevelOf(parent ?? "")))
-            {
-                note.Text = "รหัสไม่ตรงระดับ: 1 หลัก=หมวดหลัก · 3 หลัก=หมวดย่อย · 5 หลัก=รายการ · 8 หลัก=ประกอบราคา"; note.Foreground = Arctic.Brush("Danger"); return;
-            }
-            if (UniFormat.Named(cd, all) is not null) { note.Text = "รหัสนี้มีอยู่แล้ว"; note.Foreground = Arctic.Brush("Danger"); return; }
-            var nameThValue = nameTh.Text.Trim();
-            // A Thai name is required; an English name may be empty.
-            if (nameThValue.Length == 0) { note.Text = "ต้องระบุชื่องาน"; note.Foreground = Arctic.Brush("Danger"); return; }
-
-            QuantityKind? kindValue = null;
-            // Index 0 is the "not set" option, so the kind sits at SelectedIndex - 1 in kinds.
-            // Leaving index 0 selected keeps kindValue null, so the parent's Primary applies.
-            if (unit.SelectedIndex > 0)
-            {
-                var pick = kinds[unit.SelectedIndex - 1];
-                // A kind whose heading sits under another section is refused.
-                if (adding &&
-                    UniFormat.For(pick)[0] is { } heading
-                    && (UniFormat.LevelOf(cd) >= 3)
-                    && heading.Code[0] != cd[0])
-                {
-                    note.Text = $"หน่วย {UniFormat.PrimaryUnit(pick)} นับเป็นบรรทัดใน {heading.Code} · {heading.NameTh} · เลือกกันเลอะ";
-                    note.Foreground = Arctic.Brush("Warning");
-                    return;
-                }
-                else if (UniFormat.For(pick)[0] is not { } okHeading || okHeading.Code[0] == cd[0])
-                {
-                    kindValue = pick;
-                }
-                else
-                {
-                    note.Text = UniFormat.WhyNotIn(cd) is { } reason
-                        ? $"Primary นับ{reason} — หน่วย {UniFormat.PrimaryUnit(pick)} อยู่ใน {UniFormat.Primary(pick)!.NameTh} ใต้ {UniFormat.Primary(pick)!.Code}"
-                        : $"Primary ไม่ตรงกับหมวด {cd[0]}";
-                    note.Foreground = Arctic.Brush("Warning");
-                    return;
-                }
-            }
-
-            var loseTh = nameThValue.ToCharArray().Where(VocabularyOrder.OfTag.ContainsKey).ToHashSet();
-            var loseTags = loseTh.Select(ch => VocabularyOrder.OfTag[ch]).ToHashSet();
-            // The name-collision check runs only for a new code or for a changed Thai name, so an
-            // unchanged name is never re-checked against the others.
-            if (adding || !string.Equals(nameThValue, item!.NameTh, StringComparison.Ordinal))
-            {
-                var collision = BreakdownWindow.Collides(nameThValue, unitWords!.Learn(nameThValue.Split().NotBlank()), cd, all, loseTh);
-                if (collision is not null)
-                {
-                    note.Text = collision;
-                    note.Foreground = Arctic.Brush("Danger");
-                    return;
-                }
-            }
-            // An empty displayed unit is allowed and falls back to the unit of the Primary.
-            var displayed = shownText.Text.Trim();
-            // A displayed unit must not collide with a word used elsewhere;
-            // an empty one is allowed.
-            if (displayed.Length > 0
-             && VocabularyOrder.CollidedTexts(VocabularyOrder.Foreign(displayed.ToCharArray(), loseTags), data: all, skip: cd).Count > 0)
-            {
-                note.Text = $"คำว่า {displayed} คือ {VocabularyOrder.Noun(VocabularyOrder.Foreign(displayed.ToCharArray(), loseTags)[0])} · มากกว่าลำดับ";
-                note.Foreground = Arctic.Brush("Danger");
-                return;
-            }
-            // Codes with a similar unit, ordered by the spoken form of their
-            // unit and then by the unit as written.
-            (bool HasKind, int Rank, string Spoken, string Unit) equals(UniFormatCode c)
-                => (kindValue is not null, 0, Numeric.Spoken(c.Unit), c.Unit);
-
-            // The ordinal comparisons make the order of similar codes independent of the current
-            // culture.
-            var alike = UniFormat.Similar(displayed, required: true)
-                .Where(others => others.Code != cd)
-                .OrderBy(equals, Comparer<(bool HasKind, int Rank, string Spoken, string Unit)>.Create((p, q)
-                    => p.HasKind != q.HasKind ? (p.HasKind ? -1 : 1)
-                     : p.Rank != q.Rank ? (p.Rank == 0 ? -1 : q.Rank == 0 ? 1 : p.Rank.CompareTo(q.Rank))
-                     : p.Spoken != q.Spoken ? string.CompareOrdinal(p.Spoken, q.Spoken)
-                     : string.CompareOrdinal(p.Unit, q.Unit))).ToList();
-
-            if (!adding && !alike.Any(c => ReferenceEquals(c, item))
-                && all.Count(c => ReferenceEquals(c.Unit, item!.Unit)) > 1
-                && (UnitCode.TryOf(shownText.Text.Trim(), out _) is null || UnitCode.TryParse(shownText.Text.Trim()) is null))
-            {
-                note.Text = $"หน่วย {shownText.Text.Trim()} หมายถึงอย่างอื่นใน {cd} ที่ใช้ด้วย · บันทึกไม่ได้";
-                note.Foreground = Arctic.Brush("Danger");
-                return;
-            }
-            var suggestion = Suggestion.Timed(note, alike, kindValue, pdfEnglish: Array.Empty<string>());
-            if (suggestion.MissingTh is not { })
-            {
-                note.Text = "หน่วยนี้มีความหมายในเขต Thai text แต่ข้อความ Thai ที่กรอกยังไม่ถึงคำสุดท้ายหรือยังมีเศษข้อความ";
-                note.Foreground = Arctic.Brush("Danger");
-                return;
-            }
-            // A Primary returned by the suggestion takes precedence over the kind picked in the
-            // dropdown.
-            saved = suggestion.Item;
-            chosen = suggestion.Primary ?? kindValue;
-            w.Close();
-        };
+        save.Click += d.Save;
         w.SetFooter(note, [cancel, save]);
-        // Layout is deferred: after Loaded, the window waits TabDelay on the thread pool, then
-        // runs Lay on the dispatcher at ApplicationIdle. Application.Current can be null during
-        // shutdown, and then nothing runs.
-        w.Window.Loaded += (_, _) => _ = Task.Delay(TabDelay)
-            .ContinueWith(_ => Application.Current?.Dispatcher.InvokeAsync(Lay,
-                System.Windows.Threading.DispatcherPriority.ApplicationIdle),
-                CancellationToken.None, TaskContinuationOptions.RunContinuationsAsynchronously,
-                TaskScheduler.Default);
+        w.Window.Loaded += d.Opened;
         w.Window.ShowDialog();
         // primary and saved stay null when the window is closed without a successful save.
-        primary = chosen;
-        return saved;
+        primary = d.chosen;
+        return d.saved;
     }
 
     // ------------------------------------------------------------------ Duplicate

@@ -102,7 +102,7 @@ public static class ExportDialog
             revision?.Number,
             (engine.SelectedItem as string) == MicrosoftEngine
                 ? PdfEngine.MicrosoftPrintToPdf
-                : PdfEngine.RevitBitmap);
+                : PdfEngine.RevitExport);
 
         void UpdatePreview()
         {

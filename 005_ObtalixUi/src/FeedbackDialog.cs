@@ -386,7 +386,7 @@ public static class FeedbackDialog
                 // a later reopen starts from the same content.
                 keep(current);
                 submit.Content = "ลองส่งอีกครั้ง";
-                Parts.Problem(note, result.Error == ApiError.Network
+                Parts.Problem(note, result.Error == ApiError.Offline
                     ? "ยังส่งไม่ได้ — ติดต่อเว็บไม่ได้ · เก็บร่างไว้แล้ว ลองส่งใหม่ได้"
                     : "ยังส่งไม่ได้ — " + (result.Message ?? "เว็บตอบผิดพลาด") + " · เก็บร่างไว้แล้ว");
                 RefreshAttachments();

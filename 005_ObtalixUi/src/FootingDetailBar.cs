@@ -237,7 +237,7 @@ public sealed class FootingDetailBar
             link.Click += (_, _) => OpenSheet?.Invoke(type.Partition);
             tag = link;
         }
-        else tag = Kit.Tag(FdQuick.SheetTag(type), can ? TagKind.Accent : TagKind.Neutral);
+        else tag = Kit.Tag(FdQuick.SheetTag(type), can ? TagKind.Info : TagKind.Plain);
         tag.VerticalAlignment = VerticalAlignment.Center;
 
         var row = new DockPanel { LastChildFill = true };
@@ -417,8 +417,8 @@ public sealed class FootingDetailBar
 
     static string PartWord(FrSheetPart part) => part switch
     {
-        FrSheetPart.Plan => "แปลน", FrSheetPart.SectionA => "A-A", FrSheetPart.SectionB => "B-B",
-        FrSheetPart.Model3D => "3D", FrSheetPart.Schedule => "ตาราง", _ => "Bending",
+        FrSheetPart.Plan => "แปลน", FrSheetPart.LongSection => "A-A", FrSheetPart.Section => "B-B",
+        FrSheetPart.Iso => "3D", FrSheetPart.CutList => "ตาราง", _ => "Bending",
     };
 
     static Canvas LayoutThumb(DlLayout layout, int index, IReadOnlyDictionary<FrSheetPart, int> at, Color colour, double width)
@@ -466,11 +466,11 @@ public sealed class FootingDetailBar
             box.Children.Add(Remark("เริ่มที่ 1:25 — ปรับในแผ่นเองได้"));
             return box;
         }
-        var slots = FrSheet.Layout(_paper.WidthMm, _paper.HeightMm).ToDictionary(s => s.Key, s => FdFit.Usable(s.Value));
+        var slots = FrSheet.Layout(_paper.WidthMm, _paper.HeightMm, 0).ToDictionary(s => s.Key, s => FdFit.Usable(s.Value));
         var s = FdFit.Choose(FdFit.Guess(type.WidthMm, type.LengthMm, type.ThicknessMm, type.GroundMm), slots);
         box.Children.Add(Remark($"แปลน · A-A · B-B ≈ 1:{s[FrSheetPart.Plan]}"));
-        if (_parts.Contains(FrSheetPart.Model3D)) box.Children.Add(Remark($"3D ≈ 1:{s[FrSheetPart.Model3D]}"));
-        if (_parts.Contains(FrSheetPart.Bend)) box.Children.Add(Remark("ตาราง Kgm/ภาพแผ่น คงเดิม (รายการ) · Bending = ว่าง สร้างครั้งแรก"));
+        if (_parts.Contains(FrSheetPart.Iso)) box.Children.Add(Remark($"3D ≈ 1:{s[FrSheetPart.Iso]}"));
+        if (_parts.Contains(FrSheetPart.Shape)) box.Children.Add(Remark("ตาราง Kgm/ภาพแผ่น คงเดิม (รายการ) · Bending = ว่าง สร้างครั้งแรก"));
         box.Children.Add(Remark("แผ่น ≈ 1:40 เกิน 5 มม./เมตร ภายหลังตรวจซ้ำด้วย UR-Print", muted: true));
         return box;
     }
@@ -492,11 +492,11 @@ public sealed class FootingDetailBar
         Box(0, 0, sw, sh, Brushes.White, faint);                                  // กระดาษ
         Box(15, 15, sw - 30, sh - 30, Brushes.Transparent, faint, 0.6);           // ขอบใน 15 มม.
 
-        var slots = FrSheet.Layout(sw, sh);
+        var slots = FrSheet.Layout(sw, sh, 0);
         var names = new Dictionary<FrSheetPart, string>
         {
-            [FrSheetPart.Plan] = "แปลน", [FrSheetPart.SectionA] = "A-A", [FrSheetPart.SectionB] = "B-B",
-            [FrSheetPart.Model3D] = "3D", [FrSheetPart.Schedule] = "ตาราง", [FrSheetPart.Bend] = "Bending",
+            [FrSheetPart.Plan] = "แปลน", [FrSheetPart.LongSection] = "A-A", [FrSheetPart.Section] = "B-B",
+            [FrSheetPart.Iso] = "3D", [FrSheetPart.CutList] = "ตาราง", [FrSheetPart.Shape] = "Bending",
         };
         foreach (var (part, s) in slots)
         {
@@ -554,8 +554,8 @@ public sealed class FootingDetailBar
                 Rect(cx - s * 0.18, cy - s * 0.18, s * 0.36, s * 0.36, dark, Color.FromRgb(201, 208, 216));
                 break;
 
-            case FrSheetPart.SectionA:
-            case FrSheetPart.SectionB:
+            case FrSheetPart.LongSection:
+            case FrSheetPart.Section:
                 var w = slot.W * 0.5; var fh = slot.H * 0.16;
                 var gy = slot.Y + slot.H * 0.22; var stemTop = gy + fh; var bottom = stemTop + slot.H * 0.32;
                 Ln(slot.X + 8, bottom, slot.X + slot.W - 8, bottom, Color.FromRgb(140, 107, 62));   // ดิน
@@ -565,7 +565,7 @@ public sealed class FootingDetailBar
                 Rect(cx - w / 2 - 3, gy - slot.H * 0.05, w + 6, slot.H * 0.05, Color.FromRgb(140, 153, 168), Color.FromRgb(217, 207, 184)); // ดิน
                 break;
 
-            case FrSheetPart.Bend:
+            case FrSheetPart.Shape:
                 for (var i = 0; i < 3; i++)
                 {
                     var x = slot.X + 10 + i * (slot.W - 20) / 3; var y = cy - 2;
@@ -573,13 +573,13 @@ public sealed class FootingDetailBar
                 }
                 break;
 
-            case FrSheetPart.Model3D:
+            case FrSheetPart.Iso:
                 var r = Math.Min(slot.W, slot.H) * 0.30;
                 Ln(cx - r, cy, cx, cy + r * 0.5, dark); Ln(cx, cy + r * 0.5, cx + r, cy, dark);   // ไอโซ
                 Ln(cx + r, cy, cx, cy - r * 0.5, dark); Ln(cx, cy - r * 0.5, cx - r, cy, dark);
                 break;
 
-            case FrSheetPart.Schedule:
+            case FrSheetPart.CutList:
                 for (var i = 0; i < 6; i++) Ln(slot.X + 8, slot.Y + slot.H - 22 - i * (slot.H - 30) / 6, slot.X + slot.W - 8, slot.Y + slot.H - 22 - i * (slot.H - 30) / 6, Color.FromRgb(185, 195, 207), 0.6);
                 break;
         }
@@ -611,14 +611,14 @@ public sealed class FootingDetailBar
         box.Children.Add(Kit.Label("ส่วนในแผ่น"));
         var parts = new Dictionary<FrSheetPart, string>
         {
-            [FrSheetPart.Plan] = "แปลน", [FrSheetPart.SectionA] = "รูปตัดตามยาว A-A", [FrSheetPart.SectionB] = "รูปตัดตามขวาง B-B",
-            [FrSheetPart.Model3D] = "ภาพสามมิติ", [FrSheetPart.Schedule] = "ตารางปริมาณเหล็ก", [FrSheetPart.Bend] = "รายละเอียดตัดเหล็ก",
+            [FrSheetPart.Plan] = "แปลน", [FrSheetPart.LongSection] = "รูปตัดตามยาว A-A", [FrSheetPart.Section] = "รูปตัดตามขวาง B-B",
+            [FrSheetPart.Iso] = "ภาพสามมิติ", [FrSheetPart.CutList] = "ตารางปริมาณเหล็ก", [FrSheetPart.Shape] = "รายละเอียดตัดเหล็ก",
         };
         foreach (var (part, label) in parts)
         {
             var tick = Kit.Check(label, _parts.Contains(part));
             tick.Margin = new Thickness(0, 4, 0, 0);
-            if (part is FrSheetPart.Plan or FrSheetPart.SectionA or FrSheetPart.SectionB) { tick.IsEnabled = false; tick.ToolTip = "มีในทุกแผ่น"; }
+            if (part is FrSheetPart.Plan or FrSheetPart.LongSection or FrSheetPart.Section) { tick.IsEnabled = false; tick.ToolTip = "มีในทุกแผ่น"; }
             var which = part;
             tick.Click += (_, _) => { _parts = FdQuick.Toggle(_parts, which); Fill(); };
             box.Children.Add(tick);

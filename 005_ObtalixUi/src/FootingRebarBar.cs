@@ -21,7 +21,7 @@ public sealed class FootingRebarBar
 	/// </summary>
 	static readonly FrLayout[] Layouts =
 	[
-		FrLayout.FixedCount,
+		FrLayout.FixedNumber,
 		FrLayout.MaximumSpacing,
 		FrLayout.Single,
 		FrLayout.NumberWithSpacing,
@@ -60,7 +60,7 @@ public sealed class FootingRebarBar
 			"ยังไม่มีฐานตัวอย่าง — ชี้หรือเลือกฐาน", owner, 1340)
 		{ CreateTip = "สร้างเหล็กในทุกฐานที่เลือก (ฐานที่มีเหล็กจากคำสั่งนี้แล้ว = แทนที่) — Ctrl+Z ย้อนได้ทั้งชุด" };
 
-		foreach (var set in new[] { FrSet.Bottom, FrSet.Top, FrSet.Ties })
+		foreach (var set in new[] { FrSet.Bottom, FrSet.Top, FrSet.Tie })
 		{
 			var chip = new Button
 			{
@@ -137,7 +137,7 @@ public sealed class FootingRebarBar
 			// Ties match on set alone, because a tie run's direction is not part of its key; mesh
 			// runs must also match the direction. With no sample or no matching run, both fields
 			// are blanked.
-			var runs = plan?.Runs.Where(r => r.Set == set && (set == FrSet.Ties || r.Dir == dir)).ToList()
+			var runs = plan?.Runs.Where(r => r.Set == set && (set == FrSet.Tie || r.Dir == dir)).ToList()
 				?? [];
 			if (count is not null) count.Text = runs.Count > 0 ? runs[0].Count.ToString(CultureInfo.InvariantCulture) : "";
 			if (space is not null) space.Text = runs.Count > 0 ? Txt(Math.Round(runs[0].Spacing)) : "";
@@ -152,9 +152,9 @@ public sealed class FootingRebarBar
 	{
 		foreach (var (set, chip) in _chips)
 		{
-			var on = set == FrSet.Ties ? _s.Ties.On : _s.Mesh(set).On;
-			var shape = set == FrSet.Ties ? _s.Ties.Shape : _s.Mesh(set).Short.Shape;
-			var color = StructureColors.ColorOf(set, set == FrSet.Ties ? null : FrDir.Short);
+			var on = set == FrSet.Tie ? _s.Ties.On : _s.Mesh(set).On;
+			var shape = set == FrSet.Tie ? _s.Ties.Shape : _s.Mesh(set).Short.Shape;
+			var color = StructureColors.ColorOf(set, set == FrSet.Tie ? null : FrDir.Short);
 			var thumb = new Border
 			{
 				Width = 46,
@@ -175,7 +175,7 @@ public sealed class FootingRebarBar
 			});
 			text.Children.Add(new TextBlock
 			{
-				Text = set == FrSet.Ties ? FrQuick.Chip(_s.Ties) : FrQuick.Chip(_s.Mesh(set)),
+				Text = set == FrSet.Tie ? FrQuick.Chip(_s.Ties) : FrQuick.Chip(_s.Mesh(set)),
 				FontFamily = new("Consolas"),
 				FontSize = 12.5,
 				Foreground = on ? Arctic.Brush("Text") : Arctic.Brush("Muted")
@@ -196,7 +196,7 @@ public sealed class FootingRebarBar
 		_wb.Unfold();
 		// Opening a mesh set lights its short direction, and opening ties lights the single tie
 		// block.
-		SetLit(set, set == FrSet.Ties ? null : FrDir.Short);
+		SetLit(set, set == FrSet.Tie ? null : FrDir.Short);
 		PaintChips();
 		Fill();
 	}
@@ -227,10 +227,10 @@ public sealed class FootingRebarBar
 
 		// Show the cross-section of whatever set is being edited.
 		var along = _sample.Runs.FirstOrDefault(r => r.Set == Lit.Set
-			&& (Lit.Set == FrSet.Ties || r.Dir == Lit.Dir));
+			&& (Lit.Set == FrSet.Tie || r.Dir == Lit.Dir));
 		// The A-A sketch is used for ties, when no run matches, and when the lit run lies mostly
 		// along model Y; only a run lying mostly along X switches to B-B.
-		var planView = along is null || along.Set == FrSet.Ties || Math.Abs(along.Along.Y) > .5;
+		var planView = along is null || along.Set == FrSet.Tie || Math.Abs(along.Along.Y) > .5;
 		var sketch = planView ? FrDetails.SectionA(_sample) : FrDetails.SectionB(_sample);
 		_wb.SectionTitle.Text = (planView ? "รูปตัด A-A" : "รูปตัด B-B")
 			+ $" · {_sample.Footing.Type} · {_sample.Footing.WidthMm:0}×{_sample.Footing.LengthMm:0}×{_sample.Footing.ThicknessMm:0}";
@@ -247,7 +247,7 @@ public sealed class FootingRebarBar
 
 		Point P(double x, double y) => new(ox + x * k, oy - y * k);
 
-		bool IsLit(FrSet? set, FrDir? dir) => set == Lit.Set && (set == FrSet.Ties || dir == Lit.Dir);
+		bool IsLit(FrSet? set, FrDir? dir) => set == Lit.Set && (set == FrSet.Tie || dir == Lit.Dir);
 
 		WinMedia.Brush Ink(FrSet? set, FrDir? dir) => new WinMedia.SolidColorBrush(set is null
 			? WinMedia.Color.FromRgb(91, 107, 126)
@@ -258,8 +258,6 @@ public sealed class FootingRebarBar
 		// Unlit sets first, the lit set on top.
 		foreach (var stroke in sketch.Strokes.OrderBy(st => IsLit(st.Set, st.Dir)))
 		{
-			if (stroke.Ink == FrInk.Label)
-				continue;
 			var line = new MediaShapes.Polyline
 			{
 				Points = new(stroke.Points.Select(p => P(p.Item1, p.Item2))),
@@ -271,7 +269,7 @@ public sealed class FootingRebarBar
 			if (stroke.Closed && stroke.Points.Count > 0)
 				line.Points.Add(P(stroke.Points[0].Item1, stroke.Points[0].Item2));
 
-			if (stroke.Ink == FrInk.Hatch)
+			if (stroke.Ink == FrInk.Concrete)
 			{
 				line.Stroke = Ink(null, null);
 				line.StrokeThickness = 1.2;
@@ -287,7 +285,7 @@ public sealed class FootingRebarBar
 				// Real bar diameter, drawn at scale.
 				line.StrokeThickness = Math.Max(IsLit(stroke.Set, stroke.Dir) ? 2.6 : 1.6,
 					(run?.DiameterMm ?? 12) * k);
-				if (stroke.Ink == FrInk.Centre)
+				if (stroke.Ink == FrInk.Thin)
 					line.StrokeDashArray = [4, 2];
 			}
 			_wb.Section.Children.Add(line);
@@ -340,11 +338,11 @@ public sealed class FootingRebarBar
 		_blocks.Clear();
 		_wb.Sets.Children.Clear();
 
-		foreach (var set in new[] { FrSet.Bottom, FrSet.Top, FrSet.Ties })
+		foreach (var set in new[] { FrSet.Bottom, FrSet.Top, FrSet.Tie })
 		{
 			var open = _open == set;
-			var on = set == FrSet.Ties ? _s.Ties.On : _s.Mesh(set).On;
-			var color = StructureColors.ColorOf(set, set == FrSet.Ties ? null : FrDir.Short);
+			var on = set == FrSet.Tie ? _s.Ties.On : _s.Mesh(set).On;
+			var color = StructureColors.ColorOf(set, set == FrSet.Tie ? null : FrDir.Short);
 			var use = Kit.Check("", on);
 			use.ToolTip = "ใช้ชุดนี้";
 			use.VerticalAlignment = VerticalAlignment.Center;
@@ -354,13 +352,13 @@ public sealed class FootingRebarBar
 				var v = use.IsChecked == true;
 				// Toggling a set rebuilds the forms, because the body's IsEnabled and opacity come
 				// from the on flag and are only set in Fill.
-				Change(set == FrSet.Ties ? _s with { Ties = _s.Ties with { On = v } } : Mesh(set, m => m with { On = v }), rebuild: true);
+				Change(set == FrSet.Tie ? _s with { Ties = _s.Ties with { On = v } } : Mesh(set, m => m with { On = v }), rebuild: true);
 			};
 
 			var header = new DockPanel();
 			var mark = new TextBlock
 			{
-				Text = set == FrSet.Ties ? FrQuick.Chip(_s.Ties) : FrQuick.Chip(_s.Mesh(set)),
+				Text = set == FrSet.Tie ? FrQuick.Chip(_s.Ties) : FrQuick.Chip(_s.Mesh(set)),
 				FontFamily = new("Consolas"),
 				FontSize = 12,
 				Foreground = Arctic.Brush("Muted"),
@@ -401,7 +399,7 @@ public sealed class FootingRebarBar
 			if (!open) continue;
 
 			var body = new StackPanel { IsEnabled = on, Opacity = on ? 1 : .55, Margin = new(0, 0, 0, 8) };
-			if (set == FrSet.Ties)
+			if (set == FrSet.Tie)
 				body.Children.Add(TieBlock());
 			else
 			{
@@ -499,12 +497,12 @@ public sealed class FootingRebarBar
 	FrameworkElement TieBlock()
 	{
 		var t = _s.Ties;
-		var color = StructureColors.ColorOf(FrSet.Ties, null);
+		var color = StructureColors.ColorOf(FrSet.Tie, null);
 		var d = Diameter(t.Bar, 9);
 		var row1 = Row(BarBox(t.Bar, v => Ties(x => x with { Bar = v }, true)),
 			LayoutBox(t.Layout, v => Ties(x => x with { Layout = v }, true)));
 		var row2 = Row();
-		AddCountFields((FrSet.Ties, null), row2, t.Layout, t.Count, t.Spacing, "วง",
+		AddCountFields((FrSet.Tie, null), row2, t.Layout, t.Count, t.Spacing, "วง",
 			v => Ties(x => x with { Count = v }), v => Ties(x => x with { Spacing = v }));
 		var row3 = Row(ShapeButton(FrShapes.Ties, t.Shape, color, v => Ties(x => x with { Shape = v }, true)));
 		var row4 = Row();
@@ -523,7 +521,7 @@ public sealed class FootingRebarBar
 			Children = { row2, row3, row4 }
 		};
 		row2.Margin = row3.Margin = new(0, 0, 0, 6);
-		return Block("เหล็กรัดรอบ", (FrSet.Ties, null), color, row1, box);
+		return Block("เหล็กรัดรอบ", (FrSet.Tie, null), color, row1, box);
 	}
 
 	/// <summary>A set's form in a box whose header lights the same block in the preview

@@ -86,7 +86,7 @@ public static class FootingRebarPictures
     {
         var g = new DrawingGroup();
         // Every kind other than Cone is drawn as the square four-pile cap.
-        if (kind == FoKind.Cone)
+        if (kind == FoKind.Triangular)
         {
             RebarPictures.Fill(g, RebarPictures.Concrete, RebarPictures.Edge, "M20 4 L37 34 H3 Z");
             RebarPictures.Fill(g, PileFill, RebarPictures.Edge,
@@ -145,7 +145,7 @@ public static class FootingRebarPictures
         double own = up ? 18 : 6;
         // Bend legs turn toward the opposite face (6 or 18). Every end type other than Bend stops
         // at mid-depth, y=12.
-        double far = end == FoEnd.Bend ? (up ? 6 : 18) : 12;
+        double far = end == FoEnd.ToFace ? (up ? 6 : 18) : 12;
         // Straight ignores far and draws only the horizontal run. Every other type adds an end leg
         // at both sides.
         var path = end == FoEnd.Straight

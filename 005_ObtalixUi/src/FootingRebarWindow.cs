@@ -38,7 +38,7 @@ public sealed class FootingRebarWindow
 
     /// <summary>ตัวอย่างของชนิดนั้น (ยังไม่ได้เลือกฐานราก)</summary>
     static Picked DemoOf(FoKind kind) =>
-        kind == FoKind.Round
+        kind == FoKind.Triangular
             ? new("", new FoCap([new(0, 0), new(1800, 0), new(900, 1560)], 700, [
                   new(450, 300, 250, 50), new(1350, 300, 250, 50), new(900, 1080, 250, 50)], 50, 75, 75),
                   "ตัวอย่างเบื้องต้น — ฐานสามเหลี่ยม ด้าน 1.80 × 0.70 ม. เข็ม 3 ต้น (ยังไม่ได้เลือกฐานราก)")
@@ -57,7 +57,7 @@ public sealed class FootingRebarWindow
         _bars = bars;
         _coverTypes = coverTypes;
         _folder = folder;
-        _sample = K.Dropdown([], width: 420);
+        _sample = K.Dropdown(Array.Empty<string>(), width: 420);
         _sample.ToolTip = "ฐานรากที่ใช้แสดงตัวอย่าง";
         // Only a user's choice of sample triggers a refresh. Programmatic changes made during a
         // fill are skipped.
@@ -72,8 +72,8 @@ public sealed class FootingRebarWindow
             word, "เหล็กเสริม" + FoType.KindName(kind), modules, "types", Page,
             _sample, _preview.Element, "เลือกฐานราก",
             "คลิกฐานราก หรือลากกรอบ (ทั้งชั้นได้) — ระบบอ่านรูปฐาน เข็ม และระยะหุ้มเอง · Finish = กลับมาที่หน้าต่าง", true, owner,
-            colorLabel: "Override สี — เหล็กที่สร้างระบายสีตามชุดเหมือนพรีวิว (เฉพาะวิวนี้)", sampleLabel: "ตัวอย่าง",
-            standardTitle: "มาตรฐาน", saveLabel: "บันทึกเป็นมาตรฐาน", createLabel: "สร้าง");
+            overrideText: "Override สี — เหล็กที่สร้างระบายสีตามชุดเหมือนพรีวิว (เฉพาะวิวนี้)", sampleWord: "ตัวอย่าง",
+            standardWord: "มาตรฐาน", saveText: "บันทึกเป็นมาตรฐาน", createText: "สร้าง");
         _bench.SaveStandard += () => Go("preset");
         // Changing the page clears any highlighted bar group in the preview.
         _bench.ModuleChanged += () => _preview.Light(null);
@@ -384,7 +384,7 @@ public sealed class FootingRebarWindow
         var next = 2;
 
         // ── รูปแบบเหล็กล่าง (เฉพาะ ฐานวงกลม) — สองภาพเลือก ─────────────────────
-        if (_kind == FoKind.Round)
+        if (_kind == FoKind.Triangular)
         {
             var pat = new StackPanel();
             var patSwitch = new Obtalix.Ui.Theme.KitSwitch(
@@ -606,7 +606,7 @@ public sealed class FootingRebarWindow
                 problems.Add($"เหล็กล่างห่าง {Sel.BottomX.Spacing:0} เกิน 3 เท่าความหนาฐาน");
             // Applies only to the round kind and flags a cap whose triangular shape does not agree
             // with having exactly three piles.
-            if ((it.Cap.Piles.Count == 3) != it.Cap.Triangular && _kind == FoKind.Round)
+            if ((it.Cap.Piles.Count == 3) != it.Cap.Triangular && _kind == FoKind.Triangular)
                 problems.Add($"{it.Title}: ไม่ใช่ฐานสามเหลี่ยมเข็ม 3 ต้น");
             foreach (var s in plan.Sets)
             {
@@ -658,7 +658,7 @@ public sealed class FootingRebarWindow
         static string End(FoEnd e) => e switch { FoEnd.ToFace => "ขาถึงผิว", FoEnd.Leg => "ขอ 90°", _ => "ตรง" };
         // The band or fan text appears only for the round kind with the band switched on;
         // otherwise the bottom layers are listed as plain bottom bars.
-        var text = t.Kind != FoKind.Round || !t.Band.On
+        var text = t.Kind != FoKind.Triangular || !t.Band.On
             ? $"ล่าง {t.BottomX}/{t.BottomY}"
             : $"{(t.Pattern == FoPattern.Fan ? "พัด" : "แถบ")} {t.Band.Count}-{t.Band.Bar} · กลาง {t.BottomX}/{t.BottomY}";
         text += " " + End(t.BottomEnd);

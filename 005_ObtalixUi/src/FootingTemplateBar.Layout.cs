@@ -203,7 +203,7 @@ public sealed partial class FootingTemplateBar
         void Unit()
         {
             var number = layout.Rule == FtRule.FixedNumber;
-            unit.Text = layout.Rule == FtRule.MaximumSpacing ? "มม." : set.Kind == FtKind.Ties ? "วง" : "เส้น";
+            unit.Text = layout.Rule == FtRule.MaximumSpacing ? "มม." : set.Kind == FtKind.Ring ? "วง" : "เส้น";
             // Single always shows 1 with the box disabled. Other rules show the count or the
             // spacing, formatted with up to two decimals, for example 150.5 or 6.
             box.Text = layout.Rule == FtRule.Single ? "1" : Txt(number ? layout.Count : layout.Spacing);

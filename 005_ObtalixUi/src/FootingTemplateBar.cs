@@ -48,7 +48,7 @@ public sealed partial class FootingTemplateBar
     /// </summary>
     public static Color Ink(IReadOnlyList<FtSet> sets, FtSet set)
     {
-        if (set.Kind == FtKind.Ties) return TieInk;
+        if (set.Kind == FtKind.Ring) return TieInk;
         var mains = sets.Where(FootingTemplateGroups.IsMain).ToList();
         var shade = mains.FindIndex(s => s.Role == set.Role);  // ไม่เจอ = -1 = สีฐาน
         return MainInks[Math.Max(0, shade) % MainInks.Length];

@@ -6,7 +6,6 @@ using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using System.Windows.Shapes;
 using Obtalix.Core.Framing;
-using Obtalix.Core.Install;
 using Obtalix.Core.Rebar;
 using Obtalix.Ui.Rebar;
 using Obtalix.Ui.Theme;
@@ -79,7 +78,7 @@ public sealed partial class FramingWindow
             Module("frame", "Frame (กรอบ)",
                 "รางรอบขอบชิ้น อยู่ในขอบ หันด้านเปิดเข้าหาเสา", s => Picture(FramingRole.Frame, s)),
             Module("openings", "Openings (ช่องเปิด)",
-                "กรอบรอบประตู หน้าต่าง ช่องเปิด — โครงที่ผ่านช่องเปิดหยุดที่กรอบนี้", s => Picture(FramingRole.Openings, s)),
+                "กรอบรอบประตู หน้าต่าง ช่องเปิด — โครงที่ผ่านช่องเปิดหยุดที่กรอบนี้", s => Picture(FramingRole.Opening, s)),
             Module("joints", "Joints (รอยต่อ)",
                 "มุมกรอบ · แนวนอนที่เสา · เสาข้างช่องเปิด (King stud)", JointsPicture),
             Module("summary", "Summary (สรุป)",
@@ -223,7 +222,7 @@ public sealed partial class FramingWindow
         "vertical" => FramingRole.Vertical,
         "horizontal" => FramingRole.Horizontal,
         "frame" => FramingRole.Frame,
-        _ => FramingRole.Openings,
+        _ => FramingRole.Opening,
     };
 
     public static string Word(FramingRole role) => role switch
@@ -242,6 +241,85 @@ public sealed partial class FramingWindow
         _ => "หลังคา",
     };
 
+    /// <summary>The page of a module: a member class's own, the joints, or the summary.</summary>
+    private void FillPage(string key, StackPanel page, int number)
+    {
+        switch (key)
+        {
+            case "joints": FillJoints(page, number); break;
+            case "summary": FillSummary(page, number); break;
+            default: FillRole(RoleOf(key), page, number); break;
+        }
+    }
+
+    /// <summary>
+    /// One member class: whether it is laid, at what spacing and from where, and its section —
+    /// the shape, a size of that shape, and which way it faces.
+    /// </summary>
+    private void FillRole(FramingRole role, StackPanel page, int number)
+    {
+        var part = Current.Part(role);
+        void Put(FramingPart changed, bool refill = false)
+        {
+            Set(Current.With(role, changed));
+            if (refill) _bench.Fill();
+        }
+
+        var layout = new StackPanel();
+        layout.Children.Add(RebarForm.Row("ใช้", RebarForm.Tick(part.On, on => Put(Current.Part(role) with { On = on }, true),
+            Word(role) + " " + KindWord(Shown?.Kind ?? FramingHost.Wall)), 104));
+        // Frames and openings follow the edges, so only the repeating classes have a spacing.
+        if (role is FramingRole.Vertical or FramingRole.Horizontal)
+        {
+            layout.Children.Add(RebarForm.Row("ระยะห่าง", RebarForm.Num(part.SpacingMm, "มม.",
+                v => Put(Current.Part(role) with { SpacingMm = v })), 104));
+            layout.Children.Add(RebarForm.Row("เริ่มจาก", new KitSwitch(
+                new[]
+                {
+                    ("Edge", (UIElement)new TextBlock { Text = "ขอบ", VerticalAlignment = VerticalAlignment.Center }),
+                    ("Centre", new TextBlock { Text = "กึ่งกลาง", VerticalAlignment = VerticalAlignment.Center }),
+                    ("End", new TextBlock { Text = "ปลาย", VerticalAlignment = VerticalAlignment.Center }),
+                },
+                part.Start.ToString(), k => Put(Current.Part(role) with { Start = Enum.Parse<FramingStart>(k) })).Element, 104));
+            layout.Children.Add(RebarForm.Row("จัดกึ่งกลาง", RebarForm.Tick(part.Centre,
+                on => Put(Current.Part(role) with { Centre = on }, true), "แบ่งเศษเท่ากันสองข้าง"), 104));
+            if (!part.Centre)
+                layout.Children.Add(RebarForm.Row("ระยะตัวแรก", RebarForm.Num(part.OffsetMm, "มม.",
+                    v => Put(Current.Part(role) with { OffsetMm = v }), allowZero: true), 104));
+        }
+        page.Children.Add(RebarForm.Group($"{number}.1", "การวาง", layout, Picture(role, 64)));
+
+        var section = new StackPanel();
+        var shapes = new KitSwitch(Enum.GetValues<FramingShape>()
+                .Where(sh => sh == FramingShape.Custom || FramingProfiles.Standard(sh).Count > 0)
+                .Select(sh => (sh.ToString(), (UIElement)new TextBlock { Text = FramingProfiles.Word(sh), VerticalAlignment = VerticalAlignment.Center }))
+                .ToList(),
+            part.Section.Shape.ToString(),
+            k =>
+            {
+                // A new shape starts at its first standard size.
+                var shape = Enum.Parse<FramingShape>(k);
+                var first = FramingProfiles.Standard(shape).FirstOrDefault() ?? Current.Part(role).Section with { Shape = shape };
+                Put(Current.Part(role) with { Section = first }, true);
+            }, tiles: true);
+        section.Children.Add(RebarForm.Row("รูปตัด", shapes.Element, 104));
+        var sizes = FramingProfiles.Standard(part.Section.Shape);
+        if (sizes.Count > 0)
+        {
+            var names = sizes.Select(sz => sz.Name).ToList();
+            var size = Kit.Dropdown(names, names.Contains(part.Section.Name) ? part.Section.Name : null, 250);
+            size.SelectionChanged += (_, _) =>
+            {
+                if (size.SelectedIndex >= 0) Put(Current.Part(role) with { Section = sizes[size.SelectedIndex] });
+            };
+            section.Children.Add(RebarForm.Row("ขนาด", size, 104));
+        }
+        section.Children.Add(RebarForm.Row("กลับด้าน", RebarForm.Tick(part.Flip,
+            on => Put(Current.Part(role) with { Flip = on }), "หันด้านเปิดไปอีกข้าง"), 104));
+        section.Children.Add(RebarForm.Note($"{FramingProfiles.KgPerMetre(part.Section):0.00} กก./ม."));
+        page.Children.Add(RebarForm.Group($"{number}.2", "หน้าตัด", section, ShapeIcon(part.Section.Shape, 64)));
+    }
+
     /// <remarks>
     /// The questions a detailer answers about where members meet: which
     /// member runs through a frame corner, how horizontals meet the studs,
@@ -258,7 +336,7 @@ public sealed partial class FramingWindow
                 ("steep", new TextBlock { Text = "แนวตั้ง (ข้าง)", VerticalAlignment = VerticalAlignment.Center }),
             },
             join.FlatThrough ? "flat" : "steep",
-            k => SetJoints(Current.Join with { FlatThrough = k == "flat" }), markup: false).Element, 104));
+            k => SetJoints(Current.Join with { FlatThrough = k == "flat" }), tiles: false).Element, 104));
         corners.Children.Add(RebarForm.Note("อีกชิ้นหยุดชนผิวในของชิ้นที่ทะลุ · ใช้กับกรอบรอบขอบและกรอบช่องเปิด (ทับหลัง/ธรณี กับ วงกบข้าง)"));
         page.Children.Add(RebarForm.Group($"{number}.1", "มุมกรอบ", corners));
 
@@ -273,7 +351,7 @@ public sealed partial class FramingWindow
             join.Rails switch { FramingRails.Between => "between", FramingRails.Through => "through", _ => "auto" },
             k => SetJoints(Current.Join with
             { Rails = k switch { "between" => FramingRails.Between, "through" => FramingRails.Through, _ => FramingRails.Auto } }),
-            markup: false).Element, 104));
+            tiles: false).Element, 104));
         rails.Children.Add(RebarForm.Note("ตามชั้น: อยู่ความลึกเดียวกับแนวตั้ง = ตัดเป็นท่อน (นอกกิ้ง) · อยู่คนละชั้น (Offset) = วิ่งยาวต่อเนื่อง"));
         page.Children.Add(RebarForm.Group($"{number}.2", "แนวนอนที่เสา", rails));
 
@@ -313,7 +391,7 @@ public sealed partial class FramingWindow
                 ("cut", new TextBlock { Text = "หน้าตัด", VerticalAlignment = VerticalAlignment.Center }),
                 ("3d", new TextBlock { Text = "3D", VerticalAlignment = VerticalAlignment.Center }),
             }, _mode,
-            k => { _mode = k; _zoom.Matrix = System.Windows.Media.Matrix.Identity; Draw(); }, markup: false);
+            k => { _mode = k; _zoom.Matrix = System.Windows.Media.Matrix.Identity; Draw(); }, tiles: false);
         // In the section view the arrows slide by 0.8 of a view width, so consecutive views
         // overlap. In the other views they step through faces, and Draw wraps the face index.
         var prev = RebarForm.Small("◂", () => { if (_mode == "cut") _cutAt -= 0.8; else _face--; _zoom.Matrix = System.Windows.Media.Matrix.Identity; Draw(); }, false);
@@ -658,7 +736,7 @@ public sealed partial class FramingWindow
             new RectangleGeometry(new Rect(2, 2, 36, 28)))); // a small wall face
         L(FramingRole.Vertical, "M10 3 V29 M18 3 V12 M18 23 V29 M30 3 V29", 2);
         L(FramingRole.Horizontal, "M3 16 H14 M26 16 H37", 1.6);
-        L(FramingRole.Openings, "M14 12 H26 V23 H14 Z", 1.8);
+        L(FramingRole.Opening, "M14 12 H26 V23 H14 Z", 1.8);
         L(FramingRole.Frame, "M3 3 H37 V29 H3 Z", 2.2);
         return RebarPictures.Picture(g, size, size * 0.8);
     }
@@ -697,11 +775,10 @@ public sealed partial class FramingWindow
     {
         var section = shape switch
         {
-            FramingShape.Square => new FramingSection(shape, 40, 30, 5),
             FramingShape.Box => new FramingSection(shape, 40, 30, 6),
-            FramingShape.Lip => new FramingSection(shape, 40, 26, 5, 9),
+            FramingShape.LipChannel => new FramingSection(shape, 40, 26, 5, 9),
             FramingShape.Channel => new FramingSection(shape, 40, 26, 5),
-            FramingShape.Custom => new FramingSection(FramingShape.Square, 40, 30, 3),
+            FramingShape.Custom => new FramingSection(FramingShape.Box, 40, 30, 3),
             _ => new FramingSection(shape, 40, 26),
         };
         return SectionPicture(section, flip: false, size);

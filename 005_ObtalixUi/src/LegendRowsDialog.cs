@@ -64,7 +64,7 @@ internal static class LegendRowsDialog
             // The tuple is captured once so the Remove handler can take exactly this entry out of
             // editors, and not an equal one from another line.
             var entry = (label, parameter, (FrameworkElement)line);
-            var remove = GlassWindow.SecondaryButton("×", useAccent: false);
+            var remove = GlassWindow.SecondaryButton("×", isCancel: false);
             remove.Click += (_, _) =>
             {
                 editors.Remove(entry);
@@ -80,11 +80,11 @@ internal static class LegendRowsDialog
             AddLine(row);
 
         // Add and reset sit on one line under the list.
-        var add = GlassWindow.SecondaryButton("+ เพิ่มแถว", useAccent: false);
+        var add = GlassWindow.SecondaryButton("+ เพิ่มแถว", isCancel: false);
         // A new row starts with a placeholder label and no parameter.
         add.Click += (_, _) => AddLine(new LegendRow("แถวใหม่", null));
 
-        var reset = GlassWindow.SecondaryButton("คืนค่าตั้งต้น", useAccent: false);
+        var reset = GlassWindow.SecondaryButton("คืนค่าตั้งต้น", isCancel: false);
         reset.Click += (_, _) =>
         {
             // Both collections are cleared together because editors drives the result and list
@@ -115,7 +115,7 @@ internal static class LegendRowsDialog
         // Stays null unless Apply is pressed, so closing the window or pressing Cancel returns
         // null and the caller keeps its old rows.
         IReadOnlyList<LegendRow>? result = null;
-        var cancel = GlassWindow.SecondaryButton("ยกเลิก", useAccent: true);
+        var cancel = GlassWindow.SecondaryButton("ยกเลิก", isCancel: true);
         cancel.Click += (_, _) => glass.Close();
         var apply = GlassWindow.PrimaryButton("ใช้แถวชุดนี้");
         apply.Click += (_, _) =>

@@ -175,7 +175,7 @@ public sealed class LibraryAssetPanel
         var folders = _session.Folders;
         // The count covers loose cards plus every family inside the folders, so the header shows
         // the shelf total. It stays blank when not signed in.
-        _count.Text = library.State != LibraryState.NotSignedIn
+        _count.Text = library.State != LibraryState.SignedOut
             ? $"{cards.Count + folders.Sum(f => f.Count)} แฟมิลี่" : string.Empty;
         // All three lists are rebuilt from scratch on every pass. _cardFrames and _grids must
         // match what is on screen, or the pick highlight and the resize handler would touch stale
@@ -231,7 +231,7 @@ public sealed class LibraryAssetPanel
         // no cards yet; any card or folder hides the empty text.
         _empty.Content = library.State switch
         {
-            LibraryState.NotSignedIn => Empty("เข้าสู่ระบบ OBTALIX ออนไลน์ก่อน แล้วคลังแฟมิลี่จะขึ้นที่นี่"),
+            LibraryState.SignedOut => Empty("เข้าสู่ระบบ OBTALIX ออนไลน์ก่อน แล้วคลังแฟมิลี่จะขึ้นที่นี่"),
             LibraryState.Loading when cards.Count == 0 => Empty("กำลังอ่านคลัง…"),
             _ when cards.Count > 0 || folders.Count > 0 => null,
             _ => Empty(_session.Shelf switch
@@ -245,13 +245,13 @@ public sealed class LibraryAssetPanel
         // state.
         _foot.Text = library.State switch
         {
-            LibraryState.NotSignedIn => _session.Message ?? "ยังไม่ได้เข้าสู่ระบบ",
+            LibraryState.SignedOut => _session.Message ?? "ยังไม่ได้เข้าสู่ระบบ",
             LibraryState.Offline => _session.Message ?? "ออฟไลน์",
             _ => _session.Message ?? "ลากการ์ดลงวิว แล้วคลิกวาง · ดับเบิลคลิก = วางเลย"
         };
         // The sign-in link appears only when not signed in. In every other state the action slot
         // is cleared so an old link does not linger.
-        if (library.State == LibraryState.NotSignedIn)
+        if (library.State == LibraryState.SignedOut)
         {
             var login = Kit.Link("เข้าสู่ระบบ");
             login.Click += (_, _) => _openOnline();
@@ -390,7 +390,7 @@ public sealed class LibraryAssetPanel
     Wpfc.Border? CardButton(AssetCard card)
     {
         // Snapshot and locked cards never get an action button.
-        if (card.Kind is AssetCardKind.Snapshot or AssetCardKind.LockInForm) return null;
+        if (card.Kind is AssetCardKind.Downloading or AssetCardKind.Locked) return null;
         var famId = card.Family.Id;
         bool browse;
         if (card.Type is null)
@@ -651,7 +651,7 @@ public sealed class LibraryAssetPanel
             state.Margin = list ? new(0, 2, 0, 0) : new(5);
             overlay.Children.Add(state);
         }
-        if (card.Kind == AssetCardKind.Snapshot)
+        if (card.Kind == AssetCardKind.Downloading)
             picture.Children.Add(new Wpfc.ProgressBar
             {
                 Height = 3, VerticalAlignment = Wpf.VerticalAlignment.Bottom,
@@ -659,7 +659,7 @@ public sealed class LibraryAssetPanel
                 IsIndeterminate = card.Progress <= 0,
                 BorderThickness = new Wpf.Thickness(0)
             });
-        if (card.Kind == AssetCardKind.LockInForm) picture.Children.Add(new Wpfc.Border
+        if (card.Kind == AssetCardKind.Locked) picture.Children.Add(new Wpfc.Border
         {
             Background = new Wpfm.SolidColorBrush(Wpfm.Color.FromArgb(0xA8, 0xFF, 0xFF, 0xFF)),
             Child = Obtalix.Ui.Theme.Icons.Shape("M5 11h14v10H5z M8 11V7a4 4 0 0 1 8 0v4", 20, Arctic.Brush("Warning"), 1.8),
@@ -714,7 +714,7 @@ public sealed class LibraryAssetPanel
             Margin = list ? new(0, 0, 6, 6) : new(0, 0, 6, 8),
             ClipToBounds = true,
             Child = panel,
-            Cursor = card.Kind == AssetCardKind.New ? Wpfi.Cursors.SizeAll : Wpfi.Cursors.Hand,
+            Cursor = card.Kind == AssetCardKind.Ready ? Wpfi.Cursors.SizeAll : Wpfi.Cursors.Hand,
             ToolTip = typeName
         };
         Wpf.Automation.AutomationProperties.SetName(frame, typeName);
@@ -723,7 +723,7 @@ public sealed class LibraryAssetPanel
         {
             // Double-click places only New cards. A family card without a type opens the family
             // first and places only when the result is 1 or less.
-            if (e.ClickCount == 2 && card.Kind == AssetCardKind.New)
+            if (e.ClickCount == 2 && card.Kind == AssetCardKind.Ready)
             {
                 down = null;
                 if (card.Type is { } ct) _place(famId, ct.Name);
@@ -739,13 +739,13 @@ public sealed class LibraryAssetPanel
                 frame.BorderThickness = new(2);
             }
             // A single press on an Available card both picks it and starts its download.
-            if (card.Kind == AssetCardKind.Available) OnlineDialog.Run(() => _session.DownloadAsync(famId));
+            if (card.Kind == AssetCardKind.NotDownloaded) OnlineDialog.Run(() => _session.DownloadAsync(famId));
         };
         frame.MouseLeftButtonUp += (_, _) => down = null;
         frame.MouseMove += (_, e) =>
         {
             // Only New cards can be dragged. Other kinds respond to clicks only.
-            if (down is not { } o || e.LeftButton != Wpfi.MouseButtonState.Pressed || card.Kind != AssetCardKind.New) return;
+            if (down is not { } o || e.LeftButton != Wpfi.MouseButtonState.Pressed || card.Kind != AssetCardKind.Ready) return;
             var p = e.GetPosition(frame);
             if (Math.Abs(p.X - o.X) < Wpf.SystemParameters.MinimumHorizontalDragDistance
              && Math.Abs(p.Y - o.Y) < Wpf.SystemParameters.MinimumVerticalDragDistance) return;
@@ -840,10 +840,10 @@ public sealed class LibraryAssetPanel
     /// </summary>
     static Wpfc.Border? State(AssetCard card) => card switch
     {
-        { Kind: AssetCardKind.LockInForm } => null,
+        { Kind: AssetCardKind.Locked } => null,
         { InModel: FamilyInModel.Current } => Badge("✓ โหลดแล้ว", "Success"),
-        { InModel: FamilyInModel.Older } => Badge("มีรุ่นใหม่", "Accent", true),
-        { Kind: AssetCardKind.Available } => Badge("☁ คลิกเพื่อโหลด", "Muted"),
+        { InModel: FamilyInModel.Outdated } => Badge("มีรุ่นใหม่", "Accent", true),
+        { Kind: AssetCardKind.NotDownloaded } => Badge("☁ คลิกเพื่อโหลด", "Muted"),
         _ => null
     };
 
@@ -873,7 +873,7 @@ public sealed class LibraryAssetPanel
 
             : $"{family.Id}-{family.Version}-type-{type.ImagePath}";
         var image = new Wpfc.Image { Stretch = Wpfm.Stretch.Uniform };
-        var placeholder = Obtalix.Ui.Theme.Icons.Shape(OnlineLibraryView.CategoryShape(CategoryIcon.Family), 30,
+        var placeholder = Obtalix.Ui.Theme.Icons.Shape(OnlineLibraryView.CategoryShape(CategoryIcon.Generic), 30,
             Arctic.Brush("Disabled"), 1.2);
         var hold = new Wpfc.Grid { IsHitTestVisible = false };
         hold.Children.Add(placeholder);

@@ -33,7 +33,7 @@ public static class LorrivanDefaultsDialog
         var glass = new GlassWindow("บันทึกเป็นค่าเริ่มต้น LORRIVAN", "เทียบคลังในเครื่องนี้กับค่าเริ่มต้นที่ฝังใน add-in",
             "M12 4v12 M7 11l5 5 5-5 M5 20h14", 720, 640) { Window = { Owner = owner } };
         var overwritten = GlassWindow.Note(string.Empty);
-        var cancel = GlassWindow.SecondaryButton("ยกเลิก", cancel: true);
+        var cancel = GlassWindow.SecondaryButton("ยกเลิก", isCancel: true);
         cancel.Click += (_, _) => glass.Close();
         var save = GlassWindow.PrimaryButton("บันทึกค่าเริ่มต้น");
 

@@ -168,7 +168,7 @@ public static class ManualLineWindow
         refreshProduct();
         glass.Body = new ScrollViewer { Content = content, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
 
-        var cancel = GlassWindow.SecondaryButton("ยกเลิก", danger: true);
+        var cancel = GlassWindow.SecondaryButton("ยกเลิก", isCancel: true);
         cancel.Click += (_, _) => glass.Close();
         var ok = GlassWindow.PrimaryButton("บันทึก");
         ok.Click += (_, _) =>

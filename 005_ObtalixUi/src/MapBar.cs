@@ -35,7 +35,7 @@ public sealed class MapBar
     private string? _selected;
     private MapKind? _tool;
     private string? _renaming;
-    private Landmark _landmark = Landmarks.Pump;
+    private Landmark _landmark = Landmark.Fuel;
     private ToolButton _placeButton;
     private bool _drawing, _hasImage, _imageShown, _closing, _closed;
 
@@ -269,7 +269,7 @@ public sealed class MapBar
             toolButton.SetOn(kind is not null ? kind == _tool : _tool is null && _selected is not null);
 
         // Marker and exercise share the one place button, so it lights for either.
-        _placeButton.SetOn(_tool is MapKind.Marker or MapKind.Exercise);
+        _placeButton.SetOn(_tool is MapKind.Place or MapKind.Temple);
 
         _undo.IsEnabled = true;
 
@@ -293,11 +293,11 @@ public sealed class MapBar
             nameBox.TextChanged += (_, _) => NewName = nameBox.Text;
             // A marker or exercise is named after the landmark it places; other tools use their
             // own base name.
-            var baseName = tool is MapKind.Marker or MapKind.Exercise ? Landmarks.Name(_landmark) : MapDefaults.BaseName(tool);
+            var baseName = tool is MapKind.Place or MapKind.Temple ? Landmarks.Name(_landmark) : MapDefaults.BaseName(tool);
 
             var line = tool is MapKind.MainRoad or MapKind.LocalRoad or MapKind.River;
             // A marker or an exercise shows the icon of the landmark it places.
-            if (tool is MapKind.Marker or MapKind.Exercise)
+            if (tool is MapKind.Place or MapKind.Temple)
                 _context.Children.Add(new Image
                 {
                     Source = Theme.LandmarkIcons.Get(_landmark), Width = 26, Height = 26,
@@ -318,7 +318,7 @@ public sealed class MapBar
             }
             // Only tools drawn point by point get undo-point, cancel and finish. Project, marker
             // and exercise are placed in one click.
-            if (_drawing && tool is not (MapKind.Project or MapKind.Marker or MapKind.Exercise))
+            if (_drawing && tool is not (MapKind.Project or MapKind.Place or MapKind.Temple))
             {
                 _context.Children.Add(BarKit.Small("ย้อนจุด", () => PickAction?.Invoke("undo-point")));
                 _context.Children.Add(BarKit.Small("ยกเลิกแนว", () => PickAction?.Invoke("cancel")));
@@ -412,7 +412,7 @@ public sealed class MapBar
             ("ถนนหลัก", [MapKind.MainRoad]),
             ("ถนนย่อย", [MapKind.LocalRoad]),
             ("แม่น้ำ · สะพาน", [MapKind.River, MapKind.Bridge]),
-            ("สถานที่", [MapKind.Marker, MapKind.Exercise]),
+            ("สถานที่", [MapKind.Place, MapKind.Temple]),
             ("ที่ตั้งโครงการ", [MapKind.Project]),
         };
         foreach (var (label, kinds) in groups)

@@ -35,7 +35,7 @@ public sealed class ToolButton
 				_label
 			}
 		};
-		Button = GlassWindow.SecondaryButton("", compact: false);
+		Button = GlassWindow.SecondaryButton("", isCancel: false);
 		Button.Content = content;
 		Button.MinWidth = 0;
 		// Compact: a short, wide button. Otherwise: a tile sized for the stacked icon and word.

@@ -47,7 +47,7 @@ internal sealed class OnlineAddinFamilyView
             // Only Outdated rows count toward the sync size. A missing byte count adds zero, so
             // the size shown can be smaller than the real download.
             var size = _session.Rows
-                .Where(x => x.Status == AddinFamilyStatus.Outdated)
+                .Where(x => x.Status == AddinFamilyStatus.Update)
                 .Sum(x => x.Bytes.GetValueOrDefault());
             action = Theme.GlassWindow.PrimaryButton(
                 waiting > 0 ? $"ซิงค์ทั้งหมด ({waiting} · {AddinFamilies.Size(size)})" : "ซิงค์ทั้งหมด");
@@ -137,8 +137,8 @@ internal sealed class OnlineAddinFamilyView
             // status added later will show as bundled.
             var tag = file.Status switch
             {
-                AddinFamilyStatus.Present => Kit.Tag($"ในเครื่อง v{file.Version}", TagKind.Done),
-                AddinFamilyStatus.Outdated => Kit.Tag($"มีรุ่นใหม่ v{file.Version}", TagKind.Note),
+                AddinFamilyStatus.InMachine => Kit.Tag($"ในเครื่อง v{file.Version}", TagKind.Done),
+                AddinFamilyStatus.Update => Kit.Tag($"มีรุ่นใหม่ v{file.Version}", TagKind.Note),
                 _ => Kit.Tag("แนบกับ add-in", TagKind.Plain)
             };
             tag.HorizontalAlignment = HorizontalAlignment.Left;

@@ -50,7 +50,7 @@ internal sealed class OnlineCoursesView
         var allUrl = _session.Link(_session.AllUrl);
         // The footer is shown only when the all-courses link resolves and the user is signed in.
         // Otherwise it is cleared so a footer from an earlier state does not linger.
-        if (allUrl != null && _session.State != LibraryState.NotSignedIn)
+        if (allUrl != null && _session.State != LibraryState.SignedOut)
         {
             var all = GlassWindow.SecondaryButton("คอร์สทั้งหมดบนเว็บ");
             // This link always goes to the browser, even when a player or Revit callback is
@@ -77,7 +77,7 @@ internal sealed class OnlineCoursesView
     {
         // The signed-in check comes first, so none of the course list is built for a signed-out
         // user. The session message replaces the default explanation when it is present.
-        if (_session.State == LibraryState.NotSignedIn)
+        if (_session.State == LibraryState.SignedOut)
             return Centered("เข้าสู่ระบบก่อนเพื่อดูคอร์สของคุณ",
                 _session.Message ?? "คอร์สที่ลงทะเบียนบน courses.example จะอยู่ที่นี่ กดแล้วเรียนต่อในเบราว์เซอร์",
                 "ไปที่แท็บบัญชี", _toAccount);
@@ -347,7 +347,7 @@ internal sealed class OnlineCoursesView
         // by Id.
         if (_player != null)
         {
-            _player.PlayCourse(course.Id);
+            _player.PlayCourse(course.Id, false);
             return;
         }
 

@@ -71,14 +71,14 @@ public static class OnlineDialog
     _open.Show();
 
     // The last answer shows now; then it is asked again in the background.
-    if (session.State is AccountState.SignedIn or AccountState.Stale)
+    if (session.State is AccountState.Connected or AccountState.Offline)
     {
       Run(() => session.RefreshAsync());
       Run(() => session.RefreshDevicesAsync());
       if (license is not null) Run(() => license.RefreshAsync());
     }
 
-    if (releases is not null) Run(() => releases.CheckAsync(forceShow: true));
+    if (releases is not null) Run(() => releases.CheckAsync(force: true));
   }
 
   internal static Window Build(AccountSession session,
@@ -147,8 +147,8 @@ public static class OnlineDialog
 
     // The online tools, each a self-contained view, built once per window.
     var libraryView = new OnlineLibraryView(library,
-      onBack: () => { tab = Tab.Account; render(); },
-      onPricing: () => openInBrowser(new Uri(session.Website, PricingPage)));
+      toAccount: () => { tab = Tab.Account; render(); },
+      buy: () => openInBrowser(new Uri(session.Website, PricingPage)));
     var purchasesView = new OnlinePurchasesView(purchases, () => { tab = Tab.Account; render(); });
     var coursesView = new OnlineCoursesView(courses, () => { tab = Tab.Account; render(); },
       openInBrowser, openInRevit, player);
@@ -166,12 +166,12 @@ public static class OnlineDialog
     {
       // The AI badge follows the account: asked once per state.
       // Signed out → "re-sign in" (no balance call); signed in → one.
-      var signedIn = session.State is AccountState.SignedIn or AccountState.Stale;
+      var signedIn = session.State is AccountState.Connected or AccountState.Offline;
       if (ai is not null && aiBadge is not null && aiAskedSignedIn != signedIn)
       {
         aiAskedSignedIn = signedIn;
         if (!signedIn)
-          aiBadge.ShowBalance(null, AiFailure.Unauthorized);
+          aiBadge.ShowBalance(null, AiFailure.SignedOut);
         else
         {
           aiBadge.ShowBalance(null, null);          // "กำลังเช็ค…" — not a 0 balance
@@ -255,7 +255,7 @@ public static class OnlineDialog
       }
       page.Content = session.State switch
       {
-        AccountState.SignedIn or AccountState.Stale => Account(session, openInBrowser, releases, updates,
+        AccountState.Connected or AccountState.Offline => Account(session, openInBrowser, releases, updates,
           licenseBox: license is null ? null : LicenseBox(license, lockedCommand, session, openInBrowser, takeover,
                           openSignIn: () =>
                           {
@@ -281,7 +281,7 @@ public static class OnlineDialog
             render();   // Pending → the locked view
         };
       }
-      if (session.State is AccountState.SignedIn or AccountState.Stale)
+      if (session.State is AccountState.Connected or AccountState.Offline)
       {
         var signOut = GlassWindow.SecondaryButton("ออกจากระบบ", false);
         signOut.Click += (_, _) => Run(() => session.SignOutAsync());
@@ -340,14 +340,14 @@ public static class OnlineDialog
 
     // A sign in after being signed out asks for releases again, then redraws
     // on the UI thread.
-    var wasSignedIn = session.State is AccountState.SignedIn or AccountState.Stale;
+    var wasSignedIn = session.State is AccountState.Connected or AccountState.Offline;
     Action recall = () =>
     {
-      var signedIn = session.State is AccountState.SignedIn or AccountState.Stale;
+      var signedIn = session.State is AccountState.Connected or AccountState.Offline;
       var recalled = !wasSignedIn && signedIn;
       wasSignedIn = signedIn;
       if (!recalled || releases is null) return;
-      Run(async () => { await releases.CheckAsync(forceShow: true); await glass.Window.Dispatcher.InvokeAsync(render); });
+      Run(async () => { await releases.CheckAsync(force: true); await glass.Window.Dispatcher.InvokeAsync(render); });
     };
     session.Changed += recall;
     glass.Window.Closed += (_, _) => session.Changed -= recall;
@@ -473,8 +473,8 @@ public static class OnlineDialog
     {
       LicenseAction.Buy  => GlassWindow.PrimaryButton("ซื้อหรือต่ออายุ"),
       LicenseAction.Retry => GlassWindow.PrimaryButton("ตรวจสิทธิ์อีกครั้ง"),
-      LicenseAction.Use when takeover is not null => GlassWindow.PrimaryButton("ใช้ที่เครื่องนี้…"),
-      LicenseAction.Signin => GlassWindow.PrimaryButton("เข้าสู่ระบบ"),
+      LicenseAction.Takeover when takeover is not null => GlassWindow.PrimaryButton("ใช้ที่เครื่องนี้…"),
+      LicenseAction.SignIn => GlassWindow.PrimaryButton("เข้าสู่ระบบ"),
       _                  => null
     };
     if (action is not null)
@@ -492,10 +492,10 @@ public static class OnlineDialog
           case LicenseAction.Retry:
             Run(() => license.RefreshAsync());
             break;
-          case LicenseAction.Use:
+          case LicenseAction.Takeover:
             takeover?.Invoke();   // the machine list only the Add-in knows
             break;
-          case LicenseAction.Signin:
+          case LicenseAction.SignIn:
             openSignIn();
             break;
         }
@@ -519,7 +519,7 @@ public static class OnlineDialog
                            UIElement? licenseBox = null, Window? window = null)
   {
     var account = session.Account;
-    var offline = session.State == AccountState.Stale;
+    var offline = session.State == AccountState.Offline;
 
     var identity = new DockPanel();
     var avatar = new Border
@@ -693,12 +693,12 @@ public static class OnlineDialog
   /// a click opens the release window.</summary>
   static UIElement? ReleaseNote(ReleasesSession releases, UpdateSession? updates, Window window, Uri website, Action<Uri> openInBrowser)
   {
-    var state = updates?.Step ?? UpdateStep.Idle;
+    var state = updates?.Step ?? UpdateStep.None;
     var (text, accent) = state switch
     {
       UpdateStep.Downloading or UpdateStep.Verifying => ("กำลังติดตั้ง " + updates!.Version + "…", "Accent"),
-      UpdateStep.ReadyNextSession        => (updates!.Version + " พร้อมใช้เมื่อเปิด Revit ครั้งถัดไป", "Success"),
-      UpdateStep.Failed or UpdateStep.Refused => ("ติดตั้งรุ่นใหม่ไม่สำเร็จ — ดูรายละเอียด", "Danger"),
+      UpdateStep.Ready        => (updates!.Version + " พร้อมใช้เมื่อเปิด Revit ครั้งถัดไป", "Success"),
+      UpdateStep.Failed or UpdateStep.NeedsZip => ("ติดตั้งรุ่นใหม่ไม่สำเร็จ — ดูรายละเอียด", "Danger"),
       _ => releases.Notice is { } n ? (text: "มีรุ่นใหม่ " + n.Version, accent: "Danger") : (null!, "Muted"),
     };
     if (text is null) return null;
@@ -750,14 +750,14 @@ public static class OnlineDialog
   static Border? NewVersion(ReleasesSession releases, UpdateSession? updates, Uri website, Action<Uri> openInBrowser, bool allNotes = false)
   {
     var release = releases.Notice;
-    var state = updates?.Step ?? UpdateStep.Idle;
+    var state = updates?.Step ?? UpdateStep.None;
 
     var column = new StackPanel();
     string fill;
 
-    if (state is UpdateStep.Downloading or UpdateStep.Verifying or UpdateStep.ReadyNextSession)
+    if (state is UpdateStep.Downloading or UpdateStep.Verifying or UpdateStep.Ready)
     {
-      var ready = state == UpdateStep.ReadyNextSession;
+      var ready = state == UpdateStep.Ready;
       fill = ready ? "SuccessSoft" : "Soft";
       column.Children.Add(new TextBlock
       {
@@ -783,11 +783,11 @@ public static class OnlineDialog
         doing.Children.Add(Link("ยกเลิก", updates!.Cancel, left: true));
       column.Children.Add(doing);
     }
-    else if (state is UpdateStep.Failed or UpdateStep.Refused || (state == UpdateStep.Idle && updates?.Message is not null))
+    else if (state is UpdateStep.Failed or UpdateStep.NeedsZip || (state == UpdateStep.None && updates?.Message is not null))
     {
       var message = updates!.Message;
       fill = state == UpdateStep.Failed ? "DangerSoft" : "WarningSoft";
-      var zip = state == UpdateStep.Refused;   // refused releases are offered as a download instead
+      var zip = state == UpdateStep.NeedsZip;   // refused releases are offered as a download instead
       column.Children.Add(new TextBlock
       {
         Text = message, TextWrapping = TextWrapping.Wrap, FontWeight = FontWeights.Medium,
@@ -872,15 +872,15 @@ public static class OnlineDialog
     {
       var release = releases.Notice;
       content.Content = (UIElement?)NewVersion(releases, updates, website, openInBrowser, allNotes: true) ?? GlassWindow.Note("รุ่นของคุณเป็นรุ่นล่าสุดแล้ว");
-      var state = updates?.Step ?? UpdateStep.Idle;
-      if (state == UpdateStep.ReadyNextSession)
+      var state = updates?.Step ?? UpdateStep.None;
+      if (state == UpdateStep.Ready)
       {
         var ok = GlassWindow.PrimaryButton("รับทราบ");
         ok.Click += (_, _) => glass.Window.Close();
         glass.SetFooter(GlassWindow.Note("ใช้รุ่น " + updates!.Version + " เมื่อเปิด Revit ครั้งถัดไป"), ok);
         return;
       }
-      if (state == UpdateStep.Idle && updates?.Message is null && release is not null)
+      if (state == UpdateStep.None && updates?.Message is null && release is not null)
       {
         // Without an installer that can take it, the button leads to the site's download.
         var blocked = updates is null || updates.CannotInstall(release) is not null;

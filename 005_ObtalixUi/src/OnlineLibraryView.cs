@@ -77,7 +77,7 @@ sealed class OnlineLibraryView
 
     public void Update(GlassWindow glass)
     {
-        bool locked = _library.State == LibraryState.NotSignedIn;
+        bool locked = _library.State == LibraryState.SignedOut;
         CatalogFamily? detail = _detailId is { } id && !locked
             ? _library.Catalog.Families.FirstOrDefault(f => f.Id == id) : null;
         if (detail is null) _detailId = null;
@@ -99,7 +99,7 @@ sealed class OnlineLibraryView
             Button load = GlassWindow.PrimaryButton(premium ? "ซื้อหรือต่ออายุ" : ActionText(detail));
             load.IsEnabled = premium || _library.Busy is null;    // ปิดปุ่มโหลดไว้ระหว่างที่งานก่อนหน้ายังวิ่ง
             if (premium) load.Click += (_, _) => _buy();
-            else load.Click += (_, _) => OnlineDialog.Run(_library.StatusOf(detail) == FamilyInModel.UpdateAvailable
+            else load.Click += (_, _) => OnlineDialog.Run(_library.StatusOf(detail) == FamilyInModel.Outdated
                 ? () => _library.UpdateAsync(detail.Id) : () => _library.LoadOneAsync(detail.Id));
             glass.SetFooter(_library.Busy is { } busy ? GlassWindow.Note(busy) : null, back, load);
         }
@@ -119,14 +119,14 @@ sealed class OnlineLibraryView
 
     private string ActionText(CatalogFamily family) => _library.StatusOf(family) switch
     {
-        FamilyInModel.Present => "วางในวิว",
-        FamilyInModel.UpdateAvailable => "อัปเดตในโมเดล",
+        FamilyInModel.Current => "วางในวิว",
+        FamilyInModel.Outdated => "อัปเดตในโมเดล",
         _ => "โหลดเข้าโมเดล",
     };
 
     private TextBlock Status()
     {
-        string text = _library.Busy ?? (_library.State == LibraryState.LoadingCatalog ? "กำลังอ่านคลังจากเว็บ…"
+        string text = _library.Busy ?? (_library.State == LibraryState.Loading ? "กำลังอ่านคลังจากเว็บ…"
             : _library.Selected.Count > 0 ? $"เลือกไว้ {_library.Selected.Count} ({_library.SelectionByCategory()})"
             : !_library.AtStart ? $"{_library.Visible.Count} แฟมิลี่ · ติ๊กมุมการ์ดเพื่อเลือกหลายตัว ข้ามหมวดได้"
             : $"คลังแฟมิลี่ {_library.Catalog.Families.Count} ตัว · {_library.Catalog.Categories.Count(c => c.Count > 0)} หมวด");
@@ -213,15 +213,15 @@ sealed class OnlineLibraryView
     {
         CategoryIcon.Door => "M6 3h12v18H6z M15 12h.01 M3 21h18",
         CategoryIcon.Window => "M4 5h16v14H4z M12 5v14 M4 12h16",
-        CategoryIcon.Bed => "M5 11V7h14v4 M3 11h18v6H3z M5 17v3 M19 17v3",
-        CategoryIcon.Column => "M6 3h12 M9 3v16 M15 3v16 M6 19h12v2H6z",
+        CategoryIcon.Landscape => "M5 11V7h14v4 M3 11h18v6H3z M5 17v3 M19 17v3",
+        CategoryIcon.Structure => "M6 3h12 M9 3v16 M15 3v16 M6 19h12v2H6z",
         CategoryIcon.Furniture => "M6 3h7v6H6z M4 10h16c0 5-3 8-8 8s-8-3-8-8z M9 18v3h7v-3",
         CategoryIcon.Electrical => "M13 2L5 13h6l-1 9 8-11h-6z",
         CategoryIcon.Lighting => "M9 18h6 M10 21h4 M12 3a6 6 0 0 0-3.5 10.9V16h7v-2.1A6 6 0 0 0 12 3z",
-        CategoryIcon.Kitchen => "M3 5h18v8H3z M6 10h12 M7 16c0 2 2 2 2 4 M12 16c0 2 2 2 2 4 M17 16c0 2-2 2-2 4",
-        CategoryIcon.Bath => "M12 3a6 6 0 1 0 .01 0z M12 15v6 M8 21h8",
+        CategoryIcon.Mechanical => "M3 5h18v8H3z M6 10h12 M7 16c0 2 2 2 2 4 M12 16c0 2 2 2 2 4 M17 16c0 2-2 2-2 4",
+        CategoryIcon.Plumbing => "M12 3a6 6 0 1 0 .01 0z M12 15v6 M8 21h8",
         CategoryIcon.Stair => "M3 20h5v-4h4v-4h4V8h5",
-        CategoryIcon.Roof => "M3 12V4h8l10 10-8 8z M7.5 7.5h.01",
+        CategoryIcon.Annotation => "M3 12V4h8l10 10-8 8z M7.5 7.5h.01",
         _ => "M4 7l8-4 8 4v10l-8 4-8-4z M4 7l8 4 8-4 M12 11v10",
     };
 
@@ -251,7 +251,7 @@ sealed class OnlineLibraryView
         IReadOnlyList<CatalogFamily> cards = _library.Visible;
         if (cards.Count is 0)
         {
-            _start.Content = GlassWindow.Note(_library.State == LibraryState.LoadingCatalog ? "กำลังอ่านคลังจากเว็บ…"
+            _start.Content = GlassWindow.Note(_library.State == LibraryState.Loading ? "กำลังอ่านคลังจากเว็บ…"
                 : _library.Catalog.Families.Count is 0 ? "คลังยังว่าง — ทีมงานกำลังเพิ่มแฟมิลี่"
                 : _library.Search.Length > 0 ? "ไม่พบแฟมิลี่ที่ตรงกับคำค้น" : "หมวดนี้ยังว่าง");
             return;
@@ -277,7 +277,7 @@ sealed class OnlineLibraryView
             check.Click += (_, _) => _library.ToggleSelected(family.Id);
             frame.Children.Add(check);
         }
-        Border pill = status is FamilyInModel.UpdateAvailable && !locked ? Pill("มีรุ่นใหม่", "Accent", solid: true) : TierPill(family.Tier, locked);
+        Border pill = status is FamilyInModel.Outdated && !locked ? Pill("มีรุ่นใหม่", "Accent", solid: true) : TierPill(family.Tier, locked);
         pill.HorizontalAlignment = HorizontalAlignment.Right;
         pill.VerticalAlignment = VerticalAlignment.Top;
         pill.Margin = new Thickness(6);
@@ -325,7 +325,7 @@ sealed class OnlineLibraryView
         WrapPanel tags = new();
         bool locked = _library.IsLocked(family);
         tags.Children.Add(TierPill(family.Tier, locked));
-        if (status is FamilyInModel.UpdateAvailable && !locked)
+        if (status is FamilyInModel.Outdated && !locked)
         {
             Border newer = Pill("มีรุ่นใหม่", "Accent", solid: true);
             newer.Margin = new Thickness(6, 0, 0, 0);
@@ -362,7 +362,7 @@ sealed class OnlineLibraryView
             facts.Children.Add(Parts.Gap(10));
             facts.Children.Add(Banner("แฟมิลี่พรีเมียมใช้ได้เมื่อมีสิทธิ์ OBTALIX Revit (ทดลอง · รายเดือน · รายปี · แถมกับคอร์ส)"));
         }
-        else if (status is FamilyInModel.UpdateAvailable && family.ChangeNote is { } note)
+        else if (status is FamilyInModel.Outdated && family.ChangeNote is { } note)
         {
             facts.Children.Add(Parts.Gap(10));
             facts.Children.Add(Banner($"รุ่น {family.Version}: {note}", warning: false));
@@ -382,8 +382,8 @@ sealed class OnlineLibraryView
         panel.Children.Add(GlassWindow.Note(locked ? "ซื้อหรือต่ออายุ = เปิดหน้าแผนราคาบนเว็บ · มีสิทธิ์แล้วเปิดหน้านี้ใหม่เพื่อโหลด"
             : status switch
             {
-                FamilyInModel.UpdateAvailable => "อัปเดตในโมเดล = โหลดรุ่นใหม่ทับ type เดิม ชิ้นที่วางไว้เปลี่ยนตาม · undo เดียว",
-                FamilyInModel.Present => "มีในโมเดลแล้ว — วางในวิวจะเริ่มวางแฟมิลี่นี้ในวิวที่เปิดอยู่",
+                FamilyInModel.Outdated => "อัปเดตในโมเดล = โหลดรุ่นใหม่ทับ type เดิม ชิ้นที่วางไว้เปลี่ยนตาม · undo เดียว",
+                FamilyInModel.Current => "มีในโมเดลแล้ว — วางในวิวจะเริ่มวางแฟมิลี่นี้ในวิวที่เปิดอยู่",
                 _ => "โหลดเข้าโมเดลแล้วเริ่มวางในวิวที่เปิดอยู่ทันที แบบปุ่ม Place ของ Revit · กด Esc เมื่อวางเสร็จ",
             }));
         return panel;

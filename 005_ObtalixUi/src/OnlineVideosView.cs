@@ -95,7 +95,7 @@ internal sealed class OnlineVideosView
         if (_session.Detail is { } detail)
         {
             DetailPage(detail);
-            var back = GlassWindow.SecondaryButton("กลับ", primary: false);
+            var back = GlassWindow.SecondaryButton("กลับ", isCancel: false);
             back.Click += (_, _) => _session.Back();
             var open = GlassWindow.PrimaryButton("▶  ดูในจอเล็กมุม Revit");
             // A null start time plays the video from its beginning.
@@ -111,7 +111,7 @@ internal sealed class OnlineVideosView
         else
             StartPage();
 
-        var site = GlassWindow.SecondaryButton("คลังวิดีโอบนเว็บ", primary: false);
+        var site = GlassWindow.SecondaryButton("คลังวิดีโอบนเว็บ", isCancel: false);
         site.Click += (_, _) =>
             _openInBrowser(_session.Link(_session.AllUrl) ?? new Uri(_website, "library"));
         glass.SetFooter(Note(), site);
@@ -159,7 +159,7 @@ internal sealed class OnlineVideosView
         if (_session.Message is { } note)
         {
             column.Children.Add(Parts.Gap(12));
-            column.Children.Add(OnlineLibraryView.Banner(note, error: true));
+            column.Children.Add(OnlineLibraryView.Banner(note, warning: true));
         }
         _page.Children.Add(column);
 
@@ -180,7 +180,7 @@ internal sealed class OnlineVideosView
     {
         var wrap = new WrapPanel();
         foreach (var term in _session.Terms)
-            wrap.Children.Add(OnlineLibraryView.Chip(term, primary: false, () =>
+            wrap.Children.Add(OnlineLibraryView.Chip(term, on: false, () =>
             {
                 _search.Text = term;
                 Search(term);
@@ -201,7 +201,7 @@ internal sealed class OnlineVideosView
         _page.Children.Add(Parts.Gap(10));
 
         if (_session.Message is { } note)
-            _page.Children.Add(OnlineLibraryView.Banner(note, error: true));
+            _page.Children.Add(OnlineLibraryView.Banner(note, warning: true));
 
         // While a search is running and nothing has arrived yet, only the box and any banner are
         // shown. This avoids a false "no results" note.
@@ -367,7 +367,7 @@ internal sealed class OnlineVideosView
         if (_session.Message is { } note)
         {
             _page.Children.Add(Parts.Gap(12));
-            _page.Children.Add(OnlineLibraryView.Banner(note, error: true));
+            _page.Children.Add(OnlineLibraryView.Banner(note, warning: true));
         }
 
         if (detail.Chapters.Count > 0)
@@ -413,7 +413,7 @@ internal sealed class OnlineVideosView
         // instead. A signed-in user without rights gets a disabled button with a tooltip.
         if (!file.CanDownload && !_session.SignedIn)
         {
-            button = GlassWindow.SecondaryButton("เข้าสู่ระบบ", primary: false);
+            button = GlassWindow.SecondaryButton("เข้าสู่ระบบ", isCancel: false);
             button.Click += (_, _) => _toAccount();
         }
         else
@@ -422,10 +422,10 @@ internal sealed class OnlineVideosView
             // templates open in Revit, and anything else is saved and its folder is opened.
             button = GlassWindow.SecondaryButton(kind switch
             {
-                LibraryItemKind.Rfa => "โหลดเข้าโมเดล",
-                LibraryItemKind.Rvt or LibraryItemKind.Rte => "เปิดใน Revit",
+                LibraryItemKind.Family => "โหลดเข้าโมเดล",
+                LibraryItemKind.Model or LibraryItemKind.Template => "เปิดใน Revit",
                 _ => "บันทึกและเปิดโฟลเดอร์",
-            }, primary: false);
+            }, isCancel: false);
             // Also disabled while the session is busy, which keeps a second load from starting
             // during one already running.
             button.IsEnabled = file.CanDownload && _session.Busy is null;

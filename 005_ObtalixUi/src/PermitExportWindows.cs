@@ -120,7 +120,7 @@ internal static class PermitExportWindows
         body.Children.Add(names);
         glass.Body = body;
 
-        Button cancel = GlassWindow.SecondaryButton("ยกเลิก", cancel: true);
+        Button cancel = GlassWindow.SecondaryButton("ยกเลิก", isCancel: true);
         cancel.Click += (_, _) => glass.Close();
         // Set only on success and read after ShowDialog returns, so the done dialog opens after
         // this one has closed, and never on cancel.

@@ -62,10 +62,10 @@ internal static class PermitInputs
                 return (panel, d => d.With(field.Key,
                     radios.FirstOrDefault(r => r.IsChecked == true)?.Tag as string ?? string.Empty));
 
-            case FieldInput.Checkbox:
+            case FieldInput.SameAs:
                 // A missing same-as flag counts as on, so a new form starts out copying the
                 // derived name.
-                var same = data.Flag(field.SameAsKey, defaultValue: true);
+                var same = data.Flag(field.SameAsKey, whenUnset: true);
                 var toggle = new CheckBox { Content = field.SameAsText, IsChecked = same, Margin = new Thickness(0, 0, 0, 8) };
                 // Only the two named keys have their own source. Every other same-as field copies
                 // the applicant.

@@ -41,8 +41,8 @@ public sealed class PlanLegendBar
         (LegendPart.Walls, "ผนัง · เสา (เนื้อตัด)"),
         (LegendPart.Floors, "พื้น · ห้อง"),
         (LegendPart.Furniture, "เฟอร์นิเจอร์ · สุขภัณฑ์"),
-        (LegendPart.Exterior, "นอกอาคาร · ผิวดิน"),
-        (LegendPart.Details, "ตัวอักษร · สัญลักษณ์ · Dimension · Grid สีดำ"),
+        (LegendPart.Ground, "นอกอาคาร · ผิวดิน"),
+        (LegendPart.Annotation, "ตัวอักษร · สัญลักษณ์ · Dimension · Grid สีดำ"),
     ];
 
     public PlanLegendBar(IReadOnlyList<PlanTheme> own, string? applied, IReadOnlySet<LegendPart> parts,
@@ -53,7 +53,7 @@ public sealed class PlanLegendBar
 
         var icon = new Image
         {
-            Source = RibbonIcons.Bitmap(nameof(RibbonCommand.PlanLegend), 32),
+            Source = RibbonIcons.Bitmap("PlanLegend", 32),
             Width = 30, Height = 30, Margin = new(0, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center,
         };
         var heading = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new(0, 0, 4, 0) };
@@ -379,7 +379,7 @@ public sealed class PlanLegendBar
             });
         _stylePictures.Children.Add(new TextBlock
         {
-            Text = _treeStyles.Count is 1 ? TreeShapes.Styles.First(s => s.Number == _treeStyles[0]).Name + " ▾"
+            Text = _treeStyles.Count is 1 ? TreeShapes.Styles.First(s => s.Id == _treeStyles[0]).Label + " ▾"
                 : $"{(_treeStyles.Count > 4 ? $"+{_treeStyles.Count - 4} " : "")}คละ {_treeStyles.Count} แบบ ▾",
             VerticalAlignment = VerticalAlignment.Center, Margin = new(4, 0, 0, 0),
         });

@@ -30,7 +30,7 @@ public sealed class PlanThemeEditor
         _glass = new GlassWindow(editing == null ? "สร้างเฉดของตัวเอง" : "แก้เฉดของตัวเอง",
             "Plan Legend · ใช้ได้ทุกโปรเจกต์ในเครื่องนี้",
             "M3 8h18v12H3z M5 4h14v4 M9 13h6",
-            520, 560, owner, fitToParent: false);
+            520, 560, owner);
         _glass.SetHeaderIcon(RibbonIcons.Draw("PlanLegend"));
 
         // A new theme is named after the starting theme plus a suffix, and an edited theme keeps
@@ -66,7 +66,7 @@ public sealed class PlanThemeEditor
         content.Children.Add(new TextBlock
         {
             Text = "คลิกวงกลมสีเพื่อเลือกจากพาเลต หรือพิมพ์รหัสสี เช่น #24476B · ตัวอักษร สัญลักษณ์ Dimension Grid เป็นสีดำเสมอ",
-            FontSize = 12, Foreground = Brush("Muted"), TextWrapping = TextWrapping.Wrap,
+            FontSize = 12, Foreground = Arctic.Brush("Muted"), TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 12, 0, 0),
         });
         _glass.Body = content;

@@ -306,9 +306,7 @@ public sealed partial class PondBar
             PondTier tier;
             if (i == ordered.Count - 1 && i > 0)
             {
-                var wide = t with { };
-                wide.Flat = 3.0;
-                wide.Slope = ordered[i - 1].Slope;
+                var wide = t with { Flat = 3.0, Slope = ordered[i - 1].Slope };
                 tier = wide;
             }
             else

@@ -55,13 +55,13 @@ public sealed class PrecastSlabBar
         bool hasLorrivan, IReadOnlyList<(string Family, string Type)> tags, nint owner)
     {
         _types = types;
-        _window = BarKit.Floating("Precast Slab", width: 1540, top: 150, owner: owner);
+        _window = BarKit.Floating("Precast Slab", width: 1540, height: 150, owner: owner);
         BarKit.BottomCentre(_window);
 
         // ---- ซ้าย: ไอคอน + ชื่อ ----
         Image icon = new()
         {
-            Source = RibbonIcons.Bitmap("PrecastSlab"), Width = 30, Height = 30,
+            Source = RibbonIcons.Bitmap("PrecastSlab", 32), Width = 30, Height = 30,
             Margin = new Thickness(0, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center,
         };
         StackPanel titleStack = new()
@@ -113,7 +113,7 @@ public sealed class PrecastSlabBar
         _family.SelectionChanged += (_, _) => { FillTypes(); Changed(); };
         _type.SelectionChanged += (_, _) => { PaintSize(); Changed(); };
 
-        _load = GlassWindow.SecondaryButton("โหลด PrecastPlank", compact: false);
+        _load = GlassWindow.SecondaryButton("โหลด PrecastPlank", isCancel: false);
         _load.MinWidth = 0;
         _load.Padding = new Thickness(10, 0, 10, 0);
         _load.Margin = new Thickness(6, 0, 0, 0);
@@ -137,10 +137,10 @@ public sealed class PrecastSlabBar
             // new span is expected to be reported once the points come back.
             if (_span == PlankSpan.TwoPoints) PickTwoPoints?.Invoke();
             else Changed();
-        }, touch: false);
+        }, tiles: false);
         span.Element.ToolTip = "ทิศพาดแผ่น: อัตโนมัติ = ตามช่วงสั้นของแต่ละช่อง · X / Y = แกนของไฟล์ · สองจุด = จิ้มจุดต้นแล้วจุดปลาย · ⇄ บนป้ายช่อง = สลับเฉพาะช่องนั้น";
 
-        _again = GlassWindow.SecondaryButton("จิ้มใหม่", compact: false);
+        _again = GlassWindow.SecondaryButton("จิ้มใหม่", isCancel: false);
         _again.MinWidth = 0;
         _again.Padding = new Thickness(8, 0, 8, 0);
         _again.Margin = new Thickness(4, 0, 0, 0);
@@ -148,7 +148,7 @@ public sealed class PrecastSlabBar
         _again.ToolTip = "จิ้มจุดต้นและจุดปลายของแนวพาดใหม่";
         _again.Click += (_, _) => PickTwoPoints?.Invoke();
 
-        _pick = GlassWindow.SecondaryButton("เลือกพื้นที่", compact: false);
+        _pick = GlassWindow.SecondaryButton("เลือกพื้นที่", isCancel: false);
         _pick.MinWidth = 0;
         _pick.Padding = new Thickness(12, 0, 12, 0);
         _pick.Margin = new Thickness(0, 0, 8, 0);
@@ -169,11 +169,11 @@ public sealed class PrecastSlabBar
         foreach (TextBox number in numbers) number.LostFocus += (_, _) => Changed();
 
         KitSwitch align = new([("centre", Text("กึ่งกลาง")), ("start", Text("ชิดด้านเริ่ม"))], "centre",
-            key => { _align = key == "start" ? PlankAlign.Start : PlankAlign.Centre; Changed(); }, touch: false);
+            key => { _align = key == "start" ? PlankAlign.Start : PlankAlign.Centre; Changed(); }, tiles: false);
         align.Element.ToolTip = "จัดแผ่นในช่อง: กึ่งกลาง = เหลือริมสองข้างเท่ากัน · ชิดด้านเริ่ม = เริ่มเรียงจากด้านล่าง/ซ้ายของช่อง เหลือริมอีกด้าน (ไม่ย่อแผ่น)";
 
         KitSwitch bottom = new([("beam", Text("เสมอผิวบนคาน")), ("level", Text("จาก Level"))], "beam",
-            key => { _fromLevel = key == "level"; Changed(); }, touch: false);
+            key => { _fromLevel = key == "level"; Changed(); }, tiles: false);
         bottom.Element.ToolTip = "ท้องแผ่น: เสมอผิวบนคานรองรับ (+ Offset) · จาก Level = ระงับไว้ก่อนในรุ่นแรก";
 
         // ---- Tag ของแผ่น ----
@@ -242,7 +242,7 @@ public sealed class PrecastSlabBar
         _create.Click += (_, _) => Create?.Invoke();
 
         // ค่าที่ไม่ค่อยใช้ — อยู่หลังปุ่มเฟือง.
-        Button gear = GlassWindow.SecondaryButton("⚙", compact: false);
+        Button gear = GlassWindow.SecondaryButton("⚙", isCancel: false);
         gear.MinWidth = 0;
         gear.Width = 38;
         gear.Padding = new Thickness(0);

@@ -50,8 +50,7 @@ public sealed class ProgressWindow : IProgress<ChangeProgress>, IDisposable
             "M7 3h10 M7 21h10 M8 3c0 5 8 5 8 9s-8 4-8 9 M16 3c0 5-8 5-8 9s8 4 8 9",
             540,
             250,
-            owner,
-            modal: false)
+            owner)
         {
             Body = body,
         };
@@ -62,7 +61,7 @@ public sealed class ProgressWindow : IProgress<ChangeProgress>, IDisposable
         // body.
         _window.Height = double.NaN;
         _window.MinHeight = 0;
-        _cancel = GlassWindow.SecondaryButton("ยกเลิก", danger: true);
+        _cancel = GlassWindow.SecondaryButton("ยกเลิก", isCancel: true);
         _cancel.Click += (_, _) => RequestCancel();
         _glass.SetFooter(null, _cancel);
         _window.Closing += (_, e) =>

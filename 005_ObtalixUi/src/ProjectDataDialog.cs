@@ -94,16 +94,16 @@ public static class ProjectDataDialog
         var companyStatus = GlassWindow.Note(string.Empty);
         // Matches the library by exact Thai name after trimming, so the current company is
         // preselected. No match leaves nothing selected.
-        var organization = initial.Values.Get(ProjectInfoField.OriginatingCompany).Trim();
+        var organization = initial.Values.Get(ProjectInfoField.OrganizationName).Trim();
         var companyPanel = CompanyWindow.Panel(
             companies,
             companies.List().FirstOrDefault(c => c.NameTh == organization)?.Id,
             companyStatus, () => glass.Window, out var chooseCompany,
             company =>
             {
-                boxes[ProjectInfoField.OriginatingCompany].Text = company.NameTh;
+                boxes[ProjectInfoField.OrganizationName].Text = company.NameTh;
                 // The details box takes NameEn when present, otherwise the address.
-                boxes[ProjectInfoField.OriginatingCompanyAddress].Text =
+                boxes[ProjectInfoField.OrganizationDescription].Text =
                     company.NameEn.Length > 0 ? company.NameEn : company.Address;
             });
         var companyHost = new System.Windows.Controls.DockPanel { Height = 455 };
@@ -649,7 +649,7 @@ public static class ProjectDataDialog
             {
                 var record = Professional.From(result, System.Guid.NewGuid(), DateTimeOffset.Now);
                 try { people.Save(record); }
-                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Parts.Problem(note, "บันทึกลงคลังบุคคลไม่ได้ — " + ex.Message); return; }
+                catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException) { Parts.Problem(note, "บันทึกลงคลังบุคคลไม่ได้ — " + ex.Message); return; }
                 saved = record;
                 glass.Close();
             }

@@ -41,7 +41,7 @@ namespace Obtalix.Ui
             glass.Body = Scroll(stack);
 
             var choice = ConflictChoice.Cancel;
-            var cancel = GlassWindow.SecondaryButton("ยกเลิก", cancel: true);
+            var cancel = GlassWindow.SecondaryButton("ยกเลิก", isCancel: true);
             cancel.Click += (_, _) => { choice = ConflictChoice.Cancel; glass.Close(); };
             var useModel = GlassWindow.SecondaryButton("ใช้ค่าในโมเดล");
             useModel.Click += (_, _) => { choice = ConflictChoice.UseModel; glass.Close(); };
@@ -122,7 +122,7 @@ namespace Obtalix.Ui
             ProjectInfoValues? chosen = null;
             result = () => chosen;
 
-            var cancel = GlassWindow.SecondaryButton("ยกเลิก", cancel: true);
+            var cancel = GlassWindow.SecondaryButton("ยกเลิก", isCancel: true);
             cancel.Click += (_, _) => { chosen = null; glass.Close(); };
             var ok = GlassWindow.PrimaryButton("บันทึก");
             ok.Click += (_, _) =>

@@ -82,7 +82,7 @@ public static class QuantityPrimaryWindow
         var advanced = Theme.GlassWindow.SecondaryButton("สูตรขั้นสูง…");
         advanced.ToolTip = "แก้สูตร · เพิ่มปริมาณใหม่ · ชื่อตัวแปร · รวม/เฉลี่ย · Excel เข้า-ออก — บันทึกตารางนี้ก่อนเปิด";
         var reset = Theme.GlassWindow.SecondaryButton("คืนค่าตั้งต้นทั้งหมด");
-        var cancel = Theme.GlassWindow.SecondaryButton("ยกเลิก", cancel: true);
+        var cancel = Theme.GlassWindow.SecondaryButton("ยกเลิก", isCancel: true);
         var save = Theme.GlassWindow.PrimaryButton("บันทึก");
 
         search.TextChanged += (_, _) =>
@@ -193,7 +193,7 @@ public static class QuantityPrimaryWindow
 
                     // Helper rules are offered only when one is already the main, so a helper can
                     // stay selected but can't be newly picked.
-                    var choices = myRules.Where(r => r.Kind != QuantityKind.Helper || r.Code == main?.Code)
+                    var choices = myRules.Where(r => r.Kind != QuantityKind.Other || r.Code == main?.Code)
                         .Select(r => new Choice(r)).ToList();
                     var pick = Kit.Dropdown(choices, choices.FirstOrDefault(c => c.Rule.Code == main?.Code), 214);
                     // With no main the dropdown is blanked. A null default alone could still leave
@@ -227,7 +227,7 @@ public static class QuantityPrimaryWindow
                         });
                         token.Margin = new Thickness(0, 2, 6, 2);
                         token.ToolTip = $"{extra.Name} = {extra.Formula}"
-                            + (extra.Kind == QuantityKind.Helper ? " · ค่าช่วย" : string.Empty);
+                            + (extra.Kind == QuantityKind.Other ? " · ค่าช่วย" : string.Empty);
                         extras.Children.Add(token);
                     }
 

@@ -288,7 +288,7 @@ public static class QuantityRulesWindow
             var aggregate = new ComboBox { Width = 130 };
             aggregate.Items.Add("รวมทุกชิ้น");
             aggregate.Items.Add("เฉลี่ยต่อชิ้น");
-            aggregate.SelectedIndex = rule.Aggregate == QuantityAggregate.PerPiece ? 1 : 0;
+            aggregate.SelectedIndex = rule.Aggregate == QuantityAggregate.Average ? 1 : 0;
             var formulaBox = new TextBox { Text = rule.Formula, FontFamily = new FontFamily("Consolas"), FontSize = 14, MinHeight = 38, VerticalContentAlignment = System.Windows.VerticalAlignment.Center };
 
             editor.Children.Add(Field("ชื่อปริมาณ", nameBox));
@@ -392,7 +392,7 @@ public static class QuantityRulesWindow
                     Name = nameBox.Text,
                     Unit = unitBox.Text.Trim(),
                     Variable = rule.BuiltIn ? rule.Variable : variableBox.Text.Trim().ToUpperInvariant(),
-                    Aggregate = aggregate.SelectedIndex == 1 ? QuantityAggregate.PerPiece : QuantityAggregate.Total,
+                    Aggregate = aggregate.SelectedIndex == 1 ? QuantityAggregate.Average : QuantityAggregate.Sum,
                     Formula = formulaBox.Text,
                 });
                 // สร้างเฉพาะรายการใหม่ — ช่องกรอกคงอยู่ เคอร์เซอร์ไม่หลุด

@@ -275,7 +275,7 @@ public static class QuantityWindow
                 // average of the visible rows cannot be derived from the shown values alone.
                 double? value = types.Count == category.Types.Count
                     ? category.Totals[i]
-                    : category.Rules[i].Aggregate == QuantityAggregate.Mean ? null
+                    : category.Rules[i].Aggregate == QuantityAggregate.Average ? null
                     : types.Sum(t => t.Values[i] ?? 0);
                 Place(grid, 2 + i, Right(value is { } v ? Number(v, category.Rules[i].Unit) : string.Empty, bold: true));
             }
@@ -459,7 +459,7 @@ public static class QuantityWindow
                 row.Children.Add(origin);
                 var value = new TextBlock
                 {
-                    Text = type.Values[i] is { } v ? Number(v, rule.Unit) + " " + rule.Unit + (rule.Aggregate == QuantityAggregate.Mean ? " (เฉลี่ย)" : string.Empty) : "—",
+                    Text = type.Values[i] is { } v ? Number(v, rule.Unit) + " " + rule.Unit + (rule.Aggregate == QuantityAggregate.Average ? " (เฉลี่ย)" : string.Empty) : "—",
                     Margin = new Thickness(0, 0, 8, 0),
                     VerticalAlignment = VerticalAlignment.Center,
                 };
@@ -469,7 +469,7 @@ public static class QuantityWindow
                 detail.Children.Add(row);
                 if (category.Problems[i] is { } problem)
                     detail.Children.Add(Small(problem, "Danger"));
-                else if (source == QuantitySource.Mapping)
+                else if (source == QuantitySource.Formula)
                     detail.Children.Add(Small(rule.Code + " = " + rule.Formula, "Muted", mono: true));
                 else
                 {
@@ -582,7 +582,7 @@ public static class QuantityWindow
     /// </summary>
     internal static Border SourcePill(QuantitySource source) => source switch
     {
-        QuantitySource.Model => Pill("Revit", "Accent", "Soft"),
+        QuantitySource.Revit => Pill("Revit", "Accent", "Soft"),
         QuantitySource.Geometry => Pill("Geometry", "Success", "SuccessSoft"),
         _ => Pill("สูตร", "Warning", "WarningSoft"),
     };

@@ -44,7 +44,7 @@ public sealed class QuickRoofBar
         // ── ส่วนบน: เลือก | สร้าง | ปิด  ข้อความสถานะอยู่ใต้ชิด ──
         _pick = new ToolButton(MapToolIcons.Get("Select"), "เลือกหลังคา",
             "เลือกหลังคาทั้งชิ้น: คลิก · Ctrl+คลิก = เพิ่ม · ลากเมาส์คลุม = หลายหลัง · Finish หรือ Enter = จบ",
-            fixedWidth: true);
+            compact: true);
         _found = new TextBlock { FontSize = 11.5, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 0, 0) };
         _create = Kit.Primary("สร้าง");
         _pickButtons = new PickButtons();
@@ -151,7 +151,7 @@ public sealed class QuickRoofBar
         capRow.Children.Add(Section("ครอบ", false));
         _side.Children.Add(capRow);
 
-        _caps = new RoofCoveringSide(caps, chosen, outlines: true);
+        _caps = new RoofCoveringSide(caps, chosen, rowsOnly: true);
         _caps.Changed += () => Changed?.Invoke();
         _side.Children.Add(_caps.Element);
 

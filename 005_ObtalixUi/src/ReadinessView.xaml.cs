@@ -41,9 +41,9 @@ internal static class ReadinessParts
         // Any status other than the three named ones falls to the danger colours.
         var (fg, bg) = s switch
         {
-            TypeStatus.Done => ("Success", "SuccessSoft"),
-            TypeStatus.Active => ("Accent", "Soft"),
-            TypeStatus.Todo => ("Warning", "WarningSoft"),
+            TypeStatus.Ready => ("Success", "SuccessSoft"),
+            TypeStatus.NoWbs => ("Accent", "Soft"),
+            TypeStatus.Guess => ("Warning", "WarningSoft"),
             _ => ("Danger", "DangerSoft"),
         };
         return new Border

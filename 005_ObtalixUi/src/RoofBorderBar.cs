@@ -17,7 +17,7 @@ public sealed class RoofBorderBar
         Theme.MapToolIcons.Get("Select"),
         "เลือกหลังคา",
         "เลือกหลังคา (Footprint) แบบปกติของ Revit: คลิก · Ctrl+คลิก = เพิ่ม · ลากเมาส์คลุม = หลายหลัง · Finish หรือ Enter = จบ",
-        toggle: true);
+        compact: true);
     private readonly ComboBox _types;
     private readonly TextBlock _found = new() { FontSize = 11.5, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 0, 0) };
     private readonly Button _create = Kit.Primary("สร้างครอบ");

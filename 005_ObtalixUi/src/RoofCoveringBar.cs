@@ -26,7 +26,7 @@ public sealed class RoofCoveringBar
     private bool _closed;
 
     private readonly ToolButton _pick = new(MapToolIcons.Get("Select"), "เลือกหลังคา",
-        "เลือกหลังคา แบบปกติของ Revit: คลิก · Ctrl+คลิก = เพิ่ม · ลากเมาส์คลุม = หลายหลัง · Finish หรือ Enter = จบ", radio: true);
+        "เลือกหลังคา แบบปกติของ Revit: คลิก · Ctrl+คลิก = เพิ่ม · ลากเมาส์คลุม = หลายหลัง · Finish หรือ Enter = จบ", compact: true);
     private readonly TextBlock _found = new()
     { FontSize = 11.5, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 0, 0) };
     private readonly CheckBox _ridge = Kit.Check("สันบน", true),
@@ -202,7 +202,7 @@ public sealed class RoofCoveringBar
     public void SetPicking(bool picking)
     {
         _pick.SetOn(picking);
-        _pickButtons.Show(picking, expand: true);
+        _pickButtons.Show(picking, canFinish: true);
     }
 
     /// <summary>ล็อก — ระหว่างรอฝั่ง Revit — ห้ามกดซ้ำ.</summary>

@@ -19,10 +19,10 @@ public sealed class RoofCoveringSide {
     /// <summary>The covering parts in row order: ridge, then end, gable, 3-way, 4-way.</summary>
     private static readonly (CoverPart Part, string Name, string Colour)[] Parts = [
         (CoverPart.Ridge, "ครอบสัน", "#F2A33A"),
-        (CoverPart.End, "ปลายตะเข้ (หางมน)", "#2E8B3E"),
-        (CoverPart.Gable, "ปลายสัน/จั่ว (ปิดจั่ว)", "#2E8B3E"),
-        (CoverPart.ThreeWay, "ครอบ 3 ทาง", "#1B5EA6"),
-        (CoverPart.FourWay, "ครอบ 4 ทาง", "#1B5EA6")];
+        (CoverPart.HipEnd, "ปลายตะเข้ (หางมน)", "#2E8B3E"),
+        (CoverPart.RidgeEnd, "ปลายสัน/จั่ว (ปิดจั่ว)", "#2E8B3E"),
+        (CoverPart.Junction3, "ครอบ 3 ทาง", "#1B5EA6"),
+        (CoverPart.Junction4, "ครอบ 4 ทาง", "#1B5EA6")];
 
     /// <summary>The fixed menu head: never place a piece for the part.</summary>
     public const string None = "— ไม่ใช้ —";

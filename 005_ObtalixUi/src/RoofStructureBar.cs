@@ -23,7 +23,12 @@ public sealed class RoofStructureBar
     /// </summary>
     private bool _filling;
 
-    public static readonly RsRole[] TopDown = RsRoleClass.TopDown().ToArray();
+    /// <summary>The roles from the roof surface down to the wall plate (the bill's order, plates last).</summary>
+    public static readonly RsRole[] TopDown =
+    {
+        RsRole.Purlin, RsRole.Rafter, RsRole.ValleyGutter, RsRole.ValleyRafter, RsRole.HipRafter,
+        RsRole.RidgeBeam, RsRole.RafterSupport, RsRole.KingPost, RsRole.RingBeam, RsRole.Plate,
+    };
 
     public RoofStructureBar(IReadOnlyList<RsSection> framing, IReadOnlyList<RsSection> plates, nint owner)
     {
@@ -49,7 +54,7 @@ public sealed class RoofStructureBar
         if (_memory is not null)
         {
             _steel.IsChecked = _memory.SteelRing;
-            _equal.IsChecked = _memory.Spacing == RsSpacing.Maximum;
+            _equal.IsChecked = _memory.Spacing == RsSpacing.EqualAtMost;
             _analytical.IsChecked = _memory.Analytical;
             _colorByRole.IsChecked = _memory.ColorByRole;
             _newTypes.IsChecked = _memory.NewTypes;
@@ -94,7 +99,7 @@ public sealed class RoofStructureBar
             r.Flipped)).ToList(),
         _steel.IsChecked == true,
         0,
-        _equal.IsChecked == true ? RsSpacing.Maximum : RsSpacing.Fixed,
+        _equal.IsChecked == true ? RsSpacing.EqualAtMost : RsSpacing.FixedWithRest,
         _analytical.IsChecked == true,
         _colorByRole.IsChecked == true,
         _newTypes.IsChecked == true);
@@ -107,7 +112,7 @@ public sealed class RoofStructureBar
         foreach (var row in _rows)
         {
             var was = row.Type.SelectedItem as RsSection;
-            var sizes = Sorted(row.Role == RsRole.Decking ? plates : framing);
+            var sizes = Sorted(row.Role == RsRole.Plate ? plates : framing);
             row.Type.ItemsSource = sizes;
             // The new list holds new section objects, so the old choice is matched by Family and
             // Name. With no match, or nothing chosen before, the combo keeps whatever SelectedItem
@@ -272,7 +277,7 @@ public sealed class RoofStructureBar
         // Rows are created in reversed TopDown order, so _rows, the table and the notes all list
         // roles in that same order.
         foreach (var role in Enumerable.Reverse(TopDown))
-            body.Children.Add(NewRow(role, role == RsRole.Decking ? plates : framing).Line);
+            body.Children.Add(NewRow(role, role == RsRole.Plate ? plates : framing).Line);
         PlateRow();
         _wb.Sets.Children.Add(Card(body, new Thickness(0)));
 
@@ -312,7 +317,7 @@ public sealed class RoofStructureBar
     {
         // The gutter row starts unticked unless some family name contains "Gutter"; every other
         // role starts ticked.
-        var on = Check("", role != RsRole.Gutter || types.Any(t => t.Family.Contains("Gutter", System.StringComparison.OrdinalIgnoreCase)));
+        var on = Check("", role != RsRole.ValleyGutter || types.Any(t => t.Family.Contains("Gutter", System.StringComparison.OrdinalIgnoreCase)));
         var type = Dropdown(types, null, 120);
         type.ItemsSource = Sorted(types);
         type.DisplayMemberPath = "Short";
@@ -322,8 +327,8 @@ public sealed class RoofStructureBar
 
         // Decking and gutter get no pair box. Post, rafter and purlin default to single, and the
         // other roles default to paired.
-        CheckBox? pair = role is not (RsRole.Decking or RsRole.Gutter)
-            ? Check("", role is not (RsRole.Post or RsRole.Rafter or RsRole.Purlin))
+        CheckBox? pair = role is not (RsRole.Plate or RsRole.ValleyGutter)
+            ? Check("", role is not (RsRole.KingPost or RsRole.Rafter or RsRole.Purlin))
             : null;
         if (pair is not null) pair.ToolTip = "คู่ = C ประกบคู่เป็นกล่อง [ ] — วางสองตัวหันปีกเข้าหากัน";
 
@@ -333,9 +338,9 @@ public sealed class RoofStructureBar
         {
             RsRole.Purlin => ("≤", "1200", "ระยะแปสูงสุด วัดบนผิวลาด (มม.)"),
             RsRole.Rafter => ("≤", "1000", "ระยะจันทันสูงสุด ตามแนวชายคา (มม.)"),
-            RsRole.Post => ("≤", "4000", "ระยะดั้งสูงสุด ตามแนวสัน (มม.) — ปลายสันและจุดที่สันพาดผ่านอะเสมีดั้งเสมอ"),
-            RsRole.KingPost => ("ช่วง ≤", "4000", "ช่วงจันทันยาวสุด จากจุดรองรับถึงจุดรองรับ วัดบนผิวลาด (มม.) — ยาวกว่านี้มีเหล็กรับจันทันแบ่งช่วงเท่ากัน"),
-            RsRole.Gutter => ("ร่อง", "150", "ร่องรางน้ำตรงตะเข้ราง (มม.) — แปสองฝั่งถอยจากแนวกึ่งกลางตะเข้รางคนละครึ่ง"),
+            RsRole.KingPost => ("≤", "4000", "ระยะดั้งสูงสุด ตามแนวสัน (มม.) — ปลายสันและจุดที่สันพาดผ่านอะเสมีดั้งเสมอ"),
+            RsRole.RafterSupport => ("ช่วง ≤", "4000", "ช่วงจันทันยาวสุด จากจุดรองรับถึงจุดรองรับ วัดบนผิวลาด (มม.) — ยาวกว่านี้มีเหล็กรับจันทันแบ่งช่วงเท่ากัน"),
+            RsRole.ValleyGutter => ("ร่อง", "150", "ร่องรางน้ำตรงตะเข้ราง (มม.) — แปสองฝั่งถอยจากแนวกึ่งกลางตะเข้รางคนละครึ่ง"),
             _ => ("", (string?)null, ""),
         };
         TextBox? value = null;
@@ -409,7 +414,7 @@ public sealed class RoofStructureBar
 
     private void PlateRow()
     {
-        var row = _rows.FirstOrDefault(r => r.Role == RsRole.Decking);
+        var row = _rows.FirstOrDefault(r => r.Role == RsRole.Plate);
         if (row is null) return;
         var steel = _steel.IsChecked == true;
         // The plate row is usable only with steel ticked and at least one plate type loaded.
@@ -455,12 +460,12 @@ public sealed class RoofStructureBar
     public static RsSection? Default(RsRole role, IReadOnlyList<RsSection> types) =>
         role switch
         {
-            RsRole.Decking => types.FirstOrDefault(t => t.Id == "plate:9") ?? types.FirstOrDefault(),
-            RsRole.Gutter => types.FirstOrDefault(t => LorrivanNames.StartsWith(t.Family, "Gutter", System.StringComparison.Ordinal)) ?? types.FirstOrDefault(t => t.Family.Contains("Gutter", System.StringComparison.OrdinalIgnoreCase)),
+            RsRole.Plate => types.FirstOrDefault(t => t.Id == "plate:9") ?? types.FirstOrDefault(),
+            RsRole.ValleyGutter => types.FirstOrDefault(t => LorrivanNames.StartsWith(t.Family, "Gutter", System.StringComparison.Ordinal)) ?? types.FirstOrDefault(t => t.Family.Contains("Gutter", System.StringComparison.OrdinalIgnoreCase)),
             RsRole.Purlin => Size(types, "C LIP", "C-100x50x20x2.3"),
-            RsRole.Post => Size(types, "SQUARE", "S-100x100x3.2"),
+            RsRole.KingPost => Size(types, "SQUARE", "S-100x100x3.2"),
             _ => Size(types, "C LIP", "C-150x50x20x3.2"),
-        } ?? (role == RsRole.Gutter ? null : types.FirstOrDefault());
+        } ?? (role == RsRole.ValleyGutter ? null : types.FirstOrDefault());
 
     /// <summary>
     /// The family is matched by substring and the name by prefix, so suffixed variants of a size

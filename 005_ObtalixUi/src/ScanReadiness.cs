@@ -153,9 +153,9 @@ internal sealed class ScanReadiness
                     problem = AiWording.Failure(answer.Failure!.Value, Balance, price);
                     // Any failure stops the remaining batches so no more credit is spent; answers
                     // already merged from earlier batches stay in _ai.
-                    if (answer.Failure != AiFailure.UnknownOutcome) break;
+                    if (answer.Failure != AiFailure.Server) break;
                     // งบที่รู้อาจไม่ใช่ค่าจริงแล้ว — ให้ตรวจยอดใหม่.
-                    BalanceFailure = AiFailure.UnknownOutcome;
+                    BalanceFailure = AiFailure.Server;
                     break;
                 }
                 charged += answer.Value.Charged;

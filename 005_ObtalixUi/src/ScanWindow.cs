@@ -13,7 +13,7 @@ using Obtalix.Core.Estimate.Library;
 using Obtalix.Core.Estimate.Readiness;
 using Obtalix.Core.Estimate.Scan;
 using Obtalix.Ui.Theme;
-using Obtalix.Ui.Theme.AiKit;
+using static Obtalix.Ui.Theme.AiKit;
 
 namespace Obtalix.Ui;
 
@@ -71,7 +71,7 @@ public static class ScanWindow
             CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(1)
         };
 
-        var cols = new ResizableColumns("scan.cm1", Widths, fill: false);
+        var cols = new ResizableColumns("scan.cm1", Widths, onDark: false);
         var headerHost = new Border
         {
             Background = Arctic.Brush("Header"), Padding = new Thickness(0, 6, 0, 6),
@@ -772,7 +772,7 @@ public static class ScanWindow
         {
             var change = diff.Of(e.UniqueId);
             var tags = new List<FrameworkElement>();
-            if (change?.Kind == ScanChangeKind.New) tags.Add(Pill("ใหม่", "Success", "SuccessSoft"));
+            if (change?.Kind == ScanChangeKind.Added) tags.Add(Pill("ใหม่", "Success", "SuccessSoft"));
             else if (change?.Kind == ScanChangeKind.Changed)
                 tags.Add(Pill(string.Join(" · ", change.What), "Warning", "WarningSoft"));
             if (e.Demolished) tags.Add(Pill("รื้อถอน", "Muted", "Header"));

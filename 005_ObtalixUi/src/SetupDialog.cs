@@ -31,7 +31,6 @@ public static class SetupDialog
                 ? "มาตรฐานตัวอักษรและมิติของไฟล์นี้ · แก้แล้วทุกรายงานที่ add-in สร้างเปลี่ยนตาม"
                 : "ไฟล์นี้ยังไม่มีค่าของตัวเอง — เริ่มจากมาตรฐานออฟฟิศ · บันทึกแล้วเก็บในไฟล์",
             width: 1040, height: 720, owner: owner,
-            showExportAs: false,
             iconData: "M12 8.5a3.5 3.5 0 1 0 0 7a3.5 3.5 0 1 0 0-7z "
                 + "M10.5 2h3l.5 2.6 2.2.9 2.2-1.5 2.1 2.1-1.5 2.2.9 2.2 2.6.5v3l-2.6.5-.9 2.2 1.5 2.2-2.1 2.1-2.2-1.5-2.2.9-.5 2.6h-3l-.5-2.6-2.2-.9-2.2 1.5-2.1-2.1 1.5-2.2-.9-2.2L2 13.5v-3l2.6-.5.9-2.2L4 5.6l2.1-2.1 2.2 1.5 2.2-.9z");
         var current = standards;
@@ -106,7 +105,7 @@ public static class SetupDialog
             var said = GlassWindow.Note(string.Empty);
             System.Windows.Controls.Button Action(string text, Action act)
             {
-                var button = GlassWindow.SecondaryButton(text, small: false);
+                var button = GlassWindow.SecondaryButton(text, isCancel: false);
                 button.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
                 button.Margin = new System.Windows.Thickness(0, 0, 0, 8);
                 button.Click += (_, _) => act();
@@ -271,7 +270,7 @@ public static class SetupDialog
         Update();
 
         var row = new System.Windows.Controls.DockPanel();
-        var size = Parts.Field("ขนาด", sizeBox, suffix: "มม.");
+        var size = Parts.Field("ขนาด", sizeBox, unit: "มม.");
         System.Windows.Controls.DockPanel.SetDock(size, System.Windows.Controls.Dock.Right);
         row.Children.Add(size);
         row.Children.Add(fontBlock);
@@ -312,7 +311,7 @@ public static class SetupDialog
         var sizeBox = new System.Windows.Controls.TextBox { Text = style.SizeMm.ToString("0.##"), Width = 90 };
         var unit = new System.Windows.Controls.ComboBox();
         unit.ItemsSource = new[] { "เมตร 3 ตำแหน่ง (2.050)", "มิลลิเมตร (2050)" };
-        unit.SelectedIndex = style.Unit == DimensionUnit.Millimetre ? 1 : 0;
+        unit.SelectedIndex = style.Unit == DimensionUnit.Millimetres ? 1 : 0;
         // (ตามต้นแบบของไฟล์) = เก็บปลายเส้นเป็นค่าว่าง
         List<string> markChoices = [TickSentinel, .. tickMarks];
         var tick = new System.Windows.Controls.ComboBox();
@@ -329,7 +328,7 @@ public static class SetupDialog
 
         void Update()
         {
-            var unitNow = unit.SelectedIndex == 1 ? DimensionUnit.Millimetre : DimensionUnit.Metre;
+            var unitNow = unit.SelectedIndex == 1 ? DimensionUnit.Millimetres : DimensionUnit.Metres;
             // Index 0 or -1 both yield an empty string, which matches the sentinel rule above.
             var markNow = tick.SelectedIndex > 0 ? (string)tick.SelectedItem! : string.Empty;
             // Num returns -1 for unreadable text, so a bad size, gap or extension reaches the
@@ -338,7 +337,7 @@ public static class SetupDialog
             var next = new DimensionStyle(fontBox.Text.Trim(), Num(sizeBox), color, unitNow, markNow, Num(gap), Num(extension));
             // The sample number tracks the unit choice: 2.050 m shown with three decimals, or the
             // same length as 2050 mm.
-            sample.Text = unitNow == DimensionUnit.Millimetre ? "├───── 2050 ─────┤" : "├───── 2.050 ─────┤";
+            sample.Text = unitNow == DimensionUnit.Millimetres ? "├───── 2050 ─────┤" : "├───── 2.050 ─────┤";
             Draw(sample, next.Font, next.SizeMm, false, false, false, next.Color);
             warning.Text = FontFacts.Warning(next.Font) ?? string.Empty;
             changed(next);
@@ -355,7 +354,7 @@ public static class SetupDialog
         Update();
 
         var row = new System.Windows.Controls.DockPanel();
-        var size = Parts.Field("ขนาดตัวเลข", sizeBox, suffix: "มม.");
+        var size = Parts.Field("ขนาดตัวเลข", sizeBox, unit: "มม.");
         System.Windows.Controls.DockPanel.SetDock(size, System.Windows.Controls.Dock.Right);
         row.Children.Add(size);
         row.Children.Add(fontBlock);
@@ -365,12 +364,12 @@ public static class SetupDialog
             Parts.Field("หน่วย", unit),
             Parts.Field("ปลายเส้น", tick)));
         lower.Children.Add(Parts.Pair(
-            Parts.Field("ห่างจากวัตถุ", gap, suffix: "มม."),
-            Parts.Field("เส้นยื่นเลยเส้นมิติ", extension, suffix: "มม.")));
+            Parts.Field("ห่างจากวัตถุ", gap, unit: "มม."),
+            Parts.Field("เส้นยื่นเลยเส้นมิติ", extension, unit: "มม.")));
         lower.Children.Add(swatches);
 
         return RoleCard(Standards.NameOf(role),
-            role == DimensionRole.PlanGrid ? "ใช้ใน: มิติกริด" : "ใช้ใน: มิติผนังและช่องเปิด · มิติใน Legend ประตูหน้าต่าง",
+            role == DimensionRole.Grid ? "ใช้ใน: มิติกริด" : "ใช้ใน: มิติผนังและช่องเปิด · มิติใน Legend ประตูหน้าต่าง",
             sample, row, lower, warning);
     }
 
@@ -545,9 +544,9 @@ public static class SetupDialog
     /// <summary>ข้อความบอกว่ารูปแบบตัวอักษรนี้ใช้ที่ไหน.</summary>
     private static string UsedBy(TextRole role) => role switch
     {
-        TextRole.Mark => "ใช้ใน: ค่า Type Mark (ประตูหน้าต่าง) · ป้ายเนื้อที่ (ผังบริเวณ)",
-        TextRole.Heading => "ใช้ใน: หัวข้อและชื่อแถวในตาราง (ประตูหน้าต่าง)",
-        TextRole.Value => "ใช้ใน: ค่าในตาราง · จำนวนชุด (ประตูหน้าต่าง) · ความยาวข้าง (ผังบริเวณ)",
+        TextRole.Heading => "ใช้ใน: ค่า Type Mark (ประตูหน้าต่าง) · ป้ายเนื้อที่ (ผังบริเวณ)",
+        TextRole.Subheading => "ใช้ใน: หัวข้อและชื่อแถวในตาราง (ประตูหน้าต่าง)",
+        TextRole.Detail => "ใช้ใน: ค่าในตาราง · จำนวนชุด (ประตูหน้าต่าง) · ความยาวข้าง (ผังบริเวณ)",
         _ => "ใช้ใน: ระดับพื้น (ประตูหน้าต่าง)",
     };
 

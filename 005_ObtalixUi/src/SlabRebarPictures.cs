@@ -123,12 +123,12 @@ public static class SlabRebarPictures
         var g = new DrawingGroup();
         switch (kind)
         {
-            case SbKind.Buried:
+            case SbKind.OnGround:
                 RebarPictures.Fill(g, Color.FromRgb(0xD9, 0xC8, 0xA6), Color.FromRgb(0xA8, 0x8F, 0x66), "M1 26 H39 V38 H1 Z"); // Erdreich
                 RebarPictures.Fill(g, RebarPictures.Concrete, RebarPictures.Edge, "M2 16 H38 V26 H2 Z");
                 RebarPictures.Stroke(g, Bottom, 1.6, "M4 22 H36");
                 break;
-            case SbKind.DirectGround:
+            case SbKind.Topping:
                 // Five ground blocks 8 wide with a gap of 1, starting at x = 2, 11, 20, 29 and 38;
                 // the last one reaches x = 46, past the 38 used by the slab.
                 for (int i = 2; i < 38; i += 9)
@@ -136,7 +136,7 @@ public static class SlabRebarPictures
                 RebarPictures.Fill(g, RebarPictures.Concrete, RebarPictures.Edge, "M2 16 H38 V22 H2 Z");
                 RebarPictures.Stroke(g, Bottom, 1.4, "M4 19 H36");
                 break;
-            case SbKind.Ribbed:
+            case SbKind.Cantilever:
                 RebarPictures.Fill(g, Beam, RebarPictures.Edge, "M2 18 H11 V36 H2 Z");
                 RebarPictures.Fill(g, RebarPictures.Concrete, RebarPictures.Edge, "M2 12 H38 V20 H2 Z");
                 // The top bar turns down at the right end toward y = 18.

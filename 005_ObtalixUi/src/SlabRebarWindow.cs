@@ -413,7 +413,7 @@ public sealed class SlabRebarWindow
 		list.Children.Add(RebarForm.Note("ชนิดที่เลือก (กรอบน้ำเงิน) ใช้กับทุกช่องของพื้นที่เลือกตอนกดสร้าง · พื้นชุดอื่นใช้ชนิดอื่น: เลือกชนิด → เลือกพื้น → สร้าง"));
 		page.Children.Add(RebarForm.Group($"{n}.1", $"ชนิด{SbType.KindName(_kind)}ในงานนี้", list));
 		var sample = Sample;
-		if (Sel.Kind is SbKind.Suspended or SbKind.Cantilever)
+		if (Sel.Kind is SbKind.OnBeams or SbKind.Cantilever)
 		{
 			var offset = new TextBox
 			{
@@ -595,7 +595,7 @@ public sealed class SlabRebarWindow
 		var t = Sel;
 		// Over-beam bars exist only for kinds that sit on beams. On-ground slabs get a note
 		// instead.
-		if (t.Kind is not (SbKind.Suspended or SbKind.Topping or SbKind.Cantilever))
+		if (t.Kind is not (SbKind.OnBeams or SbKind.Topping or SbKind.Cantilever))
 		{
 			page.Children.Add(RebarForm.Note($"{SbType.KindEnglish(t.Kind)} ไม่มีเหล็กเสริมเหนือคาน — ใช้ Slab on Beam"));
 			return;
@@ -787,7 +787,7 @@ public sealed class SlabRebarWindow
 		SbKind.Cantilever => $"บน {t.TopOver} · ล่าง {t.BottomShort}" +
 			(t.AddOver.On ? $" · เสริม {t.AddOver} {SbType.ReachName(t.AddReach)}" : ""),
 		_ => $"ล่าง {t.BottomShort} · {t.BottomLong}" +
-			(t.Kind == SbKind.Suspended && t.TopOver.On ? $" · บน {t.TopOver} {SbType.ReachName(t.Reach)}" : "") +
+			(t.Kind == SbKind.OnBeams && t.TopOver.On ? $" · บน {t.TopOver} {SbType.ReachName(t.Reach)}" : "") +
 			(t.TopMesh ? " · ตะแกรงบน" : ""),
 	};
 

@@ -64,7 +64,7 @@ public static class StairRebarPictures
         RebarPictures.Fill(group, Colors.Transparent, Colors.Transparent, "M0 0 H40 V26 H0 Z");
         RebarPictures.Fill(group, RebarPictures.Concrete, RebarPictures.Edge,
             "M3 22 V17 H13 V12 H23 V7 H37 V10 L6 25 H3 Z");
-        if (shape == StStepShape.TreadUp)
+        if (shape == StStepShape.Crossed)
             RebarPictures.Stroke(group, RebarPictures.Main, 0.9,
                 "M4.5 23 V18.5 H18 M14.5 18.2 V13.5 H28 M24.5 13.4 V8.5 H35.5");
         else
@@ -83,7 +83,7 @@ public static class StairRebarPictures
         RebarPictures.Fill(group, Colors.Transparent, Colors.Transparent, "M0 0 H40 V26 H0 Z");
         RebarPictures.Fill(group, RebarPictures.Concrete, RebarPictures.Edge,
             "M3 24 V17 H12 V10 H21 V3 H37 V9 H27 V16 H18 V23 H9 V24 Z");
-        if (shape == StFoldShape.TreadUp)
+        if (shape == StFoldShape.Zigzag)
         {
             RebarPictures.Stroke(group, RebarPictures.Main, 0.9,
                 "M4.5 22.5 L4.5 18.5 L16.5 21.5 L13.5 11.5 L25.5 14.5 L22.5 4.5 L35.5 7.5");
@@ -110,12 +110,12 @@ public static class StairRebarPictures
         var group = new DrawingGroup();
         switch (kind)
         {
-            case StKind.Bent:
+            case StKind.Landing:
                 RebarPictures.Fill(group, RebarPictures.Concrete, RebarPictures.Edge,
                     "M2 34 V30 H7 V26 H12 V22 H17 V18 H22 V14 H38 V19 H24 L6 38 H2 Z");
                 RebarPictures.Stroke(group, Bottom, 1.6, "M4 36 L24 16.5 H36");
                 break;
-            case StKind.Winder:
+            case StKind.Stepped:
                 RebarPictures.Fill(group, RebarPictures.Concrete, RebarPictures.Edge,
                     "M3 33 V28 H10 V22 H17 V16 H24 V10 H37 V15 H29 V21 H22 V27 H15 V33 H8 V36 H3 Z");
                 RebarPictures.Stroke(group, Bottom, 1.4, "M5 34 V30.5 H12.5 V24.5 H19.5 V18.5 H26.5 V12.5 H35");

@@ -145,7 +145,7 @@ public sealed class StairRebarPreview
             StPlace? placeOf(string part, int no) => _all.Places!.FirstOrDefault(p => p.Part == part && p.No == no);
             // If any flight has a double-angle head, the concrete of all flights is built with the
             // last flag false. The same flag is passed for every flight.
-            var taper = _all.Flights.Any(o => o.Top.Support == StSupport.DoubleAngle);
+            var taper = _all.Flights.Any(o => o.Top.Support == StSupport.Landing);
             foreach (var flybar in _all.Flights)
             {
                 var place = placeOf("flight", flybar.No);
@@ -198,7 +198,7 @@ public sealed class StairRebarPreview
         // The head landing is taken as the first landing whose length is within 2 of the top
         // support extent. This only applies when the top support is a double angle. Otherwise the
         // landing bars are not drawn.
-        var head = flight.Top.Support == StSupport.DoubleAngle
+        var head = flight.Top.Support == StSupport.Landing
             ? landings.FirstOrDefault(l => Math.Abs(l.Length - flight.Top.Extent) < 2) : null;
         _landing = head is null ? [] : [.. sets.Where(s => s.Part == $"landing {head.No}")];
         _title.Text = title;
@@ -368,7 +368,7 @@ public sealed class StairRebarPreview
                 _section.Children.Add(reach);
             }
         // หน้าตัดบันไดคอนกรีต — เส้นเป้า
-        if (f.Bottom.Support == StSupport.Cut)
+        if (f.Bottom.Support == StSupport.Ground)
             _section.Children.Add(new Line { X1 = X(-soilLeft), X2 = X(Math.Min(400, f.Run)), Y1 = Y(-f.Waist / f.Cos - 10), Y2 = Y(-f.Waist / f.Cos - 10),
                 Stroke = new SolidColorBrush(Color.FromRgb(0xA0, 0x86, 0x60)), StrokeThickness = 1.2, StrokeDashArray = [5, 3] });
 

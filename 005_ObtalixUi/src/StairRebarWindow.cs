@@ -24,7 +24,7 @@ public sealed class StairRebarWindow
     /// <summary>Demo when nothing is picked (opened outside Revit or no stairs chosen).</summary>
     private static Picked DemoOf(Obtalix.Core.Rebar.StKind kind) => kind switch
     {
-        Obtalix.Core.Rebar.StKind.Walking => new Picked("", new[] { new Obtalix.Core.Rebar.StFlight(
+        Obtalix.Core.Rebar.StKind.Landing => new Picked("", new[] { new Obtalix.Core.Rebar.StFlight(
             1, 183.28571428571428, 300, 7, 150, 1100, false,
             new Obtalix.Core.Rebar.StEnd(Obtalix.Core.Rebar.StSupport.Floor, 150, 0, 0, 0),
             new Obtalix.Core.Rebar.StEnd(Obtalix.Core.Rebar.StSupport.Landing, 150, 1300, 0, 0)) },
@@ -75,11 +75,11 @@ public sealed class StairRebarWindow
             "types", Page, _sample, _preview.Element,
             "เลือกบันได",
             "คลิกบันได (Stairs หรือช่วง/ชานพักของมัน) — ระบบอ่านช่วง ชานพัก และที่รองรับเอง · หลายชุดได้ · Finish = กลับมาที่หน้าต่าง",
-            pickLive: true, owner,
-            overrideNote: "Override สี — เหล็กที่สร้างระบายสีตามชุดเหมือนพรีวิว (เฉพาะวิวนี้)",
-            navNote: "ตัวอย่าง", standardNote: "มาตรฐาน",
-            saveLabel: "บันทึกเป็นมาตรฐาน",
-            createLabel: "สร้าง");
+            overrideOn: true, owner,
+            overrideText: "Override สี — เหล็กที่สร้างระบายสีตามชุดเหมือนพรีวิว (เฉพาะวิวนี้)",
+            sampleWord: "ตัวอย่าง", standardWord: "มาตรฐาน",
+            saveText: "บันทึกเป็นมาตรฐาน",
+            createText: "สร้าง");
         // Saving a standard from the workbench button jumps to the library page, where the name is
         // entered.
         _bench.SaveStandard += () => Go("preset");
@@ -484,7 +484,7 @@ public sealed class StairRebarWindow
                     Bar = b.Bar,
                     HookStart = b.HookStart,
                     HookEnd = b.HookEnd
-                }, rebuild), "เส้น", Hooks, false, words: words)
+                }, rebuild), "เส้น", Hooks, false, Fixed: words)
         ], (_, e) => Lit(e, roles));
 
     /// <summary>
@@ -511,7 +511,7 @@ public sealed class StairRebarWindow
                 // does not jump. Picking a preset clears mm to 0, which returns control to the
                 // fraction.
                 if (k == "mm") put(fraction, shown); else put(reaches.First(r => r.K == k).F, 0);
-            }, subtle: false);
+            }, tiles: false);
         row.Children.Add(seg.Element);
         if (cur == "mm")
         {
@@ -568,7 +568,7 @@ public sealed class StairRebarWindow
         var shapes = new Obtalix.Ui.Theme.KitSwitch(
             new (string, System.Windows.UIElement)[] { ("Zigzag", Obtalix.Ui.Rebar.RebarForm.Tile(StairRebarPictures.FoldShape(Obtalix.Core.Rebar.StFoldShape.Zigzag, 150), "1 เหล็กยึดขั้น")), ("Links", Obtalix.Ui.Rebar.RebarForm.Tile(StairRebarPictures.FoldShape(Obtalix.Core.Rebar.StFoldShape.Links, 150), "2 เหล็กปลอก")) },
             t.FoldShape.ToString(),
-            k => SetType(Sel with { FoldShape = Enum.Parse<Obtalix.Core.Rebar.StFoldShape>(k) }, rebuild: true), subtle: true);
+            k => SetType(Sel with { FoldShape = Enum.Parse<Obtalix.Core.Rebar.StFoldShape>(k) }, rebuild: true), tiles: true);
         shapes.Element.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
         shapes.Element.Margin = new System.Windows.Thickness(0, 0, 0, 10);
         box.Children.Add(shapes.Element);
@@ -623,7 +623,7 @@ public sealed class StairRebarWindow
                 ("Crossed", Obtalix.Ui.Rebar.RebarForm.Tile(StairRebarPictures.StepShape(Obtalix.Core.Rebar.StStepShape.Crossed, 150), "1 ไขว้กันถึง Covering")),
                 ("Continuous", Obtalix.Ui.Rebar.RebarForm.Tile(StairRebarPictures.StepShape(Obtalix.Core.Rebar.StStepShape.Continuous, 150), "2 ต่อเนื่อง")) },
             t.StepShape.ToString(),
-            k => SetType(Sel with { StepShape = Enum.Parse<Obtalix.Core.Rebar.StStepShape>(k) }, rebuild: true), subtle: true);
+            k => SetType(Sel with { StepShape = Enum.Parse<Obtalix.Core.Rebar.StStepShape>(k) }, rebuild: true), tiles: true);
         protest.Element.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
         protest.Element.Margin = new System.Windows.Thickness(0, 0, 0, 10);
         fold.Children.Add(protest.Element);
@@ -695,7 +695,7 @@ public sealed class StairRebarWindow
                         ? Obtalix.Core.Rebar.StSupport.Beam
                         : (k == "floor" ? Obtalix.Core.Rebar.StSupport.Floor : null),
                 });
-            }, subtle: false);
+            }, tiles: false);
         box.Children.Add(Obtalix.Ui.Rebar.RebarForm.Row("รองรับด้วย", seg.Element, 96));
 
         // 2) The embedded bars that go INTO the support.
@@ -727,7 +727,7 @@ public sealed class StairRebarWindow
         var ldrow = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
         var ldmode = new Obtalix.Ui.Theme.KitSwitch(
             [("d", new System.Windows.Controls.TextBlock { Text = "42d", VerticalAlignment = System.Windows.VerticalAlignment.Center }), ("mm", new System.Windows.Controls.TextBlock { Text = "อื่นๆ", VerticalAlignment = System.Windows.VerticalAlignment.Center })], set.LdD > 0 ? "d" : "mm",
-            k => put(k == "d" ? set with { LdD = 42 } : set with { LdD = 0, LdMm = set.LdD > 0 ? Math.Round(set.Ld(bars.Bar.D)) : set.LdMm }), subtle: false);
+            k => put(k == "d" ? set with { LdD = 42 } : set with { LdD = 0, LdMm = set.LdD > 0 ? Math.Round(set.Ld(bars.Bar.D)) : set.LdMm }), tiles: false);
         ldrow.Children.Add(ldmode.Element);
         // LdD > 0 selects the multiple-of-d mode. The readout shows Ld for both the embedded bar
         // and the flight's main bar, because the embedment also applies to the main bars at this

@@ -12,11 +12,11 @@ namespace Obtalix.Ui;
 public static class StructureColors
 {
     /// <summary>
-    /// Any kind other than Floor or Beam falls to the green default.
+    /// Any kind other than Footing or Beam falls to the green default.
     /// </summary>
     public static Color ColorOf(QsKind kind) => kind switch
     {
-        QsKind.Floor => Color.FromRgb(194,164,230),
+        QsKind.Footing => Color.FromRgb(194,164,230),
         QsKind.Beam  => Color.FromRgb(127,178,238),
         _            => Color.FromRgb(169,218,159),
     };
@@ -26,15 +26,15 @@ public static class StructureColors
     /// </summary>
     public static Color ColorOf(RsRole role) => role switch
     {
-        RsRole.Sheathing       => Color.FromRgb(154,163,174), // slate
-        RsRole.Rib             => Color.FromRgb(127,156,214), // blue
+        RsRole.Plate           => Color.FromRgb(154,163,174), // slate
+        RsRole.HipRafter       => Color.FromRgb(127,156,214), // blue
         RsRole.Purlin          => Color.FromRgb(194,164,230), // lavender
-        RsRole.Girt            => Color.FromRgb(238,165,197), // pink
-        RsRole.RidgeStiffener  => Color.FromRgb(245,178,132), // peach
-        RsRole.RidgeCap        => Color.FromRgb(219,196,124), // sand
-        RsRole.Flashing        => Color.FromRgb(142,215,210), // teal
-        RsRole.Gutter          => Color.FromRgb(176,222,247), // sky
-        RsRole.Support         => Color.FromRgb(242,201,142), // primary
+        RsRole.RingBeam        => Color.FromRgb(238,165,197), // pink
+        RsRole.RidgeBeam       => Color.FromRgb(245,178,132), // peach
+        RsRole.KingPost        => Color.FromRgb(219,196,124), // sand
+        RsRole.ValleyRafter    => Color.FromRgb(142,215,210), // teal
+        RsRole.ValleyGutter     => Color.FromRgb(176,222,247), // sky
+        RsRole.RafterSupport    => Color.FromRgb(242,201,142), // primary
         _                      => Color.FromRgb(169,218,159),
     };
 
@@ -42,9 +42,9 @@ public static class StructureColors
     /// B-face = orange, T-face = blue, Footing link = violet, Top-bot = teal.
     public static Color ColorOf(FrSet set, FrDir? dir) => set switch
     {
-        FrSet.Footing   => dir == FrDir.Primary ? Color.FromRgb(240,154,94)   // B
+        FrSet.Bottom    => dir == FrDir.Short ? Color.FromRgb(240,154,94)   // B
                                                 : Color.FromRgb(111,158,226), // T
-        FrSet.BeamSlab  => dir == FrDir.Primary ? Color.FromRgb(184,146,224)  // footing link
+        FrSet.Top       => dir == FrDir.Short ? Color.FromRgb(184,146,224)  // footing link
                                                 : Color.FromRgb(95,192,180),  // top-bot by span
         _ => Color.FromRgb(125,190,120),
     };

@@ -30,7 +30,7 @@ public static class TakeoverDialog
         int? target;
         // A seized seat points back at the device that took it, while a full quota points at the
         // first device in use. Either can be null, and then no move is offered.
-        if (verdict.Reason == LockReason.Seized)
+        if (verdict.Reason == LockReason.Stopped)
         {
             title = "ย้ายไปใช้ที่ " + (verdict.StoppedBy ?? "เครื่องอื่น") + " แล้ว";
             why = "คำสั่ง OBTALIX ที่เครื่องนี้หยุดไว้ · งานในโมเดลไม่เสียอะไร · OBTALIX ออนไลน์ยังใช้ได้";
@@ -115,7 +115,7 @@ public static class TakeoverDialog
             {
                 // Relicense mode with the account password moves the seat from the target device
                 // to this one.
-                var result = await takeover(device, TakeoverMode.Relicense, password.Password);
+                var result = await takeover(device, TakeoverMode.Stop, password.Password);
                 // On failure the password is cleared so the user must retype it before retrying.
                 if (result.Ok) { done = true; glass.Close(); }
                 else { Parts.Problem(note, result.Message ?? "ย้ายไม่สำเร็จ — ลองอีกครั้ง"); password.Clear(); password.Focus(); }

@@ -1,4 +1,3 @@
-using Obtalix.Core.WallRebar;
 using Obtalix.Core.WallTies;
 using Obtalix.Ui.Theme;
 

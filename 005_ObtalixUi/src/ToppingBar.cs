@@ -31,7 +31,7 @@ public sealed class ToppingBar
     private readonly WpfButton _pick;
     private readonly WpfButton _create;
     private readonly WpfButton _all;
-    private readonly WpfTextBox _reach = BarKit.Field("600");
+    private readonly WpfTextBox _reach = BarKit.Field("600", 70);
     private readonly TextBlock _status = new()
     {
         FontSize = 12,
@@ -213,7 +213,7 @@ public sealed class ToppingBar
         // ChosenTag still returns -1 even if it is selected.
         _tagFamily = Kit.Dropdown(families.Count > 0 ? families : ["ไม่มี Tag พื้นในไฟล์"], width: 190);
         _tagFamily.Margin = new Thickness(6, 0, 0, 0);
-        _tagType = Kit.Dropdown([], width: 130);
+        _tagType = Kit.Dropdown(Array.Empty<string>(), width: 130);
         _tagType.Margin = new Thickness(4, 0, 0, 0);
         _tagFamily.SelectionChanged += (_, _) => { FillTagTypes(); Changed(); };
         _tagType.SelectionChanged += (_, _) => Changed();

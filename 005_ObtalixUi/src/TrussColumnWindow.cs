@@ -341,27 +341,25 @@ public sealed class TrussColumnWindow
 
     private static string LacingWord(TrussLacing l) => l switch
     {
-        TrussLacing.Stepped => "Stepped",
+        TrussLacing.Ladder => "Ladder",
         TrussLacing.Cross => "Cross",
         _ => "Zigzag",
     };
 
     private static string WebWord(TrussColumnSpec s)
     {
-        // Lacing Stepped reads "Stepped" even though it is not a Zigzag or Cross diagonal; see the
-        // split in FillSection.
-        var zig = s.Lacing == TrussLacing.Stepped ? "Stepped" : LacingWord(s.Lacing);
-        var extra = s.Step == TrussStep.Stepped ? " + Stepped" : s.Step == TrussStep.Cross ? " + Stepped+Cross" : "";
+        var zig = LacingWord(s.Lacing);
+        var extra = s.Step == TrussStep.Stepped ? " + Stepped" : s.Step == TrussStep.SteppedCross ? " + Stepped+Cross" : "";
         return zig + extra;
     }
 
     private static TextBlock Words(string english, string thai)
     {
         var text = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-        text.Inlines.Add(new Run(english));
+        text.Inlines.Add(new System.Windows.Documents.Run(english));
         if (thai.Length > 0)
         {
-            text.Inlines.Add(new Run(" " + thai) { FontSize = 11, FontWeight = FontWeights.Light });
+            text.Inlines.Add(new System.Windows.Documents.Run(" " + thai) { FontSize = 11, FontWeight = FontWeights.Light });
         }
 
         return text;
@@ -399,7 +397,7 @@ public sealed class TrussColumnWindow
                 BorderBrush = on ? new SolidColorBrush(RebarForm.Accent) : Kit.Brush("Line"),
                 Background = on ? new SolidColorBrush(Color.FromRgb(238, 244, 251)) : Brushes.White,
             };
-            AutomationProperties.SetName(box, name);
+            System.Windows.Automation.AutomationProperties.SetName(box, name);
             box.MouseLeftButtonUp += (_, _) => Set(_spec with { Shape = k }, true);
             row.Children.Add(box);
         }
@@ -437,11 +435,8 @@ public sealed class TrussColumnWindow
 
         // web alike on every face — crossed panels only for the 4-leg column
         var web = new StackPanel();
-        // The old combined Lacing value Stepped is split here: it becomes a Zigzag diagonal plus a
-        // Stepped rung pattern, unless a Step is already set. Both switches below write the split
-        // pair back, so touching either one moves the spec off Stepped lacing.
-        var step = s.Lacing == TrussLacing.Stepped && s.Step == TrussStep.None ? TrussStep.Stepped : s.Step;
-        var lacing = s.Lacing == TrussLacing.Stepped ? TrussLacing.Zigzag : s.Lacing;
+        var step = s.Step;
+        var lacing = s.Lacing;
 
         web.Children.Add(RebarForm.Row("Diagonal Web", new KitSwitch(new[]
         {
@@ -454,8 +449,8 @@ public sealed class TrussColumnWindow
             ("none", (UIElement)Words("None", "")),
             ("step", (UIElement)Words("Stepped", "")),
             ("cross", (UIElement)Words("Stepped+Cross", "")),
-        }, step switch { TrussStep.Stepped => "step", TrussStep.Cross => "cross", _ => "none" },
-            v => Set(_spec with { Step = v == "step" ? TrussStep.Stepped : v == "cross" ? TrussStep.Cross : TrussStep.None, Lacing = lacing }, true)).Element, 120));
+        }, step switch { TrussStep.Stepped => "step", TrussStep.SteppedCross => "cross", _ => "none" },
+            v => Set(_spec with { Step = v == "step" ? TrussStep.Stepped : v == "cross" ? TrussStep.SteppedCross : TrussStep.None, Lacing = lacing }, true)).Element, 120));
         web.Children.Add(RebarForm.Row("Panels", new KitSwitch(
             new[] { ("max", (UIElement)new TextBlock { Text = "Max spacing", VerticalAlignment = VerticalAlignment.Center }),
                     ("equal", (UIElement)new TextBlock { Text = "Equal count", VerticalAlignment = VerticalAlignment.Center }) },
@@ -510,7 +505,7 @@ public sealed class TrussColumnWindow
             };
             card.Children.Add(RebarForm.Row("Base level", RebarForm.Line(low, RebarForm.Num(s.BaseOffsetMm, "mm", v => Set(_spec with { BaseOffsetMm = v }, true), 96, true))));
             card.Children.Add(RebarForm.Row("Top level", RebarForm.Line(high, RebarForm.Num(s.TopOffsetMm, "mm", v => Set(_spec with { TopOffsetMm = v }, true), 96, true))));
-            card.Children.Add(RebarForm.Row("Height", RebarForm.Value(Sample().Height.ToString("#,0") + " mm" + (_sites.Any(x => x.ExistingOnly) ? " (at existing columns: each its own)" : ""))));
+            card.Children.Add(RebarForm.Row("Height", RebarForm.Value(Sample().Height.ToString("#,0") + " mm" + (_sites.Any(x => x.TopZ is not null) ? " (at existing columns: each its own)" : ""))));
         }
 
         page.Children.Add(RebarForm.Group(number + ".1", "Levels", card, null, null, "ระดับ"));
@@ -527,9 +522,9 @@ public sealed class TrussColumnWindow
         var part = 0;
         foreach (var (role, title, thai) in new[]
         {
-            (TrussRole.Leg, "Leg", "ขาเสา"),
-            (TrussRole.Rung, "Rung", "ตัวยึดขวาง"),
-            (TrussRole.Brace, "Brace", "ตัวยึดทแยง"),
+            (TrussRole.TopChord, "Leg", "ขาเสา"),
+            (TrussRole.Vertical, "Rung", "ตัวยึดขวาง"),
+            (TrussRole.Diagonal, "Brace", "ตัวยึดทแยง"),
         })
         {
             // A local function rather than a captured value, so every handler reads the part from
@@ -605,9 +600,9 @@ public sealed class TrussColumnWindow
         card.Children.Add(RebarForm.Row("Locations", RebarForm.Value(_sites.Count == 0
             ? "None picked (1 sample column counted)"
             : _sites.Count + " column(s) · " + _way)));
-        if (_sites.Any(x => x.ExistingOnly))
+        if (_sites.Any(x => x.TopZ is not null))
         {
-            card.Children.Add(RebarForm.Row("Existing", RebarForm.Value($"{_sites.Count(x => x.ExistingOnly)} column(s): location, height, rotation taken · columns kept")));
+            card.Children.Add(RebarForm.Row("Existing", RebarForm.Value($"{_sites.Count(x => x.TopZ is not null)} column(s): location, height, rotation taken · columns kept")));
         }
 
         card.Children.Add(RebarForm.Row("Height", RebarForm.Value(places.Count == 0 ? "—" : string.Join(" · ",
@@ -646,8 +641,8 @@ public sealed class TrussColumnWindow
 
     public static string PartName(TrussRole role) => role switch
     {
-        < TrussRole.Rung => "Leg",
-        TrussRole.Rung => "Rung",
+        < TrussRole.Vertical => "Leg",
+        TrussRole.Vertical => "Rung",
         _ => "Brace",
     };
 
@@ -706,7 +701,7 @@ public sealed class TrussColumnWindow
             Children = { _title, _sample },
         });
         var legend = new WrapPanel { VerticalAlignment = VerticalAlignment.Center };
-        foreach (var (h, t) in new[] { (TrussRole.Leg, "Leg"), (TrussRole.Rung, "Rung"), (TrussRole.Brace, "Brace") })
+        foreach (var (h, t) in new[] { (TrussRole.TopChord, "Leg"), (TrussRole.Vertical, "Rung"), (TrussRole.Diagonal, "Brace") })
         {
             var tag = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 14, 2) };
             tag.Children.Add(new Border
@@ -798,7 +793,7 @@ public sealed class TrussColumnWindow
     private static Brush B(Color c) => new SolidColorBrush(c);
 
     private void Line(Point a, Point b, Brush brush, double width, DoubleCollection? dash = null) =>
-        _ink.Children.Add(new Line
+        _ink.Children.Add(new System.Windows.Shapes.Line
         {
             X1 = a.X, Y1 = a.Y, X2 = b.X, Y2 = b.Y,
             Stroke = brush, StrokeThickness = width,
@@ -853,11 +848,11 @@ public sealed class TrussColumnWindow
         // The face normal Out is tested against the direction opposite to v; a dot above 0.5
         // (within about 60°) means the face is turned toward the viewer. Legs, and every piece of
         // a 2-leg column, are always drawn.
-        foreach (var p in world.Where(p => p.Piece.Role == TrussRole.Leg || _spec.Shape == TrussShape.Simple
+        foreach (var p in world.Where(p => p.Piece.Role == TrussRole.TopChord || _spec.Shape == TrussShape.Simple
                      ? true
                      // rungs and braces only on the face turned to the viewer
                      : (p.Out.X * -vx + p.Out.Y * -vy) > 0.5)
-                     .OrderBy(p => p.Piece.Role == TrussRole.Leg ? 1 : 0))
+                     .OrderBy(p => p.Piece.Role == TrussRole.TopChord ? 1 : 0))
         {
             // Lines are drawn at the section depth to scale, but never thinner than 1.2 px.
             var w = Math.Max(1.2, _spec.Part(p.Piece.Role).Section.HMm * k);
@@ -925,16 +920,16 @@ public sealed class TrussColumnWindow
         Point P(double x, double y) => new(cx + (x * Math.Cos(a) - y * Math.Sin(a)) * k, cy - (x * Math.Sin(a) + y * Math.Cos(a)) * k);
         foreach (var (i, j) in TrussColumnLayout.Faces(_spec))
         {
-            Line(P(legs[i].X, legs[i].Y), P(legs[j].X, legs[j].Y), B(TrussWindow.Colour(TrussRole.Brace)), 2.4);
+            Line(P(legs[i].X, legs[i].Y), P(legs[j].X, legs[j].Y), B(TrussWindow.Colour(TrussRole.Diagonal)), 2.4);
         }
 
-        if (_spec.Step == TrussStep.Cross && legs.Count == 4)
+        if (_spec.Step == TrussStep.SteppedCross && legs.Count == 4)
         {
             // Legs are taken to run around the rectangle in order, so 0–2 and 1–3 are the
             // diagonals.
             foreach (var (i, j) in new[] { (0, 2), (1, 3) }) // the two crossed X diagonals
             {
-                Line(P(legs[i].X, legs[i].Y), P(legs[j].X, legs[j].Y), B(TrussWindow.Colour(TrussRole.Rung)), 2, new DoubleCollection { 5, 3 });
+                Line(P(legs[i].X, legs[i].Y), P(legs[j].X, legs[j].Y), B(TrussWindow.Colour(TrussRole.Vertical)), 2, new DoubleCollection { 5, 3 });
             }
         }
 
@@ -942,12 +937,12 @@ public sealed class TrussColumnWindow
         {
             var at = P(x, y);
             var d = Math.Max(8, _spec.LegPart.Section.HMm * k);
-            var dot = _spec.LegPart.Section.Shape == FramingShape.Pipe
-                ? (Shape)new Ellipse()
-                : new Rectangle();
+            var dot = _spec.LegPart.Section.Shape == FramingShape.Round
+                ? (System.Windows.Shapes.Shape)new System.Windows.Shapes.Ellipse()
+                : new System.Windows.Shapes.Rectangle();
             dot.Width = d;
             dot.Height = d;
-            dot.Fill = B(TrussWindow.Colour(TrussRole.Leg));
+            dot.Fill = B(TrussWindow.Colour(TrussRole.TopChord));
             dot.Stroke = Kit.Brush("Ink");
             Canvas.SetLeft(dot, at.X - d / 2);
             Canvas.SetTop(dot, at.Y - d / 2);
@@ -990,14 +985,14 @@ public sealed class TrussColumnWindow
             var corners = group.Select(d => At(d.at)).ToList();
             foreach (var (i, j) in TrussColumnLayout.Faces(_spec))
             {
-                Line(corners[i], corners[j], B(TrussWindow.Colour(TrussRole.Brace)), 1.6);
+                Line(corners[i], corners[j], B(TrussWindow.Colour(TrussRole.Diagonal)), 1.6);
             }
 
             foreach (var c in corners)
             {
-                var dot = new Ellipse
+                var dot = new System.Windows.Shapes.Ellipse
                 {
-                    Width = 7, Height = 7, Fill = B(TrussWindow.Colour(TrussRole.Leg)),
+                    Width = 7, Height = 7, Fill = B(TrussWindow.Colour(TrussRole.TopChord)),
                 };
                 Canvas.SetLeft(dot, c.X - 3.5);
                 Canvas.SetTop(dot, c.Y - 3.5);
@@ -1047,7 +1042,7 @@ public sealed class TrussColumnWindow
     public static UIElement SectionPicture(TrussShape kind, double size)
     {
         var g = new DrawingGroup();
-        var pen = new Pen(new SolidColorBrush(TrussWindow.Colour(TrussRole.Brace)), size / 18)
+        var pen = new Pen(new SolidColorBrush(TrussWindow.Colour(TrussRole.Diagonal)), size / 18)
             { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round };
         var (left, right) = (size * 0.2, size * 0.8);
         var (top, bottom) = (size * 0.2, size * 0.8);
@@ -1090,9 +1085,9 @@ public sealed class TrussColumnWindow
             { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round };
         var g = new DrawingGroup();
         var (a, b) = (size * 0.32, size * 0.68);
-        g.Children.Add(new GeometryDrawing(null, P(TrussWindow.Colour(TrussRole.Leg), size / 14),
+        g.Children.Add(new GeometryDrawing(null, P(TrussWindow.Colour(TrussRole.TopChord), size / 14),
             Geometry.Parse($"M{a},{size * 0.22} V{size * 0.78} M{b},{size * 0.22} V{size * 0.78}")));
-        g.Children.Add(new GeometryDrawing(null, P(TrussWindow.Colour(TrussRole.Brace), size / 26),
+        g.Children.Add(new GeometryDrawing(null, P(TrussWindow.Colour(TrussRole.Diagonal), size / 26),
             Geometry.Parse($"M{a},{size * 0.22} H{b} L{a},{size * 0.41} L{b},{size * 0.59} L{a},{size * 0.78} H{b}")));
         // Orange marks the legs past the end rungs, matching the offset zones in the elevation.
         g.Children.Add(new GeometryDrawing(null, P(Orange, size / 14),

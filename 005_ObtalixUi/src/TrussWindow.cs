@@ -342,18 +342,18 @@ public sealed class TrussWindow
     /// <summary>One short line on what each truss type is.</summary>
     public static string TypeThai(TrussType t) => t switch
     {
-        TrussType.Fink => "Diagonals rising to the apex",
-        TrussType.Howe => "Diagonals falling to the apex",
+        TrussType.Howe => "Diagonals rising to the apex",
+        TrussType.Pratt => "Diagonals falling to the apex",
         TrussType.Warren => "Alternating diagonals, no verticals, parallel chords",
-        TrussType.WarrenVertical => "W webs — fixed panels",
-        TrussType.Belgian => "Bottom chord raised in the middle",
-        TrussType.Pratt => "Curved top chord",
+        TrussType.Fink => "W webs — fixed panels",
+        TrussType.Scissors => "Bottom chord raised in the middle",
+        TrussType.Bowstring => "Curved top chord",
         TrussType.KingPost => "Centre post + two struts",
-        TrussType.Column => "Verticals only",
-        TrussType.Flat => "Flat top",
-        TrussType.Bowstring => "Both chords arched, parallel",
-        TrussType.Scissors => "Gable with parallel chords, constant depth",
-        TrussType.Fan => "Level parallel chords, constant depth",
+        TrussType.Gable => "Verticals only",
+        TrussType.Hip => "Flat top",
+        TrussType.Arch => "Both chords arched, parallel",
+        TrussType.Parallel => "Gable with parallel chords, constant depth",
+        TrussType.Flat => "Level parallel chords, constant depth",
         _ => "Single slope"
     };
 
@@ -436,7 +436,7 @@ public sealed class TrussWindow
                 // The apex is an index into the shape's stations. Those differ per type, so a type
                 // change drops it back to the default.
                 var g = _spec.Geometry with { Type = which, ApexStation = null };
-                if (which == TrussType.Bowstring)
+                if (which == TrussType.Arch)
                 {
                     // A bowstring is a bridge-style arch — it has no fixed layout, and it needs room past each support.
                     g = g with { SpacingsMm = null };
@@ -448,7 +448,7 @@ public sealed class TrussWindow
 
                 // Only on switching into Fan from another type. Reselecting Fan keeps the depth
                 // the user set.
-                if (which == TrussType.Fan && _spec.Geometry.Type != TrussType.Fan)
+                if (which == TrussType.Flat && _spec.Geometry.Type != TrussType.Flat)
                     g = g with { RiseMm = 600, SlopeDeg = 0 };
                 Set(_spec with { Geometry = g }, refill: true);
             };
@@ -540,8 +540,8 @@ public sealed class TrussWindow
                     ("ladder", new TextBlock { Text = "Ladder", VerticalAlignment = VerticalAlignment.Center }),
                     ("x", new TextBlock { Text = "Cross X", VerticalAlignment = VerticalAlignment.Center })
                 ],
-                cross.Lacing == TrussLacing.Ladder ? "ladder" : cross.Lacing == TrussLacing.X ? "x" : "zig",
-                k => RedoCross(_spec.Section3 with { Lacing = k == "ladder" ? TrussLacing.Ladder : k == "x" ? TrussLacing.X : TrussLacing.Zigzag }),
+                cross.Lacing == TrussLacing.Ladder ? "ladder" : cross.Lacing == TrussLacing.Cross ? "x" : "zig",
+                k => RedoCross(_spec.Section3 with { Lacing = k == "ladder" ? TrussLacing.Ladder : k == "x" ? TrussLacing.Cross : TrussLacing.Zigzag }),
                 false);
             crossBox.Children.Add(RebarForm.Row("Level-face web", lacing.Element));
             var frames = new KitSwitch(
@@ -579,13 +579,13 @@ public sealed class TrussWindow
             dim.Children.Add(RebarForm.Row("Apex", box));
         }
 
-        if (g.Type is TrussType.Bowstring or TrussType.Scissors)
+        if (g.Type is TrussType.Arch or TrussType.Parallel)
             dim.Children.Add(RebarForm.Row("Depth", RebarForm.Num(TrussTopology.TrussDepth(g), "mm", v => Redo(_spec.Geometry with { DepthMm = v }), 110, false)));
-        else if (g.Type is TrussType.WarrenVertical or TrussType.Pratt or TrussType.KingPost or TrussType.Flat)
+        else if (g.Type is TrussType.Fink or TrussType.Bowstring or TrussType.KingPost or TrussType.Hip)
             dim.Children.Add(RebarForm.Row("Apex", RebarForm.Value("Middle (this shape is always symmetric)")));
 
         // Which way the diagonals lean between level chords: inward, outward, or all one way.
-        if (g.Type == TrussType.Fan)
+        if (g.Type == TrussType.Flat)
         {
             var lean = new KitSwitch(
                 [
@@ -593,17 +593,17 @@ public sealed class TrussWindow
                     ("out", new TextBlock { Text = "Out", VerticalAlignment = VerticalAlignment.Center }),
                     ("one", new TextBlock { Text = "One way", VerticalAlignment = VerticalAlignment.Center })
                 ],
-                g.Lean == FlatLean.Outward ? "out" : g.Lean == FlatLean.OneWay ? "one" : "in",
-                k => Redo(_spec.Geometry with { Lean = k == "out" ? FlatLean.Outward : k == "one" ? FlatLean.OneWay : FlatLean.Inward }, refill: true),
+                g.Lean == FlatLean.Out ? "out" : g.Lean == FlatLean.OneWay ? "one" : "in",
+                k => Redo(_spec.Geometry with { Lean = k == "out" ? FlatLean.Out : k == "one" ? FlatLean.OneWay : FlatLean.In }, refill: true),
                 false);
             dim.Children.Add(RebarForm.Row("Web lean", lean.Element));
         }
 
-        if (g.Type == TrussType.Belgian)
+        if (g.Type == TrussType.Scissors)
             dim.Children.Add(RebarForm.Row("Bottom chord rise", RebarForm.Num(g.BottomRiseMm > 0 ? g.BottomRiseMm : Math.Round(0.45 * g.RiseMm), "mm",
                 v => Redo(_spec.Geometry with { BottomRiseMm = v }), 110, false)));
 
-        if (g.Type == TrussType.Flat)
+        if (g.Type == TrussType.Hip)
             dim.Children.Add(RebarForm.Row("Flat top length", RebarForm.Num(g.FlatMm > 0 ? g.FlatMm : Math.Round(0.4 * g.SpanMm), "mm",
                 v => Redo(_spec.Geometry with { FlatMm = v }), 110, false)));
 
@@ -625,17 +625,17 @@ public sealed class TrussWindow
             span.Children.Add(RebarForm.Row("Overall", RebarForm.Value($"{g.SpanMm:#,0} mm (with overhangs)")));
 
         var done = TrussTopology.Resolve(g);
-        var risename = g.Type == TrussType.Monopitch ? "High-end rise" : g.Type == TrussType.Fan ? "Depth" : "Rise";
+        var risename = g.Type == TrussType.Mono ? "High-end rise" : g.Type == TrussType.Flat ? "Depth" : "Rise";
         // The horizontal run to the high point: the whole span for a monopitch, the first hip
         // break for Flat, the apex station for apex shapes, otherwise half the span. This run and
         // the rise give the angle shown.
-        var halfex = g.Type == TrussType.Monopitch ? g.SpanMm : g.Type == TrussType.Flat && TrussTopology.Check(g).Count == 0
+        var halfex = g.Type == TrussType.Mono ? g.SpanMm : g.Type == TrussType.Hip && TrussTopology.Check(g).Count == 0
                 ? stations[TrussTopology.HipBreaks(g, stations).Item1] :
             TrussTopology.HasApex(g.Type) && TrussTopology.Check(g).Count == 0 ? stations[TrussTopology.Apex(g, stations)] : g.SpanMm / 2;
         var angle = Math.Atan2(done.RiseMm, halfex) * 180 / Math.PI; // what a Slope of zero comes out as
 
         // Warren, Pratt, bowstring and level-chord trusses are set by their rise only.
-        if (g.Type is TrussType.Warren or TrussType.Pratt or TrussType.Bowstring or TrussType.Fan)
+        if (g.Type is TrussType.Warren or TrussType.Bowstring or TrussType.Arch or TrussType.Flat)
         {
             // Setting a rise clears any slope, so these shapes are driven by the rise alone.
             span.Children.Add(RebarForm.Row(risename, RebarForm.Num(g.RiseMm, "mm", v => Redo(_spec.Geometry with { RiseMm = v, SlopeDeg = 0 }), 110, false)));
@@ -699,7 +699,7 @@ public sealed class TrussWindow
                 current > 0 ? "some" : "none", k =>
                 {
                     // On: a bowstring's wing is 600; every other truss's overhang is one panel. Off: none.
-                    var v = k == "some" ? (_spec.Geometry.Type == TrussType.Bowstring ? 600.0 : PanelMm()) : 0;
+                    var v = k == "some" ? (_spec.Geometry.Type == TrussType.Arch ? 600.0 : PanelMm()) : 0;
                     if (side == "A") SetOverhangs(v, _spec.Geometry.OverhangBMm);
                     else SetOverhangs(_spec.Geometry.OverhangAMm, v);
                 }, false);
@@ -713,11 +713,11 @@ public sealed class TrussWindow
             hang.Children.Add(RebarForm.Row(side == "A" ? "A start" : "B end", RebarForm.Line(rows.ToArray())));
         }
 
-        hang.Children.Add(RebarForm.Note(g.Type == TrussType.Bowstring
+        hang.Children.Add(RebarForm.Note(g.Type == TrussType.Arch
             ? "The bottom arc ends on the support, then runs out level · the top arc runs on to the tip · the tip plumb — measured level from the support · A = the first support picked"
             : "Past the support — an overhang is a panel of its own, the support at a node · A = the first support picked"));
 
-        page.Children.Add(RebarForm.Group(number + ".3", g.Type == TrussType.Bowstring ? "Wings past the supports" : "Overhangs past the supports", hang));
+        page.Children.Add(RebarForm.Group(number + ".3", g.Type == TrussType.Arch ? "Wings past the supports" : "Overhangs past the supports", hang));
 
         var panels = new StackPanel();
         if (TrussTopology.FixedPanels(g.Type))
@@ -729,7 +729,7 @@ public sealed class TrussWindow
             // Own widths win over a maximum spacing, and a maximum spacing wins over an equal
             // count.
             var how = g.SpacingsMm is { Count: > 0 } ? "own" : g.MaxPanelMm > 0 ? "max" : "equal";
-            (string, UIElement)[] own = g.Type == TrussType.Bowstring
+            (string, UIElement)[] own = g.Type == TrussType.Arch
                 ? []
                 : [("own", new TextBlock { Text = "Own widths", VerticalAlignment = VerticalAlignment.Center })];
             // A bowstring is never offered own widths.
@@ -899,7 +899,7 @@ public sealed class TrussWindow
             var custom = part.Section.Shape == FramingShape.Custom;
             var choices = custom ? _customs : FramingProfiles.Standard(part.Section.Shape);
 
-            var box = Kit.Dropdown([.. choices.Select(c => c.Name)], part.Section.Name, 250);
+            var box = Kit.Dropdown(choices.Select(c => c.Name).ToList(), part.Section.Name, 250);
             box.SelectionChanged += (_, _) =>
             {
                 // Skips the event raised by the dropdown's own first selection, and any
@@ -909,7 +909,7 @@ public sealed class TrussWindow
             };
             body.Children.Add(RebarForm.Row(custom ? "Family Framing" : "Size", box));
 
-            if (part.Section.Shape is FramingShape.Angle or FramingShape.Channel or FramingShape.UChannel)
+            if (part.Section.Shape is FramingShape.Angle or FramingShape.Channel or FramingShape.Channel)
                 body.Children.Add(RebarForm.Row("Open side", new KitSwitch(
                     [
                         ("auto", new TextBlock { Text = "Front", VerticalAlignment = VerticalAlignment.Center }),
@@ -1005,8 +1005,8 @@ public sealed class TrussWindow
     /// <summary>Each role's English name and its Thai name.</summary>
     public static (string En, string Thai) RoleName(TrussRole role) => role switch
     {
-        TrussRole.Top => ("Top Chord", "คอร์ดบน"),
-        TrussRole.Bottom => ("Bottom Chord", "คอร์ดล่าง"),
+        TrussRole.TopChord => ("Top Chord", "คอร์ดบน"),
+        TrussRole.BottomChord => ("Bottom Chord", "คอร์ดล่าง"),
         TrussRole.Vertical => ("Vertical Web", "เหล็กแนวตั้ง"),
         _ => ("Diagonal Web", "เหล็กทแยง")
     };
@@ -1030,8 +1030,8 @@ public sealed class TrussWindow
     /// <summary>The colour for each role — top, bottom, vertical, diagonal.</summary>
     public static System.Windows.Media.Color Colour(TrussRole role) => role switch
     {
-        TrussRole.Top => TopColour,
-        TrussRole.Bottom => BottomColour,
+        TrussRole.TopChord => TopColour,
+        TrussRole.BottomChord => BottomColour,
         TrussRole.Vertical => VerticalColour,
         _ => DiagonalColour
     };
@@ -1392,7 +1392,7 @@ public sealed class TrussWindow
         }
 
         // Members, webs first so the chords are drawn over them.
-        foreach (var role in new[] { TrussRole.Vertical, TrussRole.Diagonal, TrussRole.Bottom, TrussRole.Top })
+        foreach (var role in new[] { TrussRole.Vertical, TrussRole.Diagonal, TrussRole.BottomChord, TrussRole.TopChord })
         {
             // Each piece is drawn at its cut length; a bowstring arc is drawn as its separate runs.
             foreach (var p in TrussTopology.Pieces(model).Where(p => p.Role == role).SelectMany(p => p.Arc
@@ -1540,7 +1540,7 @@ public sealed class TrussWindow
         {
             var p0 = P(f.At(0, 0, z));
             var p1 = P(f.At(f.SpanMm, 0, z));
-            Line(p0, p1, B(Colour(TrussRole.Bottom)), 2.5, [4, 3]);
+            Line(p0, p1, B(Colour(TrussRole.BottomChord)), 2.5, [4, 3]);
         }
 
         foreach (var z in topLines)
@@ -1570,7 +1570,7 @@ public sealed class TrussWindow
     private static string LacingWord(TrussLacing l) => l switch
     {
         TrussLacing.Ladder => "Ladder",
-        TrussLacing.X => "Cross X",
+        TrussLacing.Cross => "Cross X",
         _ => "Zigzag"
     };
 
@@ -1603,7 +1603,7 @@ public sealed class TrussWindow
 
         // A chord that is missing at mid-span reads as 0. The floor of 1 mm keeps the equal-side
         // width above zero.
-        var d = Math.Max(1, ChordAt(m, TrussRole.Top, mid).GetValueOrDefault() - ChordAt(m, TrussRole.Bottom, mid).GetValueOrDefault());
+        var d = Math.Max(1, ChordAt(m, TrussRole.TopChord, mid).GetValueOrDefault() - ChordAt(m, TrussRole.BottomChord, mid).GetValueOrDefault());
 
         return d;
     }
@@ -1615,8 +1615,8 @@ public sealed class TrussWindow
         if (model.Issues.Count > 0) return;
         var cross = _spec.Section3;
         var mid = model.Geometry.SpanMm / 2;
-        var topY = ChordAt(model, TrussRole.Top, mid).GetValueOrDefault();
-        var botY = ChordAt(model, TrussRole.Bottom, mid).GetValueOrDefault();
+        var topY = ChordAt(model, TrussRole.TopChord, mid).GetValueOrDefault();
+        var botY = ChordAt(model, TrussRole.BottomChord, mid).GetValueOrDefault();
 
         // The tubes at their real sizes and stations.
         var (topLines, bottomLines) = cross.Lines();
@@ -1664,16 +1664,16 @@ public sealed class TrussWindow
             Line(P(x, topY), P(z, botY), faceBrush, 2.4);
 
         // The level faces between paired chords, dashed — only where the section carries them.
-        if (cross.Flats().Contains(TrussRole.Top) && topLines.Count > 1)
+        if (cross.Flats().Contains(TrussRole.TopChord) && topLines.Count > 1)
             Line(P(topLines[0], topY), P(topLines[1], topY), faceBrush, 2.4, [5, 3]);
-        if (cross.Flats().Contains(TrussRole.Bottom) && bottomLines.Count > 1)
+        if (cross.Flats().Contains(TrussRole.BottomChord) && bottomLines.Count > 1)
             Line(P(bottomLines[0], botY), P(bottomLines[1], botY), faceBrush, 2.4, [5, 3]);
 
         // Every chord tube, at its true size and true station.
         foreach (var x in bottomLines)
-            Chord(x, botY, botSec, TrussRole.Bottom);
+            Chord(x, botY, botSec, TrussRole.BottomChord);
         foreach (var x in topLines)
-            Chord(x, topY, topSec, TrussRole.Top);
+            Chord(x, topY, topSec, TrussRole.TopChord);
 
         // Dimensions — the width across the paired chords, the depth at the side
         var ink = Kit.Brush("Ink");
@@ -1797,11 +1797,11 @@ public sealed class TrussWindow
         // The truss being edited when it is valid, otherwise a typical one of this type.
         var g = geometry is { } real && TrussTopology.Check(real).Count == 0
             ? real
-            : (type == TrussType.Bowstring
-                ? new TrussGeometry(type, 13200, 2400, 10, null, null, 0, 0, 600, 600, 0, 0, 0, FlatLean.Inward) // the wings a bowstring keeps
-                : type == TrussType.Fan
-                    ? new TrussGeometry(type, 12000, 1500, 8, null, null, 0, 0, 0, 0, 0, 0, 0, FlatLean.Inward) // level chords at this depth
-                    : new TrussGeometry(type, 12000, 2400, type == TrussType.Warren ? 7 : type == TrussType.Flat ? 10 : type == TrussType.Monopitch ? 6 : 8, null, null, 0, 0, 0, 0, 0, 0, 0, FlatLean.Inward));
+            : (type == TrussType.Arch
+                ? new TrussGeometry(type, 13200, 2400, 10, null, null, 0, 0, 600, 600, 0, 0, 0, FlatLean.In) // the wings a bowstring keeps
+                : type == TrussType.Flat
+                    ? new TrussGeometry(type, 12000, 1500, 8, null, null, 0, 0, 0, 0, 0, 0, 0, FlatLean.In) // level chords at this depth
+                    : new TrussGeometry(type, 12000, 2400, type == TrussType.Warren ? 7 : type == TrussType.Hip ? 10 : type == TrussType.Mono ? 6 : 8, null, null, 0, 0, 0, 0, 0, 0, 0, FlatLean.In));
         var model = TrussTopology.Build(g);
         var group = new DrawingGroup();
 
@@ -1816,12 +1816,12 @@ public sealed class TrussWindow
         Point P(TrussNode n) => new(ox + n.X * k, oy - n.Y * k);
 
         // Every member in its role's own colour, webs first.
-        foreach (var role in new[] { TrussRole.Vertical, TrussRole.Diagonal, TrussRole.Bottom, TrussRole.Top })
+        foreach (var role in new[] { TrussRole.Vertical, TrussRole.Diagonal, TrussRole.BottomChord, TrussRole.TopChord })
         {
             foreach (var m in model.Members.Where(m => m.Role == role))
             {
                 // Chords drawn heavier than webs.
-                var bold = role is TrussRole.Top or TrussRole.Bottom;
+                var bold = role is TrussRole.TopChord or TrussRole.BottomChord;
                 var pen = new Pen(new SolidColorBrush(Colour(role)), bold ? System.Math.Max(1.6, width / 70) : System.Math.Max(1, width / 120))
                     { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round };
                 group.Children.Add(new GeometryDrawing(null, pen, new LineGeometry(P(model.Node(m.A)), P(model.Node(m.B)))));
@@ -1844,8 +1844,8 @@ public sealed class TrussWindow
             Geometry.Parse(data)));
         L(TrussRole.Vertical, "M12 22 V16 M20 22 V10 M28 22 V16", mark(role, TrussRole.Vertical));
         L(TrussRole.Diagonal, "M12 16 L20 22 M28 16 L20 22", mark(role, TrussRole.Diagonal));
-        L(TrussRole.Bottom, "M4 22 H36", mark(role, TrussRole.Bottom) + 0.6);
-        L(TrussRole.Top, "M4 22 L20 10 L36 22", mark(role, TrussRole.Top) + 0.6);
+        L(TrussRole.BottomChord, "M4 22 H36", mark(role, TrussRole.BottomChord) + 0.6);
+        L(TrussRole.TopChord, "M4 22 L20 10 L36 22", mark(role, TrussRole.TopChord) + 0.6);
         return RebarPictures.Picture(group, size, size * 0.62);
     }
 

@@ -40,7 +40,7 @@ public static class TypeEditWindow
         var byCode = costs.GroupBy(c => c.Code, StringComparer.Ordinal).ToDictionary(g => g.Key, g => g.First(), StringComparer.Ordinal);
         // Lump items have no per-type quantity and are left out. From here on, items and edited
         // share indices, and every row and the save step rely on that pairing.
-        var items = recipe.Where(i => i.Base != RecipeBase.Lump).ToList();
+        var items = recipe.Where(i => i.Base != RecipeBase.PercentOfMaterial).ToList();
         var edited = items.Select(i =>
         {
             var o = current.FirstOrDefault(x => x.ItemId == i.Id);

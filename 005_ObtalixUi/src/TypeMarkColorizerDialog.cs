@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using Obtalix.Core.Colorizer;
+using Obtalix.Core.Views;
 using Obtalix.Ui.Theme;
 
 namespace Obtalix.Ui;

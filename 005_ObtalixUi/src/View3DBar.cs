@@ -76,12 +76,12 @@ public sealed class View3DBar
             Foreground = Arctic.Brush("Muted"),
         });
 
-        _drag = BarKit.Small("▭ ลากกรอบ", () => Drag?.Invoke(), emphasis: false);
+        _drag = BarKit.Small("▭ ลากกรอบ", () => Drag?.Invoke(), primary: false);
         _drag.ToolTip = "ลากกรอบพื้นที่บนแปลน — กรอบสีน้ำเงินค้างไว้บนแปลน ลากใหม่ได้ · Esc = ยกเลิก";
 
         // A saved template that is no longer in the list falls back to NoTemplate instead of
         // leaving the dropdown empty.
-        _template = Kit.Dropdown([NoTemplate, .. templates],
+        _template = Kit.Dropdown(templates.Prepend(NoTemplate).ToList(),
             templates.Contains(template) ? template : NoTemplate, width: 190);
         _template.ToolTip = "View Template ของวิว 3D ใหม่ (เฉพาะ Template ของ 3D View)";
 

@@ -15,7 +15,7 @@ public sealed class WallCorniceBar
     private readonly Window _window;
     private readonly ToolButton _pick = new(
         MapToolIcons.Get("Select"), "เลือกผิวผนัง",
-        "คลิกผิวผนังด้านที่จะติดบัว (หลายผิวได้ · ผิวปูนฉาบที่ประกบก็ได้ ช่องเปิดอ่านจากผนังด้านหลัง) · Finish หรือ Enter = จบ", accent: true);
+        "คลิกผิวผนังด้านที่จะติดบัว (หลายผิวได้ · ผิวปูนฉาบที่ประกบก็ได้ ช่องเปิดอ่านจากผนังด้านหลัง) · Finish หรือ Enter = จบ", compact: true);
     private readonly TextBlock _found = new()
     {
         FontSize = 11.5, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 0, 0),
@@ -113,7 +113,7 @@ public sealed class WallCorniceBar
                 // The other keys are "0", "50" and "100", so this parse always succeeds.
                 ApplyOffset(double.Parse(key, CultureInfo.InvariantCulture));
             },
-            animate: false);
+            tiles: false);
         sw.Element.ToolTip = "ระยะจากขอบช่องเปิดถึงขอบในของบัว · ชิดกรอบ = 0 · อื่นๆ = กำหนดเอง (มม.) · จำค่าล่าสุด";
         var offsetField = new StackPanel { Orientation = Orientation.Horizontal };
         offsetField.Children.Add(sw.Element);
@@ -129,7 +129,7 @@ public sealed class WallCorniceBar
             {
                 Sides = key == "top" ? CorniceSides.TopOnly : CorniceSides.Around;
                 Changed?.Invoke();
-            }, animate: false);
+            }, tiles: false);
         side.Element.ToolTip = "รอบด้าน = หน้าต่าง 4 ด้าน · ประตู 3 ด้าน (ไม่มีด้านล่าง) · เฉพาะบน = ชิ้นบนชิ้นเดียว กว้างเท่ากรอบ";
         row.Children.Add(BarKit.Inline("ด้าน", side.Element));
         _actions.Add(side.Element);

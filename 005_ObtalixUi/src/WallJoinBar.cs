@@ -31,7 +31,7 @@ public sealed class WallJoinBar
             "เลือกผนังแบบปกติของ Revit: คลิก · Ctrl+คลิก = เพิ่ม · Shift+คลิก = เอาออก · " +
             "ลากเมาส์คลุม = หลายผนัง · Finish หรือ Enter = จบ · " +
             "เลือกผนังที่มีช่องเปิดผนังเดียวก็ได้ ผนังที่ประกบมันมาด้วยเอง",
-            accent: true);
+            compact: true);
         _chips = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
         _join = Kit.Primary("Join");
         _pickButtons = new PickButtons();

@@ -48,7 +48,7 @@ public sealed class WallRebarWindow
         _bars = bars;
         _coverTypes = coverTypes;
         _folder = folder;
-        _sample = Kit.Dropdown(System.Array.Empty<string>(), onChange: null, width: 380);
+        _sample = Kit.Dropdown(System.Array.Empty<string>(), selected: null, width: 380);
         _sample.ToolTip = "ผนังที่ใช้แสดงตัวอย่าง";
         // Reassigning ItemsSource or SelectedItem in SetWalls fires SelectionChanged; the _filling
         // guard keeps that from rebuilding the pages a second time, while a user pick in the

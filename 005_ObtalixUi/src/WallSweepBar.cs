@@ -17,7 +17,7 @@ public sealed class WallSweepBar
     const string PointsTip = "แนวตั้ง: คลิกจุดบนผิวผนังด้านที่จะติดบัว (ทีละผนัง คลิกได้หลายจุด) · Esc หรือ ✓ Finish = จบ";
 
     readonly Window _window;
-    readonly ToolButton _pick = new(MapToolIcons.Get("Select"), "เลือกผิวผนัง", FacesTip, prominent: true);
+    readonly ToolButton _pick = new(MapToolIcons.Get("Select"), "เลือกผิวผนัง", FacesTip, compact: true);
     readonly TextBlock _found = new() { FontSize = 11.5, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 0, 0) };
     readonly ComboBox _levels, _types;
     readonly Button _create = Kit.Primary("สร้างบัว");
@@ -52,7 +52,7 @@ public sealed class WallSweepBar
             Vertical = key == "v";
             ShowMode();
             ModeChanged?.Invoke();
-        }, editable: false);
+        }, tiles: false);
         mode.Element.ToolTip = "แนวนอน = บัวคาดตามผนังที่เลือก (หลายผนัง) · แนวตั้ง = บัวตั้งที่จุดที่คลิก จากระดับถึงยอดผนัง";
         row.Children.Add(mode.Element);
         _actions.Add(mode.Element);

@@ -520,13 +520,13 @@ public sealed class WiringBar
         };
         var hop = new ComboBox
         {
-            ItemsSource = WiringSettings.HopSizes.Select(h => h.label).ToList(),
+            ItemsSource = WiringSettings.HopSizes.Select(h => h.Label).ToList(),
             Width = 240,
         };
         // FindIndex gives -1 when the saved hop size is not in HopSizes, which leaves nothing
         // selected. Apply then falls back to the first entry through Math.Max.
         hop.SelectedIndex = WiringSettings.HopSizes.ToList()
-            .FindIndex(h => h.mm == _settings.HopSizeMm);
+            .FindIndex(h => h.Mm == _settings.HopSizeMm);
         var check = new CheckBox
         {
             Content = "ตรวจเส้นเดิมในวิว (Line Style เดียวกัน)",
@@ -579,7 +579,7 @@ public sealed class WiringBar
             _settings = _settings with
             {
                 LineStyle = style.SelectedItem as string ?? WiringSettings.Defaults.LineStyle,
-                HopSizeMm = WiringSettings.HopSizes[System.Math.Max(0, hop.SelectedIndex)].mm,
+                HopSizeMm = WiringSettings.HopSizes[System.Math.Max(0, hop.SelectedIndex)].Mm,
                 CheckExisting = check.IsChecked == true,
                 ArcDegrees = WiringSettings.ArcAngles[System.Math.Max(0, bulge.SelectedIndex)],
             };

@@ -1,7 +1,7 @@
 namespace Obtalix.Core.Colorizer;
 
 /// <summary>What colouring a view changes.</summary>
-public static class ColorizePlanner
+public static partial class ColorizePlanner
 {
     /// <summary>
     /// How many elements the view's record holds as coloured that this run does not colour again;

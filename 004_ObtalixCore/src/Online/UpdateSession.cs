@@ -64,6 +64,68 @@ public sealed class UpdateSession
     }
 
     /// <summary>
+    /// Downloads the release's package, checks it, and stages it in App.next for the next start,
+    /// stepping through Downloading, Verifying and Ready. A failure ends in Failed with its
+    /// message; a package this loader cannot take ends in NeedsZip; a cancel returns to None.
+    /// </summary>
+    public async Task InstallAsync(ReleaseInfo release)
+    {
+        if (CannotInstall(release) is { } problem)
+        {
+            Message = problem;
+            Set(UpdateStep.NeedsZip, 0);
+            return;
+        }
+        var token = _token();
+        if (token == null)
+        {
+            Fail("เข้าสู่ระบบก่อน แล้วลองติดตั้งอีกครั้ง");
+            return;
+        }
+
+        _cancel = new CancellationTokenSource();
+        Version = release.Version;
+        Message = null;
+        try
+        {
+            ReportDownload(0);
+            // Late reports of the download must not pull the step back from Verifying.
+            var progress = new Progress<double>(p => { if (Step == UpdateStep.Downloading) ReportDownload(p); });
+            var zip = await _files.DownloadAsync(token, release, progress, _cancel.Token);
+
+            Set(UpdateStep.Verifying, 0);
+            if (!await _files.VerifyAsync(zip, release))
+            {
+                Fail("ลายเซ็นของไฟล์ไม่ถูกต้อง — ไม่ได้ติดตั้ง");
+                return;
+            }
+
+            switch (await _files.StageAsync(zip, release))
+            {
+                case StageResult.Staged:
+                    Set(UpdateStep.Ready, 1);
+                    break;
+                case StageResult.NeedsNewLoader:
+                    Message = "รุ่น " + release.Version + " ต้องใช้ตัวโหลดใหม่ — ติดตั้งจาก zip";
+                    Set(UpdateStep.NeedsZip, 0);
+                    break;
+                default:
+                    Fail("ไฟล์ของรุ่น " + release.Version + " เสีย — ไม่ได้ติดตั้ง");
+                    break;
+            }
+        }
+        catch (OperationCanceledException) when (_cancel.IsCancellationRequested)
+        {
+            Version = null;
+            Set(UpdateStep.None, 0);
+        }
+        catch (Exception e)
+        {
+            Fail("ติดตั้งรุ่น " + release.Version + " ไม่สำเร็จ (" + e.Message + ")");
+        }
+    }
+
+    /// <summary>
     /// Does nothing when no cancellation source has been created yet.
     /// </summary>
     public void Cancel() => _cancel?.Cancel();

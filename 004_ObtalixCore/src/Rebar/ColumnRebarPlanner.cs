@@ -10,6 +10,162 @@ public static class ColumnRebarPlanner
     public const double FootingTieOffset = 100d;
 
     /// <summary>
+    /// The column's bars in its local frame (mm, z up from its base): the mains with their ends or
+    /// splices, the tie runs zone by zone, and the dowels into the footing. The stack's own ends
+    /// take the main-bar ends; between stacked columns the bars are spliced.
+    /// </summary>
+    public static CrPlan Plan(CrColumn c, ColumnRebarSettings s, CrPlace? place)
+    {
+        place ??= CrPlace.Alone(c);
+        var notes = new List<string>();
+        var m = s.Main;
+        var lap = s.Lap;
+        var d = m.Bar.D;
+        // Bar centres sit inside the outer tie, as in Loops.
+        var inset = c.CoverSide + s.Ties.Outer.D + (d / 2);
+        var places = Places(c, m, inset);
+        static CrPt Along(CrPt p, CrPt u, double by, double z) => new(p.X + (u.X * by), p.Y + (u.Y * by), z);
+
+        // Continuous bars stand in the bottom column only and run up to the stack's top.
+        var continuous = lap.Mode == CrSpliceMode.Continuous;
+        var spliceUp = !continuous && place.Above is not null;
+        var spliceDown = !continuous && place.Below;
+        // A mid-span splice sits halfway up the column above; its bars start halfway up this one.
+        var mid = lap.Mode == CrSpliceMode.MidSpan;
+        var spliceAt = mid ? c.Height + ((place.Above ?? 0) / 2) : c.Height;
+        var top = continuous ? place.StackTop : c.Height;
+
+        var mains = new List<CrBar>();
+        if (continuous && place.Below)
+        {
+            notes.Add("เหล็กยืนยาวตลอดอยู่ในเสาต้นล่างสุด");
+        }
+        else
+        {
+            foreach (var p in places)
+            {
+                var o = Outward(c, p);
+                var pts = new List<CrPt>();
+                if (spliceDown)
+                {
+                    pts.Add(p with { Z = mid ? c.Height / 2 : 0 });
+                }
+                else if (m.Bottom == CrEnd.Bend)
+                {
+                    // Down to the footing's mat (or the set depth), then bent out along it.
+                    var depth = place.Footing ?? m.BottomDepth;
+                    pts.Add(Along(p, o, m.BottomD * d, -depth));
+                    pts.Add(p with { Z = -depth });
+                }
+                else
+                {
+                    // CoverBottom is measured to the bar's end.
+                    pts.Add(p with { Z = m.Bottom == CrEnd.Lap ? -(m.BottomD * d) : c.CoverBottom });
+                }
+
+                if (spliceUp && lap.Kind == CrLapKind.Cranked)
+                {
+                    // Cranked in one bar diameter over Crank·d, ending where the bar above starts,
+                    // then on up by the lap.
+                    var moved = Along(p, o, -d, spliceAt);
+                    pts.Add(p with { Z = spliceAt - (Math.Max(1, lap.Crank) * d) });
+                    pts.Add(moved);
+                    pts.Add(moved with { Z = spliceAt + (lap.LapD * d) });
+                }
+                else if (spliceUp)
+                {
+                    // A coupler joins the bars end to end; a straight lap runs past the splice.
+                    pts.Add(p with { Z = spliceAt + (lap.Kind == CrLapKind.Coupler ? 0 : lap.LapD * d) });
+                }
+                else if (m.Top == CrEnd.Bend)
+                {
+                    var z = top - c.CoverTop - (d / 2);
+                    pts.Add(p with { Z = z });
+                    pts.Add(Along(p, o, -(m.TopD * d), z));
+                }
+                else
+                {
+                    pts.Add(p with { Z = m.Top == CrEnd.Lap ? top + (m.TopD * d) : top - c.CoverTop });
+                }
+
+                mains.Add(new CrBar(CrSet.Main, d, pts));
+            }
+        }
+
+        // Dowels only under the bottom column: leg on the footing's mat, then up to lap the mains.
+        var dowels = new List<CrBar>();
+        if (s.Dowels.On && !place.Below)
+        {
+            var dd = s.DowelBar.D;
+            var depth = place.Footing ?? s.Dowels.IntoFooting;
+            foreach (var p in places)
+            {
+                var leg = DowelLeg(c, p, s.Dowels.Leg, (c.B / 2) - inset, (c.H / 2) - inset);
+                dowels.Add(new CrBar(CrSet.Dowels, dd,
+                [
+                    Along(p, leg, s.Dowels.LegD * dd, -depth),
+                    p with { Z = -depth },
+                    p with { Z = c.CoverBottom + (s.Dowels.LapD * dd) },
+                ], s.Dowels.Hook));
+            }
+        }
+
+        // First and last ties one cover from the concrete faces.
+        var ties = new List<CrTieRun>();
+        void Add(string name, CrTieZone zone, double z0, double length)
+        {
+            foreach (var (loop, closed, set) in Loops(c, s, zone))
+            {
+                ties.Add(Run(set, name, zone.Bar.D, loop, closed, z0, length, zone.Spacing));
+            }
+        }
+
+        var t = s.Ties;
+        var lo = c.CoverBottom;
+        var hi = c.Height - c.CoverTop;
+        if (t.Mode == CrTieMode.Uniform)
+        {
+            Add(CrZones.All, t.All, lo, hi - lo);
+        }
+        else if (t.Bottom.Length + t.Top.Length >= c.Height)
+        {
+            // The two end zones would overlap: the denser one runs the whole column.
+            notes.Add("เสาสั้นกว่าช่วงปลอกบนและล่างรวมกัน — ใช้ระยะถี่ทั้งต้น");
+            var (name, zone) = t.Bottom.Spacing <= t.Top.Spacing ? (CrZones.Bottom, t.Bottom) : (CrZones.Top, t.Top);
+            Add(name, zone, lo, hi - lo);
+        }
+        else
+        {
+            var a = Math.Max(lo, t.Bottom.Length);
+            var b = Math.Min(hi, c.Height - t.Top.Length);
+            Add(CrZones.Bottom, t.Bottom, lo, a - lo);
+            // The middle takes only the ties between the end zones' last ties, evenly, in steps no
+            // longer than its spacing.
+            var steps = (int)Math.Ceiling(((b - a) / Math.Max(1, t.Middle.Spacing)) - 1e-9);
+            if (steps >= 2)
+            {
+                Add(CrZones.Middle, t.Middle, a + ((b - a) / steps), (b - a) * (steps - 2) / steps);
+            }
+
+            Add(CrZones.Top, t.Top, b, hi - b);
+        }
+
+        // Bars going down into the footing get its ties, clear of the mat and of the footing's top.
+        double? into = place.Below ? null
+            : s.Dowels.On ? place.Footing ?? s.Dowels.IntoFooting
+            : m.Bottom == CrEnd.Bend ? place.Footing ?? m.BottomDepth : null;
+        if (into is { } down && down >= 2 * FootingTieOffset)
+        {
+            Add(CrZones.Footing, t.Of(CrZones.Footing), -down + FootingTieOffset, down - (2 * FootingTieOffset));
+        }
+
+        return new CrPlan(c, mains, ties, dowels, notes,
+            StartOnCover: mains.Count > 0 && !spliceDown && m.Bottom == CrEnd.Cover,
+            EndOnCover: mains.Count > 0 && !spliceUp && m.Top == CrEnd.Cover,
+            Couplers: spliceUp && lap.Kind == CrLapKind.Coupler);
+    }
+
+    /// <summary>
     /// The tie set's path(s) in the column's local frame, as closed loops.
     /// </summary>
     public static IReadOnlyList<(IReadOnlyList<CrPt> Loop, bool Closed, CrSet Set)> Loops(

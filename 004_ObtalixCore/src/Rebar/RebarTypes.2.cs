@@ -6,7 +6,8 @@ public enum BdPart
     Sections,
     Iso,
     Shape,
-    Schedule
+    Schedule,
+    Other
 }
 
 public enum BmKind
@@ -246,7 +247,10 @@ public enum FrSet
 {
     Bottom,
     Top,
-    Tie
+    Tie,
+    Dowel,
+    Longitudinal,
+    TransverseCorner
 }
 
 public enum FrSheetPart

@@ -307,12 +307,15 @@ public static partial class RsPlanner
                 }
             }
 
-        // What the roof already has: the same role (or framing of no role) end to end within SameMm.
+        // What the roof already has: the same role (or framing of no role) end to end within SameMm. A plate
+        // is no framing: it is there when a ring beam made on it is.
         for (var i = 0; i < members.Count; i++)
         {
             var m = members[i];
-            var match = existing.FirstOrDefault(e => (e.Role is null || e.Role == m.Role) &&
-                ((e.A - m.A).Length <= SameMm && (e.B - m.B).Length <= SameMm || (e.A - m.B).Length <= SameMm && (e.B - m.A).Length <= SameMm));
+            var match = existing.FirstOrDefault(e => m.Role == RsRole.Plate
+                ? e.Role == RsRole.RingBeam && (e.A.PlanDistance(m.A) <= SameMm || e.B.PlanDistance(m.A) <= SameMm)
+                : (e.Role is null || e.Role == m.Role) &&
+                  ((e.A - m.A).Length <= SameMm && (e.B - m.B).Length <= SameMm || (e.A - m.B).Length <= SameMm && (e.B - m.A).Length <= SameMm));
             if (match is not null) members[i] = m with { Existing = match.Id };
         }
 

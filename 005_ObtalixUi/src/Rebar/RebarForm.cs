@@ -140,7 +140,7 @@ public static class RebarForm
     }
 
     /// <summary>ตาราง หัวกับช่อง — ความกว้างคอลัมน์คงที่ ให้ตรงกันข้ามบล็อก</summary>
-    public static Grid Table(string[] heads, double[] widths)
+    public static Grid Table(string[] heads, params double[] widths)
     {
         var g = new Grid { Margin = new Thickness(0, 2, 0, 4) };
         foreach (var w in widths) g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(w) });

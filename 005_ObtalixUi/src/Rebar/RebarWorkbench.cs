@@ -50,7 +50,7 @@ public sealed class RebarWorkbench
         Module = start;
 
         Glass = new GlassWindow(title, subtitle,
-            "M3 8h18v12H3z M5 4h14v4 M9 13h6", 1400, 840, owner, resizable: true);
+            "M3 8h18v12H3z M5 4h14v4 M9 13h6", 1400, 840, owner);
         Glass.Window.MinWidth = 1120;
         Glass.Window.MinHeight = 640;
 

@@ -241,6 +241,37 @@ public static class AiKit
             AutomationProperties.SetName(this, "AI Credit " + value + " " + line);
         }
 
+        /// <summary>
+        /// Shows a balance, or why there is none: nothing yet reads as checking, not as zero. With
+        /// <paramref name="action"/> the badge warns when the balance is below that job's price,
+        /// otherwise when nine tenths of the budget are spent.
+        /// </summary>
+        public void ShowBalance(Obtalix.Core.Online.AiBalance? balance, Obtalix.Core.Online.AiFailure? failure, int need = 0, string? action = null)
+        {
+            if (failure is { } why)
+            {
+                Set(null, "—", Obtalix.Core.Online.AiWording.Failure(why, balance, need), true);
+                ToolTip = Obtalix.Core.Online.AiWording.Failure(why, balance, need);
+                return;
+            }
+            if (balance is null)
+            {
+                Set(null, "…", "กำลังเช็ค…", false);
+                return;
+            }
+            if (!balance.Enabled)
+            {
+                Set(null, "—", Obtalix.Core.Online.AiWording.Chip(balance), false);
+                return;
+            }
+            var budget = balance.Quota + balance.TopupTotal;
+            int? used = budget > 0 ? Math.Clamp((budget - balance.Total) * 100 / budget, 0, 100) : null;
+            var price = action is not null && balance.Prices.TryGetValue(action, out var p) ? Math.Max(p, need) : need;
+            Set(used, balance.Total.ToString("N0", System.Globalization.CultureInfo.InvariantCulture), Obtalix.Core.Online.AiWording.BadgeLine(balance),
+                price > 0 ? balance.Total < price : used >= 90);
+            ToolTip = Obtalix.Core.Online.AiWording.BadgeDetail(balance);
+        }
+
         /// <summary>The swept part of the quota ring, starting at 12 o'clock and sweeping clockwise.</summary>
         private static Geometry Arc(int percent, double r, double inset)
         {

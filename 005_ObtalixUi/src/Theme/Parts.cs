@@ -112,6 +112,42 @@ internal static class Parts
         return panel;
     }
 
+    /// Rounded action button; accent fills it, the rest stay quiet. The text sits in a TextBlock,
+    /// so a caller may rewrite it later.
+    public static Button PillButton(string text, bool accent = true, bool cancel = false) => new()
+    {
+        Content = new TextBlock { Text = text },
+        Style = Arctic.Style(accent ? "Kh.Button.Primary" : "Kh.Button.Secondary"),
+        IsCancel = cancel,
+        Margin = new Thickness(0, 0, 6, 0),
+    };
+
+    /// A one-line form field holding the given text.
+    public static TextBox FormField(string text) => new() { Text = text, MinWidth = 200, VerticalContentAlignment = VerticalAlignment.Center };
+
+    /// Controls side by side, left to right; null ones are skipped.
+    public static StackPanel StackH(params UIElement?[] children)
+    {
+        var panel = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+        foreach (var child in children)
+            if (child is not null) panel.Children.Add(child);
+        return panel;
+    }
+
+    /// Muted text after a field, e.g. its unit, in a fixed width so fields line up.
+    public static TextBlock Caption(string text, double width) => new()
+    {
+        Text = text, Width = width, FontSize = 12, Foreground = Arctic.Brush("Muted"),
+        VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0),
+    };
+
+    /// A column heading on the accent header strip.
+    public static FrameworkElement Head(string text) => new TextBlock
+    {
+        Text = text, FontSize = 12, Foreground = Brushes.White, Margin = new Thickness(8, 0, 8, 0),
+        VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis,
+    };
+
     /// Error treatment: the hint text in the danger colour.
     public static void Problem(TextBlock note, string text)
     {

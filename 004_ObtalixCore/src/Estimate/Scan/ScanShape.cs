@@ -12,4 +12,5 @@ public enum ScanShape
     Line,
     Run,
     Surface,
+    Enclosure,
 }
