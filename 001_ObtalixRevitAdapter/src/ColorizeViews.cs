@@ -2,6 +2,7 @@ using Autodesk.Revit.DB;
 using ApplicationException = Autodesk.Revit.Exceptions.ApplicationException;
 
 using Obtalix.Core.Colorizer;
+using Obtalix.Core.Views;
 
 namespace Obtalix.Revit.Adapter;
 
@@ -145,6 +146,16 @@ public static partial class RevitColorizeReader
     if (type.get_Parameter(BuiltInParameter.UNIFORMAT_CODE) is { } assembly)
       values["AssemblyCode"] = assembly.AsString() ?? string.Empty;
     return values;
+  }
+
+  // The element's own parameter values over its type's, plus its level, mark and comments.
+  private static void InstanceValues(Document document, Element element, Dictionary<string, string> values)
+  {
+    foreach (Parameter parameter in element.Parameters)
+      Add(values, parameter);
+    values["Level"] = document.GetElement(element.LevelId)?.Name ?? string.Empty;
+    values["Mark"] = element.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString() ?? string.Empty;
+    values["Comments"] = element.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.AsString() ?? string.Empty;
   }
 
   private static void Add(Dictionary<string, string> values, Parameter parameter)

@@ -36,7 +36,7 @@ public sealed partial class RevitModelWriter : IModelWriter
         int elevationHead = _fit.GetValueOrDefault("elevation", 40);
         var elevation = BeamPart(partition, "Elevation",
             () => SectionBox(Units.ToFeet(-700), Units.ToFeet(length + 700), Units.ToFeet(-B / 2 - 150), Units.ToFeet(B / 2 + 150),
-                Units.ToFeet(-600), Units.ToFeet(H + 400), $"{full}-elevation"));
+                Units.ToFeet(-600), Units.ToFeet(H + 400), $"{partition}-elevation"));
         BeamSetup(elevation, Obtalix.Core.Rebar.BeamSheet.ViewName(partition, BdPart.Elevation), BdPart.Elevation, elevationHead);
         // The crop reaches 25 head units below and 21 above the beam, leaving room for the grid
         // bubbles, dimension chains and bending details drawn in those bands.
@@ -92,7 +92,7 @@ public sealed partial class RevitModelWriter : IModelWriter
             // crossing this cut, so at least one tie falls inside the view depth.
             double deep = Math.Max(150, info.Where(b => b.Tie && Crosses(b, cut.X)).Select(b => b.Spacing).DefaultIfEmpty(150).Max());
             ViewSection view = BeamPart(partition, "Section|" + section.Name, () => CrossSection(read.Frame, cut.X, deep, B, H));
-            BeamSetup(view, Obtalix.Core.Rebar.BeamSheet.ViewName(partition, BdPart.Section, section.Name), BdPart.Section, head);
+            BeamSetup(view, Obtalix.Core.Rebar.BeamSheet.ViewName(partition, BdPart.Sections, section.Name), BdPart.Sections, head);
             int scale = view.Scale;
             CropTo(view, [P(cut.X, B / 2 + 4 * scale, -6 * scale), P(cut.X, -B / 2 - 4 * scale, H + 4 * scale),
                 P(cut.X + deep, B / 2 + 4 * scale, -6 * scale), P(cut.X + deep, -B / 2 - 4 * scale, H + 4 * scale)]);
@@ -137,11 +137,11 @@ public sealed partial class RevitModelWriter : IModelWriter
             view.get_Parameter(BuiltInParameter.VIEW_DESCRIPTION)?.Set(section.Label);
             _codes[view.Id] = section.Code;
             UseTemplate(view, templates[index]);
-            placements.Add((BdPart.Section, section.Name, view));
+            placements.Add((BdPart.Sections, section.Name, view));
         }
         // Run after all sections exist, so the elevation shows heads only for this beam's section
         // views.
-        ShowOnlyTheseHeads(elevation, placements.Where(m => m.Part == BdPart.Section).Select(m => m.View).ToList());
+        ShowOnlyTheseHeads(elevation, placements.Where(m => m.Part == BdPart.Sections).Select(m => m.View).ToList());
         Stage("sections");
 
         View3D iso = BeamPart(partition, "Iso", () => IsoView(read));
@@ -197,6 +197,21 @@ public sealed partial class RevitModelWriter : IModelWriter
         XYZ At(double x, double z) => P(x, 0, z);
 
         void Stage(string step) => System.Diagnostics.Debug.WriteLine($"{step}: {clock.ElapsedMilliseconds} ms");
+
+        // The elevation: a section along the beam, right along the beam's X and up its Z, so it
+        // looks across the beam towards +Y; the box is given in feet of the beam frame.
+        ViewSection SectionBox(double x0, double x1, double y0, double y1, double z0, double z1, string name)
+        {
+            ViewSection made = ViewSection.CreateSection(_document, BeamViewType(BdPart.Elevation, ViewFamily.Section), new BoundingBoxXYZ
+            {
+                Transform = SectionTransform(read.Frame.Origin, read.Frame.BasisX, read.Frame.BasisZ),
+                Min = new XYZ(x0, z0, -y1),
+                Max = new XYZ(x1, z1, -y0),
+            });
+            if (!new FilteredElementCollector(_document).OfClass(typeof(View)).Cast<View>().Any(v => v.Name == name))
+                made.Name = name;
+            return made;
+        }
     }
 
     private static bool IsTie(Rebar bar)
@@ -213,7 +228,7 @@ public sealed partial class RevitModelWriter : IModelWriter
         // used only when nothing is stored or it does not parse.
         if (side != null && Enum.TryParse(side, out BmSet set)) return set;
         if (b.Tie) return BmSet.Ties;
-        if (b.Words.Contains("เสริม", StringComparison.Ordinal)) return b.Top ? BmSet.ExtraTop : BmSet.ExtraBottom;
+        if (b.Words.Contains("เสริม", StringComparison.Ordinal)) return b.Top ? BmSet.TopExtra : BmSet.BottomExtra;
         return b.Top ? BmSet.Top : BmSet.Bottom;
     }
 

@@ -309,7 +309,7 @@ public static class RevitBeamRebar
             {
                 BmSet.Top => Layer(s.Main.Top),
                 BmSet.Bottom => Layer(s.Main.Bottom),
-                BmSet.ExtraTop => Math.Abs(s.Extra.InnerBar.D - bar.D) < .01 ? s.Extra.InnerBar : s.Extra.TopBar,
+                BmSet.TopExtra => Math.Abs(s.Extra.InnerBar.D - bar.D) < .01 ? s.Extra.InnerBar : s.Extra.TopBar,
                 _ => s.Extra.BottomBar,
             };
             var type = RevitFootingTemplates.BarType(doc, spec);
@@ -352,7 +352,7 @@ public static class RevitBeamRebar
                 group.Add((bent, bar.Set, bar.Set switch
                 {
                     BmSet.Top => "เหล็กบน", BmSet.Bottom => "เหล็กล่าง",
-                    BmSet.ExtraTop => "เหล็กบนเสริม", _ => "เหล็กล่างเสริม",
+                    BmSet.TopExtra => "เหล็กบนเสริม", _ => "เหล็กล่างเสริม",
                 }, $"{bar.Set}|{bar.Span}"));
                 hooks[bent.Id] = (bar.StartHook, bar.EndHook);
             }
@@ -360,7 +360,7 @@ public static class RevitBeamRebar
         }
         foreach (var run in plan.Ties)
         {
-            var group5 = run.Set == BmSet.SpecialTie;
+            var group5 = run.Set == BmSet.SpecialTies;
             var stirrup = s.Ties.Of(run.Key).Bar;
             var type = RevitFootingTemplates.BarType(doc, stirrup);
             if (type is null) { notes.Add($"ไม่มีเหล็ก {stirrup} ในไฟล์ — ข้ามเหล็กปลอก"); continue; }
@@ -461,7 +461,7 @@ public static class RevitBeamRebar
         foreach (var (bar, spec, cat, cut) in group)
         {
             if (bar.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS) is { } p)
-                p.Set(spec is BmSet.Tie or BmSet.SpecialTie ? "" : cat);
+                p.Set(spec is BmSet.Ties or BmSet.SpecialTies ? "" : cat);
             ManagedElementStorage.Write(bar, new ManagedElementRecord(KhElementIds.New(), bar.UniqueId, "beam-rebar", cut,
                 beamId, null));
         }
@@ -526,7 +526,7 @@ public static class RevitBeamRebar
     public sealed record Read(IReadOnlyList<FamilyInstance> Beams, BmLine Line, Transform Frame)
     {
         public string Title => $"คาน {Line.B:0}×{Line.H:0} · {Beams.Count} ช่วง "
-                                + $"({string.Join(" · ", Line.Spans.Select(s => ((s.to - s.from) / 1000).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)))} ม.)";
+                                + $"({string.Join(" · ", Line.Spans.Select(s => ((s.To - s.From) / 1000).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)))} ม.)";
     }
 
     private sealed record One(FamilyInstance Beam, XYZ Dir, XYZ Centre, double B, double H, double Bottom,

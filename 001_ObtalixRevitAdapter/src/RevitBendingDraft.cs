@@ -202,11 +202,11 @@ public static class RevitBendingDraft
         {
             // Only bar, piece, assembly and frame pens take a per-set colour; a negative set or
             // any other pen keeps the line style alone.
-            if (set < 0 || pen != BendingDraft.Pen.Bar && pen != BendingDraft.Pen.Piece && pen != BendingDraft.Pen.Assembly && pen != BendingDraft.Pen.Frame) return null;
+            if (set < 0 || pen != BendingDraft.Pen.Shape && pen != BendingDraft.Pen.Mini && pen != BendingDraft.Pen.Assembly && pen != BendingDraft.Pen.Thin) return null;
             if (looks.TryGetValue((set, pen), out var existing)) return existing;
             // Weights for bar 5, piece 3 and frame 2 are fixed; assembly weight comes from the
             // set's diameter.
-            var weight = pen == BendingDraft.Pen.Bar ? 5 : pen == BendingDraft.Pen.Piece ? 3 : pen == BendingDraft.Pen.Assembly ? BendingDraft.Weight(sets[set].Diameter) : 2;
+            var weight = pen == BendingDraft.Pen.Shape ? 5 : pen == BendingDraft.Pen.Mini ? 3 : pen == BendingDraft.Pen.Assembly ? BendingDraft.Weight(sets[set].Diameter) : 2;
             var (r, g, b) = BendingDraft.Colour(set);
             return looks[(set, pen)] = new OverrideGraphicSettings().SetProjectionLineColor(new AsColour(r, g, b)).SetProjectionLineWeight(weight).SetProjectionLinePatternId(solid);
         }
@@ -246,13 +246,13 @@ public static class RevitBendingDraft
             }
 
             var bar = Style(document, "Bending Bar(เหล็กตัด)", new AsColour(0, 0, 0), 5);
-            pens[BendingDraft.Pen.Bar] = bar;
+            pens[BendingDraft.Pen.Shape] = bar;
             // Pieces share the bar style; they are set apart only through per-set overrides.
-            pens[BendingDraft.Pen.Piece] = bar;
+            pens[BendingDraft.Pen.Mini] = bar;
             pens[BendingDraft.Pen.Assembly] = Style(document, "Bending Assembly(เหล็กประกอบ)", new AsColour(0, 0, 0), 12);
             pens[BendingDraft.Pen.Faint] = Style(document, "Bending Faint(เหล็กจาง)", new AsColour(200, 206, 212), 1);
             pens[BendingDraft.Pen.Concrete] = Style(document, "Bending Concrete(ขอบคอนกรีต)", new AsColour(160, 168, 176), 1);
-            pens[BendingDraft.Pen.Frame] = Style(document, "Bending Line(เส้นกรอบ)", new AsColour(40, 40, 40), 1);
+            pens[BendingDraft.Pen.Thin] = Style(document, "Bending Line(เส้นกรอบ)", new AsColour(40, 40, 40), 1);
 
             // A bending head is a solid filled drafting region -- a rectangle of the palette
             // colour -- drawn before the lines so they lie over it.
@@ -297,14 +297,14 @@ public static class RevitBendingDraft
                 // 32 board millimetres is about 0.105 ft before scaling; the centre is scaled
                 // through Pt, the radius is not.
                 var radius = Units.ToFeet(32);
-                var line = pens[BendingDraft.Pen.Frame];
+                var line = pens[BendingDraft.Pen.Thin];
                 // A full circle is made from two half arcs, as a single closed arc cannot be built
                 // from one start and end angle here.
                 foreach (var (start, end) in new[] { (0.0, Math.PI), (Math.PI, 2 * Math.PI) })
                 {
                     var curve = document.Create.NewDetailCurve(view, Arc.Create(Pt(bubble.X, bubble.Y), radius, start, end, XYZ.BasisX, XYZ.BasisY));
                     curve.LineStyle = line;
-                    if (Look(bubble.Set, BendingDraft.Pen.Frame) is { } look) view!.SetElementOverrides(curve.Id, look);
+                    if (Look(bubble.Set, BendingDraft.Pen.Thin) is { } look) view!.SetElementOverrides(curve.Id, look);
                 }
             }
 
@@ -325,7 +325,7 @@ public static class RevitBendingDraft
     }
 
     // A named line style per pen: a subcategory of Lines carrying its colour and projection weight.
-    static GraphicsStyle Style(Document document, string name, AsColour colour, int weight)
+    internal static GraphicsStyle Style(Document document, string name, AsColour colour, int weight)
     {
         var lines = document.Settings.Categories.get_Item(BuiltInCategory.OST_Lines);
         var category = lines.SubCategories.Cast<Category>().FirstOrDefault(c => c.Name == name)
@@ -336,7 +336,7 @@ public static class RevitBendingDraft
     }
 
     // The head's Region type: a solid light-blue drafting fill with no mask.
-    static ElementId BandType(Document document)
+    internal static ElementId BandType(Document document)
     {
         var all = new FilteredElementCollector(document).OfClass(typeof(FilledRegionType)).Cast<FilledRegionType>().ToList();
         // A missing type is duplicated from the first one found; First throws when the document
@@ -352,7 +352,7 @@ public static class RevitBendingDraft
     }
 
     // The text type for labels, regular or bold, 2.5 mm high.
-    static ElementId TextType(Document document, bool bold)
+    internal static ElementId TextType(Document document, bool bold)
     {
         var name = bold ? "Bending 2.5mm Bold(ตัวอักษรตัดเหล็ก)" : "Bending 2.5mm(ตัวอักษรตัดเหล็ก)";
         var all = new FilteredElementCollector(document).OfClass(typeof(TextNoteType)).Cast<TextNoteType>().ToList();
@@ -368,7 +368,7 @@ public static class RevitBendingDraft
 
     // Where two straight sides meet: the midpoint of their closest approach, or the first side's
     // end when they run parallel.
-    static XYZ Corner(Line a, Line b)
+    internal static XYZ Corner(Line a, Line b)
     {
         var p = a.GetEndPoint(0);
         var q = a.Direction;

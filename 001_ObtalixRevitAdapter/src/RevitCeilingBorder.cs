@@ -160,15 +160,12 @@ public static class RevitCeilingBorder
     /// <param name="edge">The edge, in plan millimetres.</param>
     public static CorniceFace Face(Ceiling ceiling, SweepFace edge)
         => new(
-            Face: null,
-            Element: ceiling,
+            Reference: null!,
+            Host: ceiling,
             Origin: new XYZ(edge.X0 / Mm, edge.Y0 / Mm, 0),
             Along: new XYZ((edge.X1 - edge.X0) / Mm, (edge.Y1 - edge.Y0) / Mm, 0).Normalize(),
-            Outward: new XYZ(edge.NX, edge.NY, 0),
-            Openings: [],
-            Width: 0,
-            Height: 0,
-            Area: 0);
+            Out: new XYZ(edge.NX, edge.NY, 0),
+            Openings: []);
 
     public static bool Offered(Element element) => element is Ceiling;
 }

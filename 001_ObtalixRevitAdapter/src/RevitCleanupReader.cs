@@ -160,7 +160,7 @@ public static class RevitCleanupReader
         }).ToList();
 
         checks.Add(new CleanupCheck("วิว", cleanupViews.Count(v => v.Group == CleanupGroup.View), null));
-        checks.Add(new CleanupCheck("ตาราง / Legend", cleanupViews.Count(v => v.Group == CleanupGroup.Schedule), null));
+        checks.Add(new CleanupCheck("ตาราง / Legend", cleanupViews.Count(v => v.Group == CleanupGroup.ScheduleLegend), null));
         checks.Add(new CleanupCheck("View Templates", cleanupTemplates.Count, null));
         checks.Add(new CleanupCheck("Filters", cleanupFilters.Count, null));
         checks.Add(new CleanupCheck("marker / อ้างอิงในวิว", viewerOfView.Count,
@@ -303,7 +303,7 @@ public static class RevitCleanupReader
             or ViewType.DraftingView or ViewType.EngineeringPlan or ViewType.AreaPlan
             or ViewType.Section or ViewType.Detail or ViewType.Walkthrough
             or ViewType.Rendering => CleanupGroup.View,
-        ViewType.Schedule or ViewType.Legend or ViewType.ColumnSchedule => CleanupGroup.Schedule,
+        ViewType.Schedule or ViewType.Legend or ViewType.ColumnSchedule => CleanupGroup.ScheduleLegend,
         _ => null,
     };
 

@@ -299,6 +299,14 @@ namespace Obtalix.Revit.Adapter
                 .FirstOrDefault(view => !view.IsTemplate && TryGlobalId(view) == globalId);
         }
 
+        // An opening's width in feet: the instance's own width parameter, else its type's; null
+        // when neither carries one.
+        internal static double? Width(FamilyInstance opening) =>
+            new Element?[] { opening, opening.Symbol }
+                .Select(e => e?.get_Parameter(BuiltInParameter.FAMILY_WIDTH_PARAM)
+                    ?? e?.get_Parameter(BuiltInParameter.DOOR_WIDTH) ?? e?.get_Parameter(BuiltInParameter.WINDOW_WIDTH))
+                .FirstOrDefault(p => p is { StorageType: StorageType.Double, HasValue: true })?.AsDouble();
+
         private string? TryGlobalId(Element element)
         {
             try

@@ -34,7 +34,7 @@ public sealed class RevitExporter : IExporter, IDisposable
     /// </param>
     ///
     /// <param name="pdfEngine">
-    /// How PDF is produced. <c>ManualMacro</c> prints sheet by sheet through
+    /// How PDF is produced. <c>MicrosoftPrintToPdf</c> prints sheet by sheet through
     /// <see cref="RevitPdfPrinter"/>; any other engine uses Revit's own PDF exporter.
     /// </param>
     public RevitExporter(
@@ -65,8 +65,8 @@ public sealed class RevitExporter : IExporter, IDisposable
     {
         ArgumentNullException.ThrowIfNull(job);
 
-        // ManualMacro is PDF-only. Every other case goes to Revit's own exporter.
-        if (job.Format == ExportFormat.Pdf && _pdfEngine == PdfEngine.ManualMacro)
+        // MicrosoftPrintToPdf is PDF-only. Every other case goes to Revit's own exporter.
+        if (job.Format == ExportFormat.Pdf && _pdfEngine == PdfEngine.MicrosoftPrintToPdf)
         {
             PrintPdf(job);
             return;

@@ -184,7 +184,7 @@ public static class RevitFootingTemplates
             double z = cap.Bottom + Ft(cap.CoverBottomMm + cap.EmbedMm + Stack(sets, s.Layer) + r / 2);
             // Full legs go up to the top cover. Any other leg setting gives a 12-diameter stub, in
             // preview only; MakeMain always runs legs to the top.
-            double legTop = s.Legs == FtLegs.Full ? cap.Top - Ft(cap.CoverTopMm + r / 2) : z + Ft(12 * r);
+            double legTop = s.Legs == FtLegs.TopCover ? cap.Top - Ft(cap.CoverTopMm + r / 2) : z + Ft(12 * r);
             double hook = Ft((template.HookLengthD ?? 12) * r);
             foreach ((XYZ a, XYZ b, XYZ across, double gap) in Runs(cap, s, Ft(cap.CoverSideMm + springing + r / 2)))
             {
@@ -213,7 +213,7 @@ public static class RevitFootingTemplates
             double r = s.Bar.D;
             // Full-span rings start above every main layer, because Stack with layer 99 counts all
             // of them. Other rings sit on the bottom cover.
-            double z = cap.Bottom + Ft(cap.CoverBottomMm + r / 2 + (s.Span == FtSpan.Full ? cap.EmbedMm + Stack(sets, 99) + r : 0));
+            double z = cap.Bottom + Ft(cap.CoverBottomMm + r / 2 + (s.Span == FtSpan.AboveBottomBars ? cap.EmbedMm + Stack(sets, 99) + r : 0));
             double top = cap.Top - Ft(cap.CoverTopMm + r / 2);
             List<XYZ> path = Inset(cap.Outline, Ft(cap.CoverSideMm + r / 2));
             int levels = Count(s.Layout, top - z);
@@ -286,7 +286,7 @@ public static class RevitFootingTemplates
             if (gap > 0 && set.Layout.Rule != FtRule.Single)
             {
                 RebarShapeDrivenAccessor accessor = rebar.GetShapeDrivenAccessor();
-                if (set.Layout.Rule == FtRule.Count)
+                if (set.Layout.Rule == FtRule.FixedNumber)
                     accessor.SetLayoutAsFixedNumber(Math.Max(1, set.Layout.Count), gap, true, true, true);
                 else accessor.SetLayoutAsMaximumSpacing(Ft(set.Layout.Spacing), gap, true, true, true);
             }
@@ -298,15 +298,15 @@ public static class RevitFootingTemplates
     private static IEnumerable<(XYZ A, XYZ B, XYZ Across, double Gap)> Runs(Cap cap, FtSet set, double side)
     {
         IReadOnlyList<XYZ> o = cap.Outline;
-        if (set.Kind == FtKind.Main)
+        if (set.Kind == FtKind.Mesh)
         {
             var (shortDir, longDir) = ShortLong(cap);
             XYZ dir = set.Along switch
             {
                 FtAlong.Long => longDir,
                 FtAlong.Short => shortDir,
-                FtAlong.Across1 => PileLine(cap) ?? longDir,
-                FtAlong.Across2 => Perp(PileLine(cap) ?? longDir),
+                FtAlong.PileLine => PileLine(cap) ?? longDir,
+                FtAlong.AcrossPileLine => Perp(PileLine(cap) ?? longDir),
                 _ => shortDir,
             };
             XYZ normal = Perp(dir);
@@ -329,7 +329,7 @@ public static class RevitFootingTemplates
             _ => longest[0],
         };
         List<XYZ> ins = Inset(o, side);
-        if (set.Kind == FtKind.Square)
+        if (set.Kind == FtKind.Parallel)
         {
             XYZ a = o[edge];
             XYZ along = (o[(edge + 1) % o.Count] - a).Normalize();
@@ -347,7 +347,7 @@ public static class RevitFootingTemplates
                     yield return (anchor + along * span.Lo, anchor + along * span.Hi, normal, 0);
             }
         }
-        else if (set.Kind == FtKind.Chamfer)
+        else if (set.Kind == FtKind.Fan)
         {
             XYZ start = ins[edge], end = ins[(edge + 1) % o.Count];
             XYZ mid = (start + end) / 2;
@@ -411,10 +411,10 @@ public static class RevitFootingTemplates
             }
             // The bars are spread over the full inner height, with at least 10 mm.
             double vertical = Math.Max(Ft(10), cap.Top - cap.Bottom - Ft(cap.CoverTopMm + cap.CoverBottomMm + r));
-            if (set.Layout.Rule == FtRule.Count)
+            if (set.Layout.Rule == FtRule.FixedNumber)
                 rebar.GetShapeDrivenAccessor().SetLayoutAsFixedNumber(Math.Max(1, set.Layout.Count), vertical,
                     true, true, true);
-            else if (set.Layout.Rule == FtRule.Side)
+            else if (set.Layout.Rule == FtRule.MaximumSpacing)
                 rebar.GetShapeDrivenAccessor().SetLayoutAsMaximumSpacing(Ft(Math.Max(1, set.Layout.Spacing)),
                     vertical, true, true, true);
             return rebar;
@@ -476,13 +476,13 @@ public static class RevitFootingTemplates
                     if (constraint == null) continue;
                     // The top sits at cover (offset 0). A full-span ring's bottom is raised above
                     // every main layer plus half its own bar.
-                    z = up || set.Span == FtSpan.None ? 0 : cap.EmbedMm + Stack(sets, 99) + set.Bar.D / 2;
+                    z = up || set.Span == FtSpan.CoverToCover ? 0 : cap.EmbedMm + Stack(sets, 99) + set.Bar.D / 2;
                 }
                 else if (!ring && kind is RebarHandleType.StartOfBar or RebarHandleType.EndOfBar)
                 {
                     // Bar ends are tied to the top face only for Full legs; other leg settings
                     // keep free ends.
-                    if (set.Legs != FtLegs.Full || (constraint = all.FirstOrDefault(x => FaceZ(x) > .9)) == null) continue;
+                    if (set.Legs != FtLegs.TopCover || (constraint = all.FirstOrDefault(x => FaceZ(x) > .9)) == null) continue;
                     z = 0;
                 }
                 else
@@ -542,15 +542,15 @@ public static class RevitFootingTemplates
             bool hitsTop = Mm(cap.Top - world.Max(p => p.Z)) - cap.CoverTopMm - d / 2 < 15;
             int count = group.Sum(x => x.NumberOfBarPositions);
             FtLayout layout = first.LayoutRule == RebarLayoutRule.MaximumSpacing
-                ? new FtLayout(FtRule.Side, Math.Round(Mm(first.MaxSpacing)), 0)
-                : count == 1 ? new FtLayout(FtRule.Single, 0, 0) : new FtLayout(FtRule.Count, 0, count);
+                ? new FtLayout(FtRule.MaximumSpacing, Math.Round(Mm(first.MaxSpacing)), 0)
+                : count == 1 ? new FtLayout(FtRule.Single, 0, 0) : new FtLayout(FtRule.FixedNumber, 0, count);
             FtKind kind; FtAlong? along;
             (kind, along) = ring ? (FtKind.Ring, (FtAlong?)null) : KindOf(cap, group.ToList());
-            if (kind == FtKind.Square && first.LayoutRule == RebarLayoutRule.Single)
+            if (kind == FtKind.Parallel && first.LayoutRule == RebarLayoutRule.Single)
             {
                 // Square bars placed one by one have their spacing recovered from their positions.
                 double gap = Spacing(group.ToList());
-                if (gap > 0) layout = new FtLayout(FtRule.Side, gap, 0);
+                if (gap > 0) layout = new FtLayout(FtRule.MaximumSpacing, gap, 0);
             }
             string? shapeName = barShape?.Name;
             result.Add(new FtReadBar(group.Key,
@@ -570,9 +570,9 @@ public static class RevitFootingTemplates
         if (!cap.Triangular)
         {
             if (cap.Piles.Count == 2 && PileLine(cap) is { } line)
-                return (FtKind.Main, Math.Abs(dirs[0].DotProduct(line)) > .7 ? FtAlong.Across1 : FtAlong.Across2);
+                return (FtKind.Mesh, Math.Abs(dirs[0].DotProduct(line)) > .7 ? FtAlong.PileLine : FtAlong.AcrossPileLine);
             XYZ across = ShortLong(cap).Across;
-            return (FtKind.Main, Math.Abs(dirs[0].DotProduct(across)) > .7 ? FtAlong.Short : FtAlong.Long);
+            return (FtKind.Mesh, Math.Abs(dirs[0].DotProduct(across)) > .7 ? FtAlong.Short : FtAlong.Long);
         }
         // Bars counted as parallel must agree to within about 2.5°; if they do, the set reads as
         // Square, otherwise as Chamfer.
@@ -615,7 +615,7 @@ public static class RevitFootingTemplates
             2 => FtAlong.Edge3,
             _ => FtAlong.Edge1,
         };
-        return (parallel ? FtKind.Square : FtKind.Chamfer, along);
+        return (parallel ? FtKind.Parallel : FtKind.Fan, along);
     }
 
     private static double Spacing(IReadOnlyList<Rebar> bars)
@@ -639,7 +639,7 @@ public static class RevitFootingTemplates
     /// </summary>
     private static int Count(FtLayout layout, double length) => layout.Rule switch
     {
-        FtRule.Count => Math.Max(1, layout.Count),
+        FtRule.FixedNumber => Math.Max(1, layout.Count),
         FtRule.Single => 1,
         _ => (int)Math.Ceiling(length / Ft(Math.Max(1, layout.Spacing)) - 1e-9) + 1,
     };

@@ -185,7 +185,7 @@ public static class RevitFraming
         if (section.Shape == FramingShape.Custom)
             return all.FirstOrDefault(s => s.Family.Name + " : " + s.Name == section.Type);
 
-        if (section.Shape == FramingShape.Rectangular)
+        if (section.Shape == FramingShape.Box)
         {
             /* One type of the rectangular family per cross-section. */
             Family? family = RevitCorniceFamily.Ensure(document, "Framing - Rectangular", null);
@@ -306,7 +306,7 @@ public static class RevitFraming
                 FramingPart part = settings.Part(m.Role);
                 XYZ lip = (face.U * m.Open.U + face.V * m.Open.V) * (part.Flip ? -1 : 1);
                 placed.Add((instance, face.N, lip,
-                    !(part.Section.Shape is FramingShape.Channel or FramingShape.Rectangular)));
+                    !(part.Section.Shape is FramingShape.Channel or FramingShape.Box)));
                 // The piece is stored at the member's own index so the planner's join pairs, which
                 // use member indices, still match.
                 piece[i] = instance;

@@ -28,7 +28,7 @@ public static class RevitInformationReader
         {
             // The type name goes first as its own field so the writer can rename the type under
             // the fixed key "TypeName".
-            fields.Add(new InfoField("TypeName", "Type name", InfoScope.Type, InfoKind.Text, type.Name, type.Name));
+            fields.Add(new InfoField("TypeName", "Type name", InfoScope.Type, InfoKind.Text, type.Name, type.Name, null));
         }
 
         foreach (InfoFieldSpec spec in InfoCatalog.FieldsOf(key))
@@ -223,7 +223,7 @@ public static class RevitInformationReader
                     Shown(material?.Name),
                     parameter.AsElementId().Value.ToString(CultureInfo.InvariantCulture),
                     whyLocked,
-                    Choices: whyLocked == null ? Materials(document) : null);
+                    Options: whyLocked == null ? Materials(document) : null);
             }
 
             case StorageType.ElementId:

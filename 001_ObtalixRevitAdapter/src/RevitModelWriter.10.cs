@@ -3,7 +3,6 @@ using Autodesk.Revit.DB.Structure;
 using Obtalix.Core.Abstractions;
 using Obtalix.Core.Dimensions;
 using Obtalix.Core.Drafting;
-using Obtalix.Core.Modeling;
 using Obtalix.Core.Naming;
 using Obtalix.Core.Rebar;
 using Obtalix.Core.Setup;
@@ -59,7 +58,7 @@ public sealed partial class RevitModelWriter : IModelWriter
     {
         var style = new FilteredElementCollector(_document).OfClass(typeof(TextNoteType)).Cast<TextNoteType>()
             .ToList().FirstOrDefault(t => t.Name == "แบบขยาย_ป้าย Tag")
-            ?? (TextNoteType)_document.GetElement(RedText()).Duplicate("แบบขยาย_ป้าย Tag");
+            ?? (TextNoteType)((TextNoteType)_document.GetElement(RedText())).Duplicate("แบบขยาย_ป้าย Tag");
         // Revit stores a colour as one integer: red + green×256 + blue×65536. Pure red (255, 0, 0)
         // gives 255.
         style.get_Parameter(BuiltInParameter.LINE_COLOR)?.Set(Red.Red + Red.Green * 256 + Red.Blue * 65536);
@@ -91,7 +90,7 @@ public sealed partial class RevitModelWriter : IModelWriter
         if (existing != null) return existing.Id;
 
         // The red text type is a copy of the standard body text type. Only its colour is changed.
-        var body = (TextNoteType)_document.GetElement(RevitStandards.TextType(_document, TextRole.Body, false)).Duplicate("แบบขยาย_ป้ายแดง");
+        var body = (TextNoteType)((TextNoteType)_document.GetElement(RevitStandards.TextType(_document, TextRole.Detail, false))).Duplicate("แบบขยาย_ป้ายแดง");
         body.get_Parameter(BuiltInParameter.LINE_COLOR)?.Set(Red.Red + Red.Green * 256 + Red.Blue * 65536);
         return body.Id;
     }
@@ -100,7 +99,7 @@ public sealed partial class RevitModelWriter : IModelWriter
     {
         var types = new FilteredElementCollector(_document).OfClass(typeof(DimensionType)).Cast<DimensionType>()
             .ToList();
-        var source = RevitStandards.DimensionType(_document, DimensionRole.Linear);
+        var source = RevitStandards.DimensionType(_document, DimensionRole.General);
         var diagonal = Arrowhead(a => a.Name.Contains("Diagonal", StringComparison.OrdinalIgnoreCase));
         var dot = Arrowhead(a => a.GetFirstPieceType() == FirstPieceType.DotUnfilled);
         // A missing arrowhead is noted on the sheet, and the dimension type keeps whatever
@@ -143,7 +142,7 @@ public sealed partial class RevitModelWriter : IModelWriter
 
         // The type may have been found under an old name. Rename it only if no other dimension
         // type holds the expected name, since names must be unique.
-        var expected = DimensionTypeNames.For(type, null, null);
+        var expected = DimensionNameOf(type);
         if (type.Name != expected && types.All(t => t.Name != expected))
             type.Name = expected;
 
@@ -160,6 +159,14 @@ public sealed partial class RevitModelWriter : IModelWriter
 
         return type?.Id;
     }
+
+    /// <summary>The name a detail dimension type's own settings give it: its text size and font,
+    /// its tick and its open-dot arrowheads.</summary>
+    private string DimensionNameOf(DimensionType type) => DimensionTypeNames.Of(
+        Math.Round(Units.ToMillimetres(type.get_Parameter(BuiltInParameter.TEXT_SIZE)?.AsDouble() ?? 0), 2),
+        type.get_Parameter(BuiltInParameter.TEXT_FONT)?.AsString() ?? "",
+        ArrowName(type.get_Parameter(BuiltInParameter.LINEAR_DIM_TICK_ARROWHEAD)?.AsElementId()) ?? "None",
+        ArrowName(type.get_Parameter(BuiltInParameter.LINEAR_DIM_OPEN_ARROWHEAD)?.AsElementId()));
 
     /// <summary>An arrowhead type's short name as DimensionTypeNames writes it; null for no arrowhead at all.</summary>
     private string? ArrowName(Autodesk.Revit.DB.ElementId? id)

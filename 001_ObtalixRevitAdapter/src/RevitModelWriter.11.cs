@@ -175,6 +175,11 @@ public sealed partial class RevitModelWriter : IModelWriter
     viewportType.Parameters.Cast<Parameter>()
       .FirstOrDefault(p => !p.IsReadOnly && p.StorageType == StorageType.ElementId && (p.Definition.Name == "Title" || p.Definition.Name == "ชื่อเรื่อง"));
 
+  /// <summary>The first type of the view title family in the document, or null.</summary>
+  private FamilySymbol? FindViewTitleSymbol() =>
+    new FilteredElementCollector(_document).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>()
+      .FirstOrDefault(s => s.FamilyName == ViewTitleFamily);
+
   /// <summary>The view title symbol, loading its family first when the document lacks it.</summary>
   private ElementId ViewTitleSymbol()
   {
@@ -243,7 +248,7 @@ public sealed partial class RevitModelWriter : IModelWriter
     SheetSlots(partition, paper).ToDictionary(s => s.Key, s => FdFit.Usable(s.Value));
 
   /// <summary>The partition's footing sheets, by sheet number, with their stored state.</summary>
-  public IReadOnlyList<(int, ViewSheet, FdSheetState)> FootingSheetSet(string partition) =>
+  public IReadOnlyList<(int Index, ViewSheet Sheet, FdSheetState State)> FootingSheetSet(string partition) =>
     new FilteredElementCollector(_document).OfClass(typeof(ViewSheet)).Cast<ViewSheet>()
       .Select(v => (Sheet: v, Record: ManagedElementStorage.Read(v)))
       .Where(x => x.Record != null && x.Record.Purpose == "footing-sheet-part" && x.Record.Source is { } source

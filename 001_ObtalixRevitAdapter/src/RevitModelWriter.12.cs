@@ -9,6 +9,7 @@ using Obtalix.Core.Colorizer;
 using Obtalix.Core.Dimensions;
 using Obtalix.Core.Rebar;
 using Obtalix.Core.Setup;
+using Obtalix.Core.Views;
 
 using RevitColor = global::Autodesk.Revit.DB.Color;
 
@@ -24,6 +25,11 @@ public sealed partial class RevitModelWriter : IModelWriter
 
 	private Dictionary<string, int> _fit = [];
 	private readonly HashSet<string> _over = [];
+
+	/// <summary>
+	/// The page origin of the footing sheet being drawn, in feet; <see cref="Origin"/> measures from it.
+	/// </summary>
+	private double _x0, _y0;
 
 	/// <summary>
 	/// Sheets already in the project, keyed by number.
@@ -128,11 +134,11 @@ public sealed partial class RevitModelWriter : IModelWriter
 				.Cast<global::Autodesk.Revit.DB.Viewport>().Where(vp =>
 				{
 					var view = _document.GetElement(vp.ViewId);
-					return PartOf(view) == partition && ManagedElementStorage.Read(view)?.ElementId == FrSheet.FootingKind && IndexOf(view) == index;
+					return PartOf(view) == partition && ManagedElementStorage.Read(view)?.Purpose == ManagedElementRecord.FootingSheetPart && IndexOf(view) == index;
 				}).Select(v => v.Id));
 			// A schedule instance is removed from every kept sheet except the one the assignment
 			// places the schedule on; a missing assignment clears it everywhere.
-			if (list != null && (!at.TryGetValue(FrSheetPart.Schedule, out var on) || on != index))
+			if (list != null && (!at.TryGetValue(FrSheetPart.CutList, out var on) || on != index))
 			{
 				pruned.AddRange(new global::Autodesk.Revit.DB.FilteredElementCollector(_document, made.Id)
 					.OfClass(typeof(global::Autodesk.Revit.DB.ScheduleSheetInstance)).Cast<global::Autodesk.Revit.DB.ScheduleSheetInstance>()
@@ -152,8 +158,8 @@ public sealed partial class RevitModelWriter : IModelWriter
 		{
 			// Every sheet of the set gets all non-schedule views; OneSheet then keeps only the
 			// parts present in that layout's slots.
-			var own = views.Where(t => t.Part != FrSheetPart.Schedule).ToList();
-			var mine = list != null && at.TryGetValue(FrSheetPart.Schedule, out var on) && on == i ? list : null;
+			var own = views.Where(t => t.Part != FrSheetPart.CutList).ToList();
+			var mine = list != null && at.TryGetValue(FrSheetPart.CutList, out var on) && on == i ? list : null;
 			var made = OneSheet(partition, i, set[i], own, mine, numberPrefix, numberStart,
 				state == null ? null : state with { Layout = set[i].Name }, paper);
 			first ??= made;
@@ -177,7 +183,7 @@ public sealed partial class RevitModelWriter : IModelWriter
 		var key = FrSheet.SheetKey(partition, index);
 		var sheet = new global::Autodesk.Revit.DB.FilteredElementCollector(_document).OfClass(typeof(global::Autodesk.Revit.DB.ViewSheet))
 			.Cast<global::Autodesk.Revit.DB.ViewSheet>().FirstOrDefault(s =>
-				ManagedElementStorage.Read(s)?.ElementId == FrSheet.FootingKind && ManagedElementStorage.Read(s)?.NodeId == key);
+				ManagedElementStorage.Read(s)?.Purpose == ManagedElementRecord.FootingSheetPart && ManagedElementStorage.Read(s)?.Source == key);
 		if (sheet == null)
 		{
 			sheet = global::Autodesk.Revit.DB.ViewSheet.Create(_document, layout == null ? PaperOf(paper)
@@ -212,10 +218,10 @@ public sealed partial class RevitModelWriter : IModelWriter
 			IsBlankPaper(sheet) ? 0.0 : Units.ToMillimetres(pageWidth) * 0.15);
 		if (layout != null)
 		{
-			views = [.. views.Where(t => layout.Slots.ContainsKey(t.Part))];
+			views = [.. views.Where(t => slots.ContainsKey(t.Part))];
 		}
 
-		if (list != null && !slots.ContainsKey(FrSheetPart.Schedule))
+		if (list != null && !slots.ContainsKey(FrSheetPart.CutList))
 		{
 			// A layout with no schedule slot drops the schedule, so the slot lookup further down
 			// cannot miss.
@@ -231,7 +237,7 @@ public sealed partial class RevitModelWriter : IModelWriter
 			_document.Delete(stale.Select(i => i).ToList());
 		}
 
-		var text = RevitStandards.TextType(_document, TextRole.Body, true);
+		var text = RevitStandards.TextType(_document, TextRole.Detail, true);
 		foreach (var (part, view) in views)
 		{
 			view.get_Parameter(global::Autodesk.Revit.DB.BuiltInParameter.VIEW_DESCRIPTION)?.Set(FrSheet.Heading(part));
@@ -239,8 +245,8 @@ public sealed partial class RevitModelWriter : IModelWriter
 
 		if (list != null)
 		{
-			var slot = slots[FrSheetPart.Schedule];
-			var head = global::Autodesk.Revit.DB.TextNote.Create(_document, sheet.Id, Origin(slot.X + 4, slot.Y + slot.H - 4), FrSheet.Heading(FrSheetPart.Schedule), text);
+			var slot = slots[FrSheetPart.CutList];
+			var head = global::Autodesk.Revit.DB.TextNote.Create(_document, sheet.Id, Origin(slot.X + 4, slot.Y + slot.H - 4), FrSheet.Heading(FrSheetPart.CutList), text);
 			ManagedElementStorage.Write(head, new ManagedElementRecord(KhElementIds.New(), head.UniqueId, "footing-sheet-part", null, $"{partition}|heading"));
 		}
 
@@ -250,7 +256,7 @@ public sealed partial class RevitModelWriter : IModelWriter
 		var already = views.Where(t => viewports.Any(v => v.ViewId == t.View.Id)).Select(t => t.View.Id).ToHashSet();
 		var gone = viewports.Where(v => !already.Contains(v.ViewId)).Select(v => v.Id)
 			.Concat(new global::Autodesk.Revit.DB.FilteredElementCollector(_document, sheet.Id).OfClass(typeof(global::Autodesk.Revit.DB.ScheduleSheetInstance)).Cast<global::Autodesk.Revit.DB.ScheduleSheetInstance>()
-				.Where(s => ManagedElementStorage.Read(s)?.ElementId == FrSheet.FootingKind).Where(s => !s.IsTitleblockRevisionSchedule).Select(s => s.Id)).ToList();
+				.Where(s => ManagedElementStorage.Read(s)?.Purpose == ManagedElementRecord.FootingSheetPart).Where(s => !s.IsTitleblockRevisionSchedule).Select(s => s.Id)).ToList();
 		if (gone.Count > 0)
 		{
 			_document.Delete(gone.Select(i => i).ToList());
@@ -307,14 +313,14 @@ public sealed partial class RevitModelWriter : IModelWriter
 			chosen.LabelOffset = Origin(slot.X + 4, slot.Y + slot.H - 10) - new global::Autodesk.Revit.DB.XYZ(box.MinimumPoint.X, box.MinimumPoint.Y, 0);
 
 			// the plan and the section carry fixed detail numbers.
-			if (part is FrSheetPart.Plan or FrSheetPart.SectionX)
+			if (part is FrSheetPart.Plan or FrSheetPart.LongSection)
 			{
 				var detailNumber = chosen.get_Parameter(global::Autodesk.Revit.DB.BuiltInParameter.VIEWPORT_DETAIL_NUMBER);
 				if (detailNumber != null && !detailNumber.IsReadOnly)
 				{
 					// The section gets "A" and the plan "B"; a number already used on the sheet
 					// raises an error that is kept as a note.
-					var wanted = part == FrSheetPart.SectionX ? "A" : "B";
+					var wanted = part == FrSheetPart.LongSection ? "A" : "B";
 					if (detailNumber.AsString() != wanted)
 					{
 						try
@@ -336,7 +342,7 @@ public sealed partial class RevitModelWriter : IModelWriter
 		}
 
 		UseTemplate(list, "schedule");
-		var scheduleSlot = slots[FrSheetPart.Schedule];
+		var scheduleSlot = slots[FrSheetPart.CutList];
 		var on = new global::Autodesk.Revit.DB.FilteredElementCollector(_document, sheet.Id).OfClass(typeof(global::Autodesk.Revit.DB.ScheduleSheetInstance)).Cast<global::Autodesk.Revit.DB.ScheduleSheetInstance>()
 			.FirstOrDefault(s => s.ScheduleId == list.Id);
 		// The schedule is placed 16 mm below the slot top, beneath its heading placed 4 mm down.
@@ -353,6 +359,25 @@ public sealed partial class RevitModelWriter : IModelWriter
 
 		return sheet;
 	}
+
+	/// <summary>A point of the footing sheet, given in millimetres from its page origin.</summary>
+	private global::Autodesk.Revit.DB.XYZ Origin(double x, double y) =>
+		new(_x0 + Units.ToFeet(x), _y0 + Units.ToFeet(y), 0);
+
+	/// <summary>The partition a sheet view was made for: its record's source before the part.</summary>
+	private static string? PartOf(global::Autodesk.Revit.DB.Element? view)
+	{
+		var source = view == null ? null : ManagedElementStorage.Read(view)?.Source;
+		var at = source?.LastIndexOf('|') ?? -1;
+		return at < 0 ? null : source![..at];
+	}
+
+	/// <summary>The index, within its footing set, of the sheet the view is placed on; -1 when it is on none.</summary>
+	private int IndexOf(global::Autodesk.Revit.DB.Element? view) =>
+		view == null ? -1 : new global::Autodesk.Revit.DB.FilteredElementCollector(_document).OfClass(typeof(global::Autodesk.Revit.DB.Viewport))
+			.Cast<global::Autodesk.Revit.DB.Viewport>().Where(vp => vp.ViewId == view.Id)
+			.Select(vp => ManagedElementStorage.Read(_document.GetElement(vp.SheetId))?.Source is { } key ? FrSheet.SheetOfKey(key) : null)
+			.FirstOrDefault(k => k != null)?.Index ?? -1;
 
 	/// <summary>Stamps an element's surface and cut overrides for a view.</summary>
 	public void SetSurfaceOverride(string viewGlobalId, string elementGlobalId, SurfaceOverride value)

@@ -148,7 +148,7 @@ public sealed partial class RevitModelWriter : IModelWriter
             foreach (var span in text.Spans)
             {
                 var range = new TextRange(span.Start, span.Length);
-                if (span.Style == TextSpanStyle.Super) fragments.SetSuperscriptStatus(range, true);
+                if (span.Style == TextSpanStyle.Superscript) fragments.SetSuperscriptStatus(range, true);
                 else fragments.SetSubscriptStatus(range, true);
             }
             note.SetFormattedText(fragments);

@@ -360,7 +360,7 @@ public sealed partial class RevitModelWriter : IModelWriter
         var references = new ReferenceArray();
         references.Append(from.GeometryCurve.Reference);
         references.Append(to.GeometryCurve.Reference);
-        _document.Create.NewDimension(view, along, references, RevitStandards.DimensionType(_document, DimensionRole.Standard));
+        _document.Create.NewDimension(view, along, references, RevitStandards.DimensionType(_document, DimensionRole.General));
     }
 
     public void PlaceLegendTexts(string pageKey, IReadOnlyList<LegendText> texts)

@@ -9,7 +9,6 @@ using Obtalix.Core.FloorSlab;
 using Obtalix.Core.Naming;
 using Obtalix.Core.Online;
 using Obtalix.Core.QuickStructure;
-using GeometryId = Obtalix.Core.Abstractions.GeometryId;
 using KhElementIds = Obtalix.Core.Dimensions.KhElementIds;
 using ManagedElementRecord = Obtalix.Core.Dimensions.ManagedElementRecord;
 
@@ -115,7 +114,7 @@ public sealed partial class RevitModelWriter : IModelWriter
         Family? family;
         // LoadFamily returns false when a family of that name is already loaded. In that case the
         // existing family is looked up by file name so it still gets the catalog record.
-        try { if (!_document.LoadFamily(path, new ReplaceExisting(), out family) || family == null) family = RevitOnlineFamilies.FindByName(_document, Path.GetFileNameWithoutExtension(path)); }
+        try { if (!_document.LoadFamily(path, new ReplaceAddinFamily(), out family) || family == null) family = RevitOnlineFamilies.FindByName(_document, Path.GetFileNameWithoutExtension(path)); }
         catch (Autodesk.Revit.Exceptions.ApplicationException reason)
         {
             // ไฟล์บันทึกจาก Revit รุ่นใหม่กว่า — ต้องเป็น .rvt หรือขอไฟล์ที่บันทึกจากรุ่นนี้
@@ -272,13 +271,13 @@ public sealed partial class RevitModelWriter : IModelWriter
         // ToDictionary throws if two plan levels share a name. A level that cannot be resolved
         // throws before anything is placed.
         var levels = plan.Levels.ToDictionary(l => l.Level.Name,
-            l => Resolve(l.Level.GeometryId) as Level
+            l => Resolve(l.Level.Id) as Level
                 ?? throw new InvalidOperationException(
                     $"ชั้น \"{l.Level.Name}\" ไม่พบ Level นี้ในแบบ — เปิด Level List ดู ถ้าวางอยู่บน Floor ของ Architect (linked) เปิดชั้นนั้นใน Link เป็น active แล้วสั่งใหม่"));
 
         XYZ At(double x, double y, double z) =>
             new(Units.ToFeet(x), Units.ToFeet(y), Units.ToFeet(z));
-        var symbols = new Dictionary<string, FamilySymbol>();
+        var symbols = new Dictionary<QsType, FamilySymbol>();
         var made = new List<(QsMember Member, FamilyInstance Instance)>();
         foreach (var member in plan.ToMake)
         {
@@ -346,8 +345,8 @@ public sealed partial class RevitModelWriter : IModelWriter
                 var built = RevitQuickStructureReader.Built(instance);
                 // Footings can be built at a level other than the requested point, so any gap
                 // above 0.5 mm is moved back to the plan's Z1.
-                if (built != null && System.Math.Abs(built.Value.Z1 - member.Z1) > 0.5)
-                    ElementTransformUtils.MoveElement(_document, instance.Id, new XYZ(0, 0, Units.ToFeet(member.Z1 - built.Value.Z1)));
+                if (built != null && System.Math.Abs(built.Value.FootZ - member.Z1) > 0.5)
+                    ElementTransformUtils.MoveElement(_document, instance.Id, new XYZ(0, 0, Units.ToFeet(member.Z1 - built.Value.FootZ)));
             }
             // บันทึกสเปกของชิ้นไว้ที่ Element
             ManagedElementStorage.Write(instance, new ManagedElementRecord(

@@ -24,8 +24,8 @@ public sealed partial class RevitModelWriter : IModelWriter
         // Only members of this plan that still resolve to a family instance are checked, so
         // deleted or foreign elements drop out.
         List<(QsMember, FamilyInstance)> made = LastMade
-            .Where(x => keys.ContainsKey(x.Key) && document.GetElement(x.Value) is FamilyInstance)
-            .Select(x => (keys[x.Key], (FamilyInstance)document.GetElement(x.Value))).ToList();
+            .Where(x => keys.ContainsKey(x.Draft) && document.GetElement(x.Sheet) is FamilyInstance)
+            .Select(x => (keys[x.Draft], (FamilyInstance)document.GetElement(x.Sheet))).ToList();
         IReadOnlyList<QsBuiltNode> nodes = writer.Nodes(out nodesSeen);
         return QsCheck.Run(plan, writer.ReadBack(made, associations), nodes);
     }
@@ -235,7 +235,7 @@ public sealed partial class RevitModelWriter : IModelWriter
             foreach (RsDrawLabel label in drawing.Labels)
             {
                 var options = new TextNoteOptions(RevitStandards.TextType(_document,
-                        label.Title ? TextRole.Heading : TextRole.Body, label.Title))
+                        label.Title ? TextRole.Heading : TextRole.Detail, label.Title))
                 {
                     HorizontalAlignment = label.At is not null && label.At.Value.X > label.Text.X
                         ? HorizontalTextAlignment.Center : HorizontalTextAlignment.Left,
@@ -252,6 +252,9 @@ public sealed partial class RevitModelWriter : IModelWriter
             views.Add(view);
         }
         return views;
+
+        // A drawing point, in millimetres across and up the drafting view, as a view point.
+        static XYZ Z((double X, double Y) point) => new(Units.ToFeet(point.X), Units.ToFeet(point.Y), 0);
     }
 
     private RevitView DetailView(RsDrawing drawing)

@@ -12,6 +12,14 @@ namespace Obtalix.Revit.Adapter;
 /// </summary>
 public sealed partial class RevitModelWriter
 {
+    /// <summary>What the last roof placement turned, cut and trimmed, for the report.</summary>
+    public static int RollsFlipped { get; private set; }
+    public static int FacingsFlipped { get; private set; }
+    public static int PostsAskew { get; private set; }
+    public static int MitresCut { get; private set; }
+    public static int EndsSquare { get; private set; }
+    public static int EndsMitredByJoin { get; private set; }
+
     public void PlaceRoofStructure(RsPlan plan, Level level, IReadOnlyDictionary<string,
         FamilySymbol> symbols, RsSettings settings, IProgress<Obtalix.Core.Changes.ChangeProgress>?
         progress = null, CancellationToken cancel = default)
@@ -21,6 +29,8 @@ public sealed partial class RevitModelWriter
             .ToDictionary(c => c.Role, RsPlanner.Comment);
 
         XYZ At(RsPt ewj) => new(Units.ToFeet(ewj.X), Units.ToFeet(ewj.Y), Units.ToFeet(ewj.Z));
+        // The loaded, active type chosen for the member's section.
+        FamilySymbol SymbolFor(RsMember member) => symbols[member.Type.Id];
 
         // These counters and notes describe this call only, so they are reset first.
         RollsFlipped = 0;
@@ -39,7 +49,7 @@ public sealed partial class RevitModelWriter
         {
             // Cancellation is checked at every progress step, so the run can stop between members.
             cancel.ThrowIfCancellationRequested();
-            progress?.Report(new Obtalix.Core.Changes.ChangeProgress("RevitApply", step, ++done, total));
+            progress?.Report(new Obtalix.Core.Changes.ChangeProgress(++done, total, step));
         }
 
         foreach (var m in toMake)
@@ -47,7 +57,7 @@ public sealed partial class RevitModelWriter
             Report($"{RsPlanner.Name(m.Role)} · {m.Type.Name}");
             var ids = new List<ElementId>();
 
-            if (m.Role == RsRole.Post && m.Type.IsOwnPlate)
+            if (m.Role == RsRole.Plate && m.Type.IsOwnPlate)
             {
                 // เพลท = เหล็กแบน ไม่ใช่ family — สร้างทีหลังเป็น solid
                 roofSolid.Add((m, new RevitSteel.SteelPlate(m.A, m.WidthMm, m.Type.LengthMm > 0
@@ -55,7 +65,7 @@ public sealed partial class RevitModelWriter
                 continue;
             }
 
-            if (m.Role == RsRole.Post) // ไม่เป็นเพลท: ตั้งเป็น family เสาปกติ
+            if (m.Role == RsRole.Plate) // ไม่เป็นเพลท: ตั้งเป็น family เสาปกติ
             {
                 var symbol = SymbolFor(m);
                 var post = _document.Create.NewFamilyInstance(
@@ -80,7 +90,7 @@ public sealed partial class RevitModelWriter
             {
                 var symbol = SymbolFor(m);
                 var flips = m.Paired ? new[] { false, true } : new[] { false };
-                if (m.Role == RsRole.Throated && m.Paired)
+                if (m.Role == RsRole.ValleyGutter && m.Paired)
                 {
                     var facing = m.Facing is { } f ? new XYZ(f.X, f.Y, 0).Normalize() : XYZ.BasisX;
                     foreach (var side in new[] { 1.0, -1.0 })
@@ -168,7 +178,7 @@ public sealed partial class RevitModelWriter
                     if (!m.Paired && !splayed)
                     {
                         var section = RsBoxes.Section(m.Type);
-                        if (section is null && m.Role != RsRole.Throated)
+                        if (section is null && m.Role != RsRole.ValleyGutter)
                             Recentre(rod);
                     }
                     ids.Add(rod.Id);
@@ -249,7 +259,7 @@ public sealed partial class RevitModelWriter
             var solidElement = _document.GetElement(solids[k]);
             ManagedElementStorage.Write(solidElement, new ManagedElementRecord(
                 KhElementIds.New(), solidElement.UniqueId, "roof-structure", null,
-                RsRole.Post.ToString(), null));
+                RsRole.Plate.ToString(), null));
             roofByMember.Add((roofSolid[k].Member, new[] { solids[k] })); // เพลท = solid เดียว
         }
         Report("ตรวจหลังสร้าง");
@@ -261,6 +271,39 @@ public sealed partial class RevitModelWriter
             throw new InvalidOperationException($"ตรวจหลังสร้างไม่ผ่าน {failures.Count} ข้อ" +
                 " — ย้อนทั้งชุด: " + string.Join(" · ", failures.Take(4)));
     }
+
+    /// <summary>A framing member of the roof from a to b; a king post stands upright, so it is made as a brace.</summary>
+    private FamilyInstance Framing(RsMember m, FamilySymbol symbol, Level level, XYZ a, XYZ b) =>
+        _document.Create.NewFamilyInstance(Line.CreateBound(a, b), symbol, level,
+            m.Role == RsRole.KingPost ? StructuralType.Brace : StructuralType.Beam);
+
+    /// <summary>The way the member's section opens, in plan: the family's own Y as placed; null
+    /// when that has no plan direction.</summary>
+    private static XYZ? WebSide(FamilyInstance rod)
+    {
+        var y = rod.GetTransform().BasisY;
+        var flat = new XYZ(y.X, y.Y, 0);
+        return flat.GetLength() < 1e-9 ? null : flat.Normalize();
+    }
+
+    /// <summary>The rod opens away from the way the member should face.</summary>
+    private static bool OpensWrong(FamilyInstance rod, RsMember m) =>
+        WebSide(rod) is { } open && m.Facing is { } f && open.DotProduct(new XYZ(f.X, f.Y, 0)) < 0;
+
+    /// <summary>Moves the rod across its own line so the middle of its geometry lies on the path.</summary>
+    private void Recentre(FamilyInstance rod)
+    {
+        if (rod.Location is not LocationCurve { Curve: Line line } || rod.get_BoundingBox(null) is not { } box) return;
+        var offset = (box.Min + box.Max) / 2 - line.Evaluate(0.5, true);
+        var across = offset - line.Direction * offset.DotProduct(line.Direction);
+        if (across.GetLength() > 1e-6) ElementTransformUtils.MoveElement(_document, rod.Id, -across);
+    }
+
+    /// <summary>The members that did not come out in the model: none of their elements, or one
+    /// that is gone again.</summary>
+    private List<string> CheckRoof(IReadOnlyList<(RsMember Member, IReadOnlyList<ElementId> Ids)> made) =>
+        made.Where(x => x.Ids.Count == 0 || x.Ids.Any(id => _document.GetElement(id) is null))
+            .Select(x => $"{RsPlanner.Name(x.Member.Role)} {x.Member.Key}").ToList();
 
     private void SetRoll(FamilyInstance instance, double roll, RsMember m)
     {

@@ -415,6 +415,11 @@ public sealed partial class RevitModelWriter : IModelWriter
         }
     }
 
+    /// <summary>The text type whose name carries the given mark, such as "(Title)"; null when the
+    /// file has none.</summary>
+    static ElementId? TextByName(string mark, ref List<TextNoteType> types) =>
+        types.FirstOrDefault(t => t.Name.Contains(mark, StringComparison.Ordinal))?.Id;
+
     ElementId? TitleBlockOf(string key)
     {
         FamilySymbol? symbol = new FilteredElementCollector(_document)

@@ -212,7 +212,7 @@ public sealed partial class RevitModelWriter : IModelWriter
 
         var sectionScale = _fit.GetValueOrDefault("section", 20);
 
-        var structure = drawn.Frame!;
+        var structure = _slab = drawn.Frame!;
         var crossed = drawn.Outline.Select(p => p.Y).Max();
         var edge = drawn.Outline.Select(p => p.X).Max();
         // The section reaches 300 past the outline's largest X, but never more than 1800.
@@ -268,14 +268,14 @@ public sealed partial class RevitModelWriter : IModelWriter
         // Sorting is rebuilt from scratch, so the grouping is always partition then type, in field
         // order.
         definition.ClearSortGroupFields();
-        foreach (var mark in fields.Where(f => Is(f, BuiltInParameter.NUMBER_PARTITION_PARAM)
-            || Is(f, BuiltInParameter.ELEM_TYPE_PARAM))) {
+        foreach (var mark in fields.Where(f => IsParameter(f, BuiltInParameter.NUMBER_PARTITION_PARAM)
+            || IsParameter(f, BuiltInParameter.ELEM_TYPE_PARAM))) {
             definition.AddSortGroupField(new ScheduleSortGroupField(mark.FieldId));
         }
 
-        foreach (var detail in fields.Where(f => Is(f, BuiltInParameter.REBAR_ELEM_HOOK_END_TYPE)
-            || Is(f, BuiltInParameter.REBAR_ELEM_HOOK_START_TYPE)
-            || Is(f, BuiltInParameter.REBAR_SHAPE_IMAGE)
+        foreach (var detail in fields.Where(f => IsParameter(f, BuiltInParameter.REBAR_ELEM_HOOK_END_TYPE)
+            || IsParameter(f, BuiltInParameter.REBAR_ELEM_HOOK_START_TYPE)
+            || IsParameter(f, BuiltInParameter.REBAR_SHAPE_IMAGE)
             || f.GetName().Contains("Bending Detail", StringComparison.OrdinalIgnoreCase))) {
             detail.IsHidden = true;
         }

@@ -8,9 +8,6 @@ using Autodesk.Revit.DB.Structure;
 using Obtalix.Core.Dimensions;
 using Obtalix.Core.Abstractions;
 using Obtalix.Core.Rebar;
-using Obtalix.Core.Inventory;
-using MRebar = Obtalix.Core.Rebar.Rebar;
-using Obtalix.Core.Qto;
 using Obtalix.Core.Setup;
 
 public sealed partial class RevitModelWriter : IModelWriter
@@ -30,7 +27,7 @@ public sealed partial class RevitModelWriter : IModelWriter
 			var taken = new FilteredElementCollector(_document).OfClass(typeof(ViewSheet)).Cast<ViewSheet>().Where(s => s.Id != sheet.Id).Select(s => s.SheetNumber).ToList();
 			sheet.SheetNumber = FdQuick.NextNumber(numberPrefix, numberStart, taken);
 		}
-		sheet.Name = SlabSheet.SheetName(partition);
+		sheet.Name = Obtalix.Core.Rebar.SlabSheet.SheetName(partition);
 		_document.Regenerate();	// A fresh sheet's crop box is not settled - reading it early centres nothing and fits every view against zero.
 		var outline = sheet.Outline;
 		var (left, bottom) = (outline.Min.U, outline.Min.V);
@@ -38,8 +35,8 @@ public sealed partial class RevitModelWriter : IModelWriter
 		var x0 = left;
 		XYZ BuildPicture(double x, double y) => new XYZ(x0 + UnitUtils.ConvertToInternalUnits(x, UnitTypeId.Millimeters), y0 + UnitUtils.ConvertToInternalUnits(y, UnitTypeId.Millimeters), 0);
 		var slots = _dl is not null
-			? SlabSheet.FromLayout(_dl)
-			: SlabSheet.Layout(Units.ToMillimetres(outline.Max.U - outline.Min.U), Units.ToMillimetres(outline.Max.V - outline.Min.V), IsBlankPaper(sheet) ? 0 : Units.ToMillimetres(outline.Max.U - outline.Min.U) * 0.15);
+			? Obtalix.Core.Rebar.SlabSheet.FromLayout(_dl)
+			: Obtalix.Core.Rebar.SlabSheet.Layout(Units.ToMillimetres(outline.Max.U - outline.Min.U), Units.ToMillimetres(outline.Max.V - outline.Min.V), IsBlankPaper(sheet) ? 0 : Units.ToMillimetres(outline.Max.U - outline.Min.U) * 0.15);
 		// Reruns replace the text this writer owns, traced through its own marker, so legend-block content survives untouched.
 		var stale = new FilteredElementCollector(_document).OwnedByView(sheet.Id).OfClass(typeof(TextNote)).Where(e => ManagedElementStorage.Read(e)?.Purpose == "slab-sheet-part").Select(e => e.Id).ToList();
 		if (stale.Count > 0)
@@ -48,7 +45,7 @@ public sealed partial class RevitModelWriter : IModelWriter
 		}
 		if (slots.TryGetValue(SdPart.Schedule, out var headingSlot))
 		{
-			var note = TextNote.Create(_document, sheet.Id, BuildPicture(headingSlot.X + 4, headingSlot.Y + headingSlot.H - 4), SlabSheet.Heading(SdPart.Schedule), RevitStandards.TextType(_document, TextRole.Bold, true));
+			var note = TextNote.Create(_document, sheet.Id, BuildPicture(headingSlot.X + 4, headingSlot.Y + headingSlot.H - 4), Obtalix.Core.Rebar.SlabSheet.Heading(SdPart.Schedule), RevitStandards.TextType(_document, TextRole.Heading, true));
 			ManagedElementStorage.Write(note, new ManagedElementRecord(KhElementIds.New(), note.UniqueId, "slab-sheet-part", null, partition + "|heading"));
 		}
 		var placed = new FilteredElementCollector(_document).OfClass(typeof(Viewport)).Cast<Viewport>().Where(v => v.SheetId == sheet.Id).ToList();
@@ -109,7 +106,7 @@ public sealed partial class RevitModelWriter : IModelWriter
 			// since any entry in _over makes StairSheet redraw at a smaller scale.
 			if (used > fit.W + 0.5 || width > fit.H + 0.5)
 			{
-				_over.Add(part == SdPart.SecTh ? "plan" : "section");
+				_over.Add(part == SdPart.Plan ? "plan" : "section");
 			}
 			var placed1 = viewport.GetBoxOutline();
 			// The label offset is relative to the viewport box's lower-left corner, so the slot's

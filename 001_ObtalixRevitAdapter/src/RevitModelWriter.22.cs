@@ -77,8 +77,8 @@ public sealed partial class RevitModelWriter : IModelWriter
                 () => ViewSection.CreateDetail(_document,
                     SectionOf(stairs.Stairs.Document),
                     FaceALong(host, mid, new(mid, 0, 0))));
-            DetailSetup(view, StairSheet.ViewName(partition, TdPart.Section, f.No), StairSheet.ViewType(TdPart.Section),
-                StairSheet.Heading(TdPart.Section, f.No), scale);
+            DetailSetup(view, Obtalix.Core.Rebar.StairSheet.ViewName(partition, TdPart.Sections, f.No), Obtalix.Core.Rebar.StairSheet.ViewType(TdPart.Sections),
+                Obtalix.Core.Rebar.StairSheet.Heading(TdPart.Sections, f.No), scale);
             int look = view.Scale;
             // a slice across the middle of the flight, with room all round
             CropTo(view, new[] { RevitStairRebar.World(host, -500, mid - 150, -f.Waist - 500), RevitStairRebar.World(host, run + 500, mid + 150, height + 300) }, false);
@@ -113,7 +113,7 @@ public sealed partial class RevitModelWriter : IModelWriter
             }
             UseTemplate(view, "section");
             _codes[view.Id] = f.No.ToString(CultureInfo.InvariantCulture);
-            placed.Add((TdPart.Section, f.No, view));
+            placed.Add((TdPart.Sections, f.No, view));
         }
 
         // the plan: the whole footprint
@@ -127,8 +127,8 @@ public sealed partial class RevitModelWriter : IModelWriter
         ViewPlan plan = DetailPart("stair-sheet-part", partition, "Plan",
             () => ViewPlan.Create(_document, _document.GetDefaultElementTypeId(ElementTypeGroup.ViewTypeFloorPlan),
                 levelId));
-        DetailSetup(plan, StairSheet.ViewName(partition, TdPart.Plan, 0), null,
-            StairSheet.Heading(TdPart.Plan, 0), scale);
+        DetailSetup(plan, Obtalix.Core.Rebar.StairSheet.ViewName(partition, TdPart.Plan, 0), null,
+            Obtalix.Core.Rebar.StairSheet.Heading(TdPart.Plan, 0), scale);
         var box = stairs.Stairs.get_BoundingBox(null);
         if (box != null)
         {
@@ -149,7 +149,7 @@ public sealed partial class RevitModelWriter : IModelWriter
         placed.Add((TdPart.Plan, 0, plan));
 
         // the quantity list
-        ViewSchedule list = CutList(partition, "stair-sheet-part", StairSheet.ViewName(partition, TdPart.Schedule, 0));
+        ViewSchedule list = CutList(partition, "stair-sheet-part", Obtalix.Core.Rebar.StairSheet.ViewName(partition, TdPart.Schedule, 0));
         // Any template is cleared before the columns are built, so a template cannot lock the
         // fields that the next steps set.
         list.ViewTemplateId = ElementId.InvalidElementId;
@@ -182,7 +182,7 @@ public sealed partial class RevitModelWriter : IModelWriter
                 .OfClass(typeof(ViewSheet)).Cast<ViewSheet>().Where(s => s.IsPlaceholder == false)
                 .Select(s => s.SheetNumber));
         }
-        sheet.Name = StairSheet.SheetName(partition);
+        sheet.Name = Obtalix.Core.Rebar.StairSheet.SheetName(partition);
         _document.Regenerate();
 
         // A ViewSheet outline in Revit is in sheet-model coordinates, not millimetres.
@@ -193,8 +193,8 @@ public sealed partial class RevitModelWriter : IModelWriter
         double sheetMmH = Units.ToMillimetres(box.Max.V - box.Min.V);
         double mmW = sheetMmW, mmH = sheetMmH;
         var slots = _dl != null
-            ? StairSheet.FromLayout(_dl)
-            : StairSheet.Layout(mmW, mmH, IsBlankPaper(sheet) ? 0.0 : mmW * 0.15);
+            ? Obtalix.Core.Rebar.StairSheet.FromLayout(_dl)
+            : Obtalix.Core.Rebar.StairSheet.Layout(mmW, mmH, IsBlankPaper(sheet) ? 0.0 : mmW * 0.15);
 
         // earlier headings go; one per column is written anew
         System.Collections.Generic.List<ElementId> headings = new FilteredElementCollector(_document)
@@ -204,8 +204,8 @@ public sealed partial class RevitModelWriter : IModelWriter
         // Headings written on earlier runs are removed first, so re-running does not stack
         // duplicate headings.
         if (headings.Count > 0) _document.Delete(headings);
-        ElementId textType = RevitStandards.TextType(_document, Obtalix.Core.Setup.TextRole.BodySmall, true);
-        foreach (var (part, heading) in new[] { (TdPart.Section, "STAIR SECTIONS (รูปตัดบันได)"), (TdPart.Schedule, StairSheet.Heading(TdPart.Schedule, 0)) })
+        ElementId textType = RevitStandards.TextType(_document, Obtalix.Core.Setup.TextRole.MinorDetail, true);
+        foreach (var (part, heading) in new[] { (TdPart.Sections, "STAIR SECTIONS (รูปตัดบันได)"), (TdPart.Schedule, Obtalix.Core.Rebar.StairSheet.Heading(TdPart.Schedule, 0)) })
             if (slots.TryGetValue(part, out FrSlot cell))
             {
                 var note = TextNote.Create(_document, sheet.Id, XyzOf(cell.X + 4, cell.Y + cell.H - 4), heading,
@@ -229,7 +229,7 @@ public sealed partial class RevitModelWriter : IModelWriter
         // The sizes of the boxes that stay are read only after the deletes have been regenerated,
         // so fitting works on current outlines.
         _document.Regenerate();     // the kept boxes change once foreign views are off
-        var mine = views.Where(v => v.Part == TdPart.Section).ToList();
+        var mine = views.Where(v => v.Part == TdPart.Sections).ToList();
 
         // sections share their column side by side; every other part
         // fills its own slot
@@ -247,7 +247,7 @@ public sealed partial class RevitModelWriter : IModelWriter
             // mm of height to the column heading. With three sections in a 240 mm slot, the second
             // one starts 80 mm in and is 80 mm wide. Max(1, …) guards the division when no section
             // is listed.
-            FrSlot s = part == TdPart.Section ? new(raw.X + mine.FindIndex(v => v.View.Id == view.Id) * (raw.W / System.Math.Max(1, mine.Count)), raw.Y, raw.W / System.Math.Max(1, mine.Count), raw.H - 8) : raw;
+            FrSlot s = part == TdPart.Sections ? new(raw.X + mine.FindIndex(v => v.View.Id == view.Id) * (raw.W / System.Math.Max(1, mine.Count)), raw.Y, raw.W / System.Math.Max(1, mine.Count), raw.H - 8) : raw;
             FrSlot frame = FdFit.Usable(s);
             var point = XyzOf(frame.X + frame.W / 2, frame.Y + frame.H / 2);
             Viewport vp = placements.FirstOrDefault(v => v.ViewId == view.Id);
@@ -269,7 +269,7 @@ public sealed partial class RevitModelWriter : IModelWriter
 
             // a section's detail number follows its flight; a number already
             // taken on the sheet gets a suffix
-            if (part == TdPart.Section && _codes.TryGetValue(view.Id, out string dcode))
+            if (part == TdPart.Sections && _codes.TryGetValue(view.Id, out string dcode))
             {
                 var p = vp.get_Parameter(BuiltInParameter.VIEWPORT_DETAIL_NUMBER);
                 if (p != null && !p.IsReadOnly && p.AsString() != dcode)

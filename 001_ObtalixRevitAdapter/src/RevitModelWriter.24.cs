@@ -13,6 +13,16 @@ public sealed partial class RevitModelWriter : IModelWriter
     /// <summary>Lengthens the straight legs next to a bar's hooks.</summary>
     private sealed partial class HookExtender
     {
+        public Rebar set = null!;
+        public Transform inv = null!;
+        public bool hookStart;
+        public bool hookEnd;
+        public ISet<ElementId> startHook = null!;
+        public ISet<ElementId> startTangent = null!;
+        public ISet<ElementId> endHook = null!;
+        public ISet<ElementId> endTangent = null!;
+        public RevitModelWriter bwr = null!;
+
         /// <summary>Height range of the bar's centreline in the local frame, in millimetres.</summary>
         internal double Rise()
         {
@@ -175,7 +185,7 @@ public sealed partial class RevitModelWriter : IModelWriter
         internal Curve PlaceAgain(Curve c) => owner.Positioned(c, i);
     }
 
-    private sealed class FootingSheet
+    private sealed class FootingSheetScope
     {
         public Transform frame = null!;
         public RevitModelWriter writer = null!;
@@ -364,14 +374,14 @@ public sealed partial class RevitModelWriter : IModelWriter
         }
 
         internal ViewSection CreateDetail() =>
-            ViewSection.CreateSection(writer._document, writer.ViewTypeFor(FrSheetPart.Detail, new[] { ViewFamily.Section }), box);
+            ViewSection.CreateSection(writer._document, writer.ViewTypeFor(FrSheetPart.Section, new[] { ViewFamily.Section }), box);
 
         internal bool DetailCuts(ViewSection v) => Cuts(v, box);
 
         internal Rebar? BarFor(FrRun r) => BarOf(bars, r);
 
         internal View3D CreateIsometric() =>
-            View3D.CreateIsometric(writer._document, writer.ViewTypeFor(FrSheetPart.Isometric, new[] { ViewFamily.ThreeDimensional }));
+            View3D.CreateIsometric(writer._document, writer.ViewTypeFor(FrSheetPart.Iso, new[] { ViewFamily.ThreeDimensional }));
 
         internal IEnumerable<double> LengthEnds(double x) => new[] { -100d, L + 100d };
 
@@ -384,7 +394,7 @@ public sealed partial class RevitModelWriter : IModelWriter
     private sealed class ShapeSection
     {
         public ViewSection shapes = null!;
-        public FootingSheet sheet = null!;
+        public FootingSheetScope sheet = null!;
 
         internal double HeightOf(XYZ p) => p.DotProduct(shapes.UpDirection);
 

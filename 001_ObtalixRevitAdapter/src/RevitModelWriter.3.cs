@@ -1,12 +1,8 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
-using Autodesk.Revit.DB.Electrical;
-using Autodesk.Revit.DB.Mechanical;
-using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.DB.Structure;
 using Obtalix.Core.Abstractions;
 using Obtalix.Core.Dimensions;
-using Obtalix.Core.DwgImport;
 using Obtalix.Core.Rebar;
 
 namespace Obtalix.Revit.Adapter;
@@ -80,7 +76,7 @@ public sealed partial class RevitModelWriter : IModelWriter
         if (view.ViewTemplateId != ElementId.InvalidElementId)
             view.ViewTemplateId = ElementId.InvalidElementId;
         // Switch to the part's named view type when the current type differs.
-        var typeName = BeamSheet.ViewType(part);
+        var typeName = Obtalix.Core.Rebar.BeamSheet.ViewType(part);
         if (typeName != null
             && _document.GetElement(view.GetTypeId()) is ViewFamilyType current
             && current.Name != typeName)
@@ -113,7 +109,7 @@ public sealed partial class RevitModelWriter : IModelWriter
         if (part != BdPart.Other)
             view
                 .get_Parameter(BuiltInParameter.VIEW_DESCRIPTION)
-                ?.Set(BeamSheet.Heading(part));
+                ?.Set(Obtalix.Core.Rebar.BeamSheet.Heading(part));
     }
 
     private void UseTemplate(View view, string kind)
@@ -148,7 +144,7 @@ public sealed partial class RevitModelWriter : IModelWriter
     /// used type under that name, or that type itself when the part names none.</summary>
     private ElementId BeamViewType(BdPart part, ViewFamily family)
     {
-        var name = BeamSheet.ViewType(part);
+        var name = Obtalix.Core.Rebar.BeamSheet.ViewType(part);
         var types = new FilteredElementCollector(_document)
             .OfClass(typeof(ViewFamilyType))
             .Cast<ViewFamilyType>()
@@ -190,11 +186,11 @@ public sealed partial class RevitModelWriter : IModelWriter
         {
             // Slots the layout draws take priority; TryAdd below only fills in parts it leaves
             // out.
-            var slots = BeamSheet.FromLayout(_dl).Drawn
+            var slots = Obtalix.Core.Rebar.BeamSheet.FromLayout(_dl).Parts
                 .ToDictionary(p => p.Key, p => p.Value);
-            foreach (var (part, slot) in BeamSheet.Layout(
+            foreach (var (part, slot) in Obtalix.Core.Rebar.BeamSheet.Layout(
                 _dl.SheetW,
-                _dl.SheetH))
+                _dl.SheetH, 0))
                 slots.TryAdd(part, slot); // parts the layout does not draw
             return slots;
         }
@@ -208,11 +204,11 @@ public sealed partial class RevitModelWriter : IModelWriter
             var blank = IsBlankPaper(sheet)
                 ? 0.0
                 : paperW * 0.15;
-            return BeamSheet.Layout(
+            return Obtalix.Core.Rebar.BeamSheet.Layout(
                 paperW,
                 Units.ToMillimetres(sheet.Outline.Max.V - sheet.Outline.Min.V),
                 blank);
         }
-        return BeamSheet.Layout(paper.WidthMm, paper.HeightMm);
+        return Obtalix.Core.Rebar.BeamSheet.Layout(paper.WidthMm, paper.HeightMm, 0);
     }
 }

@@ -24,7 +24,7 @@ public sealed partial class RevitModelWriter : Obtalix.Core.Abstractions.IModelW
     {
         _dl = layout;
         var src = stack[0];
-        var frame = src.Frame;                   // axis on every stack floor
+        var frame = _column = src.Frame;                // axis on every stack floor
         var B = src.Shape.B; var H = src.Shape.H;// design dims for the strips
         var red = RedDimensions();
         EnsureRebarWeight();
@@ -50,9 +50,9 @@ public sealed partial class RevitModelWriter : Obtalix.Core.Abstractions.IModelW
         var scale = _fit.GetValueOrDefault("elevation", 50);
         var elev = DetailPart("column-sheet-part", partition, "Elevation", () =>
             DetailFace.NewSection(_document, frame.Origin, frame.BasisZ, frame.BasisY, ProjectArea(),
-                $"{partition} ELEVATION", ColumnSheet.ViewType(CdPart.Elevation)));
-        DetailSetup(elev, ColumnSheet.ViewName(partition, CdPart.Elevation, null), ColumnSheet.ViewType(CdPart.Elevation),
-            ColumnSheet.Heading(CdPart.Elevation, null, null), scale);
+                $"{partition} ELEVATION", Obtalix.Core.Rebar.ColumnSheet.ViewType(CdPart.Elevation)));
+        DetailSetup(elev, Obtalix.Core.Rebar.ColumnSheet.ViewName(partition, CdPart.Elevation, null), Obtalix.Core.Rebar.ColumnSheet.ViewType(CdPart.Elevation),
+            Obtalix.Core.Rebar.ColumnSheet.Heading(CdPart.Elevation, null, null), scale);
         var es = elev.Scale; // view scale: paper mm -> model mm below
         // Paper margins are multiplied by the view scale into model mm: at 1:50 the 14 mm left
         // margin is 700 mm of model, leaving room for the story dimensions and the labels on the
@@ -80,7 +80,7 @@ public sealed partial class RevitModelWriter : Obtalix.Core.Abstractions.IModelW
         sheetParts.Add((CdPart.Elevation, null, elev));
 
         // --- one section per tie-zone cut ---
-        var cuts = ColumnSheet.Cuts(placed.Where(p => p.tie).Select(p => (ZoneOf(p.words), p.bot, p.top)).ToList());
+        var cuts = Obtalix.Core.Rebar.ColumnSheet.Cuts(placed.Where(p => p.tie).Select(p => (ZoneOf(p.words), p.bot, p.top)).ToList());
         // With no tie cuts, one section named "A" is still drawn at mid-height so the sheet always
         // has a cut.
         if (cuts.Count == 0)
@@ -90,8 +90,8 @@ public sealed partial class RevitModelWriter : Obtalix.Core.Abstractions.IModelW
         {
             var deet = DetailPart("column-sheet-part", partition, $"Section|{cut.Name}", () =>
                 DetailFace.NewSection(_document, frame.Origin, new XYZ(1, 0, 0), XYZ.BasisZ, ProjectArea(),
-                    $"{partition} SECTION {cut.Name}", ColumnSheet.ViewType(CdPart.Cut)));
-            DetailSetup(deet, ColumnSheet.ViewName(partition, CdPart.Cut, cut.Name), ColumnSheet.ViewType(CdPart.Cut), null, sec);
+                    $"{partition} SECTION {cut.Name}", Obtalix.Core.Rebar.ColumnSheet.ViewType(CdPart.Sections)));
+            DetailSetup(deet, Obtalix.Core.Rebar.ColumnSheet.ViewName(partition, CdPart.Sections, cut.Name), Obtalix.Core.Rebar.ColumnSheet.ViewType(CdPart.Sections), null, sec);
             var dsc = deet.Scale;
             // The crop box runs 150 mm below the cut height up to the cut, so the section shows a
             // thin slice ending at the cut.
@@ -101,7 +101,7 @@ public sealed partial class RevitModelWriter : Obtalix.Core.Abstractions.IModelW
 
             var r = deet.RightDirection.DotProduct(frame.BasisX) >= 0 ? 1.0 : -1.0;
             var u = deet.UpDirection.DotProduct(frame.BasisY) >= 0 ? 1.0 : -1.0;
-            var dP = (double dx, double dy) => Pt(dx, dy);
+            var dP = (double dx, double dy) => Pt(dx, dy, cut.Z);
             var d = deet.Scale;
             DimLine(deet, dP(-B / 2, -H / 2), dP(B / 2, -H / 2), -deet.UpDirection * Units.ToFeet(d * 5), red);   // outside the cluster
             DimLine(deet, dP(-B / 2, -H / 2), dP(-B / 2, H / 2), -deet.RightDirection * Units.ToFeet(d * 5), red);
@@ -115,20 +115,20 @@ public sealed partial class RevitModelWriter : Obtalix.Core.Abstractions.IModelW
             // face.
             for (var i = 0; i < names.Count; i++)                       // labels stacked below the section
                 Label(deet, dP(0, -H / 2 - (11 + i * 4.5) * d), names[i], RedText(), null);
-            deet.get_Parameter(BuiltInParameter.VIEW_DESCRIPTION)?.Set(ColumnSheet.Heading(CdPart.Cut, cut.Name, cut.Zone));
+            deet.get_Parameter(BuiltInParameter.VIEW_DESCRIPTION)?.Set(Obtalix.Core.Rebar.ColumnSheet.Heading(CdPart.Sections, cut.Name, cut.Zone));
             _codes[deet.Id] = cut.Name;
             UseTemplate(deet, "section");
-            sheetParts.Add((CdPart.Cut, cut.Name, deet));
+            sheetParts.Add((CdPart.Sections, cut.Name, deet));
         }
         // The elevation shows section heads only for the cut views made here.
-        ShowOnlyTheseHeads(elev, sheetParts.Where(m => m.part == CdPart.Cut).Select(m => m.view).ToList());
+        ShowOnlyTheseHeads(elev, sheetParts.Where(m => m.part == CdPart.Sections).Select(m => m.view).ToList());
 
         // --- isometric ---
         var iso = DetailPart("column-sheet-part", partition, "Iso",
             () => IsometricView(frame.BasisY * 1.0 + frame.BasisX * 0.60 - XYZ.BasisZ * 0.50));
         var ts = _fit.GetValueOrDefault("iso", 50);
-        DetailSetup(iso, ColumnSheet.ViewName(partition, CdPart.Iso, null), ColumnSheet.ViewType(CdPart.Iso),
-            ColumnSheet.Heading(CdPart.Iso, null, null), ts);
+        DetailSetup(iso, Obtalix.Core.Rebar.ColumnSheet.ViewName(partition, CdPart.Iso, null), Obtalix.Core.Rebar.ColumnSheet.ViewType(CdPart.Iso),
+            Obtalix.Core.Rebar.ColumnSheet.Heading(CdPart.Iso, null, null), ts);
         // section box around the whole stack
         var isoPts = (from x in new[] { -B / 2 - 300, B / 2 + 300 }
                       from y in new[] { -H / 2 - 300, H / 2 + 300 }
@@ -159,7 +159,7 @@ public sealed partial class RevitModelWriter : Obtalix.Core.Abstractions.IModelW
 
         // Elev / Cut / Iso and the schedule share one sheet.
         var sched = CutList(partition, "column-sheet-part",
-            ColumnSheet.ViewName(partition, CdPart.Schedule, null));
+            Obtalix.Core.Rebar.ColumnSheet.ViewName(partition, CdPart.Schedule, null));
         // The schedule's template is cleared so the layout set next is kept; UseTemplate then
         // applies the schedule template.
         sched.ViewTemplateId = ElementId.InvalidElementId; // own layout
@@ -202,7 +202,7 @@ public sealed partial class RevitModelWriter : Obtalix.Core.Abstractions.IModelW
 
     /// Text note of the given type; with `to` it is left aligned and gets a
     /// straight leader ending there, without it is centred.
-    void Label(View view, XYZ at, string words, ElementId type, XYZ? to)
+    void Label(View view, XYZ at, string words, ElementId type, XYZ? to = null)
     {
         // Only Revit argument and invalid-operation errors are caught; they go to SheetNotes and
         // the drawing carries on.
@@ -222,15 +222,15 @@ public sealed partial class RevitModelWriter : Obtalix.Core.Abstractions.IModelW
     System.Collections.Generic.IReadOnlyDictionary<CdPart, FrSlot> ColumnSlots(ViewSheet sheet, Obtalix.Core.Rebar.FrPaper paper)
     {
         // knowledge layout wins
-        if (_dl is not null) return ColumnSheet.FromLayout(_dl);
+        if (_dl is not null) return Obtalix.Core.Rebar.ColumnSheet.FromLayout(_dl);
         var title = sheet.Outline;
         // A zero or missing outline width falls through to the paper size with no label strip.
         if (title != null && title.Max.U - title.Min.U > 0)
         {
             var w = Units.ToMillimetres(title.Max.U - title.Min.U);
             // At 841 mm of outline width the label strip takes 126.15 mm; a blank paper gets none.
-            return ColumnSheet.Layout(w, Units.ToMillimetres(title.Max.V - title.Min.V), IsBlankPaper(sheet) ? 0.0 : w * 0.15);
+            return Obtalix.Core.Rebar.ColumnSheet.Layout(w, Units.ToMillimetres(title.Max.V - title.Min.V), IsBlankPaper(sheet) ? 0.0 : w * 0.15);
         }
-        return ColumnSheet.Layout(paper.WidthMm, paper.HeightMm, 0);
+        return Obtalix.Core.Rebar.ColumnSheet.Layout(paper.WidthMm, paper.HeightMm, 0);
     }
 }

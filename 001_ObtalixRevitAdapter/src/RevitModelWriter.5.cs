@@ -15,7 +15,7 @@ public sealed partial class RevitModelWriter : Obtalix.Core.Abstractions.IModelW
 	/// produce it, or null.
 	///
 	/// <para><paramref name="frame"/> is the placement system's frame: a closed run, or a run of
-	/// the <see cref="FrSet.Ring"/> set, is judged against its Z axis; any other open run against
+	/// the <see cref="FrSet.Tie"/> set, is judged against its Z axis; any other open run against
 	/// its own direction carried into that frame.</para>
 	/// </summary>
 	public string MatchShape(FrRun run, Transform frame)
@@ -23,11 +23,12 @@ public sealed partial class RevitModelWriter : Obtalix.Core.Abstractions.IModelW
 		// Bar types are matched on model diameter truncated to whole millimetres, and the first
 		// match wins; a 12.7 mm bar matches a run of 12.
 		var reg = new FilteredElementCollector(_document).OfClass(typeof(RebarBarType)).Cast<RebarBarType>()
-		                                                  .FirstOrDefault(x => (int)Units.ToMm(x.BarModelDiameter) == run.DiameterMm);
+		                                                  .FirstOrDefault(x => (int)Units.ToMillimetres(x.BarModelDiameter) == run.DiameterMm);
 		if (reg is null) return null;
 
 		var hooks = new FilteredElementCollector(_document).OfClass(typeof(RebarHookType)).Cast<RebarHookType>().ToList();
-		var style = run.Set == FrSet.Ring ? RebarStyle.StirrupTie : RebarStyle.Standard;
+		var style = run.Set == FrSet.Tie ? RebarStyle.StirrupTie : RebarStyle.Standard;
+		var points = new FramePoints { frame = frame };
 
 		var start = HookOfVAng(run.HookStart.Angle, style);
 		var end   = HookOfVAng(run.HookEnd.Angle,   style);
@@ -41,7 +42,7 @@ public sealed partial class RevitModelWriter : Obtalix.Core.Abstractions.IModelW
 		if (run.Closed)
 		{
 			// A closed run: the last point joins back to the first.
-			var ring = run.Bars[0].Select(p => ToXyz(p.ToPoint())).ToList();
+			var ring = run.Bars[0].Select(points.Point).ToList();
 			// The modulo wraps the last point back to the first, so n points give n segments.
 			curves = ring.Select((p, i) => Line.CreateBound(p, ring[(i + 1) % ring.Count]) as Curve).ToList();
 			normal = frame.BasisZ;
@@ -49,12 +50,12 @@ public sealed partial class RevitModelWriter : Obtalix.Core.Abstractions.IModelW
 		else
 		{
 			// A bent bar: the rebar body, segment by segment.
-			var pts = Body(run).Select(p => ToXyz(p.ToPoint())).ToList();
+			var pts = Body(run).Select(points.Point).ToList();
 			// An open body of n points gives n - 1 segments.
 			curves = pts.Zip(pts.Skip(1), (p, q) => Line.CreateBound(p, q) as Curve).ToList();
 			// Ring runs are judged against frame Z even when open; other runs against their own
 			// direction carried into the frame.
-			normal = run.Set == FrSet.Ring
+			normal = run.Set == FrSet.Tie
 				? frame.BasisZ
 				: frame.OfVector(new XYZ(run.Along.X, run.Along.Y, run.Along.Z)).Normalize();
 		}
@@ -81,7 +82,18 @@ public sealed partial class RevitModelWriter : Obtalix.Core.Abstractions.IModelW
 		}
 
 		return null;
+
+		// The hook type of that angle and style already in the file; none for 0.
+		RebarHookType? HookOfVAng(int angle, RebarStyle of) => angle == 0 ? null
+			: hooks.FirstOrDefault(h => h.Style == of && Math.Abs(h.HookAngle - angle * Math.PI / 180) < 1e-3);
 	}
+
+	/// <summary>The name a tie hook type of <paramref name="angle"/> degrees is made under.</summary>
+	private static string TieHookName(int angle) => $"LORRIVAN_Tie Hook {angle}°";
+
+	/// <summary>The run's first bar without the points its start and end hooks take.</summary>
+	private static List<FrPt> Body(FrRun run) =>
+		run.Bars[0].Skip(run.Hooked.Item1).Take(run.Bars[0].Count - run.Hooked.Item1 - run.Hooked.Item2).ToList();
 
 	public static int HooksTurned { get; set; }
 
@@ -149,6 +161,7 @@ public sealed partial class RevitModelWriter : Obtalix.Core.Abstractions.IModelW
 	                          bool hookStart, bool hookEnd)
 	{
 		var inv = frame.Inverse;
+		var extender = new HookExtender { set = set, inv = inv, hookStart = hookStart, hookEnd = hookEnd, bwr = this };
 
 		// The bar's extent along its begins/ends axis (frame Z).
 		var local = run.Bars[0].Select(p => p.Z).ToList();
@@ -164,6 +177,8 @@ public sealed partial class RevitModelWriter : Obtalix.Core.Abstractions.IModelW
 		set.EnableHookLengthOverride(true);
 		set.GetOverridableHookParameters(out var startHook, out var startTangent,
 		                                 out var endHook,   out var endTangent);
+		extender.startHook = startHook; extender.startTangent = startTangent;
+		extender.endHook = endHook; extender.endTangent = endTangent;
 
 		delta(stretch);
 
@@ -172,6 +187,9 @@ public sealed partial class RevitModelWriter : Obtalix.Core.Abstractions.IModelW
 		// With a stretch of 20, the gap after must be under 19.5, or the legs are put back.
 		if (System.Math.Abs(span - after) >= System.Math.Abs(stretch) - 0.5) { delta(-stretch); return 0; }
 		return stretch;
+
+		double measured(Autodesk.Revit.DB.Structure.Rebar of, bool start, bool end) => extender.Rise();
+		void delta(double mm) => extender.ExtendHooks(mm);
 	}
 
 	public static int TieHooksOutside { get; private set; }
@@ -239,6 +257,7 @@ public sealed partial class RevitModelWriter : Obtalix.Core.Abstractions.IModelW
 		var ok = true; // every turnable hook of the run was checked for this unit.
 		var bar = run.Bars[0];
 		var body = Body(run);
+		var probe = new HookReachProbe { body = body, bar = bar, run = run, w = w, set = set };
 		foreach (var end in new[] { 0, 1 })
 		{
 			if (!(end == 0 ? hookStart : hookEnd)) continue;
@@ -257,5 +276,7 @@ public sealed partial class RevitModelWriter : Obtalix.Core.Abstractions.IModelW
 			if (System.Math.Max(before, after) < 0) ok = false; // no orientation bends into the control zone.
 		}
 		return ok;
+
+		double angleAt(int end) => probe.Reach(end);
 	}
 }

@@ -15,6 +15,7 @@ public sealed partial class RevitModelWriter : IModelWriter
         string partition = "")
     {
         var made = new List<(FrSet, FrDir?, ElementId)>();
+        var points = new FramePoints { frame = frame };
         foreach (FrRun run in plan.Runs)
         {
             RebarBarType bar = bars[run.Bar];
@@ -183,6 +184,10 @@ public sealed partial class RevitModelWriter : IModelWriter
             made.Add((run.Set, run.Dir, rebar.Id));
         }
         return made;
+
+        // Footing-local millimetres to model points, and a run's step direction to a normal.
+        XYZ audit(FrPt p) => points.Point(p);
+        XYZ RunNormal(FrPt along) => points.Direction(along);
     }
 
     /// <summary>Colours the rebar of one footing in the given view by its set and direction.</summary>
@@ -226,7 +231,7 @@ public sealed partial class RevitModelWriter : IModelWriter
             {
                 case FrLayout.MaximumSpacing when run.Span > 0 && run.RuleSpacing > 0:
                     accessor.SetLayoutAsMaximumSpacing(Units.ToFeet(run.RuleSpacing), span, onNormalSide, true, true); break;
-                case FrLayout.FixedBarSpacing when run.Span > 0:
+                case FrLayout.FixedNumber when run.Span > 0:
                     accessor.SetLayoutAsFixedNumber(run.Count, span, onNormalSide, true, true); break;
                 case FrLayout.MinimumClearSpacing when run.Span > 0 && run.RuleSpacing > 0:
                     accessor.SetLayoutAsMinimumClearSpacing(Units.ToFeet(run.RuleSpacing), span, onNormalSide, true, true); break;

@@ -13,6 +13,7 @@ public sealed partial class RevitModelWriter : IModelWriter
     {
         var inverse = frame.Inverse;
         var along = new XYZ(run.Along.X, run.Along.Y, run.Along.Z).Normalize();
+        var positions = new BarPositions { along = along, set = set };
         var zMade = new List<double>();
         var heightsMade = new List<double>();
         double bodyMade = 0, lowest = 0, highest = 0;
@@ -56,10 +57,13 @@ public sealed partial class RevitModelWriter : IModelWriter
         // so points at 100 and 140 give 120; otherwise the middle point of the first planned bar
         // is used.
         var planTo = frBody.Count <= 1 ? frChord.Z : (frBody[0].Z + frBody[^1].Z) / 2;
+        // A point in the footing frame, in millimetres along the way the run steps.
+        double Work(XYZ local, Transform of) => positions.AlongMm(local);
+
         return $"{Side(run)} z body made {bodyMade:0} plan {planTo:0} · ends made {lowest:0}..{highest:0} plan {run.Bars[0].Min(p => p.Z):0}..{run.Bars[0].Max(p => p.Z):0} · tails {run.HookStart.Angle}°/{run.HookStart.LengthMm:0} {run.HookEnd.Angle}°/{run.HookEnd.LengthMm:0} · ({(ends ? "placed" : "moved")}) across made [{string.Join(" ", zMade.Select(v => v.ToString("0")))}] plan [{string.Join(" ", planAll.Select(v => v.ToString("0")))}] · height made {heightsMade.Average():0} plan {height:0}";
     }
 
-    public static string Side(FrRun run) => run.Role ?? (run.Set != FrSet.Ties ? $"{run.Set}{run.Dir}" : run.Layer <= 1 ? "Tie" : $"Tie{run.Layer}");
+    public static string Side(FrRun run) => run.Role ?? (run.Set != FrSet.Tie ? $"{run.Set}{run.Dir}" : run.Layer <= 1 ? "Tie" : $"Tie{run.Layer}");
 
     static void Own(Element bar, Element host, string set) => ManagedElementStorage.Write(bar, new ManagedElementRecord(KhElementIds.New(), bar.UniqueId, "footing-rebar", set, host.UniqueId, null));
 

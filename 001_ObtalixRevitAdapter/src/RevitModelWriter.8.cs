@@ -2,7 +2,6 @@ using System.Text.Json;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Obtalix.Core.Abstractions;
-using Obtalix.Core.Model;
 using Obtalix.Core.Rebar;
 
 namespace Obtalix.Revit.Adapter;
@@ -37,10 +36,16 @@ public sealed partial class RevitModelWriter : IModelWriter
         var level = _document.GetElement(footing.LevelId) as Level
             ?? new FilteredElementCollector(_document).OfClass(typeof(Level))
                 .Cast<Level>().OrderBy(l => l.Elevation).First();
+        var scope = new FootingSheetScope
+        {
+            frame = frame, writer = this, level = level, bars = bars, L = L, W = W, T = T,
+            groundAboveMm = groundAboveMm, partition = partition, scale = scale, footing = footing,
+            footingTopMm = footingTopMm, text = text, dim = dim,
+        };
         var planView = (ViewPlan)Part(partition, FrSheetPart.Plan, () =>
         {
-            var lt = _document.GetElement(FindCategory(
-                BuiltInCategory.OST_TitleBlocks).GetFirstId()) as Family;
+            var lt = _document.GetElement(new FilteredElementCollector(_document).OfCategory(
+                BuiltInCategory.OST_TitleBlocks).FirstElementId()) as Family;
             ViewFamilyType? td = null;
             if (lt != null)
             {
@@ -58,7 +63,7 @@ public sealed partial class RevitModelWriter : IModelWriter
         });
         Setup(planView, partition, FrSheetPart.Plan, scale);
         double cut = frame.Origin.Z;
-        double footingTop = frame.OfPoint(new XYZ(0, 0, zd(T))).Z;
+        double footingTop = frame.OfPoint(new XYZ(0, 0, Units.ToFeet(T))).Z;
         {
             var vr = planView.GetViewRange();
             // All four planes are measured from the same level, which is why each offset below
@@ -69,19 +74,20 @@ public sealed partial class RevitModelWriter : IModelWriter
                 vr.SetLevelId(p, level.Id);
             // The cut plane sits 1500 mm above the footing top, so the whole footing and its bars
             // fall below the cut and are seen in projection.
-            vr.SetOffset(PlanViewPlane.CutPlane, footingTop - level.Elevation + zd(1500));
+            vr.SetOffset(PlanViewPlane.CutPlane, footingTop - level.Elevation + Units.ToFeet(1500));
             // a whisper under the footing face: plan slices never cut the topmost
             // footing layer or cage bar, so their end hooks still show.
-            vr.SetOffset(PlanViewPlane.TopClipPlane, footingTop - zd(10) - level.Elevation);
+            vr.SetOffset(PlanViewPlane.TopClipPlane, footingTop - Units.ToFeet(10) - level.Elevation);
             // Bottom clip and view depth reach 300 mm below the frame origin, so the lowest bar
             // layer stays in view.
-            vr.SetOffset(PlanViewPlane.BottomClipPlane, cut - level.Elevation - zd(300));
-            vr.SetOffset(PlanViewPlane.ViewDepthPlane, cut - level.Elevation - zd(300));
+            vr.SetOffset(PlanViewPlane.BottomClipPlane, cut - level.Elevation - Units.ToFeet(300));
+            vr.SetOffset(PlanViewPlane.ViewDepthPlane, cut - level.Elevation - Units.ToFeet(300));
             planView.SetViewRange(vr);
         }
         // Crop margin is a quarter of the larger side plus 300 mm. A 2000×3000 footing gets 1050
         // mm on each side, which leaves room for the dimension strings and leaders.
         var margin = Math.Max(W, L) * 0.25 + 300.0;
+        scope.margin = margin;
         CropTo(planView,
         [
             Origin(-margin, -margin), Origin(W + margin, -margin),
@@ -92,8 +98,8 @@ public sealed partial class RevitModelWriter : IModelWriter
         HideDatums(planView, true);
         // Dimension offset is 7 × view scale in millimetres, so the string sits at a constant
         // paper distance, 7 mm, whatever the scale.
-        DimLine(planView, Origin(0, 0), Origin(W, 0), -frame.BasisY * zd(planView.Scale * 7), dim);
-        DimLine(planView, Origin(0, 0), Origin(0, L), -frame.BasisX * zd(planView.Scale * 7), dim);
+        DimLine(planView, Origin(0, 0), Origin(W, 0), -frame.BasisY * Units.ToFeet(planView.Scale * 7), dim);
+        DimLine(planView, Origin(0, 0), Origin(0, L), -frame.BasisX * Units.ToFeet(planView.Scale * 7), dim);
         var labels = FdLeaders.Labels(plan.Runs);
         var marks = new List<Mark>();
         foreach (var lab in labels)
@@ -117,23 +123,24 @@ public sealed partial class RevitModelWriter : IModelWriter
         }
         Leaders(planView, marks, Origin(W, L / 2), scale);
         var labels2 = labels;
+        scope.labels2 = labels2;
         // bar comments carry the same labels as the plan.
         foreach (var bar in bars)
             if (ManagedElementStorage.Read(bar)?.Side is { } key
                 && WordOf(labels, plan.Runs, key) is { } word)
                 bar.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.Set(word);
-        var (headView, _, _) = Part(FrSheetPart.TagHeads, true);
-        var (sectionView, sectionBox, S) = Part(FrSheetPart.Section, false);
+        var (headView, _, _) = scope.Section(FrSheetPart.LongSection, true);
+        var (sectionView, sectionBox, S) = scope.Section(FrSheetPart.Section, false);
         // This runs after both views exist so their heads are found by name; every other view head
         // in the plan is hidden.
         ShowOnlyTheseHeads(planView, [headView, sectionView]);
         var shapesOrder = new List<(FrSheetPart, View)>
-            { (FrSheetPart.Plan, planView), (FrSheetPart.TagHeads, headView), (FrSheetPart.Section, sectionView) };
-        if (parts.Contains(FrSheetPart.Shapes))
+            { (FrSheetPart.Plan, planView), (FrSheetPart.LongSection, headView), (FrSheetPart.Section, sectionView) };
+        if (parts.Contains(FrSheetPart.Shape))
         {
-            var shapes = Part(partition, FrSheetPart.Shapes, Shapes,
+            var shapes = Part(partition, FrSheetPart.Shape, Shapes,
                 v => v.ViewType is ViewType.EngineeringPlan or ViewType.FloorPlan);
-            Setup(shapes, partition, FrSheetPart.Shapes, scale);
+            Setup(shapes, partition, FrSheetPart.Shape, scale);
             foreach (Category c in _document.Settings.Categories)
             {
                 // Only model categories that are visible and can be hidden are turned off, leaving
@@ -163,7 +170,7 @@ public sealed partial class RevitModelWriter : IModelWriter
             // Column count is how many cells fit across the Shapes slot width after a margin of 4
             // on each side. With a cell of 2900 mm at 1:50 that is 58 per cell, and it is never
             // less than 1.
-            int slotFit = SheetSlots(partition, paper)[FrSheetPart.Shapes].W is var W0
+            int slotFit = SheetSlots(partition, paper)[FrSheetPart.Shape].W is var W0
                 ? Math.Max(1, (int)Math.Floor((W0 - 2 * 4) / (cell / shapes.Scale))) : 1;
             var cageList = plan.Runs.Select(r => Host(r)).OfType<Rebar>().ToList();
             // Cols is capped by the number of cages, so a single cage gives 1×1. Rows rounds up: 5
@@ -227,7 +234,7 @@ public sealed partial class RevitModelWriter : IModelWriter
             // cages found from runs, so the two can differ.
             SheetNotes.Add($"bending details placed {placed}/{bars.Count} · {fit.Cols}×{fit.Rows} at 1:{shapes.Scale}");
 
-            shapesOrder.Add((FrSheetPart.Shapes, shapes));
+            shapesOrder.Add((FrSheetPart.Shape, shapes));
         }
         if (parts.Contains(FrSheetPart.Iso))
         {
@@ -260,7 +267,7 @@ public sealed partial class RevitModelWriter : IModelWriter
             shapesOrder.Add((FrSheetPart.Iso, iso));
         }
         ViewSchedule? cut2 =
-            parts.Contains(FrSheetPart.Schedule)
+            parts.Contains(FrSheetPart.CutList)
                 ? CutList(partition, "footing-sheet-part")
                 : null;
         var sheet = Sheet(partition, shapesOrder,
@@ -276,6 +283,21 @@ public sealed partial class RevitModelWriter : IModelWriter
             SheetNotes.Add("shape detail: no Tag_Structural Rebar_Shape Detail in the file");
 
         return sheet;
+
+        // Plan points in footing millimetres, the views the sheet makes, and the bar of a run,
+        // through the footing sheet's own scope.
+        XYZ Origin(double x, double y) => scope.PlanPoint(x, y);
+        Rebar? BarElements(FrRun run) => scope.SingleBar(run);
+        ViewPlan Shapes() => scope.CreatePlan();
+        View3D Iso() => scope.CreateIsometric();
+        Rebar? Host(FrRun run) => scope.BarFor(run);
+        // The eight corners of the footing's box widened to x0..x1 and y0..y1, from below under
+        // its bottom to above over its top.
+        IEnumerable<XYZ> Corners(double x0, double x1, double y0, double y1, double above, double below) =>
+            from x in new[] { x0, x1 }
+            from y in new[] { y0, y1 }
+            from z in new[] { below, T + above }
+            select scope.Corner((x, y), z);
     }
 
     /// The footing bending-detail type: found by name, or duplicated from a

@@ -177,6 +177,10 @@ public sealed partial class RevitModelWriter : IModelWriter
         return null;
     }
 
+    /// <summary>How far under the footing its section starts (600 mm, in feet): a pile's top lies
+    /// within it of the footing's bottom, and the pile reaches down past it.</summary>
+    private static readonly double SectionStart = Units.ToFeet(600);
+
     private List<Element> Piles(FamilyInstance footing, Transform frame, double W, double L)
     {
         var bottom = frame.Origin.Z;
@@ -283,7 +287,7 @@ public sealed partial class RevitModelWriter : IModelWriter
         var r = view.RightDirection;
 
         var rows = FdLeaders.Layout(
-            marks.Select((m, i) => new FdTarget(Units.ToMillimetres(r.DotProduct(m.At - origin)), Units.ToMillimetres(u.DotProduct(m.At - origin)), i.ToString(CultureInfo.InvariantCulture))).ToList(),
+            marks.Select((m, i) => new FdTarget(Units.ToMillimetres(r.DotProduct(m.At - origin)), Units.ToMillimetres(u.DotProduct(m.At - origin)), m.Group, i.ToString(CultureInfo.InvariantCulture))).ToList(),
             Units.ToMillimetres((rightOf - origin).DotProduct(r)) + scale * 6,
             scale * 6, scale * 3, 60, scale * 4);
 

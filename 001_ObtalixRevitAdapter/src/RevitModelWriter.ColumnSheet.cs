@@ -32,16 +32,16 @@ public sealed partial class RevitModelWriter
                 .Select(s => s.SheetNumber).ToList();
             sheet.SheetNumber = FdQuick.NextNumber(numberPrefix, numberStart, taken);
         }
-        sheet.Name = BeamSheet.SheetName(partition);
+        sheet.Name = Obtalix.Core.Rebar.BeamSheet.SheetName(partition);
 
         // Blank paper reserves no legend band — the grid is the whole sheet.  The project's own
         // sheets (a Pass 13 layout) are already fitted to their own title block.
         var rect = sheet.Outline;
         double width = rect.Max.U - rect.Min.U, height = rect.Max.V - rect.Min.V;
-        var (zones, slots) = _dl != null ? BeamSheet.FromLayout(_dl) : default;
+        var (zones, slots) = _dl != null ? Obtalix.Core.Rebar.BeamSheet.FromLayout(_dl) : default;
         var grid = _dl != null
             ? zones
-            : BeamSheet.Layout(
+            : Obtalix.Core.Rebar.BeamSheet.Layout(
                 Units.ToMillimetres(width),
                 Units.ToMillimetres(height),
                 IsBlankPaper(sheet) ? 0
@@ -60,8 +60,8 @@ public sealed partial class RevitModelWriter
         var headStyle = RevitStandards.TextType(_document, TextRole.Heading, true);
         foreach (var line in new[]
             {
-                (BdPart.Section, "BEAM SECTIONS (รูปตัด)"),
-                (BdPart.Schedule, BeamSheet.Heading(BdPart.Schedule)),
+                (BdPart.Sections, "BEAM SECTIONS (รูปตัด)"),
+                (BdPart.Schedule, Obtalix.Core.Rebar.BeamSheet.Heading(BdPart.Schedule)),
             })
         {
             if (!grid.TryGetValue(line.Item1, out var box)) continue;
@@ -89,20 +89,20 @@ public sealed partial class RevitModelWriter
         // viewport never overlaps the schedule either — the sheet is fixed, the drawings aren't.
         _document.Regenerate();
 
-        var beams = views.Where(v => v.Role == BdPart.Section).ToList();
+        var beams = views.Where(v => v.Role == BdPart.Sections).ToList();
         foreach (var (role, _, view) in views)
         {
             int index = beams.FindIndex(v => v.View.Id == view.Id);
             // A foundation beam has more views than one sheet has room for; the overflow's
             // viewport of a previous sheet is removed rather than overwritten.
             if (!grid.TryGetValue(role, out var box) ||
-                (_dl != null && role == BdPart.Section && index >= slots.Count))
+                (_dl != null && role == BdPart.Sections && index >= slots.Count))
             {
                 var stale2 = vps.FirstOrDefault(v => v.ViewId == view.Id);
                 if (stale2 != null) _document.Delete(stale2.Id);
                 continue;
             }
-            if (role == BdPart.Section)
+            if (role == BdPart.Sections)
             {
                 // Without a layout, the section zone is split into equal columns, one per beam,
                 // with 8 mm taken off the height for the heading. Math.Max keeps an empty beam
@@ -140,7 +140,7 @@ public sealed partial class RevitModelWriter
             // that fits exactly.
             if (hh > usable.W + 0.5 || vv > usable.H + 0.5)
                 _over.Add(role == BdPart.Elevation ? "elevation"
-                    : role == BdPart.Section ? $"section:{Math.Min(index, 2)}" : "iso");
+                    : role == BdPart.Sections ? $"section:{Math.Min(index, 2)}" : "iso");
             if (role == BdPart.Elevation)
             {
                 // the box is centred on the outline's origin, so move by the offset
@@ -153,7 +153,7 @@ public sealed partial class RevitModelWriter
                 _document.Regenerate();   // the label's own Y is only real after this
             }
 
-            if (role == BdPart.Section)
+            if (role == BdPart.Sections)
             {
                 if (_codes.TryGetValue(view.Id, out var code))
                 {

@@ -13,6 +13,9 @@ using Grid = Autodesk.Revit.DB.Grid;
 using DatumPoint = Obtalix.Core.GridLevels.PointMm;
 using Obtalix.Core.Abstractions;
 using Obtalix.Core.Naming;
+using Obtalix.Core.ProjectInfo;
+using Obtalix.Core.Setup;
+using Obtalix.Core.Tags;
 
 namespace Obtalix.Revit.Adapter
 {
@@ -207,6 +210,224 @@ namespace Obtalix.Revit.Adapter
                 throw new InvalidOperationException("ตั้งชื่อ " + newName + " ไม่ได้ — ชื่อซ้ำกับ type อื่นหรือมีตัวอักษรที่ Revit ไม่รับ");
             }
         }
+                /// <summary>
+                /// ตั้งค่าพารามิเตอร์ built-in ของอิลิเมนต์ (ข้อมูลโครงการ) ตามชื่อ
+                /// </summary>
+        public void SetParameter(string globalId, string builtInParameter, string value)
+        {
+            var element = Resolve(globalId);
+            var parameter = BuiltInParameters.Find(element, builtInParameter);
+            if (parameter is null || parameter.IsReadOnly)
+            {
+                throw new InvalidOperationException(builtInParameter + " ของ " + element.Name + " แก้ไม่ได้");
+            }
+            parameter.Set(value);
+        }
+
+                /// <summary>
+                /// เก็บข้อมูลโครงการทั้งก้อนไว้ในไฟล์ (ครั้งแรก = เพิ่มโครงการ)
+                /// </summary>
+        public void SaveProjectInfo(ProjectInfoRecord record) => ProjectInfoStorage.Write(_document, record);
+
+                /// <summary>
+                /// สร้างชีตใหม่ด้วย titleblock ที่เลือก แล้วตั้งเลขและชื่อ
+                /// </summary>
+        public void CreateSheet(string number, string name, string titleblockGlobalId)
+        {
+            if (Resolve(titleblockGlobalId) is not FamilySymbol titleblock)
+            {
+                throw new InvalidOperationException("ไม่พบ titleblock ที่เลือกในไฟล์นี้");
+            }
+            var sheet = ViewSheet.Create(_document, titleblock.Id);
+            try
+            {
+                sheet.SheetNumber = number;
+                sheet.Name = name;
+            }
+            catch (Exception)
+            {
+                throw new InvalidOperationException("เลขชีต " + number + " ซ้ำกับชีตที่มีอยู่หรือใช้ไม่ได้");
+            }
+            _sheetsByNumber[number] = sheet;
+        }
+
+                /// <summary>
+                /// วางวิวลงชีต ตรงกลางกรอบที่วางแผนไว้ (วัดจากมุมล่างซ้ายของ titleblock)
+                /// </summary>
+        public void PlaceView(string sheetNumber, string viewGlobalId, LayoutFrame frame)
+        {
+            var sheet = FindSheet(sheetNumber);
+            if (Resolve(viewGlobalId) is not View view)
+            {
+                throw new InvalidOperationException("สิ่งที่เลือกไม่ใช่วิว จึงวางบนชีตไม่ได้");
+            }
+            if (!Viewport.CanAddViewToSheet(_document, sheet.Id, view.Id))
+            {
+                throw new InvalidOperationException("วิว " + view.Name + " วางบนชีต " + sheetNumber + " ไม่ได้ — อาจอยู่บนชีตอื่นแล้ว");
+            }
+            var area = PlacementArea(sheet);
+            Viewport.Create(_document, sheet.Id, view.Id,
+                new XYZ(area.MinX + frame.X + frame.Width / 2, area.MinY + frame.Y + frame.Height / 2, 0));
+        }
+
+                /// <summary>
+                /// เปลี่ยนมาตราส่วนของวิว
+                /// </summary>
+        public void SetViewScale(string viewGlobalId, int scale)
+        {
+            if (Resolve(viewGlobalId) is not View view)
+            {
+                throw new InvalidOperationException("สิ่งที่เลือกไม่ใช่วิว จึงตั้งมาตราส่วนไม่ได้");
+            }
+            view.Scale = scale;
+        }
+
+                /// <summary>
+                /// สร้าง revision ใหม่ จำไว้ด้วย key ให้คำสั่งแนบชีตที่ตามมาหาเจอ
+                /// </summary>
+        public void CreateRevision(string key, string date, string description, string issuedBy)
+        {
+            var revision = Autodesk.Revit.DB.Revision.Create(_document);
+            revision.RevisionDate = date;
+            revision.Description = description;
+            revision.IssuedBy = issuedBy;
+            _revisionsByKey[key] = revision;
+        }
+
+                /// <summary>
+                /// แนบ revision เข้ากับชีต โดยคง revision ที่ชีตมีอยู่แล้ว
+                /// </summary>
+        public void AddRevisionToSheet(string sheetGlobalId, string revisionKey)
+        {
+            if (Resolve(sheetGlobalId) is not ViewSheet sheet)
+            {
+                throw new InvalidOperationException("ไม่พบชีตนี้ในไฟล์ — อาจถูกลบไประหว่างนี้");
+            }
+            var revision = FindRevision(revisionKey);
+            var ids = sheet.GetAdditionalRevisionIds();
+            if (!ids.Contains(revision.Id))
+            {
+                ids.Add(revision.Id);
+                sheet.SetAdditionalRevisionIds(ids);
+            }
+        }
+
+                /// <summary>
+                /// ทำเครื่องหมาย revision ว่าออกแล้ว
+                /// </summary>
+        public void MarkRevisionIssued(string revisionGlobalId)
+        {
+            if (Resolve(revisionGlobalId) is not Autodesk.Revit.DB.Revision revision)
+            {
+                throw new InvalidOperationException("ไม่พบ revision นี้ในไฟล์ — อาจถูกลบไประหว่างนี้");
+            }
+            revision.Issued = true;
+        }
+
+                /// <summary>
+                /// ติด tag ให้อิลิเมนต์ในวิว ที่ตำแหน่งของอิลิเมนต์ ด้วยชนิด tag ที่เลือก (ห้องใช้ tag ห้อง)
+                /// </summary>
+        public void CreateTag(string viewGlobalId, string elementGlobalId, TagCategory category, string tagTypeGlobalId)
+        {
+            if (Resolve(viewGlobalId) is not View view)
+            {
+                throw new InvalidOperationException("สิ่งที่เลือกไม่ใช่วิว จึงติด tag ไม่ได้");
+            }
+            var element = Resolve(elementGlobalId);
+            var tagType = Resolve(tagTypeGlobalId).Id;
+            var at = element.Location switch
+            {
+                LocationPoint point => point.Point,
+                LocationCurve curve => curve.Curve.Evaluate(0.5, true),
+                _ => element.get_BoundingBox(view) is { } box ? (box.Min + box.Max) / 2
+                    : throw new InvalidOperationException("หาตำแหน่งของ " + element.Name + " ในวิว " + view.Name + " ไม่ได้"),
+            };
+            if (category == TagCategory.Room)
+            {
+                var tag = _document.Create.NewRoomTag(new LinkElementId(element.Id), new UV(at.X, at.Y), view.Id);
+                tag.ChangeTypeId(tagType);
+                return;
+            }
+            IndependentTag.Create(_document, tagType, view.Id, new Reference(element), false, TagOrientation.Horizontal, at);
+        }
+
+                /// <summary>
+                /// วางมิติผนังตามเป้าที่วางแผนไว้ แล้วจำ id ไว้บนมิติให้ลบ/วาดใหม่ได้
+                /// </summary>
+        public void CreateWallDimension(string viewGlobalId, IReadOnlyList<DimensionTarget> targets, Point2 start, Point2 end,
+            string dimensionTypeGlobalId, string khElementId, DimensionSide side)
+        {
+            if (Resolve(viewGlobalId) is not View view)
+            {
+                throw new InvalidOperationException("สิ่งที่เลือกไม่ใช่วิว จึงใส่มิติไม่ได้");
+            }
+            // Wall ends are found at the face's ends along the dimension's own direction.
+            var alongX = Math.Abs(end.X - start.X) >= Math.Abs(end.Y - start.Y);
+            var references = new ReferenceArray();
+            foreach (var target in targets)
+            {
+                var element = Resolve(target.GlobalId);
+                var reference = (target.Kind, element) switch
+                {
+                    (DimensionTargetKind.Grid, Grid grid) => new Reference(grid),
+                    (DimensionTargetKind.WallFace, Wall wall) => ExteriorWallGeometry.OuterFaces(wall).FirstOrDefault(),
+                    (DimensionTargetKind.WallStart or DimensionTargetKind.WallEnd, Wall wall) =>
+                        ExteriorWallGeometry.OuterFaceLine(wall, view) is { } face
+                            ? ExteriorWallGeometry.EndReference(wall, view, target.Kind == DimensionTargetKind.WallStart ? face.From : face.To, alongX)
+                            : null,
+                    (DimensionTargetKind.OpeningLeft, FamilyInstance opening) => opening.GetReferences(FamilyInstanceReferenceType.Left).FirstOrDefault(),
+                    (DimensionTargetKind.OpeningRight, FamilyInstance opening) => opening.GetReferences(FamilyInstanceReferenceType.Right).FirstOrDefault(),
+                    _ => null,
+                } ?? throw new InvalidOperationException("หาจุดอ้างอิงของ " + element.Name + " ในวิว " + view.Name + " ไม่ได้");
+                references.Append(reference);
+            }
+            PlaceDimension(view, references, start, end, dimensionTypeGlobalId,
+                new ManagedElementRecord(khElementId, string.Empty, ManagedElementRecord.WallDimension, DimensionSides.ToRecord(side)));
+        }
+
+                /// <summary>
+                /// วางมิติกริดข้ามเส้นกริดที่เลือก แล้วจำ id ไว้บนมิติให้ลบ/วาดใหม่ได้
+                /// </summary>
+        public void CreateGridDimension(string viewGlobalId, IReadOnlyList<string> gridGlobalIds, Point2 start, Point2 end,
+            string dimensionTypeGlobalId, string khElementId, DimensionSide side)
+        {
+            if (Resolve(viewGlobalId) is not View view)
+            {
+                throw new InvalidOperationException("สิ่งที่เลือกไม่ใช่วิว จึงใส่มิติไม่ได้");
+            }
+            var references = new ReferenceArray();
+            foreach (var id in gridGlobalIds)
+            {
+                references.Append(Resolve(id) is Grid grid
+                    ? new Reference(grid)
+                    : throw new InvalidOperationException("ไม่พบเส้นกริดนี้ในไฟล์ — อาจถูกลบไประหว่างนี้"));
+            }
+            PlaceDimension(view, references, start, end, dimensionTypeGlobalId,
+                new ManagedElementRecord(khElementId, string.Empty, ManagedElementRecord.GridDimension, DimensionSides.ToRecord(side)));
+        }
+
+        /// <summary>
+        /// The dimension along start to end (view coordinates, feet) across the references, stamped
+        /// with the record on its own unique id.
+        /// </summary>
+        private void PlaceDimension(View view, ReferenceArray references, Point2 start, Point2 end, string dimensionTypeGlobalId,
+            ManagedElementRecord record)
+        {
+            if (Resolve(dimensionTypeGlobalId) is not DimensionType type)
+            {
+                throw new InvalidOperationException("ไม่พบชนิดมิติที่เลือกในไฟล์นี้");
+            }
+            var line = Line.CreateBound(RevitDimensionReader.Unproject(view, start), RevitDimensionReader.Unproject(view, end));
+            var dimension = _document.Create.NewDimension(view, line, references, type)
+                ?? throw new InvalidOperationException("Revit วางมิติในวิว " + view.Name + " ไม่ได้");
+            ManagedElementStorage.Write(dimension, record with { RevitUniqueId = dimension.UniqueId });
+        }
+
+                /// <summary>
+                /// ใช้มาตรฐานตัวอักษร/มิติของออฟฟิศกับไฟล์นี้ และเก็บไว้ในไฟล์
+                /// </summary>
+        public void ApplyStandards(ObtalixStandards standards) => RevitStandards.Save(_document, standards);
+
         /// <summary>
         /// Only these view types are given bubble settings; templates are excluded.
         /// </summary>
@@ -274,6 +495,9 @@ namespace Obtalix.Revit.Adapter
             ? cached
             : (Resolve(key) as Autodesk.Revit.DB.Revision)
             ?? throw new InvalidOperationException("ไม่พบ revision ที่เลือกในไฟล์นี้ — เปิดหน้าจอใหม่แล้วลองอีกครั้ง");
+
+        /// <summary>The part of a sheet views may be placed on, in sheet feet.</summary>
+        private sealed record SheetArea(double MinX, double MinY, double MaxX, double MaxY);
 
         private SheetArea PlacementArea(ViewSheet sheet)
         {

@@ -33,8 +33,8 @@ public static class RevitOnlineFamilies
 
         // Runs after the family pass, so a Type mark replaces the family's value for that id. With
         // Types marked 3 and 5, the id reads as 3 even when the family records 7.
-        foreach (var group in RevitTypeSets.Marked(document).GroupBy(marked => marked.catalogId))
-            installed[group.Key] = group.Min(marked => marked.version);
+        foreach (var group in RevitTypeSets.Marked(document).GroupBy(marked => marked.Catalog))
+            installed[group.Key] = group.Min(marked => marked.Version);
 
         return installed;
     }
@@ -102,7 +102,7 @@ public static class RevitOnlineFamilies
         FamilySymbol? symbol;
         try
         {
-            if (!document.LoadFamilySymbol(path, typeName, new RevitModelWriter.ReplaceExisting(), out symbol) || symbol is null)
+            if (!document.LoadFamilySymbol(path, typeName, new ReplaceAddinFamily(), out symbol) || symbol is null)
             {
                 // LoadFamilySymbol returns false both when it loaded NOTHING and when the requested
                 // Type is already there — and on a model that already holds this family the second

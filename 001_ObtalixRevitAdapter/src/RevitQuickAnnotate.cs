@@ -39,12 +39,12 @@ public static partial class RevitQuickAnnotate
 
         return new Dictionary<AnnotateKind, IReadOnlyList<string>>
         {
-            [AnnotateKind.RoomTag] = Tags(BuiltInCategory.OST_RoomTags),
-            [AnnotateKind.WallTag] = Tags(BuiltInCategory.OST_WallTags),
-            [AnnotateKind.DoorTag] = Tags(BuiltInCategory.OST_DoorTags),
-            [AnnotateKind.WindowTag] = Tags(BuiltInCategory.OST_WindowTags),
-            [AnnotateKind.FloorTag] = Tags(BuiltInCategory.OST_FloorTags),
-            [AnnotateKind.Level] = new FilteredElementCollector(document).OfClass(typeof(SpotDimensionType)).Cast<SpotDimensionType>()
+            [AnnotateKind.Room] = Tags(BuiltInCategory.OST_RoomTags),
+            [AnnotateKind.Wall] = Tags(BuiltInCategory.OST_WallTags),
+            [AnnotateKind.Door] = Tags(BuiltInCategory.OST_DoorTags),
+            [AnnotateKind.Window] = Tags(BuiltInCategory.OST_WindowTags),
+            [AnnotateKind.Floor] = Tags(BuiltInCategory.OST_FloorTags),
+            [AnnotateKind.Spot] = new FilteredElementCollector(document).OfClass(typeof(SpotDimensionType)).Cast<SpotDimensionType>()
                 .Where(t => t.StyleType == DimensionStyleType.SpotElevation).Select(t => t.Name).Distinct()
                 .OrderBy(n => n).ToList(),
             // Not the spot ones - those are what Level uses.
@@ -64,7 +64,7 @@ public static partial class RevitQuickAnnotate
 
         Element? found = kind switch
         {
-            AnnotateKind.Level => new FilteredElementCollector(document).OfClass(typeof(SpotDimensionType))
+            AnnotateKind.Spot => new FilteredElementCollector(document).OfClass(typeof(SpotDimensionType))
                 .FirstOrDefault(t => t.Name == name),
             AnnotateKind.Dimension => new FilteredElementCollector(document).OfClass(typeof(DimensionType)).Cast<DimensionType>()
                 .FirstOrDefault(t => t.Name == name && t.StyleType == DimensionStyleType.Linear && t is not SpotDimensionType),
@@ -426,7 +426,7 @@ public static partial class RevitQuickAnnotate
     // The opening's width across the wall and 600mm out either side of it, in the view.
     private static (double X0, double Y0, double X1, double Y1)? OpeningZone(View view, FamilyInstance opening)
     {
-        if (opening.Location is not LocationPoint { Point: var middle } || Width(opening) is not { } width || width <= 0) return null;
+        if (opening.Location is not LocationPoint { Point: var middle } || RevitDimensionReader.Width(opening) is not { } width || width <= 0) return null;
 
         var hand = opening.HandOrientation;
         var face = opening.FacingOrientation;

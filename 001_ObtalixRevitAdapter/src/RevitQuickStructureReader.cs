@@ -55,6 +55,24 @@ public static class RevitQuickStructureReader
 
 	private static double Mm(double feet) => Units.ToMillimetres(feet);
 
+	// The family type a chosen QsType stands for, found again by its export id.
+	public static FamilySymbol FindSymbol(Document document, QsType type) =>
+		new FilteredElementCollector(document).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>()
+			.FirstOrDefault(symbol => GlobalIds.Of(document, symbol) == type.Id)
+		?? throw new InvalidOperationException($"ไม่พบ Type \"{type.Label}\" ในแบบ");
+
+	// A type must be active before an instance of it is placed.
+	public static FamilySymbol ActivateStructural(Document document, FamilySymbol symbol, QsType type)
+	{
+		if (!symbol.IsActive)
+		{
+			symbol.Activate();
+			document.Regenerate();
+		}
+
+		return symbol;
+	}
+
 	// The structural family types of a category, the add-in's own families
 	// first, then by family and type name.
 	private static IReadOnlyList<QsType> Types(Document document, BuiltInCategory category, QsKind kind)
@@ -187,11 +205,12 @@ public static class RevitQuickStructureReader
 
 			var (kind, fx, fy, fz, x, y, z) = shape;
 			var existing_plan = instance.get_BoundingBox(null);
-			var existing = new QsExisting(kind, GlobalIds.Of(document, instance), fx, fy, fz, x, y, z);
-
-			// Only footings get a plan footprint, taken from the bounding box in millimetres.
-			existing.Plan = kind != QsKind.Footing || existing_plan is null ? null
-				: (Mm(existing_plan.Min.X), Mm(existing_plan.Min.Y), Mm(existing_plan.Max.X), Mm(existing_plan.Max.Y));
+			var existing = new QsExisting(kind, GlobalIds.Of(document, instance), fx, fy, fz, x, y, z)
+			{
+				// Only footings get a plan footprint, taken from the bounding box in millimetres.
+				Plan = kind != QsKind.Footing || existing_plan is null ? null
+					: (Mm(existing_plan.Min.X), Mm(existing_plan.Min.Y), Mm(existing_plan.Max.X), Mm(existing_plan.Max.Y))
+			};
 			list.Add(existing);
 		}
 

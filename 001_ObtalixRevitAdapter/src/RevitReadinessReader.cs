@@ -126,7 +126,7 @@ public static class RevitReadinessReader
 	private static double Quantity(Element element, Measure measure) =>
 		measure switch
 		{
-			Measure.Sheets => 1,
+			Measure.Count => 1,
 			Measure.Volume => UnitUtils.ConvertFromInternalUnits(
 				Double(element, BuiltInParameter.HOST_VOLUME_COMPUTED),
 				UnitTypeId.CubicMeters),

@@ -122,6 +122,15 @@ public static partial class RevitRebarBom
         _ => ElementId.InvalidElementId,
     };
 
+    /// What the report says of a bar's host, in the order a BomBar takes it: its category, its
+    /// type name, and its level; empty where there is no host.
+    private static (string Mark, string Type, string Work) Host(Document document, ElementId id)
+    {
+        if (document.GetElement(id) is not { } host) return ("", "", "");
+        return (host.Category?.Name ?? "", document.GetElement(host.GetTypeId())?.Name ?? host.Name,
+            document.GetElement(host.LevelId)?.Name ?? "");
+    }
+
     /// <summary>
     /// Rebar and RebarInSystem expose the same data through different members, so both are gathered
     /// into one tuple and the loop below reads only from it.
@@ -268,12 +277,12 @@ public static partial class RevitRebarBom
         var rebar = RevitBendingDraft.Style(document, "Bending Bar(เหล็กตัด)", new Color(0, 0, 0), 5);
         var styles = new Dictionary<BendingDraft.Pen, GraphicsStyle>
         {
-            [BendingDraft.Pen.BoldBlack] = rebar,
-            [BendingDraft.Pen.Bar] = rebar,
-            [BendingDraft.Pen.Cage] = RevitBendingDraft.Style(document, "Bending Assembly(เหล็กประกอบ)", new Color(0, 0, 0), 12),
-            [BendingDraft.Pen.Thin] = RevitBendingDraft.Style(document, "Bending Faint(เหล็กจาง)", new Color(0xC8, 0xCE, 0xD4), 1),
+            [BendingDraft.Pen.Shape] = rebar,
+            [BendingDraft.Pen.Mini] = rebar,
+            [BendingDraft.Pen.Assembly] = RevitBendingDraft.Style(document, "Bending Assembly(เหล็กประกอบ)", new Color(0, 0, 0), 12),
+            [BendingDraft.Pen.Faint] = RevitBendingDraft.Style(document, "Bending Faint(เหล็กจาง)", new Color(0xC8, 0xCE, 0xD4), 1),
             [BendingDraft.Pen.Concrete] = RevitBendingDraft.Style(document, "Bending Concrete(ขอบคอนกรีต)", new Color(0xA0, 0xA8, 0xB0), 1),
-            [BendingDraft.Pen.Outline] = RevitBendingDraft.Style(document, "Bending Line(เส้นกรอบ)", new Color(40, 40, 40), 1),
+            [BendingDraft.Pen.Thin] = RevitBendingDraft.Style(document, "Bending Line(เส้นกรอบ)", new Color(40, 40, 40), 1),
         };
         // Each fill is a rectangular filled region.
         if (drawing.Fills.Count > 0)
@@ -327,7 +336,7 @@ public static partial class RevitRebarBom
             {
                 var circle = document.Create.NewDetailCurve(view,
                     Arc.Create(P(bubble.X, bubble.Y), radius, from, to, XYZ.BasisX, XYZ.BasisY));
-                circle.LineStyle = styles[BendingDraft.Pen.Outline];
+                circle.LineStyle = styles[BendingDraft.Pen.Thin];
                 if (!setOverrides.TryGetValue(bubble.Set, out var painted))
                 {
                     var (r, g, b) = BendingDraft.Colour(bubble.Set);

@@ -92,8 +92,8 @@ public static class RevitRoofCovering
                 // the probe falls below, i.e. the faces bend down away from each other.
                 if ((probe - planes[1].Origin).DotProduct(planes[1].FaceNormal) > -1e-6) continue;
 
-                // A level crease is a ridge; a sloping one where faces meet is read as a valley.
-                kind = horizontal ? RoofLineKind.Ridge : RoofLineKind.Valley;
+                // A level crease is a ridge; a sloping one where faces meet is read as a hip.
+                kind = horizontal ? RoofLineKind.Ridge : RoofLineKind.Hip;
                 // The summed normals are not normalized, so the result's length grows with the
                 // number of faces.
                 normal = planes.Aggregate(XYZ.Zero, (sum, f) => sum + f.FaceNormal);
@@ -103,7 +103,7 @@ public static class RevitRoofCovering
                 // A level edge on a single face is skipped, so level outer edges never become
                 // eaves.
                 if (horizontal) continue; // top of a wall
-                kind = RoofLineKind.OuterEave;
+                kind = RoofLineKind.Rake;
                 normal = planes[0].FaceNormal;
             }
 
@@ -242,7 +242,7 @@ public static class RevitRoofCovering
                                                        && !Has(n, "End", "หางมน", "ปิดจั่ว", "3 ทาง", "4 ทาง", "Way", "Tee", "Cross")),
             CoverPart.HipEnd => all.FirstOrDefault(n => Has(n, "Hip End", "หางมน")),
             CoverPart.RidgeEnd => all.FirstOrDefault(n => Has(n, "Ridge End", "ปิดจั่ว")),
-            CoverPart.Tee => all.FirstOrDefault(n => Has(n, "3 ทาง", "3-Way", "3 Way", "Tee")),
+            CoverPart.Junction3 => all.FirstOrDefault(n => Has(n, "3 ทาง", "3-Way", "3 Way", "Tee")),
             _ => all.FirstOrDefault(n => Has(n, "4 ทาง", "4-Way", "4 Way", "Cross"))
         };
 

@@ -239,9 +239,9 @@ public static class RevitRoofStructureReader
         var catalog = new List<RsSection>();
         foreach (var family in SteelFamilies)
             foreach (var section in Obtalix.Core.Families.LorrivanSteelSections.All)
-                if (section.Family == family && !existing.Contains((family, section.Name)))
-                    catalog.Add(new RsSection(CatalogId(family, section.Name), family, section.Name,
-                        section.Width, section.Depth, 0));
+                if (section.Family == family && !existing.Contains((family, section.Type)))
+                    catalog.Add(new RsSection(CatalogId(family, section.Type), family, section.Type,
+                        section.Width, section.Height, 0));
         // Project types of the steel families come first, then other project framing by family and
         // name, then the catalogue sections; the catalogue keeps the order of SteelFamilies and
         // carries width 0 id "cat:family|type".
@@ -299,7 +299,7 @@ public static class RevitRoofStructureReader
 
     public static string CatalogId(string family, string type) => "cat:" + family + "|" + type;
 
-    public static (string family, string type)? FromCatalogId(string id)
+    public static (string Family, string Type)? FromCatalogId(string id)
         => id.StartsWith("cat:", System.StringComparison.Ordinal)
             && id.Substring(4).Split('|') is [var f, var t] ? (f, t) : null;
 

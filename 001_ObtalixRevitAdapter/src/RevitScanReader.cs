@@ -121,9 +121,9 @@ public static partial class RevitScanReader
         {
             // Flow, enclosure, legal and unshaped categories return here, so the per-category
             // sizes below apply only to other shapes.
-            case ScanShape.Flow: sizes["SIZE"] = RunSize(element); return sizes;
+            case ScanShape.Run: sizes["SIZE"] = RunSize(element); return sizes;
             case ScanShape.Enclosure: sizes["PERIMETER"] = Metres(Double(element, BuiltInParameter.HOST_PERIMETER_COMPUTED)); return sizes;
-            case ScanShape.Legal:
+            case ScanShape.Line:
             case ScanShape.None: return sizes; // nothing to measure
         }
         switch (info.Key)
@@ -280,7 +280,7 @@ public static partial class RevitScanReader
             var cut = Double(element, BuiltInParameter.STRUCTURAL_FRAME_CUT_LENGTH);
             return cut > 0 ? cut : Double(element, BuiltInParameter.INSTANCE_LENGTH_PARAM);
         }
-        if (category.Shape is ScanShape.Flow or ScanShape.Legal)
+        if (category.Shape is ScanShape.Run or ScanShape.Line)
         {
             var legal = Double(element, BuiltInParameter.CURVE_ELEM_LENGTH);
             // Without a stored length, a railing sums its path segments and other curve-based
@@ -384,6 +384,19 @@ public static partial class RevitScanReader
         // Zero means no source held a positive size.
         return 0;
     }
+
+    // a door's or window's width and height, from the element or its type, in metres
+    static (double Width, double Height) Size(Document document, Element element)
+    {
+        var type = document.GetElement(element.GetTypeId());
+        return (Size([BuiltInParameter.DOOR_WIDTH, BuiltInParameter.WINDOW_WIDTH, BuiltInParameter.FAMILY_WIDTH_PARAM], element, type),
+            Size([BuiltInParameter.DOOR_HEIGHT, BuiltInParameter.WINDOW_HEIGHT, BuiltInParameter.FAMILY_HEIGHT_PARAM], element, type));
+    }
+
+    // a pipe's or duct's size: its diameter, else its width, in metres
+    static double RunSize(Element element) =>
+        Size([BuiltInParameter.RBS_PIPE_DIAMETER_PARAM, BuiltInParameter.RBS_CURVE_DIAMETER_PARAM, BuiltInParameter.RBS_CURVE_WIDTH_PARAM],
+            element, element.Document.GetElement(element.GetTypeId()));
 
     // the first of a set of built-ins that carries a size, in metres
     static double Size(BuiltInParameter[] parameters, Element element, Element? type)

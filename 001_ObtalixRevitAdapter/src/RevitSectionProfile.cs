@@ -17,7 +17,7 @@ public static class RevitSectionProfile
     // ส่งชนิดแป (Purlin) ให้ writer เพิ่มเป็นหน้าตัดหลังคา แล้วคืนจำนวนที่เพิ่ม
     public static int Load(RevitModelWriter writer, IEnumerable<SpType> types)
     {
-        var usable = types.Where(t => t.Category == SpCategory.Purlin)
+        var usable = types.Where(t => t.Category == SpCategory.Framing)
                           .Select(t => new RsSection(RevitRoofStructureReader.CatalogId(t.Family, t.Type),
                                                      t.Family, t.Type, t.WidthMm, t.HeightMm, 0.0))
                           .ToList();

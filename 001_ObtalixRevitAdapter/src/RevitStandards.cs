@@ -196,7 +196,7 @@ public static class RevitStandards
             if (arrow is not null)
                 Set(type, Param.ArrowHead, arrow.Id);
         }
-        if (style.Unit is DimensionUnit.Millimetre)
+        if (style.Unit is DimensionUnit.Millimetres)
         {
             // Accuracy 1 rounds to whole millimetres, so 1234.6 mm shows as 1235.
             FormatOptions formatting = new(UnitTypeId.Millimeters) { Accuracy = 1 };
@@ -212,12 +212,12 @@ public static class RevitStandards
         return type;
     }
 
-    /// <summary>For the quantity role, corrects a name the previous release wrote and
+    /// <summary>For the grid role, corrects a name the previous release wrote and
     /// puts its witness lines to the gap-to-element setting.</summary>
     private static void Refresh(Document document, DimensionType type, DimensionRole role)
     {
         // Every other role is left exactly as applied.
-        if (role is not DimensionRole.Quantity)
+        if (role is not DimensionRole.Grid)
             return;
 
         string name = Standards.TypeName(role);

@@ -131,7 +131,7 @@ public static partial class RevitTruss
 
     /// <summary>The loaded framing type for a truss section.</summary>
     public static FamilySymbol? Symbol(Document document, TrussSection part)
-        => RevitFraming.Section(document, new FramingPart(true, 0, FramingStart.Square,
+        => RevitFraming.Section(document, new FramingPart(true, 0, FramingStart.Edge,
             part.Section, part.Flip, true, 0));
 
     // problems worth telling the user about
@@ -141,6 +141,74 @@ public static partial class RevitTruss
     public static (int eaves, IReadOnlyList<(AssemblyInstance assembly, int truss)> parts) Make(Document document,
         TrussSpec spec, IReadOnlyList<TrussFrame> frames, IReadOnlyDictionary<TrussRole, FamilySymbol> symbols, string run)
         => Make(document, spec, TrussLayout.World(spec, frames), symbols, run);
+
+    /// <summary>
+    /// The pieces laid out in world coordinates as framing families: one member per straight run of
+    /// a piece, a bent chord through <see cref="RevitTrussArc"/>, each centred on its line and
+    /// marked with the run; then each truss as one assembly. A role with no type is left out.
+    /// Returns the members placed and each assembly with its truss.
+    /// </summary>
+    public static (int eaves, IReadOnlyList<(AssemblyInstance assembly, int truss)> parts) Make(Document document,
+        TrussSpec spec, IReadOnlyList<TrussWorldPiece> pieces, IReadOnlyDictionary<TrussRole, FamilySymbol> symbols, string run)
+    {
+        Problems.Clear();
+        int made = 0;
+        var members = new SortedDictionary<int, List<ElementId>>();
+        foreach (var w in pieces)
+        {
+            if (!symbols.TryGetValue(w.Piece.Role, out var symbol)) continue;
+            if (!symbol.IsActive) symbol.Activate();
+            var level = LevelUnder(document, Math.Min(w.A.Z, w.B.Z) / Mm);
+            if (level is null) { Problems.Add($"{w.Piece.Id}: no level"); continue; }
+            if (!members.TryGetValue(w.Truss, out var ids)) members[w.Truss] = ids = [];
+            var placed = new List<FamilyInstance>();
+            try
+            {
+                if (w.Piece.Arc)
+                {
+                    var (arc, outline) = RevitTrussArc.Place(document, spec.Part(w.Piece.Role).Section, w, RevitTrussArc.ShapeOf(w.Piece, 0), level);
+                    if (arc is not null) placed.Add(arc);
+                    if (outline is not null) ids.Add(outline.Id);
+                }
+                else
+                    foreach (var (a, b) in w.Runs)
+                    {
+                        // Chords are beams; the web members stand at any slope, so they are braces.
+                        var line = Line.CreateBound(X(a), X(b));
+                        var piece = document.Create.NewFamilyInstance(line, symbol, level,
+                            w.Piece.Role is TrussRole.TopChord or TrussRole.BottomChord
+                                ? Autodesk.Revit.DB.Structure.StructuralType.Beam : Autodesk.Revit.DB.Structure.StructuralType.Brace);
+                        document.Regenerate();
+                        if (Middle(piece, line) is { } off && off.GetLength() > 1e-6)
+                            ElementTransformUtils.MoveElement(document, piece.Id, -off);
+                        placed.Add(piece);
+                    }
+            }
+            catch (Exception exc) when (exc is Autodesk.Revit.Exceptions.ArgumentException or Autodesk.Revit.Exceptions.InvalidOperationException)
+            {
+                Problems.Add($"{w.Piece.Id}: {exc.Message}");
+            }
+            foreach (var piece in placed)
+            {
+                piece.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.Set(run);
+                ids.Add(piece.Id);
+                made++;
+            }
+        }
+        var parts = new List<(AssemblyInstance assembly, int truss)>();
+        foreach (var (truss, ids) in members.Where(m => m.Value.Count > 0))
+        {
+            try
+            {
+                parts.Add((AssemblyInstance.Create(document, ids, document.GetElement(ids[0]).Category.Id), truss));
+            }
+            catch (Exception exc) when (exc is Autodesk.Revit.Exceptions.ArgumentException or Autodesk.Revit.Exceptions.InvalidOperationException)
+            {
+                Problems.Add($"Assembly {truss}: {exc.Message}");
+            }
+        }
+        return (made, parts);
+    }
 
     /// <summary>Names each assembly type after its truss's type, shape, span and rise.</summary>
     public static void NameAssemblies(Document document, TrussSpec spec,
@@ -159,7 +227,7 @@ public static partial class RevitTruss
             // Each call to Free looks up the names again, so a name given to an earlier group is
             // already taken for the next one.
             try { assembly.AssemblyTypeName = Free(document, stem(truss)); }
-            catch (Exception exc) when (exc is Autodesk.Revit.Exceptions.ApplicationException or InvalidOperationException)
+            catch (Exception exc) when (exc is Autodesk.Revit.Exceptions.ApplicationException or System.InvalidOperationException)
             { Problems.Add($"Assembly name: {exc.Message}"); }
         }
     }
@@ -190,11 +258,11 @@ public static partial class RevitTruss
 
     /// <summary>Whether the point is an end of one of the chord's runs, or on the chord when it has none.</summary>
     private static bool Touches(TrussWorldPiece chord, FrPt p)
-        => chord.Path is { } path ? path.Any(r => Near(r.A, p) || Near(r.B, p)) : On(chord, p);
+        => chord.Path is { } path ? path.Any(r => Near(r.Item1, p) || Near(r.Item2, p)) : On(chord, p);
 
     private static bool On(TrussWorldPiece chord, FrPt p)
     {
-        var a = chord.A; var d = chord.B - a;
+        var a = chord.A; var d = new FrPt(chord.B.X - a.X, chord.B.Y - a.Y, chord.B.Z - a.Z);
         double length2 = d.X * d.X + d.Y * d.Y + d.Z * d.Z;
         if (length2 < 1e-9) return false;
         // t is where p projects on the chord, from 0 at A to 1 at B. The small margin keeps the

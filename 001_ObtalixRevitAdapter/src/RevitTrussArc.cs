@@ -214,7 +214,7 @@ public static class RevitTrussArc
 
 	private static CurveArray Box(FramingSection section)
 	{
-		double deep = section.HMm / 2 / Mm, thin = (section.Shape == FramingShape.RoundTube ? section.HMm : section.BMm) / 2 / Mm;
+		double deep = section.HMm / 2 / Mm, thin = (section.Shape == FramingShape.Round ? section.HMm : section.BMm) / 2 / Mm;
 		var corners = new[] {new XYZ(-deep, -thin, 0), new XYZ(deep, -thin, 0), new XYZ(deep, thin, 0), new XYZ(-deep, thin, 0)};
 		var loop = new CurveArray();
 		for (int i = 0; i < 4; i++) loop.Append(Line.CreateBound(corners[i], corners[(i + 1) % 4]));
@@ -227,7 +227,7 @@ public static class RevitTrussArc
 	/// </summary>
 	private static IEnumerable<CurveArray> Profile(FramingSection section)
 	{
-		if (section.Shape == FramingShape.RoundTube)
+		if (section.Shape == FramingShape.Round)
 		{
 			var outer = section.HMm / 2;
 			// Wall thickness is held between 0.5 mm and half the radius, so the bore stays inside

@@ -129,7 +129,7 @@ public static class RevitWallCornice
     private static CorniceOpening? Outline(Document document, Wall host, Element? insert, XYZ origin, XYZ along)
     {
         var pts = new List<XYZ>();
-        var kind = CorniceOpeningKind.Void;     // ช่องเปิดทั่วไป
+        var kind = CorniceOpeningKind.Window;     // ช่องเปิดทั่วไป
         switch (insert)
         {
             case FamilyInstance fi:             // หน้าต่าง/ประตู/โครง

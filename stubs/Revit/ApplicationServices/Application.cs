@@ -28,6 +28,7 @@ public partial class Application
         SharedParametersFilename.Length > 0 && File.Exists(SharedParametersFilename) ? new DefinitionFile(SharedParametersFilename) : null;
 
     public Document OpenDocumentFile(string fileName) => NewDocument(Existing(fileName), fileName.EndsWith(".rfa", StringComparison.OrdinalIgnoreCase));
+    public Document OpenDocumentFile(ModelPath modelPath, OpenOptions openOptions) => OpenDocumentFile(modelPath.UserVisiblePath);
     public Document NewFamilyDocument(string templateFileName) { Existing(templateFileName); return NewDocument(string.Empty, true); }
     public Document NewProjectDocument(string templateFileName) { Existing(templateFileName); return NewDocument(string.Empty, false); }
 

@@ -41,20 +41,45 @@ public partial class RoomTag : Element
 public partial class Stairs : Element
 {
     public double BaseElevation { get; internal set; }
+    public double ActualRiserHeight { get; internal set; }
+    public double ActualTreadDepth { get; internal set; }
     public ICollection<ElementId> GetStairsRuns() => Document.Elements.OfType<StairsRun>().Where(r => r.StairsId == Id).Select(r => r.Id).ToList();
     public ICollection<ElementId> GetStairsLandings() => Document.Elements.OfType<StairsLanding>().Where(l => l.StairsId == Id).Select(l => l.Id).ToList();
+    internal override IEnumerable<XYZ> ExtentPoints() =>
+        GetStairsRuns().Concat(GetStairsLandings()).Select(Document.GetElement).OfType<Element>().SelectMany(e => e.ExtentPoints());
 }
 
-public partial class StairsRun : Element
+// A flight or a landing of a stairs: its plan outline at its height above the stairs' base.
+public abstract partial class StairsComponent : Element
 {
     internal ElementId StairsId { get; set; } = ElementId.InvalidElementId;
+    internal CurveLoop Footprint { get; set; } = new();
+    public double BaseElevation { get; internal set; }
+    public Stairs GetStairs() => (Stairs)Document.GetElement(StairsId)!;
+    public CurveLoop GetFootprintBoundary() => CurveLoop.CreateViaCopy(Footprint);
     internal override bool DependsOn(ElementId id) => base.DependsOn(id) || StairsId == id;
+    internal override IEnumerable<XYZ> ExtentPoints() =>
+        Footprint.SelectMany(c => c.Tessellate()).Select(p => new XYZ(p.X, p.Y, (Document.GetElement(StairsId) as Stairs)?.BaseElevation + BaseElevation ?? BaseElevation));
 }
 
-public partial class StairsLanding : Element
+public partial class StairsRun : StairsComponent
 {
-    internal ElementId StairsId { get; set; } = ElementId.InvalidElementId;
-    internal override bool DependsOn(ElementId id) => base.DependsOn(id) || StairsId == id;
+    internal CurveLoop Path { get; set; } = new();
+    public int ActualRisersNumber { get; internal set; }
+    public CurveLoop GetStairsPath() => CurveLoop.CreateViaCopy(Path);
+}
+
+public partial class StairsLanding : StairsComponent
+{
+    public double Thickness { get; internal set; }
+}
+
+public enum StairsUndersideSurfaceStyle { Smooth = 0, Stepped = 1 }
+
+public partial class StairsRunType : ElementType
+{
+    public double StructuralDepth { get; set; }
+    public StairsUndersideSurfaceStyle UndersideSurfaceStyle { get; set; }
 }
 
 public partial class Railing : Element
@@ -93,4 +118,9 @@ public partial class TopographySurface : Element
     }
 
     internal override IEnumerable<XYZ> ExtentPoints() => Points;
+}
+
+// A slab edge sweep along a floor's edge: it has no level of its own.
+public partial class SlabEdge : HostObject
+{
 }

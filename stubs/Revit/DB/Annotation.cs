@@ -431,6 +431,12 @@ public partial class Revision : Element
     public string RevisionNumber => SequenceNumber.ToString();
     public string IssuedBy { get; set; } = string.Empty;
     public bool Issued { get; set; }
+    public static Revision Create(Document document)
+    {
+        var revision = document.Add(new Revision());
+        revision.SequenceNumber = document.Elements.OfType<Revision>().Count();
+        return revision;
+    }
     public static IList<ElementId> GetAllRevisionIds(Document document) =>
         document.Elements.OfType<Revision>().OrderBy(r => r.SequenceNumber).Select(r => r.Id).ToList();
 }

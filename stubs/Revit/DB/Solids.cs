@@ -184,6 +184,13 @@ public abstract partial class Face : GeometryObject
     internal abstract UV ToUV(XYZ point);
 }
 
+// Faces of the stand-in's solids come from element profiles and are planar: none is made cylindrical here.
+public abstract partial class CylindricalFace : Face
+{
+    private protected CylindricalFace(ElementId owner, int index, List<XYZ> loop, XYZ axis) : base(owner, index, loop) => Axis = axis;
+    public XYZ Axis { get; }
+}
+
 public partial class PlanarFace : Face
 {
     internal PlanarFace(ElementId owner, int index, List<XYZ> loop) : base(owner, index, loop)

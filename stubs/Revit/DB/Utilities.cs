@@ -351,6 +351,30 @@ public partial class OpenOptions
     public DetachFromCentralOption DetachFromCentralOption { get; set; }
 }
 
+// The loaded classification standard (Assembly Code) of a document: its keys and the file it came from.
+public partial class AssemblyCodeTable : Element
+{
+    public List<KeyBasedTreeEntry> Entries { get; } = new();
+    public string? SourcePath { get; set; }
+    public static AssemblyCodeTable? GetAssemblyCodeTable(Document document) => document.Elements.OfType<AssemblyCodeTable>().FirstOrDefault();
+    public IList<KeyBasedTreeEntry> GetKeyBasedTreeEntries() => Entries.ToList();
+    public IDictionary<ExternalResourceType, ExternalResourceReference> GetExternalResourceReferences() =>
+        SourcePath is null ? new Dictionary<ExternalResourceType, ExternalResourceReference>()
+            : new Dictionary<ExternalResourceType, ExternalResourceReference> { [ExternalResourceType.AssemblyCodeTable] = new(SourcePath) };
+}
+
+public partial class KeyBasedTreeEntry(string key)
+{
+    public string Key { get; } = key;
+}
+
+public enum ExternalResourceType { AssemblyCodeTable }
+
+public partial class ExternalResourceReference(string inSessionPath)
+{
+    public string InSessionPath { get; } = inSessionPath;
+}
+
 public partial class ModelPath
 {
     internal ModelPath(string path) => UserVisiblePath = path;

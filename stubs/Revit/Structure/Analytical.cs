@@ -23,6 +23,31 @@ public partial class AnalyticalMember : Element
     internal override IEnumerable<XYZ> ExtentPoints() => _curve.Tessellate();
 }
 
+public enum AnalyticalNodeConnectionStatus { NotConnected = 0, Connected = 1, Isolated = 2 }
+
+// What an analytical node is joined to: connected when an analytical member or panel ends at it.
+public partial class AnalyticalNodeData
+{
+    private readonly ReferencePoint _node;
+    private AnalyticalNodeData(ReferencePoint node) => _node = node;
+
+    public static AnalyticalNodeData? GetAnalyticalNodeData(Element element) => element is ReferencePoint point ? new(point) : null;
+
+    public AnalyticalNodeConnectionStatus GetConnectionStatus() =>
+        _node.Document.Elements.Select(e => e switch
+            {
+                AnalyticalMember m => m.GetCurve() is var c ? new[] { c.GetEndPoint(0), c.GetEndPoint(1) } : [],
+                AnalyticalPanel p => p.Corners(),
+                _ => []
+            })
+            .Count(ends => ends.Any(end => end.IsAlmostEqualTo(_node.Position, 1e-3))) switch
+        {
+            0 => AnalyticalNodeConnectionStatus.Isolated,
+            1 => AnalyticalNodeConnectionStatus.NotConnected,
+            _ => AnalyticalNodeConnectionStatus.Connected
+        };
+}
+
 public partial class AnalyticalPanel : Element
 {
     private CurveLoop _contour = null!;
@@ -35,6 +60,7 @@ public partial class AnalyticalPanel : Element
     public bool IsValidStructuralRole(AnalyticalStructuralRole role) => role is AnalyticalStructuralRole.StructuralRoleFloor
         or AnalyticalStructuralRole.StructuralRoleWall or AnalyticalStructuralRole.StructuralRoleFoundation or AnalyticalStructuralRole.StructuralRoleUnset;
     internal override IEnumerable<XYZ> ExtentPoints() => _contour.SelectMany(c => c.Tessellate());
+    internal XYZ[] Corners() => _contour.Select(c => c.GetEndPoint(0)).ToArray();
 }
 
 // One manager per document: each analytical element is linked to one physical element, both ways.

@@ -77,10 +77,10 @@ public partial class Rebar : Element
         return Make(doc, rebarShape, barType, startHook, endHook, host, norm, curves, startHookOrient, endHookOrient);
     }
 
-    // A shape matches curves of its style, segment count and hooks.
-    public static bool RebarShapeMatchesCurvesAndHooks(RebarShape shape, RebarStyle style, XYZ norm, IList<Curve> curves,
+    // A shape matches curves of its segment count and hooks.
+    public static bool RebarShapeMatchesCurvesAndHooks(RebarShape shape, RebarBarType barType, XYZ norm, IList<Curve> curves,
         RebarHookType? startHook, RebarHookType? endHook, RebarHookOrientation startHookOrient, RebarHookOrientation endHookOrient)
-        => shape.Matches(style, curves, startHook, endHook);
+        => shape.Matches(shape.RebarStyle, curves, startHook, endHook);
 
     // The curves must be one chain lying across the normal, on a host that can take rebar.
     private static void Check(Element host, XYZ norm, IList<Curve> curves)

@@ -111,6 +111,14 @@ public partial class RebarHostData
 
     public static RebarHostData? GetRebarHostData(Element host) => IsValidHost(host) ? new RebarHostData(host) : null;
 
+    // The host's cover parameters, one per face; the common cover type is the one all faces share.
+    private BuiltInParameter[] CoverFaces => _host is Wall
+        ? [BuiltInParameter.CLEAR_COVER_EXTERIOR, BuiltInParameter.CLEAR_COVER_INTERIOR, BuiltInParameter.CLEAR_COVER_OTHER]
+        : [BuiltInParameter.CLEAR_COVER_TOP, BuiltInParameter.CLEAR_COVER_BOTTOM, BuiltInParameter.CLEAR_COVER_OTHER];
+    public RebarCoverType? GetCommonCoverType() =>
+        CoverFaces.Select(p => _host.get_Parameter(p)?.AsElementId()).Distinct().ToList() is [var id] ? _host.Document.GetElement(id) as RebarCoverType : null;
+    public void SetCommonCoverType(RebarCoverType coverType) { foreach (var p in CoverFaces) _host.get_Parameter(p)?.Set(coverType.Id); }
+
     public IList<Rebar> GetRebarsInHost() =>
         _host.Document.Elements.OfType<Rebar>().Where(r => r.GetHostId() == _host.Id).ToList();
 }
