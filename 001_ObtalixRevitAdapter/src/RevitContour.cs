@@ -102,6 +102,22 @@ namespace Obtalix.Revit.Adapter
             return result;
         }
 
+        // เปิดเส้นชั้นให้เห็นในวิวนี้ (หมวด Toposolid และหมวดย่อยเส้นชั้น) — false เมื่อ View Template
+        // คุมการมองเห็นหมวดของโมเดลไว้และซ่อนหมวดใดหมวดหนึ่งอยู่ ซึ่งแก้จากวิวไม่ได้
+        public static bool ShowContours(Document document, View view)
+        {
+            var ids = new List<ElementId> { Category.GetCategory(document, BuiltInCategory.OST_Toposolid).Id };
+            ids.AddRange(Subcategories(document).Values.Select(c => c.Id));
+            // The template is left as it is: it only decides whether the view can show them.
+            if (view.ViewTemplateId != ElementId.InvalidElementId && document.GetElement(view.ViewTemplateId) is View template
+                && !template.GetNonControlledTemplateParameterIds().Contains(new ElementId(BuiltInParameter.VIS_GRAPHICS_MODEL)))
+                return ids.All(id => !template.GetCategoryHidden(id));
+            foreach (ElementId id in ids)
+                if (view.CanCategoryBeHidden(id) && view.GetCategoryHidden(id))
+                    view.SetCategoryHidden(id, false);
+            return true;
+        }
+
         public static ElementId TextType(Document document, bool finished)
         {
             string name = finished ? FinishedText : ExistingText;

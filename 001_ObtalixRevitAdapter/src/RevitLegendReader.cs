@@ -1,5 +1,6 @@
 using Autodesk.Revit.DB;
 using Obtalix.Core.Dimensions;
+using Obtalix.Core.Families;
 using Obtalix.Core.Legends;
 
 namespace Obtalix.Revit.Adapter;
@@ -31,6 +32,36 @@ public sealed class RevitLegendReader
         .Where(item => item.record is not null && item.record.Purpose == "door-window-legend" && item.record.Source is not null && item.record.IsOnItsOwnElement(item.view.UniqueId))
         .Select(item => new LegendPageInFile(item.record!.Source!, GlobalIds.Of(_document, item.view), item.view.Name))
         .ToList();
+
+    /// <summary>ประตูและหน้าต่างทุก type ที่วางอยู่ในไฟล์ พร้อมขนาดและระดับขอบล่าง</summary>
+    public IReadOnlyList<OpeningType> Openings()
+    {
+        List<OpeningType> openings = [];
+        foreach (var (category, kind) in new[] { (BuiltInCategory.OST_Doors, OpeningKind.Door), (BuiltInCategory.OST_Windows, OpeningKind.Window) })
+        {
+            // One entry per placed type; a type nothing uses is not listed.
+            foreach (var placed in new FilteredElementCollector(_document).OfCategory(category).OfClass(typeof(FamilyInstance))
+                .Cast<FamilyInstance>().GroupBy(instance => instance.GetTypeId()))
+            {
+                if (_document.GetElement(placed.Key) is not FamilySymbol symbol)
+                {
+                    continue;
+                }
+                FamilyInstance first = placed.First();
+                FamilyTypeRow row = new(GlobalIds.Of(_document, symbol), first.Category?.Name ?? string.Empty,
+                    symbol.FamilyName, symbol.Name, placed.Count(), RevitFamilyReader.Values(symbol));
+                openings.Add(new OpeningType(row, kind,
+                    Size(symbol, first, BuiltInParameter.FAMILY_WIDTH_PARAM, BuiltInParameter.DOOR_WIDTH, BuiltInParameter.WINDOW_WIDTH, BuiltInParameter.FAMILY_ROUGH_WIDTH_PARAM),
+                    Size(symbol, first, BuiltInParameter.FAMILY_HEIGHT_PARAM, BuiltInParameter.DOOR_HEIGHT, BuiltInParameter.WINDOW_HEIGHT, BuiltInParameter.FAMILY_ROUGH_HEIGHT_PARAM),
+                    Sill(placed)));
+            }
+        }
+        return openings
+            .OrderBy(opening => opening.Kind)
+            .ThenBy(opening => opening.Row.Family, StringComparer.CurrentCulture)
+            .ThenBy(opening => opening.Row.TypeName, StringComparer.CurrentCulture)
+            .ToList();
+    }
 
     // ขนาด อ่านจาก type หรือ instance (แล้วแต่ที่ family ใช้)
     private static int Size(FamilySymbol? symbol, FamilyInstance instance, params BuiltInParameter[] candidates)

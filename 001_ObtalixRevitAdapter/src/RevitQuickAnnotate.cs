@@ -97,6 +97,270 @@ public static partial class RevitQuickAnnotate
     }
 
     /// <summary>
+    /// Annotates the rooms in the plan, inside the caller's transaction: a tag on each room, on the
+    /// doors, windows and walls around it and on the floor under it, for the kinds asked and
+    /// enabled; then, as asked, the room's inside dimensions, a spot level under its tag and its
+    /// number. What the view holds already is counted and left alone, so a second press adds only
+    /// what is missing.
+    /// </summary>
+    public static Done Annotate(Document document, ViewPlan view, IReadOnlyList<Room> rooms, TagSettings settings,
+        IReadOnlyCollection<AnnotateKind> kinds, bool insideDimensions, bool spots, bool numbering)
+    {
+        int tags = 0, skipped = 0, dimensions = 0, kept = 0, spotted = 0;
+        var noType = new List<AnnotateKind>();
+        var problems = new List<string>();
+        var made = new List<Dimension>();
+
+        // The tag type of each kind asked for; a kind the file has no tag for is reported, not drawn.
+        var types = new Dictionary<AnnotateKind, ElementId>();
+        foreach (var kind in new[] { AnnotateKind.Room, AnnotateKind.Door, AnnotateKind.Window, AnnotateKind.Wall, AnnotateKind.Floor })
+        {
+            if (!kinds.Contains(kind) || !settings.For(kind).Enabled) continue;
+            if (TypeId(document, kind, settings.For(kind).Type) is { } type) types[kind] = type;
+            else noType.Add(kind);
+        }
+        // Spot and dimension types fall back to Revit's defaults when none is chosen.
+        var spotType = TypeId(document, AnnotateKind.Spot, settings.For(AnnotateKind.Spot).Type);
+        var dimensionType = TypeId(document, AnnotateKind.Dimension, settings.For(AnnotateKind.Dimension).Type) is { } chosen
+            ? document.GetElement(chosen) as DimensionType : null;
+
+        // Each element is tagged once in the view, whichever room reaches it first; what an earlier
+        // press made is known by its mark.
+        var tagged = new FilteredElementCollector(document, view.Id).OfClass(typeof(IndependentTag)).Cast<IndependentTag>()
+            .SelectMany(t => t.GetTaggedLocalElementIds()).ToHashSet();
+        var marks = new FilteredElementCollector(document, view.Id).OfClass(typeof(Dimension))
+            .Select(e => (Element: e, Record: ManagedElementStorage.Read(e)))
+            .Where(m => m.Record is { Source: not null } && m.Record.IsOnItsOwnElement(m.Element.UniqueId))
+            .Select(m => m.Record!).ToList();
+        var dimensioned = marks.Where(r => r.Purpose == RoomDimensionPurpose).Select(r => r.Source!).ToHashSet();
+        var levelled = marks.Where(r => r.Purpose == SpotPurpose).Select(r => r.Source!).ToHashSet();
+        var boxes = TagBoxes(document, view);
+
+        void Keep(Element element)
+        {
+            if (Box(view, element) is not { } box) return;
+            boxes.RemoveAll(b => b.Id == element.Id);
+            boxes.Add((element.Id, box.X0, box.Y0, box.X1, box.Y1));
+        }
+
+        IndependentTag Tag(AnnotateKind kind, Element element, Point2 head)
+        {
+            var setting = settings.For(kind);
+            var tag = IndependentTag.Create(document, types[kind], view.Id, new Reference(element), setting.Leader,
+                setting.Turn == TagTurn.Vertical ? TagOrientation.Vertical : TagOrientation.Horizontal, U(view, head));
+            tagged.Add(element.Id);
+            tags++;
+            // The tag has a box to read only once Revit has drawn it.
+            document.Regenerate();
+            return tag;
+        }
+
+        foreach (var room in rooms)
+        {
+            if (room.Location is not LocationPoint { Point: var centre }) continue;
+            var middle = P(view, centre);
+            var sides = Sides(document, view, room);
+            var openings = Openings(document, view, sides);
+            var zones = openings.Select(o => OpeningZone(view, o.Opening)).OfType<(double X0, double Y0, double X1, double Y1)>().ToList();
+            var lines = sides.Select(s => (s.A, s.B)).Concat(openings.SelectMany(o => OpeningLines(view, o.Opening))).ToList();
+
+            // The room's own tag, at its middle.
+            if (types.TryGetValue(AnnotateKind.Room, out var roomTagType))
+            {
+                if (new FilteredElementCollector(document, view.Id).OfCategory(BuiltInCategory.OST_RoomTags).OfType<RoomTag>()
+                    .Any(t => t.Room is not null && t.Room.Id == room.Id)) skipped++;
+                else
+                {
+                    var tag = document.Create.NewRoomTag(new LinkElementId(room.Id), new UV(centre.X, centre.Y), view.Id);
+                    tag.ChangeTypeId(roomTagType);
+                    tags++;
+                    document.Regenerate();
+                    Keep(tag);
+                }
+            }
+
+            // Doors and windows first, so the wall tags slide clear of them.
+            foreach (var (opening, side) in openings)
+            {
+                var kind = opening.Category?.BuiltInCategory == BuiltInCategory.OST_Doors ? AnnotateKind.Door : AnnotateKind.Window;
+                if (!types.ContainsKey(kind)) continue;
+                if (tagged.Contains(opening.Id)) { skipped++; continue; }
+                var at = P(view, ((LocationPoint)opening.Location).Point);
+                var spot = OpeningSpot(view, opening, ((LocationPoint)opening.Location).Point);
+                // Over the frame where it has one; otherwise past the wall's face into the room.
+                var reach = ((opening.Host as Wall)?.Width ?? 0) * Mm / 2 + settings.For(kind).OffsetMm;
+                var head = spot != at ? spot : new Point2(at.X + side.Inward.X * reach, at.Y + side.Inward.Y * reach);
+                var tag = Tag(kind, opening, head);
+                ClearOfOpening(view, tag, opening, side.Inward);
+                Keep(tag);
+            }
+
+            // One tag a wall, on the room's longest side along it, in the longest stretch no
+            // opening takes, its near edge the offset off the face.
+            if (types.ContainsKey(AnnotateKind.Wall))
+            {
+                foreach (var side in sides.Where(s => s.Bound is Wall).GroupBy(s => s.Bound!.Id).Select(g => g.OrderByDescending(s => s.Length).First()))
+                {
+                    var wall = (Wall)side.Bound!;
+                    if (tagged.Contains(wall.Id)) { skipped++; continue; }
+                    double Along(Point2 p) => (p.X - side.A.X) * side.Along.X + (p.Y - side.A.Y) * side.Along.Y;
+                    var taken = openings.Where(o => o.Side == side).Select(o => Ends(view, o.Opening))
+                        .OfType<(Point2 Left, Point2 Right)>().Select(e => (Along(e.Left), Along(e.Right)));
+                    var t = AnnotateLayout.WallTagAlong(side.Length, taken);
+                    var offset = settings.For(AnnotateKind.Wall).OffsetMm;
+                    var face = new Point2(side.A.X + side.Along.X * t + side.Inward.X * offset, side.A.Y + side.Along.Y * t + side.Inward.Y * offset);
+                    var tag = Tag(AnnotateKind.Wall, wall, face);
+                    Snug(view, tag, face, side.Inward);
+                    // A tag with nowhere free along the wall stays where it was put.
+                    SlideClear(view, tag, lines, side.Along, boxes, zones, wall);
+                    Keep(tag);
+                }
+            }
+
+            // The floor under the room, tagged off the room's middle with its leader back to it.
+            if (types.ContainsKey(AnnotateKind.Floor) && UnderFloor(document, view, room, centre) is { } floor)
+            {
+                if (tagged.Contains(floor.Id)) skipped++;
+                else
+                {
+                    var setting = settings.For(AnnotateKind.Floor);
+                    var tag = Tag(AnnotateKind.Floor, floor, new Point2(middle.X, middle.Y - setting.OffsetMm));
+                    if (setting.Leader)
+                    {
+                        tag.LeaderEndCondition = LeaderEndCondition.Free;
+                        tag.SetLeaderEnd(tag.GetTaggedReferences()[0], centre);
+                    }
+                    Keep(tag);
+                }
+            }
+
+            // The floor's level under the room's tag, else at the room's middle.
+            if (spots)
+            {
+                if (levelled.Contains(room.UniqueId)) skipped++;
+                else
+                {
+                    var points = new List<XYZ>();
+                    if (RoomTagBox(document, view, room) is { } box)
+                    {
+                        Point2 low = P(view, box.Min), high = P(view, box.Max);
+                        points.Add(U(view, new Point2((low.X + high.X) / 2, Math.Min(low.Y, high.Y) - settings.For(AnnotateKind.Spot).OffsetMm)));
+                    }
+                    points.Add(centre);
+                    if (SpotOn(document, view, room, points) is not var (reference, point))
+                        problems.Add($"ห้อง {room.Name}: ไม่พบพื้นให้ใส่ระดับ");
+                    else
+                    {
+                        var spot = document.Create.NewSpotElevation(view, reference, point, point, point, point, false);
+                        if (spotType is not null) spot.ChangeTypeId(spotType);
+                        ManagedElementStorage.Write(spot, new ManagedElementRecord(KhElementIds.New(), spot.UniqueId, SpotPurpose, null, room.UniqueId));
+                        levelled.Add(room.UniqueId);
+                        spotted++;
+                    }
+                }
+            }
+
+            // Inside dimensions: the planner chains each run of wall from corner to corner across
+            // its openings; a run an earlier press dimensioned is kept.
+            if (insideDimensions)
+            {
+                var loop = sides.Select(s => new RoomEdge(s.Bound is Wall w ? w.UniqueId : string.Empty, s.A, s.B)).ToList();
+                var cuts = openings.Select(o => (o, Ends: Ends(view, o.Opening))).Where(o => o.Ends is not null)
+                    .Select(o => new EdgeOpening(o.o.Opening.UniqueId, o.o.Side.Bound!.UniqueId, o.Ends!.Value.Left, o.Ends.Value.Right)).ToList();
+                foreach (var plan in RoomDimensionPlanner.Plan(room.UniqueId, loop, cuts, settings.For(AnnotateKind.Dimension).OffsetMm, 300, NearMm))
+                {
+                    if (dimensioned.Contains(plan.Key)) { kept++; continue; }
+                    XYZ start = U(view, plan.Start), end = U(view, plan.End);
+                    var direction = (end - start).Normalize();
+                    var references = new ReferenceArray();
+                    foreach (var target in plan.Targets)
+                        if (Reference(document, target, U(view, target.At), direction) is { } reference) references.Append(reference);
+                    if (references.Size != plan.Targets.Count)
+                    {
+                        problems.Add($"ห้อง {room.Name}: หาผิวผนังหรือขอบช่องเปิดให้วัดไม่ครบ");
+                        continue;
+                    }
+                    try
+                    {
+                        var line = Line.CreateBound(start, end);
+                        var dimension = dimensionType is null
+                            ? document.Create.NewDimension(view, line, references)
+                            : document.Create.NewDimension(view, line, references, dimensionType);
+                        ManagedElementStorage.Write(dimension, new ManagedElementRecord(KhElementIds.New(), dimension.UniqueId, RoomDimensionPurpose, null, plan.Key));
+                        dimensioned.Add(plan.Key);
+                        made.Add(dimension);
+                        dimensions++;
+                    }
+                    catch (Autodesk.Revit.Exceptions.ApplicationException e)
+                    {
+                        problems.Add($"ห้อง {room.Name}: {e.Message}");
+                    }
+                }
+            }
+        }
+
+        // Numbers run in reading order: by rows a metre deep from the top, left to right in a row.
+        if (numbering)
+        {
+            var ordered = rooms.Where(r => r.Location is LocationPoint)
+                .Select(r => (Room: r, At: P(view, ((LocationPoint)r.Location).Point)))
+                .OrderByDescending(r => Math.Round(r.At.Y / 1000)).ThenBy(r => r.At.X).ToList();
+            for (int i = 0; i < ordered.Count; i++) ordered[i].Room.Number = (i + 1).ToString(System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        if (made.Count > 0) Untangle(document, view, made);
+        return new Done(rooms.Count, tags, skipped, dimensions, kept, spotted, noType, problems);
+    }
+
+    // One side of a room's outline in the view, in millimetres: what bounds it (a wall, or nothing
+    // for a separation line), its direction and the direction into the room.
+    private sealed record Side(Element? Bound, Point2 A, Point2 B, Point2 Along, Point2 Inward, double Length);
+
+    // The room's outer outline, side by side; the ring's winding says which way is inside.
+    private static List<Side> Sides(Document document, View view, Room room)
+    {
+        if (room.GetBoundarySegments(new SpatialElementBoundaryOptions()).FirstOrDefault() is not { } loop) return [];
+        var ends = loop.Select(s => (s.ElementId, A: P(view, s.GetCurve().GetEndPoint(0)), B: P(view, s.GetCurve().GetEndPoint(1)))).ToList();
+        var sign = ends.Sum(e => e.A.X * e.B.Y - e.B.X * e.A.Y) >= 0 ? 1 : -1;
+        return ends.Select(e =>
+        {
+            var along = Unit(new Point2(e.B.X - e.A.X, e.B.Y - e.A.Y));
+            var length = Math.Sqrt((e.B.X - e.A.X) * (e.B.X - e.A.X) + (e.B.Y - e.A.Y) * (e.B.Y - e.A.Y));
+            return new Side(e.ElementId == ElementId.InvalidElementId ? null : document.GetElement(e.ElementId),
+                e.A, e.B, along, new Point2(-along.Y * sign, along.X * sign), length);
+        }).ToList();
+    }
+
+    // The doors and windows in the walls around the room, each with the side it stands in.
+    private static List<(FamilyInstance Opening, Side Side)> Openings(Document document, View view, List<Side> sides)
+    {
+        var found = new List<(FamilyInstance Opening, Side Side)>();
+        foreach (var side in sides)
+        {
+            if (side.Bound is not Wall wall) continue;
+            foreach (var id in wall.FindInserts(false, false, false, false))
+            {
+                if (document.GetElement(id) is not FamilyInstance { Location: LocationPoint { Point: var middle } } opening
+                    || opening.Category?.BuiltInCategory is not (BuiltInCategory.OST_Doors or BuiltInCategory.OST_Windows)
+                    || found.Any(f => f.Opening.Id == opening.Id)) continue;
+                // A long wall runs past the room: only what stands along this side is the room's.
+                var at = P(view, middle);
+                var along = (at.X - side.A.X) * side.Along.X + (at.Y - side.A.Y) * side.Along.Y;
+                if (along >= 0 && along <= side.Length) found.Add((opening, side));
+            }
+        }
+        return found;
+    }
+
+    // The opening's two sides across its width, in the view.
+    private static (Point2 Left, Point2 Right)? Ends(View view, FamilyInstance opening)
+    {
+        if (opening.Location is not LocationPoint { Point: var middle } || RevitDimensionReader.Width(opening) is not { } width || width <= 0) return null;
+        var half = opening.HandOrientation * (width / 2);
+        return (P(view, middle - half), P(view, middle + half));
+    }
+
+    /// <summary>
     /// A dimension's text where a dimension's text is allowed to go. Only the dimensions just made
     /// move; everything else in the view is something to keep clear of.
     /// </summary>

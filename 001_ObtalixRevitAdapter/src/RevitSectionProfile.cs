@@ -26,6 +26,26 @@ public static class RevitSectionProfile
         return usable.Count == 0 ? 0 : writer.RoofTypes(usable).Count;
     }
 
+    // ชนิดหน้าตัดที่โหลดอยู่ในโปรเจกต์ (เสา คาน ฐานราก) พร้อมขนาดที่อ่านได้และจำนวนที่วางใช้
+    public static IReadOnlyList<SpType> Loaded(Document document)
+    {
+        var scan = new SymbolScan
+        {
+            document = document,
+            types = [],
+            // Placed instances are counted per type, so each row carries how often it is used.
+            used = new FilteredElementCollector(document).OfClass(typeof(FamilyInstance))
+                .WhereElementIsNotElementType().GroupBy(e => e.GetTypeId()).ToDictionary(g => g.Key, g => g.Count()),
+        };
+        (double, double, double) Steel(FamilySymbol s) =>
+            (Size(s, "b", "Width", "bf", "B"), Size(s, "h", "Height", "Depth", "d", "H"), Size(s, "t", "tw", "Thickness"));
+        AddSymbols(BuiltInCategory.OST_StructuralColumns, SpCategory.Columns, Steel, ref scan);
+        AddSymbols(BuiltInCategory.OST_StructuralFraming, SpCategory.Framing, Steel, ref scan);
+        AddSymbols(BuiltInCategory.OST_StructuralFoundation, SpCategory.Foundations,
+            s => (Size(s, "Width", "b", "B"), Size(s, "Length", "h", "L"), Size(s, "Foundation Thickness", "Thickness", "t")), ref scan);
+        return scan.types;
+    }
+
     private static double Size(FamilySymbol symbol, params string[] names)
     {
         // Names are tried in the given order and the first positive double wins, so put the

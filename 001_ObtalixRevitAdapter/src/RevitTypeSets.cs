@@ -148,6 +148,66 @@ public static class RevitTypeSets
             .Where(id => id != ElementId.InvalidElementId).Distinct()
             .Select(source.GetElement).OfType<ElementType>().Where(t => Kind(t) is not null).OrderBy(Kind).ToList();
 
+    /// <summary>
+    /// รูป 3D ของแต่ละชนิด เรียงตาม <paramref name="types"/>: วิว 3D ชั่วคราว isolate ชิ้นที่ใช้ชนิดนั้น แล้ว export png
+    /// กว้าง <paramref name="pixels"/> — วิวที่สร้าง rollback ทิ้งตอนจบ ชนิดที่ไม่มีชิ้นวางหรือไม่ได้ไฟล์ได้ null
+    /// </summary>
+    public static IReadOnlyList<string?> ExportIsometrics(Document source, IReadOnlyList<ElementType> types, string folder, int pixels)
+    {
+        Directory.CreateDirectory(folder);
+        var pictures = types.Select(_ => (string?)null).ToList();
+        var family = new FilteredElementCollector(source).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>()
+            .FirstOrDefault(t => t.ViewFamily == ViewFamily.ThreeDimensional)
+            ?? throw new InvalidOperationException("ไฟล์ชุด Type ไม่มีชนิดวิว 3D");
+        // Each view is committed on its own so the export sees it; the group is always rolled
+        // back, so the set file keeps no view. The PNG files stay on disk.
+        using var group = new TransactionGroup(source, "ภาพ 3D ชุด Type");
+        group.Start();
+        try
+        {
+            for (int i = 0; i < types.Count; i++)
+            {
+                var uses = new FilteredElementCollector(source).WhereElementIsNotElementType()
+                    .Where(e => e.GetTypeId() == types[i].Id).Select(e => e.Id).ToList();
+                if (uses.Count == 0) continue;
+                View3D view;
+                using (var transaction = new Transaction(source, "ภาพ 3D"))
+                {
+                    transaction.Start();
+                    view = View3D.CreateIsometric(source, family.Id);
+                    view.ViewTemplateId = ElementId.InvalidElementId; // กัน template คุม display style
+                    view.IsolateElementsTemporary(uses);
+                    view.ConvertTemporaryHideIsolateToPermanent();
+                    view.DetailLevel = ViewDetailLevel.Fine;
+                    view.DisplayStyle = DisplayStyle.ShadingWithEdges;
+                    transaction.Commit();
+                }
+                // The export may add a suffix to the name, so the file is found by prefix; a file
+                // left from an earlier run is removed first so it can't be taken for this one.
+                string name = $"iso-{i + 1:000}";
+                foreach (var old in Directory.GetFiles(folder, name + "*.png")) File.Delete(old);
+                var options = new ImageExportOptions
+                {
+                    ExportRange = ExportRange.SetOfViews,
+                    FilePath = Path.Combine(folder, name),
+                    ZoomType = ZoomFitType.FitToPage,
+                    PixelSize = pixels,
+                    HLRandWFViewsFileType = ImageFileType.PNG,
+                    ShadowViewsFileType = ImageFileType.PNG,
+                    ImageResolution = ImageResolution.DPI_150,
+                };
+                options.SetViewsAndSheets([view.Id]);
+                source.ExportImage(options);
+                pictures[i] = Directory.GetFiles(folder, name + "*.png").FirstOrDefault();
+            }
+        }
+        finally
+        {
+            group.RollBack();
+        }
+        return pictures;
+    }
+
     /// <summary>ชนิดในโมเดลที่มาร์กมาจากแคตตาล็อกนี้</summary>
     public static IReadOnlyList<ElementType> Types(Document document, int catalogId) =>
         Marked(document).Where(m => m.Catalog == catalogId).Select(m => m.Type).ToList();

@@ -92,6 +92,99 @@ public sealed class MapBar
         (null,                "Select",     "เลือก/แก้","เลือก / แก้ไข"),
     ];
 
+    public MapBar(string viewName, nint owner)
+    {
+        _owner = owner;
+        _map = new MapData([]);
+
+        // ── the items list: a window of its own, at the right ─────
+        _list = new StackPanel();
+        _listCount = new TextBlock { FontSize = 11.5, Foreground = Theme.Arctic.Brush("Muted"), VerticalAlignment = VerticalAlignment.Center };
+        _search = BarKit.Field("", 268);
+        _search.ToolTip = "ค้นหารายการ · Esc = ล้าง";
+        AutomationProperties.SetName(_search, "ค้นหารายการในแผนที่");
+        _search.TextChanged += (_, _) => RenderList();
+        _search.KeyDown += OnKey;
+        var head = new DockPanel { Margin = new System.Windows.Thickness(4, 0, 4, 6) };
+        DockPanel.SetDock(_listCount, Dock.Right);
+        head.Children.Add(_listCount);
+        head.Children.Add(new TextBlock { Text = "รายการในแผนที่", FontSize = 13.5, FontWeight = FontWeights.Medium });
+        var items = new DockPanel();
+        DockPanel.SetDock(head, Dock.Top);
+        DockPanel.SetDock(_search, Dock.Top);
+        items.Children.Add(head);
+        items.Children.Add(_search);
+        items.Children.Add(new ScrollViewer { Content = _list, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Margin = new System.Windows.Thickness(0, 6, 0, 0) });
+        _listWindow = BarKit.Floating("แผนที่ — รายการ", 300, 600, owner);
+        BarKit.RightSide(_listWindow);
+        _listWindow.Content = BarKit.Panel(items, _listWindow);
+        _listWindow.Closing += OnItemsClosing;
+
+        // ── the bar: tools, the place picker, then the context of the tool or the selection ─────
+        _window = BarKit.Floating("แผนที่ โดยสังเขป", 1400, 132, owner);
+        BarKit.BottomCentre(_window);
+
+        var center = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+        foreach (var (kind, template, label, tip) in Tools)
+        {
+            var tool = new ToolButton(MapToolIcons.Get(template), label, tip);
+            tool.Button.Click += (_, _) => ToolChosen?.Invoke(kind);
+            _tools.Add((kind, tool));
+        }
+        _placeButton = new ToolButton(MapToolIcons.Get(MapToolIcons.Place), "สถานที่", "สถานที่: เลือกชนิด (ปั๊ม วัด โรงเรียน ...) แล้วคลิกตำแหน่ง");
+        _placeButton.Button.Click += OnLandmarks;
+        _landmarks = new System.Windows.Controls.Primitives.Popup
+        {
+            PlacementTarget = _placeButton.Button, Placement = System.Windows.Controls.Primitives.PlacementMode.Top,
+            StaysOpen = false, AllowsTransparency = true,
+        };
+        // The place button sits after the line tools, before the project and select tools.
+        var buttons = _tools.Select(t => t.Button.Button).ToList();
+        buttons.Insert(3, _placeButton.Button);
+        foreach (var b in buttons) center.Children.Add(b);
+        center.Children.Add(BarKit.Divider());
+        _context = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+        center.Children.Add(_context);
+
+        var import = new ToolButton(MapToolIcons.Get(MapToolIcons.Import), "นำเข้า", "นำเข้าแผนที่ (OpenStreetMap)", compact: true).Button;
+        import.Click += OnImport;
+        _image = BarKit.IconButton(BarKit.ImageIcon, "ภาพอ้างอิง");
+        _image.Click += OnImage;
+        _picture = new PictureTools();
+        _picture.Transparency += OnImageTransparency;
+        _picture.HideForNow += OnHideImageForNow;
+        _undo = BarKit.IconButton(BarKit.UndoIcon, "ย้อนกลับการแก้ล่าสุดของแผนที่");
+        _undo.Click += OnUndo;
+        var showList = BarKit.IconButton(BarKit.ListIcon, "รายการในแผนที่ (แสดง / ซ่อน)");
+        showList.Click += OnToggleMap;
+        var close = GlassWindow.CloseButton("ปิด", 30);
+        close.Click += OnCloseGrid;
+
+        // The list toggle and close stay usable while busy.
+        _actions = [.. buttons, import, _image, .. _picture.Actions, _undo];
+        var top = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+        top.Children.Add(_picture.Panel);
+        foreach (var b in new[] { import, _image, _undo, showList, close }) top.Children.Add(b);
+
+        var bar = new DockPanel();
+        DockPanel.SetDock(top, Dock.Right);
+        bar.Children.Add(top);
+        bar.Children.Add(center);
+
+        _status = new TextBlock { FontSize = 12, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new System.Windows.Thickness(4, 6, 0, 0) };
+        var stacked = new StackPanel();
+        stacked.Children.Add(bar);
+        stacked.Children.Add(_status);
+        _window.Content = BarKit.Panel(stacked, _window);
+
+        _window.Closing += OnClosing;
+        _window.Closed += OnClosed;
+        _window.ToolTip = viewName;
+        Shown.Track(_window);
+        SetImage(false, false);
+        Render();
+    }
+
     /// <summary>Escape clears the filter before it leaves the search — the dialog-free way out of "no results".</summary>
     private void OnKey(object sender, KeyEventArgs e)
     {

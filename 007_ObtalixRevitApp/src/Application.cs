@@ -344,7 +344,7 @@ public abstract class CommandBase : IExternalCommand
     {
         // The window offers no Cancel, yet its token is still passed on. Disposing it when the
         // method leaves closes it whether the write returns or throws.
-        using var progress = ProgressWindow.Show(changeSet.Description, application.MainWindowHandle, canCancel: false);
+        using var progress = ProgressWindow.Show(changeSet.Description, application.MainWindowHandle);
         return ApplyChangeSet(document, changeSet, progress, progress.CancellationToken, mustApply);
     }
 
@@ -372,7 +372,7 @@ public abstract class CommandBase : IExternalCommand
             Log.Warning(exception, "Could not update the project library");
             MessageWindow.Show(
                 Host.MainWindow,
-                MessageKind.Warning,
+                MessageKind.Partial,
                 "คลังโครงการ",
                 "บันทึกลงโมเดลแล้ว แต่อัปเดตคลังโครงการไม่สำเร็จ",
                 null,
@@ -388,7 +388,7 @@ public abstract class CommandBase : IExternalCommand
     /// </summary>
     /// <param name="text">What to say.</param>
     /// <param name="kind">How serious it is.</param>
-    protected void Tell(string text, MessageKind kind = MessageKind.Information) => Say(CommandName, kind, text);
+    protected void Tell(string text, MessageKind kind = MessageKind.Info) => Say(CommandName, kind, text);
 
     /// <summary>
     /// Puts one sentence in a window captioned with the given context; text after
@@ -458,8 +458,8 @@ public abstract class CommandBase : IExternalCommand
     /// <returns>The window's icon.</returns>
     protected static MessageKind KindOf(ChangeSetResult result) =>
         result.Success ? MessageKind.Success
-        : result.Applied > 0 ? MessageKind.Warning
-        : MessageKind.Error;
+        : result.Applied > 0 ? MessageKind.Partial
+        : MessageKind.Failed;
 
     /// <summary>
     /// The window names the log folder because the full exception is only in the log.
@@ -467,7 +467,7 @@ public abstract class CommandBase : IExternalCommand
     private void ShowError(Exception ex) =>
         MessageWindow.Show(
             Host.MainWindow,
-            MessageKind.Error,
+            MessageKind.Failed,
             CommandName,
             $"คำสั่ง \"{CommandName}\" ทำงานไม่สำเร็จ",
             null,

@@ -110,7 +110,7 @@ public sealed partial class AutoWiringCommand
                     if (!_document.IsValidObject || !_view.IsValidObject)
                     {
                         _bar.Close();
-                        CommandBase.Say(_command.CommandName, MessageKind.Warning, "ไฟล์หรือแปลนที่เปิดแถบนี้ไว้ถูกปิดไปแล้ว — เปิดแล้วสั่งใหม่");
+                        CommandBase.Say(_command.CommandName, MessageKind.Info, "ไฟล์หรือแปลนที่เปิดแถบนี้ไว้ถูกปิดไปแล้ว — เปิดแล้วสั่งใหม่");
                         return;
                     }
                     Log.Information("Auto Wiring 2D: {What}", what);

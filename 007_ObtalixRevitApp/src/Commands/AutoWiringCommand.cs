@@ -30,7 +30,7 @@ public sealed partial class AutoWiringCommand : CommandBase
         var document = ui?.Document;
         if (ui is null || document is null || document.IsFamilyDocument)
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Warning);
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Info);
             return Result.Cancelled;
         }
 
@@ -40,7 +40,7 @@ public sealed partial class AutoWiringCommand : CommandBase
         var reason = RevitWiringReader.WhyNot(view);
         if (reason != null)
         {
-            Tell(reason, MessageKind.Warning);
+            Tell(reason, MessageKind.Info);
             return Result.Cancelled;
         }
 

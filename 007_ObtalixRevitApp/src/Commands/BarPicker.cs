@@ -151,7 +151,7 @@ internal sealed class BarPicker
     /// <paramref name="resume"/> then picks again, with the new positions in view.
     /// </summary>
     /// <param name="force">Whether to press Esc in Revit when the pick does not end by itself.</param>
-    public void Request(Action work, bool resume, bool force = true)
+    public void Request(Action work, bool resume = false, bool force = true)
     {
         if (Picking)
         {
@@ -235,7 +235,7 @@ internal sealed class BarPicker
                 if (!_document.IsValidObject)
                 {
                     _wb.Close();
-                    CommandBase.Say(_name, MessageKind.Warning, "ไฟล์ถูกปิดไปแล้ว — สั่งใหม่อีกครั้ง");
+                    CommandBase.Say(_name, MessageKind.Info, "ไฟล์ถูกปิดไปแล้ว — สั่งใหม่อีกครั้ง");
                     return;
                 }
                 work();
@@ -247,7 +247,7 @@ internal sealed class BarPicker
             catch (Exception e)
             {
                 Log.Error(e, "{Name} failed", _name);
-                _wb.SetStatus("ทำไม่สำเร็จ: " + e.Message, error: true);
+                _wb.SetStatus("ทำไม่สำเร็จ: " + e.Message, true);
             }
             finally
             {
@@ -314,7 +314,7 @@ internal sealed class BarPicker
         if (id is null || _document.GetElement(id) is not { } element
             || element.get_BoundingBox(null) is not { } box)
         {
-            _wb.SetStatus("ยังไม่มีตัวอย่าง — ชี้หรือเลือกก่อน", error: true);
+            _wb.SetStatus("ยังไม่มีตัวอย่าง — ชี้หรือเลือกก่อน", true);
             return;
         }
         // Only an open view that is the active one can be zoomed; otherwise nothing happens.

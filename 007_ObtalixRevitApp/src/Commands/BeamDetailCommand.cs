@@ -2,7 +2,6 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
-using Obtalix.Core.Primitives;
 using Obtalix.Core.Rebar;
 using Obtalix.Revit.Adapter;
 using Serilog;
@@ -29,12 +28,12 @@ public sealed class BeamDetailCommand : CommandBase
         var document = ui?.Document;
         if (document == null || document.IsFamilyDocument)
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Fix);
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Info);
             return Result.Failed;
         }
         if (ui.ActiveView is not (ViewPlan or View3D or ViewSection))
         {
-            Tell("เปิดแปลน วิว 3D หรือรูปตัดที่เห็นคานก่อน แล้วสั่งใหม่", MessageKind.Fix);
+            Tell("เปิดแปลน วิว 3D หรือรูปตัดที่เห็นคานก่อน แล้วสั่งใหม่", MessageKind.Info);
             return Result.Failed;
         }
 
@@ -155,7 +154,7 @@ public sealed class BeamDetailCommand : CommandBase
             _bar.SetStatus(lines.Count == 0
                 ? _picker.Picking ? "คลิกคานทีละตัว · ลากกรอบ = ทุกคานในกรอบ · คลิกซ้ำ = เอาออก" : "กด เลือกคาน แล้วคลิกคานในวิว"
                 : $"{lines.Count} แนว · มีเหล็ก {withBars} แนว",
-                error: lines.Count > 0 && withBars == 0);
+                lines.Count > 0 && withBars == 0);
             // The notice appears only when every listed line lacks bars. A mix of lines with and
             // without bars just shows the count.
             if (lines.Count > 0 && withBars == 0)
@@ -163,7 +162,7 @@ public sealed class BeamDetailCommand : CommandBase
                     {
                         "แบบขยายวาดจากเหล็กที่สร้างด้วย เหล็กเสริม › คาน",
                         "สร้างเหล็กในคานแนวนี้ก่อน แล้วกลับมาเลือกใหม่",
-                    });
+                    }, true);
             else _bar.Workbench.HideNotice();
         }
 
@@ -211,7 +210,7 @@ public sealed class BeamDetailCommand : CommandBase
                 _bar.SetStatus(lines.Count == 0
                         ? "ยังไม่ได้เลือกคาน — กด เลือกคาน แล้วคลิกคานในวิว"
                         : "ไม่มีแนวที่ติ๊กและมีเหล็ก — สร้างเหล็กด้วย เหล็กเสริม › คาน ก่อน",
-                    error: true);
+                    true);
                 return;
             }
 
@@ -280,19 +279,19 @@ public sealed class BeamDetailCommand : CommandBase
                     : $"สร้างแบบขยายแล้ว {made.Count} แผ่น: {string.Join(" · ", made)}"
                       + (failures.Count > 0 ? $" · ไม่สำเร็จ {failures.Count}" : "")
                       + " · Ctrl+Z ย้อนได้ทั้งชุด",
-                error: made.Count == 0 || failures.Count > 0);
+                made.Count == 0 || failures.Count > 0);
             if (failures.Count > 0)
                 _bar.Workbench.ShowNotice("made:" + DateTime.UtcNow.Ticks,
                     made.Count > 0 ? $"สร้างแล้ว {made.Count} แผ่น · ไม่สำเร็จ {failures.Count}"
                                    : "สร้างแบบขยายไม่สำเร็จ",
-                    failures.Take(5).ToList(), partialSuccess: made.Count > 0);
+                    failures.Take(5).ToList(), warning: made.Count > 0);
         }
 
         private void Open(string partition)
         {
             if (new RevitModelWriter(_document).BeamSheetOf(partition) is not { } sheet)
             {
-                _bar.SetStatus("ไม่พบ Sheet ของแนวนี้แล้ว", error: true);
+                _bar.SetStatus("ไม่พบ Sheet ของแนวนี้แล้ว", true);
                 return;
             }
             // The view change is requested before closing the bar, because closing it ends the

@@ -103,9 +103,9 @@ internal static class BeamDetailSheets
     {
         System.Windows.Media.Color ink = set switch
         {
-            BmSet.Main or BmSet.Legs => Obtalix.Ui.BeamRebarPictures.Main,
-            BmSet.Closed or BmSet.Links => Obtalix.Ui.BeamRebarPictures.Extra,
-            BmSet.Band => Obtalix.Ui.BeamRebarPictures.Special,
+            BmSet.Top or BmSet.Bottom => Obtalix.Ui.BeamRebarPictures.Main,
+            BmSet.TopExtra or BmSet.BottomExtra => Obtalix.Ui.BeamRebarPictures.Extra,
+            BmSet.SpecialTies => Obtalix.Ui.BeamRebarPictures.Special,
             _ => Obtalix.Ui.BeamRebarPictures.Tie,
         };
         // Only RGB is returned; the colour's alpha is dropped.

@@ -36,7 +36,7 @@ public abstract class BeamRebarCommand : CommandBase
         Document? document = ui?.Document;
         if (document is null || document.IsFamilyDocument)
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Note);
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Info);
             return Result.Cancelled;
         }
         if (_open is { IsOpen: true })
@@ -247,7 +247,7 @@ public abstract class BeamRebarCommand : CommandBase
                 .Select(_document.GetElement).OfType<FamilyInstance>()];
             // A cantilever's free end is found from the beams it crosses.
             IReadOnlyList<FamilyInstance>? crossing = Kind == BmKind.Cantilever &&
-                _window.Settings.Root != BmRoot.Middle
+                _window.Settings.Root != BmRoot.Midspan
                     ? RevitBeamRebar.Crossing(beams) : null;
             _lines = [.. RevitBeamRebar.Lines(beams,
                 // Only a continuous command chains beams — a single one
@@ -326,9 +326,9 @@ public abstract class BeamRebarCommand : CommandBase
         /// <summary>The picture's colour for each bar set.</summary>
         static Color Colour(BmSet set) => set switch
         {
-            BmSet.Top1 or BmSet.Bot1 => BeamRebarPictures.Main,
-            BmSet.Top2 or BmSet.Bot2 => BeamRebarPictures.Extra,
-            BmSet.Special => BeamRebarPictures.Special,
+            BmSet.Top or BmSet.Bottom => BeamRebarPictures.Main,
+            BmSet.TopExtra or BmSet.BottomExtra => BeamRebarPictures.Extra,
+            BmSet.SpecialTies => BeamRebarPictures.Special,
             _ => BeamRebarPictures.Tie,
         };
 

@@ -24,14 +24,14 @@ public sealed partial class BendingDetailCommand : CommandBase
         var document = ui?.Document;
         if (document is null || document.IsFamilyDocument)
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Error);
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Failed);
             return Result.Cancelled;
         }
 
         // Picking works from a plan, a 3D view or a section.
         if (ui!.ActiveView is not (ViewPlan or View3D or ViewSection))
         {
-            Tell("เปิดแปลน วิว 3D หรือรูปตัดที่เห็นฐานราก/คานก่อน แล้วสั่งใหม่", MessageKind.Error);
+            Tell("เปิดแปลน วิว 3D หรือรูปตัดที่เห็นฐานราก/คานก่อน แล้วสั่งใหม่", MessageKind.Failed);
             return Result.Cancelled;
         }
 
@@ -107,7 +107,7 @@ public sealed partial class BendingDetailCommand : CommandBase
             _bar.Workbench.Create += () => _picker.Request(Create);
             _bar.Workbench.ZoomSample += () => _picker.Request(
                 () => _picker.ZoomTo(_picker.Picks.FirstOrDefault()),
-                animate: true);
+                resume: true);
             _bar.OpenView += partition => _picker.Request(() => Open(partition));
 
             // When the bar closes, stop the preview and repaint the view without it.

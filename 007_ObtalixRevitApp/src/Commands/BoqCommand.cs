@@ -1,4 +1,5 @@
 using System.IO;
+using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Obtalix.Core.Estimate;
@@ -32,7 +33,7 @@ public sealed class BoqCommand : CommandBase
         Document? document = uiDoc?.Document;
         if (uiDoc is null || document is null || document.IsFamilyDocument)
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Error);
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Failed);
             return Result.Cancelled;
         }
 
@@ -40,7 +41,7 @@ public sealed class BoqCommand : CommandBase
         // put it in.
         if (string.IsNullOrEmpty(document.PathName) || document.IsModelInCloud)
         {
-            Tell("บันทึกไฟล์โมเดลลงเครื่องก่อน — ใบประมาณราคาเก็บไว้ข้างไฟล์ .rvt (ชื่อเดียวกัน นามสกุล .obtalix.db)", MessageKind.Error);
+            Tell("บันทึกไฟล์โมเดลลงเครื่องก่อน — ใบประมาณราคาเก็บไว้ข้างไฟล์ .rvt (ชื่อเดียวกัน นามสกุล .obtalix.db)", MessageKind.Failed);
             return Result.Cancelled;
         }
 
@@ -67,7 +68,7 @@ public sealed class BoqCommand : CommandBase
         ScanResult scan = ScanModelCommand.Latest(document) ?? ScanModelCommand.Scan(document, modelName);
         ProjectInfoValues info = PermitDocsCommand.ProjectValues(new RevitModelReader(document));
         string project = info.Get(ProjectInfoField.ProjectName).Trim();
-        string owner1 = info.Get(ProjectInfoField.Owner).Trim();
+        string owner1 = info.Get(ProjectInfoField.ClientName).Trim();
         string file = Path.GetFileNameWithoutExtension(modelPath);
         EstimateStore estimate = EstimateStore.Open(EstimateStore.PathFor(modelPath), RevitScanReader.ProjectId(document), DateTimeOffset.Now);
         LibraryStore library;
@@ -98,11 +99,11 @@ public sealed class BoqCommand : CommandBase
             {
                 if (document.IsValidObject) ReadinessCommand.Open(document, app.MainWindowHandle);
             }),
-            info.Get(ProjectInfoField.ProjectNumber).Trim(),
-            string.Join(" ", info.Get(ProjectInfoField.Address)
+            info.Get(ProjectInfoField.ProjectCode).Trim(),
+            string.Join(" ", info.Get(ProjectInfoField.SiteAddress)
                 .Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)),
             Path.GetDirectoryName(modelPath) ?? string.Empty,
-            info.Get(ProjectInfoField.Designer).Trim(),
+            info.Get(ProjectInfoField.Author).Trim(),
             done => RevitTask.Current.Run("BOQ", _ => done(document.IsValidObject
                 ? ReadinessCheck.Run(RevitReadinessReader.Read(document), library.UniFormats(), library.UniFormatWbs())
                 : null)));

@@ -30,7 +30,7 @@ public sealed partial class CeilingBorderCommand : CommandBase
         var document = ui?.Document;
         if (document == null || document.IsFamilyDocument)
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Error);
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Failed);
             return Result.Cancelled;
         }
 
@@ -39,7 +39,7 @@ public sealed partial class CeilingBorderCommand : CommandBase
         RevitCorniceFamily.Offer(document, "Ceiling Border - Rectangular");
         if (RevitWallCornice.FramingTypes(document).Count == 0)
         {
-            Tell("ไฟล์นี้ยังไม่มี Structural Framing — โหลดแฟมิลี่ Framing ที่จะใช้เป็นบัวก่อน แล้วสั่งใหม่", MessageKind.Error);
+            Tell("ไฟล์นี้ยังไม่มี Structural Framing — โหลดแฟมิลี่ Framing ที่จะใช้เป็นบัวก่อน แล้วสั่งใหม่", MessageKind.Failed);
             return Result.Cancelled;
         }
 
@@ -166,7 +166,7 @@ public sealed partial class CeilingBorderCommand : CommandBase
                     if (!_document.IsValidObject)
                     {
                         _bar.Close();
-                        Say(_command.CommandName, MessageKind.Error, "ไฟล์ถูกปิดไปแล้ว — สั่งใหม่อีกครั้ง");
+                        Say(_command.CommandName, MessageKind.Failed, "ไฟล์ถูกปิดไปแล้ว — สั่งใหม่อีกครั้ง");
                         return;
                     }
 
@@ -226,6 +226,10 @@ public sealed partial class CeilingBorderCommand : CommandBase
                 }
             }
         }
+
+        /// <summary>Whether the chosen type cuts its corners at 45° (its family has a mitre axis).</summary>
+        private bool Mitred() => _bar.TypeName is { } name && _types.TryGetValue(name, out var type)
+            && type.IsValidObject && RevitCorniceFamily.AxisOf(type) is not null;
 
         CorniceType Section()
         {
@@ -289,7 +293,7 @@ public sealed partial class CeilingBorderCommand : CommandBase
         void Show(string said)
         {
             var section = Section();
-            (var pieces, var joins, var miters, var length, int curved) = section is null ? (new List<(CorniceFace, CornicePiece)>(), new List<CorniceJoin>(), new List<CorniceMiter>(), 0d, 0) : Plan(section);
+            (var pieces, var joins, var miters, var length, int curved) = section is null ? (new List<(CorniceFace Face, CornicePiece Piece)>(), new List<CorniceJoin>(), new List<CorniceMiter>(), 0d, 0) : Plan(section);
             _bar.SetFound(_ceilings.Count, pieces.Count);
             var geometry = new List<(XYZ[] Outline, ColorWithTransparency Line, ColorWithTransparency Fill)>();
             if (section is not null)

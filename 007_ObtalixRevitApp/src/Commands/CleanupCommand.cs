@@ -149,7 +149,7 @@ public sealed class CleanupCommand : CommandBase
         CleanupOutcome outcome;
         // The window is opened with canCancel, and its token is threaded through the progress
         // object so both the re-read and the apply can throw OperationCanceledException.
-        using (var modal = ProgressWindow.Show(CommandName, application.MainWindowHandle, canCancel: true))
+        using (var modal = ProgressWindow.Show(CommandName, application.MainWindowHandle))
         {
             var progress = new CleanupProgress(modal, modal.CancellationToken);
             try
@@ -187,22 +187,22 @@ public sealed class CleanupCommand : CommandBase
             outcome.Deleted.Count, outcome.AlongWith, outcome.Purged.Count,
             run.Skipped.Count, outcome.Failed.Count, outcome.RolledBack);
 
-        var issues = outcome.Failed.Select(failed => $"{failed.Item.Name}: {failed.Reason}").ToList();
+        var issues = outcome.Failed.Select(failed => $"{failed.Item1.Name}: {failed.Item2}").ToList();
         if (outcome.RolledBack is not null)
         {
             // Everything is back.
-            MessageWindow.Show(Host.MainWindow, MessageKind.Error, CommandName,
-                outcome.RolledBack, issues: issues);
+            MessageWindow.Show(Host.MainWindow, MessageKind.Failed, CommandName,
+                outcome.RolledBack, failures: issues);
             return;
         }
 
         MessageWindow.Show(
             Host.MainWindow,
-            issues.Count == 0 ? MessageKind.Success : MessageKind.Warning,
+            issues.Count == 0 ? MessageKind.Success : MessageKind.Partial,
             CommandName,
             CleanupReport.Headline(outcome.Deleted, outcome.AlongWith, outcome.Purged.Count, plan.Sheets),
             details: CleanupReport.Details(run, outcome.Purged.Select(item => item.Id).ToList()),
-            issues: issues);
+            failures: issues);
     }
 
     /// <summary>Stop if the document this window is about has been closed.</summary>

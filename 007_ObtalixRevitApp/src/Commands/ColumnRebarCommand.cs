@@ -5,7 +5,6 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using Obtalix.Core.Rebar;
 using Obtalix.Revit.Adapter;
-using Obtalix.Revit.App.Infrastructure;
 using Obtalix.Ui;
 using System.Windows;
 using System.Windows.Media.Media3D;
@@ -28,7 +27,7 @@ public sealed class ColumnRebarCommand : CommandBase
         // Rebar needs host elements in a project, so family documents are turned away.
         if (document is null || document.IsFamilyDocument)
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Warning);
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Info);
             return Result.Cancelled;
         }
 
@@ -520,7 +519,7 @@ public sealed class ColumnRebarCommand : CommandBase
                 }
 
                 // Then couple each column's main bars to those of the column above it.
-                if (s.Lap.Kind == CrLapKind.Coupler && s.Lap.Mode != CrSpliceMode.None)
+                if (s.Lap.Kind == CrLapKind.Coupler && s.Lap.Mode != CrSpliceMode.Continuous)
                 {
                     // The document is regenerated so the new bars are in place before couplers are
                     // attached to them.
@@ -543,7 +542,7 @@ public sealed class ColumnRebarCommand : CommandBase
                     {
                         CrSet.Main => (ColumnRebarPictures.Main.R, ColumnRebarPictures.Main.G, ColumnRebarPictures.Main.B),
                         CrSet.Cross => (ColumnRebarPictures.Cross.R, ColumnRebarPictures.Cross.G, ColumnRebarPictures.Cross.B),
-                        CrSet.Dowel => (ColumnRebarPictures.Dowel.R, ColumnRebarPictures.Dowel.G, ColumnRebarPictures.Dowel.B),
+                        CrSet.Dowels => (ColumnRebarPictures.Dowel.R, ColumnRebarPictures.Dowel.G, ColumnRebarPictures.Dowel.B),
                         _ => (ColumnRebarPictures.Tie.R, ColumnRebarPictures.Tie.G, ColumnRebarPictures.Tie.B),
                     });
                 }

@@ -43,7 +43,7 @@ public sealed class ContourCommand : CommandBase
         var document = ui?.Document;
         if (ui == null || document is not { IsFamilyDocument: false })
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Warning);
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Info);
             return Result.Cancelled;
         }
 
@@ -54,7 +54,7 @@ public sealed class ContourCommand : CommandBase
             Tell(
                 "เปิดแปลน (เช่น ผัง Site) แล้วสั่งใหม่ — "
                 + "มาตราส่วน พื้นที่นอกสำรวจ และป้ายระดับเป็นของแปลน",
-                MessageKind.Warning);
+                MessageKind.Info);
             return Result.Cancelled;
         }
 
@@ -495,7 +495,7 @@ public sealed class ContourCommand : CommandBase
             _ui.Application.PostCommand(
                 RevitCommandId.LookupPostableCommandId(PostableCommand.FilledRegion));
             _bar.SetStatus(
-                "วาดขอบเขต" + RevitContour.Outside[kind].Label + "ด้วย Filled Region แล้วกด ✓ Finish Edit Mode"
+                "วาดขอบเขต" + RevitContour.Outside[kind].label + "ด้วย Filled Region แล้วกด ✓ Finish Edit Mode"
                 + " — เส้นชั้นใต้ขอบเขตถูกบังในแปลนนี้");
             SetForegroundWindow(_revit);
         }

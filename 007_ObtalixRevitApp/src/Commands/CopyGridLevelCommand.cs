@@ -6,8 +6,6 @@ using Autodesk.Revit.UI.Selection;
 using Obtalix.Core.Changes;
 using Obtalix.Core.GridLevels;
 using Obtalix.Ui;
-using static Obtalix.Revit.App.Commands.RevitLaunch;
-using Obtalix.Revit.App.Windows;
 using Obtalix.Revit.Adapter;
 using Serilog;
 
@@ -36,7 +34,7 @@ public sealed class CopyGridLevelCommand : CommandBase
         var document = ui?.Document;
         if (document is null || document.IsFamilyDocument)
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Warning);
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Info);
             return Result.Cancelled;
         }
 
@@ -56,7 +54,7 @@ public sealed class CopyGridLevelCommand : CommandBase
         if (links.Count == 0)
         {
             Tell("ไฟล์นี้ยังไม่มีไฟล์ลิงก์ที่โหลดอยู่ — Insert › Link Revit ไฟล์ที่มีกริดและระดับก่อน แล้วลองใหม่",
-                MessageKind.Warning);
+                MessageKind.Info);
             return Result.Cancelled;
         }
 
@@ -160,7 +158,7 @@ public sealed class CopyGridLevelCommand : CommandBase
             _bar.Show();
             _bar.SetStatus(
                 "กด คลิกเลือก แล้วคลิกกริด (ในผัง) หรือระดับ (ในรูปด้าน/รูปตัด) ของลิงก์ทีละเส้น · Finish = คัดลอก",
-                error: false);
+                false);
         }
 
         /// <summary>
@@ -221,7 +219,7 @@ public sealed class CopyGridLevelCommand : CommandBase
                         _bar.Close();
                         Say(
                             _command.CommandName,
-                            MessageKind.Warning,
+                            MessageKind.Info,
                             "ไฟล์ถูกปิดไปแล้ว — สั่งใหม่อีกครั้ง");
                         return;
                     }
@@ -231,7 +229,7 @@ public sealed class CopyGridLevelCommand : CommandBase
                 catch (Exception exception) when (exception is not Autodesk.Revit.Exceptions.OperationCanceledException)
                 {
                     Log.Error(exception, "Copy Grid&Level failed");
-                    _bar.SetStatus($"ทำไม่สำเร็จ: {exception.Message}", error: true);
+                    _bar.SetStatus($"ทำไม่สำเร็จ: {exception.Message}", true);
                 }
                 finally
                 {
@@ -263,7 +261,7 @@ public sealed class CopyGridLevelCommand : CommandBase
                 {
                     _bar.SetStatus(
                         $"คลิกกริดหรือระดับใน {_link.Name} · คลิกซ้ำ = เอาออก · Esc = หยุดเลือก · Finish = คัดลอก",
-                        error: false);
+                        false);
 
                     // Esc / Enter / close surface as an OperationCanceledException to the loop
                     // handler, which unwinds the pick without touching anything picked.
@@ -331,7 +329,7 @@ public sealed class CopyGridLevelCommand : CommandBase
             {
                 _bar.SetStatus(
                     said is null ? $"ที่เลือก {rows.Count} เส้น · {tally}" : $"{said} · {tally}",
-                    error: false);
+                    false);
             }
         }
 

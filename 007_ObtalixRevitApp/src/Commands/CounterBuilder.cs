@@ -119,7 +119,7 @@ internal static class CounterBuilder
             floors++;
         }
 
-        if (spec.BaseOn && spec.Build == CounterBuild.Concrete)
+        if (spec.BaseOn && spec.Build == CounterBuild.Masonry)
         {
             var concrete = Material(document, "Masonry", "Plaster", new Color(216, 210, 200));
             var slabType = FloorType(document, $"CounterSlab(พื้นเคาน์เตอร์) {spec.SlabThickness:0}mm",
@@ -188,18 +188,18 @@ internal static class CounterBuilder
     /// <summary>Every cabinet to build, cut into its pieces : core frames, mm, local.</summary>
     private static IEnumerable<Unit> Units(KitchenSpec spec, KitchenPlace place)
     {
-        // The parts drawn into cabinets: the border, slab, partition and top are not.
+        // The parts drawn into cabinets: the slab, partition and top are not.
         KitchenPart[] cutters =
         [
             .. KitchenGeometry.Parts(spec)
-                .Where(p => p.Role is not (PartRole.Border or PartRole.Slab or PartRole.Partition
+                .Where(p => p.Role is not (PartRole.Slab or PartRole.Partition
                     or PartRole.Top)),
         ];
 
-        // The solids drawn into cabinets: all but the border.
+        // The solids drawn into cabinets: all of them.
         KitchenSolid[] witnesses =
         [
-            .. KitchenGeometry.Solids(spec).Where(x => x.Role is not PartRole.Border),
+            .. KitchenGeometry.Solids(spec),
         ];
 
         // Which way the place's axes turn: a cabinet whose run turns the other way is mirrored.
@@ -274,12 +274,11 @@ internal static class CounterBuilder
 
     private static string PieceMaterial(KitchenSpec spec, Cabinet cabinet, PartRole role) => role switch
     {
-        PartRole.Door or PartRole.Drawer or PartRole.Panel => cabinet.Material ?? spec.FrontMaterial,
-        PartRole.Toe => "Plinth",
+        PartRole.Front or PartRole.WallFront or PartRole.Filler => cabinet.Material ?? spec.FrontMaterial,
+        PartRole.Plinth => "Plinth",
         PartRole.Handle => "Handle",
-        PartRole.Gap => "Recess",
-        PartRole.Splitter => spec.Material,
-        _ when cabinet.Kind == CabinetKind.BuiltIn => "Appliance",
+        PartRole.Recess => "Recess",
+        _ when cabinet.Kind == CabinetKind.Appliance => "Appliance",
         _ => spec.Material,
     };
 
@@ -296,7 +295,7 @@ internal static class CounterBuilder
         var height = pieces.Min(p => p.Z0);
         var max = pieces.Max(p => p.Z1) - height;
 
-        var hands = spec.Build == CounterBuild.Concrete && cabinet.Layer == CabinetLayer.Base
+        var hands = spec.Build == CounterBuild.Masonry && cabinet.Layer == CabinetLayer.Base
             ? "CounterFront(บานเคาน์เตอร์)"
             : cabinet.Layer == CabinetLayer.Wall ? "CounterWall(ตู้บน)" : "CounterBase(ตู้ล่าง)";
         var size = $"{Millimetres(width)}x{Millimetres(depth)}x{Millimetres(max)}";

@@ -46,7 +46,7 @@ public sealed class CounterCommand : CommandBase
         var document = commandData.Application.ActiveUIDocument?.Document;
         if (document is null || document.IsFamilyDocument)
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Warn);
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Info);
             return Result.Failed;
         }
 
@@ -325,7 +325,7 @@ internal sealed class CounterPlacer : IDisposable
         var screen = ViewScreen.Of(ui, plan);
         if (screen is null)
             return null;
-        var placer = new CounterPlacer(ui, plan, screen, spec, turn!, revit);
+        var placer = new CounterPlacer(ui, plan, screen, spec, turn.GetValueOrDefault(), revit);
         placer.HideRoomFill();
         placer._bar.Show();
         return placer;

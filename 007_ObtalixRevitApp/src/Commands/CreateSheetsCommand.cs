@@ -32,7 +32,7 @@ public sealed class CreateSheetsCommand : CommandBase
         var document = commandData.Application.ActiveUIDocument?.Document;
         if (document is null)
         {
-            Tell("เปิดโมเดลก่อนแล้วลองใหม่", MessageKind.Warn);
+            Tell("เปิดโมเดลก่อนแล้วลองใหม่", MessageKind.Info);
             return Result.Failed;
         }
 
@@ -41,14 +41,14 @@ public sealed class CreateSheetsCommand : CommandBase
         var titleblocks = Timed("titleblocks", reader.Titleblocks);
         if (titleblocks.Count == 0)
         {
-            Tell("ไฟล์นี้ยังไม่มี titleblock\n\nโหลด titleblock family เข้ามาก่อน (Insert → Load Family) แล้วลองใหม่", MessageKind.Warn);
+            Tell("ไฟล์นี้ยังไม่มี titleblock\n\nโหลด titleblock family เข้ามาก่อน (Insert → Load Family) แล้วลองใหม่", MessageKind.Info);
             return Result.Failed;
         }
 
         var views = Timed("views", reader.Views);
         if (views.Count == 0)
         {
-            Tell("ไฟล์นี้ยังไม่มีวิวที่วางบนชีตได้", MessageKind.Warn);
+            Tell("ไฟล์นี้ยังไม่มีวิวที่วางบนชีตได้", MessageKind.Info);
             return Result.Failed;
         }
 
@@ -103,7 +103,7 @@ public sealed class CreateSheetsCommand : CommandBase
         {
             if (!document.IsValidObject)
             {
-                Tell("ไฟล์ที่เปิดหน้าจอนี้ไว้ถูกปิดไปแล้ว — เปิดไฟล์แล้วสั่งใหม่", MessageKind.Warn);
+                Tell("ไฟล์ที่เปิดหน้าจอนี้ไว้ถูกปิดไปแล้ว — เปิดไฟล์แล้วสั่งใหม่", MessageKind.Info);
                 return;
             }
 

@@ -28,14 +28,14 @@ public sealed class CutFillCommand : CommandBase
         var document = ui?.Document;
         if (document == null || document.IsFamilyDocument)
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Warning);
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Info);
             return Result.Cancelled;
         }
         // Templates are excluded because a template view cannot be the view the fills are painted
         // on.
         if (ui!.ActiveView is not Autodesk.Revit.DB.View3D { IsTemplate: false } view)
         {
-            Tell("เปิดวิว 3D ที่จะถมสีหน้าตัดก่อน แล้วสั่งใหม่", MessageKind.Warning);
+            Tell("เปิดวิว 3D ที่จะถมสีหน้าตัดก่อน แล้วสั่งใหม่", MessageKind.Info);
             return Result.Cancelled;
         }
 

@@ -4,7 +4,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.DirectContext3D;
 using Autodesk.Revit.DB.ExternalService;
-using Autodesk.Revit.DB.ExternalService.ExternalServices;
+using static Autodesk.Revit.DB.ExternalService.ExternalServices;
 using Obtalix.Core.GridLevels;
 
 namespace Obtalix.Revit.App.Commands
@@ -167,10 +167,10 @@ namespace Obtalix.Revit.App.Commands
             {
                 (XYZ a, XYZ b)? seg = d.Kind switch
                 {
-                    LinkDatumKind.GridLine when view is ViewPlan plan
+                    LinkDatumKind.Grid when view is ViewPlan plan
                         => GridIn(plan, new XYZ(F(d.Start.X), F(d.Start.Y), 0), new XYZ(F(d.End.X), F(d.End.Y), 0)),
                     // level line inside an elevation/section: along the crop plane
-                    LinkDatumKind.LevelLine when view is ViewSection
+                    LinkDatumKind.Level when view is ViewSection
                         => LevelIn(view, F(d.ElevationMm + _elevationBaseMm)),
                     _ => null
                 };

@@ -19,7 +19,7 @@ public sealed class DeleteReinforcementCommand : CommandBase
         // rather than Failed.
         if (document == null || document.IsFamilyDocument)
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Warning);
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Info);
             return Result.Cancelled;
         }
 
@@ -48,7 +48,7 @@ public sealed class DeleteReinforcementCommand : CommandBase
             return Result.Cancelled;
         }
 
-        List<string> templates = FootingTemplateViews.Templates().Templates.Select(t => t.Id).ToList();
+        List<string> templates = FootingTemplateViews.Templates().Webwide.Select(t => t.Id).ToList();
         List<(Element Host, string? ToolId, IReadOnlyList<ElementId> Owned)> results = hosts
             .Select(h => (
                 h,
@@ -66,7 +66,7 @@ public sealed class DeleteReinforcementCommand : CommandBase
             Tell(
                 $"ไม่มีเหล็กที่ add-in สร้างในชิ้นส่วนที่เลือก ({hosts.Count} ชิ้น)\n\n"
                 + "เหล็กที่วางเองไม่ถูกแตะ — ลบเองได้ตามปกติของ Revit",
-                MessageKind.Warning);
+                MessageKind.Info);
             return Result.Cancelled;
         }
 

@@ -20,7 +20,7 @@ public sealed class DetailLayoutCommand : CommandBase
         var document = uiDocument?.Document;
         if (document is null || document.IsFamilyDocument)
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Warning);
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Info);
             return Result.Cancelled;
         }
 
@@ -44,7 +44,7 @@ public sealed class DetailLayoutCommand : CommandBase
 
         new DetailLayoutWindow(keys,
                 key => shapes.TryGetValue(key, out var shape) ? shape : shapes[key] = Measure(document, symbols, key),
-                Folder, DlWork.Layout, commandData.Application.MainWindowHandle, views)
+                Folder, DlWork.Footing, commandData.Application.MainWindowHandle, views)
             .Window.ShowDialog();
         return Result.Succeeded;
     }

@@ -24,7 +24,7 @@ public sealed class DetailListCommand : CommandBase
         var document = ui?.Document;
         if (document is null || document.IsFamilyDocument)
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Error);
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Failed);
             return Result.Cancelled;
         }
 
@@ -139,11 +139,11 @@ public sealed class DetailListCommand : CommandBase
                     $"{headline?.Footing.Symbol.Name ?? "–"}{(read is null ? "" : $" · {read.WidthMm:0}×{read.LengthMm:0}×{read.ThicknessMm:0}")} · {(headline is null ? 0 : RevitFootingRebarReader.SameType(headline.Footing).Count)} ฐาน",
                     state?.AnchorName ?? standIn?.Name ?? "–",
                     ScaleOn(sheet, "|Plan") is var scale && scale > 0 ? scale : state?.Scale ?? 0,
-                    status, StatusEndings: status == FdStatus.Missing ? standIn?.Name : null,
-                    Changed: state is not null && anchor is not null
+                    status, StandIn: status == FdStatus.AnchorGone ? standIn?.Name : null,
+                    Changes: state is not null && anchor is not null
                         ? FdList.Changes(state.Bars, notes) : [],
                     MadeAt: state?.MadeAt,
-                    CanRedraw: headline is not null, Layout: state?.Layout));
+                    CanUpdate: headline is not null, Layout: state?.Layout));
             }
 
             foreach (var (sheet, partition, state) in writer.BeamSheets())
@@ -160,9 +160,9 @@ public sealed class DetailListCommand : CommandBase
                 var notes = held is null ? Array.Empty<FdBarNote>() : BeamDetailSheets.Notes(_document, held.Bars);
                 // Untracked comes before Missing, and Missing comes before the bar comparison. So
                 // changes are only listed when every beam still exists.
-                var status = state is null ? FdStatus.Untracked
-                    : held is null ? FdStatus.Missing
-                    : missing > 0 ? FdStatus.Missing
+                var status = state is null ? FdStatus.Unknown
+                    : held is null ? FdStatus.AnchorGone
+                    : missing > 0 ? FdStatus.AnchorGone
                     : FdList.Status(
                         new FdSheetState("beam", "", 1, [], state.Bars, state.MadeAt), true, notes);
                 var read = held?.Read;
@@ -171,10 +171,10 @@ public sealed class DetailListCommand : CommandBase
                     read is null ? "–" : read.Beams[0].Id.Value.ToString(CultureInfo.InvariantCulture),
                     ScaleOn(sheet, "|Elevation") is var fit && fit > 0 ? fit : 0,
                     status,
-                    StatusEndings: missing > 0 && held is not null ? $"เหลือ {held.Read.Beams.Count} คาน" : null,
-                    Changed: state is not null && held is not null && missing == 0
+                    StandIn: missing > 0 && held is not null ? $"เหลือ {held.Read.Beams.Count} คาน" : null,
+                    Changes: state is not null && held is not null && missing == 0
                         ? FdList.Changes(state.Bars, notes, DetailList.BeamSideWord) : [],
-                    MadeAt: state?.MadeAt, CanRedraw: held is not null && held.Bars.Count > 0,
+                    MadeAt: state?.MadeAt, CanUpdate: held is not null && held.Bars.Count > 0,
                     Layout: state?.Layout));
             }
 
@@ -182,10 +182,10 @@ public sealed class DetailListCommand : CommandBase
             _window.SetLibrary(Library());
             _window.SetRows(rows);
             // The status line names at most the first three rows that are not Fresh.
-            var attention = rows.Count(r => r.Status != FdStatus.Fresh);
+            var attention = rows.Count(r => r.Status != FdStatus.UpToDate);
             _window.SetStatus(rows.Count == 0 ? "ยังไม่มีแบบขยายในไฟล์นี้"
                 : attention == 0 ? $"{rows.Count} แผ่น ทันสมัยทั้งหมด"
-                : string.Join(" · ", rows.Where(r => r.Status != FdStatus.Fresh).Take(3)
+                : string.Join(" · ", rows.Where(r => r.Status != FdStatus.UpToDate).Take(3)
                     .Select(r => $"{r.Sheet} {FdList.StatusText(r.Status, r.StandIn)}")), error: false);
         }
 

@@ -31,7 +31,7 @@ public sealed class DoorWindowLegendCommand : CommandBase
         Document? document = commandData.Application.ActiveUIDocument?.Document;
         if (document is null || document.IsFamilyDocument)
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Stopped); return Result.Cancelled;
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Info); return Result.Cancelled;
         }
         string file = document.PathName.Length > 0 ? document.PathName : document.Title;
 
@@ -46,13 +46,13 @@ public sealed class DoorWindowLegendCommand : CommandBase
         RevitLegendReader reader = new(document);
         if (reader.WhyNot() is { } why)
         {
-            Tell(why, MessageKind.Stopped); return Result.Cancelled;
+            Tell(why, MessageKind.Info); return Result.Cancelled;
         }
 
         IReadOnlyList<OpeningType> openings = Timed("openings", reader.Openings);
         if (openings.Count == 0)
         {
-            Tell("โมเดลนี้ยังไม่มีประตูหรือหน้าต่างวางอยู่", MessageKind.Stopped); return Result.Cancelled;
+            Tell("โมเดลนี้ยังไม่มีประตูหรือหน้าต่างวางอยู่", MessageKind.Info); return Result.Cancelled;
         }
         Log.Information("Door and window legend: {Doors} door type(s), {Windows} window type(s) placed",
             openings.Count(o => o.Kind is OpeningKind.Door), openings.Count(o => o.Kind is OpeningKind.Window));
@@ -89,7 +89,7 @@ public sealed class DoorWindowLegendCommand : CommandBase
             // read from it.
             if (!document.IsValidObject)
             {
-                Tell("ไฟล์ที่เปิดหน้าจอนี้ไว้ถูกปิดไปแล้ว — ค่าที่พิมพ์ยังเก็บเป็นร่างไว้ในเครื่อง", MessageKind.Stopped);
+                Tell("ไฟล์ที่เปิดหน้าจอนี้ไว้ถูกปิดไปแล้ว — ค่าที่พิมพ์ยังเก็บเป็นร่างไว้ในเครื่อง", MessageKind.Info);
                 done(false);
                 return;
             }
@@ -118,7 +118,7 @@ public sealed class DoorWindowLegendCommand : CommandBase
         {
             if (!document.IsValidObject)
             {
-                Tell("ไฟล์ที่เปิดหน้าจอนี้ไว้ถูกปิดไปแล้ว — เปิดไฟล์แล้วสั่งใหม่", MessageKind.Stopped);
+                Tell("ไฟล์ที่เปิดหน้าจอนี้ไว้ถูกปิดไปแล้ว — เปิดไฟล์แล้วสั่งใหม่", MessageKind.Info);
                 return;
             }
 
@@ -133,7 +133,7 @@ public sealed class DoorWindowLegendCommand : CommandBase
             // element ids may have moved since the window opened.
             List<OpeningType> types = [.. LegendEdits.Apply(openings, edits).Where(o => wanted.Contains(o.Row.TypeGlobalId))];
             if (types.Count == 0)
-            { Tell("type ที่เลือกไม่อยู่ในไฟล์แล้ว — เปิดคำสั่งใหม่", MessageKind.Stopped); return; }
+            { Tell("type ที่เลือกไม่อยู่ในไฟล์แล้ว — เปิดคำสั่งใหม่", MessageKind.Info); return; }
 
             LegendSetInFile? last = LegendSets.Last(reader.Pages());
             // The last set is read again inside the task, so a set deleted or switched between
@@ -141,7 +141,7 @@ public sealed class DoorWindowLegendCommand : CommandBase
             // writing into the wrong set.
             if (placement != LegendPlacement.NewPage &&
                 (last is null || last.Separate != settings.Separate))
-            { Tell("ไม่พบ Legend ชุดเดิมแล้ว — อาจถูกลบไประหว่างนี้ · สั่งใหม่แล้วเลือกสร้างหน้าใหม่", MessageKind.Stopped); return; }
+            { Tell("ไม่พบ Legend ชุดเดิมแล้ว — อาจถูกลบไประหว่างนี้ · สั่งใหม่แล้วเลือกสร้างหน้าใหม่", MessageKind.Info); return; }
 
             UseOpenLegendOperation? open = null;
             switch (placement)
@@ -193,7 +193,7 @@ public sealed class DoorWindowLegendCommand : CommandBase
             {
                 group.RollBack();
                 Log.Warning(exception, "Door and window legend: could not bring in a legend component");
-                Tell(exception.Message, MessageKind.Stopped);
+                Tell(exception.Message, MessageKind.Info);
                 return;
             }
             ChangeSetResult result = ApplyChangeSetWithProgress(application, document,

@@ -29,14 +29,14 @@ public sealed partial class DrawingDetailCommand : CommandBase
         var ui = commandData.Application.ActiveUIDocument;
         if (ui?.Document is not { IsFamilyDocument: false })
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Error);
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Failed);
             return Result.Cancelled;
         }
 
         var kind = ui.ActiveView;
         if (kind is not ViewPlan and not View3D and not ViewSection)
         {
-            Tell("เปิดแปลน วิว 3D หรือรูปตัดที่เห็นโครงสร้างก่อน แล้วสั่งใหม่", MessageKind.Error);
+            Tell("เปิดแปลน วิว 3D หรือรูปตัดที่เห็นโครงสร้างก่อน แล้วสั่งใหม่", MessageKind.Failed);
             return Result.Cancelled;
         }
 
@@ -203,7 +203,7 @@ public sealed partial class DrawingDetailCommand : CommandBase
                 var hot = _document.GetElement(hovered);
                 if (hot != null)
                 {
-                    triangles.AddRange(_skin.Of(hot, System.Windows.Media.Color.FromRgb(240, 154, 94)));
+                    triangles.AddRange(_skin.Of(hot, System.Windows.Media.Color.FromRgb(240, 154, 94), 0));
                 }
             }
 
@@ -292,7 +292,7 @@ public sealed partial class DrawingDetailCommand : CommandBase
                                 sheet = FootingDetailSheets.Draw(_document, row.Footing, row.Partition, FdQuick.AllParts, prefix, start, _bar.Paper,
                                     layouts == null && row.Sheet == null, layouts);
                             }
-                            else if (row.Work == DlWork.Stairs)
+                            else if (row.Work == DlWork.Stair)
                             {
                                 var dwg = new RevitModelWriter(_document);
                                 sheet = dwg.StairSheet(row.Stairs!, row.Bars, row.Partition, prefix, start, _bar.Paper, layouts?[0]);
@@ -407,7 +407,7 @@ public sealed partial class DrawingDetailCommand : CommandBase
             var sheet = work == DlWork.Footing ? dwg.FootingSheetOf(partition)
                 : work == DlWork.Column ? dwg.ColumnSheetOf(partition)
                 : work == DlWork.Slab ? dwg.SlabSheetOf(partition)
-                : work == DlWork.Stairs ? dwg.StairSheetOf(partition) : dwg.BeamSheetOf(partition);
+                : work == DlWork.Stair ? dwg.StairSheetOf(partition) : dwg.BeamSheetOf(partition);
             if (sheet == null)
             {
                 _bar.SetStatus("ไม่พบ Sheet ของแถวนี้แล้ว", true);

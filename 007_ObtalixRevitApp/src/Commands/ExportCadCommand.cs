@@ -26,13 +26,13 @@ public sealed class ExportCadCommand : CommandBase
     protected override Result Run(ExternalCommandData commandData)
     {
         var document = commandData.Application.ActiveUIDocument?.Document;
-        if (document == null) { Tell("เปิดโมเดลก่อนแล้วลองใหม่", MessageKind.Blocked); return Result.Failed; }
+        if (document == null) { Tell("เปิดโมเดลก่อนแล้วลองใหม่", MessageKind.Info); return Result.Failed; }
 
         var reader = new RevitExportReader(document);
         var sheets = Timed("sheets", reader.Sheets);
         if (sheets.Count == 0)
         { Tell("ไฟล์นี้ยังไม่มีชีตที่ส่งออกได้\n"
-               + "\nสร้างชีตก่อน (ปุ่ม \"สร้างชีต\") แล้วลองใหม่", MessageKind.Blocked); return Result.Failed; }
+               + "\nสร้างชีตก่อน (ปุ่ม \"สร้างชีต\") แล้วลองใหม่", MessageKind.Info); return Result.Failed; }
 
         var cadSheets = Timed("sheet sizes and scales", () => RevitCadSheets.Read(document, sheets));
         var setups = Timed("DWG setups", reader.DwgSetups);
@@ -65,7 +65,7 @@ public sealed class ExportCadCommand : CommandBase
         RevitTask.Current.Run(CommandName, application =>
         {
             if (!document.IsValidObject)
-            { Say(CommandName, MessageKind.Blocked, "ไฟล์ที่เปิดหน้าจอนี้ไว้ถูกปิดไปแล้ว — เปิดไฟล์แล้วสั่งใหม่"); return; }
+            { Say(CommandName, MessageKind.Info, "ไฟล์ที่เปิดหน้าจอนี้ไว้ถูกปิดไปแล้ว — เปิดไฟล์แล้วสั่งใหม่"); return; }
 
             // The timestamp plus six hex digits of a new GUID keeps two exports started in the
             // same second from sharing a work folder.
@@ -89,12 +89,12 @@ public sealed class ExportCadCommand : CommandBase
             {
                 string saved;
                 int images;
-                using (var reporter = ProgressWindow.Show(CommandName, application.MainWindowHandle, showImport: false))
+                using (var reporter = ProgressWindow.Show(CommandName, application.MainWindowHandle))
                 {
                     var cancel = reporter.CancellationToken;
                     // Every sheet is written by Revit into the work folder, from which AutoCAD
                     // picks it up by the planned file name.
-                    var revit = new RevitExporter(document, work, request.DwgSetup, true, PdfEngine.Revit);
+                    var revit = new RevitExporter(document, work, request.DwgSetup, true, PdfEngine.RevitExport);
                     for (int i = 0; i < count; i++)
                     {
                         // Cancellation is checked before each sheet, so a Stop takes effect
@@ -140,7 +140,7 @@ public sealed class ExportCadCommand : CommandBase
             {
                 // Cancelling throws before the move into the user's folder, so nothing there has
                 // been written; the work folder is still deleted.
-                Say(CommandName, MessageKind.Blocked, "ยกเลิกแล้ว — ไม่ได้สร้างไฟล์ DWG · ไฟล์ในโฟลเดอร์ของคุณไม่ถูกแตะ");
+                Say(CommandName, MessageKind.Info, "ยกเลิกแล้ว — ไม่ได้สร้างไฟล์ DWG · ไฟล์ในโฟลเดอร์ของคุณไม่ถูกแตะ");
             }
             catch (System.Exception exc)
             {
@@ -152,7 +152,7 @@ public sealed class ExportCadCommand : CommandBase
                 string last = LastStep(job.OutputPath + ".log");
                 Log.Error(exc, "Export CAD failed; last AutoCAD step {Step}; work folder kept at {Folder}",
                           last, work);
-                Say(CommandName, MessageKind.Error,
+                Say(CommandName, MessageKind.Failed,
                     "ส่งออกไม่สำเร็จ — ไม่ได้สร้างไฟล์ DWG\n\n" + exc.Message
                     + (last == null ? string.Empty : "\n\nขั้นสุดท้ายใน AutoCAD: " + last)
                     + "\n\nไฟล์ชั่วคราวเก็บไว้ที่ " + work + " — ส่งโฟลเดอร์นี้ให้ผู้พัฒนาได้");
@@ -178,7 +178,7 @@ public sealed class ExportCadCommand : CommandBase
         string body = images > 0
             ? $"ส่งออกแล้ว 1 DWG + ไฟล์ประกอบ {images} ไฟล์ · {sheets} แผ่น"
             : $"ส่งออกแล้ว 1 DWG · {sheets} แผ่น";
-        if (MessageWindow.Show(Host.MainWindow, MessageKind.Ok, CommandName, body,
+        if (MessageWindow.Show(Host.MainWindow, MessageKind.Success, CommandName, body,
                                null, null, lines, new[] { "ปิด", "เปิดโฟลเดอร์" }) == "เปิดโฟลเดอร์")
         {
             Process.Start(new ProcessStartInfo("explorer.exe", "/select,\"" + saved + "\"") { UseShellExecute = true });

@@ -30,7 +30,7 @@ public sealed class ExportFamilyCommand : CommandBase
     {
         var document = commandData.Application.ActiveUIDocument?.Document;
         if (document == null || document.IsFamilyDocument)
-        { Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Blocked); return Result.Failed; }
+        { Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Info); return Result.Failed; }
 
         // Closing the earlier window first keeps its Export handler from acting on a document it
         // was opened for after a new one replaces it.

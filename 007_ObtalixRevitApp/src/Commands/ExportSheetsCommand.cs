@@ -28,7 +28,7 @@ public class ExportSheetsCommand : CommandBase
     protected override Result Run(ExternalCommandData commandData)
     {
         var document = commandData.Application.ActiveUIDocument?.Document;
-        if (document == null) { Tell("เปิดโมเดลก่อนแล้วลองใหม่", MessageKind.Blocked); return Result.Failed; }
+        if (document == null) { Tell("เปิดโมเดลก่อนแล้วลองใหม่", MessageKind.Info); return Result.Failed; }
 
         var reader = new RevitExportReader(document);
         var sheets = Timed("sheets", reader.Sheets);
@@ -41,7 +41,7 @@ public class ExportSheetsCommand : CommandBase
             sheets, setups, presetBase,
             commandData.Application.MainWindowHandle,
             (request, dwgSetup, folder) => Export(CommandName, document, request, dwgSetup, folder),
-            printer: RevitPdfPrinter.IsInstalled(), startInHistory: StartInHistory);
+            microsoftPdf: RevitPdfPrinter.IsInstalled(), startInHistory: StartInHistory);
         return Result.Succeeded;
     }
 
@@ -52,7 +52,7 @@ public class ExportSheetsCommand : CommandBase
         RevitTask.Current.Run(commandName, application =>
         {
             if (!document.IsValidObject)
-            { Say(commandName, MessageKind.Blocked, "ไฟล์ที่เปิดหน้าจอนี้ไว้ถูกปิดไปแล้ว — เปิดไฟล์แล้วสั่งใหม่"); return; }
+            { Say(commandName, MessageKind.Info, "ไฟล์ที่เปิดหน้าจอนี้ไว้ถูกปิดไปแล้ว — เปิดไฟล์แล้วสั่งใหม่"); return; }
 
             // Files already in the folder are passed to the planner so new names do not collide
             // with them; the folder must exist, or enumerating it throws.
@@ -62,10 +62,10 @@ public class ExportSheetsCommand : CommandBase
             // the files already written.
             ExportResult result;
             IReadOnlyList<string> notes;
-            using (var reporter = ProgressWindow.Show(commandName, application.MainWindowHandle, showImport: false))
+            using (var reporter = ProgressWindow.Show(commandName, application.MainWindowHandle))
             using (var printer = new RevitExporter(document, folder, dwgSetup, pdfEngine: request.PdfEngine,
-                                                   merge: (parts, target) => PdfMerge.Merge(parts, target),
-                                                   progress: reporter))
+                                                   mergePdf: (parts, target) => PdfMerge.Merge(parts, target),
+                                                   sheetProgress: reporter))
             {
                 // Runner and printer share the progress window, so one Stop button cancels both;
                 // the using blocks close it before the result message appears.
@@ -102,8 +102,8 @@ public class ExportSheetsCommand : CommandBase
         // Error when nothing was written; Warning when some were written but others failed or were
         // cancelled.
         var kind = result.Written.Count == 0
-            ? MessageKind.Error
-            : (result.Failures.Count > 0 || result.Cancelled) ? MessageKind.Warning : MessageKind.Ok;
+            ? MessageKind.Failed
+            : (result.Failures.Count > 0 || result.Cancelled) ? MessageKind.Partial : MessageKind.Success;
         string body = result.Cancelled ? $"ส่งออกไป {result.Written.Count} ไฟล์ก่อนยกเลิก"
             : result.Failures.Count > 0 ? $"ส่งออกได้ {result.Written.Count} ไฟล์ — ไม่สำเร็จ {result.Failures.Count} ไฟล์ · ดูสาเหตุด้านล่าง"
             : $"ส่งออกแล้ว {result.Written.Count} ไฟล์";

@@ -31,7 +31,7 @@ public sealed class FloorSlabCommand : CommandBase
         var document = ui?.Document;
         if (document is null || document.IsFamilyDocument)
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Warning);
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Info);
             return Result.Cancelled;
         }
 
@@ -39,7 +39,7 @@ public sealed class FloorSlabCommand : CommandBase
         // A plan with no GenLevel is refused, because the level comes from the view.
         if (view is not (ViewPlan or View3D) || (view is ViewPlan plan0 && plan0.GenLevel is null))
         {
-            Tell("เปิดแปลน (Floor Plan หรือ Structural Plan) ของชั้นที่จะสร้างพื้น หรือวิว 3D ก่อน แล้วสั่งใหม่", MessageKind.Warning);
+            Tell("เปิดแปลน (Floor Plan หรือ Structural Plan) ของชั้นที่จะสร้างพื้น หรือวิว 3D ก่อน แล้วสั่งใหม่", MessageKind.Info);
             return Result.Cancelled;
         }
 
@@ -223,7 +223,7 @@ public sealed class FloorSlabCommand : CommandBase
                     {
                         // The model was closed meanwhile: say so and stop.
                         _bar.Close();
-                        CommandBase.Say(_command.CommandName, MessageKind.Warning, "ไฟล์ถูกปิดไปแล้ว — สั่งใหม่อีกครั้ง");
+                        CommandBase.Say(_command.CommandName, MessageKind.Info, "ไฟล์ถูกปิดไปแล้ว — สั่งใหม่อีกครั้ง");
                         return;
                     }
                     work();

@@ -25,11 +25,11 @@ public sealed class FootingDetailCommand : CommandBase
     {
         var ui = commandData.Application.ActiveUIDocument;
         var document = ui?.Document;
-        if (document is null || document.IsFamilyDocument) { Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Warning); return Result.Failed; }
+        if (document is null || document.IsFamilyDocument) { Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Info); return Result.Failed; }
         // This runs before the view check, so it happens for every model document, even when the
         // view is then refused.
         RebarBendSets.Use(document);
-        if (ui!.ActiveView is not (ViewPlan or View3D or ViewSection)) { Tell("เปิดแปลน วิว 3D หรือรูปตัดที่เห็นฐานรากก่อน แล้วสั่งใหม่", MessageKind.Warning); return Result.Failed; }
+        if (ui!.ActiveView is not (ViewPlan or View3D or ViewSection)) { Tell("เปิดแปลน วิว 3D หรือรูปตัดที่เห็นฐานรากก่อน แล้วสั่งใหม่", MessageKind.Info); return Result.Failed; }
         // Only one window lives at a time. Running the command in another document closes the old
         // window first and opens a new one for this document.
         if (_open is { IsOpen: true } open)
@@ -59,8 +59,8 @@ public sealed class FootingDetailCommand : CommandBase
             _ui = ui;
             _document = ui.Document;
             _bar = new FootingDetailBar(revit);
-            _bar.SetLayouts(DetailLayout.Load(DetailLayoutCommand.Folder).Where(l => l.Work == DlWork.FootingDetail).ToList(),
-                DetailLayout.Defaults(DetailLayoutCommand.Folder).GetValueOrDefault(DlWork.FootingDetail));
+            _bar.SetLayouts(DetailLayout.Load(DetailLayoutCommand.Folder).Where(l => l.Work == DlWork.Footing).ToList(),
+                DetailLayout.Defaults(DetailLayoutCommand.Folder).GetValueOrDefault(DlWork.Footing));
             _preview = StructurePreview.Start(_document);
             _picker = new BarPicker(command.CommandName, ui, revit, _bar.Workbench,
                 Top, "Footing Detail — คลิกฐานรากทีละฐาน (คลิกซ้ำ = เอาออก) · ลากกรอบ = ทุกฐานในกรอบ · Finish / Esc = จบ",
@@ -69,7 +69,7 @@ public sealed class FootingDetailCommand : CommandBase
             _picker.Dragged += added => _bar.SetStatus($"ลากคลุมได้ {added} ฐาน");
             _bar.SettingsChanged += () => { Replan(); _picker.RefreshSoon(); };
             _bar.Workbench.Create += () => _picker.Request(Create);
-            _bar.Workbench.ZoomSample += () => _picker.Request(() => _picker.ZoomTo(_picker.Picks.FirstOrDefault()), animate: true);
+            _bar.Workbench.ZoomSample += () => _picker.Request(() => _picker.ZoomTo(_picker.Picks.FirstOrDefault()), resume: true);
             _bar.OpenSheet += partition => _picker.Request(() => Open(partition));
             // Stopping the preview and refreshing the view go through RevitTask, because the
             // window closes outside a Revit API call. The refresh is skipped when the document has
@@ -142,7 +142,7 @@ public sealed class FootingDetailCommand : CommandBase
             if (footings.Count > 0 && FdQuick.Ready(types) == 0)
             {
                 _bar.Workbench.ShowNotice("nobars", "ยังทำแบบขยายไม่ได้ — ฐานที่เลือกยังไม่มีเหล็ก",
-                    new[] { "แบบขยายวาดจากเหล็กที่สร้างด้วย เหล็กเสริม › ฐานราก(Footing)", "สร้างเหล็กในฐาน Type นี้ก่อน แล้วกลับมาเลือกใหม่" }, warn: true);
+                    new[] { "แบบขยายวาดจากเหล็กที่สร้างด้วย เหล็กเสริม › ฐานราก(Footing)", "สร้างเหล็กในฐาน Type นี้ก่อน แล้วกลับมาเลือกใหม่" }, warning: true);
                 return;
             }
             _bar.Workbench.HideNotice();

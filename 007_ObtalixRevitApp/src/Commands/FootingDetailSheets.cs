@@ -1,7 +1,6 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Obtalix.Core.Rebar;
-using Obtalix.Core.Spatial;
 using Obtalix.Revit.Adapter;
 using System;
 using System.Collections.Generic;
@@ -87,8 +86,8 @@ internal static class FootingDetailSheets
         var owned = RevitFootingRebarReader.Owned(footing);
         // A cage that reads but owns no bars still yields no anchor.
         return owned.Count == 0 ? null
-            : new Anchor(footing, cage.Value.Read, cage.Value.Frame,
-                         Name(footing, cage.Value.Read, cage.Value.Frame), owned);
+            : new Anchor(footing, cage.Value.Item1, cage.Value.Item2,
+                         Name(footing, cage.Value.Item1, cage.Value.Item2), owned);
     }
 
     /// <summary>
@@ -147,13 +146,13 @@ internal static class FootingDetailSheets
                     if (FdFit.Fill(extent, scale, slot) > 1) forced.Add((part, scale));
                 }
             trace.Add("[" + string.Join(", ", measured) + "]");
-            var scales = FdFit.Choose(taken, rooms, press: true).ToDictionary(c => c.Key, c => c.Value);
+            var scales = FdFit.Choose(taken, rooms, locked: true).ToDictionary(c => c.Key, c => c.Value);
             foreach (var part in scales.Keys.ToList())
             {
                 // The scale steps up past every remembered overflowing scale, but never beyond the
                 // last scale on the ladder.
                 while (forced.Contains((part, scales[part])) && scales[part] < FdFit.Scales[^1])
-                    scales[part] = FdFit.Step(scales[part]);
+                    scales[part] = FdFit.Step(scales[part], 1);
             }
             // Locked parts share one scale, the largest chosen among them. When no locked part is
             // present the value is 0 and nothing is assigned.

@@ -24,7 +24,7 @@ public sealed partial class FootingRebarBarCommand : CommandBase
             var document = ui?.Document;
             if (document == null || document.IsFamilyDocument)
             {
-                Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Error);
+                Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Failed);
                 return Result.Failed;
             }
 
@@ -34,7 +34,7 @@ public sealed partial class FootingRebarBarCommand : CommandBase
 
             if (ui.ActiveView is not (ViewPlan or View3D or ViewSection))
             {
-                Tell("เปิดแปลน วิว 3D หรือรูปตัดที่เห็นฐานรากก่อน แล้วสั่งใหม่", MessageKind.Error);
+                Tell("เปิดแปลน วิว 3D หรือรูปตัดที่เห็นฐานรากก่อน แล้วสั่งใหม่", MessageKind.Failed);
                 return Result.Failed;
             }
 
@@ -121,9 +121,9 @@ public sealed partial class FootingRebarBarCommand : CommandBase
                     false);
                 _bar.SettingsChanged += () => { Replan(); _picker.RefreshSoon(); };
                 _bar.LitChanged += () => { Replan(); _picker.RefreshSoon(); };
-                _bar.Create += () => _picker.Request(Create, requireValid: false, restart: true);
-                _bar.ZoomSample += () => _picker.Request(() => _picker.ZoomTo(_sampleId!), restart: true);
-                _bar.AddBars += bars => _picker.Request(() => AddBars(bars), restart: true);
+                _bar.Create += () => _picker.Request(Create, resume: true);
+                _bar.ZoomSample += () => _picker.Request(() => _picker.ZoomTo(_sampleId!), resume: true);
+                _bar.AddBars += bars => _picker.Request(() => AddBars(bars), resume: true);
                 _bar.Closed += () =>
                 {
                     FrMemory.SaveLast(_bar.Settings);
@@ -214,10 +214,9 @@ public sealed partial class FootingRebarBarCommand : CommandBase
 
                 var (set, dir) = _bar.Lit;
                 static bool Used(FrRun r, FrSet set, FrDir? dir) =>
-                    r.Set == set && (set == FrSet.Pile || r.Dir == dir);
+                    r.Set == set && r.Dir == dir;
                 // Bars of the highlighted set and direction are drawn at full strength (factor 0);
-                // every other run is faded by 0.6. Pile bars match on the set alone, because they
-                // carry no direction.
+                // every other run is faded by 0.6.
                 double Factor(FrRun r) => Used(r, set, dir) ? 0.0 : 0.6;
 
                 // There are two passes over the same plans, with 6 and then 5.0 as the extra
@@ -225,10 +224,10 @@ public sealed partial class FootingRebarBarCommand : CommandBase
                 // the mixed ones, so both must be rebuilt together or the two layers drift apart.
                 var shapes = plans
                     .SelectMany(p => FootingRebarMaker.Solids(p.Plan, p.T, r => Used(r, set, dir), 6, null, Factor))
-                    .Select(t => (t.Centerline, t.CrossA, t.CrossB, Colour: t.Color)).ToList();
+                    .Select(t => (t.P1, t.P2, t.P3, t.Colour)).ToList();
                 var mixed = plans
                     .SelectMany(p => FootingRebarMaker.Solids(p.Plan, p.T, r => Used(r, set, dir), 6, 5.0, Factor))
-                    .Select(t => (t.Centerline, t.CrossA, t.CrossB, Colour: t.Color)).ToList();
+                    .Select(t => (t.P1, t.P2, t.P3, t.Colour)).ToList();
 
                 _preview.ShowFlat(shapes, mixed);
 
@@ -267,7 +266,7 @@ public sealed partial class FootingRebarBarCommand : CommandBase
                         "ยังสร้างไม่ได้ — ไม่มีชนิดเหล็กในไฟล์",
                         ["ไม่มี " + string.Join(" · ", missing.Select(m => FrQuick.Short(m.Name))) + " ในไฟล์นี้",
                          "กดปุ่มด้านล่างเพื่อเพิ่มชุดเหล็ก มอก. (มอก.) แล้วสร้างต่อได้ทันที"],
-                        false, "+ เพิ่มชุดเหล็ก มอก.", () => _picker.Request(() => AddBars(missing), restart: true));
+                        false, "+ เพิ่มชุดเหล็ก มอก.", () => _picker.Request(() => AddBars(missing), resume: true));
                 else if (picked.Count > 0 && blocked != null)
                     workbench.ShowNotice($"blocked:{blocked.Text}", "ยังสร้างไม่ได้ — แก้ค่าก่อน", [blocked.Text,
                         $"ฐานที่สร้างได้ตอนนี้ {checkable} จาก {picked.Count}"], true);
@@ -275,9 +274,9 @@ public sealed partial class FootingRebarBarCommand : CommandBase
 
                 if (missing.Count > 0)
                     _bar.SetStatus(tag + $" · ไม่มี {string.Join(" ", missing.Select(m => FrQuick.Short(m.Name)))} ในไฟล์ — กด ⚙ › + เพิ่มชุดเหล็ก มอก.",
-                        error: true);
+                        true);
                 else if (blocked != null)
-                    _bar.SetStatus(tag + $" · สร้างได้ {checkable} · {blocked.Text}", error: true);
+                    _bar.SetStatus(tag + $" · สร้างได้ {checkable} · {blocked.Text}", true);
                 else _bar.SetStatus(picks.Count == 0
                     ? (_picker.Picking ? "คลิกฐานรากทีละฐาน · ลากกรอบ = ทุกฐานในกรอบ · คลิกซ้ำ = เอาออก · ชี้ฐาน = เห็นเหล็กชั่วคราว" : "กด เลือกฐาน แล้วคลิกฐานรากในวิว")
                     : tag);
@@ -403,7 +402,7 @@ public sealed partial class FootingRebarBarCommand : CommandBase
                 _bars = RevitFootingRebarReader.Bars(_document);
                 var footings = _picker.Picks.Select(id => _document.GetElement(id))
                     .OfType<FamilyInstance>().ToList();
-                if (footings.Count == 0) { _bar.SetStatus("ยังไม่ได้เลือกฐาน — กด เลือกฐาน แล้วคลิกฐานรากในวิว", error: true); return; }
+                if (footings.Count == 0) { _bar.SetStatus("ยังไม่ได้เลือกฐาน — กด เลือกฐาน แล้วคลิกฐานรากในวิว", true); return; }
 
                 // The maker works on the whole pick set in one call. The message below states that
                 // nothing changed when it is not Ok and that a single Ctrl+Z undoes the batch when
@@ -424,18 +423,18 @@ public sealed partial class FootingRebarBarCommand : CommandBase
                 _ui.RefreshActiveView();
 
                 var message = !outcome.Ok
-                    ? "สร้างไม่สำเร็จ — ไม่มีอะไรเปลี่ยนในโมเดล" + (outcome.Failed.Count > 0 ? ": " + outcome.Failed[0].Reason : "")
+                    ? "สร้างไม่สำเร็จ — ไม่มีอะไรเปลี่ยนในโมเดล" + (outcome.Failed.Count > 0 ? ": " + outcome.Failed[0].Why : "")
                     : $"สร้างเหล็กแล้ว {outcome.Done.Count} ฐาน{(outcome.Replaced > 0 ? $" (แทนที่ชุดเดิม {outcome.Replaced})" : "")}"
-                      + (outcome.Failed.Count > 0 ? $" · ไม่สำเร็จ {outcome.Failed.Count}: {outcome.Failed[0].Reason} (ยังเลือกค้างไว้)" : "")
+                      + (outcome.Failed.Count > 0 ? $" · ไม่สำเร็จ {outcome.Failed.Count}: {outcome.Failed[0].Why} (ยังเลือกค้างไว้)" : "")
                       + " · Ctrl+Z ย้อนได้ทั้งชุด · กด เลือกฐาน เพื่อทำต่อ";
-                _bar.SetStatus(message, error: !outcome.Ok || outcome.Failed.Count > 0);
+                _bar.SetStatus(message, !outcome.Ok || outcome.Failed.Count > 0);
 
                 // Capped and itemized — never a silent skip.
                 if (outcome.Failed.Count > 0)
                     _bar.Workbench.ShowNotice($"made:{DateTime.UtcNow.Ticks}",
                         outcome.Ok ? $"สร้างแล้ว {outcome.Done.Count} ฐาน · ไม่สำเร็จ {outcome.Failed.Count}"
                                    : "สร้างไม่สำเร็จ — ไม่มีอะไรเปลี่ยนในโมเดล",
-                        [.. outcome.Failed.Take(5).Select(f => $"{f.Footing.Symbol.Name} · ID {f.Footing.Id.Value}: {f.Reason}")],
+                        [.. outcome.Failed.Take(5).Select(f => $"{f.Footing.Symbol.Name} · ID {f.Footing.Id.Value}: {f.Why}")],
                         outcome.Ok);
             }
         }
@@ -484,13 +483,13 @@ public sealed partial class FootingRebarBarCommand : CommandBase
                 _picker.Changed += Regroup;
                 _picker.Finished += () => _isolation.Isolate(_picker.Picks);
                 _picker.Started += _isolation.Restore;
-                _picker.Dragged += added => _bar.SetStatus($"ลากคลุมได้ {added} ฐาน", error: false);
+                _picker.Dragged += added => _bar.SetStatus($"ลากคลุมได้ {added} ฐาน", false);
 
                 _bar.ChoicesChanged += () => { Regroup(); _picker.RefreshSoon(); };
-                _bar.OverrideChanged += () => _picker.Request(() => Colour(_picker.Picks), restart: true);
-                _bar.Create += () => _picker.Request(Create, requireValid: false, restart: true);
-                _bar.SaveOffice += g => _picker.Request(() => SaveOffice(g), restart: true);
-                _bar.ResetOffice += id => _picker.Request(() => ResetOffice(id), restart: true);
+                _bar.OverrideChanged += () => _picker.Request(() => Colour(_picker.Picks), resume: true);
+                _bar.Create += () => _picker.Request(Create, resume: true);
+                _bar.SaveOffice += g => _picker.Request(() => SaveOffice(g), resume: true);
+                _bar.ResetOffice += id => _picker.Request(() => ResetOffice(id), resume: true);
                 // The preview is stopped before restoring, and every step that touches the model
                 // is skipped once the document has been released.
                 _bar.Closed += () => RevitTask.Current.Run(command.CommandName, _ =>
@@ -567,7 +566,7 @@ public sealed partial class FootingRebarBarCommand : CommandBase
                 if (unmatched > 0) tag += $" · ไม่มีเทมเพลต {unmatched}";
                 if (unread > 0) tag += $" · อ่านไม่ได้ {unread}";
                 if (missing.Count > 0) tag += $" · ไม่มี {string.Join(" ", missing)} ในไฟล์ (ชุดนั้นจะถูกข้าม)";
-                _bar.SetStatus(tag, error: missing.Count > 0 || unread > 0);
+                _bar.SetStatus(tag, missing.Count > 0 || unread > 0);
             }
 
             /// <summary>The preview: every picked footing sketched with the sets its group would use —
@@ -621,7 +620,7 @@ public sealed partial class FootingRebarBarCommand : CommandBase
                     t => groups.FirstOrDefault(x => x.Template.Id == t.Id)?.Sets ?? t.Sets);
                 _bar.SetStatus(_bar.Override
                     ? $"Override สีเหล็กตามชุดแล้ว {coloured} ชุด (วิวนี้)"
-                    : $"เหล็ก {coloured} ชุดกลับเป็นสีปกติ", error: false);
+                    : $"เหล็ก {coloured} ชุดกลับเป็นสีปกติ", false);
             }
 
             /// <summary>
@@ -643,7 +642,7 @@ public sealed partial class FootingRebarBarCommand : CommandBase
                 // group.Sets is post-override, so the file's own basis is read fresh off the footing.
                 if (Cap(FootingTemplateViews.IdOf(view)) is not { } cap)
                 {
-                    _bar.SetStatus("อ่านรูปฐาน ID " + view + " ไม่ได้", error: true);
+                    _bar.SetStatus("อ่านรูปฐาน ID " + view + " ไม่ได้", true);
                     return;
                 }
                 FtTemplate captured;
@@ -651,7 +650,7 @@ public sealed partial class FootingRebarBarCommand : CommandBase
                 {
                     captured = FootingTemplateCapture.FromBars(
                         group.Template.Id, group.Template.Name,
-                        cap.Triangular ? FtPlan.Triple : FtPlan.Row, cap.Piles.Count,
+                        cap.Triangular ? FtPlan.Triangle : FtPlan.Rectangle, cap.Piles.Count,
                         RevitFootingTemplates.ReadBars(cap)) with
                     {
                         Note = $"มาตรฐานออฟฟิศ — บันทึกจากฐาน ID {view} ({DateTime.Now:d MMM yyyy})",
@@ -660,7 +659,7 @@ public sealed partial class FootingRebarBarCommand : CommandBase
                 }
                 catch (ArgumentException ex)
                 {
-                    _bar.SetStatus(ex.Message, error: true);
+                    _bar.SetStatus(ex.Message, true);
                     return;
                 }
 

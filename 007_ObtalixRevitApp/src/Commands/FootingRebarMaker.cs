@@ -212,7 +212,7 @@ internal static class FootingRebarMaker
     public static string Partition(FamilyInstance footing)
     {
         var file = footing.Symbol.get_Parameter(BuiltInParameter.SYMBOL_FAMILY_NAME_PARAM)?.AsString()
-            ?? ElementKind.File(footing);
+            ?? footing.Symbol.FamilyName;
         return FrSheet.Partition(file, footing.Symbol.Name);
     }
 

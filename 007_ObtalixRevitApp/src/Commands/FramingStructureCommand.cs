@@ -34,7 +34,7 @@ public sealed class FramingStructureCommand : CommandBase
         var document = ui?.Document;
         if (document is null || document.IsFamilyDocument)
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Error);
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Failed);
             return Result.Cancelled;
         }
         // Only one window lives at a time: the same model gets the existing window brought

@@ -98,7 +98,7 @@ public sealed class GridDimensionsCommand : CommandBase
                 plan.LoneSkipped, plan.CurvedWallsSkipped, plan.CurtainWallsSkipped, plan.OpeningsSkipped);
 
             // Plan before transaction.
-            var kind = plan.Operations.Count > 0 ? MessageKind.Applied : MessageKind.Info;
+            var kind = plan.Operations.Count > 0 ? MessageKind.Success : MessageKind.Info;
             // With no operations nothing is applied, so the report gets an empty failure list and
             // an Info headline.
             IReadOnlyList<ChangeFailure> failures = [];
@@ -113,8 +113,8 @@ public sealed class GridDimensionsCommand : CommandBase
 
             MessageWindow.Show(Host.MainWindow, kind, CommandName,
                 GridDimensionReport.Headline(plan, failures),
-                details: ChangeSetReport.FailureLines(failures),
-                appendixLines: GridDimensionReport.Details(plan));
+                failures: ChangeSetReport.FailureLines(failures),
+                details: GridDimensionReport.Details(plan));
         });
     }
 

@@ -79,7 +79,7 @@ public sealed class GridLevelCommand : CommandBase
                 // current.
                 MessageWindow.Show(Host.MainWindow, MessageKind.Info, CommandName,
                     "ไฟล์เปลี่ยนไประหว่างที่หน้าจอเปิดอยู่ ตารางนี้จึงใช้ไม่ได้แล้ว — เปิดคำสั่งใหม่",
-                    appendixLines: plan.Errors);
+                    details: plan.Errors);
                 return;
             }
 
@@ -91,7 +91,7 @@ public sealed class GridLevelCommand : CommandBase
                 // transaction is opened.
                 MessageWindow.Show(Host.MainWindow, MessageKind.Info, CommandName,
                     "ไม่มีอะไรเปลี่ยน — กริดและระดับตรงกับตารางแล้ว",
-                    appendixLines: details);
+                    details: details);
                 return;
             }
 
@@ -102,8 +102,8 @@ public sealed class GridLevelCommand : CommandBase
             // the planned details.
             MessageWindow.Show(Host.MainWindow, KindOf(result), CommandName,
                 GridLevelReport.Headline(plan, result),
-                details: ChangeSetReport.FailureLines(result),
-                appendixLines: details);
+                failures: ChangeSetReport.FailureLines(result),
+                details: details);
         });
     }
 }

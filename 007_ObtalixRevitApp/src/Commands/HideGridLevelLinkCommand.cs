@@ -78,11 +78,11 @@ public sealed class HideGridLevelLinkCommand : CommandBase
                 changed, plan.Skipped.Count, summary);
 
             // Any skipped view makes the result a warning, even when other views were changed.
-            var kind = plan.Skipped.Count > 0 ? MessageKind.Warning
-                : changed > 0 ? MessageKind.Applied
+            var kind = plan.Skipped.Count > 0 ? MessageKind.Partial
+                : changed > 0 ? MessageKind.Success
                 : MessageKind.Info;
             MessageWindow.Show(Host.MainWindow, kind, CommandName, summary,
-                appendixLines: plan.Skipped.Count == 0 ? null
+                details: plan.Skipped.Count == 0 ? null
                     : plan.Skipped
                         .Select(view => $"ข้าม {view.Name} — View Template \"{view.Template}\" คุม Filters")
                         .ToList());

@@ -186,9 +186,9 @@ public sealed class InformationCommand : CommandBase
             List<ElementId> ids = uiDocument.Selection.GetElementIds().ToList();
 
             TagDecision decision = InfoSelection.Decide(
-                holdsWork: force == false && _tag.IsDirty,
-                shown: _document is not null && !Same(document, _document) ? null : _tag.ElementId,
-                selection: ids.Select(i => i.Value).ToList());
+                dirty: force == false && _tag.IsDirty,
+                current: _document is not null && !Same(document, _document) ? null : _tag.ElementId,
+                selected: ids.Select(i => i.Value).ToList());
 
             switch (decision.Action)
             {
@@ -196,17 +196,17 @@ public sealed class InformationCommand : CommandBase
                     _tag.Hide();
                     break;
 
-                case TagAction.Card:
+                case TagAction.Show:
                     Show(document, new ElementId(decision.ElementId!.Value));
                     break;
 
-                case TagAction.Summary:
+                case TagAction.Clear:
                     _document = document;
                     _tag.ShowSummary(InfoCatalog.Summary(RevitInformationReader.CategoryKeys(document, ids)));
                     PlaceBeside(uiDocument, ids);
                     break;
 
-                case TagAction.Hold:
+                case TagAction.Keep:
                     // Hold keeps the edited values and only names the new selection, for example
                     // "คุณเลือก 3 ชิ้นแล้ว" for three elements.
                     _tag.Hold(ids.Count switch

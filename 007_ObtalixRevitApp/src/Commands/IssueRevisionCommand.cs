@@ -24,6 +24,27 @@ public sealed class IssueRevisionCommand : CommandBase
 {
     protected override string CommandName => "ออกแบบแก้ไข";
 
+    /// <summary>Opens the revision form on this file's revisions and sheets.</summary>
+    protected override Result Run(ExternalCommandData commandData)
+    {
+        Document? document = commandData.Application.ActiveUIDocument?.Document;
+        if (document is null || document.IsFamilyDocument)
+        {
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่");
+            return Result.Cancelled;
+        }
+
+        RevitRevisionReader reader = new RevitRevisionReader(document);
+        RevisionDialog.Show(
+            RevisionPicker.Choosable(reader.Revisions()),
+            reader.Sheets(),
+            RevisionDefaults.Date(DateTime.Today),
+            RevisionDefaults.IssuedBy(new RevitModelReader(document).ReadProjectInfoFromModel()),
+            commandData.Application.MainWindowHandle,
+            (revisionId, draft, selection, markIssued) => Attach(document, revisionId, draft!, selection, markIssued));
+        return Result.Succeeded;
+    }
+
     private void Attach(Document document, string? revisionId, RevisionDraft draft, RevisionSheetSelection selection, bool markIssued)
     {
         RevitTask.Current.Run(CommandName, application =>
@@ -90,9 +111,7 @@ public sealed class IssueRevisionCommand : CommandBase
                 CommandName, document, request, dwgSetup, folder,
                 (_, result) => MarkIssuedIfDone(document, revision, markIssued, result)),
             new RevisionExport(revision.Number, chosen),
-            pdfAvailable: RevitPdfPrinter.IsInstalled(),
-            pdfMultiSheet: true,
-            pdfCanSplit: false);
+            microsoftPdf: RevitPdfPrinter.IsInstalled());
     }
 
     private static void MarkIssuedIfDone(

@@ -103,7 +103,7 @@ public sealed class LibraryAssetCommand : CommandBase
         // id, so the command stops here.
         if (!_registered)
         {
-            Tell("แผง Library Asset ยังไม่พร้อม — ปิดแล้วเปิด Revit ใหม่", MessageKind.Warning);
+            Tell("แผง Library Asset ยังไม่พร้อม — ปิดแล้วเปิด Revit ใหม่", MessageKind.Info);
             return Result.Cancelled;
         }
         var pane = commandData.Application.GetDockablePane(PaneId);

@@ -42,7 +42,7 @@ public sealed class OnlineCommand : CommandBase
     /// Every service is created fresh on each open; the dialog receives them all and owns their use
     /// from here on.
     /// </summary>
-    internal static void ShowOnline(UIApplication ui, string lockedCommand)
+    internal static void ShowOnline(UIApplication ui, string? lockedCommand = null)
     {
         RevitApp application = ui.Application;
         // SubVersionNumber is preferred when Revit reports one; an empty or null value falls back
@@ -225,7 +225,7 @@ public sealed class OnlineCommand : CommandBase
                     // let the user save over a file that was never theirs.
                     // NewProjectDocument creates an Untitled document and
                     // LEAVES the bundle untouched.
-                    if (item.Kind == LibraryItemKind.Project)
+                    if (item.Kind == LibraryItemKind.Model)
                     {
                         // The project file itself is opened, so saves go back to that path.
                         app.OpenAndActivateDocument(item.Path);

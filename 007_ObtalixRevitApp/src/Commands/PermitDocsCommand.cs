@@ -25,7 +25,7 @@ public sealed class PermitDocsCommand : CommandBase
         // cancelled.
         if (document is null)
         {
-            Tell("เปิดโมเดลก่อนแล้วลองใหม่", MessageKind.Warning);
+            Tell("เปิดโมเดลก่อนแล้วลองใหม่", MessageKind.Info);
             return Result.Cancelled;
         }
 
@@ -38,12 +38,12 @@ public sealed class PermitDocsCommand : CommandBase
         string? assets = Path.GetDirectoryName(typeof(PermitDocsCommand).Assembly.Location);
         PermitData? edited = PermitDocsDialog.Edit(
             new PermitDocsContext(
-                Stored: stored,
+                Data: stored,
                 Project: project,
                 ProjectCode: project.Get(ProjectInfoField.ProjectCode),
                 People: new FilePeopleLibrary(FilePeopleLibrary.DefaultDirectory),
-                Assets: assets,
-                DocumentDirectory: string.IsNullOrEmpty(document.PathName)
+                AddinDirectory: assets,
+                DefaultFolder: string.IsNullOrEmpty(document.PathName)
                     ? null : Path.GetDirectoryName(document.PathName),
                 Library: PermitLibraryKeeper.Library),
             commandData.Application.MainWindowHandle);
@@ -76,7 +76,7 @@ public sealed class PermitDocsCommand : CommandBase
             // The code-missing message is suppressed here, so only library faults and refusals are
             // shown after saving.
             if (kept is not null && PermitLibraryEntry.CanKeep(code))
-                Tell(kept, MessageKind.Warning);
+                Tell(kept, MessageKind.Info);
             return Result.Succeeded;
         }
     }

@@ -1,5 +1,6 @@
 using Obtalix.Core.Permits;
 using Obtalix.Core.ProjectInfo;
+using Obtalix.Ui;
 using Serilog;
 
 namespace Obtalix.Revit.App.Commands;
@@ -40,8 +41,8 @@ internal static class PermitLibraryKeeper
                     "ข้อมูลในคลังเป็นของโครงการอื่นที่ใช้รหัส " + code
                         + "\n\nบันทึกทับข้อมูลเดิมด้วยข้อมูลของไฟล์นี้หรือไม่"
                         + " — ไฟล์ .rvt ทั้งสองไม่ถูกแตะ",
-                    yesLabel: "บันทึกทับ",
-                    noLabel: "ไม่บันทึกลงคลัง"))
+                    yes: "บันทึกทับ",
+                    no: "ไม่บันทึกลงคลัง"))
             {
                 Log.Information("Permit library: kept the other project's {Code}", code);
                 return "ไม่ได้บันทึกลงคลัง — รหัส " + code + " เป็นของโครงการอื่นในคลัง";

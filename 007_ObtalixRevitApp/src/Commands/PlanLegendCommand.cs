@@ -43,7 +43,7 @@ public sealed class PlanLegendCommand : CommandBase
         var document = ui?.Document;
         if (document is null || document.IsFamilyDocument)
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Warning);
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Info);
             return Result.Failed;
         }
 
@@ -51,7 +51,7 @@ public sealed class PlanLegendCommand : CommandBase
         // carry a colour either.
         if (ui!.ActiveView is not ViewPlan plan || plan.IsTemplate)
         {
-            Tell("เปิดแปลน (Floor Plan · Site Plan) ที่จะใส่สีก่อน แล้วสั่งใหม่", MessageKind.Warning);
+            Tell("เปิดแปลน (Floor Plan · Site Plan) ที่จะใส่สีก่อน แล้วสั่งใหม่", MessageKind.Info);
             return Result.Failed;
         }
 

@@ -100,8 +100,8 @@ internal static class PlanLegendPainter
 
         // Bar strokes also get per-element overrides on every matching element; passing empty
         // settings when the part is not chosen wipes ones left by an earlier run.
-        Marks(document, view, parts.Contains(LegendPart.BarStrokes)
-            ? Override(LegendPart.BarStrokes, theme.For(LegendPart.BarStrokes), solid)
+        Marks(document, view, parts.Contains(LegendPart.Annotation)
+            ? Override(LegendPart.Annotation, theme.For(LegendPart.Annotation), solid)
             : new OverrideGraphicSettings());
 
         // Only prefixed regions and detail lines go here; placed tree families are kept so the
@@ -168,7 +168,7 @@ internal static class PlanLegendPainter
     /// </summary>
     public static PlanTheme? Applied(Document document, View view, IReadOnlyList<PlanTheme> own)
     {
-        foreach (var category in Categories(document, view, PlanLegend.Categories(LegendPart.Bands)))
+        foreach (var category in Categories(document, view, PlanLegend.Categories(LegendPart.Walls)))
         {
             var overrides = view.GetCategoryOverrides(category);
             // Categories without a fill pattern or a valid fill colour are skipped; the first band
@@ -191,17 +191,17 @@ internal static class PlanLegendPainter
         var settings = new OverrideGraphicSettings();
         switch (part)
         {
-            case LegendPart.Bands:
+            case LegendPart.Walls:
                 // Every fill is flat, and its edges a darker shade of it.
                 var edge = Colour(colour.Darker(0.35));
                 settings.SetCutForegroundPatternId(solid).SetCutForegroundPatternColor(paint)
                     .SetCutForegroundPatternVisible(true).SetCutLineColor(edge).SetProjectionLineColor(edge);
                 break;
-            case LegendPart.RoadChains:
+            case LegendPart.Ground:
                 settings.SetSurfaceForegroundPatternId(solid).SetSurfaceForegroundPatternColor(paint)
                     .SetSurfaceForegroundPatternVisible(true).SetProjectionLineColor(Colour(colour.Darker(0.45)));
                 break;
-            case LegendPart.BarStrokes:
+            case LegendPart.Annotation:
                 settings.SetProjectionLineColor(paint).SetCutLineColor(paint);
                 break;
             default:
@@ -214,7 +214,7 @@ internal static class PlanLegendPainter
 
     private static void Marks(Document document, View view, OverrideGraphicSettings settings)
     {
-        var categories = Categories(document, view, PlanLegend.Categories(LegendPart.BarStrokes));
+        var categories = Categories(document, view, PlanLegend.Categories(LegendPart.Annotation));
         // The multicategory filter rejects an empty list, so there is nothing to override when no
         // bar stroke category is found.
         if (categories.Count == 0) return;

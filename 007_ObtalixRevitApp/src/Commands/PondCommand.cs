@@ -39,13 +39,13 @@ public sealed class PondCommand : CommandBase
         var document = ui?.Document;
         if (document is null || document.IsFamilyDocument)
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Warning);
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Info);
             return Result.Cancelled;
         }
 
         if (ui!.ActiveView is not (ViewPlan or View3D or ViewSection) || ui.ActiveView.IsTemplate)
         {
-            Tell("เปิดแปลน วิว 3D หรือรูปตัด แล้วสั่งใหม่", MessageKind.Warning);
+            Tell("เปิดแปลน วิว 3D หรือรูปตัด แล้วสั่งใหม่", MessageKind.Info);
             return Result.Cancelled;
         }
 
@@ -249,7 +249,7 @@ public sealed class PondCommand : CommandBase
                 catch (Exception exception) when (exception is not Autodesk.Revit.Exceptions.OperationCanceledException)
                 {
                     Log.Error(exception, "Pond failed");
-                    _bar.SetStatus("ทำไม่สำเร็จ: " + exception.Message, error: true);
+                    _bar.SetStatus("ทำไม่สำเร็จ: " + exception.Message, true);
                 }
                 finally
                 {
@@ -297,7 +297,7 @@ public sealed class PondCommand : CommandBase
                     var inside = TerrainPackage.Open(path, folder);
                     if (inside is null)
                     {
-                        _bar.SetStatus("ในไฟล์ .zip ไม่มี .obj หรือ .ply", error: true);
+                        _bar.SetStatus("ในไฟล์ .zip ไม่มี .obj หรือ .ply", true);
                         return;
                     }
                     Log.Information("Pond: package {Zip} taken apart to {Obj}", path, inside);
@@ -325,7 +325,7 @@ public sealed class PondCommand : CommandBase
                 }
                 if (mesh.Triangles.Count == 0)
                 {
-                    _bar.SetStatus("ไฟล์นี้ไม่มีพื้นผิว (ไม่มีหน้า face)", error: true);
+                    _bar.SetStatus("ไฟล์นี้ไม่มีพื้นผิว (ไม่มีหน้า face)", true);
                     return;
                 }
 
@@ -376,7 +376,7 @@ public sealed class PondCommand : CommandBase
                             "หัวไฟล์ไม่มี \"units: m\" และ \"up: z\" (OBJ: บรรทัด # · PLY: บรรทัด comment) — ไฟล์จาก OBTALIX_Pointcloud รุ่นก่อนเป็นสเกลสมมติ ไม่ใช่เมตรจริง",
                             "ผลยังคำนวณให้ แต่ตัวเลขจะถูกต้องเมื่อไฟล์เป็นเมตรและ Z = ระดับจริง (docs/reference/OBJ_TERRAIN_SPEC)",
                         ],
-                        error: true);
+                        warning: false);
                 }
                 else if (!Far(path))
                 {
@@ -541,9 +541,9 @@ public sealed class PondCommand : CommandBase
                     "พิกัดใน OBJ เป็นพิกัดสำรวจ (เช่น UTM) แต่โปรเจกต์ยังไม่ได้ตั้ง Shared Coordinates — Revit วาดของที่ไกลเกิน 30 กม. ไม่ได้",
                     $"กดปุ่มด้านล่าง: ตั้งให้กลางผิวดิน (E {centreX:N0} · N {centreY:N0}) เป็นจุดกำเนิดของโปรเจกต์ — ระดับคงเดิม (±0.000 = ระดับ 0 ของ OBJ) ระดับใน Level จึงตรงกับระดับจริง · Ctrl+Z ย้อนได้",
                 ],
-                error: true,
+                warning: false,
                 action: "ตั้งพิกัดโครงการให้ตรง OBJ",
-                perform: () => Request(
+                act: () => Request(
                     () => SetLocation(centreX, centreY, 0)));
             return true;
         }
@@ -663,7 +663,7 @@ public sealed class PondCommand : CommandBase
         {
             _awaitingDraw = true;
             _ui.Application.PostCommand(RevitCommandId.LookupPostableCommandId(PostableCommand.Toposolid));
-            _bar.SetStatus("วาดแนว" + (_bar.Edge == PondEdge.Bank ? "ปากบ่อ" : "ก้นบ่อ")
+            _bar.SetStatus("วาดแนว" + (_bar.Edge == PondEdge.Rim ? "ปากบ่อ" : "ก้นบ่อ")
                 + "ด้วยเครื่องมือ Boundary Line ของ Revit (Line · สี่เหลี่ยม · โค้ง · Pick Lines) แล้วกด ✓ Finish Edit Mode");
             SetForegroundWindow(_revit);
         }
@@ -929,7 +929,7 @@ public sealed class PondCommand : CommandBase
         {
             if (_raw is null)
             {
-                _bar.SetStatus("นำเข้าผิวดินเดิมก่อน แล้วค่อยวาดขอบเขต", error: true);
+                _bar.SetStatus("นำเข้าผิวดินเดิมก่อน แล้วค่อยวาดขอบเขต", true);
                 return;
             }
 
@@ -974,7 +974,7 @@ public sealed class PondCommand : CommandBase
                     }
                     else if (!_dropRound && _clicks.Count > 0)
                     {
-                        _bar.SetStatus("ต้องคลิกอย่างน้อย 3 จุด", error: true);
+                        _bar.SetStatus("ต้องคลิกอย่างน้อย 3 จุด", true);
                     }
                     _clicks = [];
                     if (_afterPick is { } queued)
@@ -1023,7 +1023,7 @@ public sealed class PondCommand : CommandBase
 
             if (tooSmall is not null)
             {
-                _bar.SetStatus(tooSmall + " — แก้ตารางชั้น หรือวาดแนวใหม่ให้ใหญ่ขึ้น", error: true);
+                _bar.SetStatus(tooSmall + " — แก้ตารางชั้น หรือวาดแนวใหม่ให้ใหญ่ขึ้น", true);
                 return;
             }
 
@@ -1129,7 +1129,7 @@ public sealed class PondCommand : CommandBase
             }
 
             // the lines sit at the first tier, else at the ground's lowest point
-            var level = _pond is not null ? _pond.Tiers[0].Level : _ground?.Range().low ?? 0;
+            var level = _pond is not null ? _pond.Tiers[0].Level : _ground?.Range().Min ?? 0;
 
             if (_pond is not null)
             {
@@ -1146,7 +1146,7 @@ public sealed class PondCommand : CommandBase
                         new PondPoint(_ground.X0 + _ground.Nx * _ground.Cell,
                             _ground.Y0 + _ground.Ny * _ground.Cell),
                         new PondPoint(_ground.X0, _ground.Y0 + _ground.Ny * _ground.Cell),
-                    ], true, _ground.Range().low,
+                    ], true, _ground.Range().Min,
                     model, plan, planZ + 0.01, toInternal);
             }
 
@@ -1245,7 +1245,7 @@ public sealed class PondCommand : CommandBase
             var levels = new FilteredElementCollector(_document).OfClass(typeof(Level))
                 .Cast<Level>().OrderBy(l => l.ProjectElevation).ToList();
             var low = _ground is null ? double.MaxValue
-                : ToInternal.OfPoint(new XYZ(0, 0, _ground.Range().low)).Z;
+                : ToInternal.OfPoint(new XYZ(0, 0, _ground.Range().Min)).Z;
             // Falls back to the lowest level when no level sits at or under the ground's lowest
             // point; with no ground, low is double.MaxValue so the highest level is taken. An
             // empty level list would throw on First.
@@ -1284,7 +1284,7 @@ public sealed class PondCommand : CommandBase
             Work();
             if (_ground is null)
             {
-                _bar.SetStatus("ยังไม่มีผิวดินเดิม — นำเข้า OBJ ก่อน", error: true);
+                _bar.SetStatus("ยังไม่มีผิวดินเดิม — นำเข้า OBJ ก่อน", true);
                 return;
             }
             if (_pond is null || _result is null)
@@ -1384,7 +1384,7 @@ public sealed class PondCommand : CommandBase
                 RevitPondViews.Levels(_document, name,
                     PondViews.Levels(name, tiers), toInternal);
 
-                var high = _ground.Range().high;
+                var high = _ground.Range().Max;
                 SitePlan(toInternal);
                 // Views reach 2 m under the lowest tier and 3 m over the highest tier or ground.
                 var bottom = tiers.Min(t => t.Level) - 2;
@@ -1406,7 +1406,7 @@ public sealed class PondCommand : CommandBase
                 {
                     // Revit rejected a shape: the whole transaction rolls back.
                     _bar.SetStatus("Revit ไม่ยอมสร้าง Toposolid" + (quiet.Error is null ? "" : ": " + quiet.Error),
-                        error: true);
+                        true);
                     Log.Warning("Pond {Name}: Toposolid refused: {Error}", name, quiet.Error);
                     return;
                 }
@@ -1474,7 +1474,7 @@ public sealed class PondCommand : CommandBase
             // Only a ground from a file is built; a ground picked from the model is already there.
             if (!_fromObj || _ground is null)
             {
-                _bar.SetStatus("ผิวดินเดิมเป็น Toposolid ในไฟล์อยู่แล้ว — กด วาดแนวบ่อ เพื่อทำบ่อ", error: true);
+                _bar.SetStatus("ผิวดินเดิมเป็น Toposolid ในไฟล์อยู่แล้ว — กด วาดแนวบ่อ เพื่อทำบ่อ", true);
                 return;
             }
 
@@ -1519,7 +1519,7 @@ public sealed class PondCommand : CommandBase
                 if (transaction.Commit() != TransactionStatus.Committed)
                 {
                     _bar.SetStatus("Revit ไม่ยอมสร้าง Toposolid" + (quiet.Error is null ? "" : ": " + quiet.Error),
-                        error: true);
+                        true);
                     return;
                 }
             }
@@ -1543,13 +1543,13 @@ public sealed class PondCommand : CommandBase
             // The ground level is set from the highest point of the unclipped survey when there is
             // one.
             RevitPondViews.Levels(_document, "",
-                [PondViews.GroundLevel(_raw?.Range().high ?? grid.Range().high)], toInternal);
+                [PondViews.GroundLevel(_raw?.Range().Max ?? grid.Range().Max)], toInternal);
             return RevitPondViews.SitePlan(
                 _document, RevitPondViews.SitePlanName("ผิวดินเดิม"),
                 WorkLevel(),
                 (grid.X0, grid.Y0, grid.X0 + grid.Nx * grid.Cell,
                     grid.Y0 + grid.Ny * grid.Cell),
-                grid.Range().high, toInternal);
+                grid.Range().Max, toInternal);
         }
 
         /// <summary>

@@ -32,6 +32,37 @@ public sealed class PrecastSlabCommand : CommandBase
     [DllImport("user32.dll")]
     private static extern bool SetForegroundWindow(nint window);
 
+    protected override Result Run(ExternalCommandData commandData)
+    {
+        var ui = commandData.Application.ActiveUIDocument;
+        var document = ui?.Document;
+        if (document is null || document.IsFamilyDocument)
+        {
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Info);
+            return Result.Cancelled;
+        }
+
+        var view = ui!.ActiveView;
+        // A plan with no GenLevel is refused, because the level comes from the view.
+        if (view is not (ViewPlan or View3D) || (view is ViewPlan plan && plan.GenLevel is null))
+        {
+            Tell("เปิดแปลน (Floor Plan หรือ Structural Plan) ของชั้นที่จะวางแผ่นพื้น หรือวิว 3D ก่อน แล้วสั่งใหม่", MessageKind.Info);
+            return Result.Cancelled;
+        }
+
+        // A second run comes to the bar already open on this model and view; one open elsewhere
+        // is closed first.
+        var open = _open;
+        if (open?.IsOpen == true)
+            if (open.IsOn(document, view)) { open.Activate(); return Result.Succeeded; }
+            else open.Close();
+
+        // The level is null in 3D, and the user then chooses one in the bar.
+        _open = new Session(this, ui, view, (view as ViewPlan)?.GenLevel, commandData.Application.MainWindowHandle);
+        _open.Start();
+        return Result.Succeeded;
+    }
+
     /// <summary>เตือน = ลบทิ้งแล้วทำต่อ</summary>
     private sealed class QuietWarnings : Autodesk.Revit.DB.IFailuresPreprocessor
     {
@@ -291,7 +322,7 @@ public sealed class PrecastSlabCommand : CommandBase
                     if (!document.IsValidObject)
                     {
                         bar.Close();
-                        Say(command.CommandName, MessageKind.Warning, "ไฟล์ถูกปิดไปแล้ว — สั่งใหม่อีกครั้ง");
+                        Say(command.CommandName, MessageKind.Info, "ไฟล์ถูกปิดไปแล้ว — สั่งใหม่อีกครั้ง");
                         return;
                     }
                     work();
@@ -515,7 +546,7 @@ public sealed class PrecastSlabCommand : CommandBase
                 {
                     continue;
                 }
-                var kind = row.Ok ? SlabPreview.Shape.Good : SlabPreview.Shape.Held;
+                var kind = row.Ok ? SlabPreview.Shape.New : SlabPreview.Shape.Held;
                 // A bay with no planks is still shown: its whole outline is drawn in the Held
                 // shape, so the user sees which bay was skipped.
                 if (lay.Planks.Count == 0)

@@ -22,7 +22,7 @@ public sealed class ProjectInfoCommand : CommandBase
         var document = commandData.Application.ActiveUIDocument?.Document;
         if (document is null)
         {
-            Tell("เปิดโมเดลก่อนแล้วลองใหม่", MessageKind.Warning);
+            Tell("เปิดโมเดลก่อนแล้วลองใหม่", MessageKind.Info);
             return Result.Cancelled;
         }
 
@@ -37,7 +37,7 @@ public sealed class ProjectInfoCommand : CommandBase
         if (stored is { IsReadable: false })
         {
             Tell($"ข้อมูลโครงการในไฟล์นี้ถูกบันทึกด้วย OBTALIX รุ่นใหม่กว่า ({stored.SchemaVersion})\n\n" +
-                 "อัปเดต add-in เป็นรุ่นล่าสุดก่อน แล้วลองใหม่", MessageKind.Warning);
+                 "อัปเดต add-in เป็นรุ่นล่าสุดก่อน แล้วลองใหม่", MessageKind.Info);
             return Result.Cancelled;
         }
 
@@ -48,7 +48,7 @@ public sealed class ProjectInfoCommand : CommandBase
 
         // Model → Library for every field the library leaves blank.
         var values = libraryValues;
-        foreach (var c in diff.Where(c => c.Status == FieldSyncStatus.FillBlank))
+        foreach (var c in diff.Where(c => c.Status == FieldSyncStatus.OnlyInModel))
         {
             values = values.With(c.Field, c.ModelValue);
         }
@@ -62,14 +62,14 @@ public sealed class ProjectInfoCommand : CommandBase
             // Any answer other than Model or Library ends the command before a transaction group
             // is started, so nothing is written.
             ConflictChoice choice = ProjectInfoDialog.AskWhichSide(conflicts, hwnd);
-            if (choice == ConflictChoice.Model)
+            if (choice == ConflictChoice.UseModel)
             {
                 foreach (var c in conflicts)
                 {
                     values = values.With(c.Field, c.ModelValue);
                 }
             }
-            else if (choice != ConflictChoice.Library)
+            else if (choice != ConflictChoice.UseStored)
             {
                 Log.Information("User cancelled at the mismatch prompt");
                 return Result.Cancelled;

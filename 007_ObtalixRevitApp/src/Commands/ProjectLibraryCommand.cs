@@ -12,6 +12,36 @@ public sealed class ProjectLibraryCommand : CommandBase
 {
     protected override string CommandName => "คลังโครงการ";
 
+    /// <summary>Lists the library's projects; the one picked is used in this file, edited or deleted.</summary>
+    protected override Result Run(ExternalCommandData commandData)
+    {
+        var owner = commandData.Application.MainWindowHandle;
+        var projects = Timed("library", Library.List);
+        LibraryChoice choice = ProjectLibraryDialog.PickProject(projects, Library.Directory, owner);
+        var chosen = projects.FirstOrDefault(p => p.ProjectIdentity == choice.Identity);
+        if (chosen is null) return Result.Cancelled;
+
+        switch (choice.Action)
+        {
+            case LibraryAction.UseInThisFile:
+                var document = commandData.Application.ActiveUIDocument?.Document;
+                if (document is null)
+                {
+                    Tell("เปิดโมเดลก่อนแล้วลองใหม่", MessageKind.Info);
+                    return Result.Cancelled;
+                }
+                return UseInThisFile(document, chosen);
+            case LibraryAction.Edit:
+                EditInLibrary(chosen, owner);
+                return Result.Succeeded;
+            case LibraryAction.Delete:
+                DeleteFromLibrary(chosen);
+                return Result.Succeeded;
+            default:
+                return Result.Cancelled;
+        }
+    }
+
     /// <summary>
     /// Stamps this file with a library project's identity, then writes its values into the model.
     /// </summary>
@@ -91,7 +121,7 @@ public sealed class ProjectLibraryCommand : CommandBase
         catch (Exception ex)
         {
             Log.Warning(ex, "Could not delete the project from the library");
-            Say("คลังโครงการ", MessageKind.Problem, $"ลบโครงการไม่สำเร็จ\n\nสาเหตุ: {ex.Message}\nคลังอยู่ที่ {Library.Directory}");
+            Say("คลังโครงการ", MessageKind.Failed, $"ลบโครงการไม่สำเร็จ\n\nสาเหตุ: {ex.Message}\nคลังอยู่ที่ {Library.Directory}");
         }
     }
 

@@ -35,7 +35,7 @@ public sealed class QuantityCommand : CommandBase
         if (uidoc is null || document is null || document.IsFamilyDocument)
         {
             MessageWindow.Show(
-                commandData.Application.MainWindowHandle, MessageKind.Warning, Name,
+                commandData.Application.MainWindowHandle, MessageKind.Info, Name,
                 "เปิดไฟล์โมเดลก่อนแล้วลองใหม่");
             return Result.Cancelled;
         }

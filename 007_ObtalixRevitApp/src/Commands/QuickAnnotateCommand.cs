@@ -31,7 +31,7 @@ public sealed class QuickAnnotateCommand : CommandBase
         // Family documents are rejected along with no document at all.
         if (document is null || document.IsFamilyDocument)
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Warning);
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Info);
             return RevitResult.Failed;
         }
 
@@ -126,7 +126,7 @@ public sealed class QuickAnnotateCommand : CommandBase
                     if (!_document.IsValidObject)
                     {
                         _bar.Close();
-                        Say(_command.CommandName, MessageKind.Warning, "ไฟล์ถูกปิดไปแล้ว — สั่งใหม่อีกครั้ง");
+                        Say(_command.CommandName, MessageKind.Info, "ไฟล์ถูกปิดไปแล้ว — สั่งใหม่อีกครั้ง");
                         return;
                     }
                     work();
@@ -135,7 +135,7 @@ public sealed class QuickAnnotateCommand : CommandBase
                 catch (Exception exception)
                 {
                     Serilog.Log.Error(exception, "Quick Annotate: {What} failed", what);
-                    _bar.SetStatus("ทำไม่สำเร็จ: " + exception.Message, attention: true);
+                    _bar.SetStatus("ทำไม่สำเร็จ: " + exception.Message, true);
                 }
                 finally
                 {
@@ -157,7 +157,7 @@ public sealed class QuickAnnotateCommand : CommandBase
 
             switch (_bar.Mode)
             {
-                case QuickMode.ClickRooms:
+                case QuickMode.Room:
                     PickRooms(view, settings);
                     break;
                 case QuickMode.Box:
@@ -219,7 +219,7 @@ public sealed class QuickAnnotateCommand : CommandBase
         private void Put(ViewPlan view, TagSettings settings, IReadOnlyList<Room> rooms, (XYZ Min, XYZ Max)? box, string where)
         {
             // With dimensions ticked, a place without rooms can still get them.
-            if (rooms.Count == 0 && !_bar.Chosen.Contains(QuickItem.Dim))
+            if (rooms.Count == 0 && !_bar.Chosen.Contains(QuickItem.DimOutside))
             {
                 _bar.SetStatus($"ไม่พบห้อง (Room) {where} — วาง Room ก่อน หรือเลือกโหมดอื่น", true);
                 return;
@@ -227,7 +227,7 @@ public sealed class QuickAnnotateCommand : CommandBase
             Done done = Annotate(view, settings, rooms, box);
             // The status is flagged for attention only when something failed and nothing at all
             // was placed. Partial success reads as normal.
-            _bar.SetStatus(Words(done, where), attention: done.Problems.Count > 0 && done.Tags + done.Dimensions == 0);
+            _bar.SetStatus(Words(done, where), done.Problems.Count > 0 && done.Tags + done.Dimensions == 0);
         }
 
         // The tags go in one Transaction and the outside dimensions in their own, all inside one TransactionGroup
@@ -236,15 +236,16 @@ public sealed class QuickAnnotateCommand : CommandBase
         {
             IReadOnlyCollection<QuickItem> chosen = _bar.Chosen;
             HashSet<AnnotateKind> kinds = [];
-            if (chosen.Contains(QuickItem.Area)) kinds.Add(AnnotateKind.Area);
-            if (chosen.Contains(QuickItem.Number)) kinds.Add(AnnotateKind.Number);
-            if (chosen.Contains(QuickItem.RoomTag)) kinds.Add(AnnotateKind.Room);
-            if (chosen.Contains(QuickItem.Finish)) kinds.Add(AnnotateKind.Finish);
-            if (chosen.Contains(QuickItem.Form)) kinds.Add(AnnotateKind.Form);
+            // The bar's Tag items (Ui QuickItem) name one AnnotateKind each.
+            if (chosen.Contains(QuickItem.TagRoom)) kinds.Add(AnnotateKind.Room);
+            if (chosen.Contains(QuickItem.TagWall)) kinds.Add(AnnotateKind.Wall);
+            if (chosen.Contains(QuickItem.TagDoor)) kinds.Add(AnnotateKind.Door);
+            if (chosen.Contains(QuickItem.TagWindow)) kinds.Add(AnnotateKind.Window);
+            if (chosen.Contains(QuickItem.TagFloor)) kinds.Add(AnnotateKind.Floor);
             // Outside dimensions are never added in click mode, even when ticked. Each click
             // places only the tags for that room, so Dim has an effect only in Box and whole-view
             // modes.
-            bool dimensions = chosen.Contains(QuickItem.Dim) && _bar.Mode != QuickMode.ClickRooms;
+            bool dimensions = chosen.Contains(QuickItem.DimOutside) && _bar.Mode != QuickMode.Room;
 
             using TransactionGroup group = new(_document, "OBTALIX: Quick Annotate");
             group.Start();
@@ -253,8 +254,8 @@ public sealed class QuickAnnotateCommand : CommandBase
             {
                 transaction.Start();
                 done = RevitQuickAnnotate.Annotate(_document, view, rooms, settings, kinds,
-                    chosen.Contains(QuickItem.Name), chosen.Contains(QuickItem.Spot),
-                    _bar.Mode != QuickMode.ClickRooms && chosen.Contains(QuickItem.Number));
+                    // then: inside dimensions, spot levels, numbering (the bar offers no numbering item).
+                    chosen.Contains(QuickItem.DimInside), chosen.Contains(QuickItem.Spot), false);
                 transaction.Commit();
             }
 
@@ -330,7 +331,7 @@ public sealed class QuickAnnotateCommand : CommandBase
     // What's ticked, kept per machine so the next bar starts the same way.
     private sealed record Kept(QuickMode Mode, IReadOnlyList<QuickItem> Chosen)
     {
-        private static readonly QuickItem[] Starting = [QuickItem.Name, QuickItem.RoomTag, QuickItem.Dim];
+        private static readonly QuickItem[] Starting = [QuickItem.TagRoom, QuickItem.DimInside, QuickItem.DimOutside];
 
         private static string File => System.IO.Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "OBTALIX", "Revit", "quickannotate.txt");
@@ -342,7 +343,7 @@ public sealed class QuickAnnotateCommand : CommandBase
                 if (System.IO.File.Exists(File))
                 {
                     string[] lines = System.IO.File.ReadAllLines(File);
-                    QuickMode mode = lines.Length > 0 && Enum.TryParse(lines[0], out QuickMode stored) ? stored : QuickMode.ClickRooms;
+                    QuickMode mode = lines.Length > 0 && Enum.TryParse(lines[0], out QuickMode stored) ? stored : QuickMode.Room;
                     // Lines that don't parse as a QuickItem are dropped rather than failing the
                     // load. The first line is always read as the mode.
                     List<QuickItem> chosen = [.. lines.Skip(1).Select(l => Enum.TryParse(l, out QuickItem c) ? (QuickItem?)c : null).OfType<QuickItem>()];
@@ -354,7 +355,7 @@ public sealed class QuickAnnotateCommand : CommandBase
             }
             catch (System.IO.IOException) { }
             // A missing file or an IOException gives click mode with the three starting items.
-            return new Kept(QuickMode.ClickRooms, Starting);
+            return new Kept(QuickMode.Room, Starting);
         }
 
         public static void Save(Kept kept)

@@ -33,13 +33,13 @@ public sealed class QuickRoofCommand : CommandBase
         var document = ui?.Document;
         if (document is null || document.IsFamilyDocument)
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Warning);
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Info);
             return AUI.Result.Cancelled;
         }
 
         if (RevitRoofPanel.PanelTypes(document).Count == 0 || RevitRoofCovering.CapTypes(document).Count == 0)
         {
-            Tell("ไฟล์นี้ยังไม่มีแผ่น Curtain Panel แบบ Pattern หรือแฟมิลี่ครอบ (Generic Model Adaptive 2 จุด) — โหลดทั้งสองก่อน แล้วสั่งใหม่", MessageKind.Warning);
+            Tell("ไฟล์นี้ยังไม่มีแผ่น Curtain Panel แบบ Pattern หรือแฟมิลี่ครอบ (Generic Model Adaptive 2 จุด) — โหลดทั้งสองก่อน แล้วสั่งใหม่", MessageKind.Info);
             return AUI.Result.Cancelled;
         }
 
@@ -159,7 +159,7 @@ public sealed class QuickRoofCommand : CommandBase
                     if (!_document.IsValidObject)
                     {
                         _bar.Close(); // the picked roofs went with the file
-                        Say(_command.CommandName, MessageKind.Warning, "ไฟล์ถูกปิดไปแล้ว — สั่งใหม่อีกครั้ง");
+                        Say(_command.CommandName, MessageKind.Info, "ไฟล์ถูกปิดไปแล้ว — สั่งใหม่อีกครั้ง");
                         return;
                     }
                     work();
@@ -167,7 +167,7 @@ public sealed class QuickRoofCommand : CommandBase
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {
                     Log.Error(ex, "Quick Roof: {What} failed", what);
-                    _bar.SetStatus("ทำไม่สำเร็จ: " + ex.Message, error: true);
+                    _bar.SetStatus("ทำไม่สำเร็จ: " + ex.Message, true);
                 }
                 finally
                 {
@@ -190,7 +190,7 @@ public sealed class QuickRoofCommand : CommandBase
             _bar.SetBusy(false);
             try
             {
-                _bar.SetStatus("เลือกหลังคาทั้งชิ้น: คลิก · Ctrl+คลิก = เพิ่ม · ลากเมาส์คลุม = หลายหลัง · ✓ Finish = จบ", error: false, busy: true);
+                _bar.SetStatus("เลือกหลังคาทั้งชิ้น: คลิก · Ctrl+คลิก = เพิ่ม · ลากเมาส์คลุม = หลายหลัง · ✓ Finish = จบ", false);
                 // Earlier picks that no longer exist in the file are skipped, so they are not
                 // preselected.
                 var previous = _roofs.Select(id => _document.GetElement(id)).Where(e => e is not null).Select(e => new Reference(e!)).ToList();
@@ -308,7 +308,7 @@ public sealed class QuickRoofCommand : CommandBase
                 // that would not be built.
                 panels = _bar.Panel is null ? 0 : RoofPanelPlanner.Estimate(area, _bar.UMm, _bar.VMm);
                 // Panels come from the surface AREA, not existing panels: nothing to count from when creating fresh.
-                (caps, old, withheld) = chosen.ContainsKey(CoverPart.Cap) ? Plan(chosen, oursGone: false) : (new RoofCoveringPlan([]), 0, 0);
+                (caps, old, withheld) = chosen.ContainsKey(CoverPart.Ridge) ? Plan(chosen, oursGone: false) : (new RoofCoveringPlan([]), 0, 0);
             }
             _bar.SetTally(panels, area, Parts.ToDictionary(p => p, p => (caps.Count(p), caps.LengthMm(p))), made is not null);
             _bar.SetFound(roofs.Count, panels + caps.Pieces.Count);
@@ -316,19 +316,19 @@ public sealed class QuickRoofCommand : CommandBase
                 : $"{roofs.Count} หลังคา · {tops} ผืน · สัน {old} เส้น"
                     + (withheld > 0 ? $" (ครอบวางเอง {withheld} — ข้าม)" : "")
                     + (_bar.Panel is null ? " · ยังไม่ได้เลือกแผ่น" : "")
-                    + (chosen.ContainsKey(CoverPart.Cap) ? "" : " · ยังไม่ได้เลือกครอบสัน");
-            _bar.SetStatus(said is null ? found : said + " · " + found, error: false, busy: said is not null);
+                    + (chosen.ContainsKey(CoverPart.Ridge) ? "" : " · ยังไม่ได้เลือกครอบสัน");
+            _bar.SetStatus(said is null ? found : said + " · " + found, false, said is not null);
         }
 
         private void Create()
         {
             var roofs = Roofs();
-            if (roofs.Count == 0) { _bar.SetStatus("ยังไม่ได้เลือกหลังคา", error: true); return; }
+            if (roofs.Count == 0) { _bar.SetStatus("ยังไม่ได้เลือกหลังคา", true); return; }
             // The panel comes from the family name picked on the bar, looked up again in this file.
             var panel = _bar.Panel is { } panelName && _panels.TryGetValue(panelName, out var p) && p.IsValidObject ? p : null;
             var chosen = Chosen();
             // Neither a panel nor a cap chosen: nothing to build.
-            if (panel is null && !chosen.ContainsKey(CoverPart.Cap)) { _bar.SetStatus("เลือกแผ่นหรือครอบสันก่อน", error: true); return; }
+            if (panel is null && !chosen.ContainsKey(CoverPart.Ridge)) { _bar.SetStatus("เลือกแผ่นหรือครอบสันก่อน", true); return; }
             var stopwatch = Stopwatch.StartNew();
 
             var panels = 0;
@@ -359,7 +359,7 @@ public sealed class QuickRoofCommand : CommandBase
                     }
                 }
 
-                if (chosen.ContainsKey(CoverPart.Cap))
+                if (chosen.ContainsKey(CoverPart.Ridge))
                 {
                     progress.CancellationToken.ThrowIfCancellationRequested();
                     progress.Report(new ChangeProgress(Math.Min(++done, steps), steps, "ครอบ"));
@@ -397,8 +397,8 @@ public sealed class QuickRoofCommand : CommandBase
             _roofs.Clear();
         }
 
-        private static readonly CoverPart[] Parts = [CoverPart.Cap, CoverPart.LeftEdge, CoverPart.RightEdge, CoverPart.Ridge, CoverPart.Gutter];
-        private static readonly HashSet<RoofLineKind> Kinds = [RoofLineKind.Ridge, RoofLineKind.Hip, RoofLineKind.Valley];
+        private static readonly CoverPart[] Parts = [CoverPart.Ridge, CoverPart.HipEnd, CoverPart.RidgeEnd, CoverPart.Junction3, CoverPart.Junction4];
+        private static readonly HashSet<RoofLineKind> Kinds = [RoofLineKind.Ridge, RoofLineKind.Hip];
         private readonly QuickRoofCommand _command;
         private readonly UIDocument _ui;
         private readonly Document _document;

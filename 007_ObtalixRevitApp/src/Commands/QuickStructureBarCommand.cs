@@ -26,13 +26,13 @@ public sealed class QuickStructureBarCommand : CommandBase
         Document document = ui?.Document;
         if (document == null || document.IsFamilyDocument)
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Warning);
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Info);
             return Result.Cancelled;
         }
 
         if (ui.ActiveView is not (ViewPlan or View3D))
         {
-            Tell("เปิดแปลนหรือวิว 3D ที่เห็นเส้นกริดก่อน แล้วสั่งใหม่", MessageKind.Warning);
+            Tell("เปิดแปลนหรือวิว 3D ที่เห็นเส้นกริดก่อน แล้วสั่งใหม่", MessageKind.Info);
             return Result.Cancelled;
         }
 
@@ -52,7 +52,7 @@ public sealed class QuickStructureBarCommand : CommandBase
         QsInput input = QuickStructureModel.Read(document, null);
         if (input.Grids.Count < 2 || input.Levels.Count == 0)
         {
-            Tell("ต้องมีกริดเส้นตรงที่ตัดกันอย่างน้อยหนึ่งคู่ และมี Level ในไฟล์นี้ — สร้างด้วย Grid&Level ก่อน", MessageKind.Warning);
+            Tell("ต้องมีกริดเส้นตรงที่ตัดกันอย่างน้อยหนึ่งคู่ และมี Level ในไฟล์นี้ — สร้างด้วย Grid&Level ก่อน", MessageKind.Info);
             return Result.Cancelled;
         }
 

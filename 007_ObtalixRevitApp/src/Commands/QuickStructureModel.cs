@@ -2,7 +2,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI;
 using Obtalix.Core.Changes;
-using Obtalix.Core.Dashboard;
 using Obtalix.Core.QuickStructure;
 using Obtalix.Core.Sections;
 using Obtalix.Revit.Adapter;

@@ -1,7 +1,6 @@
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB;
-using Obtalix.Core.Readiness;
 using Obtalix.Ui;
 
 namespace Obtalix.Revit.App.Commands;

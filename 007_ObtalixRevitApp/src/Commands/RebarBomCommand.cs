@@ -38,7 +38,7 @@ public sealed class RebarBomCommand : CommandBase
         var document = ui?.Document;
         if (document is null || document.IsFamilyDocument)
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Warning);
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Info);
             return Result.Cancelled;
         }
 
@@ -87,15 +87,15 @@ public sealed class RebarBomCommand : CommandBase
         {
             window.SetBars([], label, 0,
                 ["ยังไม่ได้เลือกอะไรใน Revit — เลือกเหล็กหรือ Host แล้วกด อ่านใหม่"]);
-            window.SetStatus("ยังไม่ได้เลือกอะไรใน Revit — เลือกเหล็กหรือ Host (คาน เสา พื้น …) แล้วกด อ่านใหม่", isError: true);
+            window.SetStatus("ยังไม่ได้เลือกอะไรใน Revit — เลือกเหล็กหรือ Host (คาน เสา พื้น …) แล้วกด อ่านใหม่", true);
             return;
         }
 
         // An empty category means every host category; a label that matches none yields an empty
         // list.
         var categories = category.Length == 0
-            ? RevitRebarBom.HostCategories.Select(c => c.BuiltIn).ToList()
-            : RevitRebarBom.HostCategories.Where(c => c.Label == category).Select(c => c.BuiltIn).ToList();
+            ? RevitRebarBom.HostCategories.Select(c => c.Category).ToList()
+            : RevitRebarBom.HostCategories.Where(c => c.Label == category).Select(c => c.Category).ToList();
 
         var result = RevitRebarBom.Collect(document, readScope, selected.ToList(), categories);
         // The label marks that linked models are not read, since only this document's elements are
@@ -109,7 +109,7 @@ public sealed class RebarBomCommand : CommandBase
     private void Pick(UIDocument ui, RebarBomWindow window)
     {
         if (!ui.Document.IsValidObject || window.IsClosed) return;
-        window.Step(active: true);
+        window.Step(true);
         try
         {
             // Esc ends PickObjects with OperationCanceledException, handled below; the filter
@@ -120,19 +120,19 @@ public sealed class RebarBomCommand : CommandBase
             // The picked elements become the Revit selection so the read below, which reads the
             // selection, sees them.
             ui.Selection.SetElementIds(picked);
-            window.Step(active: false);
+            window.Step(false);
             window.SetScope("selection");
             Read(ui, window, scope: "selection", category: "");
         }
         catch (OperationCanceledException)
         {
-            window.Step(active: false);
+            window.Step(false);
         }
     }
 
     /// <summary>The host categories, plus stair runs and landings.</summary>
     private static readonly HashSet<long> Hosts = RevitRebarBom.HostCategories
-        .Select(static c => (long)c.BuiltIn)
+        .Select(static c => (long)c.Category)
         .Concat([(long)BuiltInCategory.OST_StairsRuns, (long)BuiltInCategory.OST_StairsLandings])
         .ToHashSet();
 
@@ -197,7 +197,7 @@ public sealed class RebarBomCommand : CommandBase
         catch (Exception ex) when (ex is ApplicationException or InvalidOperationException)
         {
             Log.Warning(ex, "Rebar BOM: the views were not drawn");
-            window.SetStatus("สร้าง Drafting View ไม่สำเร็จ: " + ex.Message, isError: true);
+            window.SetStatus("สร้าง Drafting View ไม่สำเร็จ: " + ex.Message, true);
         }
         finally
         {

@@ -38,7 +38,7 @@ public sealed class EditReinforcementCommand : CommandBase
         var document = ui?.Document;
         if (document is null || document.IsFamilyDocument)
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", Obtalix.Ui.MessageKind.Warning);
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", Obtalix.Ui.MessageKind.Info);
             return Result.Cancelled;
         }
         var parent = commandData.Application.MainWindowHandle;
@@ -88,11 +88,11 @@ public sealed class EditReinforcementCommand : CommandBase
                     Enum.TryParse(host_settings?.Kind, out StKind ks) ? ks : default, host_settings);
                 break;
             case "beam":
-                // With no stored kind, more than one target element means stirrups; otherwise the
+                // With no stored kind, more than one target element means a continuous beam; otherwise the
                 // kind defaults.
                 BeamRebarCommand.Open(ui, parent,
                     Enum.TryParse(host_settings?.Kind, out BmKind bm) ? bm
-                        : target.Count > 1 ? BmKind.Stirrups : default,
+                        : target.Count > 1 ? BmKind.Continuous : default,
                     host_settings);
                 break;
             case "column":
@@ -106,9 +106,9 @@ public sealed class EditReinforcementCommand : CommandBase
             default:
                 // Open returns false with an optional reason; the generic message covers a null
                 // reason.
-                if (new FootingRebarBarCommand().Open(document, parent, out var reason) is false)
+                if (new FootingRebarBarCommand().Open(ui, parent, out var reason) is false)
                 {
-                    Tell(reason ?? "เปิดเหล็กเสริมฐานรากไม่ได้", Obtalix.Ui.MessageKind.Warning);
+                    Tell(reason ?? "เปิดเหล็กเสริมฐานรากไม่ได้", Obtalix.Ui.MessageKind.Info);
                     return Result.Cancelled;
                 }
                 break;

@@ -31,7 +31,7 @@ public sealed class RoofBorderCommand : CommandBase
         // Family documents are rejected because flashing is placed in a project model.
         if (document is null || document.IsFamilyDocument)
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Warning);
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Info);
             return Result.Failed;
         }
 
@@ -39,7 +39,7 @@ public sealed class RoofBorderCommand : CommandBase
         if (RevitWallCornice.FramingTypes(document).Count == 0)
         {
             Tell("ไฟล์นี้ยังไม่มี Structural Framing — โหลดแฟมิลี่ครอบหลังคา (Framing) ก่อน แล้วสั่งใหม่",
-                MessageKind.Warning);
+                MessageKind.Info);
             return Result.Failed;
         }
 
@@ -191,7 +191,7 @@ public sealed class RoofBorderCommand : CommandBase
                     if (!_document.IsValidObject)
                     {
                         _bar.Close();
-                        Say(_command.CommandName, MessageKind.Warning, "ไฟล์ถูกปิดไปแล้ว — สั่งใหม่อีกครั้ง");
+                        Say(_command.CommandName, MessageKind.Info, "ไฟล์ถูกปิดไปแล้ว — สั่งใหม่อีกครั้ง");
                         return;
                     }
 
@@ -200,7 +200,7 @@ public sealed class RoofBorderCommand : CommandBase
                 catch (Exception error) when (error is not Autodesk.Revit.Exceptions.OperationCanceledException)
                 {
                     Serilog.Log.Error(error, "Roof Border: {What} failed", what);
-                    _bar.SetStatus("ทำไม่สำเร็จ: " + error.Message, error: true, done: false);
+                    _bar.SetStatus("ทำไม่สำเร็จ: " + error.Message, true, false);
                 }
                 finally
                 {
@@ -232,7 +232,7 @@ public sealed class RoofBorderCommand : CommandBase
             try
             {
                 _bar.SetStatus("เลือกหลังคา: คลิก · Ctrl+คลิก = เพิ่ม · ลากเมาส์คลุม = หลายหลัง · ✓ Finish = จบ",
-                    error: false, done: true);
+                    false, true);
 
                 // A fresh list: reusing one the design API kept would be mutated after the call.
                 var prepicked = _roofs.Select(_document.GetElement)
@@ -350,7 +350,7 @@ public sealed class RoofBorderCommand : CommandBase
                         : $"{_roofs.Count} หลังคา · ครอบ {pieces} ชิ้น (ข้ามชายคา {run}) · มุม {plans.Sum(p => p.Plan.Joins.Count + p.Plan.Pieces.Count(x => x.MiterEnd))} · ยาวรวม {total / 1000.0:0.00} ม. (แปลน) · ตัวอย่างสีส้ม"
                     : "เลือกครอบ (Framing) ก่อน";
 
-            _bar.SetStatus(said is null ? state : said + " · " + state, error: false, done: said is not null);
+            _bar.SetStatus(said is null ? state : said + " · " + state, false, said is not null);
         }
 
         /// <summary>The family's measured box, in feet around the course's middle line.</summary>
@@ -385,7 +385,7 @@ public sealed class RoofBorderCommand : CommandBase
         {
             if (Flashing() is not { } flashing)
             {
-                _bar.SetStatus("เลือกครอบ (Framing) ก่อน", error: true, done: false);
+                _bar.SetStatus("เลือกครอบ (Framing) ก่อน", true, false);
                 return;
             }
 
@@ -394,7 +394,7 @@ public sealed class RoofBorderCommand : CommandBase
             var ready = Plans(profile).Where(p => p.Plan.Pieces.Count > 0).ToList();
             if (ready.Count == 0)
             {
-                _bar.SetStatus("ไม่มีครอบให้สร้าง — เลือกหลังคาก่อน", error: true, done: false);
+                _bar.SetStatus("ไม่มีครอบให้สร้าง — เลือกหลังคาก่อน", true, false);
                 return;
             }
 

@@ -28,13 +28,13 @@ public sealed class RoofCoveringCommand : CommandBase
         var document = uiDocument?.Document;
         if (document is null || document.IsFamilyDocument)
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Error);
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Failed);
             return Result.Cancelled;
         }
 
         if (RevitRoofCovering.CapTypes(document).Count == 0)
         {
-            Tell("ไฟล์นี้ยังไม่มีแฟมิลี่ครอบ (Generic Model แบบ Adaptive 2 จุด) — โหลดชุดครอบสันก่อน แล้วสั่งใหม่", MessageKind.Error);
+            Tell("ไฟล์นี้ยังไม่มีแฟมิลี่ครอบ (Generic Model แบบ Adaptive 2 จุด) — โหลดชุดครอบสันก่อน แล้วสั่งใหม่", MessageKind.Failed);
             return Result.Cancelled;
         }
 
@@ -61,7 +61,7 @@ public sealed class RoofCoveringCommand : CommandBase
         /// <summary>The pieces, one family each.</summary>
         private static readonly CoverPart[] Parts =
         {
-            CoverPart.RidgeCap,
+            CoverPart.Ridge,
             CoverPart.HipEnd,
             CoverPart.RidgeEnd,
             CoverPart.Junction3,
@@ -194,7 +194,7 @@ public sealed class RoofCoveringCommand : CommandBase
                     if (!_document.IsValidObject)
                     {
                         _bar.Close();
-                        CommandBase.Say(_command.CommandName, MessageKind.Error, "ไฟล์ถูกปิดไปแล้ว — สั่งใหม่อีกครั้ง");
+                        CommandBase.Say(_command.CommandName, MessageKind.Failed, "ไฟล์ถูกปิดไปแล้ว — สั่งใหม่อีกครั้ง");
                         return;
                     }
 
@@ -303,7 +303,7 @@ public sealed class RoofCoveringCommand : CommandBase
             var chosen = Chosen();
             RoofCoveringPlan plan;
             int lines, alreadyCovered;
-            if (!chosen.ContainsKey(CoverPart.RidgeCap))
+            if (!chosen.ContainsKey(CoverPart.Ridge))
             {
                 (plan, lines, alreadyCovered) = (new RoofCoveringPlan([]), 0, 0);
             }
@@ -322,7 +322,7 @@ public sealed class RoofCoveringCommand : CommandBase
             {
                 var (r, g, b) = piece.Part switch
                 {
-                    CoverPart.RidgeCap => (242, 163, 58),
+                    CoverPart.Ridge => (242, 163, 58),
                     CoverPart.HipEnd or CoverPart.RidgeEnd => (46, 139, 62),
                     _ => (27, 94, 166)        // the 3- and 4-way pieces
                 };
@@ -337,7 +337,7 @@ public sealed class RoofCoveringCommand : CommandBase
 
             var status = _roofs.Count == 0
                 ? "ยังไม่ได้เลือกหลังคา"
-                : !chosen.ContainsKey(CoverPart.RidgeCap)
+                : !chosen.ContainsKey(CoverPart.Ridge)
                     ? "เลือกแฟมิลี่ครอบสันก่อน"
                     : lines == 0
                         ? $"{_roofs.Count} หลังคา · ไม่พบสันที่เลือกไว้ (สันบน/ตะเข้/ขอบจั่ว)"
@@ -354,7 +354,7 @@ public sealed class RoofCoveringCommand : CommandBase
         private void Create()
         {
             var chosen = Chosen();
-            if (!chosen.ContainsKey(CoverPart.RidgeCap))
+            if (!chosen.ContainsKey(CoverPart.Ridge))
             {
                 _bar.SetStatus("เลือกแฟมิลี่ครอบสันก่อน", true, false);
                 return;
@@ -377,7 +377,7 @@ public sealed class RoofCoveringCommand : CommandBase
             }
 
             Log.Information("Roof Covering: {Roofs} roof(s), {Made} piece(s) ({Ridge} ridge · {HipEnd} hip end · {RidgeEnd} ridge end · {J3} 3-way · {J4} 4-way), {Skipped} skipped, max {Max} mm",
-                _roofs.Count, made.Count, plan.Count(CoverPart.RidgeCap), plan.Count(CoverPart.HipEnd),
+                _roofs.Count, made.Count, plan.Count(CoverPart.Ridge), plan.Count(CoverPart.HipEnd),
                 plan.Count(CoverPart.RidgeEnd), plan.Count(CoverPart.Junction3), plan.Count(CoverPart.Junction4), undrawn, _bar.MaxMm);
 
             _roofs.Clear();   // a second job picks its roofs again
@@ -399,7 +399,7 @@ public sealed class RoofCoveringCommand : CommandBase
         /// <summary>The kept settings, or the defaults: the first two line kinds, 330 mm pieces, no offset.</summary>
         public static Settings Load()
         {
-            var kinds = new HashSet<RoofLineKind> { RoofLineKind.FootPrintRoofEdge, RoofLineKind.FootPrintRoofValley };
+            var kinds = new HashSet<RoofLineKind> { RoofLineKind.Ridge, RoofLineKind.Hip };
             double max = 330d, offset = 0d;
             var families = new Dictionary<CoverPart, string>();
             try

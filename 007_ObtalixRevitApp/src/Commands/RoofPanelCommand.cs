@@ -35,7 +35,7 @@ public sealed class RoofPanelCommand : CommandBase
         Document? document = ui?.Document;
         if (document is null || document.IsFamilyDocument)
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Warning);
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Info);
             return Result.Failed;
         }
 
@@ -43,7 +43,7 @@ public sealed class RoofPanelCommand : CommandBase
         // opening the bar.
         if (RevitRoofPanel.PanelTypes(document).Count == 0)
         {
-            Tell("ไฟล์นี้ยังไม่มีแผ่น Curtain Panel แบบ Pattern (Adaptive) — โหลดแฟมิลี่แผ่น (เช่นกระเบื้อง) ก่อน แล้วสั่งใหม่", MessageKind.Warning);
+            Tell("ไฟล์นี้ยังไม่มีแผ่น Curtain Panel แบบ Pattern (Adaptive) — โหลดแฟมิลี่แผ่น (เช่นกระเบื้อง) ก่อน แล้วสั่งใหม่", MessageKind.Info);
             return Result.Failed;
         }
 
@@ -169,7 +169,7 @@ public sealed class RoofPanelCommand : CommandBase
                     if (!_document.IsValidObject)
                     {
                         _bar.Close();
-                        CommandBase.Say(_command.CommandName, MessageKind.Warning, "ไฟล์ถูกปิดไปแล้ว — สั่งใหม่อีกครั้ง");
+                        CommandBase.Say(_command.CommandName, MessageKind.Info, "ไฟล์ถูกปิดไปแล้ว — สั่งใหม่อีกครั้ง");
                         return;
                     }
                     work();

@@ -28,10 +28,10 @@ public sealed class RoofStructureBarCommand : CommandBase
     {
         var ui = commandData.Application.ActiveUIDocument;
         var document = ui?.Document;
-        if (document is null || document.IsFamilyDocument) { Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Warning); return Result.Cancelled; }
+        if (document is null || document.IsFamilyDocument) { Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Info); return Result.Cancelled; }
         if (ui!.ActiveView is not (ViewPlan or View3D or ViewSection))
         {
-            Tell("เปิดแปลน รูปตัด หรือวิว 3D ที่เห็น Roof ก่อน แล้วสั่งใหม่", MessageKind.Warning);
+            Tell("เปิดแปลน รูปตัด หรือวิว 3D ที่เห็น Roof ก่อน แล้วสั่งใหม่", MessageKind.Info);
             return Result.Cancelled;
         }
         // Only one session is kept per Revit process. Running the command again on the same
@@ -192,12 +192,12 @@ public sealed class RoofStructureBarCommand : CommandBase
             var columns = RoofStructureModel.ColumnsOf(_document, supports).Count;
             var lines = RoofStructureModel.LinesOf(_document, supports);
             _bar.SetSource(RsQuick.Describe(Read(roof).Faces),
-                RsQuick.Supports(columns, lines.Count(l => l.Kind == RsSupportKind.OnBeam), lines.Count(l => l.Kind == RsSupportKind.OnWall)));
+                RsQuick.Supports(columns, lines.Count(l => l.Kind == RsSupportKind.Beam), lines.Count(l => l.Kind == RsSupportKind.Wall)));
             _bar.ShowPlan(plan, previewSource);
             var problems = plan?.Notes.Where(n => n.Blocking).Select(n => n.Text).ToList() ?? [];
             if (problems.Count > 0)
                 _bar.Workbench.ShowNotice("blocked:" + string.Join("|", problems), "ยังสร้างไม่ได้ — แก้ก่อน",
-                    problems.Take(5).ToList(), warning: false, undo: null, onUndo: null, singleShot: false);
+                    problems.Take(5).ToList(), false);
             else
                 _bar.Workbench.HideNotice();
         }
@@ -249,12 +249,11 @@ public sealed class RoofStructureBarCommand : CommandBase
             RsPlan plan, IReadOnlyCollection<string> added, double cutFeet)
         {
             // TopDown is reversed so the lower roles get smaller indexes, which places them deeper
-            // under the cut. Members with RsRole.Any are left out, and existing members sort last
+            // under the cut. Existing (skipped) members sort last
             // with 99.
             var order = RoofStructureBar.TopDown.Reverse().ToList();
             foreach (var m in plan.Members
-                .Where(m => m.Role != RsRole.Any)
-                .OrderBy(m => m.Role == RsRole.Existing ? 99 : order.IndexOf(m.Role)))
+                .OrderBy(m => m.Skipped ? 99 : order.IndexOf(m.Role)))
             {
                 var color = StructureColors.ColorOf(m.Role);
                 var colour = m.Skipped ? KeptFill
@@ -264,8 +263,8 @@ public sealed class RoofStructureBarCommand : CommandBase
                 // mm less twice its reversed TopDown index below the cut, and existing members sit
                 // 40 mm below it. 304.8 converts millimetres to feet; with the cut at 10 ft, an
                 // existing member lands at 10 − 40/304.8 ≈ 9.869 ft.
-                var z = cutFeet - (60 - (m.Role == RsRole.Existing ? 20 : order.IndexOf(m.Role) * 2)) / 304.8;
-                var pts = RsDetails.PlanOutline(m).Select(p => new XYZ(p.X / 304.8, p.Y / 304.8, z)).ToList();
+                var z = cutFeet - (60 - (m.Skipped ? 20 : order.IndexOf(m.Role) * 2)) / 304.8;
+                var pts = RsDetails.PlanOutline(m).Select(p => new XYZ(p.Item1 / 304.8, p.Item2 / 304.8, z)).ToList();
                 // Each outline is drawn as a triangle fan from its first point, so an outline of n
                 // points gives n − 2 triangles. Fewer than three points gives none. This assumes
                 // the outline is convex.
@@ -280,7 +279,7 @@ public sealed class RoofStructureBarCommand : CommandBase
             {
                 // The lift is added in millimetres before F converts to feet. F therefore expects
                 // every RsPt coordinate in millimetres.
-                var pts = f.Outline.Select(p => { p.Z += liftMm; return F(p); }).ToList();
+                var pts = f.Outline.Select(p => F(p with { Z = p.Z + liftMm })).ToList();
                 for (var i = 1; i + 1 < pts.Count; i++) yield return [pts[0], pts[i], pts[i + 1]];
             }
         }
@@ -290,14 +289,14 @@ public sealed class RoofStructureBarCommand : CommandBase
         void Create()
         {
             var roof = Roof();
-            if (roof is null) { _bar.SetStatus("เลือก Roof ก่อน — คลิก Roof ในวิว", danger: true); return; }
+            if (roof is null) { _bar.SetStatus("เลือก Roof ก่อน — คลิก Roof ในวิว", true); return; }
             var settings = _bar.Settings();
             // This clears the cache before planning so that edits made by hand since the last read
             // are picked up.
             _roofs.Clear(); // อ่านใหม่หลังแก้ในมือ — กันค่าเก่า
-            var plan = RoofStructureModel.PlanOf(_document, roof, Supports(_picker.Picks), settings, makeNeeded: true);
+            var plan = RoofStructureModel.PlanOf(_document, roof, Supports(_picker.Picks), settings);
             // The plan is rebuilt so the panel shows the blocking notes that prevented creation.
-            if (!plan.CanCreate) { Replan(); _bar.SetStatus("ยังสร้างไม่ได้ — ดูผลตรวจในแผง", danger: true); return; }
+            if (!plan.CanCreate) { Replan(); _bar.SetStatus("ยังสร้างไม่ได้ — ดูผลตรวจในแผง", true); return; }
             // The preview is emptied before Make, so stale geometry is not drawn over the new
             // members.
             _preview.ShowBoxes([]);
@@ -319,7 +318,7 @@ public sealed class RoofStructureBarCommand : CommandBase
             // not merged with an earlier one.
             if (!result.Ok)
                 _bar.Workbench.ShowNotice("made:" + DateTime.UtcNow.Ticks, result.Message, [.. bad.Take(6)],
-                    warning: false, undo: null, onUndo: null, singleShot: false);
+                    false);
         }
 
     }

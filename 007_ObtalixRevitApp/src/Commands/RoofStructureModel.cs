@@ -85,7 +85,7 @@ internal static class RoofStructureModel
     /// plan's lift, and the members coloured by role when the setting asks for it. Either everything is
     /// kept or nothing is.
     /// </summary>
-    internal static (bool, string, List<(bool, string)>) Make(UIApplication app, UIDocument ui, Document document, ElementId? roofId, RsPlan plan, RsSettings settings)
+    internal static (bool Ok, string Message, List<(bool Ok, string Text)> Lines) Make(UIApplication app, UIDocument ui, Document document, ElementId? roofId, RsPlan plan, RsSettings settings)
     {
         // This assumes roofId names a RoofBase. A null id or an element of another kind throws
         // here, before any transaction starts.

@@ -107,7 +107,7 @@ public sealed class SectionProfileCommand : CommandBase
                 {
                     transaction.RollBack();
                     Log.Warning(e, "Section Profile could not load types");
-                    Tell("โหลด Type ไม่ได้ — " + e.Message, MessageKind.Warning);
+                    Tell("โหลด Type ไม่ได้ — " + e.Message, MessageKind.Info);
                     return;
                 }
             }

@@ -6,7 +6,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Obtalix.Core.Sheets;
 using Obtalix.Revit.App.Commands;
-using Obtalix.Revit.App.Services;
 using Obtalix.Revit.Adapter;
 using Obtalix.Ui;
 using Serilog;
@@ -36,12 +35,12 @@ public sealed class SheetOrganizationCommand : CommandBase
         // Family documents have no print sets, so only a project file can be organized.
         if (document is null || document.IsFamilyDocument)
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Warning);
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Info);
             return Result.Failed;
         }
         if (RevitPrintSets.Sheets(document).Count == 0)
         {
-            Tell("ไฟล์นี้ยังไม่มี Sheet", MessageKind.Warning);
+            Tell("ไฟล์นี้ยังไม่มี Sheet", MessageKind.Info);
             return Result.Failed;
         }
 

@@ -17,7 +17,7 @@ internal sealed class SheetRun : IDisposable
     public SheetRun(string heading, nint owner, int total)
     {
         _total = total;
-        _window = ProgressWindow.Show(heading, owner, cancellable: true);
+        _window = ProgressWindow.Show(heading, owner);
         // The writer reports through a single static hook; Dispose clears it so a later run does
         // not report into a closed window.
         RevitModelWriter.Stepped = Step;

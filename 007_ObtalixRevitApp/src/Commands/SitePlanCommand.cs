@@ -41,13 +41,13 @@ public sealed class SitePlanCommand : CommandBase
         var document = ui?.Document;
         if (ui == null || document == null || document.IsFamilyDocument)
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Warning);
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Info);
             return Result.Failed;
         }
 
         if (ui.ActiveView is not ViewPlan view || view.IsTemplate)
         {
-            Tell("เปิดแปลนที่จะทำผังบริเวณก่อน (เช่น Site) แล้วกดผังบริเวณอีกครั้ง — เส้นเขต หมุด และป้ายจะวาดในแปลนนั้น", MessageKind.Warning);
+            Tell("เปิดแปลนที่จะทำผังบริเวณก่อน (เช่น Site) แล้วกดผังบริเวณอีกครั้ง — เส้นเขต หมุด และป้ายจะวาดในแปลนนั้น", MessageKind.Info);
             return Result.Failed;
         }
 
@@ -177,7 +177,7 @@ public sealed class SitePlanCommand : CommandBase
                     if (!_document.IsValidObject || !_view.IsValidObject)
                     {
                         _bar.Close();
-                        Say(_command.CommandName, MessageKind.Warning, "ไฟล์หรือแปลนถูกปิด/ลบไปแล้ว — สั่งใหม่อีกครั้ง");
+                        Say(_command.CommandName, MessageKind.Info, "ไฟล์หรือแปลนถูกปิด/ลบไปแล้ว — สั่งใหม่อีกครั้ง");
                         return;
                     }
                     // Picks and redraws target _view, so the plan is made active again if the
@@ -532,7 +532,7 @@ public sealed class SitePlanCommand : CommandBase
             {
                 rubber?.Close();
             }
-            _bar.SetTool(SiteTool.None);
+            _bar.SetTool(SiteTool.None, false);
 
             // Cancelled, or nothing was clicked.
             if (cancelled || working.Pins.Count == start.Pins.Count && !_data.Closed)
@@ -607,7 +607,7 @@ public sealed class SitePlanCommand : CommandBase
             }
 
             EnsureWorkPlane();
-            _bar.SetTool(SiteTool.EditPin);
+            _bar.SetTool(SiteTool.Edit, true);
             try
             {
                 _bar.SetStatus("คลิกใกล้หมุดที่จะย้าย · Esc = เลิก");
@@ -648,7 +648,7 @@ public sealed class SitePlanCommand : CommandBase
             }
             finally
             {
-                _bar.SetTool(SiteTool.None);
+                _bar.SetTool(SiteTool.None, false);
             }
         }
 

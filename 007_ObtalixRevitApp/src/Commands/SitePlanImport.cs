@@ -300,7 +300,7 @@ post({ type: 'ready' });
         row.Children.Add(new Border
         {
             CornerRadius = new CornerRadius(10), ClipToBounds = true,
-            BorderBrush = Arctic.Brush(Arctic.Hairline), BorderThickness = new Thickness(1),
+            BorderBrush = Arctic.Brush("Hairline"), BorderThickness = new Thickness(1),
             Child = _web,
         });
         _glass.Body = row;
@@ -390,7 +390,7 @@ post({ type: 'ready' });
         var change = Chip("เลือกรูปใหม่…", false, ChangeImage);
         change.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
         side.Children.Add(change);
-        _fileText.Foreground = Arctic.Brush(Arctic.Muted);
+        _fileText.Foreground = Arctic.Brush("Muted");
         side.Children.Add(_fileText);
         return side;
     }
@@ -399,7 +399,7 @@ post({ type: 'ready' });
     {
         var side = new StackPanel();
         side.Children.Add(_pinList);
-        _frontText.Foreground = Arctic.Brush(Arctic.Muted);
+        _frontText.Foreground = Arctic.Brush("Muted");
         side.Children.Add(_frontText);
         return side;
     }
@@ -431,7 +431,7 @@ post({ type: 'ready' });
         _pinList.Children.Clear();
         var head = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 4) };
         head.Children.Add(new TextBlock { Text = $"{_pins.Count} หมุด", FontSize = 12.5, VerticalAlignment = VerticalAlignment.Center });
-        head.Children.Add(BarKit.Chip(_closed ? "ปิดกรอบแล้ว" : "ยังไม่ปิดกรอบ", _closed ? Arctic.Success : Arctic.Warning));
+        head.Children.Add(BarKit.Chip(_closed ? "ปิดกรอบแล้ว" : "ยังไม่ปิดกรอบ", _closed ? "Success" : "Warning"));
         _pinList.Children.Add(head);
 
         if (_pins.Count == 0)
@@ -496,13 +496,13 @@ post({ type: 'ready' });
             _size.Text = !_closed ? "ปิดกรอบหมุดก่อน แล้วกรอกเนื้อที่ — รูปจึงรู้ขนาดจริง"
                 : empty ? "กรอกเนื้อที่ตามโฉนด — รูปจึงรู้ขนาดจริง"
                 : ThaiArea.TryParse(_rai.Text, _ngan.Text, _wa.Text, out _, out var reason) ? "" : reason;
-            _size.Foreground = Arctic.Brush(!_closed || empty || DeedM2() is not null ? Arctic.Muted : Arctic.Danger);
+            _size.Foreground = Arctic.Brush(!_closed || empty || DeedM2() is not null ? "Muted" : "Danger");
             // Without a scale the frame has no size on the picture, so the page hides it.
             Post(new { cmd = "frame", show = false });
             UpdateGenerate();
             return;
         }
-        _size.Foreground = Arctic.Brush(Arctic.Muted);
+        _size.Foreground = Arctic.Brush("Muted");
         // For example, a 4000 × 3000 px scan at 0.05 m per pixel covers 200.0 × 150.0 m, and one
         // pixel is 5 cm.
         var (sx, sy) = (_widthPx * mpp, _heightPx * mpp);
@@ -793,7 +793,7 @@ post({ type: 'ready' });
     private void Say(string text, bool problem = false)
     {
         _status.Text = text;
-        _status.Foreground = Arctic.Brush(problem ? Arctic.Danger : Arctic.Muted);
+        _status.Foreground = Arctic.Brush(problem ? "Danger" : "Muted");
     }
 
     private static UIElement Section(string title, UIElement body)
@@ -808,7 +808,7 @@ post({ type: 'ready' });
     {
         Text = text,
         FontSize = 11.5,
-        Foreground = Arctic.Brush(Arctic.Muted),
+        Foreground = Arctic.Brush("Muted"),
         TextWrapping = TextWrapping.Wrap,
         VerticalAlignment = VerticalAlignment.Center,
         Margin = left < 0 ? new Thickness(0, 6, 0, 0) : new Thickness(left, 0, 6, 0),

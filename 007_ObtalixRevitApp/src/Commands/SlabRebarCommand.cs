@@ -22,7 +22,7 @@ public abstract class SlabRebarCommand : CommandBase
         var document = ui?.Document;
         if (document is null || document.IsFamilyDocument)
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Warning);
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Info);
             return Result.Cancelled;
         }
         // Only one session lives at a time. Running the same kind on the same document brings its
@@ -132,7 +132,7 @@ public abstract class SlabRebarCommand : CommandBase
 
         private string _icon => Kind switch
         {
-            SbKind.SlabOnGround => "SlabOnGround",
+            SbKind.OnGround => "SlabOnGround",
             SbKind.Topping => "ToppingSlab",
             SbKind.Cantilever => "CantileverSlab",
             _ => "SlabOnBeam",
@@ -151,7 +151,7 @@ public abstract class SlabRebarCommand : CommandBase
                                         or InvalidOperationException or ArgumentException)
             {
                 Log.Warning(ex, "Slab Rebar failed");
-                _window.SetStatus("ทำไม่สำเร็จ — " + ex.Message, bad: true);
+                _window.SetStatus("ทำไม่สำเร็จ — " + ex.Message, true);
             }
         });
 
@@ -239,7 +239,7 @@ public abstract class SlabRebarCommand : CommandBase
                 // Preview points are millimetres above the underside, converted to feet the same
                 // way before mapping into the floor's world frame.
                 XYZ World(FrPt p) => RevitSlabRebar.World(f, new SbPt(p.X, p.Y), bottom + p.Z / 304.8);
-                var slab = SlabRebarPreview.Tubes(local, plan.Areas, 400, plan.Bars);
+                var slab = SlabRebarTubes.Of(local, plan.Areas, 400, plan.Bars);
                 foreach (var tube in slab)
                 {
                     // Alpha 0 draws the tubes fully opaque.
@@ -311,7 +311,7 @@ public abstract class SlabRebarCommand : CommandBase
 
                 // Colour the new reinforcement in the active view with the preview's colours.
                 if (_window.Override && made.Count > 0)
-                    RevitSlabRebar.Paint(_ui.ActiveView, made, [SlabRebarPictures.Bottom, SlabRebarPictures.BottomMinor, SlabRebarPictures.Top, SlabRebarPictures.TopMinor].Select(c => (c.R, c.G, c.B)).ToList());
+                    RevitSlabRebar.Paint(_ui.ActiveView, made, new[] { SlabRebarPictures.Bottom, SlabRebarPictures.BottomMinor, SlabRebarPictures.Top, SlabRebarPictures.TopMinor }.Select(c => (c.R, c.G, c.B)).ToList());
 
                 // Commit only when at least one floor got reinforcement; if every floor failed or
                 // was skipped, the whole transaction rolls back and the model stays unchanged.
@@ -337,19 +337,19 @@ public abstract class SlabRebarCommand : CommandBase
             _window.SetStatus(done > 0
                 ? $"สร้างแล้ว {done} แผ่น · Area Reinforcement {areas} ชุด" + (problems.Count > 0 ? " · " + string.Join(" · ", problems) : "")
                 : "สร้างไม่สำเร็จ — ไม่มีอะไรเปลี่ยนในโมเดล" + (problems.Count > 0 ? " · " + string.Join(" · ", problems) : ""),
-                bad: failed.Count > 0 || done == 0);
+                failed.Count > 0 || done == 0);
         }
     }
 }
 
 public sealed class SlabOnBeamRebarCommand : SlabRebarCommand
 {
-    protected override SbKind Kind => SbKind.SlabOnBeam;
+    protected override SbKind Kind => SbKind.OnBeams;
 }
 
 public sealed class SlabOnGroundRebarCommand : SlabRebarCommand
 {
-    protected override SbKind Kind => SbKind.SlabOnGround;
+    protected override SbKind Kind => SbKind.OnGround;
 }
 
 public sealed class ToppingSlabRebarCommand : SlabRebarCommand

@@ -9,6 +9,7 @@ using Obtalix.Ui;
 using Serilog;
 using System.Runtime.InteropServices;
 using System.Windows.Media;
+using Transform = Autodesk.Revit.DB.Transform;
 using System.Windows.Threading;
 namespace Obtalix.Revit.App.Commands;
 

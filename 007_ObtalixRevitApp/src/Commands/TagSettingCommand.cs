@@ -27,7 +27,7 @@ public sealed class TagSettingCommand : CommandBase
         var document = commandData.Application.ActiveUIDocument?.Document;
         if (document is null || document.IsFamilyDocument)
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Warning);
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Info);
             return Result.Cancelled;
         }
 
@@ -66,7 +66,7 @@ public sealed class TagSettingCommand : CommandBase
             {
                 if (!document.IsValidObject)
                 {
-                    window.SetStatus("ไฟล์ถูกปิดไปแล้ว", error: true);
+                    window.SetStatus("ไฟล์ถูกปิดไปแล้ว", true);
                     return;
                 }
 

@@ -20,7 +20,7 @@ public sealed class TagViewsCommand : CommandBase
         var document = commandData.Application.ActiveUIDocument?.Document;
         if (document is null)
         {
-            Tell("เปิดโมเดลก่อนแล้วลองใหม่", MessageKind.Warning);
+            Tell("เปิดโมเดลก่อนแล้วลองใหม่", MessageKind.Info);
             return Result.Cancelled;
         }
 
@@ -36,7 +36,7 @@ public sealed class TagViewsCommand : CommandBase
         // With no candidates the dialog is never shown and the command reports Cancelled.
         if (candidates.Count == 0)
         {
-            Tell("ไฟล์นี้ยังไม่มีแปลน รูปตัด หรือรูปด้านที่ใส่ tag ได้", MessageKind.Warning);
+            Tell("ไฟล์นี้ยังไม่มีแปลน รูปตัด หรือรูปด้านที่ใส่ tag ได้", MessageKind.Info);
             return Result.Cancelled;
         }
 
@@ -76,7 +76,7 @@ public sealed class TagViewsCommand : CommandBase
             // already be closed by the time the user clicks Tag.
             if (!document.IsValidObject)
             {
-                Tell("ไฟล์ที่เปิดหน้าจอนี้ไว้ถูกปิดไปแล้ว — เปิดไฟล์แล้วสั่งใหม่", MessageKind.Warning);
+                Tell("ไฟล์ที่เปิดหน้าจอนี้ไว้ถูกปิดไปแล้ว — เปิดไฟล์แล้วสั่งใหม่", MessageKind.Info);
                 return;
             }
 
@@ -92,7 +92,7 @@ public sealed class TagViewsCommand : CommandBase
             // Nothing to place: report why and stop.
             if (plan.Operations.Count == 0)
             {
-                MessageWindow.Show(Host.MainWindow, MessageKind.Warning, CommandName,
+                MessageWindow.Show(Host.MainWindow, MessageKind.Info, CommandName,
                     TagReport.Headline(plan), null, null, details, []);
                 return;
             }

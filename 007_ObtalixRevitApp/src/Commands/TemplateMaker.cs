@@ -30,7 +30,7 @@ internal static class TemplateMaker
             if (Problems.Count > 0 || Notes.Count > 0)
                 workbench.ShowNotice($"made:{DateTime.UtcNow.Ticks}",
                     Done > 0 ? $"สร้างแล้ว {Done} ฐาน — มีเรื่องที่ควรดู" : "สร้างไม่สำเร็จ",
-                    Problems.Concat(Notes).Take(6).ToList());
+                    Problems.Concat(Notes).Take(6).ToList(), Done > 0);
         }
     }
 

@@ -83,9 +83,9 @@ public sealed class TiePreview : IDirectContext3DServer
 
         XYZ start, end;
         double baseZ, topZ;
-        // An angle tie is centred on its start point, spans its depth along the wall, and rises
+        // A column tie is centred on its start point, spans its depth along the wall, and rises
         // from StartZ to EndZ.
-        if (t.Member.Kind == TieKind.Angle)
+        if (t.Member.Kind == TieKind.Column)
         {
             var corner = new XYZ(F(t.StartX), F(t.StartY), 0);
             start = corner - along * F(t.DepthMm / 2);

@@ -40,7 +40,7 @@ public sealed class TrussBuilderCommand : CommandBase
         // project.
         if (document is null || document.IsFamilyDocument)
         {
-            Tell("Open a model first, then try again", MessageKind.Error);
+            Tell("Open a model first, then try again", MessageKind.Failed);
             return Result.Failed;
         }
 
@@ -155,17 +155,17 @@ public sealed class TrussBuilderCommand : CommandBase
                 catch (Autodesk.Revit.Exceptions.ApplicationException ex)
                 {
                     Log.Warning(ex, "Truss Builder failed");
-                    _window.SetStatus($"Not done — {ex.Message}", error: true);
+                    _window.SetStatus($"Not done — {ex.Message}", true);
                 }
                 catch (InvalidOperationException ex)
                 {
                     Log.Warning(ex, "Truss Builder failed");
-                    _window.SetStatus($"Not done — {ex.Message}", error: true);
+                    _window.SetStatus($"Not done — {ex.Message}", true);
                 }
                 catch (ArgumentException ex)
                 {
                     Log.Warning(ex, "Truss Builder failed");
-                    _window.SetStatus($"Not done — {ex.Message}", error: true);
+                    _window.SetStatus($"Not done — {ex.Message}", true);
                 }
             });
         }
@@ -198,7 +198,7 @@ public sealed class TrussBuilderCommand : CommandBase
             Action<UIApplication> draw = _ => Done(first, Line);
             Action<UIApplication> pick = _ => Done(first, Elements);
 
-            bar = new PickBar("TrussBuilder", _name, "Set the supports: draw a line · pick 2 columns, beams or walls · or skip", multi: false, owner: _revit);
+            bar = new PickBar("TrussBuilder", _name, "Set the supports: draw a line · pick 2 columns, beams or walls · or skip", canFinish: false, owner: _revit);
             bar.Add("Draw a line", () => Choose(() => RevitTask.Current.Run(_name, draw)));
             bar.Add("Pick column · beam · wall", () => Choose(() => RevitTask.Current.Run(_name, pick)));
             // Skip leaves the supports where they were — with none, that is the sample truss.
@@ -234,7 +234,7 @@ public sealed class TrussBuilderCommand : CommandBase
             _window.Show();
             _window.Activate();
             if (source is not null) _window.SetSource(source);
-            if (gone is not null) _window.SetStatus(gone, error: true);
+            if (gone is not null) _window.SetStatus(gone, true);
             else if (source is null && _window.Source is null)
                 _window.SetStatus("No supports picked — showing a sample truss · press Pick supports");
         }
@@ -281,7 +281,7 @@ public sealed class TrussBuilderCommand : CommandBase
         /// Cancel ends the pick as Esc would.</summary>
         private T WithBar<T>(string prompt, Func<T> pick)
         {
-            PickBar bar = new("TrussBuilder", _name, prompt, multi: false, owner: _revit);
+            PickBar bar = new("TrussBuilder", _name, prompt, canFinish: false, owner: _revit);
             // Cancel on the bar ends the running Revit pick the way Esc would, so PickObject
             // throws its cancel exception.
             bar.Cancel += () => RevitPickKeys.Cancel(_revit);
@@ -422,7 +422,7 @@ public sealed class TrussBuilderCommand : CommandBase
             IReadOnlyList<TrussFrame> trusses = _window.Frames;
             if (trusses.Count == 0)
             {
-                _window.SetStatus("No supports picked — press Pick supports", error: true);
+                _window.SetStatus("No supports picked — press Pick supports", true);
                 return;
             }
 
@@ -457,7 +457,7 @@ public sealed class TrussBuilderCommand : CommandBase
                     {
                         FamilySymbol? s = RevitTruss.Symbol(_document, spec.Part(role));
                         if (s is not null) symbols[role] = s;
-                        else ran.Add($"no section for {TrussWindow.RoleName(role).Text}");
+                        else ran.Add($"no section for {TrussWindow.RoleName(role).En}");
                     }
 
                     (made, assembled) = RevitTruss.Make(_document, spec, trusses, symbols, mark);
@@ -489,7 +489,7 @@ public sealed class TrussBuilderCommand : CommandBase
             _window.SetStatus(
                 $"Created {trusses.Count} truss(es) · {made:#,0} pieces · {assembled.Count} assembly(ies)" +
                 (ran.Count > 0 ? " · skipped " + string.Join(" · ", ran) : "") + " · Ctrl+Z undoes it all",
-                error: ran.Count > 0);
+                ran.Count > 0);
         }
 
         /// <summary>Lets only supports be picked.</summary>

@@ -33,7 +33,7 @@ public sealed class TrussColumnCommand : CommandBase
 
 		if (document is null || document.IsFamilyDocument)
 		{
-			Tell("Open a model first, then try again", MessageKind.Warning);
+			Tell("Open a model first, then try again", MessageKind.Info);
 			return Result.Cancelled;
 		}
 
@@ -82,7 +82,7 @@ public sealed class TrussColumnCommand : CommandBase
 			Kept kept = Kept.Load();
 
 			_window = new(
-				kept.Spec ?? new(TrussShape.Rectangle, 400, 400, 0, TrussLacing.Straight, true, 600, 8, 200, 200, null, null, 0, 0, null, null, null, true, TrussStep.Start),
+				kept.Spec ?? new(TrussShape.Rectangle, 400, 400, 0, TrussLacing.Zigzag, true, 600, 8, 200, 200, null, null, 0, 0, null, null, null, true, TrussStep.None),
 				kept.Standards(),
 				RevitFraming.Customs(_document),
 				RevitTrussColumn.Levels(_document),
@@ -116,7 +116,7 @@ public sealed class TrussColumnCommand : CommandBase
 			_window.DeleteStandard += (string standard) =>
 			{
 				Kept.DeleteStandard(standard);
-				_window.SetStandards(Kept.Load().Standards());
+				_window.SetStandards(Kept.Load().Standards(), null);
 				_window.SetStatus($"Standard \"{standard}\" deleted");
 			};
 

@@ -62,9 +62,9 @@ public sealed class TypeMarkColorizerCommand : CommandBase
         TypeMarkColorizerDialog.Show(
             choices, content.Items, content.Record, ColorizeSettings.Load(),
             commandData.Application.MainWindowHandle,
-            colour: request => Colour(document, request, selection),
-            restore: viewIds => Restore(document, viewIds),
-            save: ColorizeSettings.Save);
+            onApply: request => Colour(document, request, selection),
+            onRestore: viewIds => Restore(document, viewIds),
+            onChoice: ColorizeSettings.Save);
 
         return Result.Succeeded;
     }

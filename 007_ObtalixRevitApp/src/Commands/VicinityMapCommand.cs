@@ -33,7 +33,7 @@ public sealed class VicinityMapCommand : CommandBase
         var document = ui?.Document;
         if (ui is null || document is null || document.IsFamilyDocument)
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Warning);
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Info);
             return Result.Cancelled;
         }
 
@@ -83,7 +83,7 @@ public sealed class VicinityMapCommand : CommandBase
             _revit = revit;
             _bar = new MapBar(view.Name, revit) { Scale = view.Scale };
             _bar.ToolChosen += kind => Task($"tool {kind?.ToString() ?? "select"}", () => Use(kind));
-            _bar.LandmarkChosen += landmark => Task($"place {landmark}", () => PlaceSymbols(MapKind.Landmark, landmark));
+            _bar.LandmarkChosen += landmark => Task($"place {landmark}", () => PlaceSymbols(MapKind.Place, landmark));
             _bar.ChangeLandmark += (id, landmark) => Task("kind", () =>
                 Apply(MapEdits.SetLandmark(_map, id, landmark), $"เปลี่ยนเป็น{Landmarks.Name(landmark)}แล้ว"));
             _bar.PickAction += action =>
@@ -162,7 +162,7 @@ public sealed class VicinityMapCommand : CommandBase
                     if (!_document.IsValidObject || !_view.IsValidObject)
                     {
                         _bar.Close();
-                        Say(_command.CommandName, MessageKind.Warning, "ไฟล์หรือวิวแผนที่ถูกปิด/ลบไปแล้ว — สั่งใหม่อีกครั้ง");
+                        Say(_command.CommandName, MessageKind.Info, "ไฟล์หรือวิวแผนที่ถูกปิด/ลบไปแล้ว — สั่งใหม่อีกครั้ง");
                         return;
                     }
                     if (_ui.ActiveView.Id != _view.Id) _ui.ActiveView = _view;
@@ -172,7 +172,7 @@ public sealed class VicinityMapCommand : CommandBase
                     // do not edit.
                     if (_map.FromNewerVersion)
                     {
-                        _bar.SetStatus("แผนที่นี้ทำจาก add-in รุ่นใหม่กว่า — อัปเดต add-in ก่อนแก้ (ไม่แก้เพื่อไม่ให้ข้อมูลหาย)", failure: true);
+                        _bar.SetStatus("แผนที่นี้ทำจาก add-in รุ่นใหม่กว่า — อัปเดต add-in ก่อนแก้ (ไม่แก้เพื่อไม่ให้ข้อมูลหาย)", true);
                         return;
                     }
                     Log.Information("แผนที่โดยสังเขป: {What}", what);
@@ -203,7 +203,7 @@ public sealed class VicinityMapCommand : CommandBase
             {
                 // The source file is not on this machine — picking the
                 // image again lets its transparency be set.
-                _bar.SetStatus("ไม่พบภาพต้นฉบับในเครื่องนี้ — กดปุ่มภาพแล้วเลือกภาพเดิมอีกครั้ง จึงปรับความโปร่งได้", failure: true);
+                _bar.SetStatus("ไม่พบภาพต้นฉบับในเครื่องนี้ — กดปุ่มภาพแล้วเลือกภาพเดิมอีกครั้ง จึงปรับความโปร่งได้", true);
                 RefreshImage();
                 return;
             }
@@ -247,7 +247,7 @@ public sealed class VicinityMapCommand : CommandBase
             switch (kind)
             {
                 case null: PickToSelect(); break;
-                case MapKind.Label or MapKind.Landmark or MapKind.Area:
+                case MapKind.Temple or MapKind.Place or MapKind.Project:
                     PlaceSymbols(kind.Value, _bar.CurrentLandmark); break;
                 default: DrawLine(kind.Value); break;
             }
@@ -275,13 +275,13 @@ public sealed class VicinityMapCommand : CommandBase
 
         private void PickToSelect()
         {
-            _bar.SetTool(null);
+            _bar.SetTool(null, false);
             _bar.SetStatus("คลิกรายการในแผนที่ที่จะแก้ (ใกล้เส้นกลางถนน/แม่น้ำ หรือสัญลักษณ์) · Esc = เลิก");
             var point = Pick("แผนที่ — คลิกรายการที่จะแก้ · Esc = เลิก");
             if (point is null) { _bar.SetStatus("เลือกจากรายการด้านขวาก็ได้"); return; }
             // Nearest line centre or symbol.
             if (MapPick.Nearest(_map, Mm(point), Tolerance) is { } id) Select(id);
-            else _bar.SetStatus("ไม่มีรายการใกล้จุดที่คลิก (ภายใน 3 มม. บนกระดาษ)", failure: true);
+            else _bar.SetStatus("ไม่มีรายการใกล้จุดที่คลิก (ภายใน 3 มม. บนกระดาษ)", true);
         }
 
         /// <summary>
@@ -293,7 +293,7 @@ public sealed class VicinityMapCommand : CommandBase
             _selected = id;
             var item = _map.Items.FirstOrDefault(i => i.Id == id);
             if (item is null) return;
-            _bar.SetTool(null);
+            _bar.SetTool(null, false);
             var ids = new FilteredElementCollector(_document).OwnedByView(_view.Id).WhereElementIsNotElementType()
                 .Where(e => ManagedElementStorage.Read(e) is { Purpose: "vicinity-map", Source: var source } && source == id)
                 .Select(e => e.Id).ToList();
@@ -352,7 +352,7 @@ public sealed class VicinityMapCommand : CommandBase
             }
             // The width chosen on the bar while drawing applies to the new line.
             var chosen = _bar.NewWidth;
-            _bar.SetTool(null);
+            _bar.SetTool(null, false);
             if (cancelled || points.Count < 2)
             {
                 // Rolling back discards the previews drawn while picking.
@@ -410,20 +410,20 @@ public sealed class VicinityMapCommand : CommandBase
         {
             // The project site takes one click; landmarks are placed one
             // after another until Esc.
-            var defaultName = kind == MapKind.Area ? MapDefaults.BaseName(kind) : Landmarks.Name(landmark);
-            _bar.SetTool(kind);
+            var defaultName = kind == MapKind.Project ? MapDefaults.BaseName(kind) : Landmarks.Name(landmark);
+            _bar.SetTool(kind, true);
             MapData after;
             do
             {
-                _bar.SetStatus(kind == MapKind.Area
+                _bar.SetStatus(kind == MapKind.Project
                     ? "คลิกตำแหน่งที่ตั้งโครงการ (มีหมุดเดียว วางซ้ำ = ย้าย) · Esc = เลิก"
                     : $"คลิกตำแหน่ง{defaultName} — วางได้หลายจุด · Esc = เลิก");
                 var point = Pick($"แผนที่ — คลิกตำแหน่ง{defaultName} · Esc = เลิก");
                 if (point is null) break; // Esc / Enter / right-click
 
-                after = MapEdits.Add(_map, kind, _bar.NewName, new[] { Mm(point) }, Guid.NewGuid().ToString("N"), kind == MapKind.Area ? null : landmark);
-            } while (Apply(after, $"วาง{defaultName}แล้ว") && kind != MapKind.Area);
-            _bar.SetTool(null);
+                after = MapEdits.Add(_map, kind, _bar.NewName, new[] { Mm(point) }, Guid.NewGuid().ToString("N"), kind == MapKind.Project ? null : landmark);
+            } while (Apply(after, $"วาง{defaultName}แล้ว") && kind != MapKind.Project);
+            _bar.SetTool(null, false);
         }
 
         private void Move(string id)

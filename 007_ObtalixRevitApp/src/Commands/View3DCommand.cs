@@ -38,13 +38,13 @@ public sealed class View3DCommand : CommandBase
         UIDocument ui = commandData.Application.ActiveUIDocument;
         Document document = ui?.Document;
         if (document is null || document.IsFamilyDocument)
-        { Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Warning); return Result.Cancelled; }
+        { Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Info); return Result.Cancelled; }
 
         View view = ui!.ActiveView;
         if (view is not ViewPlan plan || view.IsTemplate || view.GenLevel is null)
         {
             Tell("เปิด Floor Plan ของชั้นที่จะดูก่อน แล้วสั่งใหม่ — ความสูงของภาพ 3 มิติยึดระดับของแปลน",
-                 MessageKind.Warning);
+                 MessageKind.Info);
             return Result.Cancelled;
         }
 
@@ -172,7 +172,7 @@ public sealed class View3DCommand : CommandBase
                 catch (Exception ex) when (ex is not Autodesk.Revit.Exceptions.OperationCanceledException)
                 {
                     Log.Error(ex, "3D View failed");
-                    _bar.SetStatus($"ทำไม่สำเร็จ: {ex.Message}", error: true);
+                    _bar.SetStatus($"ทำไม่สำเร็จ: {ex.Message}", true);
                 }
                 finally
                 {
@@ -186,7 +186,7 @@ public sealed class View3DCommand : CommandBase
         void Drag()
         {
             if (_ui.ActiveView.Id != _plan.Id) _ui.ActiveView = _plan;
-            _bar.SetStatus("ลากกรอบพื้นที่ที่จะดู 3 มิติ · Esc = ยกเลิก", error: false);
+            _bar.SetStatus("ลากกรอบพื้นที่ที่จะดู 3 มิติ · Esc = ยกเลิก", false);
             SetForegroundWindow(_revit);
             _picking = true;
             PickedBox box;
@@ -195,7 +195,7 @@ public sealed class View3DCommand : CommandBase
             {
                 if (_bar.IsClosed) return;
                 _bar.SetStatus(_frame is null ? "ยกเลิกแล้ว — กด ลากกรอบ เพื่อลากใหม่"
-                                              : "ยังใช้กรอบเดิม — กด สร้าง หรือ ลากกรอบ ใหม่", error: false);
+                                              : "ยังใช้กรอบเดิม — กด สร้าง หรือ ลากกรอบ ใหม่", false);
                 return;
             }
             finally { _picking = false; }
@@ -217,7 +217,7 @@ public sealed class View3DCommand : CommandBase
             (double minV, double maxV) = (Math.Min(c, d), Math.Max(c, d));
             // Each side must be at least 0.1 m, which is about 0.33 ft.
             if ((maxU - minU) / Ft < 0.1 || (maxV - minV) / Ft < 0.1)
-            { _bar.SetStatus("กรอบเล็กเกินไป — กด ลากกรอบ แล้วลากใหม่", error: true); return; }
+            { _bar.SetStatus("กรอบเล็กเกินไป — กด ลากกรอบ แล้วลากใหม่", true); return; }
 
             Transform frame = Transform.Identity;
             frame.BasisX = right;
@@ -260,7 +260,7 @@ public sealed class View3DCommand : CommandBase
         }
 
         /// <summary>วาดกรอบตัวอย่างบนแปลน.</summary>
-        void DrawBox() => _preview?.Show(Corners(), figure: true);
+        void DrawBox() => _preview?.Show(Corners());
 
         /// <summary>หายอดโมเดลใหม่ (เฉพาะชั้นบนสุด) แล้วแสดงช่วงความสูงและขนาดกรอบ.</summary>
         void Settle()
@@ -271,7 +271,7 @@ public sealed class View3DCommand : CommandBase
             _modelTop = View3DCut.Next(_levels, _level) is not null ? null : ModelTop(_frame, u0, u1, v0, v1);   // เฉพาะชั้นบนสุด
             ShowRange();
             _bar.SetStatus($"กรอบ {(u1 - u0) / Ft:0.00} × {(v1 - v0) / Ft:0.00} ม. · ลากมุมเพื่อย่อ/ขยาย — กด สร้าง",
-                           error: false);
+                           false);
         }
 
         /// <summary>มุมกรอบบนจอ — null เมื่อยังแสดงจุดจับไม่ได้.</summary>
@@ -318,7 +318,7 @@ public sealed class View3DCommand : CommandBase
                     Math.Min(v, _fixed.V), Math.Max(v, _fixed.V));
             DrawBox();
             (double u0, double u1, double v0, double v1) = _box;
-            _bar.SetStatus($"กรอบ {(u1 - u0) / Ft:0.00} × {(v1 - v0) / Ft:0.00} ม.", error: false);
+            _bar.SetStatus($"กรอบ {(u1 - u0) / Ft:0.00} × {(v1 - v0) / Ft:0.00} ม.", false);
             // Mouse moves come faster than Revit can redraw. Only one refresh is queued at a time,
             // and it draws whatever the box is when it runs.
             if (_refreshing) return;                       // refresh ที่สั่งไว้ยังไม่ได้รัน
@@ -335,7 +335,7 @@ public sealed class View3DCommand : CommandBase
             // No box has been held yet, for example after an early Esc.
             if (_frame is null) return;
             if (_type is null)
-            { _bar.SetStatus("ไฟล์นี้ไม่มี View Type ของ 3D View", error: true); return; }
+            { _bar.SetStatus("ไฟล์นี้ไม่มี View Type ของ 3D View", true); return; }
 
             (double minU, double maxU, double minV, double maxV) = _box;
             CutRange range = View3DCut.Range(_levels, _level, _modelTop, _bar.Below, _bar.Above);

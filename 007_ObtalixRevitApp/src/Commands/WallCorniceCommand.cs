@@ -26,7 +26,7 @@ public sealed partial class WallCorniceCommand : CommandBase
         var document = ui?.Document;
         if (document is null || document.IsFamilyDocument)
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Warning);
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Info);
             return Result.Cancelled;
         }
 
@@ -34,7 +34,7 @@ public sealed partial class WallCorniceCommand : CommandBase
 
         if (RevitWallCornice.FramingTypes(document).Count == 0)
         {
-            Tell("ไฟล์นี้ยังไม่มี Structural Framing — โหลดแฟมิลี่ Framing ที่จะใช้เป็นบัวก่อน แล้วสั่งใหม่", MessageKind.Warning);
+            Tell("ไฟล์นี้ยังไม่มี Structural Framing — โหลดแฟมิลี่ Framing ที่จะใช้เป็นบัวก่อน แล้วสั่งใหม่", MessageKind.Info);
             return Result.Cancelled;
         }
 
@@ -157,7 +157,7 @@ public sealed partial class WallCorniceCommand : CommandBase
                     if (!_document.IsValidObject)
                     {
                         _bar.Close();
-                        Say(_command.CommandName, MessageKind.Warning, "ไฟล์ถูกปิดไปแล้ว — สั่งใหม่อีกครั้ง");
+                        Say(_command.CommandName, MessageKind.Info, "ไฟล์ถูกปิดไปแล้ว — สั่งใหม่อีกครั้ง");
                         return;
                     }
 
@@ -166,7 +166,7 @@ public sealed partial class WallCorniceCommand : CommandBase
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {
                     Log.Error(ex, "Wall Cornice: {What} failed", what);
-                    _bar.SetStatus("ทำไม่สำเร็จ: " + ex.Message, error: true);
+                    _bar.SetStatus("ทำไม่สำเร็จ: " + ex.Message, true);
                 }
                 finally
                 {
@@ -215,6 +215,10 @@ public sealed partial class WallCorniceCommand : CommandBase
         /// type chosen, or a type that no longer exists in the file, it yields null and nothing is
         /// drawn or made.
         /// </summary>
+        /// <summary>Whether the chosen type cuts its corners at 45° (its family has a mitre axis).</summary>
+        private bool Mitred() => _bar.TypeName is { } name && _types.TryGetValue(name, out var type)
+            && type.IsValidObject && RevitCorniceFamily.AxisOf(type) is not null;
+
         private CorniceType? Section()
         {
             var name = _bar.TypeName;
@@ -305,7 +309,7 @@ public sealed partial class WallCorniceCommand : CommandBase
             var section = Section();
             if (section is null || _bar.TypeName is not { } name || !_types.TryGetValue(name, out var symbol))
             {
-                _bar.SetStatus("เลือกขนาดบัว (Framing) ก่อน", error: true);
+                _bar.SetStatus("เลือกขนาดบัว (Framing) ก่อน", true);
                 return;
             }
 
@@ -314,7 +318,7 @@ public sealed partial class WallCorniceCommand : CommandBase
             var plans = Plans(section).Where(p => p.Plan.Pieces.Count > 0).ToList();
             if (plans.Count == 0)
             {
-                _bar.SetStatus("ไม่พบช่องเปิดบนผิวที่เลือก — เลือกผิวผนังก่อน", error: true);
+                _bar.SetStatus("ไม่พบช่องเปิดบนผิวที่เลือก — เลือกผิวผนังก่อน", true);
                 return;
             }
 
@@ -368,7 +372,7 @@ public sealed partial class WallCorniceCommand : CommandBase
                 {
                     var lines = System.IO.File.ReadAllLines(File);
                     double offset = lines.Length > 1 && double.TryParse(lines[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value : 0;
-                    var sides = lines.Length > 2 && Enum.TryParse<CorniceSides>(lines[2], out var parsed) ? parsed : CorniceSides.Faces;
+                    var sides = lines.Length > 2 && Enum.TryParse<CorniceSides>(lines[2], out var parsed) ? parsed : CorniceSides.Around;
                     // An empty first line means no type was saved, so the file's first cornice
                     // type is offered instead.
                     return new Settings(lines.Length > 0 && lines[0].Length > 0 ? lines[0] : null, offset, sides);
@@ -378,7 +382,7 @@ public sealed partial class WallCorniceCommand : CommandBase
             {
             }
 
-            return new Settings(null, 0, CorniceSides.Faces);
+            return new Settings(null, 0, CorniceSides.Around);
         }
 
         public static void Save(Settings settings)

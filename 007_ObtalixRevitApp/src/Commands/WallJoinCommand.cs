@@ -45,7 +45,7 @@ public sealed class WallJoinCommand : CommandBase
         Document? document = ui?.Document;
         if (document == null || document.IsFamilyDocument)
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Watch);
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Info);
             return Result.Cancelled;
         }
 
@@ -211,7 +211,7 @@ public sealed class WallJoinCommand : CommandBase
                         // The document is gone, so the bar cannot act on it any more and is closed
                         // rather than left showing stale pairs.
                         _bar.Close();
-                        Say(_command.CommandName, MessageKind.Watch, "ไฟล์ถูกปิดไปแล้ว — สั่งใหม่อีกครั้ง");
+                        Say(_command.CommandName, MessageKind.Info, "ไฟล์ถูกปิดไปแล้ว — สั่งใหม่อีกครั้ง");
                         return;
                     }
                     work();
@@ -219,7 +219,7 @@ public sealed class WallJoinCommand : CommandBase
                 catch (Exception ex) when (ex is not Autodesk.Revit.Exceptions.OperationCanceledException)
                 {
                     Log.Error(ex, "Wall Join: {What} failed", what);
-                    _bar.SetStatus("ทำไม่สำเร็จ: " + ex.Message, error: true);
+                    _bar.SetStatus("ทำไม่สำเร็จ: " + ex.Message, true);
                 }
                 finally
                 {

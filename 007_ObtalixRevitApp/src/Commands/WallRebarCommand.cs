@@ -38,7 +38,7 @@ public sealed class WallRebarCommand : CommandBase
         var document = ui?.Document;
         if (document == null || document.IsFamilyDocument)
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Warning);
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Info);
             return Result.Failed;
         }
         // Only one window at a time: the same document reactivates it, a different document closes
@@ -137,7 +137,7 @@ public sealed class WallRebarCommand : CommandBase
         try { work(); }
         catch (Exception e) when (e is Autodesk.Revit.Exceptions.ApplicationException or
             InvalidOperationException or ArgumentException)
-        { Log.Warning(e, "Wall Rebar failed"); _window.SetStatus($"ทำไม่สำเร็จ — {e.Message}", error: true); }
+        { Log.Warning(e, "Wall Rebar failed"); _window.SetStatus($"ทำไม่สำเร็จ — {e.Message}", true); }
     });
 
     private void Pick()
@@ -214,7 +214,7 @@ public sealed class WallRebarCommand : CommandBase
                 {
                     // Alpha 0 gives opaque preview tubes.
                     var colour = new ColorWithTransparency((uint)tube.Colour.R, (uint)tube.Colour.G, (uint)tube.Colour.B, 0);
-                    foreach (var tri in FrSolid.Tube(tube.Path, tube.D, false, sides: 6, roundEnds: false))
+                    foreach (var tri in FrSolid.Tube(tube.Path, tube.D, false, sides: 6, caps: false))
                         solids.Add((RevitWallRebar.World(wall, tri.A), RevitWallRebar.World(wall, tri.B), RevitWallRebar.World(wall, tri.C), colour));
                 }
             }
@@ -311,7 +311,7 @@ public sealed class WallRebarCommand : CommandBase
             made > 0
                 ? $"สร้างแล้ว {made} ผนัง · {sets} ชุด" + (lines.Count > 0 ? " · " + string.Join(" · ", lines) : "")
                 : $"สร้างไม่สำเร็จ — ไม่มีอะไรเปลี่ยนในโมเดล" + (lines.Count > 0 ? " · " + string.Join(" · ", lines) : ""),
-            error: errors.Count > 0 || made == 0);
+            errors.Count > 0 || made == 0);
     }
     }
 }

@@ -32,7 +32,7 @@ public sealed partial class WallSweepCommand : CommandBase
         ADB.Document? document = ui?.Document;
         if (document is null || document.IsFamilyDocument)
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Warning);
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Info);
             return Result.Cancelled;
         }
 
@@ -41,7 +41,7 @@ public sealed partial class WallSweepCommand : CommandBase
         if (RevitWallCornice.FramingTypes(document).Count == 0)
         {
             Tell("ไฟล์นี้ยังไม่มี Structural Framing — โหลดแฟมิลี่ Framing ที่จะใช้เป็นบัวก่อน แล้วสั่งใหม่",
-                MessageKind.Warning);
+                MessageKind.Info);
             return Result.Cancelled;
         }
 
@@ -243,7 +243,7 @@ public sealed partial class WallSweepCommand : CommandBase
                     if (!_document.IsValidObject)
                     {
                         _bar.Close();
-                        CommandBase.Say(_command.CommandName, MessageKind.Warning, "ไฟล์ถูกปิดไปแล้ว — สั่งใหม่อีกครั้ง");
+                        CommandBase.Say(_command.CommandName, MessageKind.Info, "ไฟล์ถูกปิดไปแล้ว — สั่งใหม่อีกครั้ง");
                         return;
                     }
 
@@ -328,6 +328,10 @@ public sealed partial class WallSweepCommand : CommandBase
                 }
             }
         }
+
+        /// <summary>Whether the chosen type cuts its corners at 45° (its family has a mitre axis).</summary>
+        private bool Mitred() => _bar.TypeName is { } name && _types.TryGetValue(name, out var type)
+            && type.IsValidObject && RevitCorniceFamily.AxisOf(type) is not null;
 
         /// <summary>The picked band type's measured section — null until the type names one.</summary>
         private CorniceType? Section()

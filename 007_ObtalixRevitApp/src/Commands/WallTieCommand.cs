@@ -30,7 +30,7 @@ public sealed class WallTieCommand : CommandBase
         var document = ui?.Document;
         if (document is null || document.IsFamilyDocument)
         {
-            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Warning);
+            Tell("เปิดไฟล์โมเดลก่อนแล้วลองใหม่", MessageKind.Info);
             return Result.Cancelled;
         }
         if (_open is { IsOpen: true })
@@ -44,7 +44,7 @@ public sealed class WallTieCommand : CommandBase
         var scan = Timed("scan walls", () => RevitWallTieReader.Read(document));
         if (scan.Walls.Count == 0)
         {
-            Tell("ไม่พบผนังที่สร้างเอ็นได้ในโมเดลนี้ (ผนังตรงชนิด Basic)", MessageKind.Warning);
+            Tell("ไม่พบผนังที่สร้างเอ็นได้ในโมเดลนี้ (ผนังตรงชนิด Basic)", MessageKind.Info);
             return Result.Cancelled;
         }
         Log.Information("Wall ties: {Walls} wall(s), {Skipped} skipped, {Existing} tie(s) made before",
@@ -172,7 +172,7 @@ public sealed class WallTieCommand : CommandBase
                     if (!_document.IsValidObject)
                     {
                         _bar.Close();
-                        CommandBase.Say(_command.CommandName, MessageKind.Warning, "ไฟล์ถูกปิดไปแล้ว — สั่งใหม่อีกครั้ง");
+                        CommandBase.Say(_command.CommandName, MessageKind.Info, "ไฟล์ถูกปิดไปแล้ว — สั่งใหม่อีกครั้ง");
                         return;
                     }
                     // The scan is read again before every request, so each piece of work plans
@@ -461,7 +461,7 @@ public sealed class WallTieCommand : CommandBase
             var problems = notes.Where(n => n.IsProblem).Select(n => n.Text).Distinct().ToList();
             var summary = _picked.Count == 0
                 ? "ยังไม่ได้เลือกผนัง"
-                : $"เลือกแล้ว {_picked.Count} ผนัง · คานทับหลัง {placements.Count(p => p.Member.Kind == TieKind.Header)} · คานใต้หน้าต่าง {placements.Count(p => p.Member.Kind == TieKind.SillBeam)} · เสาเอ็น {placements.Count(p => p.Member.Kind == TieKind.Part)}"
+                : $"เลือกแล้ว {_picked.Count} ผนัง · คานทับหลัง {placements.Count(p => p.Member.Kind == TieKind.Lintel)} · คานใต้หน้าต่าง {placements.Count(p => p.Member.Kind == TieKind.Sill)} · เสาเอ็น {placements.Count(p => p.Member.Kind == TieKind.Column)}"
                   + " · ตัวอย่างสีเขียวบนผนัง"
                   + (problems.Count > 0 ? $" · ปัญหา {problems.Count}: {string.Join(" · ", problems.Take(2))}" : "");
             _bar.SetStatus(said is null ? summary : said + " · " + summary,
@@ -515,11 +515,11 @@ public sealed class WallTieCommand : CommandBase
             var before = WallVolume();
             var result = ApplyChangeSet(_document, changes);
             Check(before);
-            var drawn = plan.Count(TieActionKind.Create) + plan.Count(TieActionKind.SameKind);
+            var drawn = plan.Count(TieActionKind.Create) + plan.Count(TieActionKind.Replace);
             Log.Information("Wall ties: {Walls} wall(s) · {Create} new, {Replace} replaced, {Remove} removed, {Skip} skipped, {Users} the user's · failed {Failed}",
-                _picked.Count, plan.Count(TieActionKind.Create), plan.Count(TieActionKind.SameKind),
-                plan.Count(TieActionKind.Remove), plan.Count(TieActionKind.Leave),
-                plan.Count(TieActionKind.Keep), result.Failures.Count);
+                _picked.Count, plan.Count(TieActionKind.Create), plan.Count(TieActionKind.Replace),
+                plan.Count(TieActionKind.Remove), plan.Count(TieActionKind.Skip),
+                plan.Count(TieActionKind.KeepUsers), result.Failures.Count);
             // On a failed write the selection and undo history are kept, so the user can try again
             // without picking the walls again.
             if (!result.Success) { ShowFailure(_command.CommandName, "สร้างเอ็นไม่ครบ", result); return; }
@@ -532,8 +532,8 @@ public sealed class WallTieCommand : CommandBase
             _scan = RevitWallTieReader.Read(_document);
             _ids = WallIds();
             Show($"สร้างเอ็นแล้ว {drawn} ชิ้นใน {walls} ผนัง"
-                 + (plan.Count(TieActionKind.Leave) > 0 ? $" (ตรงอยู่แล้ว {plan.Count(TieActionKind.Leave)})" : "")
-                 + (plan.Count(TieActionKind.Keep) > 0 ? $" · ชิ้นที่แก้เอง {plan.Count(TieActionKind.Keep)} ไม่แตะ" : "")
+                 + (plan.Count(TieActionKind.Skip) > 0 ? $" (ตรงอยู่แล้ว {plan.Count(TieActionKind.Skip)})" : "")
+                 + (plan.Count(TieActionKind.KeepUsers) > 0 ? $" · ชิ้นที่แก้เอง {plan.Count(TieActionKind.KeepUsers)} ไม่แตะ" : "")
                  + " · Ctrl+Z ย้อนได้ทั้งชุด");
         }
 

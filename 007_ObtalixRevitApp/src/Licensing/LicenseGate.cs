@@ -18,7 +18,7 @@ public static class LicenseGate {
 
         // Only a seat held elsewhere or a full plan offers a takeover; any other reason opens the
         // online page instead.
-        if (verdict.Reason is LockReason.SeatInUse or LockReason.PlanFull) {
+        if (verdict.Reason is LockReason.Stopped or LockReason.InUse) {
             if (!Takeover(owner))
                 return false;
             // The verdict is checked again because a finished takeover does not by itself prove

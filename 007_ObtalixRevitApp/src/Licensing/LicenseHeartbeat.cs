@@ -14,15 +14,14 @@ public static class LicenseHeartbeat {
     public static void Start(string revitVersion) {
         var session = OnlineServices.Session(revitVersion);
         var license = OnlineServices.License();
-        // Expired counts as signed in, so renewing an expired session does not trigger an extra
-        // beat.
-        var wasSignedIn = session.State is AccountState.LoggedIn or AccountState.Expired;
+        // Offline keeps the sign-in, so coming back online does not trigger an extra beat.
+        var wasSignedIn = session.State is AccountState.Connected or AccountState.Offline;
         session.Changed += () => {
             // Beats at once only on a fresh sign-in instead of waiting up to five minutes for the
             // timer.
-            if (session.State == AccountState.LoggedIn && !wasSignedIn)
+            if (session.State == AccountState.Connected && !wasSignedIn)
                 Beat(license);
-            wasSignedIn = session.State is AccountState.LoggedIn or AccountState.Expired;
+            wasSignedIn = session.State is AccountState.Connected or AccountState.Offline;
         };
         // Due time zero makes the first beat fire immediately; Beat is fire-and-forget, so its
         // try/catch is what keeps failures from going unobserved.

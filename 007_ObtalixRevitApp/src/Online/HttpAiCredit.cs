@@ -40,7 +40,7 @@ namespace Obtalix.Revit.App.Online
             var token = _token();
             // A missing token returns NotSignedIn without any network call.
             if (string.IsNullOrEmpty(token))
-                return AiAnswer<T>.Fail(AiFailure.NotSignedIn);
+                return AiAnswer<T>.Fail(AiFailure.SignedOut);
             try
             {
                 using var request = new HttpRequestMessage(method, path);
@@ -51,8 +51,8 @@ namespace Obtalix.Revit.App.Online
                 // transport failures are mapped here.
                 return read((int)response.StatusCode, await response.Content.ReadAsStringAsync(cancellationToken));
             }
-            catch (HttpRequestException) { return AiAnswer<T>.Fail(AiFailure.Unreachable); }
-            catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested) { return AiAnswer<T>.Fail(AiFailure.Unreachable); }
+            catch (HttpRequestException) { return AiAnswer<T>.Fail(AiFailure.Offline); }
+            catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested) { return AiAnswer<T>.Fail(AiFailure.Offline); }
         }
     }
 }

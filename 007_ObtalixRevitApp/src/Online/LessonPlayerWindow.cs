@@ -260,7 +260,7 @@ public static class LessonPlayerWindow
             Log.Error(ex, "Player: WebView2 did not start");
             MessageWindow.Show(
                 IntPtr.Zero,
-                MessageKind.Error,
+                MessageKind.Failed,
                 "OBTALIX ออนไลน์",
                 "เปิดหน้าบทเรียนใน Revit ไม่ได้",
                 ex.Message);

@@ -26,7 +26,7 @@ namespace Obtalix.Revit.App.Online
         /// The account: who is signed in. One instance for the add-in.
         /// The Revit version is fixed at first use; a session outlives document switches.
         /// </summary>
-        public static AccountSession Session(string revitVersion)
+        public static AccountSession Session(string revitVersion = "")
         {
             // The first call wins: a later revitVersion is ignored, and the session keeps the
             // device it was built with.
@@ -47,16 +47,15 @@ namespace Obtalix.Revit.App.Online
             // not.
             _session.Changed += () =>
             {
-                var signedIn = _session.State is AccountState.SignedInCurrent or AccountState.SignedInRenewalDue;
-                if (wasSignedIn && _session.State == AccountState.SignedOut)
+                var signedIn = _session.State is AccountState.Connected or AccountState.Offline;
+                if (wasSignedIn && _session.State == AccountState.NotConnected)
                 {
                     // The call is queued on the WPF dispatcher, because Changed may fire off the
                     // UI thread. Outside a WPF application Current is null and nothing is dropped.
                     System.Windows.Application.Current?.Dispatcher.BeginInvoke((Action)WebSession.Forget);
                 }
 
-                // Renewal-due counts as signed in, so moving from current to renewal-due never
-                // drops the web view.
+                // Offline keeps the sign-in, so losing the connection never drops the web view.
                 wasSignedIn = signedIn;
             };
 
@@ -271,9 +270,9 @@ namespace Obtalix.Revit.App.Online
             _updates = new UpdateSession(new ReleaseInstaller(api, resolved), () => store.Read()?.Token);
             _updates.Changed += () =>
             {
-                // Only the listed, ready and failed steps are logged; steps in between would flood
+                // Only the ready, failed and needs-zip steps are logged; steps in between would flood
                 // the log during a download.
-                if (_updates.Step == UpdateStep.Listed || _updates.Step == UpdateStep.Ready || _updates.Step == UpdateStep.Failed)
+                if (_updates.Step == UpdateStep.NeedsZip || _updates.Step == UpdateStep.Ready || _updates.Step == UpdateStep.Failed)
                 {
                     Log.Information("Updates: {Step} {Version}{Message}", _updates.Step, _updates.Version, _updates.Message == null ? string.Empty : " — " + _updates.Message);
                 }

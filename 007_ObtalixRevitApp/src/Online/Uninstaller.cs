@@ -49,7 +49,7 @@ public sealed class Uninstaller : IUninstaller
 
         try
         {
-            if (_session.State is AccountState.SignedIn or AccountState.Restoring)
+            if (_session.State is AccountState.Connected or AccountState.Offline)
             {
                 // The user is signed out before the manifest moves. A later failure therefore
                 // still leaves the user signed out, even though the manifest is put back.

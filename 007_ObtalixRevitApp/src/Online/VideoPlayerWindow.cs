@@ -89,7 +89,7 @@ public static class VideoPlayerWindow
             if (player is null)
             {
                 // A null refusal becomes an empty message rather than no dialog text.
-                MessageBox.Show(owner, MessageKind.Error, "OBTALIX ออนไลน์",
+                MessageBox.Show(owner, MessageKind.Failed, "OBTALIX ออนไลน์",
                     "เปิดคอร์สไม่ได้", refusal ?? string.Empty);
                 return;
             }
@@ -100,7 +100,7 @@ public static class VideoPlayerWindow
             // sets them.
             Open(owner, corner);
             Render();
-            await Navigate(player.VideoAddress());
+            await Navigate(player.VideoAddress(null));
             Log.Information("Video window: course {Course} lesson {Lesson}", courseId, player.Current.Id);
         }
         catch (Exception caught)
@@ -123,16 +123,16 @@ public static class VideoPlayerWindow
             }
             catch (Exception caught) when (caught is HttpRequestException or TaskCanceledException or IOException)
             {
-                video = ApiResult<VideoDetail>.Failure(ApiError.Unreachable);
+                video = ApiResult<VideoDetail>.Failure(ApiError.Offline);
             }
 
             // A video with no player address cannot play, so it is refused the same way as a
             // failed request.
             if (!video.Ok || video.Value!.EmbedUrl is null)
             {
-                MessageBox.Show(owner, MessageKind.Error, "OBTALIX ออนไลน์",
+                MessageBox.Show(owner, MessageKind.Failed, "OBTALIX ออนไลน์",
                     "เปิดวิดีโอไม่ได้",
-                    video.Error == ApiError.Unreachable
+                    video.Error == ApiError.Offline
                         ? "ติดต่อเว็บไซต์ไม่ได้ — ต่อเน็ตแล้วลองอีกครั้ง"
                         : video.Message ?? "วิดีโอนี้เปิดไม่ได้ตอนนี้");
                 return;
@@ -271,7 +271,7 @@ public static class VideoPlayerWindow
         catch (Exception caught)
         {
             Log.Error(caught, "Video window: WebView2 did not start");
-            MessageBox.Show(IntPtr.Zero, MessageKind.Error, "OBTALIX ออนไลน์",
+            MessageBox.Show(IntPtr.Zero, MessageKind.Failed, "OBTALIX ออนไลน์",
                 "เปิดวิดีโอใน Revit ไม่ได้", caught.Message);
             // The window is of no use without its browser, so a failed start closes it, and Closed
             // then resets the state.
@@ -577,17 +577,17 @@ public static class VideoPlayerWindow
         var files = Files();
         if (files is null)
         {
-            MessageBox.Show(IntPtr.Zero, MessageKind.Error, "ไฟล์ประกอบ", request.FileName,
+            MessageBox.Show(IntPtr.Zero, MessageKind.Failed, "ไฟล์ประกอบ", request.FileName,
                 "เปิดหน้าต่าง OBTALIX ออนไลน์ก่อน แล้วลองอีกครั้ง");
             return;
         }
         // NeedsLibrary means no library folder is set yet. Once the user picks one, the same open
         // is tried a second time; a cancelled folder dialog ends here.
-        if (await files.OpenAsync(request, again) == CourseFileOutcome.NeedsLibrary && AskLibraryFolder())
+        if (await files.OpenAsync(request, again) == CourseFileOutcome.NeedsFolder && AskLibraryFolder())
             await files.OpenAsync(request, again);
         // Any refusal left by the last attempt is shown, including after a second try.
         if (files.Message is { } refusal)
-            MessageBox.Show(IntPtr.Zero, MessageKind.Warning, "ไฟล์ประกอบ", request.FileName, refusal);
+            MessageBox.Show(IntPtr.Zero, MessageKind.Info, "ไฟล์ประกอบ", request.FileName, refusal);
     }
 
     // The same as the browser's "save as": copied out of the library into a folder chosen by the user.
@@ -625,7 +625,7 @@ public static class VideoPlayerWindow
         // The file must be downloadable and its lesson watchable; otherwise the row only shows the
         // size and a note.
         var canUse = group.Lesson.CanWatch && file.CanDownload;
-        var kind = LibraryItemKinds.Of(file.FileName);
+        var kind = Path.GetExtension(file.FileName).ToLowerInvariant();
 
         var name = new TextBlock { Text = file.FileName, FontWeight = FontWeights.Medium, TextTrimming = TextTrimming.CharacterEllipsis };
         ToolTipService.SetToolTip(name, file.FileName);
@@ -633,11 +633,11 @@ public static class VideoPlayerWindow
 
         // The buttons of a file that is here (open + one more) and the bar of one being downloaded —
         // only one of the two is shown at a time.
-        var action = GlassWindow.SecondaryButton(string.Empty, small: false);
+        var action = GlassWindow.SecondaryButton(string.Empty);
         action.Padding = new Thickness(10, 0, 10, 0);
         action.MinHeight = 28;
 
-        var more = GlassWindow.SecondaryButton("⋯", small: false);
+        var more = GlassWindow.SecondaryButton("⋯");
         more.MinWidth = 30;
         more.MinHeight = 28;
         more.Padding = new Thickness(6, 0, 6, 0);
@@ -648,7 +648,7 @@ public static class VideoPlayerWindow
         buttons.Children.Add(action);
         buttons.Children.Add(more);
 
-        var stop = GlassWindow.SecondaryButton("✕", small: false);
+        var stop = GlassWindow.SecondaryButton("✕");
         stop.MinWidth = 28;
         stop.MinHeight = 24;
         stop.Padding = new Thickness(4, 0, 4, 0);
@@ -686,7 +686,7 @@ public static class VideoPlayerWindow
 
         void Refresh()
         {
-            var status = OnlineServices.CourseFiles()?.StatusOf(request) ?? new CourseFileStatus(CourseFileState.None, 0, null);
+            var status = OnlineServices.CourseFiles()?.StatusOf(request) ?? new CourseFileStatus(CourseFileState.Idle, 0, null);
             // Only one of the two is shown: the progress bar while downloading, the buttons
             // otherwise.
             var coming = status.State == CourseFileState.Downloading;
@@ -699,7 +699,7 @@ public static class VideoPlayerWindow
             left.Width = new GridLength(Math.Max(1 - status.Progress, 0.001), GridUnitType.Star);
             sub.Foreground = status.State switch
             {
-                CourseFileState.Saved => Arctic.Brush("Success"),
+                CourseFileState.Here => Arctic.Brush("Success"),
                 CourseFileState.Failed => Arctic.Brush("Danger"),
                 _ => Arctic.Brush("Muted"),
             };
@@ -708,7 +708,7 @@ public static class VideoPlayerWindow
                 : status.State switch
                 {
                     CourseFileState.Downloading => $"กำลังดาวน์โหลด {status.Progress:P0} · จาก {file.SizeLabel}",
-                    CourseFileState.Saved => "✓ อยู่ในเครื่องแล้ว · " + file.SizeLabel,
+                    CourseFileState.Here => "✓ อยู่ในเครื่องแล้ว · " + file.SizeLabel,
                     CourseFileState.Failed => status.Error ?? "ดาวน์โหลดไม่สำเร็จ",
                     _ => file.SizeLabel,
                 };
@@ -717,9 +717,9 @@ public static class VideoPlayerWindow
             action.Content = status.State == CourseFileState.Failed ? "ลองอีกครั้ง"
                 : kind switch
                 {
-                    LibraryItemKind.Ifc => "โหลดเข้าโมเดล",
-                    LibraryItemKind.Rvt or LibraryItemKind.Dwg => "เปิดใน Revit",
-                    _ => status.State == CourseFileState.Saved ? "เปิดโฟลเดอร์" : "ดาวน์โหลด",
+                    ".ifc" => "โหลดเข้าโมเดล",
+                    ".rvt" or ".dwg" => "เปิดใน Revit",
+                    _ => status.State == CourseFileState.Here ? "เปิดโฟลเดอร์" : "ดาวน์โหลด",
                 };
             action.IsEnabled = canUse;
         }
@@ -729,7 +729,7 @@ public static class VideoPlayerWindow
         more.Click += (_, _) =>
         {
             var files = OnlineServices.CourseFiles();
-            var saved = files is not null && files.StatusOf(request).State == CourseFileState.Saved;
+            var saved = files is not null && files.StatusOf(request).State == CourseFileState.Here;
             var menu = new ContextMenu { PlacementTarget = more, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom };
             var saveAs = new MenuItem { Header = "บันทึกเป็น…" };
             saveAs.Click += (_, _) => SaveCourseFileAs(request);
@@ -790,7 +790,7 @@ public static class VideoPlayerWindow
         if (course is null) return;
         course.Choose(lessonId);
         Render();
-        _ = Navigate(course.VideoAddress());
+        _ = Navigate(course.VideoAddress(null));
     }
 
     // Asks the page to seek the player to the second given.
@@ -820,13 +820,12 @@ public static class VideoPlayerWindow
             // The open topic sheet's tree is refreshed too.
             if (frame.SheetOpen) frame.SetSheetTree(VideoPlayerFrame.DocTree(course.Outline.Docs, _topic, OpenTopic));
 
-            var back = GlassWindow.SecondaryButton("◀  บทก่อน", small: false);
+            var back = GlassWindow.SecondaryButton("◀  บทก่อน");
             back.IsEnabled = course.Previous is not null;
             back.Click += (_, _) => { if (course.Previous is { } previous) Choose(previous.Id); };
 
             var done = GlassWindow.SecondaryButton(
-                course.IsDone(course.Current.Id) ? "✓  เรียนจบแล้ว" : "✓  เรียนจบบทนี้",
-                small: false);
+                course.IsDone(course.Current.Id) ? "✓  เรียนจบแล้ว" : "✓  เรียนจบบทนี้");
             // Disabled once the lesson is marked, or when it cannot be watched.
             done.IsEnabled = !course.IsDone(course.Current.Id) && course.Current.CanWatch;
             done.Click += async (_, _) =>
@@ -835,7 +834,7 @@ public static class VideoPlayerWindow
                 done.IsEnabled = false;
                 var failure = await course.MarkDoneAsync();
                 if (failure is not null)
-                    MessageBox.Show(IntPtr.Zero, MessageKind.Error, "OBTALIX ออนไลน์", "บันทึกไม่สำเร็จ", failure);
+                    MessageBox.Show(IntPtr.Zero, MessageKind.Failed, "OBTALIX ออนไลน์", "บันทึกไม่สำเร็จ", failure);
                 // Runs on failure too: the buttons are rebuilt from the course's state.
                 Render();   // keeps the sheet tree in step with the new mark
             };
@@ -867,13 +866,12 @@ public static class VideoPlayerWindow
     private static UIElement FileRow(VideoFileInfo file)
     {
         var button = GlassWindow.SecondaryButton(
-            LibraryItemKinds.Of(file.FileName) switch
+            Path.GetExtension(file.FileName).ToLowerInvariant() switch
             {
-                LibraryItemKind.Ifc => "โหลดเข้าโมเดล",
-                LibraryItemKind.Rvt or LibraryItemKind.Dwg => "เปิดใน Revit",
+                ".ifc" => "โหลดเข้าโมเดล",
+                ".rvt" or ".dwg" => "เปิดใน Revit",
                 _ => "บันทึก",
-            },
-            small: false);
+            });
         button.IsEnabled = file.CanDownload;
         ToolTipService.SetToolTip(button, file.CanDownload ? null : "เข้าสู่ระบบหรือลงทะเบียนก่อนเพื่อโหลดไฟล์นี้");
         button.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
@@ -886,7 +884,7 @@ public static class VideoPlayerWindow
             if (videos is null) return;                  // no videos session to load with
             await videos.LoadFileAsync(file);
             if (videos.Message is { } refusal)
-                MessageBox.Show(IntPtr.Zero, MessageKind.Error, "ไฟล์ประกอบ", file.FileName, refusal);
+                MessageBox.Show(IntPtr.Zero, MessageKind.Failed, "ไฟล์ประกอบ", file.FileName, refusal);
             button.IsEnabled = true;
         };
 

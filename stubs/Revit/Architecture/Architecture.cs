@@ -30,6 +30,43 @@ public partial class Room : Element
 
     internal override IEnumerable<XYZ> ExtentPoints() =>
         Boundary.Select(p => new XYZ(p.X, p.Y, Level?.Elevation ?? 0)).Concat(Boundary.Select(p => new XYZ(p.X, p.Y, (Level?.Elevation ?? 0) + Height)));
+
+    private string _number = string.Empty;
+    public string Number
+    {
+        get => _number;
+        set { var old = _number; _number = value; Touched(); Document?.Changed(() => _number = old); }
+    }
+
+    // The outline as one loop of segments at the room's level, each with the wall it runs along
+    // (within half the wall's width of its location line), or none.
+    public IList<IList<BoundarySegment>> GetBoundarySegments(SpatialElementBoundaryOptions options)
+    {
+        var z = Level?.Elevation ?? 0;
+        var loop = new List<BoundarySegment>();
+        for (int i = 0; i < Boundary.Count; i++)
+        {
+            XYZ a = new(Boundary[i].X, Boundary[i].Y, z), b = new(Boundary[(i + 1) % Boundary.Count].X, Boundary[(i + 1) % Boundary.Count].Y, z);
+            if (a.DistanceTo(b) < 1.0 / 256 / 12) continue;
+            loop.Add(new BoundarySegment(Line.CreateBound(a, b), Bounding(a, b)));
+        }
+        return loop.Count == 0 ? new List<IList<BoundarySegment>>() : new List<IList<BoundarySegment>> { loop };
+    }
+
+    private ElementId Bounding(XYZ a, XYZ b)
+    {
+        XYZ mid = new((a.X + b.X) / 2, (a.Y + b.Y) / 2, 0), dir = new XYZ(b.X - a.X, b.Y - a.Y, 0).Normalize();
+        foreach (var wall in Document.Elements.OfType<Wall>())
+        {
+            if (wall.Location is not LocationCurve { Curve: Line line }) continue;
+            XYZ s = line.GetEndPoint(0), d = new XYZ(line.Direction.X, line.Direction.Y, 0);
+            if (d.GetLength() < 1e-9 || Math.Abs(d.Normalize().CrossProduct(dir).Z) > 1e-6) continue;
+            d = d.Normalize();
+            double along = (mid.X - s.X) * d.X + (mid.Y - s.Y) * d.Y, across = Math.Abs((mid.X - s.X) * d.Y - (mid.Y - s.Y) * d.X);
+            if (along >= -1e-6 && along <= line.Length + 1e-6 && across <= wall.Width / 2 + 1e-3) return wall.Id;
+        }
+        return ElementId.InvalidElementId;
+    }
 }
 
 public partial class RoomTag : Element

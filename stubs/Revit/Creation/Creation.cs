@@ -66,6 +66,27 @@ public partial class Document : ItemFactoryBase
         return tag;
     }
 
+    // A spot elevation on the referenced face at the origin, in the view.
+    public SpotDimension NewSpotElevation(View view, Reference reference, XYZ origin, XYZ bend, XYZ end, XYZ refPt, bool hasLeader)
+    {
+        if (_document.GetElement(reference) is null)
+            throw new Autodesk.Revit.Exceptions.ArgumentException("The reference doesn't point to an element.");
+        return Dimension.MakeSpot(_document, view, reference, origin, hasLeader ? end : origin);
+    }
+
+    // A slab edge swept along one edge of a floor; the edge is kept as its path.
+    public Autodesk.Revit.DB.Architecture.SlabEdge NewSlabEdge(SlabEdgeType SlabEdgeType, Reference reference)
+    {
+        if (_document.GetElement(SlabEdgeType.Id) != SlabEdgeType)
+            throw new Autodesk.Revit.Exceptions.ArgumentException("The slab edge type does not exist in the given document.");
+        if (reference.Geometry is not Curve path)
+            throw new Autodesk.Revit.Exceptions.ArgumentException("The reference is not an edge.");
+        var edge = _document.AddOf(new Autodesk.Revit.DB.Architecture.SlabEdge(), BuiltInCategory.OST_EdgeSlab);
+        edge.SetTypeId(SlabEdgeType.Id);
+        edge.Location = new LocationCurve(path) { Owner = edge };
+        return edge;
+    }
+
     // A detail component or annotation symbol drawn in the view.
     public FamilyInstance NewFamilyInstance(XYZ origin, FamilySymbol symbol, View specView) =>
         FamilyInstance.Place(_document, symbol, new LocationPoint(origin), null, specView, StructuralType.NonStructural);

@@ -230,6 +230,18 @@ public partial class Dimension : Element
 
 public partial class SpotDimension : Dimension { }
 
+public partial class Dimension
+{
+    // A spot elevation: one reference, read at the origin; its line runs from the origin to the leader's end.
+    internal static SpotDimension MakeSpot(Document document, View view, Reference reference, XYZ origin, XYZ end)
+    {
+        var reach = end.DistanceTo(origin) < 1.0 / 256 / 12 ? origin.Add(view.RightDirection.Multiply(1.0 / 12)) : end;
+        var spot = document.AddIn(new SpotDimension { Curve = Line.CreateBound(origin, reach) }, view, BuiltInCategory.OST_SpotElevations);
+        spot._references.Add(reference);
+        return spot;
+    }
+}
+
 public partial class DimensionSegment
 {
     private XYZ? _textPosition;

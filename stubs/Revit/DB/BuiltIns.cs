@@ -69,6 +69,10 @@ public enum BuiltInCategory
     OST_Walls = -2000062,
     OST_WindowTags = -2000063,
     OST_Windows = -2000064,
+    OST_CurtainWallPanels = -2000072,
+    OST_Mass = -2000073,
+    OST_EdgeSlab = -2000074,
+    OST_SpotElevations = -2000075,
 }
 
 public enum BuiltInParameter
@@ -219,4 +223,7 @@ public enum BuiltInParameter
     Y_OFFSET_VALUE = -1000136,
     Z_JUSTIFICATION = -1000137,
     Z_OFFSET_VALUE = -1000138,
+    ROOF_LEVEL_OFFSET_PARAM = -1000139,
+    ROOF_CONSTRAINT_OFFSET_PARAM = -1000140,
+    SLAB_EDGE_PROFILE_PARAM = -1000141,
 }

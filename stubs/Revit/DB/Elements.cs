@@ -417,7 +417,9 @@ public partial class RoofBase : HostObject
     {
         var outer = SketchElement?.Polygons().FirstOrDefault();
         if (outer is null || outer.Count < 3) return [];
-        var z = (Document.GetElement(LevelId) as Level)?.Elevation ?? 0;
+        // The roof stands at its level raised by its offset (Base Offset, or Offset of an extrusion roof).
+        var z = ((Document.GetElement(LevelId) as Level)?.Elevation ?? 0)
+            + (get_Parameter(this is ExtrusionRoof ? BuiltInParameter.ROOF_CONSTRAINT_OFFSET_PARAM : BuiltInParameter.ROOF_LEVEL_OFFSET_PARAM)?.AsDouble() ?? 0);
         var depth = Math.Max((Document.GetElement(GetTypeId()) as HostObjAttributes)?.Thickness ?? 0, 1e-3);
         return [new Solid(Id, outer.Select(p => new XYZ(p.X, p.Y, z)).ToList(), XYZ.BasisZ.Multiply(depth))];
     }

@@ -10,7 +10,7 @@ public enum ShellLayerType { Exterior, Interior }
 public enum LinePatternSegmentType { Dash, Dot, Space }
 public enum FillPatternTarget { Drafting, Model }
 public enum TextNoteLeaderTypes { TNLT_ARC_L, TNLT_ARC_R, TNLT_STRAIGHT_L }
-public enum TagOrientation { Horizontal }
+public enum TagOrientation { Horizontal, Vertical }
 public enum PrintRange { Current, Select }
 public enum ZoomFitType { FitToPage }
 public enum ImageResolution { DPI_150, DPI_72 }

@@ -474,7 +474,7 @@ internal static partial class BuiltInStorage
         BuiltInParameter.REBAR_SYSTEM_BAR_TYPE_TOP_DIR_1, BuiltInParameter.REBAR_SYSTEM_BAR_TYPE_TOP_DIR_2,
         BuiltInParameter.REBAR_SYSTEM_HOOK_TYPE_BOTTOM_DIR_1, BuiltInParameter.REBAR_SYSTEM_HOOK_TYPE_BOTTOM_DIR_2,
         BuiltInParameter.REBAR_SYSTEM_HOOK_TYPE_TOP_DIR_1, BuiltInParameter.REBAR_SYSTEM_HOOK_TYPE_TOP_DIR_2,
-        BuiltInParameter.SHAPE_DETAIL_TYPE_HOST_FILLED_REGION_ID,
+        BuiltInParameter.SHAPE_DETAIL_TYPE_HOST_FILLED_REGION_ID, BuiltInParameter.SLAB_EDGE_PROFILE_PARAM,
     ];
     private static readonly HashSet<BuiltInParameter> Integers =
     [

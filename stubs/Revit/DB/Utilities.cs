@@ -352,27 +352,121 @@ public partial class OpenOptions
 }
 
 // The loaded classification standard (Assembly Code) of a document: its keys and the file it came from.
+// A project document always has one (empty until a file is loaded); a family document has none.
 public partial class AssemblyCodeTable : Element
 {
     public List<KeyBasedTreeEntry> Entries { get; } = new();
     public string? SourcePath { get; set; }
-    public static AssemblyCodeTable? GetAssemblyCodeTable(Document document) => document.Elements.OfType<AssemblyCodeTable>().FirstOrDefault();
+    public static AssemblyCodeTable? GetAssemblyCodeTable(Document document) => document.Elements.OfType<AssemblyCodeTable>().FirstOrDefault()
+        ?? (document.IsFamilyDocument ? null : document.Add(new AssemblyCodeTable()));
     public IList<KeyBasedTreeEntry> GetKeyBasedTreeEntries() => Entries.ToList();
     public IDictionary<ExternalResourceType, ExternalResourceReference> GetExternalResourceReferences() =>
         SourcePath is null ? new Dictionary<ExternalResourceType, ExternalResourceReference>()
             : new Dictionary<ExternalResourceType, ExternalResourceReference> { [ExternalResourceType.AssemblyCodeTable] = new(SourcePath) };
+
+    // Reads the tab-separated table file (code, description, level, category id) the way Revit does:
+    // a row's parent is the last row one level up. The entries are replaced only when the file read.
+    public ExternalResourceLoadStatus LoadFrom(ExternalResourceReference desiredResourceReference, KeyBasedTreeEntriesLoadResults? loadResults)
+    {
+        var path = desiredResourceReference.InSessionPath;
+        string[] lines;
+        try { lines = System.IO.File.ReadAllLines(path); }
+        catch (Exception e) when (e is System.IO.IOException or UnauthorizedAccessException)
+        {
+            loadResults?.FileReadErrors.Add(path);
+            return ExternalResourceLoadStatus.Failure;
+        }
+        var entries = new List<KeyBasedTreeEntry>();
+        var parents = new List<string>();
+        foreach (var line in lines.Where(l => l.Trim().Length > 0))
+        {
+            var cells = line.Split('\t');
+            if (cells.Length < 3 || !int.TryParse(cells[2], out var level) || level < 1 || level > parents.Count + 1)
+            {
+                loadResults?.FileSyntaxErrors.Add(line);
+                continue;
+            }
+            parents.RemoveRange(level - 1, parents.Count - (level - 1));
+            entries.Add(new ClassificationEntry(cells[0], level > 1 ? parents[^1] : string.Empty, cells[1], level,
+                cells.Length > 3 && long.TryParse(cells[3], out var category) ? new ElementId(category) : ElementId.InvalidElementId));
+            parents.Add(cells[0]);
+        }
+        if (entries.Count == 0) return ExternalResourceLoadStatus.Failure;
+        var (oldEntries, oldPath) = (Entries.ToList(), SourcePath);
+        Entries.Clear();
+        Entries.AddRange(entries);
+        SourcePath = path;
+        Touched();
+        Document?.Changed(() => { Entries.Clear(); Entries.AddRange(oldEntries); SourcePath = oldPath; });
+        return ExternalResourceLoadStatus.Success;
+    }
 }
 
 public partial class KeyBasedTreeEntry(string key)
 {
     public string Key { get; } = key;
+    public string ParentKey { get; internal init; } = string.Empty;
 }
 
+// One row of a classification table (Assembly Code): what it says, how deep it sits and its category.
+public partial class ClassificationEntry : KeyBasedTreeEntry
+{
+    internal ClassificationEntry(string key, string parentKey, string description, int level, ElementId categoryId) : base(key)
+    {
+        ParentKey = parentKey;
+        Description = description;
+        Level = level;
+        CategoryId = categoryId;
+    }
+    public string Description { get; }
+    public int Level { get; }
+    public ElementId CategoryId { get; }
+}
+
+public partial class KeyBasedTreeEntriesLoadResults : IDisposable
+{
+    internal List<string> FileReadErrors { get; } = new();
+    internal List<string> FileSyntaxErrors { get; } = new();
+    public IList<string> GetFileReadErrors() => FileReadErrors.ToList();
+    public IList<string> GetFileSyntaxErrors() => FileSyntaxErrors.ToList();
+    public void Dispose() { }
+}
+
+// One side of a room's outline and the element that bounds it there.
+public partial class BoundarySegment
+{
+    private readonly Curve _curve;
+    internal BoundarySegment(Curve curve, ElementId elementId) { _curve = curve; ElementId = elementId; }
+    public ElementId ElementId { get; }
+    public Curve GetCurve() => _curve;
+}
+
+public enum SpatialElementBoundaryLocation { Finish = 0, Center = 1, CoreBoundary = 2, CoreCenter = 3 }
+
+public partial class SpatialElementBoundaryOptions
+{
+    public SpatialElementBoundaryLocation SpatialElementBoundaryLocation { get; set; } = SpatialElementBoundaryLocation.Finish;
+}
+
+public enum ExternalResourceLoadStatus { Uninitialized = -1, Success = 0, Failure = 1, ResourceAlreadyCurrent = 2 }
+
+public enum PathType { Relative = 0, Absolute = 1, Server = 2 }
+
 public enum ExternalResourceType { AssemblyCodeTable }
+
+public partial class ExternalResourceTypes
+{
+    public partial class BuiltInExternalResourceTypes
+    {
+        public static ExternalResourceType AssemblyCodeTable => ExternalResourceType.AssemblyCodeTable;
+    }
+}
 
 public partial class ExternalResourceReference(string inSessionPath)
 {
     public string InSessionPath { get; } = inSessionPath;
+    public static ExternalResourceReference CreateLocalResource(Document doc, ExternalResourceType resourceType, ModelPath path, PathType pathType) =>
+        new(path.UserVisiblePath);
 }
 
 public partial class ModelPath

@@ -1,0 +1,103 @@
+using Obtalix.Core.Online;
+using Obtalix.Revit.App.Online;
+using Obtalix.Website.StandIn;
+using Xunit;
+
+namespace Obtalix.Tests;
+
+/// <summary>The stand-in website, reached the add-in's own way: its <c>baseUrl</c> setting.</summary>
+public sealed class WebsiteFixture : IDisposable
+{
+    private readonly string? _setting = File.Exists(OnlineServices.SettingsFile) ? File.ReadAllText(OnlineServices.SettingsFile) : null;
+
+    public WebsiteFixture()
+    {
+        Directory.CreateDirectory(Path.Combine(Families, "Doors"));
+        File.WriteAllText(Path.Combine(Families, "Doors", "Door-Single.rfa"), "door");
+        File.WriteAllText(Path.Combine(Families, "Chair.rfa"), "chair");
+        Site = new StandInWebsite([new StandInAccount("somchai@example.com", "right-password", "Somchai")], Families);
+        var address = Site.Start();
+        Directory.CreateDirectory(Path.GetDirectoryName(OnlineServices.SettingsFile)!);
+        File.WriteAllText(OnlineServices.SettingsFile, $$"""{"baseUrl": "{{address}}"}""");
+    }
+
+    public string Families { get; } = Directory.CreateTempSubdirectory("obtalix-families").FullName;
+
+    public StandInWebsite Site { get; }
+
+    public void Dispose()
+    {
+        Site.Dispose();
+        if (_setting is null) File.Delete(OnlineServices.SettingsFile);
+        else File.WriteAllText(OnlineServices.SettingsFile, _setting);
+        Directory.Delete(Families, recursive: true);
+    }
+}
+
+public sealed class WebsiteTests : IClassFixture<WebsiteFixture>
+{
+    private sealed class Tokens : ITokenStore
+    {
+        public StoredAccount? Held { get; private set; }
+        public StoredAccount Read() => Held!;
+        public void Save(StoredAccount account) => Held = account;
+        public void Clear() => Held = null;
+    }
+
+    private sealed class NoModel : IFamilyModel
+    {
+        public Task<IReadOnlyDictionary<int, int>> ReadVersionsAsync() => Task.FromResult<IReadOnlyDictionary<int, int>>(new Dictionary<int, int>());
+        public Task<FamilyLoadResult> LoadAsync(IReadOnlyList<FamilyLoad> loads, bool place) => throw new InvalidOperationException();
+    }
+
+    private static async Task<(AccountSession Session, Tokens Tokens, string? Refusal)> SignIn(string password)
+    {
+        var tokens = new Tokens();
+        var session = new AccountSession(OnlineServices.Api(), tokens, new DeviceInfo("PC-1", "2026", "1.0.0"), OnlineServices.Website());
+        var refusal = await session.SignInWithPasswordAsync("somchai@example.com", password);
+        return (session, tokens, refusal);
+    }
+
+    [Fact]
+    public async Task SignInWithTheRightPasswordConnectsAndAWrongOneIsRefused()
+    {
+        var (session, _, refusal) = await SignIn("right-password");
+        Assert.Null(refusal);
+        Assert.Equal(AccountState.Connected, session.State);
+        Assert.Equal("Somchai", session.Account!.Name);
+
+        var (wrong, tokens, why) = await SignIn("wrong-password");
+        Assert.NotNull(why);
+        Assert.Equal(AccountState.NotConnected, wrong.State);
+        Assert.Null(tokens.Held);
+    }
+
+    [Fact]
+    public async Task FamilyLibraryListsTheWebsitesFamilies()
+    {
+        var (_, tokens, _) = await SignIn("right-password");
+        var api = OnlineServices.Api();
+        var library = new FamilyLibrarySession(api, () => tokens.Held?.Token, new FamilyFileStore(api, OnlineServices.Website()), new NoModel());
+
+        await library.RefreshAsync();
+
+        Assert.Equal(LibraryState.Ready, library.State);
+        Assert.Equal(["Chair", "Door-Single"], library.Visible.Select(f => f.Name).Order());
+        Assert.Contains(library.Catalog.Categories, c => c.Name == "Doors");
+    }
+
+    [Fact]
+    public async Task RefusedLicenceHoldsNoTicketAndWithSignInRequiredDoesNotAllow()
+    {
+        var (_, tokens, _) = await SignIn("right-password");
+        var license = new LicenseSession(OnlineServices.Api(), () => tokens.Held?.Token, () => tokens.Held?.Account.Email,
+            new LicenseFileStore(), LicenseKeys.PublicKeyPem, null, requireSignIn: true);
+
+        await license.RefreshAsync();
+        var verdict = license.Check();
+
+        Assert.Null(license.Ticket);
+        Assert.False(verdict.Allowed);
+        Assert.Equal(LockReason.NoLicense, verdict.Reason);
+    }
+}
