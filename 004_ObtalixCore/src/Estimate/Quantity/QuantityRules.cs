@@ -97,7 +97,7 @@ public static class QuantityRules
         Dictionary<ScanCategory, IReadOnlyList<RawVariable>> own)
     {
         // Shaped categories replace any entry with the same key in the hand-written table.
-        foreach (var category in ScanCategories.All.Where(c => c.Shape != ScanShape.None))
+        foreach (var category in ScanCategories.All.Where(c => c.Shape is not (ScanShape.None or ScanShape.Own)))
         {
             own[category.Key] = category.Shape switch
             {
@@ -465,7 +465,7 @@ public static class QuantityRules
         Def(ScanCategory.Windows, "QTY-WINDOW-AREA", "พื้นที่ช่อง", "OPENING_AREA", "m²", "WIDTH * HEIGHT");
 
         // ─ หมวดที่มีรูปร่าง: กฎตามรูปร่างของหมวด
-        foreach (var category in ScanCategories.All.Where(c => c.Shape != ScanShape.None))
+        foreach (var category in ScanCategories.All.Where(c => c.Shape is not (ScanShape.None or ScanShape.Own)))
         {
             string prefix = "QTY-" + category.Code;
             switch (category.Shape)
@@ -507,7 +507,7 @@ public static class QuantityRules
         // category that is the LENGTH rule even when an AREA rule exists, because LENGTH is
         // defined first.
         return Ordered(rules.Select(r => mains.Contains(r.Code)
-                || ScanCategories.Of(r.Category).Shape != ScanShape.None
+                || ScanCategories.Of(r.Category).Shape is not (ScanShape.None or ScanShape.Own)
                     && shapeMains.Any(r.Code.EndsWith) && r == rules.First(x => x.Category == r.Category && x.Kind != QuantityKind.Other)
                 ? r with { Main = true } : r)).ToList();
     }
