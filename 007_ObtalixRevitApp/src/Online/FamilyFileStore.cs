@@ -52,6 +52,16 @@ namespace Obtalix.Revit.App.Online
         {
             string file = RfaPath(family);
             Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+            await DownloadVerifiedAsync(_api, token, family, file, progress, cancellationToken);
+            Log.Information("Online library: downloaded family {Id} v{Version} ({Bytes} bytes)",
+                family.Id, family.Version, new FileInfo(file).Length);
+            return file;
+        }
+
+        /// <summary>Downloads <paramref name="family"/> to <paramref name="file"/>, checked against the website's checksum.</summary>
+        internal static async Task DownloadVerifiedAsync(HttpOnlineApi api, string token, CatalogFamily family, string file,
+            IProgress<double>? progress, CancellationToken cancellationToken)
+        {
             // The download goes to a ".part" file first, so a partial or failed download never
             // sits at the final path that CachedRfa checks.
             string part = file + ".part";
@@ -60,7 +70,7 @@ namespace Obtalix.Revit.App.Online
                 // The write stream is closed before hashing so the checksum reads the whole
                 // flushed file.
                 await using (var out_ = File.Create(part))
-                    await _api.DownloadFamilyAsync(token, family.Id, out_, progress, cancellationToken);
+                    await api.DownloadFamilyAsync(token, family.Id, out_, progress, cancellationToken);
 
                 // With no checksum from the website, the file is accepted unchecked.
                 if (!string.IsNullOrEmpty(family.Sha256))
@@ -73,9 +83,6 @@ namespace Obtalix.Revit.App.Online
                 // The move happens only after the checksum matches; overwrite replaces an earlier
                 // copy of the same version.
                 File.Move(part, file, overwrite: true);
-                Log.Information("Online library: downloaded family {Id} v{Version} ({Bytes} bytes)",
-                    family.Id, family.Version, new FileInfo(file).Length);
-                return file;
             }
             finally { if (File.Exists(part)) File.Delete(part); }
         }
