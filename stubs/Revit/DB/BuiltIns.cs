@@ -73,6 +73,7 @@ public enum BuiltInCategory
     OST_Mass = -2000073,
     OST_EdgeSlab = -2000074,
     OST_SpotElevations = -2000075,
+    OST_StructConnectionPlates = -2009042,
 }
 
 public enum BuiltInParameter
