@@ -12,7 +12,12 @@ namespace Obtalix.Revit.Adapter;
 // and the linked models. No Revit type escapes; Obtalix.Core owns the rule.
 public static class RevitReadinessReader
 {
-	private static readonly BuiltInParameter[] LevelParameters;
+	private static readonly BuiltInParameter[] LevelParameters =
+	{
+		BuiltInParameter.FAMILY_HOST_LEVEL_PARAM, BuiltInParameter.WALL_BASE_CONSTRAINT,
+		BuiltInParameter.ROOF_BASE_LEVEL_PARAM, BuiltInParameter.STAIRS_BASE_LEVEL_PARAM,
+		BuiltInParameter.LEVEL_PARAM, BuiltInParameter.SCHEDULE_LEVEL_PARAM, BuiltInParameter.INSTANCE_REFERENCE_LEVEL_PARAM
+	};
 
 	public static ModelSnapshot Read(Document document)
 	{
@@ -67,7 +72,7 @@ public static class RevitReadinessReader
 					element.Category?.Name ?? estimable.NameTh,
 					element.FamilyName,
 					element.Name,
-					element.get_Parameter(BuiltInParameter.ALL_MODEL_TYPE_MARK)?.AsString() ?? string.Empty,
+					element.get_Parameter(BuiltInParameter.UNIFORMAT_CODE)?.AsString() ?? string.Empty,
 					members));
 			}
 		}
