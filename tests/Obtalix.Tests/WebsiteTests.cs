@@ -1,9 +1,31 @@
+using System.Runtime.CompilerServices;
 using Obtalix.Core.Online;
 using Obtalix.Revit.App.Online;
 using Obtalix.Website.StandIn;
 using Xunit;
 
 namespace Obtalix.Tests;
+
+/// <summary>The user's folders of the test run, its own: set before any test reads them.</summary>
+internal static class UserFolders
+{
+    // The add-in keeps online.json under the user's config folder and its downloads under the
+    // local data folder, which .NET off Windows reads from XDG_CONFIG_HOME and XDG_DATA_HOME.
+    [ModuleInitializer]
+    internal static void Set()
+    {
+        var root = Directory.CreateTempSubdirectory("obtalix-user").FullName;
+        foreach (var (name, folder) in new[] { ("XDG_CONFIG_HOME", "config"), ("XDG_DATA_HOME", "data") })
+            Environment.SetEnvironmentVariable(name, Directory.CreateDirectory(Path.Combine(root, folder)).FullName);
+    }
+}
+
+/// <summary>The tests that start the stand-in write the one settings file, so they run one at a time, on one stand-in.</summary>
+[CollectionDefinition(Name)]
+public sealed class WebsiteCollection : ICollectionFixture<WebsiteFixture>
+{
+    public const string Name = "Website";
+}
 
 /// <summary>The stand-in website, reached the add-in's own way: its <c>baseUrl</c> setting.</summary>
 public sealed class WebsiteFixture : IDisposable
@@ -34,7 +56,8 @@ public sealed class WebsiteFixture : IDisposable
     }
 }
 
-public sealed class WebsiteTests : IClassFixture<WebsiteFixture>
+[Collection(WebsiteCollection.Name)]
+public sealed class WebsiteTests
 {
     private sealed class Tokens : ITokenStore
     {
