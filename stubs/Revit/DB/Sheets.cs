@@ -253,8 +253,9 @@ public partial class ViewSet : IEnumerable
 public partial class ViewSheetSet : Element
 {
     private List<View> _order = new();
-    public ViewSet Views { get { var set = new ViewSet(); _order.ForEach(v => set.Insert(v)); return set; } set => _order = value.Cast<View>().ToList(); }
-    public IList<View> OrderedViewList { get => _order.ToList(); set => _order = value.ToList(); }
+    public ViewSet Views { get { var set = new ViewSet(); _order.ForEach(v => set.Insert(v)); return set; } set => Order(value.Cast<View>().ToList()); }
+    public IList<View> OrderedViewList { get => _order.ToList(); set => Order(value.ToList()); }
+    private void Order(List<View> order) { var old = _order; _order = order; Document?.Changed(() => _order = old); }
     public bool IsAutomatic { get; set; }
     internal ViewSheetSet Copy() => new() { _order = _order.ToList(), IsAutomatic = IsAutomatic };
 }
