@@ -131,30 +131,6 @@ public class ModelJobTests
     }
 
     [Fact]
-    public void IssueRevisionCreatesTheRevisionAndAttachesItToTheTickedSheetOnly()
-    {
-        var document = new Document();
-        using (var transaction = new Transaction(document, "Sheets"))
-        {
-            transaction.Start();
-            ViewSheet.Create(document, ElementId.InvalidElementId).SheetNumber = "A-101";
-            ViewSheet.Create(document, ElementId.InvalidElementId).SheetNumber = "A-102";
-            transaction.Commit();
-        }
-        var reader = new RevitRevisionReader(document);
-        var sheets = reader.Sheets();
-        var selection = RevisionSheetSelection.For(null, sheets).Toggle(sheets.Single(s => s.Number == "A-101").GlobalId);
-
-        ChangeSetResult result = Apply(document, RevisionChangeSet.Build(null, new RevisionDraft("2025-01-15", "แก้ผังพื้น", "สถาปนิก"), selection));
-
-        Assert.True(result.Success);
-        var revision = reader.Newest()!;
-        Assert.Equal(("2025-01-15", "แก้ผังพื้น", "สถาปนิก"), (revision.Date, revision.Description, revision.IssuedBy));
-        var carried = reader.Sheets().ToDictionary(s => s.Number, s => s.AddedRevisions.Contains(revision.GlobalId));
-        Assert.Equal(new Dictionary<string, bool> { ["A-101"] = true, ["A-102"] = false }, carried);
-    }
-
-    [Fact]
     public void ProjectInfoSaveLeadsWithTheRecordAndWritesOnlyChangedFieldsTrimmed()
     {
         // The stand-in knows none of the PROJECT_* built-in parameters, so this stays in Core.

@@ -1,0 +1,268 @@
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using Obtalix.Core.Abstractions;
+using Obtalix.Core.Annotate;
+using Obtalix.Core.Changes;
+using Obtalix.Core.Export;
+using Obtalix.Core.Families;
+using Obtalix.Core.Feedback;
+using Obtalix.Core.Revisions;
+using Obtalix.Core.Sheets;
+using Obtalix.Pdf;
+using Obtalix.Revit.Adapter;
+using Obtalix.Revit.App.Online;
+using Obtalix.Ui;
+using Xunit;
+
+namespace Obtalix.Tests;
+
+/// <summary>The sheet, export and annotation jobs, each through the steps its command runs below its window.</summary>
+public class SheetExportJobTests
+{
+    private static string Folder(string name) => Directory.CreateTempSubdirectory("obtalix-" + name).FullName;
+
+    private static ChangeSetResult Apply(Document document, IChangeSet changes)
+    {
+        using var transaction = new Transaction(document, "Obtalix");
+        transaction.Start();
+        ChangeSetResult result = ChangeSetApplier.Apply(changes, new RevitModelWriter(document));
+        transaction.Commit();
+        return result;
+    }
+
+    private static List<ViewSheet> Sheets(Document document) =>
+        new FilteredElementCollector(document).OfClass(typeof(ViewSheet)).Cast<ViewSheet>().OrderBy(s => s.SheetNumber).ToList();
+
+    /// <summary>A family made through the stand-in's family document and saved, as its author would.</summary>
+    private static string Family(string folder, string name, BuiltInCategory category)
+    {
+        string template = Path.Combine(folder, "template.rft");
+        File.WriteAllText(template, "");
+        Document family = new Application().NewFamilyDocument(template);
+        family.OwnerFamily!.FamilyCategory = Category.GetCategory(family, category);
+        string rfa = Path.Combine(folder, name + ".rfa");
+        family.SaveAs(rfa);
+        return rfa;
+    }
+
+    /// <summary>A project with an A3 title block and three views for sheets: Level 1, Level 2 and a drafting view.</summary>
+    private static (Document Document, string Titleblock) Project()
+    {
+        var document = new Document();
+        using var transaction = new Transaction(document, "setup");
+        transaction.Start();
+        document.LoadFamily(Family(Folder("titleblock"), "A3 Title Block", BuiltInCategory.OST_TitleBlocks), out Family? loaded);
+        var types = new FilteredElementCollector(document).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>().ToList();
+        var level2 = Level.Create(document, 3000 / 304.8);
+        level2.Name = "Level 2";
+        ViewPlan.Create(document, types.First(v => v.ViewFamily == ViewFamily.FloorPlan).Id, level2.Id).Name = "Level 2";
+        ViewDrafting.Create(document, types.First(v => v.ViewFamily == ViewFamily.Drafting).Id).Name = "Details";
+        transaction.Commit();
+        return (document, GlobalIds.Of(document, document.GetElement(loaded!.GetFamilySymbolIds().First())!));
+    }
+
+    private static SheetPlan PlanSheets(Document document, string titleblock)
+    {
+        var reader = new RevitSheetReader(document);
+        return SheetPlanner.Plan(reader.WithPaperSize(reader.Views()), SheetLayoutTemplates.BuiltIn[1],
+            new SheetNumberFormat("A", 1, 2, "-"), titleblock, reader.SheetNumbers());
+    }
+
+    private static Document ThreeSheets()
+    {
+        var (document, titleblock) = Project();
+        var reader = new RevitSheetReader(document);
+        var plan = SheetPlanner.Plan(reader.WithPaperSize(reader.Views()), SheetLayoutTemplates.BuiltIn[0],
+            new SheetNumberFormat("A", 1, 2, "-"), titleblock, reader.SheetNumbers());
+        Assert.True(Apply(document, SheetChangeSet.Build(plan)).Success);
+        return document;
+    }
+
+    /// <summary>ExportSheetsCommand.Export's steps: plan against the folder, print, run.</summary>
+    private static (IReadOnlyList<ExportJob> Jobs, ExportResult Result) Export(Document document, ExportRequest request, string folder)
+    {
+        var jobs = ExportPlanner.Plan(request, Directory.EnumerateFiles(folder).Select(Path.GetFileName)!);
+        using var printer = new RevitExporter(document, folder, null, pdfEngine: request.PdfEngine,
+            mergePdf: (parts, target) => PdfMerge.Merge(parts, target));
+        return (jobs, ExportRunner.Run(jobs, printer));
+    }
+
+    private static Dictionary<string, int> Pdfs(string folder) =>
+        Directory.EnumerateFiles(folder, "*.pdf").ToDictionary(f => Path.GetFileName(f), PdfPages.Count);
+
+    [Fact]
+    public void CreateSheetsLaysThreeViewsOnNumberedSheetsAndASecondPlanSkipsThePlacedViews()
+    {
+        var (document, titleblock) = Project();
+        var plan = PlanSheets(document, titleblock);
+
+        Assert.True(Apply(document, SheetChangeSet.Build(plan)).Success);
+
+        var placed = Sheets(document).ToDictionary(s => s.SheetNumber,
+            s => s.GetAllPlacedViews().Select(id => document.GetElement(id)!.Name).Order().ToList());
+        Assert.Equal(["A-01", "A-02"], placed.Keys);
+        Assert.Equal(3, placed.Values.Sum(v => v.Count));
+        Assert.Equal(["Details", "Level 1", "Level 2"], placed.Values.SelectMany(v => v).Order());
+        var again = PlanSheets(document, titleblock);
+        Assert.Equal(0, again.SheetCount);
+        Assert.Equal(3, again.Skipped.Count);
+    }
+
+    [Fact]
+    public void SheetOrganizationSavesOrderedPrintSetsRenumbersInTheirOrderAndRefusesADuplicateNumber()
+    {
+        var document = ThreeSheets();
+        var sheets = RevitPrintSets.Sheets(document);
+        string? Save(string set, IReadOnlyList<string> ids)
+        {
+            // SheetOrganizationCommand's Save: the set and its renumbering in one group, rolled back on a problem.
+            using var group = new TransactionGroup(document, "OBTALIX: จัดลำดับชีต");
+            group.Start();
+            using (var transaction = new Transaction(document, "save")) { transaction.Start(); RevitPrintSets.Save(document, set, ids); transaction.Commit(); }
+            var made = RevitSheetNumbering.Apply(document, new SheetBoard(RevitPrintSets.Sheets(document), ids).Renumber(),
+                new Dictionary<string, string>(), SheetOrderStorage.Read(document).Locked);
+            if (made.Problem is null) group.Assimilate(); else group.RollBack();
+            return made.Problem;
+        }
+        string Number(string id) => ((ViewSheet)document.GetElement(id)!).SheetNumber;
+
+        var reversed = sheets.Select(s => s.Id).Reverse().ToList();
+        Assert.Null(Save("Issue 1", reversed));
+        Assert.Null(Save("Issue 2", [sheets[1].Id, sheets[0].Id, sheets[2].Id]));
+
+        Assert.Equal(["Issue 1", "Issue 2"], RevitPrintSets.Names(document).Order());
+        Assert.Equal(reversed, RevitPrintSets.Order(document, "Issue 1"));
+        Assert.Equal(["A-02", "A-01", "A-03"], sheets.Select(s => Number(s.Id)));
+        // Leaving A-02 out keeps its number, which the second kept sheet would take: refused, set and numbers rolled back.
+        Assert.NotNull(Save("Issue 2", [sheets[2].Id, sheets[1].Id]));
+        Assert.Equal(["A-02", "A-01", "A-03"], sheets.Select(s => Number(s.Id)));
+        Assert.Equal(3, RevitPrintSets.Order(document, "Issue 2")!.Count);
+    }
+
+    [Fact]
+    public void ExportSheetsWritesOneCombinedPdfThenOnePdfAndOneDwgASheetAndReportsADeletedSheet()
+    {
+        var document = ThreeSheets();
+        var sheets = new RevitExportReader(document).Sheets();
+        string combined = Folder("export-combined"), each = Folder("export-each");
+        File.WriteAllText(Path.Combine(each, "tower_a-01.dwg"), "already there");
+
+        var one = Export(document, new ExportRequest(sheets, "Tower", Pdf: true, CombinePdf: true, Dwg: false, PdfEngine: PdfEngine.RevitExport), combined);
+        var split = Export(document, new ExportRequest(sheets, "Tower", Pdf: true, CombinePdf: false, Dwg: true, PdfEngine: PdfEngine.RevitExport), each);
+
+        Assert.True(one.Result.Success && split.Result.Success);
+        Assert.Equal(3, Assert.Single(Pdfs(combined)).Value);
+        Assert.Equal([1, 1, 1], Pdfs(each).Values);
+        Assert.Equal(["tower_a-01.dwg", "Tower_A-01_2.dwg", "Tower_A-02.dwg", "Tower_A-03.dwg"],
+            Directory.EnumerateFiles(each, "*.dwg").Select(Path.GetFileName).Order(StringComparer.OrdinalIgnoreCase));
+        // A sheet deleted while the window was open.
+        var gone = Export(document, new ExportRequest([new ExportSheet("no-such-sheet", "Z-99", "Gone")], "Tower", true, false, false,
+            PdfEngine: PdfEngine.RevitExport), Folder("export-gone"));
+        Assert.Empty(gone.Result.Written);
+        Assert.Single(gone.Result.Failures);
+    }
+
+    [Fact]
+    public void CombinePdfJoinsTwoExportsPagesLessOneRemovedWithOneRotatedAndOneMoved()
+    {
+        var document = ThreeSheets();
+        var sheets = new RevitExportReader(document).Sheets();
+        var entries = new[] { ("Tower", sheets), ("Annex", sheets.Take(2).ToList()) }.SelectMany(export =>
+        {
+            string folder = Folder("combine-" + export.Item1);
+            var (jobs, result) = Export(document, new ExportRequest(export.Item2, export.Item1, true, true, false, PdfEngine: PdfEngine.RevitExport), folder);
+            return PdfHistory.FromExport(jobs, result, folder, "P", export.Item1 + ".rvt", DateTime.Now, PdfHistoryStore.NewId);
+        }).ToList();
+        var set = new PdfSet(entries.Select(e => (e, PdfPages.Count(e.Path))));
+        Assert.Equal(5, set.Pages.Count);
+
+        set.Remove([1]);
+        set.Rotate([0], 90);
+        set.MoveToGap(4, 0);
+        string path = Path.Combine(Folder("combined"), ExportNaming.Sanitize(set.DefaultName(DateTime.Now)) + ".pdf");
+        PdfMerge.Compose(set.Kept.Select(p => (p.SourcePath, p.PageIndex, p.Rotation)), path);
+
+        Assert.Equal(4, PdfPages.Count(path));
+        using var read = PdfSharp.Pdf.IO.PdfReader.Open(path, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import);
+        Assert.Equal([0, 90, 0, 0], read.Pages.Cast<PdfSharp.Pdf.PdfPage>().Select(p => p.Rotate));
+    }
+
+    [Fact]
+    public void IssueRevisionAttachesToTwoOfThreeSheetsExportsTheirPdfsAndMarksItIssuedButRefusesNoSheetTicked()
+    {
+        var document = ThreeSheets();
+        var reader = new RevitRevisionReader(document);
+        var sheets = reader.Sheets();
+        var selection = RevisionSheetSelection.For(null, sheets).Toggle(sheets[0].GlobalId).Toggle(sheets[2].GlobalId);
+
+        Assert.True(Apply(document, RevisionChangeSet.Build(null, new RevisionDraft("2025-02-01", "แก้ผัง", "สถาปนิก"), selection)).Success);
+        var revision = reader.Newest()!;
+        var chosen = reader.SheetsWithCurrentRevision().Where(s => selection.Chosen.Any(c => c.GlobalId == s.GlobalId)).ToList();
+        string folder = Folder("revision");
+        var (_, result) = Export(document, new ExportRequest(chosen, "Tower", true, false, false, revision.Number, PdfEngine.RevitExport), folder);
+        Assert.True(RevisionIssue.ShouldMarkIssued(true, result));
+        Assert.True(Apply(document, RevisionChangeSet.MarkIssued(revision.GlobalId, revision.Number)).Success);
+
+        Assert.Equal(("2025-02-01", "แก้ผัง", true), (revision.Date, revision.Description, reader.Newest()!.Issued));
+        Assert.Equal([true, false, true], reader.Sheets().Select(s => s.AddedRevisions.Contains(revision.GlobalId)));
+        Assert.Equal(new Dictionary<string, int> { [$"Tower_{sheets[0].Number}_Rev{revision.Number}.pdf"] = 1, [$"Tower_{sheets[2].Number}_Rev{revision.Number}.pdf"] = 1 },
+            Pdfs(folder));
+        Assert.Throws<InvalidOperationException>(() => RevisionChangeSet.Build(null, new RevisionDraft("2025-02-02", "x", "y"),
+            RevisionSheetSelection.For(null, reader.Sheets())));
+    }
+
+    [Fact]
+    public void TagSettingIsWrittenIntoTheFileAndReadBack()
+    {
+        var document = new Document();
+        var settings = TagSettingStorage.Read(document).Fill(RevitQuickAnnotate.Types(document));
+        var changed = settings.With(settings.For(AnnotateKind.Door) with { Enabled = false })
+            .With(settings.For(AnnotateKind.Room) with { Leader = true, OffsetMm = 350 });
+
+        using (var transaction = new Transaction(document, "OBTALIX: ตั้งค่า Tag เริ่มต้น"))
+        {
+            transaction.Start();
+            TagSettingStorage.Write(document, changed);
+            transaction.Commit();
+        }
+
+        var back = TagSettingStorage.Read(document).Fill(RevitQuickAnnotate.Types(document));
+        Assert.False(back.For(AnnotateKind.Door).Enabled);
+        Assert.Equal((true, 350d), (back.For(AnnotateKind.Room).Leader, back.For(AnnotateKind.Room).OffsetMm));
+        Assert.Equal(settings.For(AnnotateKind.Window), back.For(AnnotateKind.Window));
+    }
+}
+
+/// <summary>Alone, after the parallel classes: the website's address is one settings file that every website fixture writes.</summary>
+[CollectionDefinition("Website alone", DisableParallelization = true)]
+public class WebsiteAlone;
+
+[Collection("Website alone")]
+public class FeedbackJobTests(WebsiteFixture website) : IClassFixture<WebsiteFixture>
+{
+    private static string Folder(string name) => Directory.CreateTempSubdirectory("obtalix-" + name).FullName;
+
+    [Fact]
+    public async Task FeedbackReachesTheWebsiteAsSentWithItsPicturesAndABlankOneIsNotSent()
+    {
+        string folder = Folder("feedback");
+        var images = new[] { "one.png", "two.png" }.Select(name => Path.Combine(folder, name)).ToList();
+        foreach (var image in images) File.WriteAllText(image, "picture " + Path.GetFileName(image));
+        var (kept, skipped) = FeedbackRules.AddImages([], images, path => new FileInfo(path).Length);
+        var draft = new FeedbackDraft(FeedbackKind.Problem, "ปุ่ม Export PDF ค้าง", "me@example.com", kept, false);
+        Assert.Null(skipped);
+        Assert.Null(FeedbackRules.WhyNot(draft));
+
+        // Signed out: FeedbackCommand's OnlineServices.Token() reads Windows' credential store, which is not here.
+        var result = await OnlineServices.Api().FeedbackAsync(null, draft, new FeedbackVersions("1.0.0", "2026", "Linux"), null, CancellationToken.None);
+
+        Assert.True(result.Ok);
+        string sent = Assert.Single(website.Site.Feedback);
+        Assert.Contains("ปุ่ม Export PDF ค้าง", sent);
+        Assert.Contains("me@example.com", sent);
+        Assert.Contains("OBTALIX 1.0.0 · Revit 2026 · Linux", sent);
+        Assert.Contains("picture one.png", sent);
+        Assert.Contains("picture two.png", sent);
+        Assert.NotNull(FeedbackRules.WhyNot(draft with { Body = " " }));
+    }
+}
