@@ -1,7 +1,8 @@
 // Does Revit's part and no more: reads the .addin manifest, lays the built Loader out with the
 // App in App/ beside it, calls OnStartup with the stand-in's UIControlledApplication, prints the
-// ribbon it got and, given a button id, presses that button.
-// usage: dotnet run --project examples/RevitHost -- [buttonId]
+// ribbon and the manifest's commands it got and, given a button id or a command's class name,
+// presses that button or runs that command.
+// usage: dotnet run --project examples/RevitHost -- [buttonId | commandClassName]
 using System.Reflection;
 using System.Xml.Linq;
 using Autodesk.Revit.DB;
@@ -30,7 +31,8 @@ else
     Console.WriteLine("(the App is not built: App/ stays empty)");
 
 // Read the manifest as Revit does and create the application it names.
-var addIn = XDocument.Load(Path.Combine(addins, "Obtalix.addin")).Descendants("AddIn").First();
+var manifest = XDocument.Load(Path.Combine(addins, "Obtalix.addin")).Descendants("AddIn").ToList();
+var addIn = manifest.First(a => (string?)a.Attribute("Type") == "Application");
 var assembly = Assembly.LoadFrom(Path.Combine(loaderDir, addIn.Element("Assembly")!.Value));
 var app = (IExternalApplication)Activator.CreateInstance(assembly.GetType(addIn.Element("FullClassName")!.Value, true)!)!;
 
@@ -53,21 +55,29 @@ foreach (var tab in ui.Tabs)
     }
 }
 
+// The manifest's own commands, which Revit lists under External Tools.
+var commands = manifest.Where(a => (string?)a.Attribute("Type") == "Command").Select(a => (
+    Text: a.Element("Text")?.Value, Assembly: Path.Combine(loaderDir, a.Element("Assembly")!.Value), ClassName: a.Element("FullClassName")!.Value)).ToList();
+Console.WriteLine("External Tools");
+foreach (var tool in commands) Console.WriteLine($"  {tool.Text} → {tool.ClassName}");
+
 if (args.Length > 0)
 {
     var button = ui.Tabs.SelectMany(ui.GetRibbonPanels).SelectMany(p => p.GetItems())
         .SelectMany(i => i is PulldownButton p ? p.GetItems().Cast<RibbonItem>() : new[] { i })
         .OfType<PushButton>().FirstOrDefault(b => b.Name == args[0]);
-    if (button is null)
+    var tool = commands.FirstOrDefault(c => c.ClassName == args[0] || c.ClassName.EndsWith("." + args[0], StringComparison.Ordinal));
+    var (assemblyPath, className) = button is not null ? (button.AssemblyName, button.ClassName) : (tool.Assembly, tool.ClassName);
+    if (className is null)
     {
-        Console.WriteLine($"No button {args[0]} on the ribbon.");
+        Console.WriteLine($"No button {args[0]} on the ribbon and no such command in the manifest.");
     }
     else
     {
-        var command = (IExternalCommand)Activator.CreateInstance(Assembly.LoadFrom(button.AssemblyName).GetType(button.ClassName, true)!)!;
+        var command = (IExternalCommand)Activator.CreateInstance(Assembly.LoadFrom(assemblyPath).GetType(className, true)!)!;
         var message = string.Empty;
         var pressed = command.Execute(new ExternalCommandData(), ref message, new ElementSet());
-        Console.WriteLine($"{button.Name}: {pressed}{(message.Length > 0 ? " — " + message : string.Empty)}");
+        Console.WriteLine($"{args[0]}: {pressed}{(message.Length > 0 ? " — " + message : string.Empty)}");
     }
 }
 Console.WriteLine($"OnShutdown: {app.OnShutdown(ui)}");
