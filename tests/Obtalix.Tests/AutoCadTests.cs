@@ -1,13 +1,15 @@
+extern alias AutoCad;
 using System.Reflection;
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
-using Obtalix.AutoCad;
+using AutoCad::Obtalix.AutoCad;
 using Xunit;
 
 namespace Obtalix.Tests;
 
+[Collection("AutoCAD")] // the stand-in's drawing in front is AutoCAD's one, shared
 public class AutoCadTests
 {
     [Fact]

@@ -1,11 +1,12 @@
 // Stand-in for AutoCAD (the host of the Obtalix.AutoCad plug-in), which can't be had here:
-// the drawing database, held in memory. Reading and writing the DWG format is AutoCAD's own.
+// the drawing database, held in memory. Reading and writing the DWG format is AutoCAD's own: the
+// stand-in saves and reads its drawing in its own plain format (DrawingFile.cs).
 using Autodesk.AutoCAD.Runtime;
 using Exception = Autodesk.AutoCAD.Runtime.Exception;
 
 namespace Autodesk.AutoCAD.DatabaseServices;
 
-public sealed class Database : IDisposable
+public sealed partial class Database : IDisposable
 {
     private readonly Dictionary<long, DBObject> _objects = [];
     private long _next = 1;
@@ -34,19 +35,19 @@ public sealed class Database : IDisposable
     public bool Psltscale { get; set; } = true;
 
     /// <summary>
-    /// Decoding a DWG is AutoCAD's own: the stand-in checks the file is there and gives the drawing
-    /// the contents a new one starts with, so the caller goes on with an empty drawing.
+    /// Reads a drawing that the stand-in saved. Decoding a DWG is AutoCAD's own: any other file gives
+    /// the drawing the contents a new one starts with, so the caller goes on with an empty drawing.
     /// </summary>
     public void ReadDwgFile(string fileName, FileOpenMode mode, bool allowCPConversion, string password)
     {
         if (!File.Exists(fileName)) throw new Exception(ErrorStatus.FileNotFound);
-        if (ModelSpaceId.IsNull) BuildDefault();
+        if (!Load(File.ReadAllLines(fileName)) && ModelSpaceId.IsNull) BuildDefault();
     }
 
     public void CloseInput(bool closeFile) { }
 
-    /// <summary>Encoding a DWG is AutoCAD's own: the stand-in leaves an empty file where the drawing is saved.</summary>
-    public void SaveAs(string fileName, DwgVersion version) => File.WriteAllBytes(fileName, []);
+    /// <summary>Writes the drawing as it stands, in the stand-in's own plain format (not DWG).</summary>
+    public void SaveAs(string fileName, DwgVersion version) => File.WriteAllLines(fileName, Save());
 
     /// <summary>Copies the objects into the space <paramref name="ownerId"/> of another drawing, noting each copy in <paramref name="idMap"/>.</summary>
     public void WblockCloneObjects(ObjectIdCollection identifiers, ObjectId ownerId, IdMapping idMap,
