@@ -93,6 +93,19 @@ public partial class Parameter
         return true;
     }
 
+    // Takes a value as a family file holds it (numbers as doubles), in this parameter's storage.
+    internal void Hold(object value)
+    {
+        if (IsReadOnly) return;
+        _ = value switch
+        {
+            string text when StorageType == StorageType.String => Set(text),
+            double d when StorageType == StorageType.Integer => Set((int)Math.Round(d)),
+            double d when StorageType == StorageType.Double => Set(d),
+            _ => false
+        };
+    }
+
     internal Parameter CopyTo(Element element)
     {
         var copy = BuiltIn != BuiltInParameter.INVALID && Definition is InternalDefinition
@@ -139,6 +152,7 @@ public partial class InternalDefinition : Definition
             _ => BuiltInStorage.IsLength(builtIn) ? SpecTypeId.Length : SpecTypeId.Number
         };
     }
+    internal InternalDefinition(BuiltInParameter builtIn, string name) : this(builtIn) => Name = name;
     internal InternalDefinition(string name, ForgeTypeId dataType, ElementId id)
     {
         Name = name; DataType = dataType; BuiltInParameter = BuiltInParameter.INVALID; _id = id;
