@@ -1,7 +1,6 @@
 using Obtalix.Core.Export;
 using Obtalix.Core.Rebar;
 using Obtalix.Core.Sheets;
-using Obtalix.Core.Truss;
 using Xunit;
 
 namespace Obtalix.Tests;
@@ -53,18 +52,4 @@ public class MoreJobTests
         Assert.Equal(5, SheetChangeSet.Build(plan).Operations.Count);
     }
 
-    [Fact]
-    public void DefaultPrattTrussChecksCleanAndLaysChordsOverTheFullSpanWithWebsBetween()
-    {
-        TrussSpec spec = TrussSpec.Default();
-        Assert.Empty(TrussTopology.Check(spec.Geometry));
-        TrussModel model = Assert.Single(TrussLayout.Models(spec, [new TrussFrame(new FrPt(0, 0, 0), new FrPt(1, 0, 0), new FrPt(0, 1, 0), 12000)]));
-        var pieces = TrussTopology.Pieces(model);
-
-        var bottom = pieces.Where(p => p.Role == TrussRole.BottomChord).ToList();
-        Assert.Equal(12000, bottom.Max(p => Math.Max(p.Ax, p.Bx)) - bottom.Min(p => Math.Min(p.Ax, p.Bx)), 1);
-        Assert.Equal(2400, pieces.Where(p => p.Role == TrussRole.TopChord).Max(p => Math.Max(p.Ay, p.By)), 1);
-        Assert.Contains(pieces, p => p.Role == TrussRole.Vertical);
-        Assert.Contains(pieces, p => p.Role == TrussRole.Diagonal);
-    }
 }

@@ -1,0 +1,514 @@
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
+using Obtalix.Core.Abstractions;
+using Obtalix.Core.Changes;
+using Obtalix.Core.FloorSlab;
+using Obtalix.Core.Framing;
+using Obtalix.Core.Rebar;
+using Obtalix.Core.Sections;
+using Obtalix.Core.SitePlan;
+using Obtalix.Core.Truss;
+using Obtalix.Core.VicinityMap;
+using Obtalix.Core.WallJoins;
+using Obtalix.Core.Wiring;
+using Obtalix.Revit.Adapter;
+using Xunit;
+
+namespace Obtalix.Tests;
+
+/// <summary>The model and structure jobs, each through the steps its command runs below its window.</summary>
+public class ModelStructureJobTests
+{
+    private const double Ft = 304.8;
+
+    private static ChangeSetResult Apply(Document document, IChangeSet changes)
+    {
+        using var transaction = new Transaction(document, "Obtalix");
+        transaction.Start();
+        ChangeSetResult result = ChangeSetApplier.Apply(changes, new RevitModelWriter(document));
+        transaction.Commit();
+        return result;
+    }
+
+    /// <summary>
+    /// A family made through the stand-in's family document, as its author would: one extruded
+    /// outline (mm) from z0 to z1 and one type with length values, saved as <c>name.rfa</c> in the
+    /// folder (the add-in's own <c>Families/</c> when none is given).
+    /// </summary>
+    private static string Rfa(string name, BuiltInCategory category, (double X, double Y)[] outline, double z0, double z1,
+        string type, (string Name, double Mm)[]? values = null, string? folder = null)
+    {
+        folder ??= Path.Combine(Path.GetDirectoryName(typeof(RevitModelWriter).Assembly.Location)!, "Families");
+        Directory.CreateDirectory(folder);
+        string template = Path.Combine(folder, "template.rft");
+        File.WriteAllText(template, "");
+        Document family = new Application().NewFamilyDocument(template);
+        using (var transaction = new Transaction(family, "family"))
+        {
+            transaction.Start();
+            family.OwnerFamily!.FamilyCategory = Category.GetCategory(family, category);
+            var loop = new CurveArray();
+            for (int i = 0; i < outline.Length; i++)
+            {
+                var (a, b) = (outline[i], outline[(i + 1) % outline.Length]);
+                loop.Append(Line.CreateBound(new XYZ(a.X / Ft, a.Y / Ft, z0 / Ft), new XYZ(b.X / Ft, b.Y / Ft, z0 / Ft)));
+            }
+            var profile = new CurveArrArray();
+            profile.Append(loop);
+            family.FamilyCreate.NewExtrusion(true, profile,
+                SketchPlane.Create(family, Plane.CreateByNormalAndOrigin(XYZ.BasisZ, new XYZ(0, 0, z0 / Ft))), (z1 - z0) / Ft);
+            family.FamilyManager.NewType(type);
+            foreach (var (parameter, mm) in values ?? [])
+                family.FamilyManager.Set(family.FamilyManager.AddParameter(parameter, GroupTypeId.Geometry, SpecTypeId.Length, false), mm / Ft);
+            transaction.Commit();
+        }
+        string rfa = Path.Combine(folder, name + ".rfa");
+        family.SaveAs(rfa, new SaveAsOptions { OverwriteExistingFile = true });
+        return rfa;
+    }
+
+    private static (double, double)[] Box(double x0, double y0, double x1, double y1) => [(x0, y0), (x1, y0), (x1, y1), (x0, y1)];
+
+    private static FamilySymbol Load(Document document, string rfa)
+    {
+        using var transaction = new Transaction(document, "load");
+        transaction.Start();
+        document.LoadFamily(rfa, out Family? family);
+        var symbol = (FamilySymbol)document.GetElement(family!.GetFamilySymbolIds().First())!;
+        if (!symbol.IsActive) symbol.Activate();
+        transaction.Commit();
+        return symbol;
+    }
+
+    private static Level Level1(Document document) =>
+        new FilteredElementCollector(document).OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.Elevation).First();
+
+    private static Wall Wall(Document document, double x1, double y1, double x2, double y2, double heightMm = 3000) =>
+        Autodesk.Revit.DB.Wall.Create(document, Line.CreateBound(new XYZ(x1 / Ft, y1 / Ft, 0), new XYZ(x2 / Ft, y2 / Ft, 0)),
+            new FilteredElementCollector(document).OfClass(typeof(WallType)).First().Id, Level1(document).Id, heightMm / Ft, 0, false, false);
+
+    private static List<T> All<T>(Document document) where T : Element =>
+        new FilteredElementCollector(document).OfClass(typeof(T)).Cast<T>().ToList();
+
+    [Fact]
+    public void SitePlanScalesTheClosedBoundaryToTheDeedAreaAndRedrawsItsLinesAndTexts()
+    {
+        var document = new Document();
+        var view = (ViewPlan)document.ActiveView!;
+        // A 40 m × 40 m plot clicked pin by pin (1,600 m²); the deed says 1 rai 2 ngan 50.5 wa.
+        var data = new SitePlanData([]);
+        foreach (var at in new[] { new Pt(0, 0), new Pt(40000, 0), new Pt(40000, 40000), new Pt(0, 40000) })
+            data = SiteEdits.AddPin(data, at, Guid.NewGuid().ToString("N"));
+        var closed = SiteEdits.Close(data)!;
+        Assert.True(Apply(document, SitePlanDraw.Update(view.UniqueId, view.Scale, closed)).Success);
+        Assert.True(ThaiArea.TryParse("1", "2", "50.5", out var deed, out _));
+
+        var (scaled, factor, centre) = SiteEdits.ToDeed(closed, deed.SquareMetres)!.Value;
+        ChangeSetResult result = Apply(document, SitePlanDraw.Rescale(view.UniqueId, view.Scale, scaled, factor, centre));
+
+        Assert.Empty(result.Failures);
+        var kept = SitePlanJson.TryRead(RevitViewLayerReader.Read(view, SitePlanDraw.Layer).Json)!;
+        Assert.Equal(2602, SiteGeometry.AreaM2(kept.Pins), 6);
+        Assert.Equal(Math.Sqrt(2602.0 / 1600) * 40000, kept.Pins[1].At.X - kept.Pins[0].At.X, 3);
+        var boundary = RevitViewLayerReader.Drawn(view, SitePlanDraw.Layer, SitePlanDraw.Boundary).Select(document.GetElement).OfType<CurveElement>().ToList();
+        Assert.Equal(4, boundary.Count);
+        Assert.All(boundary, c => Assert.Equal(Math.Sqrt(2602.0 / 1600) * 40000, c.GeometryCurve.Length * Ft, 1));
+        var texts = RevitViewLayerReader.Drawn(view, SitePlanDraw.Layer, SitePlanDraw.Area).Select(document.GetElement).OfType<TextNote>().Select(t => t.Text);
+        Assert.Contains("เนื้อที่ 1 ไร่ 2 งาน 50.5 ตร.วา", texts);
+        Assert.Equal(4, RevitViewLayerReader.Drawn(view, SitePlanDraw.Layer, SitePlanDraw.Names).Count);
+        // A boundary left open has no area to fit.
+        Assert.Null(SiteEdits.ToDeed(data, deed.SquareMetres));
+    }
+
+    [Fact]
+    public void VicinityMapCreatesItsViewAndDrawsTheRoadTemplesAndOneProjectSite()
+    {
+        Rfa(Landmarks.FamilyName(Landmark.Temple), BuiltInCategory.OST_GenericAnnotation, Box(-1, -1, 1, 1), 0, 0.1, "1");
+        Rfa("KH_Map_Project", BuiltInCategory.OST_GenericAnnotation, Box(-1, -1, 1, 1), 0, 0.1, "1");
+        var document = new Document();
+        Assert.True(Apply(document, MapChangeSet.CreateView(MapChangeSet.DefaultScale)).Success);
+        var view = RevitVicinityMapReader.FindView(document, null)!;
+        var map = RevitVicinityMapReader.Read(document, view).Map;
+        var before = map;
+        map = MapEdits.Add(map, MapKind.MainRoad, "ถนนพหลโยธิน", [new Pt(-50000, 0), new Pt(50000, 0)], "r1");
+        map = MapEdits.Add(map, MapKind.Temple, "", [new Pt(-20000, 20000)], "t1");
+        map = MapEdits.Add(map, MapKind.Temple, " ", [new Pt(20000, 20000)], "t2");
+        map = MapEdits.Add(map, MapKind.Project, "", [new Pt(0, 10000)], "p1");
+        // Drawing the site a second time moves the one there is.
+        map = MapEdits.Add(map, MapKind.Project, "", [new Pt(0, -10000)], "p2");
+
+        ChangeSetResult result = Apply(document, MapChangeSet.Update(view.UniqueId, view.Scale, before, map));
+
+        Assert.Empty(result.Failures);
+        var read = RevitVicinityMapReader.Read(document, view).Map;
+        string temple = Landmarks.Name(Landmark.Temple);
+        Assert.Equal(["ถนนพหลโยธิน", temple + " 1", temple + " 2", MapEdits.NextName(new MapData([]), MapKind.Project)], read.Items.Select(i => i.Name));
+        Assert.Equal(new Pt(0, -10000), Assert.Single(read.Items, i => i.Kind == MapKind.Project).Points[0]);
+        Assert.NotEmpty(RevitViewLayerReader.Drawn(view, MapChangeSet.Layer, MapChangeSet.RoadsSource));
+        Assert.Equal(3, All<FamilyInstance>(document).Count(i => i.OwnerViewId == view.Id));
+        Assert.Single(RevitViewLayerReader.Drawn(view, MapChangeSet.Layer, "p1").Select(document.GetElement).OfType<TextNote>());
+    }
+
+    [Fact]
+    public void WallJoinJoinsTheWallWithTheDoorToItsTwinSoItCutsThenFindsThePairJoined()
+    {
+        var door = Rfa("Door 900", BuiltInCategory.OST_Doors, Box(-450, -100, 450, 100), 0, 2100, "900x2100",
+            folder: Directory.CreateTempSubdirectory("h18-door").FullName);
+        var document = new Document();
+        var symbol = Load(document, door);
+        Wall a, b, far;
+        using (var transaction = new Transaction(document, "walls"))
+        {
+            transaction.Start();
+            // Two 200 walls face to face, a door in the first; a third wall 2 m off.
+            a = Wall(document, 0, 0, 4000, 0);
+            b = Wall(document, 0, 200, 4000, 200);
+            far = Wall(document, 0, 2200, 4000, 2200);
+            document.Create.NewFamilyInstance(new XYZ(2000 / Ft, 0, 0), symbol, a, Level1(document), StructuralType.NonStructural);
+            transaction.Commit();
+        }
+        var walls = RevitWallJoin.Read(document);
+        var picked = new HashSet<string> { RevitWallJoin.Id(a.Id) };
+
+        var pairs = WallJoinPlanner.Plan(walls, picked, WallJoinPlanner.DefaultToleranceMm, RevitWallJoin.Joined(document, walls));
+        WallJoinOutcome outcome;
+        using (var transaction = new Transaction(document, "Wall Join"))
+        {
+            transaction.Start();
+            outcome = RevitWallJoin.Join(document, pairs.Where(p => !p.Joined).ToList());
+            transaction.Commit();
+        }
+
+        var pair = Assert.Single(pairs);
+        Assert.Equal((RevitWallJoin.Id(a.Id), RevitWallJoin.Id(b.Id)), (pair.HostId, pair.OtherId));
+        Assert.Equal((1, 0), (outcome.Joined, outcome.Failed.Count));
+        Assert.True(JoinGeometryUtils.AreElementsJoined(document, a, b));
+        Assert.True(JoinGeometryUtils.IsCuttingElementInJoin(document, a, b));
+        Assert.False(JoinGeometryUtils.AreElementsJoined(document, a, far));
+        var again = RevitWallJoin.Read(document);
+        Assert.True(Assert.Single(WallJoinPlanner.Plan(again, picked, WallJoinPlanner.DefaultToleranceMm, RevitWallJoin.Joined(document, again))).Joined);
+        // Picking only the plain wall far off finds nothing to join.
+        Assert.Empty(WallJoinPlanner.Plan(again, new HashSet<string> { RevitWallJoin.Id(far.Id) }, WallJoinPlanner.DefaultToleranceMm, []));
+    }
+
+    /// <summary>Two 4 × 5 m bays between seven 200 × 400 beams whose tops lie on Level 2 at 3000.</summary>
+    private static (Document Document, Level Level, View View) TwoBays()
+    {
+        var beam = Rfa("Test Beam", BuiltInCategory.OST_StructuralFraming, Box(0, -100, 1000, 100), -400, 0, "200x400",
+            [("b", 200), ("h", 400)], Directory.CreateTempSubdirectory("h18-beam").FullName);
+        var document = new Document();
+        var symbol = Load(document, beam);
+        Level level;
+        using (var transaction = new Transaction(document, "beams"))
+        {
+            transaction.Start();
+            level = Level.Create(document, 3000 / Ft);
+            level.Name = "Level 2";
+            foreach (var (x1, y1, x2, y2) in new[] { (0, 0, 4000, 0), (4000, 0, 8000, 0), (0, 5000, 4000, 5000), (4000, 5000, 8000, 5000), (0, 0, 0, 5000), (4000, 0, 4000, 5000), (8000, 0, 8000, 5000) })
+                document.Create.NewFamilyInstance(Line.CreateBound(new XYZ(x1 / Ft, y1 / Ft, 3000 / Ft), new XYZ(x2 / Ft, y2 / Ft, 3000 / Ft)), symbol, level, StructuralType.Beam);
+            transaction.Commit();
+        }
+        return (document, level, All<ViewPlan>(document).First());
+    }
+
+    [Fact]
+    public void FloorSlabPoursTheTwoPickedBaysAndHoldsThemBackOnceTheyHaveSlabs()
+    {
+        var (document, level, view) = TwoBays();
+        var beams = RevitFloorSlabReader.Beams(document, level, out var beamIds);
+        IReadOnlyList<SlabPick> picks = [];
+        (picks, _, _) = SlabPlanner.Toggle(picks, new SlabPick(2000, 2500), beams, 600);
+        (picks, _, _) = SlabPlanner.Toggle(picks, new SlabPick(6000, 2500), beams, 600);
+        // A click where no beams close a bay is refused with its message.
+        var (refused, said, _) = SlabPlanner.Toggle(picks, new SlabPick(20000, 20000), beams, 600);
+        var rows = SlabPlanner.Plan(picks, beams, SlabEdge.Inside, 600, [.. RevitFloorSlabReader.Floors(document, level).Select(f => f.outline)]);
+
+        var writer = new RevitModelWriter(document);
+        using (var transaction = new Transaction(document, "Floor Slab"))
+        {
+            transaction.Start();
+            var type = writer.LorrivanFloorType();
+            foreach (var row in rows.Where(r => r.Ok))
+                writer.PlaceSlab(row.Bay, type, level, SlabFinder.TopMm(row.Bay, SlabTopFrom.Beams, 3000, 0), view, null!, false,
+                    SlabFinder.LabelPoint(row.Bay.Outline), false, beamIds);
+            transaction.Commit();
+        }
+
+        Assert.Equal(7, beams.Count);
+        Assert.Equal((2, 2), (picks.Count, refused.Count));
+        Assert.NotNull(said);
+        var floors = All<Floor>(document);
+        Assert.Equal(2, floors.Count);
+        Assert.All(floors, f => Assert.Equal(3000, f.get_BoundingBox(null)!.Max.Z * Ft, 1));
+        Assert.Equal([0d, 4000d], floors.Select(f => Math.Round(f.get_BoundingBox(null)!.Min.X * Ft / 100) * 100 - 100).Order());
+        var again = SlabPlanner.Plan(picks, beams, SlabEdge.Inside, 600, [.. RevitFloorSlabReader.Floors(document, level).Select(f => f.outline)]);
+        Assert.All(again, r => Assert.False(r.Ok));
+    }
+
+    [Fact]
+    public void PrecastSlabLaysPlanksInTwoBaysAndToppingCoversThemInOnePour()
+    {
+        var (document, level, view) = TwoBays();
+        var beams = RevitFloorSlabReader.Beams(document, level, out _);
+        var settings = new PlankSettings(350, 50);
+        IReadOnlyList<PlankPick> picks = [];
+        (picks, _, _) = PlankPlanner.Toggle(picks, new PlankPick(2000, 2500), beams, 600);
+        (picks, _, _) = PlankPlanner.Toggle(picks, new PlankPick(6000, 2500), beams, 600);
+        var rows = PlankPlanner.Plan(picks, beams, PlankSpan.Auto, null, settings, 600, [], 3000);
+        // The add-in's plank family, as long as the planks it lays (the stand-in's solids don't stretch).
+        double length = rows.First(r => r.Ok).Layout!.LengthMm;
+        Rfa("PrecastPlank(แผ่นพื้นสำเร็จ)", BuiltInCategory.OST_StructuralFraming, Box(0, -175, length, 175), 0, 50, "350x50", [("b", 350), ("h", 50)]);
+        var writer = new RevitModelWriter(document);
+        using (var transaction = new Transaction(document, "Precast Slab"))
+        {
+            transaction.Start();
+            Assert.True(writer.LoadPrecastPlankFamily());
+            var type = RevitPrecastSlabReader.Types(document).First();
+            foreach (var row in rows.Where(r => r.Ok))
+                foreach (var plank in row.Layout!.Planks)
+                    writer.PlacePlank(plank, type.Id, level, row.Layout.BottomMm, view, null);
+            transaction.Commit();
+        }
+        var planks = RevitPrecastSlabReader.ToppingPlanks(document, level);
+        var toppingRows = ToppingPlanner.Plan(ToppingPlanner.AllWithPlanks(beams, 600, planks), beams, 600, planks,
+            [.. RevitFloorSlabReader.Floors(document, level).Select(f => f.outline)]);
+        var pieces = ToppingPlanner.Merge(toppingRows, true);
+        using (var transaction = new Transaction(document, "Topping"))
+        {
+            transaction.Start();
+            string? warning = null;
+            var toppingType = writer.LorrivanToppingType(50);
+            var edgeType = writer.LorrivanSlabEdgeType(pieces[0].PlankMm, 50, ref warning);
+            foreach (var piece in pieces)
+                writer.PlaceTopping(piece.Loops, piece.Edges, toppingType, edgeType, level, piece.BottomMm, 50);
+            transaction.Commit();
+        }
+
+        Assert.Equal(2, rows.Count(r => r.Ok));
+        var laid = All<FamilyInstance>(document).Count(RevitPrecastSlabReader.IsPlank);
+        Assert.Equal(rows.Sum(r => r.Layout?.Planks.Count ?? 0), laid);
+        Assert.True(laid >= 20);
+        Assert.Equal(2, toppingRows.Count(r => r.Ok));
+        var topping = Assert.Single(All<Floor>(document));
+        // On planks 50 thick bearing on the beams at 3000: 50 of topping over them.
+        Assert.Equal(3100, topping.get_BoundingBox(null)!.Max.Z * Ft, 1);
+        // Planning the planks again: both bays are held back.
+        Assert.All(PlankPlanner.Plan(picks, beams, PlankSpan.Auto, null, settings, 600, RevitPrecastSlabReader.Planks(document, level), 3000),
+            r => Assert.False(r.Ok));
+    }
+
+    [Theory]
+    [InlineData(FoKind.Rectangular)]
+    [InlineData(FoKind.Triangular)]
+    public void FootingRebarGivesTwoFootingsTheirSetsAndSettingsAndASecondRunReplacesThem(FoKind kind)
+    {
+        (double, double)[] outline = kind == FoKind.Rectangular ? Box(-750, -750, 750, 750) : [(0, 0), (1800, 0), (900, 1560)];
+        var rfa = Rfa("F " + kind, BuiltInCategory.OST_StructuralFoundation, outline, -600, 0, "F1",
+            folder: Directory.CreateTempSubdirectory("h18-footing").FullName);
+        var document = new Document();
+        var symbol = Load(document, rfa);
+        var footings = new List<FamilyInstance>();
+        using (var transaction = new Transaction(document, "footings"))
+        {
+            transaction.Start();
+            foreach (var (name, mm) in new[] { ("DB16", 16.0), ("DB12", 12.0), ("RB9", 9.0) })
+            {
+                var bar = RebarBarType.Create(document);
+                bar.Name = name;
+                bar.BarNominalDiameter = mm / Ft;
+            }
+            footings.Add(document.Create.NewFamilyInstance(XYZ.Zero, symbol, Level1(document), StructuralType.Footing));
+            footings.Add(document.Create.NewFamilyInstance(new XYZ(6000 / Ft, 0, 0), symbol, Level1(document), StructuralType.Footing));
+            transaction.Commit();
+        }
+        var settings = new FootingRebarSettings([FoType.Default("F1", kind)]);
+        var type = settings.Types[0];
+        int Run()
+        {
+            int sets = 0;
+            using var build = new Transaction(document, FoType.KindEnglish(kind) + ": เหล็กเสริมฐานราก");
+            build.Start();
+            foreach (var footing in footings.Select(RevitFootingBars.ReadFooting).OfType<RevitFootingBars.Read>())
+            {
+                var plan = FootingRebarPlanner.Plan(footing.Cap.WithCover(null, null, null), type);
+                RevitFootingBars.SetCover(footing.Footing, settings.Cover, settings.CoverBottom, settings.CoverOther);
+                sets += RevitFootingBars.Make(footing, plan, type.Mark).Made.Count;
+                RevitRebarHosts.Write(footing.Footing, HostRebarSettings.Of("footing", kind.ToString(), settings, type.Mark));
+            }
+            build.Commit();
+            return sets;
+        }
+
+        int made = Run();
+
+        var first = All<Rebar>(document).Select(r => r.Id).ToList();
+        Assert.Equal(first.Count, made);
+        Assert.All(footings, f => Assert.NotEmpty(RevitFootingBars.Owned(f)));
+        Assert.Equal(RevitFootingBars.Owned(footings[0]).Count, RevitFootingBars.Owned(footings[1]).Count);
+        if (kind == FoKind.Rectangular) Assert.Equal(3, RevitFootingBars.Owned(footings[0]).Count);
+        var kept = RevitRebarHosts.Read(footings[1])!;
+        Assert.Equal(HostRebarSettings.Of("footing", kind.ToString(), settings, type.Mark).ToJson(), kept.ToJson());
+        Assert.Equal(made, Run());
+        var second = All<Rebar>(document).Select(r => r.Id).ToList();
+        Assert.Equal(first.Count, second.Count);
+        Assert.Empty(first.Intersect(second));
+    }
+
+    /// <summary>A project's own framing type, the section the windows offer from the model.</summary>
+    private static FamilySymbol Stud(Document document) => Load(document, Rfa("Stud", BuiltInCategory.OST_StructuralFraming,
+        Box(0, -25, 1000, 25), -37.5, 37.5, "50x75", [("Width", 50), ("Height", 75)], Directory.CreateTempSubdirectory("h18-stud").FullName));
+
+    [Fact]
+    public void SectionProfileListsTheProjectsOwnSectionAndWritesTheBarBendsToItsBarTypes()
+    {
+        var document = new Document();
+        Stud(document);
+        using (var transaction = new Transaction(document, "bars"))
+        {
+            transaction.Start();
+            foreach (var (name, mm) in new[] { ("DB16", 16.0), ("RB9", 9.0) })
+            {
+                var bar = RebarBarType.Create(document);
+                bar.Name = name;
+                bar.BarNominalDiameter = mm / Ft;
+            }
+            transaction.Commit();
+        }
+
+        var rows = SectionProfile.Rows(RevitSectionProfile.Loaded(document), SectionProfile.Shipped());
+        IReadOnlyList<string> pairs;
+        using (var transaction = new Transaction(document, "Section Profile: ตารางงอเหล็ก → Bar Type"))
+        {
+            transaction.Start();
+            pairs = new RevitModelWriter(document).ApplyBends(RebarBendTable.Minimum);
+            transaction.Commit();
+        }
+
+        var own = Assert.Single(rows, r => r.Loaded);
+        Assert.Equal(("Stud", "50x75", 50d, 75d), (own.Family, own.Type, Math.Round(own.WidthMm), Math.Round(own.HeightMm)));
+        Assert.Equal(2, pairs.Count);
+        var db16 = All<RebarBarType>(document).Single(b => b.Name == "DB16");
+        Assert.True(db16.StandardBendDiameter > 0 && db16.StirrupTieBendDiameter > 0);
+    }
+
+    [Fact]
+    public void FramingStructureFramesTwoWallsWithTheProjectSectionAndASecondApplyReplacesTheMembers()
+    {
+        var document = new Document();
+        Stud(document);
+        var walls = new List<Wall>();
+        using (var transaction = new Transaction(document, "walls"))
+        {
+            transaction.Start();
+            walls.Add(Wall(document, 0, 0, 4000, 0));
+            walls.Add(Wall(document, 0, 6000, 3000, 6000, 2700));
+            transaction.Commit();
+        }
+        var custom = RevitFraming.Customs(document).Single();
+        var settings = FramingSettings.Default(FramingHost.Wall);
+        foreach (var role in Enum.GetValues<FramingRole>()) settings = settings.With(role, settings.Part(role) with { Section = custom });
+        int Frame()
+        {
+            int made = 0;
+            using var transaction = new Transaction(document, "Framing Structure: โครง");
+            transaction.Start();
+            foreach (var wall in walls.Where(RevitFraming.Offered))
+            {
+                var sections = Enum.GetValues<FramingRole>().Where(r => settings.Part(r).On)
+                    .ToDictionary(r => r, r => RevitFraming.Section(document, settings.Part(r))!);
+                made += RevitFraming.Make(document, wall, RevitFraming.Faces(wall), settings, sections);
+            }
+            transaction.Commit();
+            return made;
+        }
+
+        int made = Frame();
+
+        Assert.True(made > 10);
+        var ours = walls.Select(w => RevitFraming.Ours(document, w.Id).Count).ToList();
+        Assert.All(ours, n => Assert.True(n > 0));
+        Assert.Equal(made, ours.Sum());
+        Frame();
+        Assert.Equal(ours, walls.Select(w => RevitFraming.Ours(document, w.Id).Count));
+    }
+
+    [Fact]
+    public void TrussBuilderMakesTwoTrussesOverTwoBeamsEachAsAnAssemblyOfChordsAndWebs()
+    {
+        var document = new Document();
+        var stud = Stud(document);
+        var custom = RevitFraming.Customs(document).Single();
+        FamilyInstance a, b;
+        using (var transaction = new Transaction(document, "beams"))
+        {
+            transaction.Start();
+            a = document.Create.NewFamilyInstance(Line.CreateBound(new XYZ(0, 0, 3000 / Ft), new XYZ(0, 6000 / Ft, 3000 / Ft)), stud, Level1(document), StructuralType.Beam);
+            b = document.Create.NewFamilyInstance(Line.CreateBound(new XYZ(8000 / Ft, 0, 3000 / Ft), new XYZ(8000 / Ft, 6000 / Ft, 3000 / Ft)), stud, Level1(document), StructuralType.Beam);
+            transaction.Commit();
+        }
+        var seats = RevitTruss.Bearings(a, b)!.Value;
+        double span = (seats.B - seats.A).GetLength() * Ft;
+        var frames = new List<TrussFrame>
+        {
+            new(new FrPt(0, 1500, 3000), new FrPt(1, 0, 0), new FrPt(0, 1, 0), span),
+            new(new FrPt(0, 4500, 3000), new FrPt(1, 0, 0), new FrPt(0, 1, 0), span),
+        };
+        var spec = TrussSpec.Default() with { Top = new TrussSection(custom), Bottom = new TrussSection(custom), Vertical = new TrussSection(custom), Diagonal = new TrussSection(custom) };
+        Assert.Empty(TrussTopology.Check(spec.Geometry));
+
+        IReadOnlyList<(AssemblyInstance Assembly, int Truss)> assemblies;
+        using (var transaction = new Transaction(document, "Truss Builder"))
+        {
+            transaction.Start();
+            var symbols = Enum.GetValues<TrussRole>().ToDictionary(r => r, r => RevitTruss.Symbol(document, spec.Part(r))!);
+            assemblies = RevitTruss.Make(document, spec, frames, symbols, "h18").parts;
+            RevitTruss.NameAssemblies(document, spec, frames, assemblies);
+            transaction.Commit();
+        }
+
+        Assert.Equal(8000, span, 1);
+        Assert.Equal([0, 1], assemblies.Select(x => x.Truss).Order());
+        var members = All<FamilyInstance>(document).Where(f => f.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.AsString() == "h18").ToList();
+        Assert.True(members.Count > 10);
+        Assert.Equal(members.Count, assemblies.Sum(x => x.Assembly.GetMemberIds().Count));
+        var xs = members.SelectMany(m => new[] { ((LocationCurve)m.Location!).Curve.GetEndPoint(0).X, ((LocationCurve)m.Location!).Curve.GetEndPoint(1).X }).ToList();
+        Assert.Equal(8000, (xs.Max() - xs.Min()) * Ft, 1);
+    }
+
+    [Fact]
+    public void TrussColumnStandsAColumnOnEachOfThreePointsAndDropsOneUpsideDown()
+    {
+        var document = new Document();
+        Stud(document);
+        var custom = RevitFraming.Customs(document).Single();
+        var levels = RevitTrussColumn.Levels(document);
+        double? LevelZ(string? name) => levels.Where(l => l.Name == name).Select(l => (double?)l.Z).FirstOrDefault();
+        var spec = new TrussColumnSpec(TrussShape.Rectangle, 400, 400, 0, TrussLacing.Zigzag, true, 600, 8, 200, 200, null, null, 0, 0, null, null, null, true, TrussStep.None)
+            with { Leg = new TrussSection(custom), Rung = new TrussSection(custom), Brace = new TrussSection(custom) };
+        var sites = new List<TrussColumnSite>
+        {
+            new("Point 1", 0, 0, null, null, null, null), new("Point 2", 5000, 0, null, null, null, null), new("Point 3", 10000, 0, null, null, null, null),
+            new("upside down", 0, 9000, 3000, 100),
+        };
+        var placed = sites.Select(s => TrussColumnLayout.Place(spec, s, LevelZ)).Where(p => TrussColumnLayout.Check(spec, p.Height).Count == 0).ToList();
+        var lattice = spec.AsTruss();
+
+        IReadOnlyList<(AssemblyInstance Assembly, int Truss)> assemblies;
+        using (var transaction = new Transaction(document, "Truss Column"))
+        {
+            transaction.Start();
+            var symbols = Enum.GetValues<TrussRole>().ToDictionary(r => r, r => RevitTruss.Symbol(document, lattice.Part(r))!);
+            assemblies = RevitTruss.Make(document, lattice, TrussColumnLayout.World(spec, placed), symbols, "h18-column").parts;
+            RevitTruss.NameAssemblies(document, assemblies, i => $"Truss Column {placed[i].Name}");
+            transaction.Commit();
+        }
+
+        Assert.Equal(["Point 1", "Point 2", "Point 3"], placed.Select(p => p.Name));
+        Assert.Equal(3, assemblies.Count);
+        Assert.Equal(["Truss Column Point 1", "Truss Column Point 2", "Truss Column Point 3"], assemblies.Select(x => x.Assembly.AssemblyTypeName).Order());
+        var members = All<FamilyInstance>(document).Where(f => f.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.AsString() == "h18-column").ToList();
+        Assert.Equal(members.Count, assemblies.Sum(x => x.Assembly.GetMemberIds().Count));
+        Assert.Equal([0d, 5000d, 10000d], members.GroupBy(m => Math.Round(((LocationCurve)m.Location!).Curve.GetEndPoint(0).X * Ft / 2500) * 2500).Select(g => g.Key).Order());
+    }
+}
