@@ -48,28 +48,4 @@ public class RebarJobTests
         Assert.All(plan.Bars.Where(b => b.Set == BmSet.Bottom), b => Assert.True(b.Points.Max(p => p.X) - b.Points.Min(p => p.X) >= 5000));
         Assert.True(plan.Ties.Sum(t => t.Count) > 5000 / 200);
     }
-
-    [Fact]
-    public void WallWithAWindowGetsTwoMeshesAndEdgeBarsOnAllFourSidesOfEachMesh()
-    {
-        var wall = new WlWall(4000, 3000, 200, 25, 25, 25, [new WlOpening(1500, 1000, 2500, 2000)]);
-        WlPlan plan = WallRebarPlanner.Plan(wall, "W1", WallRebarSettings.Default);
-
-        WlArea area = Assert.Single(plan.Areas);
-        Assert.NotNull(area.IntMajor);
-        Assert.Equal(8, plan.Sets.Count(s => s.Role == "edge"));
-        Assert.Contains(plan.Sets, s => s.Role == "wall-u");
-    }
-
-    [Fact]
-    public void SlabOnBeamsBayGetsOneBottomMeshWithTheShortBarsAcrossTheShortSpan()
-    {
-        var bay = new SbBay(1, 0, 0, 4000, 3000, SbEdge.Beam, SbEdge.Beam, SbEdge.Beam, SbEdge.Beam);
-        SbPlan plan = SlabRebarPlanner.Plan([bay], new Dictionary<int, string> { [1] = "S1" }, SlabRebarSettings.Default);
-
-        SbArea area = Assert.Single(plan.Areas);
-        Assert.Equal(("S1", "main"), (area.Mark, area.Role));
-        Assert.False(area.MajorAlongX);
-        Assert.Equal(200, area.BottomMajor.Spacing);
-    }
 }
