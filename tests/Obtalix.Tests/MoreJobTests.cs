@@ -1,6 +1,4 @@
-using Obtalix.Core.Export;
 using Obtalix.Core.Rebar;
-using Obtalix.Core.Sheets;
 using Xunit;
 
 namespace Obtalix.Tests;
