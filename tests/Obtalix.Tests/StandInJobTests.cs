@@ -1,6 +1,10 @@
 using System.Reflection;
 using Autodesk.Revit.DB;
+using Obtalix.Core.Abstractions;
+using Obtalix.Core.Changes;
 using Obtalix.Core.Counter;
+using Obtalix.Core.Setup;
+using Obtalix.Revit.Adapter;
 using Xunit;
 
 namespace Obtalix.Tests;
@@ -28,6 +32,15 @@ public class StandInJobTests
         return document;
     }
 
+    private static ChangeSetResult Apply(Document document, IChangeSet changes)
+    {
+        using var transaction = new Transaction(document, "Obtalix");
+        transaction.Start();
+        ChangeSetResult result = ChangeSetApplier.Apply(changes, new RevitModelWriter(document));
+        transaction.Commit();
+        return result;
+    }
+
     private static List<T> All<T>(Document document) => new FilteredElementCollector(document).OfClass(typeof(T)).Cast<T>().ToList();
 
     [Fact]
@@ -52,5 +65,22 @@ public class StandInJobTests
         Assert.All(symbols, s => Assert.Equal(s.Key, s.Value.Family.Name));
         Assert.Equal(spec.Cabinets.Count, All<FamilyInstance>(document).Count);
         Assert.Equal(symbols.Keys.Order(), All<FamilyInstance>(document).Select(i => i.Symbol.FamilyName).Distinct().Order());
+    }
+
+    [Fact]
+    public void SetupSavesTheStandardsIntoTheFileAndItsTextTypesCarryThem()
+    {
+        var document = new Document();
+        var standards = RevitStandards.Read(document);
+        var heading = standards.Text[TextRole.Heading] with { SizeMm = 7.5, Font = "Tahoma", Bold = true };
+
+        ChangeSetResult result = Apply(document, StandardsChangeSet.Build(standards.With(TextRole.Heading, heading)));
+
+        Assert.Empty(result.Failures);
+        Assert.True(RevitStandards.IsKeptIn(document));
+        Assert.Equal(7.5, RevitStandards.Read(document).Text[TextRole.Heading].SizeMm);
+        var type = document.GetElement(RevitStandards.TextType(document, TextRole.Heading))!;
+        Assert.Equal(("Tahoma", 7.5, 1), (type.get_Parameter(BuiltInParameter.TEXT_FONT)!.AsString(),
+            Math.Round(type.get_Parameter(BuiltInParameter.TEXT_SIZE)!.AsDouble() * 304.8, 3), type.get_Parameter(BuiltInParameter.TEXT_STYLE_BOLD)!.AsInteger()));
     }
 }

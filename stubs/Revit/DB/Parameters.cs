@@ -488,7 +488,7 @@ internal static partial class BuiltInStorage
         BuiltInParameter.REBAR_SYSTEM_BAR_TYPE_TOP_DIR_1, BuiltInParameter.REBAR_SYSTEM_BAR_TYPE_TOP_DIR_2,
         BuiltInParameter.REBAR_SYSTEM_HOOK_TYPE_BOTTOM_DIR_1, BuiltInParameter.REBAR_SYSTEM_HOOK_TYPE_BOTTOM_DIR_2,
         BuiltInParameter.REBAR_SYSTEM_HOOK_TYPE_TOP_DIR_1, BuiltInParameter.REBAR_SYSTEM_HOOK_TYPE_TOP_DIR_2,
-        BuiltInParameter.SHAPE_DETAIL_TYPE_HOST_FILLED_REGION_ID, BuiltInParameter.SLAB_EDGE_PROFILE_PARAM,
+        BuiltInParameter.SHAPE_DETAIL_TYPE_HOST_FILLED_REGION_ID, BuiltInParameter.SLAB_EDGE_PROFILE_PARAM, BuiltInParameter.DIM_LEADER_ARROWHEAD,
     ];
     private static readonly HashSet<BuiltInParameter> Integers =
     [
@@ -503,6 +503,7 @@ internal static partial class BuiltInStorage
         BuiltInParameter.PLAN_VIEW_NORTH, BuiltInParameter.LEGEND_COMPONENT_VIEW, BuiltInParameter.VIEWPORT_ATTR_SHOW_LABEL,
         BuiltInParameter.VIEWPORT_ATTR_SHOW_EXTENSION_LINE, BuiltInParameter.LEADER_OFFSET_SHEET, BuiltInParameter.LINEAR_DIM_OPEN_ARROWHEAD,
         BuiltInParameter.VIS_GRAPHICS_MODEL, BuiltInParameter.VIS_GRAPHICS_FILTERS, BuiltInParameter.ARROW_TYPE,
+        BuiltInParameter.TEXT_STYLE_ITALIC, BuiltInParameter.TEXT_STYLE_UNDERLINE, BuiltInParameter.ARROW_FILLED, BuiltInParameter.DIM_WITNS_LINE_CNTRL_PARAM,
     ];
     private static readonly HashSet<BuiltInParameter> NotLengths =
     [
