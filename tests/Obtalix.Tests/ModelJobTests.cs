@@ -157,7 +157,6 @@ public class ModelJobTests
     [Fact]
     public void ProjectInfoSaveLeadsWithTheRecordAndWritesOnlyChangedFieldsTrimmed()
     {
-        // The stand-in knows none of the PROJECT_* built-in parameters, so this stays in Core.
         var model = new ProjectInfoValues(ProjectCode: "P-01", ProjectName: "บ้านเดิม");
         var edited = model with { ProjectName = " บ้านพักอาศัย 2 ชั้น ", ClientName = "คุณสมชาย", ProjectCode = "P-01 " };
         var record = ProjectInfoRecord.Next(null, edited, Guid.NewGuid(), DateTimeOffset.Now);

@@ -3,6 +3,9 @@ using Autodesk.Revit.DB;
 using Obtalix.Core.Abstractions;
 using Obtalix.Core.Changes;
 using Obtalix.Core.Counter;
+using Obtalix.Core.Families;
+using Obtalix.Core.Information;
+using Obtalix.Core.ProjectInfo;
 using Obtalix.Core.Setup;
 using Obtalix.Revit.Adapter;
 using Xunit;
@@ -39,6 +42,20 @@ public class StandInJobTests
         ChangeSetResult result = ChangeSetApplier.Apply(changes, new RevitModelWriter(document));
         transaction.Commit();
         return result;
+    }
+
+    // Three walls: two of the template's wall type, one of a copy of it.
+    private static List<Wall> Walls(Document document)
+    {
+        var level = All<Level>(document)[0];
+        var type = All<WallType>(document)[0];
+        using var transaction = new Transaction(document, "walls");
+        transaction.Start();
+        var brick = type.Duplicate("Brick 100");
+        var walls = new[] { (0, 0, 10, 0, type), (10, 0, 10, 6, type), (10, 6, 0, 6, brick) }
+            .Select(w => Wall.Create(document, Line.CreateBound(new XYZ(w.Item1, w.Item2, 0), new XYZ(w.Item3, w.Item4, 0)), w.Item5.Id, level.Id, 10, 0, false, false)).ToList();
+        transaction.Commit();
+        return walls;
     }
 
     private static List<T> All<T>(Document document) => new FilteredElementCollector(document).OfClass(typeof(T)).Cast<T>().ToList();
@@ -82,5 +99,69 @@ public class StandInJobTests
         var type = document.GetElement(RevitStandards.TextType(document, TextRole.Heading))!;
         Assert.Equal(("Tahoma", 7.5, 1), (type.get_Parameter(BuiltInParameter.TEXT_FONT)!.AsString(),
             Math.Round(type.get_Parameter(BuiltInParameter.TEXT_SIZE)!.AsDouble() * 304.8, 3), type.get_Parameter(BuiltInParameter.TEXT_STYLE_BOLD)!.AsInteger()));
+    }
+
+    [Fact]
+    public void InformationSavesTheTypeMarkOnTheTypeSoTheOtherWallOfThatTypeShowsIt()
+    {
+        var document = new Document();
+        var walls = Walls(document);
+        var draft = new InfoDraft(RevitInformationReader.Read(document, walls[0].Id)!);
+        draft.Set("TypeMark", "W-EXT");
+        draft.Set("TypeName", "Generic 200 exterior");
+
+        using (var transaction = new Transaction(document, "ป้ายข้อมูล: บันทึก"))
+        {
+            transaction.Start();
+            RevitInformationWriter.Apply(document, draft.Request());
+            transaction.Commit();
+        }
+
+        var other = RevitInformationReader.Read(document, walls[1].Id)!;
+        Assert.Equal(("W-EXT", "Generic 200 exterior"), (other.Heading, other.TypeName));
+        Assert.Equal(InfoScope.Type, other.Fields.Single(f => f.Key == "TypeMark").Scope);
+        Assert.NotEqual("W-EXT", RevitInformationReader.Read(document, walls[2].Id)!.Heading);
+    }
+
+    [Fact]
+    public void FamilyListShowsTheTypesIdentityDataAndWritesTypeMarksAndARename()
+    {
+        var document = new Document();
+        Walls(document);
+        var rows = FamilyList.Rows(new RevitFamilyReader(document).Types());
+        var (generic, brick) = (rows.Single(r => r.TypeName == "Generic - 200mm"), rows.Single(r => r.TypeName == "Brick 100"));
+        Assert.All(rows, r => Assert.True(r.Values[ParameterKeys.TypeMark].Editable));
+
+        var plan = FamilyEditPlanner.Plan(new RevitFamilyReader(document).Types(),
+        [
+            new FamilyEdit(generic.TypeGlobalId, ParameterKeys.TypeMark, "W1"),
+            new FamilyEdit(brick.TypeGlobalId, ParameterKeys.TypeComments, "อิฐมอญ"),
+            new FamilyEdit(brick.TypeGlobalId, "type-name", "Brick 100 plastered"),
+        ]);
+        ChangeSetResult result = Apply(document, plan.ChangeSet!);
+
+        Assert.Equal(3, result.Applied);
+        var after = FamilyList.Rows(new RevitFamilyReader(document).Types()).ToDictionary(r => r.TypeName);
+        Assert.Equal("W1", after["Generic - 200mm"].Values[ParameterKeys.TypeMark].Text);
+        Assert.Equal("อิฐมอญ", after["Brick 100 plastered"].Values[ParameterKeys.TypeComments].Text);
+    }
+
+    [Fact]
+    public void ProjectLibraryUsesAStoredProjectInThisFileWritingItsFieldsToProjectInformation()
+    {
+        var library = new FileProjectLibrary(Directory.CreateTempSubdirectory("library").FullName);
+        var chosen = ProjectInfoRecord.Next(null, ProjectInfoValues.Empty with { ProjectName = "บ้าน A", ProjectCode = "A-1", ClientName = "คุณสมชาย" }, Guid.NewGuid(), DateTimeOffset.Now);
+        library.Save(chosen);
+        var document = new Document();
+        var reader = new RevitModelReader(document);
+
+        var adopted = ProjectInfoRecord.AdoptedFrom(Assert.Single(library.List()), DateTimeOffset.Now);
+        ChangeSetResult result = Apply(document, ProjectInfoSync.BuildSaveChangeSet(reader.ProjectInfoGlobalId, adopted, reader.ReadProjectInfoFromModel()));
+
+        Assert.Empty(result.Failures);
+        var model = reader.ReadProjectInfoFromModel();
+        Assert.Equal(("บ้าน A", "A-1", "คุณสมชาย"), (model.ProjectName, model.ProjectCode, model.ClientName));
+        Assert.Equal("A-1", document.ProjectInformation.Number);
+        Assert.Equal(chosen.ProjectIdentity, reader.ReadStoredProjectInfo()!.ProjectIdentity);
     }
 }

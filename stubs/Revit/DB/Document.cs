@@ -245,7 +245,7 @@ public partial class Element
 
     public Parameter? get_Parameter(BuiltInParameter parameterId)
     {
-        if (parameterId == BuiltInParameter.INVALID) return null;
+        if (parameterId == BuiltInParameter.INVALID || !BuiltInStorage.CanHold(this, parameterId)) return null;
         if (!_builtIn.TryGetValue(parameterId, out var p))
             _builtIn[parameterId] = p = BuiltInParameterFor(parameterId) ?? new Parameter(this, parameterId);
         return p;
@@ -272,7 +272,14 @@ public partial class Element
     public IList<Parameter> GetParameters(string name) =>
         _named.Concat(_builtIn.Values).Where(p => p.Definition.Name == name).ToList();
 
-    public ParameterSet Parameters => new(_named.Concat(_builtIn.Values));
+    public ParameterSet Parameters
+    {
+        get
+        {
+            foreach (var held in BuiltInStorage.HeldBy(this)) get_Parameter(held);
+            return new(_named.Concat(_builtIn.Values));
+        }
+    }
 
     // A project or shared parameter bound to this element's category appears on it.
     private Parameter? SharedParameterFor(string name)
@@ -350,9 +357,10 @@ public partial class Element
 
 public partial class ProjectInfo : Element
 {
-    public string Number { get; set; } = string.Empty;
-    public string Address { get; set; } = string.Empty;
-    public string Status { get; set; } = string.Empty;
+    public string Number { get => Text(BuiltInParameter.PROJECT_NUMBER); set => get_Parameter(BuiltInParameter.PROJECT_NUMBER)!.Set(value); }
+    public string Address { get => Text(BuiltInParameter.PROJECT_ADDRESS); set => get_Parameter(BuiltInParameter.PROJECT_ADDRESS)!.Set(value); }
+    public string Status { get => Text(BuiltInParameter.PROJECT_STATUS); set => get_Parameter(BuiltInParameter.PROJECT_STATUS)!.Set(value); }
+    private string Text(BuiltInParameter parameterId) => get_Parameter(parameterId)!.AsString() ?? string.Empty;
 }
 
 public partial class Reference

@@ -466,6 +466,13 @@ public partial class FormatOptions
 // What each built-in parameter holds, as Revit defines it; those not listed hold a double.
 internal static partial class BuiltInStorage
 {
+    // The project information's own parameters, all text (declared first: the sets below use it).
+    private static readonly BuiltInParameter[] ProjectInformation =
+    [
+        BuiltInParameter.PROJECT_NAME, BuiltInParameter.PROJECT_NUMBER, BuiltInParameter.CLIENT_NAME, BuiltInParameter.PROJECT_ADDRESS,
+        BuiltInParameter.PROJECT_STATUS, BuiltInParameter.PROJECT_ISSUE_DATE, BuiltInParameter.PROJECT_AUTHOR, BuiltInParameter.PROJECT_BUILDING_NAME,
+        BuiltInParameter.PROJECT_ORGANIZATION_NAME, BuiltInParameter.PROJECT_ORGANIZATION_DESCRIPTION,
+    ];
     private static readonly HashSet<BuiltInParameter> Strings =
     [
         BuiltInParameter.ALL_MODEL_DESCRIPTION, BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, BuiltInParameter.ALL_MODEL_MARK,
@@ -473,7 +480,28 @@ internal static partial class BuiltInStorage
         BuiltInParameter.KEYNOTE_PARAM, BuiltInParameter.NUMBER_PARTITION_PARAM, BuiltInParameter.REBAR_NUMBER,
         BuiltInParameter.SYMBOL_FAMILY_NAME_PARAM, BuiltInParameter.TEXT_FONT, BuiltInParameter.UNIFORMAT_CODE,
         BuiltInParameter.VIEW_DESCRIPTION, BuiltInParameter.VIEWPORT_DETAIL_NUMBER, BuiltInParameter.ARRAY_MARK,
+        .. ProjectInformation,
     ];
+    // Parameters that live on types only.
+    private static readonly HashSet<BuiltInParameter> TypeOnly =
+    [
+        BuiltInParameter.ALL_MODEL_TYPE_MARK, BuiltInParameter.ALL_MODEL_TYPE_COMMENTS, BuiltInParameter.ALL_MODEL_DESCRIPTION,
+        BuiltInParameter.ALL_MODEL_COST, BuiltInParameter.UNIFORMAT_CODE, BuiltInParameter.ALL_MODEL_TYPE_IMAGE,
+    ];
+    private static readonly BuiltInParameter[] InstanceIdentity = [BuiltInParameter.ALL_MODEL_MARK, BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS];
+
+    public static bool CanHold(Element element, BuiltInParameter p) =>
+        (element is ElementType || !TypeOnly.Contains(p)) && (element is ProjectInfo || !ProjectInformation.Contains(p));
+
+    // What an element holds before anything is set: a type its identity data, a model element its
+    // mark and comments, the project information its fields.
+    public static IEnumerable<BuiltInParameter> HeldBy(Element element) => element switch
+    {
+        ProjectInfo => ProjectInformation,
+        ElementType => TypeOnly,
+        { Category.CategoryType: CategoryType.Model } => InstanceIdentity,
+        _ => []
+    };
     private static readonly HashSet<BuiltInParameter> Ids =
     [
         BuiltInParameter.ELEM_TYPE_PARAM, BuiltInParameter.ALL_MODEL_IMAGE, BuiltInParameter.ALL_MODEL_TYPE_IMAGE,
