@@ -53,6 +53,59 @@ public partial class Room : Element
         return loop.Count == 0 ? new List<IList<BoundarySegment>>() : new List<IList<BoundarySegment>> { loop };
     }
 
+    // The outline the faces of the level's walls enclose around the point, as seen from it (the whole
+    // room where the room is convex); none where a sight line finds no wall (not enclosed).
+    internal static List<XYZ> Enclosure(Document document, Level level, XYZ at)
+    {
+        var faces = new List<(XYZ A, XYZ B)>();
+        foreach (var wall in document.Elements.OfType<Wall>().Where(w => w.LevelId == level.Id))
+            if (wall.Location is LocationCurve { Curve: Line line })
+            {
+                var half = XYZ.BasisZ.CrossProduct(line.Direction).Normalize().Multiply(wall.Width / 2);
+                XYZ a = line.GetEndPoint(0), b = line.GetEndPoint(1);
+                faces.Add((a.Add(half), b.Add(half)));
+                faces.Add((a.Subtract(half), b.Subtract(half)));
+            }
+        double? Hit(double angle)
+        {
+            double dx = Math.Cos(angle), dy = Math.Sin(angle), best = double.MaxValue;
+            foreach (var (a, b) in faces)
+            {
+                double ex = b.X - a.X, ey = b.Y - a.Y, den = dx * ey - dy * ex;
+                if (Math.Abs(den) < 1e-12) continue;
+                double t = ((a.X - at.X) * ey - (a.Y - at.Y) * ex) / den, u = ((a.X - at.X) * dy - (a.Y - at.Y) * dx) / den;
+                if (t > 1e-9 && u >= -1e-9 && u <= 1 + 1e-9) best = Math.Min(best, t);
+            }
+            return best == double.MaxValue ? null : best;
+        }
+        // The outline turns where faces end or cross.
+        XYZ? Cross((XYZ A, XYZ B) f, (XYZ A, XYZ B) g)
+        {
+            double ex = f.B.X - f.A.X, ey = f.B.Y - f.A.Y, gx = g.B.X - g.A.X, gy = g.B.Y - g.A.Y, den = ex * gy - ey * gx;
+            if (Math.Abs(den) < 1e-12) return null;
+            double t = ((g.A.X - f.A.X) * gy - (g.A.Y - f.A.Y) * gx) / den, u = ((g.A.X - f.A.X) * ey - (g.A.Y - f.A.Y) * ex) / den;
+            return t is >= 0 and <= 1 && u is >= 0 and <= 1 ? new XYZ(f.A.X + ex * t, f.A.Y + ey * t, 0) : null;
+        }
+        var corners = faces.SelectMany(f => new[] { f.A, f.B }).Concat(faces.SelectMany(f => faces.Select(g => Cross(f, g))).OfType<XYZ>());
+        var angles = corners.Select(p => Math.Atan2(p.Y - at.Y, p.X - at.X))
+            .SelectMany(t => new (double Angle, bool Exact)[] { (t - 1e-7, false), (t, true), (t + 1e-7, false) }).OrderBy(a => a.Angle).ToList();
+        var points = new List<XYZ>();
+        foreach (var (angle, exact) in angles)
+        {
+            if (Hit(angle) is not { } t) return new();
+            var p = new XYZ(at.X + Math.Cos(angle) * t, at.Y + Math.Sin(angle) * t, 0);
+            if (points.Count == 0 || p.DistanceTo(points[^1]) > 1e-4) points.Add(p);
+            else if (exact) points[^1] = p;
+        }
+        // Points on the same straight stretch of face are one side.
+        for (int i = 0; points.Count > 3 && i < points.Count;)
+        {
+            XYZ a = points[(i + points.Count - 1) % points.Count], b = points[i], c = points[(i + 1) % points.Count];
+            if (Math.Abs(b.Subtract(a).CrossProduct(c.Subtract(b)).Z) < 1e-6 * Math.Max(1, a.DistanceTo(c))) points.RemoveAt(i); else i++;
+        }
+        return points;
+    }
+
     private ElementId Bounding(XYZ a, XYZ b)
     {
         XYZ mid = new((a.X + b.X) / 2, (a.Y + b.Y) / 2, 0), dir = new XYZ(b.X - a.X, b.Y - a.Y, 0).Normalize();

@@ -66,6 +66,17 @@ public partial class Document : ItemFactoryBase
         return tag;
     }
 
+    // A room placed at the point on the level, bounded by the walls around it.
+    public Autodesk.Revit.DB.Architecture.Room NewRoom(Level level, UV point)
+    {
+        var at = new XYZ(point.U, point.V, level.Elevation);
+        var room = _document.AddOf(new Autodesk.Revit.DB.Architecture.Room { LevelId = level.Id, Name = "Room",
+            Boundary = Autodesk.Revit.DB.Architecture.Room.Enclosure(_document, level, at) }, BuiltInCategory.OST_Rooms);
+        room.Location = new LocationPoint(at) { Owner = room };
+        room.Number = _document.Elements.OfType<Autodesk.Revit.DB.Architecture.Room>().Count().ToString();
+        return room;
+    }
+
     // A spot elevation on the referenced face at the origin, in the view.
     public SpotDimension NewSpotElevation(View view, Reference reference, XYZ origin, XYZ bend, XYZ end, XYZ refPt, bool hasLeader)
     {

@@ -30,10 +30,16 @@ public static partial class RebarBendingDetail
             : throw new Autodesk.Revit.Exceptions.ArgumentException("The element is not a bending detail.");
 }
 
-// The element a bending detail is: its bar's first-position shape, turned about and moved to its point.
-internal sealed partial class BendingDetailElement(ElementId barId, XYZ position, double rotation) : Element
+// The element a bending detail is: its bar's first-position shape, turned about and moved to its
+// point, which is its location.
+internal sealed partial class BendingDetailElement : Element
 {
-    public ElementId BarId { get; } = barId;
+    internal BendingDetailElement(ElementId barId, XYZ position, double rotation)
+    {
+        BarId = barId;
+        Location = new LocationPoint(position, rotation) { Owner = this };
+    }
+    public ElementId BarId { get; }
 
     internal override bool DependsOn(ElementId id) => base.DependsOn(id) || BarId == id;
 
@@ -42,7 +48,8 @@ internal sealed partial class BendingDetailElement(ElementId barId, XYZ position
         if (Document.GetElement(BarId) is not Rebar bar) return [];
         var points = bar.Bars.CurvesAt(0).SelectMany(c => c.Tessellate()).ToList();
         var start = points[0];
-        var turn = Transform.CreateRotationAtPoint(XYZ.BasisZ, rotation, start);
-        return points.Select(p => turn.OfPoint(p).Subtract(start).Add(position));
+        var at = (LocationPoint)Location!;
+        var turn = Transform.CreateRotationAtPoint(XYZ.BasisZ, at.Rotation, start);
+        return points.Select(p => turn.OfPoint(p).Subtract(start).Add(at.Point));
     }
 }
