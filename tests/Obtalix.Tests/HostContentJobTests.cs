@@ -3,6 +3,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Structure;
 using Obtalix.Core.Annotate;
+using Obtalix.Core.RoofCovering;
 using Obtalix.Revit.Adapter;
 using Xunit;
 
@@ -41,6 +42,116 @@ public class HostContentJobTests
         family.SaveAs(path, new SaveAsOptions { OverwriteExistingFile = true });
         family.Close(false);
         return path;
+    }
+
+    // An adaptive family (a curtain panel or a cap), its placement points (mm) made through the family document.
+    private static string Adaptive(string name, BuiltInCategory category, params (double X, double Y)[] points)
+    {
+        var template = Path.Combine(Folder, "Generic Model Adaptive.rft");
+        File.WriteAllText(template, "");
+        var family = new Application().NewFamilyDocument(template);
+        using (var t = new Transaction(family, "family"))
+        {
+            t.Start();
+            family.OwnerFamily!.FamilyCategory = Category.GetCategory(family, category);
+            family.OwnerFamily.FamilyPlacementType = FamilyPlacementType.Adaptive;
+            foreach (var (x, y) in points)
+                AdaptiveComponentFamilyUtils.MakeAdaptivePoint(family, family.FamilyCreate.NewReferencePoint(new XYZ(F(x), F(y), 0)).Id, AdaptivePointType.PlacementPoint);
+            t.Commit();
+        }
+        var path = Path.Combine(Folder, name + ".rfa");
+        family.SaveAs(path, new SaveAsOptions { OverwriteExistingFile = true });
+        family.Close(false);
+        return path;
+    }
+
+    // A hip roof drawn on a 10 × 6 m footprint at 3 m, every side sloping 30°.
+    private static FootPrintRoof HipRoof(Document d)
+    {
+        var level = Level1(d);
+        level.Elevation = F(3000);
+        var footprint = new CurveArray();
+        XYZ[] c = [new(0, 0, F(3000)), new(F(10000), 0, F(3000)), new(F(10000), F(6000), F(3000)), new(0, F(6000), F(3000))];
+        for (var i = 0; i < 4; i++) footprint.Append(Line.CreateBound(c[i], c[(i + 1) % 4]));
+        var type = new FilteredElementCollector(d).OfClass(typeof(RoofType)).Cast<RoofType>().First();
+        var roof = d.Create.NewFootPrintRoof(footprint, level, type, out var lines);
+        foreach (ModelCurve line in lines)
+        {
+            roof.set_DefinesSlope(line, true);
+            roof.set_SlopeAngle(line, Math.Tan(Math.PI / 6));
+        }
+        return roof;
+    }
+
+    [Fact]
+    public void RoofCoveringCapsTheRidgeAndHipsOfADrawnHipRoof()
+    {
+        var d = new Document();
+        var cap = Adaptive("Ridge Cap", BuiltInCategory.OST_GenericModel, (0, 0), (300, 0));
+        FootPrintRoof roof;
+        using (var t = new Transaction(d, "draw"))
+        {
+            t.Start();
+            d.LoadFamily(cap);
+            roof = HipRoof(d);
+            t.Commit();
+        }
+        var types = RevitRoofCovering.CapTypes(d);
+        var chosen = new Dictionary<CoverPart, FamilySymbol> { [CoverPart.Ridge] = types.Single(s => RevitRoofCovering.Guess(CoverPart.Ridge, [RevitRoofCovering.Name(s)]) is not null) };
+        HashSet<RoofLineKind> kinds = [RoofLineKind.Ridge, RoofLineKind.Hip];
+        var lines = RevitRoofCovering.Read(d, roof);
+        var plan = RoofCoveringPlanner.Plan(lines, kinds, 330, chosen.ContainsKey, 0);
+        (IReadOnlyList<ElementId> Made, int Skipped) made;
+        using (var t = new Transaction(d, "Roof Covering"))
+        {
+            t.Start();
+            made = RevitRoofCovering.Make(d, plan.Pieces, chosen);
+            t.Commit();
+        }
+
+        // The ridge 4 m long, its top at 3 m + 3 m × tan 30° + the 400 mm roof, and four hips.
+        var ridge = Assert.Single(lines, l => l.Kind == RoofLineKind.Ridge);
+        Assert.Equal(4000, Math.Abs(ridge.B.X - ridge.A.X), 0);
+        Assert.Equal(3400 + 3000 * Math.Tan(Math.PI / 6), ridge.A.Z, 0);
+        Assert.Equal(4, lines.Count(l => l.Kind == RoofLineKind.Hip));
+        Assert.NotEmpty(made.Made);
+        Assert.Equal(0, made.Skipped);
+        // Each cap's placement points are its piece's ends; the roof now reads as capped.
+        var first = (FamilyInstance)d.GetElement(made.Made[0])!;
+        var ends = AdaptiveComponentInstanceUtils.GetInstancePlacementPointElementRefIds(first).Select(id => ((ReferencePoint)d.GetElement(id)!).Position).ToList();
+        Assert.Equal(plan.Pieces[0].A.X, ends[0].X * Mm, 3);
+        Assert.Equal(plan.Pieces[0].B.Z, ends[1].Z * Mm, 3);
+        Assert.Equal(made.Made.Count, RevitRoofCovering.Ours(d, roof).Count);
+    }
+
+    [Fact]
+    public void RoofPanelLaysFourPointPanelsOverTheSlopesOfADrawnRoof()
+    {
+        var d = new Document();
+        var panel = Adaptive("Roof Tile Panel", BuiltInCategory.OST_CurtainWallPanels, (0, 0), (300, 0), (300, 300), (0, 300));
+        var templates = Path.Combine(Folder, "templates", "Conceptual Mass");
+        Directory.CreateDirectory(templates);
+        File.WriteAllText(Path.Combine(templates, "Metric Mass.rft"), "");
+        d.Application.FamilyTemplatePath = Path.GetDirectoryName(templates)!;
+        FootPrintRoof roof;
+        using (var t = new Transaction(d, "draw"))
+        {
+            t.Start();
+            d.LoadFamily(panel);
+            roof = HipRoof(d);
+            t.Commit();
+        }
+        var tops = roof.get_Geometry(new Options { ComputeReferences = true })!.OfType<Solid>().SelectMany(s => s.Faces.Cast<Face>())
+            .OfType<PlanarFace>().Where(f => f.FaceNormal.Z > 0.05).ToList();
+
+        var laid = RevitRoofPanel.Make(d, roof, tops.Select(f => f.Reference), RevitRoofPanel.PanelTypes(d).Single(), 300, 300, _ => { });
+
+        // Four slopes of 30° over 60 m² of plan: 69.3 m² of roof, 0.09 m² a panel, less the cut edges.
+        Assert.Equal(4, tops.Count);
+        Assert.Equal(69.28, tops.Sum(f => f.Area) * Mm * Mm / 1e6, 1);
+        Assert.InRange(laid, 500, 770);
+        Assert.Single(new FilteredElementCollector(d).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>(),
+            i => i.Symbol.Family.Name == RevitRoofPanel.MassName(roof));
     }
 
     private static Level Level1(Document d) => new FilteredElementCollector(d).OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.Elevation).First();

@@ -66,6 +66,23 @@ public partial class Document : ItemFactoryBase
         return tag;
     }
 
+    // A roof on the footprint at the level; the mapping gives the model line of each footprint curve, on
+    // which its slope is set.
+    public FootPrintRoof NewFootPrintRoof(CurveArray footPrint, Level level, RoofType roofType, out ModelCurveArray footPrintToModelCurvesMapping)
+    {
+        var loop = new CurveLoop();
+        foreach (Curve c in footPrint) loop.Append(c);
+        if (loop.IsOpen()) throw new Autodesk.Revit.Exceptions.ArgumentException("The footprint must be a closed loop.");
+        var sketch = Sketch.Of(_document, [loop]);
+        var roof = _document.AddOf(new FootPrintRoof { LevelId = level.Id, Name = roofType.Name }, BuiltInCategory.OST_Roofs);
+        roof.SetTypeId(roofType.Id);
+        roof.SketchId = sketch.Id;
+        sketch.OwnerId = roof.Id;
+        foreach (Curve c in footPrint) roof.Footprint.Add(CurveElement.Make<ModelCurve>(_document, null, c));
+        footPrintToModelCurvesMapping = new ModelCurveArray(roof.Footprint);
+        return roof;
+    }
+
     // A room placed at the point on the level, bounded by the walls around it.
     public Autodesk.Revit.DB.Architecture.Room NewRoom(Level level, UV point)
     {
@@ -119,6 +136,8 @@ public partial class FamilyItemFactory : ItemFactoryBase
         _document.AddOf(new Sweep(path, profile) { IsSolid = isSolid }, BuiltInCategory.OST_GenericModel);
     public Sweep NewSweep(bool isSolid, CurveArray path, SketchPlane pathPlane, SweepProfile profile, int profileLocationCurveIndex, ProfilePlaneLocation profilePlaneLocation) =>
         _document.AddOf(new Sweep(path, profile) { IsSolid = isSolid }, BuiltInCategory.OST_GenericModel);
+
+    public ReferencePoint NewReferencePoint(XYZ worldPosition) => _document.Add(new ReferencePoint { Position = worldPosition });
 
     public Dimension NewLinearDimension(View view, Line line, ReferenceArray references) => Dimension.Make(_document, view, line, references, null);
 

@@ -159,6 +159,8 @@ public partial class ReferencePoint : Element
 {
     public XYZ Position { get; set; } = XYZ.Zero;
     internal ElementId HostId { get; set; } = ElementId.InvalidElementId;
+    // Its number among an adaptive family's placement points; 0 where it is none.
+    internal int PlacementNumber { get; set; }
     internal override bool DependsOn(ElementId id) => base.DependsOn(id) || HostId == id;
     internal override IEnumerable<XYZ> ExtentPoints() => [Position];
 }
@@ -425,7 +427,78 @@ public partial class RoofBase : HostObject
     }
 }
 
-public partial class FootPrintRoof : RoofBase { }
+// A roof drawn on a footprint: each footprint line whose slope is defined raises a plane off it at its
+// slope (rise over run); the roof is the lowest of those planes over the footprint, one slab a plane.
+public partial class FootPrintRoof : RoofBase
+{
+    private readonly Dictionary<ElementId, (bool Defines, double Slope)> _edges = new();
+    internal List<ModelCurve> Footprint { get; } = new();
+
+    public bool get_DefinesSlope(ModelCurve profileCurve) => _edges.GetValueOrDefault(profileCurve.Id).Defines;
+    public void set_DefinesSlope(ModelCurve profileCurve, bool value) => SetEdge(profileCurve, value, get_SlopeAngle(profileCurve));
+    public double get_SlopeAngle(ModelCurve profileCurve) => _edges.GetValueOrDefault(profileCurve.Id).Slope;
+    public void set_SlopeAngle(ModelCurve profileCurve, double value) => SetEdge(profileCurve, get_DefinesSlope(profileCurve), value);
+    private void SetEdge(ModelCurve curve, bool defines, double slope)
+    {
+        var had = _edges.TryGetValue(curve.Id, out var old);
+        _edges[curve.Id] = (defines, slope);
+        Touched();
+        Document.Changed(() => { if (had) _edges[curve.Id] = old; else _edges.Remove(curve.Id); });
+    }
+
+    internal override IEnumerable<Solid> Solids()
+    {
+        var outline = Footprint.Select(c => c.GeometryCurve.GetEndPoint(0)).ToList();
+        if (outline.Count < 3 || !_edges.Values.Any(e => e.Defines)) return base.Solids();
+        var z = ((Document.GetElement(LevelId) as Level)?.Elevation ?? 0) + (get_Parameter(BuiltInParameter.ROOF_LEVEL_OFFSET_PARAM)?.AsDouble() ?? 0);
+        var depth = Math.Max((Document.GetElement(GetTypeId()) as HostObjAttributes)?.Thickness ?? 0, 1e-3);
+        var turn = Math.Sign(Solid.Newell(outline).Z);
+        // Each sloped plane: height z + slope × distance in from its line.
+        var planes = Footprint.Where(c => get_DefinesSlope(c)).Select(c =>
+        {
+            var a = c.GeometryCurve.GetEndPoint(0);
+            var inward = XYZ.BasisZ.CrossProduct(c.GeometryCurve.GetEndPoint(1).Subtract(a)).Normalize().Multiply(turn);
+            return (Gradient: inward.Multiply(get_SlopeAngle(c)), At: a);
+        }).ToList();
+        double Height(int i, XYZ p) => z + planes[i].Gradient.DotProduct(new XYZ(p.X - planes[i].At.X, p.Y - planes[i].At.Y, 0));
+        var solids = new List<Solid>();
+        for (int i = 0; i < planes.Count; i++)
+        {
+            var part = outline.Select(p => new XYZ(p.X, p.Y, 0)).ToList();
+            for (int j = 0; j < planes.Count && part.Count >= 3; j++)
+                if (j != i) part = Clip(part, p => Height(i, p) - Height(j, p));
+            if (part.Count >= 3 && Math.Abs(Solid.Newell(part).Z) > 1e-9)
+                solids.Add(new Solid(Id, part.Select(p => new XYZ(p.X, p.Y, Height(i, p))).ToList(), XYZ.BasisZ.Multiply(depth)));
+        }
+        return solids;
+    }
+
+    // The part of the polygon where the linear function is at most zero.
+    private static List<XYZ> Clip(List<XYZ> polygon, Func<XYZ, double> f)
+    {
+        var kept = new List<XYZ>();
+        for (int k = 0; k < polygon.Count; k++)
+        {
+            XYZ p = polygon[k], q = polygon[(k + 1) % polygon.Count];
+            double fp = f(p), fq = f(q);
+            if (fp <= 1e-9) kept.Add(p);
+            if ((fp < -1e-9 && fq > 1e-9) || (fp > 1e-9 && fq < -1e-9)) kept.Add(p.Add(q.Subtract(p).Multiply(fp / (fp - fq))));
+        }
+        return kept.Where((p, k) => p.DistanceTo(kept[(k + 1) % kept.Count]) > 1e-9).ToList();
+    }
+}
+
+public partial class ModelCurveArray : System.Collections.IEnumerable
+{
+    private readonly List<ModelCurve> _items;
+    internal ModelCurveArray(List<ModelCurve> items) => _items = items;
+    public int Size => _items.Count;
+    public bool IsEmpty => _items.Count == 0;
+    public ModelCurve get_Item(int index) => _items[index];
+    [System.Runtime.CompilerServices.IndexerName("Items")]
+    public ModelCurve this[int index] => _items[index];
+    public System.Collections.IEnumerator GetEnumerator() => _items.GetEnumerator();
+}
 
 public partial class ExtrusionRoof : RoofBase { }
 

@@ -338,12 +338,34 @@ public static partial class AdaptiveComponentInstanceUtils
     public static IList<ElementId> GetInstancePlacementPointElementRefIds(FamilyInstance famInst) =>
         famInst.Document.Elements.OfType<ReferencePoint>().Where(p => p.HostId == famInst.Id).Select(p => p.Id).ToList();
     public static bool IsAdaptiveComponentInstance(FamilyInstance famInst) => famInst.Symbol.Family.FamilyPlacementType == FamilyPlacementType.Adaptive;
+    // The instance gets a reference point for each placement point of its family, where the family has it.
     public static FamilyInstance CreateAdaptiveComponentInstance(Document document, FamilySymbol famSymb)
     {
         if (famSymb.Family.FamilyPlacementType != FamilyPlacementType.Adaptive)
             throw new Autodesk.Revit.Exceptions.ArgumentException("The symbol is not an adaptive component.");
-        return FamilyInstance.Place(document, famSymb, new LocationPoint(XYZ.Zero), null, null, Structure.StructuralType.NonStructural);
+        var instance = FamilyInstance.Place(document, famSymb, new LocationPoint(XYZ.Zero), null, null, Structure.StructuralType.NonStructural);
+        foreach (var point in famSymb.Family.AdaptivePoints) document.Add(new ReferencePoint { Position = point, HostId = instance.Id });
+        return instance;
     }
+}
+
+public enum AdaptivePointType { PlacementPoint = 0, ReferencePoint = 1, ShapeHandlePoint = 2 }
+
+public static partial class AdaptiveComponentFamilyUtils
+{
+    // Makes a reference point of an adaptive family its next placement point.
+    public static void MakeAdaptivePoint(Document doc, ElementId refPointId, AdaptivePointType type)
+    {
+        if (doc.OwnerFamily?.FamilyPlacementType != FamilyPlacementType.Adaptive || doc.GetElement(refPointId) is not ReferencePoint point)
+            throw new Autodesk.Revit.Exceptions.ArgumentException("refPointId is not a reference point of an adaptive family.");
+        if (type != AdaptivePointType.PlacementPoint || point.PlacementNumber > 0) return;
+        var number = PlacementPoints(doc).Count() + 1;
+        point.PlacementNumber = number;
+        doc.Changed(() => point.PlacementNumber = 0);
+    }
+
+    internal static IEnumerable<ReferencePoint> PlacementPoints(Document familyDocument) =>
+        familyDocument.Elements.OfType<ReferencePoint>().Where(p => p.PlacementNumber > 0).OrderBy(p => p.PlacementNumber);
 }
 
 public partial class OpenOptions
