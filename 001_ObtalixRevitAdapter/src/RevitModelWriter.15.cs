@@ -300,8 +300,8 @@ public sealed partial class RevitModelWriter : IModelWriter
                 case QsKind.Column:
                 {
                     var level = (Level)Resolve(member.LevelId);
-                    // First throws if no plan level has the column's EndNode name.
-                    var end = levels.Values.First(l => l.Name == member.EndNode);
+                    // The column's top level is the level of its end node.
+                    var end = levels[plan.Nodes.First(n => n.Key == member.EndNode).Level];
                     instance = _document.Create.NewFamilyInstance(
                         new XYZ(Units.ToFeet(member.X1), Units.ToFeet(member.Y1), level.ProjectElevation),
                         symbol, level, StructuralType.Column);
