@@ -413,7 +413,9 @@ namespace Obtalix.Revit.Adapter
         private void PlaceDimension(View view, ReferenceArray references, Point2 start, Point2 end, string dimensionTypeGlobalId,
             ManagedElementRecord record)
         {
-            if (Resolve(dimensionTypeGlobalId) is not DimensionType type)
+            // The settings-driven choice is no type in the file: it takes the settings' grid dimension type.
+            if ((dimensionTypeGlobalId == DimensionTypeChoice.Standard.GlobalId
+                    ? RevitStandards.DimensionType(_document, DimensionRole.Grid) : Resolve(dimensionTypeGlobalId)) is not DimensionType type)
             {
                 throw new InvalidOperationException("ไม่พบชนิดมิติที่เลือกในไฟล์นี้");
             }

@@ -1,9 +1,11 @@
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Obtalix.Core.Changes;
+using Obtalix.Core.Dimensions;
 using Obtalix.Core.Estimate.Library;
 using Obtalix.Core.Estimate.Readiness;
 using Obtalix.Core.QuickStructure;
+using Obtalix.Core.Setup;
 using Obtalix.Revit.Adapter;
 using Xunit;
 
@@ -127,5 +129,31 @@ public class SlipJobTests
         Assert.Equal(plan.Select(p => p.NewCode).Order(), after.Categories.SelectMany(c => c.Types).Select(t => t.Type.AssemblyCode).Order());
         Assert.DoesNotContain(after.Categories.SelectMany(c => c.Types), t => t.Status == TypeStatus.Guess);
         Assert.Single(Assert.Single(after.Issues, i => i.Kind == IssueKind.NoLevel).ElementIds);
+    }
+
+    [Fact]
+    public void GridDimensionsWithTheDefaultChoiceTakeTheSettingsGridDimensionType()
+    {
+        var document = new Document();
+        using (var t = new Transaction(document, "grids"))
+        {
+            t.Start();
+            foreach (var (name, a, b) in new[] { ("1", Mm(0, 0), Mm(0, 12000)), ("2", Mm(6000, 0), Mm(6000, 12000)),
+                ("A", Mm(-2000, 1000), Mm(8000, 1000)), ("B", Mm(-2000, 9000), Mm(8000, 9000)) })
+                Grid.Create(document, Line.CreateBound(a, b)).Name = name;
+            t.Commit();
+        }
+        var reader = new RevitDimensionReader(document);
+        var views = GridDimensionRules.Offerable(reader.Views()).ToList();
+        var settings = new DimensionSettings(5, 5, new HashSet<DimensionSide> { DimensionSide.Top, DimensionSide.Left }, true, true);
+        var plan = GridDimensionBatch.Plan(reader.Contents(views), settings, DimensionTypeChoice.Options(reader.LinearTypes())[0].GlobalId, KhElementIds.New);
+
+        var result = Apply(document, plan.ToChangeSet());
+
+        Assert.Empty(result.Failures.Select(f => f.Reason));
+        var grid = RevitStandards.DimensionType(document, DimensionRole.Grid).Id;
+        var dimensions = new FilteredElementCollector(document).OfClass(typeof(Dimension)).ToElements();
+        Assert.Equal(2, dimensions.Count);
+        Assert.All(dimensions, d => Assert.Equal(grid, d.GetTypeId()));
     }
 }
