@@ -7,7 +7,6 @@ using Obtalix.Core.SitePlan;
 using Obtalix.Core.ProjectInfo;
 using Obtalix.Core.Revisions;
 using Obtalix.Core.VicinityMap;
-using Obtalix.Core.WallTies;
 using Obtalix.Core.Wiring;
 using Obtalix.Revit.Adapter;
 using Xunit;
@@ -91,25 +90,6 @@ public class ModelJobTests
         Assert.Equal(2602, SiteGeometry.AreaM2(scaled.Pins), 6);
         Assert.Equal("1 ไร่ 2 งาน 50.5 ตร.วา", SitePlanText.AreaOnScreen(SiteGeometry.AreaM2(scaled.Pins)));
         Assert.False(ThaiArea.TryParse("", "", "", out _, out _));
-    }
-
-    [Fact]
-    public void WallTiePlacesALintelOverTheDoorAndJambColumnsBesideIt()
-    {
-        var wall = new TieWall("w1", "wt", "Brick 100", 4000, 3000, 100,
-            [new TieOpening("d1", OpeningKind.Door, 1000, 1900, 0, 2000)])
-        { Frame = new TieFrame(0, 0, 4000 / 304.8, 0, 0) };
-
-        var placements = WallTiePlacement.PlaceAll([(wall, TieProfile.Default)], out var notes);
-        var changes = WallTieChangeSet.Build(WallTieChangeSet.Compare(placements, []), placements);
-
-        Assert.DoesNotContain(notes, n => n.IsProblem);
-        var lintel = Assert.Single(placements, p => p.Member.Kind == TieKind.Lintel).Member;
-        Assert.Equal((0d, 4000d, 2000d, 2150d), (lintel.StartMm, lintel.EndMm, lintel.BottomMm, lintel.TopMm));
-        var columns = placements.Where(p => p.Member.Kind == TieKind.Column).Select(p => (p.Member.StartMm, p.Member.EndMm)).ToList();
-        Assert.Contains((850d, 1000d), columns);
-        Assert.Contains((1900d, 2050d), columns);
-        Assert.Equal(placements.Count, Assert.IsType<PlaceWallTiesOperation>(Assert.Single(changes.Operations)).Ties.Count);
     }
 
     [Fact]

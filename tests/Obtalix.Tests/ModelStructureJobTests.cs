@@ -10,6 +10,8 @@ using Obtalix.Core.Sections;
 using Obtalix.Core.SitePlan;
 using Obtalix.Core.Truss;
 using Obtalix.Core.VicinityMap;
+using Obtalix.Core.WallCornice;
+using Obtalix.Core.WallTies;
 using Obtalix.Core.WallJoins;
 using Obtalix.Core.Wiring;
 using Obtalix.Revit.Adapter;
@@ -84,12 +86,39 @@ public class ModelStructureJobTests
     private static Level Level1(Document document) =>
         new FilteredElementCollector(document).OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.Elevation).First();
 
-    private static Wall Wall(Document document, double x1, double y1, double x2, double y2, double heightMm = 3000) =>
+    private static Wall Wall(Document document, double x1, double y1, double x2, double y2, double heightMm = 3000, WallType? type = null) =>
         Autodesk.Revit.DB.Wall.Create(document, Line.CreateBound(new XYZ(x1 / Ft, y1 / Ft, 0), new XYZ(x2 / Ft, y2 / Ft, 0)),
-            new FilteredElementCollector(document).OfClass(typeof(WallType)).First().Id, Level1(document).Id, heightMm / Ft, 0, false, false);
+            (type ?? new FilteredElementCollector(document).OfClass(typeof(WallType)).First()).Id, Level1(document).Id, heightMm / Ft, 0, false, false);
 
     private static List<T> All<T>(Document document) where T : Element =>
         new FilteredElementCollector(document).OfClass(typeof(T)).Cast<T>().ToList();
+
+    /// <summary>A door or window set into a wall, centred at (x, y) with its sill at z (mm).</summary>
+    private static FamilyInstance Insert(Document document, FamilySymbol symbol, Wall wall, double x, double y, double z) =>
+        document.Create.NewFamilyInstance(new XYZ(x / Ft, y / Ft, z / Ft), symbol, wall, Level1(document), StructuralType.NonStructural);
+
+    private static (string Door, string Window) DoorAndWindow()
+    {
+        string folder = Directory.CreateTempSubdirectory("h18-openings").FullName;
+        return (Rfa("Door 900", BuiltInCategory.OST_Doors, Box(-450, -100, 450, 100), 0, 2100, "900x2100", [("Width", 900), ("Height", 2100)], folder),
+            Rfa("Window 1200", BuiltInCategory.OST_Windows, Box(-600, -100, 600, 100), 0, 1200, "1200x1200", [("Width", 1200), ("Height", 1200)], folder));
+    }
+
+    /// <summary>The add-in's band family in <c>Families/</c> with its first type, offered to the document as the command does.</summary>
+    private static FamilySymbol Band(Document document, string family)
+    {
+        var (type, width, height) = RevitCorniceFamily.Types(family)[0];
+        Rfa(family, BuiltInCategory.OST_StructuralFraming, Box(0, -width / 2, 1000, width / 2), -height / 2, height / 2, type,
+            [(RevitCorniceFamily.Width, width), (RevitCorniceFamily.Height, height)]);
+        RevitCorniceFamily.Offer(document, family);
+        string first = RevitCorniceFamily.First(document, family);
+        return RevitWallCornice.FramingTypes(document).First(s => RevitWallCornice.Name(s) == first);
+    }
+
+    private static List<FamilyInstance> Commented(Document document, string comment) =>
+        All<FamilyInstance>(document).Where(i => i.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.AsString() == comment).ToList();
+
+    private static Reference Exterior(Wall wall) => HostObjectUtils.GetSideFaces(wall, ShellLayerType.Exterior).Single();
 
     [Fact]
     public void SitePlanScalesTheClosedBoundaryToTheDeedAreaAndRedrawsItsLinesAndTexts()
@@ -190,6 +219,141 @@ public class ModelStructureJobTests
         Assert.True(Assert.Single(WallJoinPlanner.Plan(again, picked, WallJoinPlanner.DefaultToleranceMm, RevitWallJoin.Joined(document, again))).Joined);
         // Picking only the plain wall far off finds nothing to join.
         Assert.Empty(WallJoinPlanner.Plan(again, new HashSet<string> { RevitWallJoin.Id(far.Id) }, WallJoinPlanner.DefaultToleranceMm, []));
+    }
+
+    [Fact]
+    public void WallTieSetsLintelsASillBeamAndJambColumnsIntoTheirWallsAndASecondRunPlacesNothingNew()
+    {
+        Rfa(RevitWallTieReader.BeamFamily, BuiltInCategory.OST_StructuralFraming, Box(0, -100, 1000, 100), -75, 75, "200x150", [("b", 200), ("h", 150)]);
+        Rfa(RevitWallTieReader.ColumnFamily, BuiltInCategory.OST_StructuralColumns, Box(-100, -75, 100, 75), 0, 1000, "200x150", [("b", 200), ("h", 150)]);
+        var (doorRfa, windowRfa) = DoorAndWindow();
+        var document = new Document();
+        FamilySymbol door = Load(document, doorRfa), window = Load(document, windowRfa);
+        Wall a, b;
+        using (var transaction = new Transaction(document, "walls"))
+        {
+            transaction.Start();
+            a = Wall(document, 0, 0, 5000, 0);
+            b = Wall(document, 5000, 0, 5000, 4000);
+            var thin = (WallType)((WallType)new FilteredElementCollector(document).OfClass(typeof(WallType)).First()).Duplicate("Thin 40");
+            thin.SetCompoundStructure(CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Structure, 40 / Ft, ElementId.InvalidElementId));
+            Wall(document, 0, 4000, 5000, 4000, type: thin);
+            Insert(document, door, a, 2500, 0, 0);
+            Insert(document, window, b, 5000, 2000, 900);
+            transaction.Commit();
+        }
+        var scan = RevitWallTieReader.Read(document);
+        var placements = WallTiePlacement.PlaceAll(scan.Walls.Select(w => (w, TieProfile.Default)), scan.Existing.Select(e => e.Placed).OfType<TiePlacement>(), out _);
+
+        ChangeSetResult result = Apply(document, WallTieChangeSet.Build(WallTieChangeSet.Compare(placements, scan.Existing.ToList()), placements));
+
+        Assert.Empty(result.Failures);
+        Assert.Equal(2, scan.Walls.Count);
+        Assert.Single(scan.Skipped);
+        Assert.Equal(2, placements.Count(p => p.Member.Kind == TieKind.Lintel));
+        Assert.Equal(1, placements.Count(p => p.Member.Kind == TieKind.Sill));
+        Assert.Equal(4, placements.Count(p => p.Member.Kind == TieKind.Column && p.Member.EndMm - p.Member.StartMm < 1000));
+        var ties = All<FamilyInstance>(document).Where(f => RevitWallTieReader.IsTie(f.Symbol.FamilyName)).ToList();
+        Assert.Equal(placements.Count, ties.Count);
+        Assert.All(ties, t => Assert.Contains(JoinGeometryUtils.GetJoinedElements(document, t), id => id == a.Id || id == b.Id));
+        var after = RevitWallTieReader.Read(document);
+        var again = WallTiePlacement.PlaceAll(after.Walls.Select(w => (w, TieProfile.Default)), after.Existing.Select(e => e.Placed).OfType<TiePlacement>(), out _);
+        var second = WallTieChangeSet.Compare(again, after.Existing.ToList());
+        Assert.Equal((0, 0, 0), (second.Count(TieActionKind.Create), second.Count(TieActionKind.Replace), second.Count(TieActionKind.Remove)));
+    }
+
+    [Fact]
+    public void WallCorniceFramesEachOpeningOnThePickedFaceAndJoinsItsPieces()
+    {
+        var (doorRfa, windowRfa) = DoorAndWindow();
+        var document = new Document();
+        var symbol = Band(document, RevitCorniceFamily.WallCornice);
+        FamilySymbol door = Load(document, doorRfa), window = Load(document, windowRfa);
+        Wall wall, plain;
+        using (var transaction = new Transaction(document, "walls"))
+        {
+            transaction.Start();
+            wall = Wall(document, 0, 0, 6000, 0);
+            plain = Wall(document, 0, 4000, 4000, 4000);
+            Insert(document, window, wall, 1500, 0, 900);
+            Insert(document, door, wall, 4000, 0, 0);
+            transaction.Commit();
+        }
+        var section = RevitWallCornice.Measure(document, symbol);
+        var face = RevitWallCornice.Read(document, Exterior(wall), 15)!;
+        var plan = CornicePlanner.Plan(face.Openings, section.BandMm, 50, CorniceSides.Around, RevitCorniceFamily.AxisOf(symbol) is not null);
+
+        (IReadOnlyList<ElementId> Ids, int Joins, int Miters) made;
+        using (var transaction = new Transaction(document, "Wall Cornice"))
+        {
+            transaction.Start();
+            made = RevitWallCornice.Make(document, face, plan, symbol, section);
+            transaction.Commit();
+        }
+
+        Assert.Equal(2, face.Openings.Count);
+        // Four pieces round the window, three round the door (none across its foot), joined at their corners.
+        var pieces = Commented(document, "Wall Cornice");
+        Assert.Equal(7, pieces.Count);
+        Assert.Equal(made.Ids.Order(), pieces.Select(p => p.Id).Order());
+        Assert.Equal(plan.Joins.Count, made.Joins);
+        Assert.Equal(made.Joins, pieces.Sum(p => pieces.Count(q => q.Id > p.Id && JoinGeometryUtils.AreElementsJoined(document, p, q))));
+        // The face of a wall with no openings gives nothing to frame.
+        Assert.Empty(CornicePlanner.Plan(RevitWallCornice.Read(document, Exterior(plain), 15)!.Openings, section.BandMm, 50, CorniceSides.Around, false).Pieces);
+    }
+
+    [Fact]
+    public void WallSweepRunsRoundTheWallsAndUpThePickedPointsCutAtTheOpenings()
+    {
+        var (doorRfa, windowRfa) = DoorAndWindow();
+        var document = new Document();
+        var symbol = Band(document, RevitCorniceFamily.WallSweep);
+        FamilySymbol door = Load(document, doorRfa), window = Load(document, windowRfa);
+        Wall[] walls;
+        using (var transaction = new Transaction(document, "walls"))
+        {
+            transaction.Start();
+            // Drawn clockwise so that each wall's exterior faces out.
+            walls = [Wall(document, 0, 0, 0, 4000), Wall(document, 0, 4000, 6000, 4000), Wall(document, 6000, 4000, 6000, 0), Wall(document, 6000, 0, 0, 0)];
+            Insert(document, window, walls[1], 1500, 4000, 900);
+            Insert(document, window, walls[1], 4500, 4000, 900);
+            Insert(document, door, walls[3], 3000, 0, 0);
+            transaction.Commit();
+        }
+        var section = RevitWallCornice.Measure(document, symbol);
+        bool mitred = RevitCorniceFamily.AxisOf(symbol) is not null;
+        // The command's Plan: each picked face as a profile along its own span, then back on the face.
+        var faces = walls.Select(w => RevitWallCornice.Read(document, Exterior(w), 15)!).ToList();
+        var profiles = faces.Select((f, i) =>
+        {
+            XYZ s = RevitWallCornice.At(f, f.StartMm, 0), t = RevitWallCornice.At(f, f.EndMm, 0);
+            return new SweepFace(i.ToString(), s.X * Ft, s.Y * Ft, t.X * Ft, t.Y * Ft, f.Out.X, f.Out.Y,
+                f.Openings.Select(o => o with { LeftMm = o.LeftMm - f.StartMm, RightMm = o.RightMm - f.StartMm }).ToList());
+        }).ToList();
+        var horizontal = SweepPlanner.Horizontal(profiles, 900, section.BandMm, section.ProjectionMm, null, mitred);
+        var around = horizontal.Pieces.Select(p => { var f = faces[int.Parse(p.OpeningId)]; return (f, p with { StartU = p.StartU + f.StartMm, EndU = p.EndU + f.StartMm }); }).ToList();
+        // Two points picked on the window wall's face, measured along it as the command does: one through a window, one clear of it.
+        var b = faces[1];
+        var up = new[] { 1500.0, 3000.0 }.Select(x => (new XYZ(x / Ft, b.Origin.Y, 1000 / Ft) - b.Origin).DotProduct(b.Along) * Ft)
+            .SelectMany(u => SweepPlanner.Vertical(RevitWallCornice.Id(walls[1].Id), u, 0, b.TopMm, section.BandMm, b.Openings).Select(p => (b, p))).ToList();
+
+        int joined;
+        using (var transaction = new Transaction(document, "Wall Sweep"))
+        {
+            transaction.Start();
+            var placed = RevitWallCornice.Place(document, around, symbol, section, "Wall Sweep");
+            joined = RevitWallCornice.JoinAll(document, placed, horizontal.Joins);
+            RevitWallCornice.Place(document, up, symbol, section, "Wall Sweep");
+            transaction.Commit();
+        }
+
+        // At 900 the band runs round all four walls, broken by the two windows and the door.
+        Assert.Equal(7, around.Count);
+        Assert.Equal(3, up.Count);
+        Assert.Equal(10, Commented(document, "Wall Sweep").Count);
+        Assert.Equal(horizontal.Joins.Count, joined);
+        // A height above the walls' tops gives no vertical piece.
+        Assert.Empty(SweepPlanner.Vertical(RevitWallCornice.Id(walls[1].Id), up[^1].Item2.StartU, 3500, b.TopMm, section.BandMm, b.Openings));
     }
 
     /// <summary>Two 4 × 5 m bays between seven 200 × 400 beams whose tops lie on Level 2 at 3000.</summary>
