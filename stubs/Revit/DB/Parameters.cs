@@ -93,6 +93,19 @@ public partial class Parameter
         return true;
     }
 
+    // Takes a value as a family file holds it (numbers as doubles), in this parameter's storage.
+    internal void Hold(object value)
+    {
+        if (IsReadOnly) return;
+        _ = value switch
+        {
+            string text when StorageType == StorageType.String => Set(text),
+            double d when StorageType == StorageType.Integer => Set((int)Math.Round(d)),
+            double d when StorageType == StorageType.Double => Set(d),
+            _ => false
+        };
+    }
+
     internal Parameter CopyTo(Element element)
     {
         var copy = BuiltIn != BuiltInParameter.INVALID && Definition is InternalDefinition
@@ -139,6 +152,7 @@ public partial class InternalDefinition : Definition
             _ => BuiltInStorage.IsLength(builtIn) ? SpecTypeId.Length : SpecTypeId.Number
         };
     }
+    internal InternalDefinition(BuiltInParameter builtIn, string name) : this(builtIn) => Name = name;
     internal InternalDefinition(string name, ForgeTypeId dataType, ElementId id)
     {
         Name = name; DataType = dataType; BuiltInParameter = BuiltInParameter.INVALID; _id = id;
@@ -474,7 +488,7 @@ internal static partial class BuiltInStorage
         BuiltInParameter.REBAR_SYSTEM_BAR_TYPE_TOP_DIR_1, BuiltInParameter.REBAR_SYSTEM_BAR_TYPE_TOP_DIR_2,
         BuiltInParameter.REBAR_SYSTEM_HOOK_TYPE_BOTTOM_DIR_1, BuiltInParameter.REBAR_SYSTEM_HOOK_TYPE_BOTTOM_DIR_2,
         BuiltInParameter.REBAR_SYSTEM_HOOK_TYPE_TOP_DIR_1, BuiltInParameter.REBAR_SYSTEM_HOOK_TYPE_TOP_DIR_2,
-        BuiltInParameter.SHAPE_DETAIL_TYPE_HOST_FILLED_REGION_ID, BuiltInParameter.SLAB_EDGE_PROFILE_PARAM,
+        BuiltInParameter.SHAPE_DETAIL_TYPE_HOST_FILLED_REGION_ID, BuiltInParameter.SLAB_EDGE_PROFILE_PARAM, BuiltInParameter.DIM_LEADER_ARROWHEAD,
     ];
     private static readonly HashSet<BuiltInParameter> Integers =
     [
@@ -489,6 +503,7 @@ internal static partial class BuiltInStorage
         BuiltInParameter.PLAN_VIEW_NORTH, BuiltInParameter.LEGEND_COMPONENT_VIEW, BuiltInParameter.VIEWPORT_ATTR_SHOW_LABEL,
         BuiltInParameter.VIEWPORT_ATTR_SHOW_EXTENSION_LINE, BuiltInParameter.LEADER_OFFSET_SHEET, BuiltInParameter.LINEAR_DIM_OPEN_ARROWHEAD,
         BuiltInParameter.VIS_GRAPHICS_MODEL, BuiltInParameter.VIS_GRAPHICS_FILTERS, BuiltInParameter.ARROW_TYPE,
+        BuiltInParameter.TEXT_STYLE_ITALIC, BuiltInParameter.TEXT_STYLE_UNDERLINE, BuiltInParameter.ARROW_FILLED, BuiltInParameter.DIM_WITNS_LINE_CNTRL_PARAM,
     ];
     private static readonly HashSet<BuiltInParameter> NotLengths =
     [
