@@ -32,6 +32,10 @@ public partial class ItemFactoryBase
             ? _document.CategoryOf(BuiltInCategory.OST_IOSDetailGroups) : _document.CategoryOf(BuiltInCategory.OST_IOSModelGroups);
         group.SetTypeId(type.Id);
         foreach (var member in elementIds.Select(_document.GetElement).OfType<Element>()) member.GroupId = group.Id;
+        // A group's location is its origin: the middle of its members in plan, as Revit places it.
+        var points = group.ExtentPoints().ToList();
+        group.Location = new LocationPoint(points.Count == 0 ? XYZ.Zero
+            : new XYZ((points.Min(p => p.X) + points.Max(p => p.X)) / 2, (points.Min(p => p.Y) + points.Max(p => p.Y)) / 2, 0)) { Owner = group };
         return group;
     }
 
