@@ -295,4 +295,202 @@ public class RebarDetailEstimateJobTests(ITestOutputHelper output)
         Assert.NotNull(RevitAssemblyCodeWriter.LoadProjectTable(doc, bad));
         Assert.Equal(rows.Count, RevitAssemblyCodeWriter.ReadProjectTable(doc).Rows.Count);
     }
+
+    /// <summary>A family the add-in ships, made through the stand-in's family document as the host's
+    /// part: an extrusion over a plan rectangle from z0 to z1 (mm).</summary>
+    static FamilySymbol Family(Document project, string name, BuiltInCategory category, double x0, double y0, double x1, double y1, double z0, double z1)
+    {
+        var folder = Directory.CreateTempSubdirectory("obtalix-rfa").FullName;
+        var template = Path.Combine(folder, "t.rft");
+        File.WriteAllText(template, "");
+        var family = new Application().NewFamilyDocument(template);
+        using (var t = new Transaction(family, "family"))
+        {
+            t.Start();
+            family.OwnerFamily!.FamilyCategory = Category.GetCategory(family, category);
+            var loop = new CurveArray();
+            XYZ[] c = [P(x0, y0), P(x1, y0), P(x1, y1), P(x0, y1)];
+            for (int i = 0; i < 4; i++) loop.Append(Line.CreateBound(c[i], c[(i + 1) % 4]));
+            var profile = new CurveArrArray();
+            profile.Append(loop);
+            var extrusion = family.FamilyCreate.NewExtrusion(true, profile, SketchPlane.Create(family, Plane.CreateByNormalAndOrigin(XYZ.BasisZ, XYZ.Zero)), z1 / Ft);
+            extrusion.StartOffset = z0 / Ft;
+            t.Commit();
+        }
+        var rfa = Path.Combine(folder, name + ".rfa");
+        family.SaveAs(rfa);
+        Assert.True(project.LoadFamily(rfa, out Family? loaded));
+        var symbol = (FamilySymbol)project.GetElement(loaded!.GetFamilySymbolIds().First())!;
+        symbol.Activate();
+        return symbol;
+    }
+
+    static FamilyInstance Column(Document doc, Level level, FamilySymbol type, double x) =>
+        doc.Create.NewFamilyInstance(P(x, 0), type, level, StructuralType.Column);
+
+    static FamilyInstance Beam(Document doc, Level level, FamilySymbol type, double x0, double x1, double y = 0) =>
+        doc.Create.NewFamilyInstance(Line.CreateBound(P(x0, y, 3000), P(x1, y, 3000)), type, level, StructuralType.Beam);
+
+    static FamilySymbol ColumnType(Document doc, string name = "C 300x300", double b = 300, double h = 300) =>
+        Family(doc, name, BuiltInCategory.OST_StructuralColumns, -b / 2, -h / 2, b / 2, h / 2, 0, 3000);
+
+    /// <summary>The column command's Apply on one column: covers, read again, plan, bars, kept settings.</summary>
+    static RevitColumnRebar.Made ColumnRebar(FamilyInstance column, ColumnRebarSettings s)
+    {
+        RevitColumnRebar.SetCovers(column, s.Covers);
+        var read = RevitColumnRebar.Of(column)!;
+        var made = RevitColumnRebar.Make(read, ColumnRebarPlanner.Plan(read.Shape, s, CrPlace.Alone(read.Shape)), s);
+        RevitRebarHosts.Write(column, HostRebarSettings.Of("column", null!, s));
+        return made;
+    }
+
+    /// <summary>The beam command's Apply on the lines it reads from the picked beams.</summary>
+    static IReadOnlyList<RevitBeamRebar.Read> BeamRebar(IReadOnlyList<FamilyInstance> beams, BmKind kind)
+    {
+        var s = BeamRebarSettings.For(kind);
+        var lines = RevitBeamRebar.Lines(beams, kind == BmKind.Continuous, null);
+        foreach (var line in lines)
+        {
+            RevitBeamRebar.SetCovers(line, s.Covers);
+            var measured = RevitBeamRebar.Lines(line.Beams, kind != BmKind.Single, null).FirstOrDefault() ?? line;
+            RevitBeamRebar.Make(measured, BeamRebarPlanner.Plan(measured.Line, s), s);
+            foreach (var beam in measured.Beams)
+                RevitRebarHosts.Write(beam, HostRebarSettings.Of("beam", kind.ToString(), s, null, [.. measured.Beams.Select(b => b.UniqueId)]));
+        }
+        return lines;
+    }
+
+    [Fact]
+    public void ColumnRebarPutsMainBarsAndTiesInTwoColumnsKeepsItsSettingsReplacesOnASecondRunAndRefusesAGenericModel()
+    {
+        var doc = Project(out var level);
+        using var t = new Transaction(doc, "columns");
+        t.Start();
+        FamilyInstance[] columns = [Column(doc, level, ColumnType(doc), 0), Column(doc, level, ColumnType(doc, "C 400x250", 400, 250), 5000)];
+        var generic = Column(doc, level, Family(doc, "Arch column", BuiltInCategory.OST_GenericModel, -150, -150, 150, 150, 0, 3000), 10000);
+        var s = ColumnRebarSettings.Default;
+
+        foreach (var column in columns)
+        {
+            var made = ColumnRebar(column, s);
+            var read = RevitColumnRebar.Of(column)!;
+            var plan = ColumnRebarPlanner.Plan(read.Shape, s, CrPlace.Alone(read.Shape));
+            Assert.Empty(made.Notes);
+            Assert.Equal(8, made.All.Count(a => a.Set == CrSet.Main));
+            Assert.Equal(plan.Mains.Count + plan.Ties.Count, made.All.Count);
+            Assert.Equal(made.All.Select(a => a.Id).Order(), RevitColumnRebar.Owned(read).Order());
+            Assert.Equal(s.Main.Bar, RevitRebarHosts.Read(column)!.Read<ColumnRebarSettings>()!.Main.Bar);
+        }
+        Assert.Equal([(300.0, 300.0), (400.0, 250.0)], columns.Select(c => RevitColumnRebar.Of(c)!.Shape).Select(c => (c.B, c.H)));
+        var again = ColumnRebar(columns[0], s);
+        Assert.Equal(again.All.Select(a => a.Id).Order(), RevitColumnRebar.Owned(RevitColumnRebar.Of(columns[0])!).Order());
+        Assert.False(RebarHostData.IsValidHost(generic));
+        Assert.False(new RevitColumnRebar.ColumnsOnly().AllowElement(generic));
+        t.Commit();
+    }
+
+    [Fact]
+    public void BeamRebarOverTwoSpansMakesTwoSingleLinesOrOneContinuousLineAndKeepsTheSettingsOnEveryBeam()
+    {
+        var doc = Project(out var level);
+        using var t = new Transaction(doc, "beams");
+        t.Start();
+        var columnType = ColumnType(doc);
+        foreach (var x in new[] { 0.0, 5000, 9000 }) Column(doc, level, columnType, x);
+        FamilyInstance[] beams = [Beam(doc, level, Family(doc, "B 250x500 L5000", BuiltInCategory.OST_StructuralFraming, 0, -125, 5000, 125, -500, 0), 0, 5000),
+            Beam(doc, level, Family(doc, "B 250x500 L4000", BuiltInCategory.OST_StructuralFraming, 0, -125, 4000, 125, -500, 0), 5000, 9000)];
+
+        var single = BeamRebar(beams, BmKind.Single);
+        Assert.Equal([2, 2], single.Select(l => l.Line.Supports.Count));
+        Assert.All(beams, b => Assert.Equal([b.UniqueId], RevitRebarHosts.Read(b)!.With!));
+
+        var continuous = Assert.Single(BeamRebar(beams, BmKind.Continuous));
+        Assert.Equal([0, 5000, 9000], continuous.Line.Supports.Select(p => Math.Round((p.From + p.To) / 2)));
+        foreach (var beam in beams)
+        {
+            var kept = RevitRebarHosts.Read(beam)!;
+            Assert.Equal(("beam", "Continuous"), (kept.Tool, kept.Kind));
+            Assert.Equal(beams.Select(b => b.UniqueId), kept.With!);
+            Assert.NotEmpty(RevitBeamRebar.Owned(beam));
+        }
+        t.Commit();
+    }
+
+    /// <summary>Two columns, one with the column job's bars, and a beam between them with the beam job's.</summary>
+    static Document Reinforced(out FamilyInstance column, out FamilyInstance bare, out FamilyInstance beam)
+    {
+        var doc = Project(out var level);
+        using var t = new Transaction(doc, "reinforced");
+        t.Start();
+        var type = ColumnType(doc);
+        column = Column(doc, level, type, 0);
+        bare = Column(doc, level, type, 5000);
+        beam = Beam(doc, level, Family(doc, "B 250x500", BuiltInCategory.OST_StructuralFraming, 0, -125, 5000, 125, -500, 0), 0, 5000);
+        ColumnRebar(column, ColumnRebarSettings.Default);
+        BeamRebar([beam], BmKind.Continuous);
+        t.Commit();
+        return doc;
+    }
+
+    [Fact]
+    public void EditReinforcementLeadsFromAPickedBarToItsHostToolAndKeptSettingsAndALevelGivesNoTool()
+    {
+        var doc = Reinforced(out var column, out _, out var beam);
+        var bar = RebarHostData.GetRebarHostData(column)!.GetRebarsInHost().First();
+
+        var host = RevitRebarHosts.HostOf(bar)!;
+        Assert.Equal(column.Id, host.Id);
+        Assert.Equal("column", RevitRebarHosts.ToolOf(host));
+        Assert.Equal(ColumnRebarSettings.Default.Main.Bar, RevitRebarHosts.Read(host)!.Read<ColumnRebarSettings>()!.Main.Bar);
+        var kept = RevitRebarHosts.Read(RevitRebarHosts.HostOf(RevitBeamRebar.Owned(beam)[0])!)!;
+        Assert.Equal(("Continuous", beam.Id), (kept.Kind, doc.GetElement(kept.With![0])!.Id));
+        var level = new FilteredElementCollector(doc).OfClass(typeof(Level)).First();
+        Assert.Null(RevitRebarHosts.HostOf(level) is { } h ? RevitRebarHosts.ToolOf(h) : null);
+    }
+
+    [Fact]
+    public void DeleteReinforcementSumsUpAndRemovesTheBarsAndKeptSettingsOfAColumnAndABeam()
+    {
+        var doc = Reinforced(out var column, out _, out var beam);
+        var results = new Element[] { column, beam }.Select(h => (Host: h, Tool: RevitRebarHosts.ToolOf(h), Owned: RevitRebarHosts.Owned(h, []))).ToList();
+        Assert.Equal("คาน 1 ตัว · เสา 1 ต้น · เหล็ก 16 ชุด", HostRebarSettings.Summary(results.Select(r => (r.Tool, r.Owned.Count))));
+
+        using (var t = new Transaction(doc, "delete"))
+        {
+            t.Start();
+            doc.Delete(results.SelectMany(r => r.Owned).Distinct().ToList());
+            foreach (var r in results) RevitRebarHosts.Remove(r.Host);
+            t.Commit();
+        }
+
+        Assert.Empty(new FilteredElementCollector(doc).OfClass(typeof(Rebar)));
+        Assert.All(results, r => Assert.Null(RevitRebarHosts.Read(r.Host)));
+    }
+
+    [Fact]
+    public void BendingDetailDrawsOneDraftingViewPerHostWithBarsAndSkipsAHostWithout()
+    {
+        var doc = Reinforced(out var column, out var bare, out var beam);
+        var rows = new[] { ("C1", column), ("C2", bare), ("B1", beam) }
+            .Select(r => (Partition: r.Item1, Host: (Element)r.Item2, Bars: RevitRebarHosts.Owned(r.Item2, []).Select(doc.GetElement).OfType<Rebar>().Cast<Element>().ToList()))
+            .Where(r => r.Bars.Count > 0).ToList();
+        using (var group = new TransactionGroup(doc, "bending"))
+        {
+            group.Start();
+            foreach (var row in rows)
+                RevitBendingDraft.Draw(doc, row.Partition, row.Bars, [row.Host], RevitBendingDraft.Key(doc, row.Bars));
+            group.Assimilate();
+        }
+
+        Assert.Equal(["C1", "B1"], rows.Select(r => r.Partition));
+        foreach (var row in rows)
+        {
+            var view = RevitBendingDraft.ViewOf(doc, row.Partition)!;
+            Assert.Equal(row.Partition + "_BENDING DETAIL(รายละเอียดตัดเหล็ก)", view.Name);
+            Assert.True(RevitBendingDraft.UpToDate(view, RevitBendingDraft.Key(doc, row.Bars)));
+            Assert.NotEmpty(new FilteredElementCollector(doc, view.Id).OfClass(typeof(TextNote)));
+            Assert.NotEmpty(new FilteredElementCollector(doc, view.Id).OfClass(typeof(CurveElement)));
+        }
+        Assert.Null(RevitBendingDraft.ViewOf(doc, "C2"));
+    }
 }
