@@ -1,5 +1,6 @@
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
 using Obtalix.Core.Abstractions;
 using Obtalix.Core.Annotate;
 using Obtalix.Core.Changes;
@@ -8,6 +9,8 @@ using Obtalix.Core.Families;
 using Obtalix.Core.Feedback;
 using Obtalix.Core.Revisions;
 using Obtalix.Core.Sheets;
+using Obtalix.Core.Tags;
+using Obtalix.Core.Wiring;
 using Obtalix.Pdf;
 using Obtalix.Revit.Adapter;
 using Obtalix.Revit.App.Online;
@@ -188,6 +191,39 @@ public class SheetExportJobTests
     }
 
     [Fact]
+    public void ExportFamilySavesEachFamilyIntoItsCategoryFolderAndRefusesOneNoLongerInTheFile()
+    {
+        var (document, _) = Project();
+        string made = Folder("families");
+        using (var transaction = new Transaction(document, "families"))
+        {
+            transaction.Start();
+            document.LoadFamily(Family(made, "Door Single", BuiltInCategory.OST_Doors), out _);
+            transaction.Commit();
+        }
+        var families = RevitFamilyExport.Read(document);
+        string folder = Folder("family-export");
+
+        var plan = FamilyExport.Plan(folder, families);
+        var refused = plan.Select(item => RevitFamilyExport.Save(document, item.Family.Id, item.Path)).ToList();
+
+        Assert.All(refused, Assert.Null);
+        Assert.Equal(["A3 Title Block.rfa", "Door Single.rfa"],
+            Directory.EnumerateFiles(folder, "*.rfa", SearchOption.AllDirectories).Select(Path.GetFileName).Order());
+        Assert.All(plan, item => Assert.True(File.Exists(item.Path)));
+        Assert.Equal(2, plan.Select(item => Path.GetDirectoryName(item.Path)).Distinct().Count());
+        var back = new Document();
+        using (var transaction = new Transaction(back, "load"))
+        {
+            transaction.Start();
+            back.LoadFamily(plan.Single(item => item.Family.Name == "Door Single").Path, out Family? door);
+            transaction.Commit();
+            Assert.Equal(("Door Single", BuiltInCategory.OST_Doors), (door!.Name, door.FamilyCategory!.BuiltInCategory));
+        }
+        Assert.NotNull(RevitFamilyExport.Save(document, 999999, Path.Combine(folder, "Gone.rfa")));
+    }
+
+    [Fact]
     public void IssueRevisionAttachesToTwoOfThreeSheetsExportsTheirPdfsAndMarksItIssuedButRefusesNoSheetTicked()
     {
         var document = ThreeSheets();
@@ -209,6 +245,110 @@ public class SheetExportJobTests
             Pdfs(folder));
         Assert.Throws<InvalidOperationException>(() => RevisionChangeSet.Build(null, new RevisionDraft("2025-02-02", "x", "y"),
             RevisionSheetSelection.For(null, reader.Sheets())));
+    }
+
+    private static FamilySymbol Load(Document document, string rfa)
+    {
+        document.LoadFamily(rfa, out Family? loaded);
+        var symbol = (FamilySymbol)document.GetElement(loaded!.GetFamilySymbolIds().First())!;
+        symbol.Activate();
+        return symbol;
+    }
+
+    private static FamilyInstance Place(Document document, FamilySymbol symbol, double xMm, double yMm, Element? host = null)
+    {
+        var level = new FilteredElementCollector(document).OfClass(typeof(Level)).Cast<Level>().First();
+        var at = new XYZ(xMm / 304.8, yMm / 304.8, 0);
+        return host is null
+            ? document.Create.NewFamilyInstance(at, symbol, level, StructuralType.NonStructural)
+            : document.Create.NewFamilyInstance(at, symbol, host, level, StructuralType.NonStructural);
+    }
+
+    [Fact]
+    public void AutoWiringPreviewsCreatesAndClearsRoutesFromThreeLampsToASwitchInThePlanButNotIn3D()
+    {
+        string folder = Folder("wiring");
+        var document = new Document();
+        var plan = (ViewPlan)document.ActiveView!;
+        List<ElementId> lamps;
+        ElementId light;
+        View3D view3D;
+        using (var transaction = new Transaction(document, "devices"))
+        {
+            transaction.Start();
+            var lamp = Load(document, Family(folder, "Downlight", BuiltInCategory.OST_LightingFixtures));
+            lamps = new[] { (0.0, 0.0), (3000.0, 0.0), (3000.0, 4000.0) }.Select(p => Place(document, lamp, p.Item1, p.Item2).Id).ToList();
+            light = Place(document, Load(document, Family(folder, "Switch", BuiltInCategory.OST_LightingDevices)), -2000, 3000).Id;
+            view3D = View3D.CreateIsometric(document, new FilteredElementCollector(document).OfClass(typeof(ViewFamilyType))
+                .Cast<ViewFamilyType>().First(v => v.ViewFamily == ViewFamily.ThreeDimensional).Id);
+            transaction.Commit();
+        }
+        string view = GlobalIds.Of(document, plan);
+        var settings = WiringSettings.Defaults;
+        // AutoWiringCommand.Session.Routes: the devices, the wires already drawn, the device points to keep clear.
+        IReadOnlyList<WiringRoute> Routes() => WiringPlanner.Routes(
+            lamps.Select(id => RevitWiringReader.Device(document.GetElement(id)!).At).ToList(),
+            RevitWiringReader.Device(document.GetElement(light)!).At,
+            new WiringOptions(WiringOptions.HopRadius(settings.HopSizeMm, plan.Scale), RevitWiringReader.Existing(document, plan, settings.LineStyle),
+                RevitWiringReader.DevicePoints(document, plan), 200d, settings.Shape, settings.ArcDegrees));
+        List<CurveElement> Wires() => new FilteredElementCollector(document).OfClass(typeof(CurveElement)).Cast<CurveElement>()
+            .Where(c => c.LineStyle?.Name == settings.LineStyle && c.OwnerViewId == plan.Id).ToList();
+
+        Assert.Null(RevitWiringReader.WhyNot(plan));
+        Assert.NotNull(RevitWiringReader.WhyNot(view3D));
+        var routes = Routes();
+        Assert.True(Apply(document, WiringChangeSet.Preview(view, routes[0])).Success);
+        Assert.True(RevitWiringReader.PreviewLines(document) > 0);
+        var route = Routes().First(r => r.Name == routes[0].Name);
+        Assert.Equal(routes[0].Pieces, route.Pieces);
+        Assert.True(Apply(document, WiringChangeSet.Create(view, route, settings.LineStyle)).Success);
+
+        Assert.Equal(0, RevitWiringReader.PreviewLines(document));
+        Assert.Equal(route.Pieces.Count, Wires().Count);
+        Assert.NotEmpty(RevitWiringReader.Existing(document, plan, settings.LineStyle));
+        Apply(document, WiringChangeSet.Preview(view, routes[^1]));
+        Assert.True(Apply(document, WiringChangeSet.Clear(view)).Success);
+        Assert.Equal(0, RevitWiringReader.PreviewLines(document));
+        Assert.Equal(route.Pieces.Count, Wires().Count);
+    }
+
+    [Fact]
+    public void TagViewsTagsTheDoorsWindowsAndWallsOfAPlanAndASectionOnceAndASecondRunTagsNothing()
+    {
+        string folder = Folder("tags");
+        var document = new Document();
+        using (var transaction = new Transaction(document, "model"))
+        {
+            transaction.Start();
+            var level = new FilteredElementCollector(document).OfClass(typeof(Level)).Cast<Level>().First();
+            var wallType = new FilteredElementCollector(document).OfClass(typeof(WallType)).First().Id;
+            var wall = Wall.Create(document, Line.CreateBound(XYZ.Zero, new XYZ(6000 / 304.8, 0, 0)), wallType, level.Id, 3000 / 304.8, 0, false, false);
+            var door = Load(document, Family(folder, "Door Single", BuiltInCategory.OST_Doors));
+            Place(document, door, 1500, 0, wall);
+            Place(document, door, 4000, 0, wall);
+            Place(document, Load(document, Family(folder, "Window Sliding", BuiltInCategory.OST_Windows)), 3000, 0, wall);
+            foreach (var (name, category) in new[] { ("Door Tag", BuiltInCategory.OST_DoorTags), ("Window Tag", BuiltInCategory.OST_WindowTags), ("Wall Tag", BuiltInCategory.OST_WallTags) })
+                Load(document, Family(folder, name, category));
+            var sectionType = new FilteredElementCollector(document).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>().First(v => v.ViewFamily == ViewFamily.Section);
+            ViewSection.CreateSection(document, sectionType.Id, new BoundingBoxXYZ { Min = new XYZ(-10, -10, -10), Max = new XYZ(30, 20, 20) }).Name = "Section 1";
+            transaction.Commit();
+        }
+        var reader = new RevitTagReader(document);
+        var offered = TagRules.Offerable(reader.Views()).ToDictionary(v => v.GlobalId);
+        var views = new RevitSheetReader(document).Views().Where(v => offered.ContainsKey(v.GlobalId)).Select(v => offered[v.GlobalId]).ToList();
+        var types = TagCategories.From(reader.TagTypes()).Where(c => c.Available).ToDictionary(c => c.Category, c => c.DefaultTypeId!);
+
+        var plan = TagPlanner.Plan(reader.Contents(views), types);
+        Assert.True(Apply(document, TagChangeSet.Build(plan)).Success);
+
+        var tagged = new FilteredElementCollector(document).OfClass(typeof(IndependentTag)).Cast<IndependentTag>()
+            .GroupBy(t => document.GetElement(t.OwnerViewId)!.Name).ToDictionary(g => g.Key, g => g.Count());
+        Assert.Equal(["Level 1", "Section 1"], tagged.Keys.Order());
+        Assert.Equal(4, tagged["Level 1"]);
+        Assert.Equal(plan.Operations.Count, tagged.Values.Sum());
+        var again = TagPlanner.Plan(new RevitTagReader(document).Contents(views), types);
+        Assert.Empty(again.Operations);
+        Assert.Equal(plan.Operations.Count, again.AlreadyTagged);
     }
 
     [Fact]
@@ -233,12 +373,8 @@ public class SheetExportJobTests
     }
 }
 
-/// <summary>Alone, after the parallel classes: the website's address is one settings file that every website fixture writes.</summary>
-[CollectionDefinition("Website alone", DisableParallelization = true)]
-public class WebsiteAlone;
-
-[Collection("Website alone")]
-public class FeedbackJobTests(WebsiteFixture website) : IClassFixture<WebsiteFixture>
+[Collection(WebsiteCollection.Name)]
+public class FeedbackJobTests(WebsiteFixture website)
 {
     private static string Folder(string name) => Directory.CreateTempSubdirectory("obtalix-" + name).FullName;
 
@@ -257,7 +393,7 @@ public class FeedbackJobTests(WebsiteFixture website) : IClassFixture<WebsiteFix
         var result = await OnlineServices.Api().FeedbackAsync(null, draft, new FeedbackVersions("1.0.0", "2026", "Linux"), null, CancellationToken.None);
 
         Assert.True(result.Ok);
-        string sent = Assert.Single(website.Site.Feedback);
+        string sent = Assert.Single(website.Site.Feedback, f => f.Contains("ปุ่ม Export PDF ค้าง"));
         Assert.Contains("ปุ่ม Export PDF ค้าง", sent);
         Assert.Contains("me@example.com", sent);
         Assert.Contains("OBTALIX 1.0.0 · Revit 2026 · Linux", sent);
