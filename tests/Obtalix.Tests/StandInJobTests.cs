@@ -1,11 +1,14 @@
+using System.Collections;
 using System.Reflection;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
 using Obtalix.Core.Abstractions;
 using Obtalix.Core.Changes;
 using Obtalix.Core.Counter;
 using Obtalix.Core.Families;
 using Obtalix.Core.Information;
 using Obtalix.Core.ProjectInfo;
+using Obtalix.Core.Views;
 using Obtalix.Core.Setup;
 using Obtalix.Revit.Adapter;
 using Xunit;
@@ -18,13 +21,13 @@ public class StandInJobTests
 {
     private static object? App(string type, string method, params object?[] args)
     {
-        var t = typeof(Obtalix.Revit.App.Commands.CounterCommand).Assembly.GetType("Obtalix.Revit.App.Commands." + type, true)!;
-        try { return t.GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args); }
+        try { return AppType(type).GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args); }
         catch (TargetInvocationException e) { throw e.InnerException!; }
     }
 
-    private static object AppNew(string type, params object[] args) =>
-        Activator.CreateInstance(typeof(Obtalix.Revit.App.Commands.CounterCommand).Assembly.GetType("Obtalix.Revit.App.Commands." + type, true)!, args)!;
+    private static object Of(object record, string property) => record.GetType().GetProperty(property)!.GetValue(record)!;
+    private static Type AppType(string type) => typeof(Obtalix.Revit.App.Commands.CounterCommand).Assembly.GetType("Obtalix.Revit.App.Commands." + type, true)!;
+    private static object AppNew(string type, params object?[] args) => Activator.CreateInstance(AppType(type), args)!;
 
     private static Document WithTemplates(params string[] templates)
     {
@@ -56,6 +59,33 @@ public class StandInJobTests
             .Select(w => Wall.Create(document, Line.CreateBound(new XYZ(w.Item1, w.Item2, 0), new XYZ(w.Item3, w.Item4, 0)), w.Item5.Id, level.Id, 10, 0, false, false)).ToList();
         transaction.Commit();
         return walls;
+    }
+
+    // The host's part: a family made in the family document from its template, saved and loaded.
+    private static FamilySymbol Family(Document document, string name, BuiltInCategory category, double size)
+    {
+        var family = document.Application.NewFamilyDocument(Path.Combine(document.Application.FamilyTemplatePath, "Metric Generic Model.rft"));
+        using (var transaction = new Transaction(family, name))
+        {
+            transaction.Start();
+            family.OwnerFamily!.FamilyCategory = Category.GetCategory(family, category);
+            var loop = new CurveArray();
+            XYZ[] corners = [new(-size / 2, -size / 2, 0), new(size / 2, -size / 2, 0), new(size / 2, size / 2, 0), new(-size / 2, size / 2, 0)];
+            for (var i = 0; i < 4; i++) loop.Append(Line.CreateBound(corners[i], corners[(i + 1) % 4]));
+            var profile = new CurveArrArray();
+            profile.Append(loop);
+            family.FamilyCreate.NewExtrusion(true, profile, SketchPlane.Create(family, Plane.CreateByNormalAndOrigin(XYZ.BasisZ, XYZ.Zero)), size);
+            transaction.Commit();
+        }
+        var rfa = Path.Combine(Directory.CreateTempSubdirectory("rfa").FullName, name + ".rfa");
+        family.SaveAs(rfa);
+        using var load = new Transaction(document, "load");
+        load.Start();
+        document.LoadFamily(rfa, out var loaded);
+        var symbol = (FamilySymbol)document.GetElement(loaded!.GetFamilySymbolIds().First())!;
+        symbol.Activate();
+        load.Commit();
+        return symbol;
     }
 
     private static List<T> All<T>(Document document) => new FilteredElementCollector(document).OfClass(typeof(T)).Cast<T>().ToList();
@@ -163,5 +193,40 @@ public class StandInJobTests
         Assert.Equal(("บ้าน A", "A-1", "คุณสมชาย"), (model.ProjectName, model.ProjectCode, model.ClientName));
         Assert.Equal("A-1", document.ProjectInformation.Number);
         Assert.Equal(chosen.ProjectIdentity, reader.ReadStoredProjectInfo()!.ProjectIdentity);
+    }
+
+    [Fact]
+    public void PlanLegendDrawsATwoDTreeForEachStandingTreeAndHidesThePlanting()
+    {
+        var document = WithTemplates("Metric Generic Model.rft", "Metric Detail Item.rft");
+        var plan = (ViewPlan)document.ActiveView!;
+        var palm = Family(document, "Palm", BuiltInCategory.OST_Planting, 4 * 3.28084);
+        using (var transaction = new Transaction(document, "trees"))
+        {
+            transaction.Start();
+            foreach (var x in new[] { 0.0, 30, 60 })
+                document.Create.NewFamilyInstance(new XYZ(x, 20, 0), palm, All<Level>(document)[0], StructuralType.NonStructural);
+            transaction.Commit();
+        }
+        var theme = PlanTheme.Presets[2];
+
+        var standing = ((IEnumerable)App("PlanLegendPainter", "Standing", document, plan)!).Cast<object>().ToList();
+        var jobs = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(AppType("TreeJob")))!;
+        foreach (var (centre, diameter) in standing.Select(spot => ((XYZ)Of(spot, "Centre"), (double)Of(spot, "DiameterM"))))
+            jobs.Add(AppNew("TreeJob", centre, TreeShapes.Mix(TreeShapes.All, centre.X, centre.Y), diameter, null));
+        var sizes = jobs.Cast<object>().Select(j => ((int)Of(j, "Style"), (double)Of(j, "SizeM"))).ToList();
+        var symbols = App("PlanLegendPainter", "Families", document, sizes, theme);
+        int trees;
+        using (var transaction = new Transaction(document, "Plan Legend: " + theme.Name))
+        {
+            transaction.Start();
+            trees = (int)App("PlanLegendPainter", "Apply", document, plan, theme, Enum.GetValues<LegendPart>().ToHashSet(), jobs, symbols)!;
+            transaction.Commit();
+        }
+
+        Assert.Equal((3, 3), (standing.Count, trees));
+        Assert.True(plan.GetCategoryHidden(Category.GetCategory(document, BuiltInCategory.OST_Planting).Id));
+        Assert.Equal(3, new FilteredElementCollector(document, plan.Id).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().Count(i => i.OwnerViewId == plan.Id));
+        Assert.Equal(theme.Name, ((PlanTheme?)App("PlanLegendPainter", "Applied", document, plan, (IReadOnlyList<PlanTheme>)[]))?.Name);
     }
 }

@@ -511,7 +511,8 @@ public partial class Category
         BuiltInCategory.OST_DoorTags, BuiltInCategory.OST_WindowTags, BuiltInCategory.OST_WallTags, BuiltInCategory.OST_FloorTags,
         BuiltInCategory.OST_RoomTags, BuiltInCategory.OST_StructuralFramingTags, BuiltInCategory.OST_ElectricalCircuitTags,
         BuiltInCategory.OST_GenericAnnotation, BuiltInCategory.OST_Grids, BuiltInCategory.OST_Levels, BuiltInCategory.OST_TitleBlocks,
-        BuiltInCategory.OST_SpanDirectionSymbol, BuiltInCategory.OST_Viewers, BuiltInCategory.OST_LegendComponents, BuiltInCategory.OST_Sheets
+        BuiltInCategory.OST_SpanDirectionSymbol, BuiltInCategory.OST_Viewers, BuiltInCategory.OST_LegendComponents, BuiltInCategory.OST_Sheets,
+        BuiltInCategory.OST_Callouts, BuiltInCategory.OST_Elev, BuiltInCategory.OST_Sections, BuiltInCategory.OST_MultiCategoryTags
     ];
 }
 
