@@ -3,6 +3,8 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Structure;
 using Obtalix.Core.Annotate;
+using Obtalix.Core.Changes;
+using Obtalix.Core.Legends;
 using Obtalix.Core.RoofCovering;
 using Obtalix.Revit.Adapter;
 using Xunit;
@@ -152,6 +154,58 @@ public class HostContentJobTests
         Assert.InRange(laid, 500, 770);
         Assert.Single(new FilteredElementCollector(d).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>(),
             i => i.Symbol.Family.Name == RevitRoofPanel.MassName(roof));
+    }
+
+    [Fact]
+    public void DoorWindowLegendDrawsEachPlacedTypeFromTheUsersLegendComponent()
+    {
+        var d = new Document();
+        var door = Family("Door Single", BuiltInCategory.OST_Doors, -450, 450, -50, 50, 0, 2100, ("Left", -450), ("Right", 450));
+        var window = Family("Window Sliding", BuiltInCategory.OST_Windows, -600, 600, -50, 50, 0, 1100);
+        FamilySymbol doorType, windowType;
+        using (var t = new Transaction(d, "draw"))
+        {
+            t.Start();
+            var wall = Wall(d, 0, 0, 6000, 0);
+            (doorType, windowType) = (Load(d, door, 900, 2100), Load(d, window, 1200, 1100));
+            d.Create.NewFamilyInstance(new XYZ(F(1500), 0, 0), doorType, wall, Level1(d), StructuralType.NonStructural);
+            d.Create.NewFamilyInstance(new XYZ(F(4000), 0, F(900)), windowType, wall, Level1(d), StructuralType.NonStructural);
+            // The user's legend with one legend component in it.
+            var legendType = new FilteredElementCollector(d).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>().First(v => v.ViewFamily == ViewFamily.Legend);
+            View.CreateLegend(d, legendType.Id).PlaceLegendComponent(doorType, XYZ.Zero);
+            t.Commit();
+        }
+
+        var reader = new RevitLegendReader(d);
+        Assert.Null(reader.WhyNot());
+        var settings = new LegendSettings(LegendRows.Defaults) with { SetKey = LegendSets.NewKey(DateTime.Now), Pictures = false, Standards = RevitStandards.Read(d) };
+        var plan = LegendLayout.Plan(reader.Openings(), settings);
+        RevitLegendSeed.Ensure(d);
+        ChangeSetResult result;
+        using (var t = new Transaction(d, "legend"))
+        {
+            t.Start();
+            result = ChangeSetApplier.Apply(LegendChangeSet.Build(plan, settings, new Dictionary<string, string>()), new RevitModelWriter(d));
+            t.Commit();
+        }
+
+        Assert.True(result.Success, string.Join(" | ", result.Failures.Select(f => f.Reason)));
+        // Each type is drawn in plan and in elevation on the set's page, copied from the user's component.
+        var page = Assert.Single(reader.Pages());
+        var drawn = new FilteredElementCollector(d).OfCategory(BuiltInCategory.OST_LegendComponents).WhereElementIsNotElementType()
+            .Where(c => c.OwnerViewId == reader.PageView(page.Key)!.Id).Select(c => c.get_Parameter(BuiltInParameter.LEGEND_COMPONENT)!.AsElementId()).ToList();
+        Assert.Equal(2, drawn.Count(id => id == doorType.Id));
+        Assert.Equal(2, drawn.Count(id => id == windowType.Id));
+    }
+
+    private static FamilySymbol Load(Document d, string path, double widthMm, double heightMm)
+    {
+        d.LoadFamily(path, out var family);
+        var symbol = (FamilySymbol)d.GetElement(family!.GetFamilySymbolIds().First())!;
+        symbol.Activate();
+        symbol.get_Parameter(BuiltInParameter.FAMILY_WIDTH_PARAM)!.Set(F(widthMm));
+        symbol.get_Parameter(BuiltInParameter.FAMILY_HEIGHT_PARAM)!.Set(F(heightMm));
+        return symbol;
     }
 
     private static Level Level1(Document d) => new FilteredElementCollector(d).OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.Elevation).First();

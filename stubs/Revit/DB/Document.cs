@@ -343,6 +343,12 @@ public partial class Element
     {
         var copy = (Element)MemberwiseClone();
         copy.UniqueId = Guid.NewGuid().ToString();
+        copy.Location = Location switch
+        {
+            LocationPoint lp => new LocationPoint(lp.Point, lp.Rotation) { Owner = copy },
+            LocationCurve lc => new LocationCurve(lc.Curve) { Owner = copy },
+            var other => other
+        };
         copy.CopyParametersFrom(this);
         copy.Detach();
         return copy;

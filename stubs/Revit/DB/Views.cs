@@ -81,9 +81,13 @@ public partial class View : Element
     {
         if (element is ElementType or View or ViewSheet || element.Id == Id) return false;
         if (element.OwnerViewId != ElementId.InvalidElementId) return element.OwnerViewId == Id;
+        if (ShowsOwnOnly) return false;
         if (element.Category is null || element.Category.CategoryType != CategoryType.Model && element is not DatumPlane) return false;
         return IsShownHere(element);
     }
+
+    // A legend shows only what is drawn in it.
+    private bool ShowsOwnOnly => ViewType == ViewType.Legend;
 
     internal bool IsShownHere(Element element) =>
         !_hiddenElements.Contains(element.Id) && (element.Category is null || !_hiddenCategories.Contains(element.Category.Id))
@@ -221,6 +225,36 @@ public partial class View : Element
         int n = 1;
         while (document.Elements.OfType<View>().Any(v => v.Name == $"{prefix} {n}")) n++;
         return $"{prefix} {n}";
+    }
+}
+
+// What a user makes for a legend, which Revit's API can't (stand-in members): a legend view (View >
+// Legends > Legend) and a legend component in it (Annotate > Component > Legend Component).
+public partial class View
+{
+    public static View CreateLegend(Document document, ElementId viewFamilyTypeId) =>
+        Make<View>(document, viewFamilyTypeId, ViewFamily.Legend, ViewType.Legend, "Legend");
+
+    public Element PlaceLegendComponent(FamilySymbol type, XYZ point)
+    {
+        if (ViewType != ViewType.Legend) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Legend components go in legends.");
+        var component = Document.AddOf(new LegendComponent { OwnerViewId = Id }, BuiltInCategory.OST_LegendComponents);
+        component.Location = new LocationPoint(point) { Owner = component };
+        component.get_Parameter(BuiltInParameter.LEGEND_COMPONENT)!.Set(type.Id);
+        component.get_Parameter(BuiltInParameter.LEGEND_COMPONENT_VIEW)!.Set(-8);
+        return component;
+    }
+}
+
+// A legend component draws its type's shape at its point, seen in plan (-8) or from the front (-7).
+internal sealed class LegendComponent : Element
+{
+    internal override IEnumerable<XYZ> ExtentPoints()
+    {
+        if (Document.GetElement(get_Parameter(BuiltInParameter.LEGEND_COMPONENT)!.AsElementId()) is not FamilySymbol type
+            || Location is not LocationPoint { Point: var at }) return [];
+        var front = get_Parameter(BuiltInParameter.LEGEND_COMPONENT_VIEW)!.AsInteger() == -7;
+        return type.Family.Shape.SelectMany(s => s.Vertices).Select(p => at.Add(front ? new XYZ(p.X, p.Z, 0) : new XYZ(p.X, p.Y, 0)));
     }
 }
 
