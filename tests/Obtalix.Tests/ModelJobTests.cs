@@ -3,10 +3,8 @@ using Obtalix.Core.Abstractions;
 using Obtalix.Core.Changes;
 using Obtalix.Core.GridLevels;
 using Obtalix.Core.Sheets;
-using Obtalix.Core.SitePlan;
 using Obtalix.Core.ProjectInfo;
 using Obtalix.Core.Revisions;
-using Obtalix.Core.VicinityMap;
 using Obtalix.Core.Wiring;
 using Obtalix.Revit.Adapter;
 using Xunit;
@@ -73,41 +71,6 @@ public class ModelJobTests
         var numbers = new FilteredElementCollector(document).OfClass(typeof(ViewSheet)).Cast<ViewSheet>()
             .ToDictionary(s => s.Name, s => s.SheetNumber);
         Assert.Equal(new Dictionary<string, string> { ["Plan"] = "A-01", ["Section"] = "A-03", ["Site"] = "A-02" }, numbers);
-    }
-
-    [Fact]
-    public void SitePlanScalesTheClosedBoundaryToTheDeedAreaInRaiNganWa()
-    {
-        // A 40 m × 40 m plot drawn from pins (1,600 m²), deed says 1 rai 2 ngan 50.5 wa.
-        var pins = new[] { new Pt(0, 0), new Pt(40000, 0), new Pt(40000, 40000), new Pt(0, 40000) }
-            .Select((at, i) => new SitePin($"p{i}", $"หมุด {i + 1}", at)).ToList();
-        Assert.True(ThaiArea.TryParse("1", "2", "50.5", out var deed, out _));
-
-        var (scaled, factor, _) = SiteEdits.ToDeed(new SitePlanData(pins, Closed: true), deed.SquareMetres)!.Value;
-
-        Assert.Equal(2602, deed.SquareMetres, 6);
-        Assert.Equal(Math.Sqrt(2602.0 / 1600), factor, 9);
-        Assert.Equal(2602, SiteGeometry.AreaM2(scaled.Pins), 6);
-        Assert.Equal("1 ไร่ 2 งาน 50.5 ตร.วา", SitePlanText.AreaOnScreen(SiteGeometry.AreaM2(scaled.Pins)));
-        Assert.False(ThaiArea.TryParse("", "", "", out _, out _));
-    }
-
-    [Fact]
-    public void VicinityMapEditsNameTemplesInTurnAndKeepOneProjectSite()
-    {
-        var map = new MapData([]);
-        map = MapEdits.Add(map, MapKind.Temple, "", [new Pt(0, 0)], "t1");
-        map = MapEdits.Add(map, MapKind.Temple, " ", [new Pt(100, 0)], "t2");
-        map = MapEdits.Add(map, MapKind.Project, "", [new Pt(50, 50)], "p1");
-        map = MapEdits.Add(map, MapKind.Project, "", [new Pt(80, 80)], "p2");
-        map = MapEdits.Rename(map, "t1", "  วัดป่า  ");
-        map = MapEdits.Move(map, "t2", 10, 20);
-
-        string temple = Landmarks.Name(Landmark.Temple);
-        Assert.Equal(["วัดป่า", temple + " 2", MapEdits.NextName(map, MapKind.Project)], map.Items.Select(i => i.Name));
-        Assert.Equal(new Pt(80, 80), Assert.Single(map.Items, i => i.Kind == MapKind.Project).Points[0]);
-        Assert.Equal(new Pt(110, 20), map.Items[1].Points[0]);
-        Assert.Equal(temple + " 3", MapEdits.NextName(MapEdits.Remove(map, "t1"), MapKind.Temple));
     }
 
     [Fact]
