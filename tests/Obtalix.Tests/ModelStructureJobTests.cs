@@ -6,6 +6,7 @@ using Obtalix.Core.Changes;
 using Obtalix.Core.FloorSlab;
 using Obtalix.Core.Framing;
 using Obtalix.Core.Rebar;
+using Obtalix.Core.RoofStructure;
 using Obtalix.Core.Sections;
 using Obtalix.Core.SitePlan;
 using Obtalix.Core.Truss;
@@ -50,6 +51,8 @@ public class ModelStructureJobTests
         {
             transaction.Start();
             family.OwnerFamily!.FamilyCategory = Category.GetCategory(family, category);
+            // Framing families are drawn along a curve, as Revit's are.
+            if (category == BuiltInCategory.OST_StructuralFraming) family.OwnerFamily.FamilyPlacementType = FamilyPlacementType.CurveDrivenStructural;
             var loop = new CurveArray();
             for (int i = 0; i < outline.Length; i++)
             {
@@ -517,6 +520,53 @@ public class ModelStructureJobTests
         var second = All<Rebar>(document).Select(r => r.Id).ToList();
         Assert.Equal(first.Count, second.Count);
         Assert.Empty(first.Intersect(second));
+    }
+
+    [Fact]
+    public void RoofStructureLaysRingBeamsRaftersPurlinsAndPlatesOfAHipRoofInTheDocument()
+    {
+        // A 10 × 6 m hip roof, 30° all round, eaves at 3000 (underside); columns 500 in from the corners.
+        var document = new Document();
+        Load(document, Rfa("C LIP", BuiltInCategory.OST_StructuralFraming, Box(0, -25, 1000, 25), -100, 0, "C-100x50x20x2.3", [("b", 50), ("h", 100)],
+            Directory.CreateTempSubdirectory("h18-clip").FullName));
+        var c100 = Assert.Single(RevitRoofStructureReader.FramingTypes(document));
+        double h = 3000 + 3000 * Math.Tan(Math.PI / 6);
+        RsPt P(double x, double y, double z) => new(x, y, z);
+        var faces = new[]
+        {
+            new RsFace("F1", [P(0, 0, 3000), P(10000, 0, 3000), P(7000, 3000, h), P(3000, 3000, h)]),
+            new RsFace("F2", [P(10000, 6000, 3000), P(0, 6000, 3000), P(3000, 3000, h), P(7000, 3000, h)]),
+            new RsFace("F3", [P(0, 6000, 3000), P(0, 0, 3000), P(3000, 3000, h)]),
+            new RsFace("F4", [P(10000, 0, 3000), P(10000, 6000, 3000), P(7000, 3000, h)]),
+        };
+        var columns = new[] { (500, 500), (9500, 500), (9500, 5500), (500, 5500) }
+            .Select((c, i) => new RsColumn($"C{i}", $"C{i}", c.Item1, c.Item2, 2800, 200, 200)).ToList();
+        var settings = new RsSettings(new[] { RsRole.RingBeam, RsRole.RidgeBeam, RsRole.HipRafter, RsRole.KingPost, RsRole.Rafter, RsRole.Purlin }
+            .Select(r => new RsChoice(r, true, c100)).Append(new RsChoice(RsRole.Plate, true, RsSection.Plate(9))).ToList());
+
+        var plan = RsPlanner.Plan(faces, columns, settings, [], []);
+        using (var transaction = new Transaction(document, "Roof Structure"))
+        {
+            transaction.Start();
+            var writer = new RevitModelWriter(document);
+            writer.PlaceRoofStructure(plan, Level1(document), writer.RoofTypes(plan.ToMake.Select(m => m.Type)), settings);
+            transaction.Commit();
+        }
+
+        Assert.True(plan.CanCreate);
+        var made = RevitModelWriter.LastRoofMade;
+        Assert.Equal(plan.ToMake.Count(), made.Count);
+        Assert.Equal(4, made.Count(m => m.Member.Role == RsRole.RingBeam && !m.Member.Tie));
+        Assert.Equal(4, made.Count(m => m.Member.Role == RsRole.HipRafter));
+        Assert.Equal(4, made.Count(m => m.Member.Role == RsRole.Plate && m.Pieces.Count > 0));
+        Assert.True(made.Count(m => m.Member.Role == RsRole.Rafter) > 20);
+        var framing = All<FamilyInstance>(document).Where(f => f.Symbol.FamilyName == "C LIP").ToList();
+        Assert.Equal(made.Where(m => m.Member.Role != RsRole.Plate).Sum(m => m.Pieces.Count), framing.Count);
+        // The ring beam rests on plate and column, its top at 2800 + 9 + 100, its axis half its depth below.
+        var ring = made.First(m => m.Member.Role == RsRole.RingBeam && !m.Member.Tie).Pieces.Select(document.GetElement).OfType<FamilyInstance>().First();
+        Assert.Equal(2909 - 50, ((LocationCurve)ring.Location!).Curve.GetEndPoint(0).Z * Ft, 0.5);
+        // No roof picked: nothing can be made.
+        Assert.False(RsPlanner.Plan([], columns, settings, [], []).CanCreate);
     }
 
     /// <summary>A project's own framing type, the section the windows offer from the model.</summary>
