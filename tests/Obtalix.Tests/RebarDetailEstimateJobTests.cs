@@ -1,13 +1,17 @@
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
+using Obtalix.Core.Changes;
 using Obtalix.Core.Cleanup;
 using Obtalix.Core.Estimate;
 using Obtalix.Core.Estimate.Library;
 using Obtalix.Core.Estimate.Quantity;
 using Obtalix.Core.Estimate.Readiness;
 using Obtalix.Core.Estimate.Scan;
+using Obtalix.Core.Colorizer;
 using Obtalix.Core.Rebar;
+using Obtalix.Core.Views;
+using Obtalix.Revit.App.Commands;
 using Obtalix.Revit.Adapter;
 using Xunit;
 using Xunit.Abstractions;
@@ -492,5 +496,161 @@ public class RebarDetailEstimateJobTests(ITestOutputHelper output)
             Assert.NotEmpty(new FilteredElementCollector(doc, view.Id).OfClass(typeof(CurveElement)));
         }
         Assert.Null(RevitBendingDraft.ViewOf(doc, "C2"));
+    }
+
+    [Fact]
+    public void RebarBomCollectsTheBarsOfAWallAndAFloorPlansTheirCutsDrawsBothViewsRefillsThemAndWritesTheWorkbook()
+    {
+        var doc = Project(out var level);
+        Wall wall;
+        Floor floor;
+        using (var t = new Transaction(doc, "bars"))
+        {
+            t.Start();
+            wall = Wall(doc, level, P(0, 0), P(6000, 0), structural: true);
+            var read = RevitWallRebar.ReadWall(wall);
+            RevitWallRebar.Make(read, WallRebarPlanner.Plan(read.Plan, "W1", WallRebarSettings.Default), WallRebarSettings.Default);
+            floor = Slab(doc, level, 0, 5000, true);
+            var slab = RevitSlabRebar.ReadFloor(floor)!;
+            // The slab job's corner bars (DB12, two at each corner) are Revit bars; its area reinforcement lays none in the stand-in.
+            var settings = new SlabRebarSettings([SbType.Default("S1", SbKind.OnBeams) with { Corner = new(true, new FtBar("DB", 12), 0) }]);
+            RevitSlabRebar.Make(slab, SlabRebarPlanner.Plan(slab.Bays, slab.Bays.ToDictionary(b => b.No, _ => "S1"), settings, slab.Outline, slab.Holes, slab.CoverSide), settings);
+            t.Commit();
+        }
+        var all = RevitRebarBom.HostCategories.Select(h => h.Category).ToList();
+        var onWall = RevitRebarBom.Collect(doc, RevitRebarBom.Scope.Selection, [wall.Id], all);
+        Assert.Equal((3, 63), (onWall.Elements, onWall.Bars.Count));
+        var model = RevitRebarBom.Collect(doc, RevitRebarBom.Scope.Model, [], all);
+
+        var rows = RebarBom.Rows(model.Bars);
+        Assert.Equal(["DB12", "DB12", "DB10"], rows.Select(r => r.BarType));
+        Assert.Equal(71, rows.Sum(r => r.Quantity));
+        var demands = BarCut.Demands(rows);
+        var cut = BarCut.Plan(demands, CutSettings.Default);
+        Assert.Empty(cut.Unfulfilled);
+        var report = new BomReport("Project1", "ทั้งโมเดล", DateTime.Now, RebarBom.Key(model.Bars), rows, cut, CutSettings.Default, false, BarCut.Check(cut, demands, CutSettings.Default));
+        var texts = new List<int>();
+        for (int run = 0; run < 2; run++)
+        {
+            using var t = new Transaction(doc, "Rebar BOM — Drafting View");
+            t.Start();
+            RevitRebarBom.Draw(doc, "bbs", "REBAR BOM_BBS(รายการเหล็กเสริม)", RebarBomDraft.Bbs(report), report.Key);
+            RevitRebarBom.Draw(doc, "cut", "REBAR BOM_CUT PLAN(แผนตัดเหล็ก)", RebarBomDraft.Cuts(report), report.Key);
+            t.Commit();
+            texts.Add(new FilteredElementCollector(doc).OfClass(typeof(TextNote)).Count());
+        }
+        Assert.Equal(["REBAR BOM_BBS(รายการเหล็กเสริม)", "REBAR BOM_CUT PLAN(แผนตัดเหล็ก)"],
+            new FilteredElementCollector(doc).OfClass(typeof(ViewDrafting)).Cast<ViewDrafting>().Select(v => v.Name).Order());
+        Assert.True(texts[0] > 0);
+        Assert.Equal(texts[0], texts[1]);
+        var xlsx = Path.Combine(Directory.CreateTempSubdirectory("obtalix-bom").FullName, "bom.xlsx");
+        RebarBomExcel.Write(xlsx, report);
+        using var zip = System.IO.Compression.ZipFile.OpenRead(xlsx);
+        Assert.Contains(zip.Entries, e => e.FullName == "xl/worksheets/sheet2.xml");
+    }
+
+    [Fact]
+    public void CutFillPaintsTheCutOfTheCategoriesOfA3DViewInATheme()
+    {
+        var doc = Project(out var level);
+        View3D view;
+        using (var t = new Transaction(doc, "model"))
+        {
+            t.Start();
+            Wall(doc, level, P(0, 0), P(6000, 0));
+            view = View3D.CreateIsometric(doc, new FilteredElementCollector(doc).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>()
+                .First(v => v.ViewFamily == ViewFamily.ThreeDimensional).Id);
+            t.Commit();
+        }
+        var walls = Category.GetCategory(doc, BuiltInCategory.OST_Walls).Id;
+        var theme = CutTheme.Presets[4];
+        using (var t = new Transaction(doc, "Cut Fill: " + theme.Name))
+        {
+            t.Start();
+            Assert.Equal(CutFillPainter.Categories(doc, view).Count, CutFillPainter.Apply(doc, view, theme));
+            t.Commit();
+        }
+        var fill = view.GetCategoryOverrides(walls).CutForegroundPatternColor;
+        Assert.Equal(theme.Fill, new Rgb(fill.Red, fill.Green, fill.Blue));
+        Assert.Equal(theme.Name, CutFillPainter.Applied(doc, view, [])?.Name);
+
+        using (var t = new Transaction(doc, "Cut Fill: ล้างสี"))
+        {
+            t.Start();
+            CutFillPainter.Clear(doc, view);
+            t.Commit();
+        }
+        Assert.Null(CutFillPainter.Applied(doc, view, []));
+        Assert.False(view.GetCategoryOverrides(walls).CutForegroundPatternColor.IsValid);
+    }
+
+    static ChangeSetResult Apply(Document doc, Obtalix.Core.Abstractions.IChangeSet changes)
+    {
+        using var t = new Transaction(doc, changes.Description);
+        t.Start();
+        var result = ChangeSetApplier.Apply(changes, new RevitModelWriter(doc));
+        t.Commit();
+        return result;
+    }
+
+    [Fact]
+    public void TypeMarkColorizerColoursThreeWallsByTypeKeepsTheirRecordAndRestoreClearsBoth()
+    {
+        var doc = Project(out var level);
+        var view = doc.ActiveView!;
+        Wall[] walls;
+        using (var t = new Transaction(doc, "walls"))
+        {
+            t.Start();
+            var brick = ((WallType)new FilteredElementCollector(doc).OfClass(typeof(WallType)).First()).Duplicate("Brick 100");
+            walls = [Wall(doc, level, P(0, 0), P(6000, 0)), Wall(doc, level, P(6000, 0), P(6000, 4000)), Wall(doc, level, P(6000, 4000), P(0, 4000))];
+            walls[2].ChangeTypeId(brick.Id);
+            t.Commit();
+        }
+        var read = RevitColorizeReader.Read(doc, view, []);
+        var field = read.Items[0].Values.Keys.First(k => k.Contains("Type", StringComparison.OrdinalIgnoreCase));
+        var groups = ColorizeGroups.Build(read.Items, ColorizeScope.AllViewElements, field).SelectMany(g => g.Groups).ToList();
+        Assert.Equal([1, 2], groups.Select(g => g.ElementIds.Count));
+        var colours = groups.Select((g, i) => (g.Key, Colour: i == 0 ? Rgb.Parse("#E4572E") : Rgb.Parse("#29B6C6"))).ToDictionary(x => x.Key, x => x.Colour);
+
+        var nothing = ColorizeTargets.For(read.Items, colours, ColorizeScope.SelectedElements, field);
+        Assert.Null(ColorizePlanner.Combine([ColorizePlanner.Apply(read.GlobalId, read.Name, nothing, read.Record, read.Overrides, read.SolidPattern)], "x").ChangeSet);
+
+        var targets = ColorizeTargets.For(read.Items, colours, ColorizeScope.AllViewElements, field);
+        var result = Apply(doc, ColorizePlanner.Combine([ColorizePlanner.Apply(read.GlobalId, read.Name, targets, read.Record, read.Overrides, read.SolidPattern)], "Graphic Override").ChangeSet!);
+        Assert.Empty(result.Failures);
+        Rgb Surface(Wall w) { var c = view.GetElementOverrides(w.Id).SurfaceForegroundPatternColor; return new(c.Red, c.Green, c.Blue); }
+        Assert.Equal([Rgb.Parse("#29B6C6"), Rgb.Parse("#29B6C6"), Rgb.Parse("#E4572E")], walls.Select(Surface));
+        var after = RevitColorizeReader.Read(doc, view, []);
+        Assert.Equal(3, after.Record.Entries.Count);
+
+        Apply(doc, ColorizePlanner.Combine([ColorizePlanner.Restore(after.GlobalId, after.Name, after.Record, after.Overrides)], "คืนค่าสีเดิม").ChangeSet!);
+        Assert.All(walls, w => Assert.False(view.GetElementOverrides(w.Id).SurfaceForegroundPatternColor.IsValid));
+        Assert.Empty(RevitColorizeReader.Read(doc, view, []).Record.Entries);
+    }
+
+    [Fact]
+    public void DetailLayoutOffersTheModelsTitleBlockAndKeepsTwoSavedLayoutsWithTheDefaultAndAnEmptyFolderHoldsNone()
+    {
+        var doc = Project(out _);
+        using (var t = new Transaction(doc, "title block"))
+        {
+            t.Start();
+            Family(doc, "A3 Frame", BuiltInCategory.OST_TitleBlocks, 0, 0, 420, 297, 0, 1);
+            t.Commit();
+        }
+        var key = Assert.Single(DetailLayoutCommand.TitleBlocks(doc).Keys);
+        var folder = Directory.CreateTempSubdirectory("obtalix-layout").FullName;
+        Assert.Empty(DetailLayout.Load(folder));
+
+        var beam = DetailLayout.New(DlWork.Beam, "คาน A3", key, 420, 297);
+        DetailLayout.Save(folder, beam);
+        DetailLayout.Save(folder, DetailLayout.New(DlWork.Footing, "ฐานราก A3", key, 420, 297));
+        DetailLayout.SetDefault(folder, DlWork.Beam, beam.Name);
+
+        Assert.Equal([DlWork.Footing, DlWork.Beam], DetailLayout.Load(folder).Select(l => l.Work).Order());
+        var back = DetailLayout.DefaultOf(folder, DlWork.Beam)!;
+        Assert.Equal((key, beam.Blocks.Count), (back.TitleBlock, back.Blocks.Count));
+        Assert.Null(DetailLayout.DefaultOf(folder, DlWork.Footing));
     }
 }
