@@ -7,12 +7,14 @@ using Obtalix.Core.Changes;
 using Obtalix.Core.Export;
 using Obtalix.Core.Families;
 using Obtalix.Core.Feedback;
+using Obtalix.Core.Rebar;
 using Obtalix.Core.Revisions;
 using Obtalix.Core.Sheets;
 using Obtalix.Core.Tags;
 using Obtalix.Core.Wiring;
 using Obtalix.Pdf;
 using Obtalix.Revit.Adapter;
+using Obtalix.Revit.App.Commands;
 using Obtalix.Revit.App.Online;
 using Obtalix.Ui;
 using Xunit;
@@ -349,6 +351,94 @@ public class SheetExportJobTests
         var again = TagPlanner.Plan(new RevitTagReader(document).Contents(views), types);
         Assert.Empty(again.Operations);
         Assert.Equal(plan.Operations.Count, again.AlreadyTagged);
+    }
+
+    /// <summary>A loadable family with one box solid, as its author would make it.</summary>
+    private static FamilySymbol Solid(Document project, string folder, string name, BuiltInCategory category, double x0, double y0, double x1, double y1, double bottomMm, double topMm)
+    {
+        string template = Path.Combine(folder, "template.rft");
+        File.WriteAllText(template, "");
+        Document family = new Application().NewFamilyDocument(template);
+        using (var transaction = new Transaction(family, "solid"))
+        {
+            transaction.Start();
+            family.OwnerFamily!.FamilyCategory = Category.GetCategory(family, category);
+            XYZ[] corners = [new(x0 / 304.8, y0 / 304.8, 0), new(x1 / 304.8, y0 / 304.8, 0), new(x1 / 304.8, y1 / 304.8, 0), new(x0 / 304.8, y1 / 304.8, 0)];
+            var loop = new CurveArray();
+            for (int i = 0; i < 4; i++) loop.Append(Line.CreateBound(corners[i], corners[(i + 1) % 4]));
+            var profile = new CurveArrArray();
+            profile.Append(loop);
+            var extrusion = family.FamilyCreate.NewExtrusion(true, profile, SketchPlane.Create(family, Plane.CreateByNormalAndOrigin(XYZ.BasisZ, XYZ.Zero)), topMm / 304.8);
+            extrusion.StartOffset = bottomMm / 304.8;
+            transaction.Commit();
+        }
+        family.SaveAs(Path.Combine(folder, name + ".rfa"));
+        return Load(project, Path.Combine(folder, name + ".rfa"));
+    }
+
+    [Fact]
+    public void BeamDetailDrawsASheetForEachPickedLineWithBarsAndRefusesALineWithout()
+    {
+        // The add-in's own families, which the install folder's Families holds: the A3 title block, the view title, the rebar tag.
+        string families = Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(typeof(RevitModelWriter).Assembly.Location)!, "Families")).FullName;
+        var a3 = FrSheet.Papers.Single(p => p.Size == "A3");
+        foreach (var (name, category) in new[] { (a3.Family, BuiltInCategory.OST_TitleBlocks), ("View Title_View Name", BuiltInCategory.OST_GenericAnnotation), ("Tag_Structural Rebar", BuiltInCategory.OST_GenericAnnotation) })
+            if (!File.Exists(Path.Combine(families, name + ".rfa"))) File.Move(Family(Folder("addin"), name, category), Path.Combine(families, name + ".rfa"), true);
+        string folder = Folder("beams");
+        var document = new Document();
+        var level = new FilteredElementCollector(document).OfClass(typeof(Level)).Cast<Level>().First();
+        List<FamilyInstance> beams;
+        using (var transaction = new Transaction(document, "model"))
+        {
+            transaction.Start();
+            foreach (var (name, d) in new[] { ("DB12", 12.0), ("DB16", 16.0), ("DB20", 20.0), ("RB6", 6.0), ("RB9", 9.0) })
+            {
+                var bar = RebarBarType.Create(document);
+                bar.Name = name;
+                bar.BarNominalDiameter = bar.BarModelDiameter = d / 304.8;
+                bar.StandardBendDiameter = bar.StandardHookBendDiameter = 6 * d / 304.8;
+                bar.StirrupTieBendDiameter = 4 * d / 304.8;
+            }
+            foreach (var (name, a, b) in new[] { ("1", new XYZ(0, -10, 0), new XYZ(0, 50, 0)), ("2", new XYZ(5000 / 304.8, -10, 0), new XYZ(5000 / 304.8, 50, 0)),
+                                                 ("A", new XYZ(-10, 0, 0), new XYZ(30, 0, 0)), ("B", new XYZ(-10, 6000 / 304.8, 0), new XYZ(30, 6000 / 304.8, 0)) })
+                Grid.Create(document, Line.CreateBound(a, b)).Name = name;
+            var column = Solid(document, folder, "C 300", BuiltInCategory.OST_StructuralColumns, -150, -150, 150, 150, 0, 3000);
+            var framing = Solid(document, folder, "B 250x500", BuiltInCategory.OST_StructuralFraming, 0, -125, 5000, 125, -500, 0);
+            foreach (var (x, y) in new[] { (0.0, 0.0), (5000.0, 0.0), (0.0, 6000.0), (5000.0, 6000.0), (0.0, 12000.0), (5000.0, 12000.0) })
+                document.Create.NewFamilyInstance(new XYZ(x / 304.8, y / 304.8, 0), column, level, StructuralType.Column);
+            beams = new[] { 0.0, 6000.0, 12000.0 }.Select(y => document.Create.NewFamilyInstance(
+                Line.CreateBound(new XYZ(0, y / 304.8, 3000 / 304.8), new XYZ(5000 / 304.8, y / 304.8, 3000 / 304.8)), framing, level, StructuralType.Beam)).ToList();
+            // The Beam Rebar job's own bars in the first two beams; the third has none.
+            var settings = BeamRebarSettings.For(BmKind.Single);
+            foreach (var read in RevitBeamRebar.Lines(beams.Take(2), false))
+            {
+                RevitBeamRebar.SetCovers(read, settings.Covers);
+                var measured = RevitBeamRebar.Lines(read.Beams, false).First();
+                RevitBeamRebar.Make(measured, BeamRebarPlanner.Plan(measured.Line, settings), settings);
+            }
+            transaction.Commit();
+        }
+        // BeamDetailCommand's Create: the picked beams' named lines, those with bars drawn in one transaction.
+        var lines = BeamDetailSheets.Named(document, beams);
+        var drawn = lines.Where(l => l.Line.Bars.Count > 0).ToList();
+        var writer = new RevitModelWriter(document);
+        using (var transaction = new Transaction(document, "Beam Detail: แบบขยายคาน"))
+        {
+            transaction.Start();
+            // BeamDetailSheets.Draw, its colours (WPF's) as plain RGB.
+            foreach (var (line, name) in drawn)
+                writer.KeepBeamSheetState(writer.BeamSheet(line.Read, line.Bars, name, line.Grids, "B-", 1, a3, _ => (200, 0, 0)),
+                    new(line.Read.Beams.Select(b => b.UniqueId).ToList(), line.Read.Title, BeamDetailSheets.Notes(document, line.Bars), null, DateTime.Now));
+            transaction.Commit();
+        }
+
+        Assert.Equal(["คาน (A/1-2)", "คาน (B/1-2)", "คาน (1-2)"], lines.Select(l => l.Name));
+        Assert.Equal(["คาน (A/1-2)", "คาน (B/1-2)"], drawn.Select(l => l.Name));
+        // Each sheet: the long elevation, two sections and the 3D view of its line.
+        Assert.Equal(new Dictionary<string, (string, int)> { ["B-01"] = ("แบบขยายคาน คาน (A/1-2)", 4), ["B-02"] = ("แบบขยายคาน คาน (B/1-2)", 4) },
+            Sheets(document).ToDictionary(s => s.SheetNumber, s => (s.Name, s.GetAllPlacedViews().Count)));
+        Assert.Equal("B-01", writer.BeamSheetOf("คาน (A/1-2)")?.SheetNumber);
+        Assert.Null(writer.BeamSheetOf("คาน (1-2)"));
     }
 
     [Fact]
