@@ -273,14 +273,14 @@ public class SheetExportJobTests
         var document = new Document();
         var plan = (ViewPlan)document.ActiveView!;
         List<ElementId> lamps;
-        ElementId light;
+        ElementId switchId;
         View3D view3D;
         using (var transaction = new Transaction(document, "devices"))
         {
             transaction.Start();
             var lamp = Load(document, Family(folder, "Downlight", BuiltInCategory.OST_LightingFixtures));
             lamps = new[] { (0.0, 0.0), (3000.0, 0.0), (3000.0, 4000.0) }.Select(p => Place(document, lamp, p.Item1, p.Item2).Id).ToList();
-            light = Place(document, Load(document, Family(folder, "Switch", BuiltInCategory.OST_LightingDevices)), -2000, 3000).Id;
+            switchId = Place(document, Load(document, Family(folder, "Switch", BuiltInCategory.OST_LightingDevices)), -2000, 3000).Id;
             view3D = View3D.CreateIsometric(document, new FilteredElementCollector(document).OfClass(typeof(ViewFamilyType))
                 .Cast<ViewFamilyType>().First(v => v.ViewFamily == ViewFamily.ThreeDimensional).Id);
             transaction.Commit();
@@ -290,12 +290,13 @@ public class SheetExportJobTests
         // AutoWiringCommand.Session.Routes: the devices, the wires already drawn, the device points to keep clear.
         IReadOnlyList<WiringRoute> Routes() => WiringPlanner.Routes(
             lamps.Select(id => RevitWiringReader.Device(document.GetElement(id)!).At).ToList(),
-            RevitWiringReader.Device(document.GetElement(light)!).At,
+            RevitWiringReader.Device(document.GetElement(switchId)!).At,
             new WiringOptions(WiringOptions.HopRadius(settings.HopSizeMm, plan.Scale), RevitWiringReader.Existing(document, plan, settings.LineStyle),
                 RevitWiringReader.DevicePoints(document, plan), 200d, settings.Shape, settings.ArcDegrees));
         List<CurveElement> Wires() => new FilteredElementCollector(document).OfClass(typeof(CurveElement)).Cast<CurveElement>()
             .Where(c => c.LineStyle?.Name == settings.LineStyle && c.OwnerViewId == plan.Id).ToList();
 
+        Assert.All(lamps.Append(switchId), id => Assert.True(RevitWiringReader.IsDevice(document.GetElement(id)!)));
         Assert.Null(RevitWiringReader.WhyNot(plan));
         Assert.NotNull(RevitWiringReader.WhyNot(view3D));
         var routes = Routes();
