@@ -276,9 +276,9 @@ public sealed partial class RevitModelWriter : IModelWriter
     private void Leaders(View view, IReadOnlyList<Mark> marks, XYZ rightOf, int scale)
     {
         if (marks.Count == 0) return;
-        // Marks are moved onto their bars before layout, so the rows are planned from the real
-        // leader ends. The first mark becomes the layout origin.
-        marks = marks.Select(m => m with { At = BarLeaderPoint(view, m.Bar!, m.At) }).ToList();
+        // Marks with a bar are moved onto it before layout, so the rows are planned from the real
+        // leader ends; marks without one keep their place. The first mark becomes the layout origin.
+        marks = marks.Select(m => m.Bar is null ? m : m with { At = BarLeaderPoint(view, m.Bar, m.At) }).ToList();
         // Offsets follow the view's own scale. At 1:50, scale * 6 places the column 300 mm right
         // of rightOf.
         scale = view.Scale;

@@ -1,10 +1,14 @@
 using Autodesk.Revit.ApplicationServices;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
 using Obtalix.Core.Changes;
 using Obtalix.Core.Dimensions;
 using Obtalix.Core.Estimate.Library;
 using Obtalix.Core.Estimate.Readiness;
 using Obtalix.Core.QuickStructure;
+using Obtalix.Core.Rebar;
 using Obtalix.Core.Setup;
 using Obtalix.Revit.Adapter;
 using Xunit;
@@ -18,10 +22,13 @@ public class SlipJobTests
 
     private static XYZ Mm(double x, double y, double z = 0) => new(x / Ft, y / Ft, z / Ft);
 
-    /// <summary>The host's part: one of the add-in's families, made through a family document (a box, one type) and
-    /// saved into the install folder's Families, where the writer loads it from.</summary>
-    private static string AddinFamily(string name, BuiltInCategory category, FamilyPlacementType placement, string type,
-        (string Name, double Mm)[] values, double x0, double y0, double x1, double y1, double z0, double z1)
+    /// <summary>The add-in's install folder for its own families, where the writer loads them from.</summary>
+    private static readonly string AddinFolder = Path.Combine(Path.GetDirectoryName(typeof(RevitModelWriter).Assembly.Location)!, "Families");
+
+    /// <summary>The host's part: a family made through a family document (one type of the family's name, an optional
+    /// box) and saved into the folder.</summary>
+    private static string SaveFamily(string folder, string name, BuiltInCategory category, FamilyPlacementType placement,
+        (string Name, double Mm)[] values, (double X0, double Y0, double X1, double Y1, double Z0, double Z1)? box = null)
     {
         string template = Path.Combine(Directory.CreateTempSubdirectory("rft").FullName, "family.rft");
         File.WriteAllText(template, "");
@@ -31,19 +38,22 @@ public class SlipJobTests
             t.Start();
             family.OwnerFamily!.FamilyCategory = Category.GetCategory(family, category);
             family.OwnerFamily.FamilyPlacementType = placement;
-            family.FamilyManager.NewType(type);
+            var manager = family.FamilyManager;
+            manager.NewType(name);
             foreach (var (parameter, mm) in values)
-                family.FamilyManager.Set(family.FamilyManager.AddParameter(parameter, GroupTypeId.Geometry, SpecTypeId.Length, false), mm / Ft);
-            XYZ[] corners = [Mm(x0, y0), Mm(x1, y0), Mm(x1, y1), Mm(x0, y1)];
-            var loop = new CurveArray();
-            for (int i = 0; i < 4; i++) loop.Append(Line.CreateBound(corners[i], corners[(i + 1) % 4]));
-            var profile = new CurveArrArray();
-            profile.Append(loop);
-            family.FamilyCreate.NewExtrusion(true, profile, SketchPlane.Create(family, Plane.CreateByNormalAndOrigin(XYZ.BasisZ, XYZ.Zero)), z1 / Ft)
-                .StartOffset = z0 / Ft;
+                manager.Set(manager.get_Parameter(parameter) ?? manager.AddParameter(parameter, GroupTypeId.Geometry, SpecTypeId.Length, false), mm / Ft);
+            if (box is var (x0, y0, x1, y1, z0, z1))
+            {
+                XYZ[] corners = [Mm(x0, y0), Mm(x1, y0), Mm(x1, y1), Mm(x0, y1)];
+                var loop = new CurveArray();
+                for (int i = 0; i < 4; i++) loop.Append(Line.CreateBound(corners[i], corners[(i + 1) % 4]));
+                var profile = new CurveArrArray();
+                profile.Append(loop);
+                family.FamilyCreate.NewExtrusion(true, profile, SketchPlane.Create(family, Plane.CreateByNormalAndOrigin(XYZ.BasisZ, XYZ.Zero)), z1 / Ft)
+                    .StartOffset = z0 / Ft;
+            }
             t.Commit();
         }
-        string folder = Path.Combine(Path.GetDirectoryName(typeof(RevitModelWriter).Assembly.Location)!, "Families");
         Directory.CreateDirectory(folder);
         string rfa = Path.Combine(folder, name + ".rfa");
         family.SaveAs(rfa, new SaveAsOptions { OverwriteExistingFile = true });
@@ -64,12 +74,12 @@ public class SlipJobTests
     {
         string[] families =
         [
-            AddinFamily("Footing(ฐานราก)", BuiltInCategory.OST_StructuralFoundation, FamilyPlacementType.OneLevelBased, "F1",
-                [("Width", 1000), ("Length", 1000), ("Foundation Thickness", 500)], -500, -500, 500, 500, -500, 0),
-            AddinFamily("Column(เสา)", BuiltInCategory.OST_StructuralColumns, FamilyPlacementType.OneLevelBased, "C1",
-                [("b", 200), ("h", 200)], -100, -100, 100, 100, 0, 3000),
-            AddinFamily("Beam(คาน)", BuiltInCategory.OST_StructuralFraming, FamilyPlacementType.CurveDrivenStructural, "B1",
-                [("b", 200), ("h", 400)], 0, -100, 1000, 100, -400, 0),
+            SaveFamily(AddinFolder, "Footing(ฐานราก)", BuiltInCategory.OST_StructuralFoundation, FamilyPlacementType.OneLevelBased,
+                [("Width", 1000), ("Length", 1000), ("Foundation Thickness", 500)], (-500, -500, 500, 500, -500, 0)),
+            SaveFamily(AddinFolder, "Column(เสา)", BuiltInCategory.OST_StructuralColumns, FamilyPlacementType.OneLevelBased,
+                [("b", 200), ("h", 200)], (-100, -100, 100, 100, 0, 3000)),
+            SaveFamily(AddinFolder, "Beam(คาน)", BuiltInCategory.OST_StructuralFraming, FamilyPlacementType.CurveDrivenStructural,
+                [("b", 200), ("h", 400)], (0, -100, 1000, 100, -400, 0)),
         ];
         try
         {
@@ -155,5 +165,72 @@ public class SlipJobTests
         var dimensions = new FilteredElementCollector(document).OfClass(typeof(Dimension)).ToElements();
         Assert.Equal(2, dimensions.Count);
         Assert.All(dimensions, d => Assert.Equal(grid, d.GetTypeId()));
+    }
+
+    /// <summary>An App-internal step of a command, called by its name.</summary>
+    private static object? App(string type, string method, params object?[] args)
+    {
+        var t = typeof(Obtalix.Revit.App.Commands.BoqCommand).Assembly.GetType("Obtalix.Revit.App.Commands." + type, true)!;
+        try { return t.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).Single(m => m.Name == method && m.GetParameters().Length == args.Length).Invoke(null, args); }
+        catch (TargetInvocationException e) { ExceptionDispatchInfo.Throw(e.InnerException!); throw; }
+    }
+
+    [Fact]
+    public void FootingDetailDrawsTheSheetOfAFootingWithBarsWithItsLeanConcreteAndSandMarks()
+    {
+        var paper = FdQuick.DefaultPaper;
+        string[] families =
+        [
+            SaveFamily(AddinFolder, paper.Family, BuiltInCategory.OST_TitleBlocks, FamilyPlacementType.OneLevelBased,
+                [("Sheet Width", paper.WidthMm), ("Sheet Height", paper.HeightMm)]),
+            SaveFamily(AddinFolder, "View Title_View Name", BuiltInCategory.OST_GenericAnnotation, FamilyPlacementType.OneLevelBased, []),
+        ];
+        try
+        {
+            var document = new Document();
+            FamilyInstance footing;
+            using (var t = new Transaction(document, "footing"))
+            {
+                t.Start();
+                foreach (var (name, d) in new[] { ("DB16", 16.0), ("RB9", 9.0) })
+                {
+                    var bar = RebarBarType.Create(document);
+                    bar.Name = name;
+                    bar.BarNominalDiameter = bar.BarModelDiameter = d / Ft;
+                    bar.StandardBendDiameter = bar.StandardHookBendDiameter = 6 * d / Ft;
+                    bar.StirrupTieBendDiameter = 4 * d / Ft;
+                }
+                document.LoadFamily(SaveFamily(Directory.CreateTempSubdirectory("ftg").FullName, "FTG", BuiltInCategory.OST_StructuralFoundation,
+                    FamilyPlacementType.OneLevelBased, [], (-750, -750, 750, 750, -600, 0)), out Family? family);
+                var symbol = (FamilySymbol)document.GetElement(family!.GetFamilySymbolIds().First())!;
+                symbol.Activate();
+                var level = new FilteredElementCollector(document).OfClass(typeof(Level)).Cast<Level>().First();
+                footing = document.Create.NewFamilyInstance(XYZ.Zero, symbol, level, StructuralType.Footing);
+                // Rectangular Footing's own chain makes its bars.
+                var read = RevitFootingBars.ReadFooting(footing)!;
+                RevitFootingBars.Make(read, FootingRebarPlanner.Plan(read.Cap.WithCover(null, null, null), FoType.Default("F1", FoKind.Rectangular)), "F1");
+                t.Commit();
+            }
+
+            ViewSheet sheet;
+            using (var t = new Transaction(document, "Footing Detail"))
+            {
+                t.Start();
+                var anchor = App("FootingDetailSheets", "Of", footing);
+                sheet = (ViewSheet)App("FootingDetailSheets", "Draw", document, anchor, App("FootingRebarMaker", "Partition", footing),
+                    FdQuick.AllParts, "F-", 1, paper, true, null)!;
+                t.Commit();
+            }
+
+            Assert.Equal("F-01", sheet.SheetNumber);
+            Assert.Equal(5, sheet.GetAllPlacedViews().Count);
+            Assert.Single(new FilteredElementCollector(document, sheet.Id).OfCategory(BuiltInCategory.OST_TitleBlocks).WhereElementIsNotElementType());
+            // Both sections mark the lean concrete, which has no bar.
+            Assert.Equal(2, new FilteredElementCollector(document).OfClass(typeof(TextNote)).Cast<TextNote>().Count(n => n.Text == FdLeaders.LeanConcrete(50d)));
+        }
+        finally
+        {
+            foreach (var rfa in families) File.Delete(rfa);
+        }
     }
 }
