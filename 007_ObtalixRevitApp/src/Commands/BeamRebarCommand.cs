@@ -87,6 +87,7 @@ public abstract class BeamRebarCommand : CommandBase
         readonly IReadOnlyList<(string Name, double Thickness)> _coverTypes;
 
         List<RevitBeamRebar.Read> _lines = [];
+        IReadOnlyList<FamilyInstance>? _crossing;
         BmRoot _root;
         bool _closed;
 
@@ -246,13 +247,13 @@ public abstract class BeamRebarCommand : CommandBase
             List<FamilyInstance> beams = [.. _picks
                 .Select(_document.GetElement).OfType<FamilyInstance>()];
             // A cantilever's free end is found from the beams it crosses.
-            IReadOnlyList<FamilyInstance>? crossing = Kind == BmKind.Cantilever &&
+            _crossing = Kind == BmKind.Cantilever &&
                 _window.Settings.Root != BmRoot.Midspan
                     ? RevitBeamRebar.Crossing(beams) : null;
             _lines = [.. RevitBeamRebar.Lines(beams,
                 // Only a continuous command chains beams — a single one
                 // stays single even when it happens to share the line.
-                Kind == BmKind.Continuous, crossing)];
+                Kind == BmKind.Continuous, _crossing)];
 
             // The index is the key of each line, so a line's key stays the same only while the
             // pick order does.
@@ -396,7 +397,7 @@ public abstract class BeamRebarCommand : CommandBase
                         // chains here even though Reread chains only Continuous. If nothing comes
                         // back, the line read before is used.
                         RevitBeamRebar.Read measured = RevitBeamRebar
-                            .Lines(item.Beams, Kind != BmKind.Single, null)
+                            .Lines(item.Beams, Kind != BmKind.Single, _crossing)
                             .FirstOrDefault() ?? item;
                         RevitBeamRebar.Made made = RevitBeamRebar.Make(measured,
                             BeamRebarPlanner.Plan(measured.Line, s), s);
