@@ -85,7 +85,7 @@ public sealed class BoqCommand : CommandBase
         }
 
         BoqHost host = new(project.Length > 0 ? project : file,
-            owner1,
+            info.Get(ProjectInfoField.ProjectCode).Trim(),
             file,
             done => RevitTask.Current.Run("BOQ", _ => done(document.IsValidObject ? ScanModelCommand.Scan(document, file) : null)),
             (ids, done) => RevitTask.Current.Run("BOQ", app =>
@@ -99,7 +99,7 @@ public sealed class BoqCommand : CommandBase
             {
                 if (document.IsValidObject) ReadinessCommand.Open(document, app.MainWindowHandle);
             }),
-            info.Get(ProjectInfoField.ProjectCode).Trim(),
+            owner1,
             string.Join(" ", info.Get(ProjectInfoField.SiteAddress)
                 .Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)),
             Path.GetDirectoryName(modelPath) ?? string.Empty,
