@@ -1,6 +1,6 @@
-using Autodesk.Revit.ApplicationServices;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
+using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Obtalix.Core.Changes;
@@ -176,7 +176,7 @@ public class SlipJobTests
     }
 
     [Fact]
-    public void FootingDetailDrawsTheSheetOfAFootingWithBarsWithItsLeanConcreteAndSandMarks()
+    public void FootingDetailDrawsTheSheetOfAFootingWithBarsAndMarksItsLeanConcrete()
     {
         var paper = FdQuick.DefaultPaper;
         string[] families =
