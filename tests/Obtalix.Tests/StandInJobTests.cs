@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Reflection;
+using System.Text;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Obtalix.Core.Abstractions;
@@ -8,7 +9,10 @@ using Obtalix.Core.Counter;
 using Obtalix.Core.Families;
 using Obtalix.Core.Information;
 using Obtalix.Core.ProjectInfo;
+using Obtalix.Core.Pond;
 using Obtalix.Core.Views;
+using Obtalix.Core.Contour;
+using PondCutFill = Obtalix.Core.Pond.CutFill;
 using Obtalix.Core.Setup;
 using Obtalix.Revit.Adapter;
 using Xunit;
@@ -228,5 +232,72 @@ public class StandInJobTests
         Assert.True(plan.GetCategoryHidden(Category.GetCategory(document, BuiltInCategory.OST_Planting).Id));
         Assert.Equal(3, new FilteredElementCollector(document, plan.Id).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().Count(i => i.OwnerViewId == plan.Id));
         Assert.Equal(theme.Name, ((PlanTheme?)App("PlanLegendPainter", "Applied", document, plan, (IReadOnlyList<PlanTheme>)[]))?.Name);
+    }
+
+    [Fact]
+    public void PondMakesTheExistingAndFinishedGroundsFromTheTemplatesToposolidType()
+    {
+        // A 40 x 40 m survey on a 2 m grid, rising 0.8 m along X.
+        var obj = new StringBuilder("# units: m\n# up: z\n");
+        const int n = 21;
+        for (var j = 0; j < n; j++)
+            for (var i = 0; i < n; i++) obj.Append(FormattableString.Invariant($"v {i * 2} {j * 2} {165 + 0.04 * i}\n"));
+        for (var j = 0; j + 1 < n; j++)
+            for (var i = 0; i + 1 < n; i++) obj.Append($"f {j * n + i + 1} {j * n + i + 2} {j * n + i + n + 2}\nf {j * n + i + 1} {j * n + i + n + 2} {j * n + i + n + 1}\n");
+        var ground = GroundFilter.Apply(HeightGrid.FromMesh(ObjTerrain.Read(new StringReader(obj.ToString())), 0.5), new GroundFilterSettings());
+        List<PondPoint> drawn = [new(10, 10), new(30, 10), new(30, 28), new(10, 28)];
+        var pond = PondDrawn.Design(drawn, PondPresets.Simple, PondEdge.Bottom);
+        var result = PondCutFill.Compute(ground, pond, 0.5);
+        var document = new Document();
+        var (toInternal, level) = (RevitPond.ToInternal(document, false), All<Level>(document)[0]);
+
+        Toposolid existing, finished;
+        using (var transaction = new Transaction(document, "บ่อน้ำ: บ่อ 1"))
+        {
+            transaction.Start();
+            existing = RevitPond.Make(document, (IEnumerable<TerrainPoint>)App("PondCommand+Session", "Sample", ground, 2.0)!, toInternal,
+                RevitPond.Type(document, "Existing Ground(ผิวดินเดิม)"), level, RevitPond.Mark("บ่อ 1", existing: true));
+            var surface = PondSurface.Daylight(ground, pond, 2, 0.25);
+            finished = RevitPond.MakeWithin(document, surface, PondSurface.Points(result.Surface, pond, 2).Where(p => HeightGrid.Inside(surface, p.X, p.Y)).ToList(),
+                toInternal, RevitPond.Type(document, "Finished Ground(ผิวดินใหม่)"), level, RevitPond.Mark("บ่อ 1", existing: false));
+            RevitPond.SetVolumes(finished, result.Cut, result.Fill);
+            RevitPond.Keep(finished, new PondRecord("บ่อ 1", PondEdge.Bottom, false, drawn, PondPresets.Simple));
+            transaction.Commit();
+        }
+
+        Assert.True(result.Cut > 0);
+        Assert.Equal(["Existing Ground(ผิวดินเดิม)", "Finished Ground(ผิวดินใหม่)"], new[] { existing, finished }.Select(t => document.GetElement(t.GetTypeId())!.Name));
+        Assert.Equal(finished.Id, Assert.Single(RevitPond.Made(document, "บ่อ 1", existing: false)).Id);
+        Assert.Equal("บ่อ 1", RevitPond.Record(finished)?.Name);
+    }
+
+    [Fact]
+    public void ContourSetsRangesOnTheDrawnGroundsTypeAndShowsTheToposolidsInThePlan()
+    {
+        var document = new Document();
+        var plan = (ViewPlan)document.ActiveView!;
+        var type = All<ToposolidType>(document)[0];
+        var toposolids = Category.GetCategory(document, BuiltInCategory.OST_Toposolid).Id;
+        using (var transaction = new Transaction(document, "ground"))
+        {
+            transaction.Start();
+            XYZ P(double x, double y, double z) => new(x / 0.3048, y / 0.3048, z / 0.3048);
+            Toposolid.Create(document, [P(0, 0, 2), P(30, 0, 4), P(30, 30, 6.5), P(0, 30, 3)], type.Id, All<Level>(document)[0].Id);
+            plan.SetCategoryHidden(toposolids, true);
+            transaction.Commit();
+        }
+        var settings = new ContourSettings(0.25, 1.0);
+
+        using (var transaction = new Transaction(document, "Contour: เส้นชั้นความสูง"))
+        {
+            transaction.Start();
+            var (lowest, highest) = RevitContour.Reach(document, type.Id)!.Value;
+            RevitContour.Apply(type, false, ContourRange.For(lowest, highest, settings)!.Value, settings);
+            RevitContour.ShowContours(document, plan);
+            transaction.Commit();
+        }
+
+        Assert.Equal(2, type.GetContourSetting().GetContourSettingItems().Count);
+        Assert.False(plan.GetCategoryHidden(toposolids));
     }
 }

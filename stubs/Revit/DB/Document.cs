@@ -40,8 +40,8 @@ public partial class Document
         IsModified = false;
     }
 
-    // A new document starts from Revit's default template: its system types, Level 1 and that
-    // level's floor plan, open as the active view.
+    // A new document starts from Revit's default template: its system types (walls, floors, ceilings,
+    // toposolids, slab edges, text, dimensions...), Level 1 and that level's floor plan, open as the active view.
     private void SeedTemplate()
     {
         foreach (var (family, name) in new[]
@@ -61,6 +61,11 @@ public partial class Document
         wall.SetCompoundStructure(CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Structure, 200 / 304.8, ElementId.InvalidElementId));
         var floor = Add(new FloorType { FamilyName = "Floor", Name = "Generic 150mm" });
         floor.SetCompoundStructure(CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Structure, 150 / 304.8, ElementId.InvalidElementId));
+        var ceiling = Add(new CeilingType { FamilyName = "Compound Ceiling", Name = "Generic" });
+        ceiling.SetCompoundStructure(CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Finish1, 20 / 304.8, ElementId.InvalidElementId));
+        var topo = Add(new ToposolidType { FamilyName = "Toposolid", Name = "Toposolid" });
+        topo.SetCompoundStructure(CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Structure, 300 / 304.8, ElementId.InvalidElementId));
+        Add(new SlabEdgeType { FamilyName = "Slab Edge", Name = "Thickened 600 x 300" });
         Add(new Phase { Name = "Existing" });
         Add(new Phase { Name = "New Construction" });
         var level = Level.Create(this, 0);
