@@ -4,6 +4,7 @@ using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Structure;
 using Obtalix.Core.Annotate;
 using Obtalix.Core.Changes;
+using Obtalix.Core.GridLevels;
 using Obtalix.Core.Legends;
 using Obtalix.Core.RoofCovering;
 using Obtalix.Revit.Adapter;
@@ -196,6 +197,101 @@ public class HostContentJobTests
             .Where(c => c.OwnerViewId == reader.PageView(page.Key)!.Id).Select(c => c.get_Parameter(BuiltInParameter.LEGEND_COMPONENT)!.AsElementId()).ToList();
         Assert.Equal(2, drawn.Count(id => id == doorType.Id));
         Assert.Equal(2, drawn.Count(id => id == windowType.Id));
+    }
+
+    // A structure file saved with grids 1 and 2 and a level at 3 m, linked into a new file origin to origin.
+    private static (Document Host, RevitLinkInstance Link) Linked()
+    {
+        var structure = new Document();
+        using (var t = new Transaction(structure, "datums"))
+        {
+            t.Start();
+            Grid.Create(structure, Line.CreateBound(XYZ.Zero, new XYZ(0, F(8000), 0))).Name = "1";
+            Grid.Create(structure, Line.CreateBound(new XYZ(F(6000), 0, 0), new XYZ(F(6000), F(8000), 0))).Name = "2";
+            Level.Create(structure, F(3000)).Name = "ชั้น 2";
+            t.Commit();
+        }
+        var path = Path.Combine(Folder, "Structure.rvt");
+        structure.SaveAs(path, new SaveAsOptions { OverwriteExistingFile = true });
+        var host = new Document();
+        using var link = new Transaction(host, "link");
+        link.Start();
+        var type = RevitLinkType.Create(host, ModelPathUtils.ConvertUserVisiblePathToModelPath(path), new RevitLinkOptions(false));
+        var instance = RevitLinkInstance.Create(host, type.ElementId);
+        link.Commit();
+        return (host, instance);
+    }
+
+    [Fact]
+    public void CopyGridLevelBringsTheLinksPickedGridsAndLevelIntoTheFile()
+    {
+        var (host, link) = Linked();
+        var choice = Assert.Single(RevitLinkDatums.Links(host));
+        var picked = new FilteredElementCollector(link.GetLinkDocument()!).WherePasses(new LogicalOrFilter(new List<ElementFilter>
+                { new ElementClassFilter(typeof(Grid)), new ElementClassFilter(typeof(Level)) }))
+            .Select(e => RevitLinkDatums.Read(host, new Reference(e).CreateLinkReference(link))).OfType<LinkDatum>().ToList();
+        var existing = new RevitGridLevelReader(host);
+        var rows = LinkCopyPlanner.Plan(picked, existing.Grids(), existing.Levels());
+        ChangeSetResult result;
+        using (var t = new Transaction(host, "Copy Grid&Level"))
+        {
+            t.Start();
+            result = ChangeSetApplier.Apply(LinkCopyPlanner.Build(rows), new RevitModelWriter(host));
+            t.Commit();
+        }
+
+        Assert.Equal("Structure.rvt", choice.Name);
+        Assert.True(result.Success);
+        var grids = new FilteredElementCollector(host).OfClass(typeof(Grid)).Cast<Grid>().ToDictionary(g => g.Name);
+        Assert.Equal(6000, grids["2"].Curve.GetEndPoint(0).X * Mm, 3);
+        Assert.Contains("1", grids.Keys);
+        Assert.Equal(3000, new FilteredElementCollector(host).OfClass(typeof(Level)).Cast<Level>().Single(l => l.Name == "ชั้น 2").Elevation * Mm, 3);
+    }
+
+    [Fact]
+    public void HideGridLevelLinkHidesTheLinksGridsInTheChosenPlan()
+    {
+        var (host, _) = Linked();
+        var views = RevitLinkDatumFilters.Views(host);
+        var plan = LinkDatumHiding.Plan(views, views.Select(v => v.Id).ToHashSet(), new HideChoice(true, true, true));
+        int changed;
+        using (var t = new Transaction(host, "OBTALIX: Hide Grid&Level Link"))
+        {
+            t.Start();
+            changed = RevitLinkDatumFilters.Apply(host, plan.Changes);
+            t.Commit();
+        }
+
+        Assert.Equal(["Structure.rvt"], RevitLinkDatumFilters.LinkNames(host));
+        Assert.Equal(1, changed);
+        Assert.True(Assert.Single(RevitLinkDatumFilters.Views(host)).GridsHidden);
+    }
+
+    [Fact]
+    public void LibraryAssetCopiesTheTypesPlacedInASavedTypeSetFile()
+    {
+        var set = new Document();
+        using (var t = new Transaction(set, "set"))
+        {
+            t.Start();
+            var brick = new FilteredElementCollector(set).OfClass(typeof(WallType)).Cast<WallType>().First().Duplicate("Brick 100");
+            Autodesk.Revit.DB.Wall.Create(set, Line.CreateBound(XYZ.Zero, new XYZ(F(3000), 0, 0)), brick.Id, Level1(set).Id, F(3000), 0, false, false);
+            t.Commit();
+        }
+        var path = Path.Combine(Folder, "Brick Walls.rvt");
+        set.SaveAs(path, new SaveAsOptions { OverwriteExistingFile = true });
+
+        var d = new Document();
+        IReadOnlyList<ElementType> types;
+        using (var t = new Transaction(d, "Library Asset: Brick Walls"))
+        {
+            t.Start();
+            types = RevitTypeSets.Copy(d, path, 42, 3);
+            t.Commit();
+        }
+
+        Assert.Equal("Brick 100", Assert.Single(types).Name);
+        Assert.Equal(["Brick 100"], RevitTypeSets.Types(d, 42).Select(x => x.Name));
     }
 
     private static FamilySymbol Load(Document d, string path, double widthMm, double heightMm)

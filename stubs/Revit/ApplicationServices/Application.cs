@@ -1,5 +1,5 @@
 // Stand-in for Revit (the host), which can't be had here: the application's settings, events and
-// documents. Revit's files can't be read here: an opened file gives an empty document under its path.
+// documents. Revit's own files can't be read here: a file opens as what this stand-in saved in it.
 using System.IO;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Events;
@@ -27,7 +27,13 @@ public partial class Application
     public DefinitionFile? OpenSharedParameterFile() =>
         SharedParametersFilename.Length > 0 && File.Exists(SharedParametersFilename) ? new DefinitionFile(SharedParametersFilename) : null;
 
-    public Document OpenDocumentFile(string fileName) => NewDocument(Existing(fileName), fileName.EndsWith(".rfa", StringComparison.OrdinalIgnoreCase));
+    // A file this stand-in saved opens as what was saved (see Document.SaveAs).
+    public Document OpenDocumentFile(string fileName)
+    {
+        var document = Document.Open(Existing(fileName));
+        document.Application = this;
+        return document;
+    }
     public Document OpenDocumentFile(ModelPath modelPath, OpenOptions openOptions) => OpenDocumentFile(modelPath.UserVisiblePath);
     public Document NewFamilyDocument(string templateFileName) { Existing(templateFileName); return NewDocument(string.Empty, true); }
     public Document NewProjectDocument(string templateFileName) { Existing(templateFileName); return NewDocument(string.Empty, false); }

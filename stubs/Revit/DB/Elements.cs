@@ -748,13 +748,50 @@ public partial class Document
     public SiteLocation SiteLocation => Elements.OfType<SiteLocation>().FirstOrDefault() ?? Add(new SiteLocation { Name = "Site" });
 }
 
-public partial class RevitLinkType : ElementType { }
+public partial class RevitLinkOptions(bool isRelative)
+{
+    public bool IsRelative { get; } = isRelative;
+}
+
+public partial class LinkLoadResult(ElementId elementId, LinkLoadResultType loadResult)
+{
+    public ElementId ElementId { get; } = elementId;
+    public LinkLoadResultType LoadResult { get; } = loadResult;
+}
+
+public enum LinkLoadResultType { LinkLoaded = 0, LinkNotFound = 1 }
+
+// A linked Revit file, named after it; its document is the file as this stand-in saved it.
+public partial class RevitLinkType : ElementType
+{
+    internal Document? Linked { get; private set; }
+
+    public static LinkLoadResult Create(Document document, ModelPath path, RevitLinkOptions options)
+    {
+        var type = document.AddOf(new RevitLinkType(), BuiltInCategory.OST_RvtLinks);
+        type.Name = Path.GetFileName(path.UserVisiblePath);
+        if (!File.Exists(path.UserVisiblePath)) return new LinkLoadResult(type.Id, LinkLoadResultType.LinkNotFound);
+        type.Linked = Document.Open(path.UserVisiblePath);
+        return new LinkLoadResult(type.Id, LinkLoadResultType.LinkLoaded);
+    }
+}
 
 public partial class RevitLinkInstance : Instance
 {
     private readonly Document? _linked;
     internal RevitLinkInstance(Document? linked, Transform transform) { _linked = linked; _transform = transform; }
     public Document? GetLinkDocument() => _linked;
+
+    // Placed origin to origin.
+    public static RevitLinkInstance Create(Document document, ElementId revitLinkTypeId)
+    {
+        var type = document.GetElement(revitLinkTypeId) as RevitLinkType
+            ?? throw new Autodesk.Revit.Exceptions.ArgumentException("revitLinkTypeId is not a Revit link type.");
+        var instance = document.AddOf(new RevitLinkInstance(type.Linked, Transform.Identity), BuiltInCategory.OST_RvtLinks);
+        instance.SetTypeId(type.Id);
+        instance.Name = type.Name;
+        return instance;
+    }
 }
 
 public partial class CADLinkType : ElementType { }
