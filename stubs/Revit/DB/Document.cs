@@ -66,6 +66,8 @@ public partial class Document
         var topo = Add(new ToposolidType { FamilyName = "Toposolid", Name = "Toposolid" });
         topo.SetCompoundStructure(CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Structure, 300 / 304.8, ElementId.InvalidElementId));
         Add(new SlabEdgeType { FamilyName = "Slab Edge", Name = "Thickened 600 x 300" });
+        var roof = Add(new RoofType { FamilyName = "Basic Roof", Name = "Generic - 400mm" });
+        roof.SetCompoundStructure(CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Structure, 400 / 304.8, ElementId.InvalidElementId));
         Add(new Phase { Name = "Existing" });
         Add(new Phase { Name = "New Construction" });
         var level = Level.Create(this, 0);
@@ -346,6 +348,12 @@ public partial class Element
     {
         var copy = (Element)MemberwiseClone();
         copy.UniqueId = Guid.NewGuid().ToString();
+        copy.Location = Location switch
+        {
+            LocationPoint lp => new LocationPoint(lp.Point, lp.Rotation) { Owner = copy },
+            LocationCurve lc => new LocationCurve(lc.Curve) { Owner = copy },
+            var other => other
+        };
         copy.CopyParametersFrom(this);
         copy.Detach();
         return copy;
