@@ -40,8 +40,8 @@ public partial class Document
         IsModified = false;
     }
 
-    // A new document starts from Revit's default template: its system types, Level 1 and that
-    // level's floor plan, open as the active view.
+    // A new document starts from Revit's default template: its system types (walls, floors, ceilings,
+    // toposolids, slab edges, text, dimensions...), Level 1 and that level's floor plan, open as the active view.
     private void SeedTemplate()
     {
         foreach (var (family, name) in new[]
@@ -61,6 +61,13 @@ public partial class Document
         wall.SetCompoundStructure(CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Structure, 200 / 304.8, ElementId.InvalidElementId));
         var floor = Add(new FloorType { FamilyName = "Floor", Name = "Generic 150mm" });
         floor.SetCompoundStructure(CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Structure, 150 / 304.8, ElementId.InvalidElementId));
+        var ceiling = Add(new CeilingType { FamilyName = "Compound Ceiling", Name = "Generic" });
+        ceiling.SetCompoundStructure(CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Finish1, 20 / 304.8, ElementId.InvalidElementId));
+        var topo = Add(new ToposolidType { FamilyName = "Toposolid", Name = "Toposolid" });
+        topo.SetCompoundStructure(CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Structure, 300 / 304.8, ElementId.InvalidElementId));
+        Add(new SlabEdgeType { FamilyName = "Slab Edge", Name = "Thickened 600 x 300" });
+        var roof = Add(new RoofType { FamilyName = "Basic Roof", Name = "Generic - 400mm" });
+        roof.SetCompoundStructure(CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Structure, 400 / 304.8, ElementId.InvalidElementId));
         Add(new Phase { Name = "Existing" });
         Add(new Phase { Name = "New Construction" });
         var level = Level.Create(this, 0);
@@ -245,7 +252,7 @@ public partial class Element
 
     public Parameter? get_Parameter(BuiltInParameter parameterId)
     {
-        if (parameterId == BuiltInParameter.INVALID) return null;
+        if (parameterId == BuiltInParameter.INVALID || !BuiltInStorage.CanHold(this, parameterId)) return null;
         if (!_builtIn.TryGetValue(parameterId, out var p))
             _builtIn[parameterId] = p = BuiltInParameterFor(parameterId) ?? new Parameter(this, parameterId);
         return p;
@@ -272,7 +279,14 @@ public partial class Element
     public IList<Parameter> GetParameters(string name) =>
         _named.Concat(_builtIn.Values).Where(p => p.Definition.Name == name).ToList();
 
-    public ParameterSet Parameters => new(_named.Concat(_builtIn.Values));
+    public ParameterSet Parameters
+    {
+        get
+        {
+            foreach (var held in BuiltInStorage.HeldBy(this)) get_Parameter(held);
+            return new(_named.Concat(_builtIn.Values));
+        }
+    }
 
     // A project or shared parameter bound to this element's category appears on it.
     private Parameter? SharedParameterFor(string name)
@@ -334,6 +348,12 @@ public partial class Element
     {
         var copy = (Element)MemberwiseClone();
         copy.UniqueId = Guid.NewGuid().ToString();
+        copy.Location = Location switch
+        {
+            LocationPoint lp => new LocationPoint(lp.Point, lp.Rotation) { Owner = copy },
+            LocationCurve lc => new LocationCurve(lc.Curve) { Owner = copy },
+            var other => other
+        };
         copy.CopyParametersFrom(this);
         copy.Detach();
         return copy;
@@ -350,9 +370,10 @@ public partial class Element
 
 public partial class ProjectInfo : Element
 {
-    public string Number { get; set; } = string.Empty;
-    public string Address { get; set; } = string.Empty;
-    public string Status { get; set; } = string.Empty;
+    public string Number { get => Text(BuiltInParameter.PROJECT_NUMBER); set => get_Parameter(BuiltInParameter.PROJECT_NUMBER)!.Set(value); }
+    public string Address { get => Text(BuiltInParameter.PROJECT_ADDRESS); set => get_Parameter(BuiltInParameter.PROJECT_ADDRESS)!.Set(value); }
+    public string Status { get => Text(BuiltInParameter.PROJECT_STATUS); set => get_Parameter(BuiltInParameter.PROJECT_STATUS)!.Set(value); }
+    private string Text(BuiltInParameter parameterId) => get_Parameter(parameterId)!.AsString() ?? string.Empty;
 }
 
 public partial class Reference
@@ -503,7 +524,8 @@ public partial class Category
         BuiltInCategory.OST_DoorTags, BuiltInCategory.OST_WindowTags, BuiltInCategory.OST_WallTags, BuiltInCategory.OST_FloorTags,
         BuiltInCategory.OST_RoomTags, BuiltInCategory.OST_StructuralFramingTags, BuiltInCategory.OST_ElectricalCircuitTags,
         BuiltInCategory.OST_GenericAnnotation, BuiltInCategory.OST_Grids, BuiltInCategory.OST_Levels, BuiltInCategory.OST_TitleBlocks,
-        BuiltInCategory.OST_SpanDirectionSymbol, BuiltInCategory.OST_Viewers, BuiltInCategory.OST_LegendComponents, BuiltInCategory.OST_Sheets
+        BuiltInCategory.OST_SpanDirectionSymbol, BuiltInCategory.OST_Viewers, BuiltInCategory.OST_LegendComponents, BuiltInCategory.OST_Sheets,
+        BuiltInCategory.OST_Callouts, BuiltInCategory.OST_Elev, BuiltInCategory.OST_Sections, BuiltInCategory.OST_MultiCategoryTags
     ];
 }
 
