@@ -8,6 +8,7 @@ using Obtalix.Core.Changes;
 using Obtalix.Core.Counter;
 using Obtalix.Core.Families;
 using Obtalix.Core.Information;
+using Obtalix.Core.Online;
 using Obtalix.Core.ProjectInfo;
 using Obtalix.Core.Pond;
 using Obtalix.Core.Views;
@@ -30,7 +31,9 @@ public class StandInJobTests
     }
 
     private static object Of(object record, string property) => record.GetType().GetProperty(property)!.GetValue(record)!;
-    private static Type AppType(string type) => typeof(Obtalix.Revit.App.Commands.CounterCommand).Assembly.GetType("Obtalix.Revit.App.Commands." + type, true)!;
+    private static readonly Assembly AppAssembly = typeof(Obtalix.Revit.App.Commands.CounterCommand).Assembly;
+    private static Type AppType(string type) =>
+        AppAssembly.GetType("Obtalix.Revit.App.Commands." + type) ?? AppAssembly.GetType("Obtalix.Revit.App." + type, true)!;
     private static object AppNew(string type, params object?[] args) => Activator.CreateInstance(AppType(type), args)!;
 
     private static Document WithTemplates(params string[] templates)
@@ -299,5 +302,37 @@ public class StandInJobTests
 
         Assert.Equal(2, type.GetContourSetting().GetContourSettingItems().Count);
         Assert.False(plan.GetCategoryHidden(toposolids));
+    }
+
+    [Fact]
+    public async Task LibraryAssetListsTheTypesOfADownloadedFamilyThroughRevitsApiTurn()
+    {
+        App("RevitTask", "Initialize");
+        var document = WithTemplates("Metric Generic Model.rft");
+        var family = document.Application.NewFamilyDocument(Path.Combine(document.Application.FamilyTemplatePath, "Metric Generic Model.rft"));
+        using (var transaction = new Transaction(family, "types"))
+        {
+            transaction.Start();
+            family.FamilyManager.RenameCurrentType("600 x 600");
+            family.FamilyManager.NewType("900 x 600");
+            transaction.Commit();
+        }
+        var rfa = Path.Combine(Directory.CreateTempSubdirectory("library").FullName, "Table.rfa");
+        family.SaveAs(rfa);
+        var table = new CatalogFamily(Random.Shared.Next(1_000_000, int.MaxValue), "Table", null, null, default, 1, null, null, "Table.rfa", 0, "", null, null);
+        var index = (IFamilyTypeIndex)AppNew("Online.FamilyTypeIndex");
+
+        try
+        {
+            var built = index.BuildAsync(table, rfa);
+            Assert.True(built.IsCompleted);
+            await built;
+            Assert.Equal(["600 x 600", "900 x 600"], index.Read(table));
+        }
+        finally
+        {
+            File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "OBTALIX", "Revit",
+                "online-families", "family-types", $"{table.Id}-v1.json"));
+        }
     }
 }

@@ -11,7 +11,12 @@ public partial class UIApplication
     {
         Application = application;
         ActiveUIDocument = new UIDocument(application.NewDocument(string.Empty, false), this);
+        _session = this;
     }
+
+    // The running session, as Revit hands it to external event handlers: the last one made.
+    private static UIApplication? _session;
+    internal static UIApplication Session => _session ?? new UIApplication();
 
     public ApplicationServices.Application Application { get; }
     public UIDocument? ActiveUIDocument { get; internal set; }
