@@ -6,6 +6,7 @@ using Obtalix.Core.Annotate;
 using Obtalix.Core.Changes;
 using Obtalix.Core.GridLevels;
 using Obtalix.Core.Legends;
+using Obtalix.Core.Rebar;
 using Obtalix.Core.RoofCovering;
 using Obtalix.Revit.Adapter;
 using Xunit;
@@ -292,6 +293,60 @@ public class HostContentJobTests
 
         Assert.Equal("Brick 100", Assert.Single(types).Name);
         Assert.Equal(["Brick 100"], RevitTypeSets.Types(d, 42).Select(x => x.Name));
+    }
+
+    [Fact]
+    public void StairWithLandingRebarsBothFlightsAndTheLandingOfDrawnStairs()
+    {
+        var d = new Document();
+        Stairs stairs;
+        using (var t = new Transaction(d, "stairs"))
+        {
+            t.Start();
+            foreach (var (name, dia) in new[] { ("DB12", 12.0), ("RB9", 9.0), ("DB10", 10.0) })
+            {
+                var bar = RebarBarType.Create(d);
+                bar.Name = name;
+                bar.BarNominalDiameter = bar.BarModelDiameter = F(dia);
+                bar.StandardBendDiameter = bar.StandardHookBendDiameter = F(6 * dia);
+                bar.StirrupTieBendDiameter = F(4 * dia);
+            }
+            var top = Level.Create(d, F(3150));
+            // 18 risers of 175 on 250 goings: 9 up to a 1.2 m landing, 9 on.
+            using var scope = new StairsEditScope(d, "stairs");
+            var id = scope.Start(Level1(d).Id, top.Id);
+            stairs = (Stairs)d.GetElement(id)!;
+            stairs.DesiredRisersNumber = 18;
+            stairs.ActualTreadDepth = F(250);
+            var first = StairsRun.CreateStraightRun(d, id, Line.CreateBound(new XYZ(0, F(600), 0), new XYZ(F(2000), F(600), 0)), StairsRunJustification.Center);
+            first.ActualRunWidth = F(1200);
+            var landing = new CurveLoop();
+            XYZ[] c = [new(F(2000), 0, 0), new(F(3200), 0, 0), new(F(3200), F(1200), 0), new(F(2000), F(1200), 0)];
+            for (var i = 0; i < 4; i++) landing.Append(Line.CreateBound(c[i], c[(i + 1) % 4]));
+            StairsLanding.CreateSketchedLanding(d, id, landing, first.TopElevation);
+            StairsRun.CreateStraightRun(d, id, Line.CreateBound(new XYZ(F(3200), F(600), first.TopElevation), new XYZ(F(5200), F(600), first.TopElevation)), StairsRunJustification.Center);
+            scope.Commit(null!);
+            t.Commit();
+        }
+
+        var read = RevitStairRebar.ReadStairs(stairs)!;
+        var type = StType.Default("ST1", StKind.Landing);
+        var plan = StairRebarPlanner.Plan(read.FlightList, read.LandingList, type, read.Cover);
+        (IReadOnlyList<ElementId> Made, IReadOnlyList<string> Notes) made;
+        using (var t = new Transaction(d, "Stair Rebar"))
+        {
+            t.Start();
+            made = RevitStairRebar.Make(read, plan, new StairRebarSettings([type]));
+            t.Commit();
+        }
+
+        Assert.Equal([9, 9], read.FlightList.Select(f => f.Risers));
+        Assert.Equal(175, read.FlightList[0].Rise, 3);
+        Assert.Equal(StSupport.Landing, read.FlightList[0].Top.Support);
+        Assert.Equal(150, Assert.Single(read.LandingList).Thickness, 3);
+        Assert.Contains(plan.Sets, s => s.Part.StartsWith("landing", StringComparison.Ordinal));
+        Assert.Equal(plan.Sets.Count, made.Made.Count);
+        Assert.Equal(made.Made.Count, RevitStairRebar.Owned(stairs).Count);
     }
 
     private static FamilySymbol Load(Document d, string path, double widthMm, double heightMm)

@@ -128,11 +128,17 @@ public partial class RoomTag : Element
     public Room? Room => Document.GetElement(TaggedLocalRoomId) as Room;
 }
 
+// Stairs between two levels: their risers share the height; runs and landings are drawn in a
+// StairsEditScope.
 public partial class Stairs : Element
 {
     public double BaseElevation { get; internal set; }
-    public double ActualRiserHeight { get; internal set; }
-    public double ActualTreadDepth { get; internal set; }
+    internal double Height { get; set; }
+    private int _risers;
+    public int DesiredRisersNumber { get => _risers; set { var old = _risers; _risers = value; Document?.Changed(() => _risers = old); } }
+    private double? _riser;
+    public double ActualRiserHeight { get => _riser ?? Height / Math.Max(_risers, 1); internal set => _riser = value; }
+    public double ActualTreadDepth { get; set; }
     public ICollection<ElementId> GetStairsRuns() => Document.Elements.OfType<StairsRun>().Where(r => r.StairsId == Id).Select(r => r.Id).ToList();
     public ICollection<ElementId> GetStairsLandings() => Document.Elements.OfType<StairsLanding>().Where(l => l.StairsId == Id).Select(l => l.Id).ToList();
     internal override IEnumerable<XYZ> ExtentPoints() =>
@@ -152,16 +158,75 @@ public abstract partial class StairsComponent : Element
         Footprint.SelectMany(c => c.Tessellate()).Select(p => new XYZ(p.X, p.Y, (Document.GetElement(StairsId) as Stairs)?.BaseElevation + BaseElevation ?? BaseElevation));
 }
 
+public enum StairsRunJustification { Left = 0, Center = 1, Right = 2 }
+
 public partial class StairsRun : StairsComponent
 {
     internal CurveLoop Path { get; set; } = new();
     public int ActualRisersNumber { get; internal set; }
+    public double ActualRunWidth { get; set; } = 1000 / 304.8;
     public CurveLoop GetStairsPath() => CurveLoop.CreateViaCopy(Path);
+
+    public double TopElevation => BaseElevation + ActualRisersNumber * GetStairs().ActualRiserHeight;
+
+    // A straight run along the path, a tread a stairs' tread depth, its base the path's height (above
+    // the stairs' base); its footprint the run's width beside the path as justified.
+    public static StairsRun CreateStraightRun(Document document, ElementId stairsId, Line locationPath, StairsRunJustification justification)
+    {
+        var stairs = document.GetElement(stairsId) as Stairs ?? throw new Autodesk.Revit.Exceptions.ArgumentException("stairsId is not stairs.");
+        if (stairs.ActualTreadDepth <= 0) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The stairs have no tread depth.");
+        var run = document.AddOf(new StairsRun { StairsId = stairsId, BaseElevation = locationPath.GetEndPoint(0).Z,
+            ActualRisersNumber = (int)Math.Round(locationPath.Length / stairs.ActualTreadDepth) + 1 }, BuiltInCategory.OST_StairsRuns);
+        if (document.Elements.OfType<StairsRunType>().FirstOrDefault() is { } type) run.SetTypeId(type.Id);
+        XYZ Flat(XYZ p) => new(p.X, p.Y, 0);
+        XYZ a = Flat(locationPath.GetEndPoint(0)), b = Flat(locationPath.GetEndPoint(1));
+        var left = XYZ.BasisZ.CrossProduct(b.Subtract(a)).Normalize().Multiply(run.ActualRunWidth);
+        var (from, to) = justification switch { StairsRunJustification.Left => (-1.0, 0.0), StairsRunJustification.Right => (0.0, 1.0), _ => (-0.5, 0.5) };
+        run.Path = CurveLoop.Create([Line.CreateBound(a, b)]);
+        XYZ[] c = [a.Add(left.Multiply(from)), b.Add(left.Multiply(from)), b.Add(left.Multiply(to)), a.Add(left.Multiply(to))];
+        run.Footprint = CurveLoop.Create(c.Select((p, i) => (Curve)Line.CreateBound(p, c[(i + 1) % 4])).ToList());
+        return run;
+    }
 }
 
 public partial class StairsLanding : StairsComponent
 {
-    public double Thickness { get; internal set; }
+    public double Thickness => (Document.GetElement(GetTypeId()) as StairsLandingType)?.Thickness ?? 0;
+
+    // A landing of the sketched outline, its top the given height above the stairs' base.
+    public static StairsLanding CreateSketchedLanding(Document document, ElementId stairsId, CurveLoop curveLoop, double baseElevation)
+    {
+        if (document.GetElement(stairsId) is not Stairs) throw new Autodesk.Revit.Exceptions.ArgumentException("stairsId is not stairs.");
+        var landing = document.AddOf(new StairsLanding { StairsId = stairsId, BaseElevation = baseElevation, Footprint = CurveLoop.CreateViaCopy(curveLoop) },
+            BuiltInCategory.OST_StairsLandings);
+        if (document.Elements.OfType<StairsLandingType>().FirstOrDefault() is { } type) landing.SetTypeId(type.Id);
+        return landing;
+    }
+}
+
+public partial class StairsLandingType : ElementType
+{
+    public double Thickness { get; set; }
+}
+
+// Stairs are made and their runs and landings drawn inside an edit scope, within a transaction.
+public partial class StairsEditScope(Document document, string transactionName) : IDisposable
+{
+    private Stairs? _stairs;
+
+    // New stairs from the base level to the top one: risers of at most 180 mm, treads 280 mm deep.
+    public ElementId Start(ElementId baseLevelId, ElementId topLevelId)
+    {
+        if (document.GetElement(baseLevelId) is not Level bottom || document.GetElement(topLevelId) is not Level top)
+            throw new Autodesk.Revit.Exceptions.ArgumentException("The ids are not levels.");
+        _stairs = document.AddOf(new Stairs { BaseElevation = bottom.Elevation, Height = top.Elevation - bottom.Elevation, LevelId = baseLevelId,
+            ActualTreadDepth = 280 / 304.8 }, BuiltInCategory.OST_Stairs);
+        _stairs.DesiredRisersNumber = (int)Math.Ceiling(Math.Round(_stairs.Height / (180 / 304.8), 6));
+        return _stairs.Id;
+    }
+
+    public ElementId Commit(IFailuresPreprocessor failuresPreprocessor) => _stairs?.Id ?? ElementId.InvalidElementId;
+    public void Dispose() { }
 }
 
 public enum StairsUndersideSurfaceStyle { Smooth = 0, Stepped = 1 }

@@ -61,6 +61,8 @@ public partial class Document
         wall.SetCompoundStructure(CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Structure, 200 / 304.8, ElementId.InvalidElementId));
         var floor = Add(new FloorType { FamilyName = "Floor", Name = "Generic 150mm" });
         floor.SetCompoundStructure(CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Structure, 150 / 304.8, ElementId.InvalidElementId));
+        Add(new Autodesk.Revit.DB.Architecture.StairsRunType { FamilyName = "Monolithic Run", Name = "150mm Structural Depth", StructuralDepth = 150 / 304.8 });
+        Add(new Autodesk.Revit.DB.Architecture.StairsLandingType { FamilyName = "Monolithic Landing", Name = "150mm Thickness", Thickness = 150 / 304.8 });
         var roof = Add(new RoofType { FamilyName = "Basic Roof", Name = "Generic - 400mm" });
         roof.SetCompoundStructure(CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Structure, 400 / 304.8, ElementId.InvalidElementId));
         Add(new Phase { Name = "Existing" });
