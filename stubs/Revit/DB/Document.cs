@@ -40,8 +40,8 @@ public partial class Document
         IsModified = false;
     }
 
-    // A new document starts from Revit's default template: its system types, Level 1 and that
-    // level's floor plan, open as the active view.
+    // A new document starts from Revit's default template: its system types (walls, floors, ceilings,
+    // toposolids, slab edges, text, dimensions...), Level 1 and that level's floor plan, open as the active view.
     private void SeedTemplate()
     {
         foreach (var (family, name) in new[]
@@ -63,6 +63,11 @@ public partial class Document
         floor.SetCompoundStructure(CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Structure, 150 / 304.8, ElementId.InvalidElementId));
         Add(new Autodesk.Revit.DB.Architecture.StairsRunType { FamilyName = "Monolithic Run", Name = "150mm Structural Depth", StructuralDepth = 150 / 304.8 });
         Add(new Autodesk.Revit.DB.Architecture.StairsLandingType { FamilyName = "Monolithic Landing", Name = "150mm Thickness", Thickness = 150 / 304.8 });
+        var ceiling = Add(new CeilingType { FamilyName = "Compound Ceiling", Name = "Generic" });
+        ceiling.SetCompoundStructure(CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Finish1, 20 / 304.8, ElementId.InvalidElementId));
+        var topo = Add(new ToposolidType { FamilyName = "Toposolid", Name = "Toposolid" });
+        topo.SetCompoundStructure(CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Structure, 300 / 304.8, ElementId.InvalidElementId));
+        Add(new SlabEdgeType { FamilyName = "Slab Edge", Name = "Thickened 600 x 300" });
         var roof = Add(new RoofType { FamilyName = "Basic Roof", Name = "Generic - 400mm" });
         roof.SetCompoundStructure(CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Structure, 400 / 304.8, ElementId.InvalidElementId));
         Add(new Phase { Name = "Existing" });
