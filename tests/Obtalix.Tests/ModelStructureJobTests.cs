@@ -525,20 +525,19 @@ public class ModelStructureJobTests
     [Fact]
     public void RoofStructureLaysRingBeamsRaftersPurlinsAndPlatesOfAHipRoofInTheDocument()
     {
-        // A 10 × 6 m hip roof, 30° all round, eaves at 3000 (underside); columns 500 in from the corners.
+        // A 10 × 6 m hip roof, 30° all round, eaves at 3000; columns 500 in from the corners.
         var document = new Document();
         Load(document, Rfa("C LIP", BuiltInCategory.OST_StructuralFraming, Box(0, -25, 1000, 25), -100, 0, "C-100x50x20x2.3", [("b", 50), ("h", 100)],
             Directory.CreateTempSubdirectory("h18-clip").FullName));
         var c100 = Assert.Single(RevitRoofStructureReader.FramingTypes(document));
-        double h = 3000 + 3000 * Math.Tan(Math.PI / 6);
-        RsPt P(double x, double y, double z) => new(x, y, z);
-        var faces = new[]
+        FootPrintRoof roof;
+        using (var transaction = new Transaction(document, "roof"))
         {
-            new RsFace("F1", [P(0, 0, 3000), P(10000, 0, 3000), P(7000, 3000, h), P(3000, 3000, h)]),
-            new RsFace("F2", [P(10000, 6000, 3000), P(0, 6000, 3000), P(3000, 3000, h), P(7000, 3000, h)]),
-            new RsFace("F3", [P(0, 6000, 3000), P(0, 0, 3000), P(3000, 3000, h)]),
-            new RsFace("F4", [P(10000, 0, 3000), P(10000, 6000, 3000), P(7000, 3000, h)]),
-        };
+            transaction.Start();
+            roof = Roof(document, (_, _) => true);
+            transaction.Commit();
+        }
+        var faces = RevitRoofStructureReader.Faces(roof, false, out _);
         var columns = new[] { (500, 500), (9500, 500), (9500, 5500), (500, 5500) }
             .Select((c, i) => new RsColumn($"C{i}", $"C{i}", c.Item1, c.Item2, 2800, 200, 200)).ToList();
         var settings = new RsSettings(new[] { RsRole.RingBeam, RsRole.RidgeBeam, RsRole.HipRafter, RsRole.KingPost, RsRole.Rafter, RsRole.Purlin }
@@ -549,10 +548,11 @@ public class ModelStructureJobTests
         {
             transaction.Start();
             var writer = new RevitModelWriter(document);
-            writer.PlaceRoofStructure(plan, Level1(document), writer.RoofTypes(plan.ToMake.Select(m => m.Type)), settings);
+            writer.PlaceRoofStructure(plan, (Level)document.GetElement(roof.LevelId)!, writer.RoofTypes(plan.ToMake.Select(m => m.Type)), settings);
             transaction.Commit();
         }
 
+        Assert.Equal(4, faces.Count);
         Assert.True(plan.CanCreate);
         var made = RevitModelWriter.LastRoofMade;
         Assert.Equal(plan.ToMake.Count(), made.Count);
@@ -567,6 +567,60 @@ public class ModelStructureJobTests
         Assert.Equal(2909 - 50, ((LocationCurve)ring.Location!).Curve.GetEndPoint(0).Z * Ft, 0.5);
         // No roof picked: nothing can be made.
         Assert.False(RsPlanner.Plan([], columns, settings, [], []).CanCreate);
+    }
+
+    /// <summary>A footprint roof over 0..10000 × 0..6000 (mm) at 3000, its edges sloped 30° where asked.</summary>
+    private static FootPrintRoof Roof(Document document, Func<XYZ, XYZ, bool> sloped)
+    {
+        var level = Level.Create(document, 3000 / Ft);
+        XYZ[] c = [new(0, 0, 3000 / Ft), new(10000 / Ft, 0, 3000 / Ft), new(10000 / Ft, 6000 / Ft, 3000 / Ft), new(0, 6000 / Ft, 3000 / Ft)];
+        var footprint = new CurveArray();
+        for (var i = 0; i < 4; i++) footprint.Append(Line.CreateBound(c[i], c[(i + 1) % 4]));
+        var roof = document.Create.NewFootPrintRoof(footprint, level, All<RoofType>(document).First(), out var lines);
+        foreach (ModelCurve line in lines)
+            if (sloped(line.GeometryCurve.GetEndPoint(0), line.GeometryCurve.GetEndPoint(1)))
+            {
+                roof.set_DefinesSlope(line, true);
+                roof.set_SlopeAngle(line, Math.Tan(Math.PI / 6));
+            }
+        return roof;
+    }
+
+    [Fact]
+    public void RoofBorderCapsTheRakesOfAGableRoofAndRefusesAHipRoofThatHasOnlyEaves()
+    {
+        var document = new Document();
+        var symbol = Load(document, Rfa("Roof Flashing", BuiltInCategory.OST_StructuralFraming, Box(0, -75, 1000, 75), -25, 25, "150x50mm",
+            [("Width", 150), ("Height", 50)], Directory.CreateTempSubdirectory("h18-flashing").FullName));
+        FootPrintRoof gable, hip;
+        using (var transaction = new Transaction(document, "roofs"))
+        {
+            transaction.Start();
+            // The gable slopes from its two long sides; the hip from all four.
+            gable = Roof(document, (a, b) => Math.Abs(a.Y - b.Y) < 1e-9);
+            hip = Roof(document, (_, _) => true);
+            transaction.Commit();
+        }
+        var profile = RevitRoofBorder.Measure(document, symbol);
+        var outline = RevitRoofBorder.Read(gable)!;
+        var plan = RoofBorderPlanner.Plan(outline.Edges, profile.OuterMm);
+
+        (IReadOnlyList<ElementId> Placed, int Joined) made;
+        using (var transaction = new Transaction(document, "Roof Border"))
+        {
+            transaction.Start();
+            made = RevitRoofBorder.Make(document, outline, plan, symbol);
+            transaction.Commit();
+        }
+
+        Assert.Equal(4, plan.Pieces.Count);
+        var pieces = Commented(document, "Roof Border");
+        Assert.Equal(made.Placed.Order(), pieces.Select(p => p.Id).Order());
+        // Each rake rises from the eave to the ridge at 3000 + 3000 × tan 30°.
+        var tops = pieces.Select(p => ((LocationCurve)p.Location!).Curve).Select(c => Math.Max(c.GetEndPoint(0).Z, c.GetEndPoint(1).Z) - Math.Min(c.GetEndPoint(0).Z, c.GetEndPoint(1).Z)).ToList();
+        Assert.All(tops, rise => Assert.Equal(3000 * Math.Tan(Math.PI / 6), rise * Ft, 0));
+        Assert.Equal(plan.Joins.Count, made.Joined);
+        Assert.Empty(RoofBorderPlanner.Plan(RevitRoofBorder.Read(hip)!.Edges, profile.OuterMm).Pieces);
     }
 
     /// <summary>A project's own framing type, the section the windows offer from the model.</summary>
