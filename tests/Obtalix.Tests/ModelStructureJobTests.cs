@@ -359,6 +359,51 @@ public class ModelStructureJobTests
         Assert.Empty(SweepPlanner.Vertical(RevitWallCornice.Id(walls[1].Id), up[^1].Item2.StartU, 3500, b.TopMm, section.BandMm, b.Openings));
     }
 
+    [Fact]
+    public void CeilingBorderTrimsTheOuterEdgeAndTheHoleOfACeilingAndJoinsTheCorners()
+    {
+        var document = new Document();
+        var symbol = Band(document, RevitCorniceFamily.CeilingBorder);
+        CurveLoop Loop(params (double X, double Y)[] p) =>
+            CurveLoop.Create(p.Select((q, i) => (Curve)Line.CreateBound(new XYZ(q.X / Ft, q.Y / Ft, 0), new XYZ(p[(i + 1) % p.Length].X / Ft, p[(i + 1) % p.Length].Y / Ft, 0))).ToList());
+        Ceiling ceiling;
+        Floor floor;
+        using (var transaction = new Transaction(document, "ceiling"))
+        {
+            transaction.Start();
+            var level = Level.Create(document, 2700 / Ft);
+            ceiling = Ceiling.Create(document, [Loop((0, 0), (4000, 0), (4000, 3000), (0, 3000)), Loop((1500, 1000), (2500, 1000), (2500, 2000), (1500, 2000))],
+                All<CeilingType>(document).First().Id, level.Id);
+            floor = Floor.Create(document, [Loop((0, 0), (4000, 0), (4000, 3000), (0, 3000))], All<FloorType>(document).First().Id, Level1(document).Id);
+            transaction.Commit();
+        }
+        var section = RevitWallCornice.Measure(document, symbol);
+        var outline = RevitCeilingBorder.Read(document, ceiling)!;
+        var planned = CeilingBorderPlanner.Plan(outline.Loops, true, outline.Underside, section.BandMm, section.ProjectionMm, RevitCorniceFamily.AxisOf(symbol) is not null);
+        var faces = planned.Faces.ToDictionary(f => f.Id, f => RevitCeilingBorder.Face(ceiling, f));
+
+        int joined;
+        using (var transaction = new Transaction(document, "Ceiling Border"))
+        {
+            transaction.Start();
+            var placed = RevitWallCornice.Place(document, planned.Bands.Pieces.Select(p => (faces[p.OpeningId], p)), symbol, section, "Ceiling Border");
+            foreach (var piece in placed) RevitWallCornice.Roll(document, piece, new XYZ(-outline.Underside.A, -outline.Underside.B, 1).Normalize());
+            document.Regenerate();
+            joined = RevitWallCornice.JoinAll(document, placed, planned.Bands.Joins);
+            transaction.Commit();
+        }
+
+        // Four pieces round the ceiling's edge and four round its hole, hung under it: their axes half the 75 band below its underside.
+        var pieces = Commented(document, "Ceiling Border");
+        Assert.Equal(8, pieces.Count);
+        Assert.All(pieces, p => Assert.Equal(outline.Underside.C - 37.5, ((LocationCurve)p.Location!).Curve.GetEndPoint(0).Z * Ft, 0));
+        Assert.Equal(8, planned.Bands.Joins.Count);
+        Assert.Equal(8, joined);
+        // Without holes only the outer edge; a floor is not offered for picking.
+        Assert.Equal(4, CeilingBorderPlanner.Plan(outline.Loops, false, outline.Underside, section.BandMm, section.ProjectionMm, false).Bands.Pieces.Count);
+        Assert.False(RevitCeilingBorder.Offered(floor));
+    }
+
     /// <summary>Two 4 × 5 m bays between seven 200 × 400 beams whose tops lie on Level 2 at 3000.</summary>
     private static (Document Document, Level Level, View View) TwoBays()
     {
