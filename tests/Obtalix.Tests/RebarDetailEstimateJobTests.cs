@@ -83,9 +83,9 @@ public class RebarDetailEstimateJobTests(ITestOutputHelper output)
         }
     }
 
-    static Wall Wall(Document doc, Level level, XYZ a, XYZ b, double heightMm = 3000, bool structural = false) =>
+    static Wall Wall(Document doc, Level level, XYZ a, XYZ b, bool structural = false) =>
         Autodesk.Revit.DB.Wall.Create(doc, Line.CreateBound(a, b), new FilteredElementCollector(doc).OfClass(typeof(WallType)).FirstElementId(),
-            level.Id, heightMm / Ft, 0, false, structural);
+            level.Id, 3000 / Ft, 0, false, structural);
 
     [Fact]
     public void WallRebarTicksStructuralAndPutsAreaReinforcementAndBarsInTwoWallsAndRefusesAnUnknownTypeMark()
@@ -177,13 +177,11 @@ public class RebarDetailEstimateJobTests(ITestOutputHelper output)
         return doc;
     }
 
+    /// <summary>The Quantity command's baseline: the model scanned and kept beside it, then its latest kept scan.</summary>
     static ModelScan ScanAndKeep(Document doc)
     {
-        var (read, skipped) = RevitScanReader.Read(doc);
-        using (var store = EstimateStore.Open(EstimateStore.PathFor(doc.PathName), RevitScanReader.ProjectId(doc), Now))
-            store.SaveScan(read, skipped, Now);
-        using var reopened = EstimateStore.Open(EstimateStore.PathFor(doc.PathName), RevitScanReader.ProjectId(doc), Now);
-        return reopened.LatestScan()!;
+        Assert.True(ScanModelCommand.Scan(doc, "House").Kept);
+        return ScanModelCommand.Latest(doc)!.Scan;
     }
 
     [Fact]
@@ -652,5 +650,42 @@ public class RebarDetailEstimateJobTests(ITestOutputHelper output)
         var back = DetailLayout.DefaultOf(folder, DlWork.Beam)!;
         Assert.Equal((key, beam.Blocks.Count), (back.TitleBlock, back.Blocks.Count));
         Assert.Null(DetailLayout.DefaultOf(folder, DlWork.Footing));
+    }
+
+    [Fact]
+    public void View3DBoxesEachStoreyFromItsLevelToTheNextNamesTheViewsByLevelAndKeepsTheCutAtLeastATenthOfAMetreThick()
+    {
+        var doc = Project(out var level1);
+        using (var t = new Transaction(doc, "storeys"))
+        {
+            t.Start();
+            var level2 = Level.Create(doc, 3500 / Ft);
+            level2.Name = "Level 2";
+            t.Commit();
+        }
+        // The command's Cut: a level's elevation in metres and whether it is a storey.
+        var levels = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>()
+            .Select(l => new CutLevel(l.Name, l.ProjectElevation * Ft / 1000, l.get_Parameter(BuiltInParameter.LEVEL_IS_BUILDING_STORY)?.AsInteger() != 0)).ToList();
+        var type = new FilteredElementCollector(doc).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>().First(v => v.ViewFamily == ViewFamily.ThreeDimensional);
+
+        var made = new List<(View3D View, CutRange Range)>();
+        foreach (var (level, below, above) in new[] { (levels[0], 0.0, 0.0), (levels[0], 0.0, 0.0), (levels[1], 2.0, -3.5) })
+        {
+            var range = View3DCut.Range(levels, level, null, below, above);
+            var names = new FilteredElementCollector(doc).OfClass(typeof(View3D)).Cast<View3D>().Select(v => v.Name).ToList();
+            using var t = new Transaction(doc, "3D View");
+            t.Start();
+            var view = View3D.CreateIsometric(doc, type.Id);
+            view.Name = View3DCut.ViewName(level.Name, names);
+            view.SetSectionBox(new BoundingBoxXYZ { Min = P(-1000, -1000, range.Bottom * 1000), Max = P(11000, 6000, range.Top * 1000) });
+            view.IsSectionBoxActive = true;
+            t.Commit();
+            made.Add((view, range));
+        }
+
+        Assert.Equal(["3D_Level 1 - 001", "3D_Level 1 - 002", "3D_Level 2 - 001"], made.Select(m => m.View.Name));
+        Assert.All(made, m => Assert.True(m.View.IsSectionBoxActive));
+        Assert.Equal((0, 3.5, "Level 1 → Level 2"), (made[0].Range.Bottom, made[0].Range.Top, made[0].Range.Label));
+        Assert.Equal((5.5, 5.6), (made[2].Range.Bottom, made[2].Range.Top));
     }
 }
