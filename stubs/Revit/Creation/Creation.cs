@@ -66,6 +66,34 @@ public partial class Document : ItemFactoryBase
         return tag;
     }
 
+    // A roof on the footprint at the level; the mapping gives the model line of each footprint curve, on
+    // which its slope is set.
+    public FootPrintRoof NewFootPrintRoof(CurveArray footPrint, Level level, RoofType roofType, out ModelCurveArray footPrintToModelCurvesMapping)
+    {
+        var loop = new CurveLoop();
+        foreach (Curve c in footPrint) loop.Append(c);
+        if (loop.IsOpen()) throw new Autodesk.Revit.Exceptions.ArgumentException("The footprint must be a closed loop.");
+        var sketch = Sketch.Of(_document, [loop]);
+        var roof = _document.AddOf(new FootPrintRoof { LevelId = level.Id, Name = roofType.Name }, BuiltInCategory.OST_Roofs);
+        roof.SetTypeId(roofType.Id);
+        roof.SketchId = sketch.Id;
+        sketch.OwnerId = roof.Id;
+        foreach (Curve c in footPrint) roof.Footprint.Add(CurveElement.Make<ModelCurve>(_document, null, c));
+        footPrintToModelCurvesMapping = new ModelCurveArray(roof.Footprint);
+        return roof;
+    }
+
+    // A room placed at the point on the level, bounded by the walls around it.
+    public Autodesk.Revit.DB.Architecture.Room NewRoom(Level level, UV point)
+    {
+        var at = new XYZ(point.U, point.V, level.Elevation);
+        var room = _document.AddOf(new Autodesk.Revit.DB.Architecture.Room { LevelId = level.Id, Name = "Room",
+            Boundary = Autodesk.Revit.DB.Architecture.Room.Enclosure(_document, level, at) }, BuiltInCategory.OST_Rooms);
+        room.Location = new LocationPoint(at) { Owner = room };
+        room.Number = _document.Elements.OfType<Autodesk.Revit.DB.Architecture.Room>().Count().ToString();
+        return room;
+    }
+
     // A spot elevation on the referenced face at the origin, in the view.
     public SpotDimension NewSpotElevation(View view, Reference reference, XYZ origin, XYZ bend, XYZ end, XYZ refPt, bool hasLeader)
     {
@@ -108,6 +136,8 @@ public partial class FamilyItemFactory : ItemFactoryBase
         _document.AddOf(new Sweep(path, profile) { IsSolid = isSolid }, BuiltInCategory.OST_GenericModel);
     public Sweep NewSweep(bool isSolid, CurveArray path, SketchPlane pathPlane, SweepProfile profile, int profileLocationCurveIndex, ProfilePlaneLocation profilePlaneLocation) =>
         _document.AddOf(new Sweep(path, profile) { IsSolid = isSolid }, BuiltInCategory.OST_GenericModel);
+
+    public ReferencePoint NewReferencePoint(XYZ worldPosition) => _document.Add(new ReferencePoint { Position = worldPosition });
 
     public Dimension NewLinearDimension(View view, Line line, ReferenceArray references) => Dimension.Make(_document, view, line, references, null);
 

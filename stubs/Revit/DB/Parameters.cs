@@ -93,6 +93,19 @@ public partial class Parameter
         return true;
     }
 
+    // Takes a value as a family file holds it (numbers as doubles), in this parameter's storage.
+    internal void Hold(object value)
+    {
+        if (IsReadOnly) return;
+        _ = value switch
+        {
+            string text when StorageType == StorageType.String => Set(text),
+            double d when StorageType == StorageType.Integer => Set((int)Math.Round(d)),
+            double d when StorageType == StorageType.Double => Set(d),
+            _ => false
+        };
+    }
+
     internal Parameter CopyTo(Element element)
     {
         var copy = BuiltIn != BuiltInParameter.INVALID && Definition is InternalDefinition
@@ -139,6 +152,7 @@ public partial class InternalDefinition : Definition
             _ => BuiltInStorage.IsLength(builtIn) ? SpecTypeId.Length : SpecTypeId.Number
         };
     }
+    internal InternalDefinition(BuiltInParameter builtIn, string name) : this(builtIn) => Name = name;
     internal InternalDefinition(string name, ForgeTypeId dataType, ElementId id)
     {
         Name = name; DataType = dataType; BuiltInParameter = BuiltInParameter.INVALID; _id = id;
@@ -452,6 +466,13 @@ public partial class FormatOptions
 // What each built-in parameter holds, as Revit defines it; those not listed hold a double.
 internal static partial class BuiltInStorage
 {
+    // The project information's own parameters, all text (declared first: the sets below use it).
+    private static readonly BuiltInParameter[] ProjectInformation =
+    [
+        BuiltInParameter.PROJECT_NAME, BuiltInParameter.PROJECT_NUMBER, BuiltInParameter.CLIENT_NAME, BuiltInParameter.PROJECT_ADDRESS,
+        BuiltInParameter.PROJECT_STATUS, BuiltInParameter.PROJECT_ISSUE_DATE, BuiltInParameter.PROJECT_AUTHOR, BuiltInParameter.PROJECT_BUILDING_NAME,
+        BuiltInParameter.PROJECT_ORGANIZATION_NAME, BuiltInParameter.PROJECT_ORGANIZATION_DESCRIPTION,
+    ];
     private static readonly HashSet<BuiltInParameter> Strings =
     [
         BuiltInParameter.ALL_MODEL_DESCRIPTION, BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, BuiltInParameter.ALL_MODEL_MARK,
@@ -459,7 +480,28 @@ internal static partial class BuiltInStorage
         BuiltInParameter.KEYNOTE_PARAM, BuiltInParameter.NUMBER_PARTITION_PARAM, BuiltInParameter.REBAR_NUMBER,
         BuiltInParameter.SYMBOL_FAMILY_NAME_PARAM, BuiltInParameter.TEXT_FONT, BuiltInParameter.UNIFORMAT_CODE,
         BuiltInParameter.VIEW_DESCRIPTION, BuiltInParameter.VIEWPORT_DETAIL_NUMBER, BuiltInParameter.ARRAY_MARK,
+        .. ProjectInformation,
     ];
+    // Parameters that live on types only.
+    private static readonly HashSet<BuiltInParameter> TypeOnly =
+    [
+        BuiltInParameter.ALL_MODEL_TYPE_MARK, BuiltInParameter.ALL_MODEL_TYPE_COMMENTS, BuiltInParameter.ALL_MODEL_DESCRIPTION,
+        BuiltInParameter.ALL_MODEL_COST, BuiltInParameter.UNIFORMAT_CODE, BuiltInParameter.ALL_MODEL_TYPE_IMAGE,
+    ];
+    private static readonly BuiltInParameter[] InstanceIdentity = [BuiltInParameter.ALL_MODEL_MARK, BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS];
+
+    public static bool CanHold(Element element, BuiltInParameter p) =>
+        (element is ElementType || !TypeOnly.Contains(p)) && (element is ProjectInfo || !ProjectInformation.Contains(p));
+
+    // What an element holds before anything is set: a type its identity data, a model element its
+    // mark and comments, the project information its fields.
+    public static IEnumerable<BuiltInParameter> HeldBy(Element element) => element switch
+    {
+        ProjectInfo => ProjectInformation,
+        ElementType => TypeOnly,
+        { Category.CategoryType: CategoryType.Model } => InstanceIdentity,
+        _ => []
+    };
     private static readonly HashSet<BuiltInParameter> Ids =
     [
         BuiltInParameter.ELEM_TYPE_PARAM, BuiltInParameter.ALL_MODEL_IMAGE, BuiltInParameter.ALL_MODEL_TYPE_IMAGE,
@@ -474,7 +516,7 @@ internal static partial class BuiltInStorage
         BuiltInParameter.REBAR_SYSTEM_BAR_TYPE_TOP_DIR_1, BuiltInParameter.REBAR_SYSTEM_BAR_TYPE_TOP_DIR_2,
         BuiltInParameter.REBAR_SYSTEM_HOOK_TYPE_BOTTOM_DIR_1, BuiltInParameter.REBAR_SYSTEM_HOOK_TYPE_BOTTOM_DIR_2,
         BuiltInParameter.REBAR_SYSTEM_HOOK_TYPE_TOP_DIR_1, BuiltInParameter.REBAR_SYSTEM_HOOK_TYPE_TOP_DIR_2,
-        BuiltInParameter.SHAPE_DETAIL_TYPE_HOST_FILLED_REGION_ID, BuiltInParameter.SLAB_EDGE_PROFILE_PARAM,
+        BuiltInParameter.SHAPE_DETAIL_TYPE_HOST_FILLED_REGION_ID, BuiltInParameter.SLAB_EDGE_PROFILE_PARAM, BuiltInParameter.DIM_LEADER_ARROWHEAD,
     ];
     private static readonly HashSet<BuiltInParameter> Integers =
     [
@@ -489,6 +531,7 @@ internal static partial class BuiltInStorage
         BuiltInParameter.PLAN_VIEW_NORTH, BuiltInParameter.LEGEND_COMPONENT_VIEW, BuiltInParameter.VIEWPORT_ATTR_SHOW_LABEL,
         BuiltInParameter.VIEWPORT_ATTR_SHOW_EXTENSION_LINE, BuiltInParameter.LEADER_OFFSET_SHEET, BuiltInParameter.LINEAR_DIM_OPEN_ARROWHEAD,
         BuiltInParameter.VIS_GRAPHICS_MODEL, BuiltInParameter.VIS_GRAPHICS_FILTERS, BuiltInParameter.ARROW_TYPE,
+        BuiltInParameter.TEXT_STYLE_ITALIC, BuiltInParameter.TEXT_STYLE_UNDERLINE, BuiltInParameter.ARROW_FILLED, BuiltInParameter.DIM_WITNS_LINE_CNTRL_PARAM,
     ];
     private static readonly HashSet<BuiltInParameter> NotLengths =
     [
