@@ -1,0 +1,236 @@
+using Autodesk.Revit.ApplicationServices;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
+using Obtalix.Core.Changes;
+using Obtalix.Core.Dimensions;
+using Obtalix.Core.Estimate.Library;
+using Obtalix.Core.Estimate.Readiness;
+using Obtalix.Core.QuickStructure;
+using Obtalix.Core.Rebar;
+using Obtalix.Core.Setup;
+using Obtalix.Revit.Adapter;
+using Xunit;
+
+namespace Obtalix.Tests;
+
+/// <summary>Jobs that ended wrongly on good input (issue 14), each through its own chain on a stand-in document.</summary>
+public class SlipJobTests
+{
+    private const double Ft = 304.8;
+
+    private static XYZ Mm(double x, double y, double z = 0) => new(x / Ft, y / Ft, z / Ft);
+
+    /// <summary>The add-in's install folder for its own families, where the writer loads them from.</summary>
+    private static readonly string AddinFolder = Path.Combine(Path.GetDirectoryName(typeof(RevitModelWriter).Assembly.Location)!, "Families");
+
+    /// <summary>The host's part: a family made through a family document (one type of the family's name, an optional
+    /// box) and saved into the folder.</summary>
+    private static string SaveFamily(string folder, string name, BuiltInCategory category, FamilyPlacementType placement,
+        (string Name, double Mm)[] values, (double X0, double Y0, double X1, double Y1, double Z0, double Z1)? box = null)
+    {
+        string template = Path.Combine(Directory.CreateTempSubdirectory("rft").FullName, "family.rft");
+        File.WriteAllText(template, "");
+        Document family = new Application().NewFamilyDocument(template);
+        using (var t = new Transaction(family, "family"))
+        {
+            t.Start();
+            family.OwnerFamily!.FamilyCategory = Category.GetCategory(family, category);
+            family.OwnerFamily.FamilyPlacementType = placement;
+            var manager = family.FamilyManager;
+            manager.NewType(name);
+            foreach (var (parameter, mm) in values)
+                manager.Set(manager.get_Parameter(parameter) ?? manager.AddParameter(parameter, GroupTypeId.Geometry, SpecTypeId.Length, false), mm / Ft);
+            if (box is var (x0, y0, x1, y1, z0, z1))
+            {
+                XYZ[] corners = [Mm(x0, y0), Mm(x1, y0), Mm(x1, y1), Mm(x0, y1)];
+                var loop = new CurveArray();
+                for (int i = 0; i < 4; i++) loop.Append(Line.CreateBound(corners[i], corners[(i + 1) % 4]));
+                var profile = new CurveArrArray();
+                profile.Append(loop);
+                family.FamilyCreate.NewExtrusion(true, profile, SketchPlane.Create(family, Plane.CreateByNormalAndOrigin(XYZ.BasisZ, XYZ.Zero)), z1 / Ft)
+                    .StartOffset = z0 / Ft;
+            }
+            t.Commit();
+        }
+        Directory.CreateDirectory(folder);
+        string rfa = Path.Combine(folder, name + ".rfa");
+        family.SaveAs(rfa, new SaveAsOptions { OverwriteExistingFile = true });
+        return rfa;
+    }
+
+    private static ChangeSetResult Apply(Document document, Obtalix.Core.Abstractions.IChangeSet changes)
+    {
+        using var t = new Transaction(document, "Obtalix");
+        t.Start();
+        var result = ChangeSetApplier.Apply(changes, new RevitModelWriter(document));
+        if (result.Success) t.Commit(); else t.RollBack();
+        return result;
+    }
+
+    [Fact]
+    public void QuickStructurePlacesFootingsColumnsAndBeamsAtEveryCrossingOnTwoLevels()
+    {
+        string[] families =
+        [
+            SaveFamily(AddinFolder, "Footing(ฐานราก)", BuiltInCategory.OST_StructuralFoundation, FamilyPlacementType.OneLevelBased,
+                [("Width", 1000), ("Length", 1000), ("Foundation Thickness", 500)], (-500, -500, 500, 500, -500, 0)),
+            SaveFamily(AddinFolder, "Column(เสา)", BuiltInCategory.OST_StructuralColumns, FamilyPlacementType.OneLevelBased,
+                [("b", 200), ("h", 200)], (-100, -100, 100, 100, 0, 3000)),
+            SaveFamily(AddinFolder, "Beam(คาน)", BuiltInCategory.OST_StructuralFraming, FamilyPlacementType.CurveDrivenStructural,
+                [("b", 200), ("h", 400)], (0, -100, 1000, 100, -400, 0)),
+        ];
+        try
+        {
+            var document = new Document();
+            using (var t = new Transaction(document, "grids"))
+            {
+                t.Start();
+                Level.Create(document, 3000 / Ft).Name = "Level 2";
+                foreach (var (name, a, b) in new[] { ("1", Mm(0, -2000), Mm(0, 7000)), ("2", Mm(6000, -2000), Mm(6000, 7000)),
+                    ("A", Mm(-2000, 0), Mm(8000, 0)), ("B", Mm(-2000, 5000), Mm(8000, 5000)) })
+                    Grid.Create(document, Line.CreateBound(a, b)).Name = name;
+                new RevitModelWriter(document).LoadQuickStructureFamilies();
+                t.Commit();
+            }
+            var input = RevitQuickStructureReader.Read(document);
+            var settings = new QsSettings(input.Footings[0], input.Columns[0], input.Beams[0],
+                input.Levels.Select(l => new QsLevelChoice(l.Id, true, 0)).ToList(), -1500, input.Grids.Select(g => g.Id).ToList());
+            var plan = QsPlanner.Plan(input.Grids, input.Levels, settings, input.Existing);
+
+            var result = Apply(document, QsChangeSet.Build(plan));
+
+            Assert.Empty(result.Failures.Select(f => f.Reason));
+            Assert.Equal((4, 8, 8), (plan.Count(QsKind.Footing), plan.Count(QsKind.Column), plan.Count(QsKind.Beam)));
+            Assert.Equal(20, RevitQuickStructureReader.Read(document).Existing.Count);
+        }
+        finally
+        {
+            foreach (var rfa in families) File.Delete(rfa);
+        }
+    }
+
+    [Fact]
+    public void ReadinessReadsBackTheAssemblyCodesItWroteWithAWallWithoutALevelInTheModel()
+    {
+        var document = new Document();
+        using (var t = new Transaction(document, "model"))
+        {
+            t.Start();
+            var level = new FilteredElementCollector(document).OfClass(typeof(Level)).Cast<Level>().First();
+            var wallType = new FilteredElementCollector(document).OfClass(typeof(WallType)).First().Id;
+            var floorType = new FilteredElementCollector(document).OfClass(typeof(FloorType)).First().Id;
+            Wall.Create(document, Line.CreateBound(Mm(0, 0), Mm(4000, 0)), wallType, level.Id, 3000 / Ft, 0, false, false);
+            Wall.Create(document, Line.CreateBound(Mm(0, 5000), Mm(4000, 5000)), wallType, ElementId.InvalidElementId, 3000 / Ft, 0, false, false);
+            Floor.Create(document, [CurveLoop.Create([Line.CreateBound(Mm(0, 0), Mm(4000, 0)), Line.CreateBound(Mm(4000, 0), Mm(4000, 5000)),
+                Line.CreateBound(Mm(4000, 5000), Mm(0, 5000)), Line.CreateBound(Mm(0, 5000), Mm(0, 0))])], floorType, level.Id);
+            t.Commit();
+        }
+        using var library = LibraryStore.Open(LibraryStore.PathIn(Directory.CreateTempSubdirectory("obtalix-slip").FullName), DateTimeOffset.Now);
+        ReadinessReport Check() => ReadinessCheck.Run(RevitReadinessReader.Read(document), library.UniFormats(), library.UniFormatWbs());
+
+        var before = Check();
+        var plan = CodeWrites.Plan(before, before.Categories.SelectMany(c => c.Types).Select(t => AiClassify.KeyOf(t.Type)).ToHashSet());
+        var written = RevitAssemblyCodeWriter.Write(document, plan, null);
+        var after = Check();
+
+        Assert.Equal(2, written.Written);
+        Assert.Equal(plan.Select(p => p.NewCode).Order(), after.Categories.SelectMany(c => c.Types).Select(t => t.Type.AssemblyCode).Order());
+        Assert.DoesNotContain(after.Categories.SelectMany(c => c.Types), t => t.Status == TypeStatus.Guess);
+        Assert.Single(Assert.Single(after.Issues, i => i.Kind == IssueKind.NoLevel).ElementIds);
+    }
+
+    [Fact]
+    public void GridDimensionsWithTheDefaultChoiceTakeTheSettingsGridDimensionType()
+    {
+        var document = new Document();
+        using (var t = new Transaction(document, "grids"))
+        {
+            t.Start();
+            foreach (var (name, a, b) in new[] { ("1", Mm(0, 0), Mm(0, 12000)), ("2", Mm(6000, 0), Mm(6000, 12000)),
+                ("A", Mm(-2000, 1000), Mm(8000, 1000)), ("B", Mm(-2000, 9000), Mm(8000, 9000)) })
+                Grid.Create(document, Line.CreateBound(a, b)).Name = name;
+            t.Commit();
+        }
+        var reader = new RevitDimensionReader(document);
+        var views = GridDimensionRules.Offerable(reader.Views()).ToList();
+        var settings = new DimensionSettings(5, 5, new HashSet<DimensionSide> { DimensionSide.Top, DimensionSide.Left }, true, true);
+        var plan = GridDimensionBatch.Plan(reader.Contents(views), settings, DimensionTypeChoice.Options(reader.LinearTypes())[0].GlobalId, KhElementIds.New);
+
+        var result = Apply(document, plan.ToChangeSet());
+
+        Assert.Empty(result.Failures.Select(f => f.Reason));
+        var grid = RevitStandards.DimensionType(document, DimensionRole.Grid).Id;
+        var dimensions = new FilteredElementCollector(document).OfClass(typeof(Dimension)).ToElements();
+        Assert.Equal(2, dimensions.Count);
+        Assert.All(dimensions, d => Assert.Equal(grid, d.GetTypeId()));
+    }
+
+    /// <summary>An App-internal step of a command, called by its name.</summary>
+    private static object? App(string type, string method, params object?[] args)
+    {
+        var t = typeof(Obtalix.Revit.App.Commands.BoqCommand).Assembly.GetType("Obtalix.Revit.App.Commands." + type, true)!;
+        try { return t.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).Single(m => m.Name == method && m.GetParameters().Length == args.Length).Invoke(null, args); }
+        catch (TargetInvocationException e) { ExceptionDispatchInfo.Throw(e.InnerException!); throw; }
+    }
+
+    [Fact]
+    public void FootingDetailDrawsTheSheetOfAFootingWithBarsWithItsLeanConcreteAndSandMarks()
+    {
+        var paper = FdQuick.DefaultPaper;
+        string[] families =
+        [
+            SaveFamily(AddinFolder, paper.Family, BuiltInCategory.OST_TitleBlocks, FamilyPlacementType.OneLevelBased,
+                [("Sheet Width", paper.WidthMm), ("Sheet Height", paper.HeightMm)]),
+            SaveFamily(AddinFolder, "View Title_View Name", BuiltInCategory.OST_GenericAnnotation, FamilyPlacementType.OneLevelBased, []),
+        ];
+        try
+        {
+            var document = new Document();
+            FamilyInstance footing;
+            using (var t = new Transaction(document, "footing"))
+            {
+                t.Start();
+                foreach (var (name, d) in new[] { ("DB16", 16.0), ("RB9", 9.0) })
+                {
+                    var bar = RebarBarType.Create(document);
+                    bar.Name = name;
+                    bar.BarNominalDiameter = bar.BarModelDiameter = d / Ft;
+                    bar.StandardBendDiameter = bar.StandardHookBendDiameter = 6 * d / Ft;
+                    bar.StirrupTieBendDiameter = 4 * d / Ft;
+                }
+                document.LoadFamily(SaveFamily(Directory.CreateTempSubdirectory("ftg").FullName, "FTG", BuiltInCategory.OST_StructuralFoundation,
+                    FamilyPlacementType.OneLevelBased, [], (-750, -750, 750, 750, -600, 0)), out Family? family);
+                var symbol = (FamilySymbol)document.GetElement(family!.GetFamilySymbolIds().First())!;
+                symbol.Activate();
+                var level = new FilteredElementCollector(document).OfClass(typeof(Level)).Cast<Level>().First();
+                footing = document.Create.NewFamilyInstance(XYZ.Zero, symbol, level, StructuralType.Footing);
+                // Rectangular Footing's own chain makes its bars.
+                var read = RevitFootingBars.ReadFooting(footing)!;
+                RevitFootingBars.Make(read, FootingRebarPlanner.Plan(read.Cap.WithCover(null, null, null), FoType.Default("F1", FoKind.Rectangular)), "F1");
+                t.Commit();
+            }
+
+            ViewSheet sheet;
+            using (var t = new Transaction(document, "Footing Detail"))
+            {
+                t.Start();
+                var anchor = App("FootingDetailSheets", "Of", footing);
+                sheet = (ViewSheet)App("FootingDetailSheets", "Draw", document, anchor, App("FootingRebarMaker", "Partition", footing),
+                    FdQuick.AllParts, "F-", 1, paper, true, null)!;
+                t.Commit();
+            }
+
+            Assert.Equal("F-01", sheet.SheetNumber);
+            Assert.Equal(5, sheet.GetAllPlacedViews().Count);
+            Assert.Single(new FilteredElementCollector(document, sheet.Id).OfCategory(BuiltInCategory.OST_TitleBlocks).WhereElementIsNotElementType());
+            // Both sections mark the lean concrete, which has no bar.
+            Assert.Equal(2, new FilteredElementCollector(document).OfClass(typeof(TextNote)).Cast<TextNote>().Count(n => n.Text == FdLeaders.LeanConcrete(50d)));
+        }
+        finally
+        {
+            foreach (var rfa in families) File.Delete(rfa);
+        }
+    }
+}
