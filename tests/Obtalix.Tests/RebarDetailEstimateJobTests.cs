@@ -14,13 +14,12 @@ using Obtalix.Core.Views;
 using Obtalix.Revit.App.Commands;
 using Obtalix.Revit.Adapter;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace Obtalix.Tests;
 
 /// <summary>The rebar, detail, site, view and estimate jobs, each through the steps its command runs
 /// below its window, on a stand-in document; then what landed is read back.</summary>
-public class RebarDetailEstimateJobTests(ITestOutputHelper output)
+public class RebarDetailEstimateJobTests
 {
     const double Ft = 304.8;
 
@@ -606,7 +605,7 @@ public class RebarDetailEstimateJobTests(ITestOutputHelper output)
             t.Commit();
         }
         var read = RevitColorizeReader.Read(doc, view, []);
-        var field = read.Items[0].Values.Keys.First(k => k.Contains("Type", StringComparison.OrdinalIgnoreCase));
+        const string field = "Type";
         var groups = ColorizeGroups.Build(read.Items, ColorizeScope.AllViewElements, field).SelectMany(g => g.Groups).ToList();
         Assert.Equal([1, 2], groups.Select(g => g.ElementIds.Count));
         var colours = groups.Select((g, i) => (g.Key, Colour: i == 0 ? Rgb.Parse("#E4572E") : Rgb.Parse("#29B6C6"))).ToDictionary(x => x.Key, x => x.Colour);
@@ -687,5 +686,52 @@ public class RebarDetailEstimateJobTests(ITestOutputHelper output)
         Assert.All(made, m => Assert.True(m.View.IsSectionBoxActive));
         Assert.Equal((0, 3.5, "Level 1 → Level 2"), (made[0].Range.Bottom, made[0].Range.Top, made[0].Range.Label));
         Assert.Equal((5.5, 5.6), (made[2].Range.Bottom, made[2].Range.Top));
+    }
+
+    [Fact]
+    public void DetailListListsTheDrawnFootingAndBeamSheetsWithTheirState()
+    {
+        var doc = Reinforced(out _, out _, out var beam);
+        var writer = new RevitModelWriter(doc);
+        FamilyInstance footing;
+        using (var t = new Transaction(doc, "footing"))
+        {
+            t.Start();
+            footing = doc.Create.NewFamilyInstance(P(0, 6000), Family(doc, "F 1500", BuiltInCategory.OST_StructuralFoundation, -750, -750, 750, 750, -600, 0),
+                new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().First(), StructuralType.Footing);
+            var read = RevitFootingBars.ReadFooting(footing)!;
+            var settings = new FootingRebarSettings([FoType.Default("F1", FoKind.Rectangular)]);
+            RevitFootingBars.SetCover(footing, settings.Cover, settings.CoverBottom, settings.CoverOther);
+            RevitFootingBars.Make(read, FootingRebarPlanner.Plan(read.Cap.WithCover(null, null, null), settings.Types[0]), "F1");
+            t.Commit();
+        }
+        using (var t = new Transaction(doc, "sheets"))
+        {
+            t.Start();
+            var anchor = FootingDetailSheets.Of(footing)!;
+            FootingDetailSheets.Draw(doc, anchor, "F1", FdQuick.AllParts, "F-", 1, FdQuick.DefaultPaper, true, null);
+            var (held, name) = BeamDetailSheets.Named(doc, [beam]).Single();
+            // BeamDetailSheets.Draw less the bar colours, which are WPF's.
+            var sheet = writer.BeamSheet(held.Read, held.Bars, name, held.Grids, "B-", 1, FdQuick.Paper("A3"));
+            writer.KeepBeamSheetState(sheet, new([.. held.Read.Beams.Select(b => b.UniqueId)], held.Read.Title, BeamDetailSheets.Notes(doc, held.Bars), null!, DateTime.Now));
+            t.Commit();
+        }
+        // The list's read: each kept sheet with the state of the bars it was drawn from.
+        List<(string Number, string Partition, FdStatus Status)> Rows() =>
+        [
+            .. writer.FootingSheets().Select(f => (f.Sheet.SheetNumber, f.Partition, FootingDetailSheets.Held(doc, f.State) is { } anchor
+                ? FdList.Status(f.State, true, FootingDetailSheets.Notes(doc, anchor.Bars)) : FdList.Status(f.State, false, []))),
+            .. writer.BeamSheets().Select(b => (b.Sheet.SheetNumber, b.Partition, BeamDetailSheets.Of(doc, b.State) is { } held
+                ? FdList.Status(new FdSheetState("beam", "", 1, [], b.State.Bars, b.State.MadeAt), true, BeamDetailSheets.Notes(doc, held.Bars)) : FdStatus.AnchorGone)),
+        ];
+        Assert.Equal([("F-01", "F1", FdStatus.UpToDate), ("B-01", "คาน", FdStatus.UpToDate)], Rows());
+
+        using (var t = new Transaction(doc, "beam again"))
+        {
+            t.Start();
+            BeamRebar([beam], BmKind.Single);
+            t.Commit();
+        }
+        Assert.Equal([FdStatus.UpToDate, FdStatus.BarsChanged], Rows().Select(r => r.Status));
     }
 }
