@@ -209,7 +209,7 @@ public class RebarDetailEstimateJobTests
     public void EstimateLibraryKeepsARetiredWbsCodeAUniFormatLinkAndADeactivatedCostItemAcrossAReopen()
     {
         var path = LibraryStore.PathIn(Directory.CreateTempSubdirectory("obtalix-lib").FullName);
-        string added, second, code, linked;
+        string added, second, code;
         CostItem brick, mortar;
         using (var store = LibraryStore.Open(path, Now))
         {
@@ -226,9 +226,8 @@ public class RebarDetailEstimateJobTests
             // UniFormat: a code linked to the new WBS code; a WBS code the library lacks is not offered.
             var draft = new LinkDraft(store.AllUniFormats(), store.UniFormatWbs(), store.Wbs());
             code = store.AllUniFormats().First(c => c.Level >= 3).Code;
-            linked = second;
             Assert.Null(draft.WbsOf("99999999"));
-            draft.Add(code, linked);
+            draft.Add(code, second);
             store.SaveUniFormatWbs(draft.Links);
 
             // Cost: two items added, one repriced, the other deactivated.
@@ -243,7 +242,7 @@ public class RebarDetailEstimateJobTests
         using var reopened = LibraryStore.Open(path, Now);
         var wbs = reopened.Wbs().ToDictionary(w => w.Code);
         Assert.Equal((false, true), (wbs[added].Active, wbs[second].Active));
-        Assert.Contains(linked, reopened.UniFormatWbs()[code]);
+        Assert.Contains(second, reopened.UniFormatWbs()[code]);
         var costs = reopened.Costs().ToDictionary(c => c.Code);
         Assert.Equal(1.8m, costs[brick.Code].MatRate);
         Assert.False(costs[mortar.Code].Active);
