@@ -127,8 +127,10 @@ public class StandInJobTests
         var document = new Document();
         var standards = RevitStandards.Read(document);
         var heading = standards.Text[TextRole.Heading] with { SizeMm = 7.5, Font = "Tahoma", Bold = true };
+        var general = standards.Dimensions[DimensionRole.General] with { TickMark = "Diagonal 3mm" };
+        Assert.Equal(["Arrow 30 Degree", "Diagonal 3mm"], RevitStandards.TickMarks(document));
 
-        ChangeSetResult result = Apply(document, StandardsChangeSet.Build(standards.With(TextRole.Heading, heading)));
+        ChangeSetResult result = Apply(document, StandardsChangeSet.Build(standards.With(TextRole.Heading, heading).With(DimensionRole.General, general)));
 
         Assert.Empty(result.Failures);
         Assert.True(RevitStandards.IsKeptIn(document));
@@ -136,6 +138,8 @@ public class StandInJobTests
         var type = document.GetElement(RevitStandards.TextType(document, TextRole.Heading))!;
         Assert.Equal(("Tahoma", 7.5, 1), (type.get_Parameter(BuiltInParameter.TEXT_FONT)!.AsString(),
             Math.Round(type.get_Parameter(BuiltInParameter.TEXT_SIZE)!.AsDouble() * 304.8, 3), type.get_Parameter(BuiltInParameter.TEXT_STYLE_BOLD)!.AsInteger()));
+        Assert.Equal("Diagonal 3mm", document.GetElement(RevitStandards.DimensionType(document, DimensionRole.General)
+            .get_Parameter(BuiltInParameter.DIM_LEADER_ARROWHEAD)!.AsElementId())!.Name);
     }
 
     [Fact]

@@ -41,7 +41,7 @@ public partial class Document
     }
 
     // A new document starts from Revit's default template: its system types (walls, floors, ceilings,
-    // toposolids, slab edges, text, dimensions...), Level 1 and that level's floor plan, open as the active view.
+    // toposolids, slab edges, text, dimensions, arrowheads...), Level 1 and that level's floor plan, open as the active view.
     private void SeedTemplate()
     {
         foreach (var (family, name) in new[]
@@ -54,6 +54,8 @@ public partial class Document
             Add(new ViewFamilyType { ViewFamily = family, FamilyName = name, Name = name });
         Add(new TextNoteType { FamilyName = "Text", Name = "2.5mm Arial" });
         Add(new DimensionType { FamilyName = "Linear Dimension Style", Name = "Linear - 2.5mm Arial" });
+        foreach (var arrowhead in new[] { "Arrow 30 Degree", "Diagonal 3mm" })
+            Add(new ElementType { FamilyName = "Arrowhead", Name = arrowhead });
         Add(new SpotDimensionType { FamilyName = "Spot Elevations", Name = "Spot Elevation", StyleType = DimensionStyleType.SpotElevation });
         var solid = FillPatternElement.GetFillPatternElementByName(this, FillPatternTarget.Drafting, "<Solid fill>")!;
         Add(new FilledRegionType { FamilyName = "Filled region", Name = "Solid Black", ForegroundPatternId = solid.Id });

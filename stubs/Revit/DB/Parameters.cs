@@ -482,7 +482,7 @@ internal static partial class BuiltInStorage
         BuiltInParameter.VIEW_DESCRIPTION, BuiltInParameter.VIEWPORT_DETAIL_NUMBER, BuiltInParameter.ARRAY_MARK,
         .. ProjectInformation,
     ];
-    // Parameters that live on types only.
+    // Parameters that live on types only (and an arrowhead's fill on arrowhead types).
     private static readonly HashSet<BuiltInParameter> TypeOnly =
     [
         BuiltInParameter.ALL_MODEL_TYPE_MARK, BuiltInParameter.ALL_MODEL_TYPE_COMMENTS, BuiltInParameter.ALL_MODEL_DESCRIPTION,
@@ -491,7 +491,8 @@ internal static partial class BuiltInStorage
     private static readonly BuiltInParameter[] InstanceIdentity = [BuiltInParameter.ALL_MODEL_MARK, BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS];
 
     public static bool CanHold(Element element, BuiltInParameter p) =>
-        (element is ElementType || !TypeOnly.Contains(p)) && (element is ProjectInfo || !ProjectInformation.Contains(p));
+        (element is ElementType || !TypeOnly.Contains(p)) && (element is ProjectInfo || !ProjectInformation.Contains(p))
+        && (p != BuiltInParameter.ARROW_FILLED || element is ElementType { FamilyName: "Arrowhead" });
 
     // What an element holds before anything is set: a type its identity data, a model element its
     // mark and comments, the project information its fields.
