@@ -359,6 +359,51 @@ public class HostContentJobTests
         return symbol;
     }
 
+    [Fact]
+    public void QuickRoofPressedAgainReplacesItsCapsAndKeepsOneRoofPanelMass()
+    {
+        var d = new Document();
+        var panel = Adaptive("Tile Panel", BuiltInCategory.OST_CurtainWallPanels, (0, 0), (300, 0), (300, 300), (0, 300));
+        var cap = Adaptive("Ridge Cap", BuiltInCategory.OST_GenericModel, (0, 0), (300, 0));
+        var templates = Directory.CreateDirectory(Path.Combine(Folder, "quick", "Conceptual Mass")).FullName;
+        File.WriteAllText(Path.Combine(templates, "Metric Mass.rft"), "");
+        d.Application.FamilyTemplatePath = Path.GetDirectoryName(templates)!;
+        FootPrintRoof roof;
+        using (var t = new Transaction(d, "draw"))
+        {
+            t.Start();
+            d.LoadFamily(panel);
+            d.LoadFamily(cap);
+            roof = HipRoof(d);
+            t.Commit();
+        }
+        var chosen = new Dictionary<CoverPart, FamilySymbol> { [CoverPart.Ridge] = RevitRoofCovering.CapTypes(d).Single() };
+        HashSet<RoofLineKind> kinds = [RoofLineKind.Ridge, RoofLineKind.Hip];
+
+        // Create, as the bar's Create runs it: the panels over the roof's tops, then its caps anew.
+        int Press()
+        {
+            var tops = roof.get_Geometry(new Options { ComputeReferences = true })!.OfType<Solid>().SelectMany(s => s.Faces.Cast<Face>())
+                .OfType<PlanarFace>().Where(f => f.FaceNormal.Z > 0.05).Select(f => f.Reference);
+            RevitRoofPanel.Make(d, roof, tops, RevitRoofPanel.PanelTypes(d).Single(), 340, 300, _ => { });
+            using var t = new Transaction(d, "Quick Roof — ครอบ");
+            t.Start();
+            if (RevitRoofCovering.Ours(d, roof) is { Count: > 0 } previous) d.Delete(previous.ToList());
+            var run = RevitRoofCovering.Read(d, roof).Where(l => kinds.Contains(l.Kind)).ToList();
+            var placed = RevitRoofCovering.Make(d, RoofCoveringPlanner.Plan(run, kinds, 330, chosen.ContainsKey, 40).Pieces, chosen).Placed.Count;
+            t.Commit();
+            return placed;
+        }
+        var first = Press();
+        var second = Press();
+
+        Assert.True(first > 0);
+        Assert.Equal(first, second);
+        var instances = new FilteredElementCollector(d).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().ToList();
+        Assert.Equal(second, instances.Count(i => i.Symbol.Family.Name == "Ridge Cap"));
+        Assert.Single(instances, i => i.Symbol.Family.Name == RevitRoofPanel.MassName(roof));
+    }
+
     private static Level Level1(Document d) => new FilteredElementCollector(d).OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.Elevation).First();
 
     private static Wall Wall(Document d, double x0, double y0, double x1, double y1) =>
