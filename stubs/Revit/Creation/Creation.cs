@@ -51,8 +51,10 @@ public partial class Document : ItemFactoryBase
         FamilyInstance.Place(_document, symbol, new LocationPoint(location), level, null, structuralType);
     public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, StructuralType structuralType) =>
         FamilyInstance.Place(_document, symbol, new LocationPoint(location), null, null, structuralType);
+    // An insert hosted on a wall is turned to run along it, as Revit sets it in its wall.
     public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, Level level, StructuralType structuralType) =>
-        FamilyInstance.Place(_document, symbol, new LocationPoint(location), level, null, structuralType, host);
+        FamilyInstance.Place(_document, symbol, new LocationPoint(location, host.Location is LocationCurve { Curve: Line wall }
+            ? Math.Atan2(wall.Direction.Y, wall.Direction.X) : 0), level, null, structuralType, host);
     public FamilyInstance NewFamilyInstance(Curve curve, FamilySymbol symbol, Level level, StructuralType structuralType) =>
         FamilyInstance.Place(_document, symbol, new LocationCurve(curve), level, null, structuralType);
 
