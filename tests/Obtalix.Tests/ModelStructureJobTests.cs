@@ -177,7 +177,7 @@ public class ModelStructureJobTests
         string temple = Landmarks.Name(Landmark.Temple);
         Assert.Equal(["ถนนพหลโยธิน", temple + " 1", temple + " 2", MapEdits.NextName(new MapData([]), MapKind.Project)], read.Items.Select(i => i.Name));
         Assert.Equal(new Pt(0, -10000), Assert.Single(read.Items, i => i.Kind == MapKind.Project).Points[0]);
-        Assert.NotEmpty(RevitViewLayerReader.Drawn(view, MapChangeSet.Layer, MapChangeSet.RoadsSource));
+        Assert.IsType<FilledRegion>(Assert.Single(RevitViewLayerReader.Drawn(view, MapChangeSet.Layer, MapChangeSet.RoadsSource).Select(document.GetElement)));
         Assert.Equal(3, All<FamilyInstance>(document).Count(i => i.OwnerViewId == view.Id));
         Assert.Single(RevitViewLayerReader.Drawn(view, MapChangeSet.Layer, "p1").Select(document.GetElement).OfType<TextNote>());
     }
@@ -253,9 +253,10 @@ public class ModelStructureJobTests
         Assert.Empty(result.Failures);
         Assert.Equal(2, scan.Walls.Count);
         Assert.Single(scan.Skipped);
-        Assert.Equal(2, placements.Count(p => p.Member.Kind == TieKind.Lintel));
-        Assert.Equal(1, placements.Count(p => p.Member.Kind == TieKind.Sill));
-        Assert.Equal(4, placements.Count(p => p.Member.Kind == TieKind.Column && p.Member.EndMm - p.Member.StartMm < 1000));
+        // Lintels over the door's and the window's heads at 2100, a sill beam under the window, a column each side of both.
+        Assert.Equal([2100d, 2100d], placements.Where(p => p.Member.Kind == TieKind.Lintel).Select(p => Math.Round(p.Member.BottomMm)));
+        Assert.Equal(900, Assert.Single(placements, p => p.Member.Kind == TieKind.Sill).Member.TopMm, 6);
+        Assert.Equal([1900d, 2950d, 1250d, 2600d], placements.Where(p => p.Member.Kind == TieKind.Column).Select(p => Math.Round(p.Member.StartMm)));
         var ties = All<FamilyInstance>(document).Where(f => RevitWallTieReader.IsTie(f.Symbol.FamilyName)).ToList();
         Assert.Equal(placements.Count, ties.Count);
         Assert.All(ties, t => Assert.Contains(JoinGeometryUtils.GetJoinedElements(document, t), id => id == a.Id || id == b.Id));
@@ -603,7 +604,8 @@ public class ModelStructureJobTests
         Assert.Equal(plan.ToMake.Count(), made.Count);
         Assert.Equal(4, made.Count(m => m.Member.Role == RsRole.RingBeam && !m.Member.Tie));
         Assert.Equal(4, made.Count(m => m.Member.Role == RsRole.HipRafter));
-        Assert.Equal(4, made.Count(m => m.Member.Role == RsRole.Plate && m.Pieces.Count > 0));
+        // A plate on each column, made through Steel Connections and found in the document.
+        Assert.Equal(4, made.Where(m => m.Member.Role == RsRole.Plate).SelectMany(m => m.Pieces).Select(document.GetElement).OfType<Element>().Count());
         Assert.True(made.Count(m => m.Member.Role == RsRole.Rafter) > 20);
         var framing = All<FamilyInstance>(document).Where(f => f.Symbol.FamilyName == "C LIP").ToList();
         Assert.Equal(made.Where(m => m.Member.Role != RsRole.Plate).Sum(m => m.Pieces.Count), framing.Count);
