@@ -8,6 +8,7 @@ using Obtalix.Core.Changes;
 using Obtalix.Core.Counter;
 using Obtalix.Core.Families;
 using Obtalix.Core.Information;
+using Obtalix.Core.Online;
 using Obtalix.Core.ProjectInfo;
 using Obtalix.Core.Pond;
 using Obtalix.Core.Views;
@@ -30,7 +31,9 @@ public class StandInJobTests
     }
 
     private static object Of(object record, string property) => record.GetType().GetProperty(property)!.GetValue(record)!;
-    private static Type AppType(string type) => typeof(Obtalix.Revit.App.Commands.CounterCommand).Assembly.GetType("Obtalix.Revit.App.Commands." + type, true)!;
+    private static readonly Assembly AppAssembly = typeof(Obtalix.Revit.App.Commands.CounterCommand).Assembly;
+    private static Type AppType(string type) =>
+        AppAssembly.GetType("Obtalix.Revit.App.Commands." + type) ?? AppAssembly.GetType("Obtalix.Revit.App." + type, true)!;
     private static object AppNew(string type, params object?[] args) => Activator.CreateInstance(AppType(type), args)!;
 
     private static Document WithTemplates(params string[] templates)
@@ -124,8 +127,10 @@ public class StandInJobTests
         var document = new Document();
         var standards = RevitStandards.Read(document);
         var heading = standards.Text[TextRole.Heading] with { SizeMm = 7.5, Font = "Tahoma", Bold = true };
+        var general = standards.Dimensions[DimensionRole.General] with { TickMark = "Diagonal 3mm" };
+        Assert.Equal(["Arrow 30 Degree", "Diagonal 3mm"], RevitStandards.TickMarks(document));
 
-        ChangeSetResult result = Apply(document, StandardsChangeSet.Build(standards.With(TextRole.Heading, heading)));
+        ChangeSetResult result = Apply(document, StandardsChangeSet.Build(standards.With(TextRole.Heading, heading).With(DimensionRole.General, general)));
 
         Assert.Empty(result.Failures);
         Assert.True(RevitStandards.IsKeptIn(document));
@@ -133,6 +138,8 @@ public class StandInJobTests
         var type = document.GetElement(RevitStandards.TextType(document, TextRole.Heading))!;
         Assert.Equal(("Tahoma", 7.5, 1), (type.get_Parameter(BuiltInParameter.TEXT_FONT)!.AsString(),
             Math.Round(type.get_Parameter(BuiltInParameter.TEXT_SIZE)!.AsDouble() * 304.8, 3), type.get_Parameter(BuiltInParameter.TEXT_STYLE_BOLD)!.AsInteger()));
+        Assert.Equal("Diagonal 3mm", document.GetElement(RevitStandards.DimensionType(document, DimensionRole.General)
+            .get_Parameter(BuiltInParameter.DIM_LEADER_ARROWHEAD)!.AsElementId())!.Name);
     }
 
     [Fact]
@@ -299,5 +306,37 @@ public class StandInJobTests
 
         Assert.Equal(2, type.GetContourSetting().GetContourSettingItems().Count);
         Assert.False(plan.GetCategoryHidden(toposolids));
+    }
+
+    [Fact]
+    public async Task LibraryAssetListsTheTypesOfADownloadedFamilyThroughRevitsApiTurn()
+    {
+        App("RevitTask", "Initialize");
+        var document = WithTemplates("Metric Generic Model.rft");
+        var family = document.Application.NewFamilyDocument(Path.Combine(document.Application.FamilyTemplatePath, "Metric Generic Model.rft"));
+        using (var transaction = new Transaction(family, "types"))
+        {
+            transaction.Start();
+            family.FamilyManager.RenameCurrentType("600 x 600");
+            family.FamilyManager.NewType("900 x 600");
+            transaction.Commit();
+        }
+        var rfa = Path.Combine(Directory.CreateTempSubdirectory("library").FullName, "Table.rfa");
+        family.SaveAs(rfa);
+        var table = new CatalogFamily(Random.Shared.Next(1_000_000, int.MaxValue), "Table", null, null, default, 1, null, null, "Table.rfa", 0, "", null, null);
+        var index = (IFamilyTypeIndex)AppNew("Online.FamilyTypeIndex");
+
+        try
+        {
+            var built = index.BuildAsync(table, rfa);
+            Assert.True(built.IsCompleted);
+            await built;
+            Assert.Equal(["600 x 600", "900 x 600"], index.Read(table));
+        }
+        finally
+        {
+            File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "OBTALIX", "Revit",
+                "online-families", "family-types", $"{table.Id}-v1.json"));
+        }
     }
 }

@@ -41,7 +41,7 @@ public partial class Document
     }
 
     // A new document starts from Revit's default template: its system types (walls, floors, ceilings,
-    // toposolids, slab edges, text, dimensions...), Level 1 and that level's floor plan, open as the active view.
+    // toposolids, slab edges, text, dimensions, arrowheads...), Level 1 and that level's floor plan, open as the active view.
     private void SeedTemplate()
     {
         foreach (var (family, name) in new[]
@@ -54,6 +54,8 @@ public partial class Document
             Add(new ViewFamilyType { ViewFamily = family, FamilyName = name, Name = name });
         Add(new TextNoteType { FamilyName = "Text", Name = "2.5mm Arial" });
         Add(new DimensionType { FamilyName = "Linear Dimension Style", Name = "Linear - 2.5mm Arial" });
+        foreach (var arrowhead in new[] { "Arrow 30 Degree", "Diagonal 3mm" })
+            Add(new ElementType { FamilyName = "Arrowhead", Name = arrowhead });
         Add(new SpotDimensionType { FamilyName = "Spot Elevations", Name = "Spot Elevation", StyleType = DimensionStyleType.SpotElevation });
         var solid = FillPatternElement.GetFillPatternElementByName(this, FillPatternTarget.Drafting, "<Solid fill>")!;
         Add(new FilledRegionType { FamilyName = "Filled region", Name = "Solid Black", ForegroundPatternId = solid.Id });
@@ -61,6 +63,8 @@ public partial class Document
         wall.SetCompoundStructure(CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Structure, 200 / 304.8, ElementId.InvalidElementId));
         var floor = Add(new FloorType { FamilyName = "Floor", Name = "Generic 150mm" });
         floor.SetCompoundStructure(CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Structure, 150 / 304.8, ElementId.InvalidElementId));
+        Add(new Autodesk.Revit.DB.Architecture.StairsRunType { FamilyName = "Monolithic Run", Name = "150mm Structural Depth", StructuralDepth = 150 / 304.8 });
+        Add(new Autodesk.Revit.DB.Architecture.StairsLandingType { FamilyName = "Monolithic Landing", Name = "150mm Thickness", Thickness = 150 / 304.8 });
         var ceiling = Add(new CeilingType { FamilyName = "Compound Ceiling", Name = "Generic" });
         ceiling.SetCompoundStructure(CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Finish1, 20 / 304.8, ElementId.InvalidElementId));
         var topo = Add(new ToposolidType { FamilyName = "Toposolid", Name = "Toposolid" });
