@@ -5,18 +5,18 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Obtalix.Core.Abstractions;
 using Obtalix.Core.Changes;
+using Obtalix.Core.Contour;
 using Obtalix.Core.Counter;
 using Obtalix.Core.Families;
 using Obtalix.Core.Information;
 using Obtalix.Core.Online;
-using Obtalix.Core.ProjectInfo;
 using Obtalix.Core.Pond;
-using Obtalix.Core.Views;
-using Obtalix.Core.Contour;
-using PondCutFill = Obtalix.Core.Pond.CutFill;
+using Obtalix.Core.ProjectInfo;
 using Obtalix.Core.Setup;
+using Obtalix.Core.Views;
 using Obtalix.Revit.Adapter;
 using Xunit;
+using PondCutFill = Obtalix.Core.Pond.CutFill;
 
 namespace Obtalix.Tests;
 
