@@ -10,6 +10,7 @@ using Obtalix.Core.Rebar;
 using Obtalix.Core.RoofCovering;
 using Obtalix.Revit.Adapter;
 using Xunit;
+using static Obtalix.Tests.StandInModel;
 
 namespace Obtalix.Tests;
 
@@ -399,16 +400,10 @@ public class HostContentJobTests
 
         Assert.True(first > 0);
         Assert.Equal(first, second);
-        var instances = new FilteredElementCollector(d).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().ToList();
+        var instances = All<FamilyInstance>(d);
         Assert.Equal(second, instances.Count(i => i.Symbol.Family.Name == "Ridge Cap"));
         Assert.Single(instances, i => i.Symbol.Family.Name == RevitRoofPanel.MassName(roof));
     }
-
-    private static Level Level1(Document d) => new FilteredElementCollector(d).OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.Elevation).First();
-
-    private static Wall Wall(Document d, double x0, double y0, double x1, double y1) =>
-        Autodesk.Revit.DB.Wall.Create(d, Line.CreateBound(new XYZ(F(x0), F(y0), 0), new XYZ(F(x1), F(y1), 0)),
-            new FilteredElementCollector(d).OfClass(typeof(WallType)).First().Id, Level1(d).Id, F(3000), 0, false, false);
 
     [Fact]
     public void QuickAnnotateDimensionsARoomAcrossItsDoorToTheDoorsLeftAndRightPlanes()

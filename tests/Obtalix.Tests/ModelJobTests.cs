@@ -8,20 +8,12 @@ using Obtalix.Core.Revisions;
 using Obtalix.Core.Wiring;
 using Obtalix.Revit.Adapter;
 using Xunit;
+using static Obtalix.Tests.StandInModel;
 
 namespace Obtalix.Tests;
 
 public class ModelJobTests
 {
-    private static ChangeSetResult Apply(Document document, IChangeSet changes)
-    {
-        using var transaction = new Transaction(document, "Obtalix");
-        transaction.Start();
-        ChangeSetResult result = ChangeSetApplier.Apply(changes, new RevitModelWriter(document));
-        transaction.Commit();
-        return result;
-    }
-
     [Fact]
     public void GridLevelCreatesListedGridsAndLevelsThenReportsNothingLeft()
     {

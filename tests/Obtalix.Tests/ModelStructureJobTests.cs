@@ -17,23 +17,13 @@ using Obtalix.Core.WallJoins;
 using Obtalix.Core.Wiring;
 using Obtalix.Revit.Adapter;
 using Xunit;
+using static Obtalix.Tests.StandInModel;
 
 namespace Obtalix.Tests;
 
 /// <summary>The model and structure jobs, each through the steps its command runs below its window.</summary>
 public class ModelStructureJobTests
 {
-    private const double Ft = 304.8;
-
-    private static ChangeSetResult Apply(Document document, IChangeSet changes)
-    {
-        using var transaction = new Transaction(document, "Obtalix");
-        transaction.Start();
-        ChangeSetResult result = ChangeSetApplier.Apply(changes, new RevitModelWriter(document));
-        transaction.Commit();
-        return result;
-    }
-
     /// <summary>
     /// A family made through the stand-in's family document, as its author would: one extruded
     /// outline (mm) from z0 to z1 and one type with length values, saved as <c>name.rfa</c> in the
@@ -85,16 +75,6 @@ public class ModelStructureJobTests
         transaction.Commit();
         return symbol;
     }
-
-    private static Level Level1(Document document) =>
-        new FilteredElementCollector(document).OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.Elevation).First();
-
-    private static Wall Wall(Document document, double x1, double y1, double x2, double y2, double heightMm = 3000, WallType? type = null) =>
-        Autodesk.Revit.DB.Wall.Create(document, Line.CreateBound(new XYZ(x1 / Ft, y1 / Ft, 0), new XYZ(x2 / Ft, y2 / Ft, 0)),
-            (type ?? new FilteredElementCollector(document).OfClass(typeof(WallType)).First()).Id, Level1(document).Id, heightMm / Ft, 0, false, false);
-
-    private static List<T> All<T>(Document document) where T : Element =>
-        new FilteredElementCollector(document).OfClass(typeof(T)).Cast<T>().ToList();
 
     /// <summary>A door or window set into a wall, centred at (x, y) with its sill at z (mm).</summary>
     private static FamilyInstance Insert(Document document, FamilySymbol symbol, Wall wall, double x, double y, double z) =>

@@ -14,6 +14,7 @@ using Obtalix.Core.Views;
 using Obtalix.Revit.App.Commands;
 using Obtalix.Revit.Adapter;
 using Xunit;
+using static Obtalix.Tests.StandInModel;
 
 namespace Obtalix.Tests;
 
@@ -21,14 +22,10 @@ namespace Obtalix.Tests;
 /// below its window, on a stand-in document; then what landed is read back.</summary>
 public class RebarDetailEstimateJobTests
 {
-    const double Ft = 304.8;
-
-    static XYZ P(double x, double y, double z = 0) => new(x / Ft, y / Ft, z / Ft);
-
     static Document Project(out Level level)
     {
         var doc = new Document();
-        level = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().First();
+        level = Level1(doc);
         using var t = new Transaction(doc, "bar types");
         t.Start();
         foreach (var (name, d) in new[] { ("DB10", 10.0), ("DB12", 12.0), ("DB16", 16.0), ("DB20", 20.0), ("RB6", 6.0), ("RB9", 9.0) })
@@ -46,7 +43,7 @@ public class RebarDetailEstimateJobTests
     static Floor Slab(Document doc, Level level, double x0, double x1, bool structural)
     {
         var loop = new CurveLoop();
-        XYZ[] c = [P(x0, 0), P(x1, 0), P(x1, 4000), P(x0, 4000)];
+        XYZ[] c = [Mm(x0, 0), Mm(x1, 0), Mm(x1, 4000), Mm(x0, 4000)];
         for (int i = 0; i < 4; i++) loop.Append(Line.CreateBound(c[i], c[(i + 1) % 4]));
         var type = new FilteredElementCollector(doc).OfClass(typeof(FloorType)).FirstElementId();
         return Floor.Create(doc, [loop], type, level.Id, structural, null, 0);
@@ -82,17 +79,13 @@ public class RebarDetailEstimateJobTests
         }
     }
 
-    static Wall Wall(Document doc, Level level, XYZ a, XYZ b, bool structural = false) =>
-        Autodesk.Revit.DB.Wall.Create(doc, Line.CreateBound(a, b), new FilteredElementCollector(doc).OfClass(typeof(WallType)).FirstElementId(),
-            level.Id, 3000 / Ft, 0, false, structural);
-
     [Fact]
     public void WallRebarTicksStructuralAndPutsAreaReinforcementAndBarsInTwoWallsAndRefusesAnUnknownTypeMark()
     {
         var doc = Project(out var level);
         using var t = new Transaction(doc, "wall");
         t.Start();
-        Wall[] walls = [Wall(doc, level, P(0, 0), P(4000, 0), structural: true), Wall(doc, level, P(0, 3000), P(6000, 3000))];
+        Wall[] walls = [Wall(doc, 0, 0, 4000, 0, structural: true), Wall(doc, 0, 3000, 6000, 3000)];
         var settings = WallRebarSettings.Default;
         foreach (var wall in walls)
         {
@@ -163,12 +156,12 @@ public class RebarDetailEstimateJobTests
     static Document SavedModel(string folder)
     {
         var doc = new Document();
-        var level = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().First();
+        var level = Level1(doc);
         using (var t = new Transaction(doc, "model"))
         {
             t.Start();
-            Wall(doc, level, P(0, 0), P(4000, 0));
-            Wall(doc, level, P(4000, 0), P(4000, 5000));
+            Wall(doc, 0, 0, 4000, 0);
+            Wall(doc, 4000, 0, 4000, 5000);
             Slab(doc, level, 0, 5000, false);
             t.Commit();
         }
@@ -186,7 +179,7 @@ public class RebarDetailEstimateJobTests
     [Fact]
     public void QuantityTakesOffLengthsAreasAndVolumesOfAKeptScanAndRefusesABrokenFormula()
     {
-        var folder = Directory.CreateTempSubdirectory("obtalix-qty").FullName;
+        var folder = Folder("qty");
         var scan = ScanAndKeep(SavedModel(folder));
         using var library = LibraryStore.Open(LibraryStore.PathIn(folder), Now);
         var rules = library.QuantityRules();
@@ -208,7 +201,7 @@ public class RebarDetailEstimateJobTests
     [Fact]
     public void EstimateLibraryKeepsARetiredWbsCodeAUniFormatLinkAndADeactivatedCostItemAcrossAReopen()
     {
-        var path = LibraryStore.PathIn(Directory.CreateTempSubdirectory("obtalix-lib").FullName);
+        var path = LibraryStore.PathIn(Folder("lib"));
         string added, second, code;
         CostItem brick, mortar;
         using (var store = LibraryStore.Open(path, Now))
@@ -251,7 +244,7 @@ public class RebarDetailEstimateJobTests
     [Fact]
     public void RecipeSavedOnTheWallsCodePricesTheWallsInTheBoqAfterAReopen()
     {
-        var folder = Directory.CreateTempSubdirectory("obtalix-recipe").FullName;
+        var folder = Folder("recipe");
         var scan = ScanAndKeep(SavedModel(folder));
         var path = LibraryStore.PathIn(folder);
         string code;
@@ -278,7 +271,7 @@ public class RebarDetailEstimateJobTests
     [Fact]
     public void AssemblyCodeLibraryLoadsIntoTheProjectTableAndAFileThatIsNoTableIsRefused()
     {
-        var folder = Directory.CreateTempSubdirectory("obtalix-codes").FullName;
+        var folder = Folder("codes");
         var doc = SavedModel(folder);
         using var library = LibraryStore.Open(LibraryStore.PathIn(folder), Now);
         var rows = UniFormatFile.Rows(library.UniFormats(), RevitReadinessReader.CategoryId);
@@ -309,7 +302,7 @@ public class RebarDetailEstimateJobTests
             t.Start();
             family.OwnerFamily!.FamilyCategory = Category.GetCategory(family, category);
             var loop = new CurveArray();
-            XYZ[] c = [P(x0, y0), P(x1, y0), P(x1, y1), P(x0, y1)];
+            XYZ[] c = [Mm(x0, y0), Mm(x1, y0), Mm(x1, y1), Mm(x0, y1)];
             for (int i = 0; i < 4; i++) loop.Append(Line.CreateBound(c[i], c[(i + 1) % 4]));
             var profile = new CurveArrArray();
             profile.Append(loop);
@@ -326,10 +319,10 @@ public class RebarDetailEstimateJobTests
     }
 
     static FamilyInstance Column(Document doc, Level level, FamilySymbol type, double x) =>
-        doc.Create.NewFamilyInstance(P(x, 0), type, level, StructuralType.Column);
+        doc.Create.NewFamilyInstance(Mm(x, 0), type, level, StructuralType.Column);
 
     static FamilyInstance Beam(Document doc, Level level, FamilySymbol type, double x0, double x1, double y = 0) =>
-        doc.Create.NewFamilyInstance(Line.CreateBound(P(x0, y, 3000), P(x1, y, 3000)), type, level, StructuralType.Beam);
+        doc.Create.NewFamilyInstance(Line.CreateBound(Mm(x0, y, 3000), Mm(x1, y, 3000)), type, level, StructuralType.Beam);
 
     static FamilySymbol ColumnType(Document doc, string name = "C 300x300", double b = 300, double h = 300) =>
         Family(doc, name, BuiltInCategory.OST_StructuralColumns, -b / 2, -h / 2, b / 2, h / 2, 0, 3000);
@@ -503,7 +496,7 @@ public class RebarDetailEstimateJobTests
         using (var t = new Transaction(doc, "bars"))
         {
             t.Start();
-            wall = Wall(doc, level, P(0, 0), P(6000, 0), structural: true);
+            wall = Wall(doc, 0, 0, 6000, 0, structural: true);
             var read = RevitWallRebar.ReadWall(wall);
             RevitWallRebar.Make(read, WallRebarPlanner.Plan(read.Plan, "W1", WallRebarSettings.Default), WallRebarSettings.Default);
             floor = Slab(doc, level, 0, 5000, true);
@@ -539,7 +532,7 @@ public class RebarDetailEstimateJobTests
             new FilteredElementCollector(doc).OfClass(typeof(ViewDrafting)).Cast<ViewDrafting>().Select(v => v.Name).Order());
         Assert.True(texts[0] > 0);
         Assert.Equal(texts[0], texts[1]);
-        var xlsx = Path.Combine(Directory.CreateTempSubdirectory("obtalix-bom").FullName, "bom.xlsx");
+        var xlsx = Path.Combine(Folder("bom"), "bom.xlsx");
         RebarBomExcel.Write(xlsx, report);
         using var zip = System.IO.Compression.ZipFile.OpenRead(xlsx);
         Assert.Contains(zip.Entries, e => e.FullName == "xl/worksheets/sheet2.xml");
@@ -553,7 +546,7 @@ public class RebarDetailEstimateJobTests
         using (var t = new Transaction(doc, "model"))
         {
             t.Start();
-            Wall(doc, level, P(0, 0), P(6000, 0));
+            Wall(doc, 0, 0, 6000, 0);
             view = View3D.CreateIsometric(doc, new FilteredElementCollector(doc).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>()
                 .First(v => v.ViewFamily == ViewFamily.ThreeDimensional).Id);
             t.Commit();
@@ -580,15 +573,6 @@ public class RebarDetailEstimateJobTests
         Assert.False(view.GetCategoryOverrides(walls).CutForegroundPatternColor.IsValid);
     }
 
-    static ChangeSetResult Apply(Document doc, Obtalix.Core.Abstractions.IChangeSet changes)
-    {
-        using var t = new Transaction(doc, changes.Description);
-        t.Start();
-        var result = ChangeSetApplier.Apply(changes, new RevitModelWriter(doc));
-        t.Commit();
-        return result;
-    }
-
     [Fact]
     public void TypeMarkColorizerColoursThreeWallsByTypeKeepsTheirRecordAndRestoreClearsBoth()
     {
@@ -599,7 +583,7 @@ public class RebarDetailEstimateJobTests
         {
             t.Start();
             var brick = ((WallType)new FilteredElementCollector(doc).OfClass(typeof(WallType)).First()).Duplicate("Brick 100");
-            walls = [Wall(doc, level, P(0, 0), P(6000, 0)), Wall(doc, level, P(6000, 0), P(6000, 4000)), Wall(doc, level, P(6000, 4000), P(0, 4000))];
+            walls = [Wall(doc, 0, 0, 6000, 0), Wall(doc, 6000, 0, 6000, 4000), Wall(doc, 6000, 4000, 0, 4000)];
             walls[2].ChangeTypeId(brick.Id);
             t.Commit();
         }
@@ -636,7 +620,7 @@ public class RebarDetailEstimateJobTests
             t.Commit();
         }
         var key = Assert.Single(DetailLayoutCommand.TitleBlocks(doc).Keys);
-        var folder = Directory.CreateTempSubdirectory("obtalix-layout").FullName;
+        var folder = Folder("layout");
         Assert.Empty(DetailLayout.Load(folder));
 
         var beam = DetailLayout.New(DlWork.Beam, "คาน A3", key, 420, 297);
@@ -675,7 +659,7 @@ public class RebarDetailEstimateJobTests
             t.Start();
             var view = View3D.CreateIsometric(doc, type.Id);
             view.Name = View3DCut.ViewName(level.Name, names);
-            view.SetSectionBox(new BoundingBoxXYZ { Min = P(-1000, -1000, range.Bottom * 1000), Max = P(11000, 6000, range.Top * 1000) });
+            view.SetSectionBox(new BoundingBoxXYZ { Min = Mm(-1000, -1000, range.Bottom * 1000), Max = Mm(11000, 6000, range.Top * 1000) });
             view.IsSectionBoxActive = true;
             t.Commit();
             made.Add((view, range));
@@ -696,8 +680,8 @@ public class RebarDetailEstimateJobTests
         using (var t = new Transaction(doc, "footing"))
         {
             t.Start();
-            footing = doc.Create.NewFamilyInstance(P(0, 6000), Family(doc, "F 1500", BuiltInCategory.OST_StructuralFoundation, -750, -750, 750, 750, -600, 0),
-                new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().First(), StructuralType.Footing);
+            footing = doc.Create.NewFamilyInstance(Mm(0, 6000), Family(doc, "F 1500", BuiltInCategory.OST_StructuralFoundation, -750, -750, 750, 750, -600, 0),
+                Level1(doc), StructuralType.Footing);
             var read = RevitFootingBars.ReadFooting(footing)!;
             var settings = new FootingRebarSettings([FoType.Default("F1", FoKind.Rectangular)]);
             RevitFootingBars.SetCover(footing, settings.Cover, settings.CoverBottom, settings.CoverOther);

@@ -18,23 +18,13 @@ using Obtalix.Revit.App.Commands;
 using Obtalix.Revit.App.Online;
 using Obtalix.Ui;
 using Xunit;
+using static Obtalix.Tests.StandInModel;
 
 namespace Obtalix.Tests;
 
 /// <summary>The sheet, export and annotation jobs, each through the steps its command runs below its window.</summary>
 public class SheetExportJobTests
 {
-    private static string Folder(string name) => Directory.CreateTempSubdirectory("obtalix-" + name).FullName;
-
-    private static ChangeSetResult Apply(Document document, IChangeSet changes)
-    {
-        using var transaction = new Transaction(document, "Obtalix");
-        transaction.Start();
-        ChangeSetResult result = ChangeSetApplier.Apply(changes, new RevitModelWriter(document));
-        transaction.Commit();
-        return result;
-    }
-
     private static List<ViewSheet> Sheets(Document document) =>
         new FilteredElementCollector(document).OfClass(typeof(ViewSheet)).Cast<ViewSheet>().OrderBy(s => s.SheetNumber).ToList();
 
@@ -259,7 +249,7 @@ public class SheetExportJobTests
 
     private static FamilyInstance Place(Document document, FamilySymbol symbol, double xMm, double yMm, Element? host = null)
     {
-        var level = new FilteredElementCollector(document).OfClass(typeof(Level)).Cast<Level>().First();
+        var level = Level1(document);
         var at = new XYZ(xMm / 304.8, yMm / 304.8, 0);
         return host is null
             ? document.Create.NewFamilyInstance(at, symbol, level, StructuralType.NonStructural)
@@ -323,9 +313,7 @@ public class SheetExportJobTests
         using (var transaction = new Transaction(document, "model"))
         {
             transaction.Start();
-            var level = new FilteredElementCollector(document).OfClass(typeof(Level)).Cast<Level>().First();
-            var wallType = new FilteredElementCollector(document).OfClass(typeof(WallType)).First().Id;
-            var wall = Wall.Create(document, Line.CreateBound(XYZ.Zero, new XYZ(6000 / 304.8, 0, 0)), wallType, level.Id, 3000 / 304.8, 0, false, false);
+            var wall = Wall(document, 0, 0, 6000, 0);
             var door = Load(document, Family(folder, "Door Single", BuiltInCategory.OST_Doors));
             Place(document, door, 1500, 0, wall);
             Place(document, door, 4000, 0, wall);
@@ -387,7 +375,7 @@ public class SheetExportJobTests
             if (!File.Exists(Path.Combine(families, name + ".rfa"))) File.Move(Family(Folder("addin"), name, category), Path.Combine(families, name + ".rfa"), true);
         string folder = Folder("beams");
         var document = new Document();
-        var level = new FilteredElementCollector(document).OfClass(typeof(Level)).Cast<Level>().First();
+        var level = Level1(document);
         List<FamilyInstance> beams;
         using (var transaction = new Transaction(document, "model"))
         {
@@ -467,8 +455,6 @@ public class SheetExportJobTests
 [Collection(WebsiteCollection.Name)]
 public class FeedbackJobTests(WebsiteFixture website)
 {
-    private static string Folder(string name) => Directory.CreateTempSubdirectory("obtalix-" + name).FullName;
-
     [Fact]
     public async Task FeedbackReachesTheWebsiteAsSentWithItsPicturesAndABlankOneIsNotSent()
     {

@@ -12,16 +12,13 @@ using Obtalix.Core.Rebar;
 using Obtalix.Core.Setup;
 using Obtalix.Revit.Adapter;
 using Xunit;
+using static Obtalix.Tests.StandInModel;
 
 namespace Obtalix.Tests;
 
 /// <summary>Jobs that ended wrongly on good input (issue 14), each through its own chain on a stand-in document.</summary>
 public class SlipJobTests
 {
-    private const double Ft = 304.8;
-
-    private static XYZ Mm(double x, double y, double z = 0) => new(x / Ft, y / Ft, z / Ft);
-
     /// <summary>The add-in's install folder for its own families, where the writer loads them from.</summary>
     private static readonly string AddinFolder = Path.Combine(Path.GetDirectoryName(typeof(RevitModelWriter).Assembly.Location)!, "Families");
 
@@ -58,15 +55,6 @@ public class SlipJobTests
         string rfa = Path.Combine(folder, name + ".rfa");
         family.SaveAs(rfa, new SaveAsOptions { OverwriteExistingFile = true });
         return rfa;
-    }
-
-    private static ChangeSetResult Apply(Document document, Obtalix.Core.Abstractions.IChangeSet changes)
-    {
-        using var t = new Transaction(document, "Obtalix");
-        t.Start();
-        var result = ChangeSetApplier.Apply(changes, new RevitModelWriter(document));
-        if (result.Success) t.Commit(); else t.RollBack();
-        return result;
     }
 
     [Fact]
@@ -118,16 +106,16 @@ public class SlipJobTests
         using (var t = new Transaction(document, "model"))
         {
             t.Start();
-            var level = new FilteredElementCollector(document).OfClass(typeof(Level)).Cast<Level>().First();
+            var level = Level1(document);
             var wallType = new FilteredElementCollector(document).OfClass(typeof(WallType)).First().Id;
             var floorType = new FilteredElementCollector(document).OfClass(typeof(FloorType)).First().Id;
-            Wall.Create(document, Line.CreateBound(Mm(0, 0), Mm(4000, 0)), wallType, level.Id, 3000 / Ft, 0, false, false);
-            Wall.Create(document, Line.CreateBound(Mm(0, 5000), Mm(4000, 5000)), wallType, ElementId.InvalidElementId, 3000 / Ft, 0, false, false);
+            Wall(document, 0, 0, 4000, 0);
+            Autodesk.Revit.DB.Wall.Create(document, Line.CreateBound(Mm(0, 5000), Mm(4000, 5000)), wallType, ElementId.InvalidElementId, 3000 / Ft, 0, false, false);
             Floor.Create(document, [CurveLoop.Create([Line.CreateBound(Mm(0, 0), Mm(4000, 0)), Line.CreateBound(Mm(4000, 0), Mm(4000, 5000)),
                 Line.CreateBound(Mm(4000, 5000), Mm(0, 5000)), Line.CreateBound(Mm(0, 5000), Mm(0, 0))])], floorType, level.Id);
             t.Commit();
         }
-        using var library = LibraryStore.Open(LibraryStore.PathIn(Directory.CreateTempSubdirectory("obtalix-slip").FullName), DateTimeOffset.Now);
+        using var library = LibraryStore.Open(LibraryStore.PathIn(Folder("slip")), DateTimeOffset.Now);
         ReadinessReport Check() => ReadinessCheck.Run(RevitReadinessReader.Read(document), library.UniFormats(), library.UniFormatWbs());
 
         var before = Check();
@@ -204,7 +192,7 @@ public class SlipJobTests
                     FamilyPlacementType.OneLevelBased, [], (-750, -750, 750, 750, -600, 0)), out Family? family);
                 var symbol = (FamilySymbol)document.GetElement(family!.GetFamilySymbolIds().First())!;
                 symbol.Activate();
-                var level = new FilteredElementCollector(document).OfClass(typeof(Level)).Cast<Level>().First();
+                var level = Level1(document);
                 footing = document.Create.NewFamilyInstance(XYZ.Zero, symbol, level, StructuralType.Footing);
                 // Rectangular Footing's own chain makes its bars.
                 var read = RevitFootingBars.ReadFooting(footing)!;

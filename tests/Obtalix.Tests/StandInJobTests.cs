@@ -16,6 +16,7 @@ using Obtalix.Core.Setup;
 using Obtalix.Core.Views;
 using Obtalix.Revit.Adapter;
 using Xunit;
+using static Obtalix.Tests.StandInModel;
 using PondCutFill = Obtalix.Core.Pond.CutFill;
 
 namespace Obtalix.Tests;
@@ -45,15 +46,6 @@ public class StandInJobTests
         return document;
     }
 
-    private static ChangeSetResult Apply(Document document, IChangeSet changes)
-    {
-        using var transaction = new Transaction(document, "Obtalix");
-        transaction.Start();
-        ChangeSetResult result = ChangeSetApplier.Apply(changes, new RevitModelWriter(document));
-        transaction.Commit();
-        return result;
-    }
-
     // Three walls: two of the template's wall type, one of a copy of it.
     private static List<Wall> Walls(Document document)
     {
@@ -63,7 +55,7 @@ public class StandInJobTests
         transaction.Start();
         var brick = type.Duplicate("Brick 100");
         var walls = new[] { (0, 0, 10, 0, type), (10, 0, 10, 6, type), (10, 6, 0, 6, brick) }
-            .Select(w => Wall.Create(document, Line.CreateBound(new XYZ(w.Item1, w.Item2, 0), new XYZ(w.Item3, w.Item4, 0)), w.Item5.Id, level.Id, 10, 0, false, false)).ToList();
+            .Select(w => Autodesk.Revit.DB.Wall.Create(document, Line.CreateBound(new XYZ(w.Item1, w.Item2, 0), new XYZ(w.Item3, w.Item4, 0)), w.Item5.Id, level.Id, 10, 0, false, false)).ToList();
         transaction.Commit();
         return walls;
     }
@@ -94,8 +86,6 @@ public class StandInJobTests
         load.Commit();
         return symbol;
     }
-
-    private static List<T> All<T>(Document document) => new FilteredElementCollector(document).OfClass(typeof(T)).Cast<T>().ToList();
 
     [Fact]
     public void KitchenBuilderMakesAFamilyPerCabinetUnderItsNameAndPlacesEveryBaseCabinet()
