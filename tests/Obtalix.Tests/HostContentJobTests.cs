@@ -1,4 +1,3 @@
-using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Structure;
@@ -24,51 +23,20 @@ public class HostContentJobTests
     // A family made through the family document, as the host's part: its category, one box (mm) and
     // the reference planes named as given (name, x in mm), saved under the file's name.
     private static string Family(string name, BuiltInCategory category, double x0, double x1, double y0, double y1, double z0, double z1,
-        params (string Name, double X)[] planes)
-    {
-        var template = Path.Combine(Folder, "Generic Model.rft");
-        File.WriteAllText(template, "");
-        var family = new Application().NewFamilyDocument(template);
-        using (var t = new Transaction(family, "family"))
+        params (string Name, double X)[] planes) =>
+        Rfa(name, category, Box(x0, y0, x1, y1), z0, z1, folder: Folder, more: family =>
         {
-            t.Start();
-            family.OwnerFamily!.FamilyCategory = Category.GetCategory(family, category);
-            var loop = new CurveArray();
-            XYZ[] c = [new(F(x0), F(y0), F(z0)), new(F(x1), F(y0), F(z0)), new(F(x1), F(y1), F(z0)), new(F(x0), F(y1), F(z0))];
-            for (var i = 0; i < 4; i++) loop.Append(Line.CreateBound(c[i], c[(i + 1) % 4]));
-            var profile = new CurveArrArray();
-            profile.Append(loop);
-            family.FamilyCreate.NewExtrusion(true, profile, SketchPlane.Create(family, Plane.CreateByNormalAndOrigin(XYZ.BasisZ, new XYZ(0, 0, F(z0)))), F(z1 - z0));
             foreach (var (plane, x) in planes)
                 family.FamilyCreate.NewReferencePlane(new XYZ(F(x), -1, 0), new XYZ(F(x), 1, 0), XYZ.BasisZ, family.ActiveView!).Name = plane;
-            t.Commit();
-        }
-        var path = Path.Combine(Folder, name + ".rfa");
-        family.SaveAs(path, new SaveAsOptions { OverwriteExistingFile = true });
-        family.Close(false);
-        return path;
-    }
+        });
 
     // An adaptive family (a curtain panel or a cap), its placement points (mm) made through the family document.
-    private static string Adaptive(string name, BuiltInCategory category, params (double X, double Y)[] points)
-    {
-        var template = Path.Combine(Folder, "Generic Model Adaptive.rft");
-        File.WriteAllText(template, "");
-        var family = new Application().NewFamilyDocument(template);
-        using (var t = new Transaction(family, "family"))
+    private static string Adaptive(string name, BuiltInCategory category, params (double X, double Y)[] points) =>
+        Rfa(name, category, folder: Folder, placement: FamilyPlacementType.Adaptive, more: family =>
         {
-            t.Start();
-            family.OwnerFamily!.FamilyCategory = Category.GetCategory(family, category);
-            family.OwnerFamily.FamilyPlacementType = FamilyPlacementType.Adaptive;
             foreach (var (x, y) in points)
                 AdaptiveComponentFamilyUtils.MakeAdaptivePoint(family, family.FamilyCreate.NewReferencePoint(new XYZ(F(x), F(y), 0)).Id, AdaptivePointType.PlacementPoint);
-            t.Commit();
-        }
-        var path = Path.Combine(Folder, name + ".rfa");
-        family.SaveAs(path, new SaveAsOptions { OverwriteExistingFile = true });
-        family.Close(false);
-        return path;
-    }
+        });
 
     // A hip roof drawn on a 10 × 6 m footprint at 3 m, every side sloping 30°.
     private static FootPrintRoof HipRoof(Document d)
@@ -352,9 +320,7 @@ public class HostContentJobTests
 
     private static FamilySymbol Load(Document d, string path, double widthMm, double heightMm)
     {
-        d.LoadFamily(path, out var family);
-        var symbol = (FamilySymbol)d.GetElement(family!.GetFamilySymbolIds().First())!;
-        symbol.Activate();
+        var symbol = StandInModel.Load(d, path);
         symbol.get_Parameter(BuiltInParameter.FAMILY_WIDTH_PARAM)!.Set(F(widthMm));
         symbol.get_Parameter(BuiltInParameter.FAMILY_HEIGHT_PARAM)!.Set(F(heightMm));
         return symbol;
@@ -416,9 +382,7 @@ public class HostContentJobTests
         using (var t = new Transaction(d, "draw"))
         {
             t.Start();
-            d.LoadFamily(door, out var family);
-            var symbol = (FamilySymbol)d.GetElement(family!.GetFamilySymbolIds().First())!;
-            symbol.Activate();
+            var symbol = StandInModel.Load(d, door);
             symbol.get_Parameter(BuiltInParameter.FAMILY_WIDTH_PARAM)!.Set(F(900));
             var south = Wall(d, 0, 0, 5000, 0);
             Wall(d, 5000, 0, 5000, 4000); Wall(d, 5000, 4000, 0, 4000); Wall(d, 0, 4000, 0, 0);

@@ -1,5 +1,4 @@
 using Autodesk.Revit.DB;
-using Obtalix.Core.Abstractions;
 using Obtalix.Core.Changes;
 using Obtalix.Core.GridLevels;
 using Obtalix.Core.Sheets;

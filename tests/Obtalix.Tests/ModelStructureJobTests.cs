@@ -1,7 +1,5 @@
-using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
-using Obtalix.Core.Abstractions;
 using Obtalix.Core.Changes;
 using Obtalix.Core.FloorSlab;
 using Obtalix.Core.Framing;
@@ -24,58 +22,6 @@ namespace Obtalix.Tests;
 /// <summary>The model and structure jobs, each through the steps its command runs below its window.</summary>
 public class ModelStructureJobTests
 {
-    /// <summary>
-    /// A family made through the stand-in's family document, as its author would: one extruded
-    /// outline (mm) from z0 to z1 and one type with length values, saved as <c>name.rfa</c> in the
-    /// folder (the add-in's own <c>Families/</c> when none is given).
-    /// </summary>
-    private static string Rfa(string name, BuiltInCategory category, (double X, double Y)[] outline, double z0, double z1,
-        string type, (string Name, double Mm)[]? values = null, string? folder = null)
-    {
-        folder ??= Path.Combine(Path.GetDirectoryName(typeof(RevitModelWriter).Assembly.Location)!, "Families");
-        Directory.CreateDirectory(folder);
-        string template = Path.Combine(folder, "template.rft");
-        File.WriteAllText(template, "");
-        Document family = new Application().NewFamilyDocument(template);
-        using (var transaction = new Transaction(family, "family"))
-        {
-            transaction.Start();
-            family.OwnerFamily!.FamilyCategory = Category.GetCategory(family, category);
-            // Framing families are drawn along a curve, as Revit's are.
-            if (category == BuiltInCategory.OST_StructuralFraming) family.OwnerFamily.FamilyPlacementType = FamilyPlacementType.CurveDrivenStructural;
-            var loop = new CurveArray();
-            for (int i = 0; i < outline.Length; i++)
-            {
-                var (a, b) = (outline[i], outline[(i + 1) % outline.Length]);
-                loop.Append(Line.CreateBound(new XYZ(a.X / Ft, a.Y / Ft, z0 / Ft), new XYZ(b.X / Ft, b.Y / Ft, z0 / Ft)));
-            }
-            var profile = new CurveArrArray();
-            profile.Append(loop);
-            family.FamilyCreate.NewExtrusion(true, profile,
-                SketchPlane.Create(family, Plane.CreateByNormalAndOrigin(XYZ.BasisZ, new XYZ(0, 0, z0 / Ft))), (z1 - z0) / Ft);
-            family.FamilyManager.NewType(type);
-            foreach (var (parameter, mm) in values ?? [])
-                family.FamilyManager.Set(family.FamilyManager.AddParameter(parameter, GroupTypeId.Geometry, SpecTypeId.Length, false), mm / Ft);
-            transaction.Commit();
-        }
-        string rfa = Path.Combine(folder, name + ".rfa");
-        family.SaveAs(rfa, new SaveAsOptions { OverwriteExistingFile = true });
-        return rfa;
-    }
-
-    private static (double, double)[] Box(double x0, double y0, double x1, double y1) => [(x0, y0), (x1, y0), (x1, y1), (x0, y1)];
-
-    private static FamilySymbol Load(Document document, string rfa)
-    {
-        using var transaction = new Transaction(document, "load");
-        transaction.Start();
-        document.LoadFamily(rfa, out Family? family);
-        var symbol = (FamilySymbol)document.GetElement(family!.GetFamilySymbolIds().First())!;
-        if (!symbol.IsActive) symbol.Activate();
-        transaction.Commit();
-        return symbol;
-    }
-
     /// <summary>A door or window set into a wall, centred at (x, y) with its sill at z (mm).</summary>
     private static FamilyInstance Insert(Document document, FamilySymbol symbol, Wall wall, double x, double y, double z) =>
         document.Create.NewFamilyInstance(new XYZ(x / Ft, y / Ft, z / Ft), symbol, wall, Level1(document), StructuralType.NonStructural);
@@ -92,7 +38,7 @@ public class ModelStructureJobTests
     {
         var (type, width, height) = RevitCorniceFamily.Types(family)[0];
         Rfa(family, BuiltInCategory.OST_StructuralFraming, Box(0, -width / 2, 1000, width / 2), -height / 2, height / 2, type,
-            [(RevitCorniceFamily.Width, width), (RevitCorniceFamily.Height, height)]);
+            [(RevitCorniceFamily.Width, width), (RevitCorniceFamily.Height, height)], placement: FamilyPlacementType.CurveDrivenStructural);
         RevitCorniceFamily.Offer(document, family);
         string first = RevitCorniceFamily.First(document, family);
         return RevitWallCornice.FramingTypes(document).First(s => RevitWallCornice.Name(s) == first);
@@ -207,7 +153,8 @@ public class ModelStructureJobTests
     [Fact]
     public void WallTieSetsLintelsASillBeamAndJambColumnsIntoTheirWallsAndASecondRunPlacesNothingNew()
     {
-        Rfa(RevitWallTieReader.BeamFamily, BuiltInCategory.OST_StructuralFraming, Box(0, -100, 1000, 100), -75, 75, "200x150", [("b", 200), ("h", 150)]);
+        Rfa(RevitWallTieReader.BeamFamily, BuiltInCategory.OST_StructuralFraming, Box(0, -100, 1000, 100), -75, 75, "200x150", [("b", 200), ("h", 150)],
+            placement: FamilyPlacementType.CurveDrivenStructural);
         Rfa(RevitWallTieReader.ColumnFamily, BuiltInCategory.OST_StructuralColumns, Box(-100, -75, 100, 75), 0, 1000, "200x150", [("b", 200), ("h", 150)]);
         var (doorRfa, windowRfa) = DoorAndWindow();
         var document = new Document();
@@ -389,7 +336,7 @@ public class ModelStructureJobTests
     private static (Document Document, Level Level, View View) TwoBays()
     {
         var beam = Rfa("Test Beam", BuiltInCategory.OST_StructuralFraming, Box(0, -100, 1000, 100), -400, 0, "200x400",
-            [("b", 200), ("h", 400)], Directory.CreateTempSubdirectory("h18-beam").FullName);
+            [("b", 200), ("h", 400)], Directory.CreateTempSubdirectory("h18-beam").FullName, placement: FamilyPlacementType.CurveDrivenStructural);
         var document = new Document();
         var symbol = Load(document, beam);
         Level level;
@@ -451,7 +398,8 @@ public class ModelStructureJobTests
         var rows = PlankPlanner.Plan(picks, beams, PlankSpan.Auto, null, settings, 600, [], 3000);
         // The add-in's plank family, as long as the planks it lays (the stand-in's solids don't stretch).
         double length = rows.First(r => r.Ok).Layout!.LengthMm;
-        Rfa("PrecastPlank(แผ่นพื้นสำเร็จ)", BuiltInCategory.OST_StructuralFraming, Box(0, -175, length, 175), 0, 50, "350x50", [("b", 350), ("h", 50)]);
+        Rfa("PrecastPlank(แผ่นพื้นสำเร็จ)", BuiltInCategory.OST_StructuralFraming, Box(0, -175, length, 175), 0, 50, "350x50", [("b", 350), ("h", 50)],
+            placement: FamilyPlacementType.CurveDrivenStructural);
         var writer = new RevitModelWriter(document);
         using (var transaction = new Transaction(document, "Precast Slab"))
         {
@@ -554,7 +502,7 @@ public class ModelStructureJobTests
         // A 10 × 6 m hip roof, 30° all round, eaves at 3000; columns 500 in from the corners.
         var document = new Document();
         Load(document, Rfa("C LIP", BuiltInCategory.OST_StructuralFraming, Box(0, -25, 1000, 25), -100, 0, "C-100x50x20x2.3", [("b", 50), ("h", 100)],
-            Directory.CreateTempSubdirectory("h18-clip").FullName));
+            Directory.CreateTempSubdirectory("h18-clip").FullName, placement: FamilyPlacementType.CurveDrivenStructural));
         var c100 = Assert.Single(RevitRoofStructureReader.FramingTypes(document));
         FootPrintRoof roof;
         using (var transaction = new Transaction(document, "roof"))
@@ -618,7 +566,7 @@ public class ModelStructureJobTests
     {
         var document = new Document();
         var symbol = Load(document, Rfa("Roof Flashing", BuiltInCategory.OST_StructuralFraming, Box(0, -75, 1000, 75), -25, 25, "150x50mm",
-            [("Width", 150), ("Height", 50)], Directory.CreateTempSubdirectory("h18-flashing").FullName));
+            [("Width", 150), ("Height", 50)], Directory.CreateTempSubdirectory("h18-flashing").FullName, placement: FamilyPlacementType.CurveDrivenStructural));
         FootPrintRoof gable, hip;
         using (var transaction = new Transaction(document, "roofs"))
         {
@@ -652,7 +600,8 @@ public class ModelStructureJobTests
 
     /// <summary>A project's own framing type, the section the windows offer from the model.</summary>
     private static FamilySymbol Stud(Document document) => Load(document, Rfa("Stud", BuiltInCategory.OST_StructuralFraming,
-        Box(0, -25, 1000, 25), -37.5, 37.5, "50x75", [("Width", 50), ("Height", 75)], Directory.CreateTempSubdirectory("h18-stud").FullName));
+        Box(0, -25, 1000, 25), -37.5, 37.5, "50x75", [("Width", 50), ("Height", 75)], Directory.CreateTempSubdirectory("h18-stud").FullName,
+        placement: FamilyPlacementType.CurveDrivenStructural));
 
     [Fact]
     public void SectionProfileListsTheProjectsOwnSectionAndWritesTheBarBendsToItsBarTypes()

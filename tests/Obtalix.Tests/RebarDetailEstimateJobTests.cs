@@ -1,7 +1,5 @@
-using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
-using Obtalix.Core.Changes;
 using Obtalix.Core.Cleanup;
 using Obtalix.Core.Estimate;
 using Obtalix.Core.Estimate.Library;
@@ -293,29 +291,8 @@ public class RebarDetailEstimateJobTests
     /// part: an extrusion over a plan rectangle from z0 to z1 (mm).</summary>
     static FamilySymbol Family(Document project, string name, BuiltInCategory category, double x0, double y0, double x1, double y1, double z0, double z1)
     {
-        var folder = Directory.CreateTempSubdirectory("obtalix-rfa").FullName;
-        var template = Path.Combine(folder, "t.rft");
-        File.WriteAllText(template, "");
-        var family = new Application().NewFamilyDocument(template);
-        using (var t = new Transaction(family, "family"))
-        {
-            t.Start();
-            family.OwnerFamily!.FamilyCategory = Category.GetCategory(family, category);
-            var loop = new CurveArray();
-            XYZ[] c = [Mm(x0, y0), Mm(x1, y0), Mm(x1, y1), Mm(x0, y1)];
-            for (int i = 0; i < 4; i++) loop.Append(Line.CreateBound(c[i], c[(i + 1) % 4]));
-            var profile = new CurveArrArray();
-            profile.Append(loop);
-            var extrusion = family.FamilyCreate.NewExtrusion(true, profile, SketchPlane.Create(family, Plane.CreateByNormalAndOrigin(XYZ.BasisZ, XYZ.Zero)), z1 / Ft);
-            extrusion.StartOffset = z0 / Ft;
-            t.Commit();
-        }
-        var rfa = Path.Combine(folder, name + ".rfa");
-        family.SaveAs(rfa);
-        Assert.True(project.LoadFamily(rfa, out Family? loaded));
-        var symbol = (FamilySymbol)project.GetElement(loaded!.GetFamilySymbolIds().First())!;
-        symbol.Activate();
-        return symbol;
+        Assert.True(project.LoadFamily(Rfa(name, category, Box(x0, y0, x1, y1), z0, z1, folder: Folder("rfa")), out Family? loaded));
+        return FirstType(project, loaded!);
     }
 
     static FamilyInstance Column(Document doc, Level level, FamilySymbol type, double x) =>

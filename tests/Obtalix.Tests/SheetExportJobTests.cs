@@ -1,9 +1,6 @@
-using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
-using Obtalix.Core.Abstractions;
 using Obtalix.Core.Annotate;
-using Obtalix.Core.Changes;
 using Obtalix.Core.Export;
 using Obtalix.Core.Families;
 using Obtalix.Core.Feedback;
@@ -28,25 +25,13 @@ public class SheetExportJobTests
     private static List<ViewSheet> Sheets(Document document) =>
         new FilteredElementCollector(document).OfClass(typeof(ViewSheet)).Cast<ViewSheet>().OrderBy(s => s.SheetNumber).ToList();
 
-    /// <summary>A family made through the stand-in's family document and saved, as its author would.</summary>
-    private static string Family(string folder, string name, BuiltInCategory category)
-    {
-        string template = Path.Combine(folder, "template.rft");
-        File.WriteAllText(template, "");
-        Document family = new Application().NewFamilyDocument(template);
-        family.OwnerFamily!.FamilyCategory = Category.GetCategory(family, category);
-        string rfa = Path.Combine(folder, name + ".rfa");
-        family.SaveAs(rfa);
-        return rfa;
-    }
-
     /// <summary>A project with an A3 title block and three views for sheets: Level 1, Level 2 and a drafting view.</summary>
     private static (Document Document, string Titleblock) Project()
     {
         var document = new Document();
         using var transaction = new Transaction(document, "setup");
         transaction.Start();
-        document.LoadFamily(Family(Folder("titleblock"), "A3 Title Block", BuiltInCategory.OST_TitleBlocks), out Family? loaded);
+        document.LoadFamily(Rfa("A3 Title Block", BuiltInCategory.OST_TitleBlocks, folder: Folder("titleblock")), out Family? loaded);
         var types = new FilteredElementCollector(document).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>().ToList();
         var level2 = Level.Create(document, 3000 / 304.8);
         level2.Name = "Level 2";
@@ -190,7 +175,7 @@ public class SheetExportJobTests
         using (var transaction = new Transaction(document, "families"))
         {
             transaction.Start();
-            document.LoadFamily(Family(made, "Door Single", BuiltInCategory.OST_Doors), out _);
+            document.LoadFamily(Rfa("Door Single", BuiltInCategory.OST_Doors, folder: made), out _);
             transaction.Commit();
         }
         var families = RevitFamilyExport.Read(document);
@@ -239,14 +224,6 @@ public class SheetExportJobTests
             RevisionSheetSelection.For(null, reader.Sheets())));
     }
 
-    private static FamilySymbol Load(Document document, string rfa)
-    {
-        document.LoadFamily(rfa, out Family? loaded);
-        var symbol = (FamilySymbol)document.GetElement(loaded!.GetFamilySymbolIds().First())!;
-        symbol.Activate();
-        return symbol;
-    }
-
     private static FamilyInstance Place(Document document, FamilySymbol symbol, double xMm, double yMm, Element? host = null)
     {
         var level = Level1(document);
@@ -268,9 +245,9 @@ public class SheetExportJobTests
         using (var transaction = new Transaction(document, "devices"))
         {
             transaction.Start();
-            var lamp = Load(document, Family(folder, "Downlight", BuiltInCategory.OST_LightingFixtures));
+            var lamp = Load(document, Rfa("Downlight", BuiltInCategory.OST_LightingFixtures, folder: folder));
             lamps = new[] { (0.0, 0.0), (3000.0, 0.0), (3000.0, 4000.0) }.Select(p => Place(document, lamp, p.Item1, p.Item2).Id).ToList();
-            switchId = Place(document, Load(document, Family(folder, "Switch", BuiltInCategory.OST_LightingDevices)), -2000, 3000).Id;
+            switchId = Place(document, Load(document, Rfa("Switch", BuiltInCategory.OST_LightingDevices, folder: folder)), -2000, 3000).Id;
             view3D = View3D.CreateIsometric(document, new FilteredElementCollector(document).OfClass(typeof(ViewFamilyType))
                 .Cast<ViewFamilyType>().First(v => v.ViewFamily == ViewFamily.ThreeDimensional).Id);
             transaction.Commit();
@@ -314,12 +291,12 @@ public class SheetExportJobTests
         {
             transaction.Start();
             var wall = Wall(document, 0, 0, 6000, 0);
-            var door = Load(document, Family(folder, "Door Single", BuiltInCategory.OST_Doors));
+            var door = Load(document, Rfa("Door Single", BuiltInCategory.OST_Doors, folder: folder));
             Place(document, door, 1500, 0, wall);
             Place(document, door, 4000, 0, wall);
-            Place(document, Load(document, Family(folder, "Window Sliding", BuiltInCategory.OST_Windows)), 3000, 0, wall);
+            Place(document, Load(document, Rfa("Window Sliding", BuiltInCategory.OST_Windows, folder: folder)), 3000, 0, wall);
             foreach (var (name, category) in new[] { ("Door Tag", BuiltInCategory.OST_DoorTags), ("Window Tag", BuiltInCategory.OST_WindowTags), ("Wall Tag", BuiltInCategory.OST_WallTags) })
-                Load(document, Family(folder, name, category));
+                Load(document, Rfa(name, category, folder: folder));
             var sectionType = new FilteredElementCollector(document).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>().First(v => v.ViewFamily == ViewFamily.Section);
             ViewSection.CreateSection(document, sectionType.Id, new BoundingBoxXYZ { Min = new XYZ(-10, -10, -10), Max = new XYZ(30, 20, 20) }).Name = "Section 1";
             transaction.Commit();
@@ -342,37 +319,14 @@ public class SheetExportJobTests
         Assert.Equal(plan.Operations.Count, again.AlreadyTagged);
     }
 
-    /// <summary>A loadable family with one box solid, as its author would make it.</summary>
-    private static FamilySymbol Solid(Document project, string folder, string name, BuiltInCategory category, double x0, double y0, double x1, double y1, double bottomMm, double topMm)
-    {
-        string template = Path.Combine(folder, "template.rft");
-        File.WriteAllText(template, "");
-        Document family = new Application().NewFamilyDocument(template);
-        using (var transaction = new Transaction(family, "solid"))
-        {
-            transaction.Start();
-            family.OwnerFamily!.FamilyCategory = Category.GetCategory(family, category);
-            XYZ[] corners = [new(x0 / 304.8, y0 / 304.8, 0), new(x1 / 304.8, y0 / 304.8, 0), new(x1 / 304.8, y1 / 304.8, 0), new(x0 / 304.8, y1 / 304.8, 0)];
-            var loop = new CurveArray();
-            for (int i = 0; i < 4; i++) loop.Append(Line.CreateBound(corners[i], corners[(i + 1) % 4]));
-            var profile = new CurveArrArray();
-            profile.Append(loop);
-            var extrusion = family.FamilyCreate.NewExtrusion(true, profile, SketchPlane.Create(family, Plane.CreateByNormalAndOrigin(XYZ.BasisZ, XYZ.Zero)), topMm / 304.8);
-            extrusion.StartOffset = bottomMm / 304.8;
-            transaction.Commit();
-        }
-        family.SaveAs(Path.Combine(folder, name + ".rfa"));
-        return Load(project, Path.Combine(folder, name + ".rfa"));
-    }
-
     [Fact]
     public void BeamDetailDrawsASheetForEachPickedLineWithBarsAndRefusesALineWithout()
     {
         // The add-in's own families, which the install folder's Families holds: the A3 title block, the view title, the rebar tag.
-        string families = Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(typeof(RevitModelWriter).Assembly.Location)!, "Families")).FullName;
+        string families = Directory.CreateDirectory(AddinFamilies).FullName;
         var a3 = FrSheet.Papers.Single(p => p.Size == "A3");
         foreach (var (name, category) in new[] { (a3.Family, BuiltInCategory.OST_TitleBlocks), ("View Title_View Name", BuiltInCategory.OST_GenericAnnotation), ("Tag_Structural Rebar", BuiltInCategory.OST_GenericAnnotation) })
-            if (!File.Exists(Path.Combine(families, name + ".rfa"))) File.Move(Family(Folder("addin"), name, category), Path.Combine(families, name + ".rfa"), true);
+            if (!File.Exists(Path.Combine(families, name + ".rfa"))) File.Move(Rfa(name, category, folder: Folder("addin")), Path.Combine(families, name + ".rfa"), true);
         string folder = Folder("beams");
         var document = new Document();
         var level = Level1(document);
@@ -391,8 +345,8 @@ public class SheetExportJobTests
             foreach (var (name, a, b) in new[] { ("1", new XYZ(0, -10, 0), new XYZ(0, 50, 0)), ("2", new XYZ(5000 / 304.8, -10, 0), new XYZ(5000 / 304.8, 50, 0)),
                                                  ("A", new XYZ(-10, 0, 0), new XYZ(30, 0, 0)), ("B", new XYZ(-10, 6000 / 304.8, 0), new XYZ(30, 6000 / 304.8, 0)) })
                 Grid.Create(document, Line.CreateBound(a, b)).Name = name;
-            var column = Solid(document, folder, "C 300", BuiltInCategory.OST_StructuralColumns, -150, -150, 150, 150, 0, 3000);
-            var framing = Solid(document, folder, "B 250x500", BuiltInCategory.OST_StructuralFraming, 0, -125, 5000, 125, -500, 0);
+            var column = Load(document, Rfa("C 300", BuiltInCategory.OST_StructuralColumns, Box(-150, -150, 150, 150), 0, 3000, folder: folder));
+            var framing = Load(document, Rfa("B 250x500", BuiltInCategory.OST_StructuralFraming, Box(0, -125, 5000, 125), -500, 0, folder: folder));
             foreach (var (x, y) in new[] { (0.0, 0.0), (5000.0, 0.0), (0.0, 6000.0), (5000.0, 6000.0), (0.0, 12000.0), (5000.0, 12000.0) })
                 document.Create.NewFamilyInstance(new XYZ(x / 304.8, y / 304.8, 0), column, level, StructuralType.Column);
             beams = new[] { 0.0, 6000.0, 12000.0 }.Select(y => document.Create.NewFamilyInstance(

@@ -1,9 +1,7 @@
 using System.Reflection;
 using System.Runtime.ExceptionServices;
-using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
-using Obtalix.Core.Changes;
 using Obtalix.Core.Dimensions;
 using Obtalix.Core.Estimate.Library;
 using Obtalix.Core.Estimate.Readiness;
@@ -19,55 +17,16 @@ namespace Obtalix.Tests;
 /// <summary>Jobs that ended wrongly on good input (issue 14), each through its own chain on a stand-in document.</summary>
 public class SlipJobTests
 {
-    /// <summary>The add-in's install folder for its own families, where the writer loads them from.</summary>
-    private static readonly string AddinFolder = Path.Combine(Path.GetDirectoryName(typeof(RevitModelWriter).Assembly.Location)!, "Families");
-
-    /// <summary>The host's part: a family made through a family document (one type of the family's name, an optional
-    /// box) and saved into the folder.</summary>
-    private static string SaveFamily(string folder, string name, BuiltInCategory category, FamilyPlacementType placement,
-        (string Name, double Mm)[] values, (double X0, double Y0, double X1, double Y1, double Z0, double Z1)? box = null)
-    {
-        string template = Path.Combine(Directory.CreateTempSubdirectory("rft").FullName, "family.rft");
-        File.WriteAllText(template, "");
-        Document family = new Application().NewFamilyDocument(template);
-        using (var t = new Transaction(family, "family"))
-        {
-            t.Start();
-            family.OwnerFamily!.FamilyCategory = Category.GetCategory(family, category);
-            family.OwnerFamily.FamilyPlacementType = placement;
-            var manager = family.FamilyManager;
-            manager.NewType(name);
-            foreach (var (parameter, mm) in values)
-                manager.Set(manager.get_Parameter(parameter) ?? manager.AddParameter(parameter, GroupTypeId.Geometry, SpecTypeId.Length, false), mm / Ft);
-            if (box is var (x0, y0, x1, y1, z0, z1))
-            {
-                XYZ[] corners = [Mm(x0, y0), Mm(x1, y0), Mm(x1, y1), Mm(x0, y1)];
-                var loop = new CurveArray();
-                for (int i = 0; i < 4; i++) loop.Append(Line.CreateBound(corners[i], corners[(i + 1) % 4]));
-                var profile = new CurveArrArray();
-                profile.Append(loop);
-                family.FamilyCreate.NewExtrusion(true, profile, SketchPlane.Create(family, Plane.CreateByNormalAndOrigin(XYZ.BasisZ, XYZ.Zero)), z1 / Ft)
-                    .StartOffset = z0 / Ft;
-            }
-            t.Commit();
-        }
-        Directory.CreateDirectory(folder);
-        string rfa = Path.Combine(folder, name + ".rfa");
-        family.SaveAs(rfa, new SaveAsOptions { OverwriteExistingFile = true });
-        return rfa;
-    }
-
     [Fact]
     public void QuickStructurePlacesFootingsColumnsAndBeamsAtEveryCrossingOnTwoLevels()
     {
         string[] families =
         [
-            SaveFamily(AddinFolder, "Footing(ฐานราก)", BuiltInCategory.OST_StructuralFoundation, FamilyPlacementType.OneLevelBased,
-                [("Width", 1000), ("Length", 1000), ("Foundation Thickness", 500)], (-500, -500, 500, 500, -500, 0)),
-            SaveFamily(AddinFolder, "Column(เสา)", BuiltInCategory.OST_StructuralColumns, FamilyPlacementType.OneLevelBased,
-                [("b", 200), ("h", 200)], (-100, -100, 100, 100, 0, 3000)),
-            SaveFamily(AddinFolder, "Beam(คาน)", BuiltInCategory.OST_StructuralFraming, FamilyPlacementType.CurveDrivenStructural,
-                [("b", 200), ("h", 400)], (0, -100, 1000, 100, -400, 0)),
+            Rfa("Footing(ฐานราก)", BuiltInCategory.OST_StructuralFoundation, Box(-500, -500, 500, 500), -500, 0, "Footing(ฐานราก)",
+                [("Width", 1000), ("Length", 1000), ("Foundation Thickness", 500)]),
+            Rfa("Column(เสา)", BuiltInCategory.OST_StructuralColumns, Box(-100, -100, 100, 100), 0, 3000, "Column(เสา)", [("b", 200), ("h", 200)]),
+            Rfa("Beam(คาน)", BuiltInCategory.OST_StructuralFraming, Box(0, -100, 1000, 100), -400, 0, "Beam(คาน)", [("b", 200), ("h", 400)],
+                placement: FamilyPlacementType.CurveDrivenStructural),
         ];
         try
         {
@@ -169,9 +128,8 @@ public class SlipJobTests
         var paper = FdQuick.DefaultPaper;
         string[] families =
         [
-            SaveFamily(AddinFolder, paper.Family, BuiltInCategory.OST_TitleBlocks, FamilyPlacementType.OneLevelBased,
-                [("Sheet Width", paper.WidthMm), ("Sheet Height", paper.HeightMm)]),
-            SaveFamily(AddinFolder, "View Title_View Name", BuiltInCategory.OST_GenericAnnotation, FamilyPlacementType.OneLevelBased, []),
+            Rfa(paper.Family, BuiltInCategory.OST_TitleBlocks, type: paper.Family, values: [("Sheet Width", paper.WidthMm), ("Sheet Height", paper.HeightMm)]),
+            Rfa("View Title_View Name", BuiltInCategory.OST_GenericAnnotation, type: "View Title_View Name"),
         ];
         try
         {
@@ -188,10 +146,8 @@ public class SlipJobTests
                     bar.StandardBendDiameter = bar.StandardHookBendDiameter = 6 * d / Ft;
                     bar.StirrupTieBendDiameter = 4 * d / Ft;
                 }
-                document.LoadFamily(SaveFamily(Directory.CreateTempSubdirectory("ftg").FullName, "FTG", BuiltInCategory.OST_StructuralFoundation,
-                    FamilyPlacementType.OneLevelBased, [], (-750, -750, 750, 750, -600, 0)), out Family? family);
-                var symbol = (FamilySymbol)document.GetElement(family!.GetFamilySymbolIds().First())!;
-                symbol.Activate();
+                var symbol = Load(document, Rfa("FTG", BuiltInCategory.OST_StructuralFoundation, Box(-750, -750, 750, 750), -600, 0, "FTG",
+                    folder: Directory.CreateTempSubdirectory("ftg").FullName));
                 var level = Level1(document);
                 footing = document.Create.NewFamilyInstance(XYZ.Zero, symbol, level, StructuralType.Footing);
                 // Rectangular Footing's own chain makes its bars.

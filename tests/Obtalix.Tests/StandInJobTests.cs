@@ -3,7 +3,6 @@ using System.Reflection;
 using System.Text;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
-using Obtalix.Core.Abstractions;
 using Obtalix.Core.Changes;
 using Obtalix.Core.Contour;
 using Obtalix.Core.Counter;
@@ -60,32 +59,10 @@ public class StandInJobTests
         return walls;
     }
 
-    // The host's part: a family made in the family document from its template, saved and loaded.
-    private static FamilySymbol Family(Document document, string name, BuiltInCategory category, double size)
-    {
-        var family = document.Application.NewFamilyDocument(Path.Combine(document.Application.FamilyTemplatePath, "Metric Generic Model.rft"));
-        using (var transaction = new Transaction(family, name))
-        {
-            transaction.Start();
-            family.OwnerFamily!.FamilyCategory = Category.GetCategory(family, category);
-            var loop = new CurveArray();
-            XYZ[] corners = [new(-size / 2, -size / 2, 0), new(size / 2, -size / 2, 0), new(size / 2, size / 2, 0), new(-size / 2, size / 2, 0)];
-            for (var i = 0; i < 4; i++) loop.Append(Line.CreateBound(corners[i], corners[(i + 1) % 4]));
-            var profile = new CurveArrArray();
-            profile.Append(loop);
-            family.FamilyCreate.NewExtrusion(true, profile, SketchPlane.Create(family, Plane.CreateByNormalAndOrigin(XYZ.BasisZ, XYZ.Zero)), size);
-            transaction.Commit();
-        }
-        var rfa = Path.Combine(Directory.CreateTempSubdirectory("rfa").FullName, name + ".rfa");
-        family.SaveAs(rfa);
-        using var load = new Transaction(document, "load");
-        load.Start();
-        document.LoadFamily(rfa, out var loaded);
-        var symbol = (FamilySymbol)document.GetElement(loaded!.GetFamilySymbolIds().First())!;
-        symbol.Activate();
-        load.Commit();
-        return symbol;
-    }
+    // The host's part: a family of a square box, size (ft) across and high, made, saved and loaded.
+    private static FamilySymbol Family(Document document, string name, BuiltInCategory category, double size) =>
+        Load(document, Rfa(name, category, Box(-size / 2 * Ft, -size / 2 * Ft, size / 2 * Ft, size / 2 * Ft), 0, size * Ft,
+            folder: Directory.CreateTempSubdirectory("rfa").FullName));
 
     [Fact]
     public void KitchenBuilderMakesAFamilyPerCabinetUnderItsNameAndPlacesEveryBaseCabinet()
