@@ -1,5 +1,3 @@
-using System.Reflection;
-using System.Runtime.ExceptionServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Obtalix.Core.Dimensions;
@@ -9,6 +7,7 @@ using Obtalix.Core.QuickStructure;
 using Obtalix.Core.Rebar;
 using Obtalix.Core.Setup;
 using Obtalix.Revit.Adapter;
+using Obtalix.Revit.App.Commands;
 using Xunit;
 using static Obtalix.Tests.StandInModel;
 
@@ -114,14 +113,6 @@ public class SlipJobTests
         Assert.All(dimensions, d => Assert.Equal(grid, d.GetTypeId()));
     }
 
-    /// <summary>An App-internal step of a command, called by its name.</summary>
-    private static object? App(string type, string method, params object?[] args)
-    {
-        var t = typeof(Obtalix.Revit.App.Commands.BoqCommand).Assembly.GetType("Obtalix.Revit.App.Commands." + type, true)!;
-        try { return t.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).Single(m => m.Name == method && m.GetParameters().Length == args.Length).Invoke(null, args); }
-        catch (TargetInvocationException e) { ExceptionDispatchInfo.Throw(e.InnerException!); throw; }
-    }
-
     [Fact]
     public void FootingDetailDrawsTheSheetOfAFootingWithBarsAndMarksItsLeanConcrete()
     {
@@ -160,9 +151,9 @@ public class SlipJobTests
             using (var t = new Transaction(document, "Footing Detail"))
             {
                 t.Start();
-                var anchor = App("FootingDetailSheets", "Of", footing);
-                sheet = (ViewSheet)App("FootingDetailSheets", "Draw", document, anchor, App("FootingRebarMaker", "Partition", footing),
-                    FdQuick.AllParts, "F-", 1, paper, true, null)!;
+                var anchor = FootingDetailSheets.Of(footing);
+                sheet = FootingDetailSheets.Draw(document, anchor!, FootingRebarMaker.Partition(footing),
+                    FdQuick.AllParts, "F-", 1, paper, true, null);
                 t.Commit();
             }
 

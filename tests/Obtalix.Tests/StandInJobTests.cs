@@ -1,4 +1,3 @@
-using System.Collections;
 using System.Reflection;
 using System.Text;
 using Autodesk.Revit.DB;
@@ -14,6 +13,9 @@ using Obtalix.Core.ProjectInfo;
 using Obtalix.Core.Setup;
 using Obtalix.Core.Views;
 using Obtalix.Revit.Adapter;
+using Obtalix.Revit.App;
+using Obtalix.Revit.App.Commands;
+using Obtalix.Revit.App.Online;
 using Xunit;
 using static Obtalix.Tests.StandInModel;
 using PondCutFill = Obtalix.Core.Pond.CutFill;
@@ -21,20 +23,16 @@ using PondCutFill = Obtalix.Core.Pond.CutFill;
 namespace Obtalix.Tests;
 
 // Jobs that run once the Revit stand-in holds what Revit would: each through its command's steps
-// below the window. The App's own steps are internal to it, so they are called by name.
+// below the window. The App shows its internal steps to the tests; the one private step is called by name.
 public class StandInJobTests
 {
-    private static object? App(string type, string method, params object?[] args)
+    // The Pond window's sampling of the ground, private to its session.
+    private static IEnumerable<TerrainPoint> Sample(HeightGrid ground, double spacing)
     {
-        try { return AppType(type).GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args); }
+        var sample = typeof(PondCommand).GetNestedType("Session", BindingFlags.NonPublic)!.GetMethod("Sample", BindingFlags.NonPublic | BindingFlags.Static)!;
+        try { return (IEnumerable<TerrainPoint>)sample.Invoke(null, [ground, spacing])!; }
         catch (TargetInvocationException e) { throw e.InnerException!; }
     }
-
-    private static object Of(object record, string property) => record.GetType().GetProperty(property)!.GetValue(record)!;
-    private static readonly Assembly AppAssembly = typeof(Obtalix.Revit.App.Commands.CounterCommand).Assembly;
-    private static Type AppType(string type) =>
-        AppAssembly.GetType("Obtalix.Revit.App.Commands." + type) ?? AppAssembly.GetType("Obtalix.Revit.App." + type, true)!;
-    private static object AppNew(string type, params object?[] args) => Activator.CreateInstance(AppType(type), args)!;
 
     private static Document WithTemplates(params string[] templates)
     {
@@ -70,19 +68,18 @@ public class StandInJobTests
         var document = WithTemplates("Metric Casework.rft");
         var spec = new KitchenSpec { Name = "ครัวทดสอบ", WallOn = false };
         KitchenLayout.Start(spec);
-        var place = AppNew("KitchenPlace", new XYZ(1, 2, 0), XYZ.BasisX, XYZ.BasisY, All<Level>(document)[0]);
+        var place = new KitchenPlace(new XYZ(1, 2, 0), XYZ.BasisX, XYZ.BasisY, All<Level>(document)[0]);
 
-        var args = new object?[] { document, spec, place, 0 };
-        var symbols = (IReadOnlyDictionary<string, FamilySymbol>)App("CounterBuilder", "Families", args)!;
+        var symbols = CounterBuilder.Families(document, spec, place, out int made);
         using (var transaction = new Transaction(document, "Kitchen Builder"))
         {
             transaction.Start();
-            App("CounterBuilder", "Build", document, spec, place, symbols);
+            CounterBuilder.Build(document, spec, place, symbols);
             transaction.Commit();
         }
 
         Assert.True(symbols.Count > 1);
-        Assert.Equal(symbols.Count, args[3]);
+        Assert.Equal(symbols.Count, made);
         Assert.All(symbols, s => Assert.Equal(s.Key, s.Value.Family.Name));
         Assert.Equal(spec.Cabinets.Count, All<FamilyInstance>(document).Count);
         Assert.Equal(symbols.Keys.Order(), All<FamilyInstance>(document).Select(i => i.Symbol.FamilyName).Distinct().Order());
@@ -188,24 +185,24 @@ public class StandInJobTests
         }
         var theme = PlanTheme.Presets[2];
 
-        var standing = ((IEnumerable)App("PlanLegendPainter", "Standing", document, plan)!).Cast<object>().ToList();
-        var jobs = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(AppType("TreeJob")))!;
-        foreach (var (centre, diameter) in standing.Select(spot => ((XYZ)Of(spot, "Centre"), (double)Of(spot, "DiameterM"))))
-            jobs.Add(AppNew("TreeJob", centre, TreeShapes.Mix(TreeShapes.All, centre.X, centre.Y), diameter, null));
-        var sizes = jobs.Cast<object>().Select(j => ((int)Of(j, "Style"), (double)Of(j, "SizeM"))).ToList();
-        var symbols = App("PlanLegendPainter", "Families", document, sizes, theme);
+        var standing = PlanLegendPainter.Standing(document, plan);
+        var jobs = new List<TreeJob>();
+        foreach (var (centre, diameter) in standing.Select(spot => (spot.Centre, spot.DiameterM)))
+            jobs.Add(new TreeJob(centre, TreeShapes.Mix(TreeShapes.All, centre.X, centre.Y), diameter, null));
+        var sizes = jobs.Select(j => (j.Style, j.SizeM)).ToList();
+        var symbols = PlanLegendPainter.Families(document, sizes, theme);
         int trees;
         using (var transaction = new Transaction(document, "Plan Legend: " + theme.Name))
         {
             transaction.Start();
-            trees = (int)App("PlanLegendPainter", "Apply", document, plan, theme, Enum.GetValues<LegendPart>().ToHashSet(), jobs, symbols)!;
+            trees = PlanLegendPainter.Apply(document, plan, theme, Enum.GetValues<LegendPart>().ToHashSet(), jobs, symbols);
             transaction.Commit();
         }
 
         Assert.Equal((3, 3), (standing.Count, trees));
         Assert.True(plan.GetCategoryHidden(Category.GetCategory(document, BuiltInCategory.OST_Planting).Id));
         Assert.Equal(3, new FilteredElementCollector(document, plan.Id).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().Count(i => i.OwnerViewId == plan.Id));
-        Assert.Equal(theme.Name, ((PlanTheme?)App("PlanLegendPainter", "Applied", document, plan, (IReadOnlyList<PlanTheme>)[]))?.Name);
+        Assert.Equal(theme.Name, PlanLegendPainter.Applied(document, plan, [])?.Name);
     }
 
     [Fact]
@@ -229,7 +226,7 @@ public class StandInJobTests
         using (var transaction = new Transaction(document, "บ่อน้ำ: บ่อ 1"))
         {
             transaction.Start();
-            existing = RevitPond.Make(document, (IEnumerable<TerrainPoint>)App("PondCommand+Session", "Sample", ground, 2.0)!, toInternal,
+            existing = RevitPond.Make(document, Sample(ground, 2.0), toInternal,
                 RevitPond.Type(document, "Existing Ground(ผิวดินเดิม)"), level, RevitPond.Mark("บ่อ 1", existing: true));
             var surface = PondSurface.Daylight(ground, pond, 2, 0.25);
             finished = RevitPond.MakeWithin(document, surface, PondSurface.Points(result.Surface, pond, 2).Where(p => HeightGrid.Inside(surface, p.X, p.Y)).ToList(),
@@ -278,7 +275,7 @@ public class StandInJobTests
     [Fact]
     public async Task LibraryAssetListsTheTypesOfADownloadedFamilyThroughRevitsApiTurn()
     {
-        App("RevitTask", "Initialize");
+        RevitTask.Initialize();
         var document = WithTemplates("Metric Generic Model.rft");
         var family = document.Application.NewFamilyDocument(Path.Combine(document.Application.FamilyTemplatePath, "Metric Generic Model.rft"));
         using (var transaction = new Transaction(family, "types"))
@@ -291,7 +288,7 @@ public class StandInJobTests
         var rfa = Path.Combine(Directory.CreateTempSubdirectory("library").FullName, "Table.rfa");
         family.SaveAs(rfa);
         var table = new CatalogFamily(Random.Shared.Next(1_000_000, int.MaxValue), "Table", null, null, default, 1, null, null, "Table.rfa", 0, "", null, null);
-        var index = (IFamilyTypeIndex)AppNew("Online.FamilyTypeIndex");
+        IFamilyTypeIndex index = new FamilyTypeIndex();
 
         try
         {
