@@ -272,14 +272,7 @@ public class HostContentJobTests
         using (var t = new Transaction(d, "stairs"))
         {
             t.Start();
-            foreach (var (name, dia) in new[] { ("DB12", 12.0), ("RB9", 9.0), ("DB10", 10.0) })
-            {
-                var bar = RebarBarType.Create(d);
-                bar.Name = name;
-                bar.BarNominalDiameter = bar.BarModelDiameter = F(dia);
-                bar.StandardBendDiameter = bar.StandardHookBendDiameter = F(6 * dia);
-                bar.StirrupTieBendDiameter = F(4 * dia);
-            }
+            BarTypes(d, ("DB12", 12.0), ("RB9", 9.0), ("DB10", 10.0));
             var top = Level.Create(d, F(3150));
             // 18 risers of 175 on 250 goings: 9 up to a 1.2 m landing, 9 on.
             using var scope = new StairsEditScope(d, "stairs");

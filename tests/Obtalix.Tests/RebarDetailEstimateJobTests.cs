@@ -26,14 +26,7 @@ public class RebarDetailEstimateJobTests
         level = Level1(doc);
         using var t = new Transaction(doc, "bar types");
         t.Start();
-        foreach (var (name, d) in new[] { ("DB10", 10.0), ("DB12", 12.0), ("DB16", 16.0), ("DB20", 20.0), ("RB6", 6.0), ("RB9", 9.0) })
-        {
-            var type = RebarBarType.Create(doc);
-            type.Name = name;
-            type.BarNominalDiameter = type.BarModelDiameter = d / Ft;
-            type.StandardBendDiameter = type.StandardHookBendDiameter = 6 * d / Ft;
-            type.StirrupTieBendDiameter = 4 * d / Ft;
-        }
+        BarTypes(doc, ("DB10", 10.0), ("DB12", 12.0), ("DB16", 16.0), ("DB20", 20.0), ("RB6", 6.0), ("RB9", 9.0));
         t.Commit();
         return doc;
     }

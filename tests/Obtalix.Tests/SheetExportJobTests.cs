@@ -334,14 +334,7 @@ public class SheetExportJobTests
         using (var transaction = new Transaction(document, "model"))
         {
             transaction.Start();
-            foreach (var (name, d) in new[] { ("DB12", 12.0), ("DB16", 16.0), ("DB20", 20.0), ("RB6", 6.0), ("RB9", 9.0) })
-            {
-                var bar = RebarBarType.Create(document);
-                bar.Name = name;
-                bar.BarNominalDiameter = bar.BarModelDiameter = d / 304.8;
-                bar.StandardBendDiameter = bar.StandardHookBendDiameter = 6 * d / 304.8;
-                bar.StirrupTieBendDiameter = 4 * d / 304.8;
-            }
+            BarTypes(document, ("DB12", 12.0), ("DB16", 16.0), ("DB20", 20.0), ("RB6", 6.0), ("RB9", 9.0));
             foreach (var (name, a, b) in new[] { ("1", new XYZ(0, -10, 0), new XYZ(0, 50, 0)), ("2", new XYZ(5000 / 304.8, -10, 0), new XYZ(5000 / 304.8, 50, 0)),
                                                  ("A", new XYZ(-10, 0, 0), new XYZ(30, 0, 0)), ("B", new XYZ(-10, 6000 / 304.8, 0), new XYZ(30, 6000 / 304.8, 0)) })
                 Grid.Create(document, Line.CreateBound(a, b)).Name = name;

@@ -129,14 +129,7 @@ public class SlipJobTests
             using (var t = new Transaction(document, "footing"))
             {
                 t.Start();
-                foreach (var (name, d) in new[] { ("DB16", 16.0), ("RB9", 9.0) })
-                {
-                    var bar = RebarBarType.Create(document);
-                    bar.Name = name;
-                    bar.BarNominalDiameter = bar.BarModelDiameter = d / Ft;
-                    bar.StandardBendDiameter = bar.StandardHookBendDiameter = 6 * d / Ft;
-                    bar.StirrupTieBendDiameter = 4 * d / Ft;
-                }
+                BarTypes(document, ("DB16", 16.0), ("RB9", 9.0));
                 var symbol = Load(document, Rfa("FTG", BuiltInCategory.OST_StructuralFoundation, Box(-750, -750, 750, 750), -600, 0, "FTG",
                     folder: Directory.CreateTempSubdirectory("ftg").FullName));
                 var level = Level1(document);

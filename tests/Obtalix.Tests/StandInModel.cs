@@ -1,5 +1,6 @@
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
 using Obtalix.Core.Abstractions;
 using Obtalix.Core.Changes;
 using Obtalix.Revit.Adapter;
@@ -7,7 +8,7 @@ using Obtalix.Revit.Adapter;
 namespace Obtalix.Tests;
 
 /// <summary>What the job tests share on a stand-in document: the writer's transaction, the model's
-/// first level and elements, walls and points drawn in millimetres, a temporary folder, and families
+/// first level and elements, walls and points drawn in millimetres, a temporary folder, bar types, and families
 /// made through the stand-in's family document as the host's part, then loaded.</summary>
 internal static class StandInModel
 {
@@ -40,6 +41,19 @@ internal static class StandInModel
         bool structural = false) =>
         Autodesk.Revit.DB.Wall.Create(document, Line.CreateBound(new XYZ(x1 / Ft, y1 / Ft, 0), new XYZ(x2 / Ft, y2 / Ft, 0)),
             (type ?? new FilteredElementCollector(document).OfClass(typeof(WallType)).First()).Id, Level1(document).Id, heightMm / Ft, 0, false, structural);
+
+    /// <summary>Rebar bar types of the given names and diameters (mm), bent at six and, as ties, four diameters.</summary>
+    internal static void BarTypes(Document document, params (string Name, double Mm)[] bars)
+    {
+        foreach (var (name, d) in bars)
+        {
+            var bar = RebarBarType.Create(document);
+            bar.Name = name;
+            bar.BarNominalDiameter = bar.BarModelDiameter = d / Ft;
+            bar.StandardBendDiameter = bar.StandardHookBendDiameter = 6 * d / Ft;
+            bar.StirrupTieBendDiameter = 4 * d / Ft;
+        }
+    }
 
     /// <summary>The add-in's install folder for its own families, where the writer loads them from.</summary>
     internal static readonly string AddinFamilies = Path.Combine(Path.GetDirectoryName(typeof(RevitModelWriter).Assembly.Location)!, "Families");
