@@ -1,5 +1,4 @@
 using Autodesk.Revit.DB;
-using Obtalix.Core.Abstractions;
 using Obtalix.Core.Changes;
 using Obtalix.Core.GridLevels;
 using Obtalix.Core.Sheets;
@@ -8,20 +7,12 @@ using Obtalix.Core.Revisions;
 using Obtalix.Core.Wiring;
 using Obtalix.Revit.Adapter;
 using Xunit;
+using static Obtalix.Tests.StandInModel;
 
 namespace Obtalix.Tests;
 
 public class ModelJobTests
 {
-    private static ChangeSetResult Apply(Document document, IChangeSet changes)
-    {
-        using var transaction = new Transaction(document, "Obtalix");
-        transaction.Start();
-        ChangeSetResult result = ChangeSetApplier.Apply(changes, new RevitModelWriter(document));
-        transaction.Commit();
-        return result;
-    }
-
     [Fact]
     public void GridLevelCreatesListedGridsAndLevelsThenReportsNothingLeft()
     {
