@@ -88,6 +88,24 @@ public class SlipJobTests
     }
 
     [Fact]
+    public void BoqHostCarriesTheProjectCodeAndTheClientEachInItsOwnPlace()
+    {
+        var document = new Document();
+        using (var t = new Transaction(document, "project"))
+        {
+            t.Start();
+            document.ProjectInformation.Number = "P-001";
+            document.ProjectInformation.get_Parameter(BuiltInParameter.CLIENT_NAME)!.Set("คุณสมชาย");
+            t.Commit();
+        }
+        using var library = LibraryStore.Open(LibraryStore.PathIn(Folder("boq")), DateTimeOffset.Now);
+
+        var host = BoqCommand.Host(document, library);
+
+        Assert.Equal(("P-001", "คุณสมชาย"), (host.ProjectCode, host.Client));
+    }
+
+    [Fact]
     public void GridDimensionsWithTheDefaultChoiceTakeTheSettingsGridDimensionType()
     {
         var document = new Document();

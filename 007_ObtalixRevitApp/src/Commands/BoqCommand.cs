@@ -66,10 +66,6 @@ public sealed class BoqCommand : CommandBase
         string modelName = Path.GetFileNameWithoutExtension(modelPath);
         // Reuses the latest scan when one exists and scans the model only when none does.
         ScanResult scan = ScanModelCommand.Latest(document) ?? ScanModelCommand.Scan(document, modelName);
-        ProjectInfoValues info = PermitDocsCommand.ProjectValues(new RevitModelReader(document));
-        string project = info.Get(ProjectInfoField.ProjectName).Trim();
-        string owner1 = info.Get(ProjectInfoField.ClientName).Trim();
-        string file = Path.GetFileNameWithoutExtension(modelPath);
         EstimateStore estimate = EstimateStore.Open(EstimateStore.PathFor(modelPath), RevitScanReader.ProjectId(document), DateTimeOffset.Now);
         LibraryStore library;
         // The estimate store is already open here, so a failed library open must dispose it before
@@ -84,29 +80,7 @@ public sealed class BoqCommand : CommandBase
             throw;
         }
 
-        BoqHost host = new(project.Length > 0 ? project : file,
-            info.Get(ProjectInfoField.ProjectCode).Trim(),
-            file,
-            done => RevitTask.Current.Run("BOQ", _ => done(document.IsValidObject ? ScanModelCommand.Scan(document, file) : null)),
-            (ids, done) => RevitTask.Current.Run("BOQ", app =>
-            {
-                UIDocument? active = app.ActiveUIDocument;
-                // Selects only while the same document is still active; otherwise it reports zero
-                // selected.
-                done(active is not null && active.Document.Equals(document) ? RevitScanReader.Select(active, ids) : 0);
-            }),
-            () => RevitTask.Current.Run("BOQ", app =>
-            {
-                if (document.IsValidObject) ReadinessCommand.Open(document, app.MainWindowHandle);
-            }),
-            owner1,
-            string.Join(" ", info.Get(ProjectInfoField.SiteAddress)
-                .Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)),
-            Path.GetDirectoryName(modelPath) ?? string.Empty,
-            info.Get(ProjectInfoField.Author).Trim(),
-            done => RevitTask.Current.Run("BOQ", _ => done(document.IsValidObject
-                ? ReadinessCheck.Run(RevitReadinessReader.Read(document), library.UniFormats(), library.UniFormatWbs())
-                : null)));
+        BoqHost host = Host(document, library);
 
         Window window;
         try
@@ -133,5 +107,39 @@ public sealed class BoqCommand : CommandBase
             Log.Information("BOQ window closed for {Model}", modelName);
         };
         Log.Information("BOQ opened on {Model} from scan {Number}, estimate {Path}", modelName, scan.Scan.Number, estimate.Path);
+    }
+
+    /// <summary>The BOQ window's host: the project's values in their places, and the calls back
+    /// into Revit.</summary>
+    internal static BoqHost Host(Document document, LibraryStore library)
+    {
+        string modelPath = document.PathName;
+        ProjectInfoValues info = PermitDocsCommand.ProjectValues(new RevitModelReader(document));
+        string project = info.Get(ProjectInfoField.ProjectName).Trim();
+        string owner1 = info.Get(ProjectInfoField.ClientName).Trim();
+        string file = Path.GetFileNameWithoutExtension(modelPath);
+        return new(project.Length > 0 ? project : file,
+            info.Get(ProjectInfoField.ProjectCode).Trim(),
+            file,
+            done => RevitTask.Current.Run("BOQ", _ => done(document.IsValidObject ? ScanModelCommand.Scan(document, file) : null)),
+            (ids, done) => RevitTask.Current.Run("BOQ", app =>
+            {
+                UIDocument? active = app.ActiveUIDocument;
+                // Selects only while the same document is still active; otherwise it reports zero
+                // selected.
+                done(active is not null && active.Document.Equals(document) ? RevitScanReader.Select(active, ids) : 0);
+            }),
+            () => RevitTask.Current.Run("BOQ", app =>
+            {
+                if (document.IsValidObject) ReadinessCommand.Open(document, app.MainWindowHandle);
+            }),
+            owner1,
+            string.Join(" ", info.Get(ProjectInfoField.SiteAddress)
+                .Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)),
+            Path.GetDirectoryName(modelPath) ?? string.Empty,
+            info.Get(ProjectInfoField.Author).Trim(),
+            done => RevitTask.Current.Run("BOQ", _ => done(document.IsValidObject
+                ? ReadinessCheck.Run(RevitReadinessReader.Read(document), library.UniFormats(), library.UniFormatWbs())
+                : null)));
     }
 }
