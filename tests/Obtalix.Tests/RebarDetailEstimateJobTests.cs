@@ -1,3 +1,4 @@
+using System.Reflection;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Obtalix.Core.Cleanup;
@@ -605,7 +606,7 @@ public class RebarDetailEstimateJobTests
     }
 
     [Fact]
-    public void View3DBoxesEachStoreyFromItsLevelToTheNextNamesTheViewsByLevelAndKeepsTheCutAtLeastATenthOfAMetreThick()
+    public void View3DBoxesEachStoreyToTheNextLevelOrItsWallsTopNamesTheViewsByLevelAndKeepsTheCutAtLeastATenthOfAMetreThick()
     {
         var doc = Project(out var level1);
         using (var t = new Transaction(doc, "storeys"))
@@ -613,6 +614,9 @@ public class RebarDetailEstimateJobTests
             t.Start();
             var level2 = Level.Create(doc, 3500 / Ft);
             level2.Name = "Level 2";
+            Wall(doc, 0, 0, 10000, 0, 3500);
+            Autodesk.Revit.DB.Wall.Create(doc, Line.CreateBound(Mm(0, 5000, 3500), Mm(10000, 5000, 3500)),
+                All<WallType>(doc)[0].Id, level2.Id, 2200 / Ft, 0, false, false);
             t.Commit();
         }
         // The command's Cut: a level's elevation in metres and whether it is a storey.
@@ -620,10 +624,18 @@ public class RebarDetailEstimateJobTests
             .Select(l => new CutLevel(l.Name, l.ProjectElevation * Ft / 1000, l.get_Parameter(BuiltInParameter.LEVEL_IS_BUILDING_STORY)?.AsInteger() != 0)).ToList();
         var type = new FilteredElementCollector(doc).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>().First(v => v.ViewFamily == ViewFamily.ThreeDimensional);
 
+        // The top storey reaches the top of the model in the box, found by the session's own ModelTop.
+        var session = typeof(View3DCommand).GetNestedType("Session", BindingFlags.NonPublic)!;
+        var top = System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(session);
+        session.GetField("_document", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(top, doc);
+        session.GetField("_level", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(top, levels[1]);
+        var modelTop = (double?)session.GetMethod("ModelTop", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(top, [Transform.Identity, -1000 / Ft, 11000 / Ft, -1000 / Ft, 6000 / Ft]);
+
         var made = new List<(View3D View, CutRange Range)>();
-        foreach (var (level, below, above) in new[] { (levels[0], 0.0, 0.0), (levels[0], 0.0, 0.0), (levels[1], 2.0, -3.5) })
+        foreach (var (level, below, above) in new[] { (levels[0], 0.0, 0.0), (levels[0], 0.0, 0.0), (levels[1], 0.0, 0.0), (levels[1], 2.0, -0.5) })
         {
-            var range = View3DCut.Range(levels, level, null, below, above);
+            var range = View3DCut.Range(levels, level, level == levels[1] ? modelTop : null, below, above);
             var names = new FilteredElementCollector(doc).OfClass(typeof(View3D)).Cast<View3D>().Select(v => v.Name).ToList();
             using var t = new Transaction(doc, "3D View");
             t.Start();
@@ -635,10 +647,11 @@ public class RebarDetailEstimateJobTests
             made.Add((view, range));
         }
 
-        Assert.Equal(["3D_Level 1 - 001", "3D_Level 1 - 002", "3D_Level 2 - 001"], made.Select(m => m.View.Name));
+        Assert.Equal(["3D_Level 1 - 001", "3D_Level 1 - 002", "3D_Level 2 - 001", "3D_Level 2 - 002"], made.Select(m => m.View.Name));
         Assert.All(made, m => Assert.True(m.View.IsSectionBoxActive));
         Assert.Equal((0, 3.5, "Level 1 → Level 2"), (made[0].Range.Bottom, made[0].Range.Top, made[0].Range.Label));
-        Assert.Equal((5.5, 5.6), (made[2].Range.Bottom, made[2].Range.Top));
+        Assert.Equal((3.5, 5.7, "Level 2 → ยอดโมเดล"), (made[2].Range.Bottom, made[2].Range.Top, made[2].Range.Label));
+        Assert.Equal((5.5, 5.6), (made[3].Range.Bottom, made[3].Range.Top));
     }
 
     [Fact]
