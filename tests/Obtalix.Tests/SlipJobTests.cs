@@ -88,7 +88,7 @@ public class SlipJobTests
     }
 
     [Fact]
-    public void BoqHostCarriesTheProjectCodeAndTheClientEachInItsOwnPlace()
+    public void BoqHostCarriesTheProjectCodeTheClientAndTheOrganizationEachInItsOwnPlace()
     {
         var document = new Document();
         using (var t = new Transaction(document, "project"))
@@ -96,13 +96,14 @@ public class SlipJobTests
             t.Start();
             document.ProjectInformation.Number = "P-001";
             document.ProjectInformation.get_Parameter(BuiltInParameter.CLIENT_NAME)!.Set("คุณสมชาย");
+            document.ProjectInformation.get_Parameter(BuiltInParameter.PROJECT_ORGANIZATION_NAME)!.Set("บริษัท ตัวอย่าง จำกัด");
             t.Commit();
         }
         using var library = LibraryStore.Open(LibraryStore.PathIn(Folder("boq")), DateTimeOffset.Now);
 
         var host = BoqCommand.Host(document, library);
 
-        Assert.Equal(("P-001", "คุณสมชาย"), (host.ProjectCode, host.Client));
+        Assert.Equal(("P-001", "คุณสมชาย", "บริษัท ตัวอย่าง จำกัด"), (host.ProjectCode, host.Client, host.Organization));
     }
 
     [Fact]

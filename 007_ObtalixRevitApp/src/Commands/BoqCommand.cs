@@ -137,7 +137,7 @@ public sealed class BoqCommand : CommandBase
             string.Join(" ", info.Get(ProjectInfoField.SiteAddress)
                 .Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)),
             Path.GetDirectoryName(modelPath) ?? string.Empty,
-            info.Get(ProjectInfoField.Author).Trim(),
+            info.Get(ProjectInfoField.OrganizationName).Trim(),
             done => RevitTask.Current.Run("BOQ", _ => done(document.IsValidObject
                 ? ReadinessCheck.Run(RevitReadinessReader.Read(document), library.UniFormats(), library.UniFormatWbs())
                 : null)));
