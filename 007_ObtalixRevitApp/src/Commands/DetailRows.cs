@@ -79,9 +79,9 @@ internal static class DetailRows
             var stack = all.Select(c => reads == null ? RevitColumnRebar.Of(c) : reads.Column(c))
                 .OrderBy(c => c.Frame.Origin.Z).ToList();
             // Partition is "N" plus the negated symbol id, e.g. symbol id 123 gives "N-123".
-            // Without a type mark, the title falls back to the symbol name.
+            // The title is "เสา " and the type mark; without a type mark, the symbol name.
             yield return new ColumnRow($"N{-g.Key.Value}",
-                document.GetElement(g.Key).get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString() ?? "คาน " + first.Symbol.Name,
+                "เสา " + (document.GetElement(g.Key).get_Parameter(BuiltInParameter.ALL_MODEL_TYPE_MARK)?.AsString() is { Length: > 0 } mark ? mark : first.Symbol.Name),
                 all, stack,
                 stack.SelectMany(r => RebarHostData.GetRebarHostData(r.Column)?.GetRebarsInHost() ?? []).ToList());
         }
