@@ -91,7 +91,8 @@ public class ShippedContentTests
         var commands = addIns.Where(a => (string?)a.Attribute("Type") == "Command")
             .Select(a => loader.GetType(a.Element("FullClassName")!.Value)).ToList();
 
-        Assert.Equal(["TagViewsCommandProxy", "GridDimensionsCommandProxy", "BeamDetailCommandProxy", "FootingDetailCommandProxy"],
+        Assert.Equal(["TagViewsCommandProxy", "GridDimensionsCommandProxy", "BeamDetailCommandProxy", "FootingDetailCommandProxy",
+            "FootingRebarBarCommandProxy"],
             commands.Select(c => c?.Name));
         Assert.All(commands, c => Assert.True(c!.IsSubclassOf(typeof(ProxyCommand))));
         // Revit refuses a manifest whose entries share an id.
