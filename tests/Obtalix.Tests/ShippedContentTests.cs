@@ -76,10 +76,13 @@ public class ShippedContentTests
     public void AppCarriesEachPermitFormWithThePagesItsTemplateFills()
     {
         var app = Path.GetDirectoryName(typeof(Obtalix.Revit.App.Commands.PermitDocsCommand).Assembly.Location)!;
+        // The page each template's slots are measured on: N.๒ on A4, B.1 from a 792 pt page top (US Letter).
+        var pages = new Dictionary<string, (double, double)> { ["N2.pdf"] = (595.28, 841.89), ["B1.pdf"] = (612, 792) };
         foreach (var form in PermitForms.All)
         {
             using var pdf = PdfReader.Open(Path.Combine(app, "Forms", form.TemplateFile), PdfDocumentOpenMode.Modify);
             Assert.Equal(form.PageCount, pdf.PageCount);
+            Assert.All(pdf.Pages.Cast<PdfSharp.Pdf.PdfPage>(), p => Assert.Equal(pages[form.TemplateFile], (Math.Round(p.Width.Point, 2), Math.Round(p.Height.Point, 2))));
         }
     }
 
