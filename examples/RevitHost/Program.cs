@@ -76,8 +76,15 @@ if (args.Length > 0)
     {
         var command = (IExternalCommand)Activator.CreateInstance(Assembly.LoadFrom(assemblyPath).GetType(className, true)!)!;
         var message = string.Empty;
-        var pressed = command.Execute(new ExternalCommandData(), ref message, new ElementSet());
-        Console.WriteLine($"{args[0]}: {pressed}{(message.Length > 0 ? " — " + message : string.Empty)}");
+        try
+        {
+            var pressed = command.Execute(new ExternalCommandData(), ref message, new ElementSet());
+            Console.WriteLine($"{args[0]}: {pressed}{(message.Length > 0 ? " — " + message : string.Empty)}");
+        }
+        catch (Exception ex) // Revit catches what an external command throws, reports it and goes on
+        {
+            Console.WriteLine($"{args[0]} threw {ex.GetType().Name}: {ex.Message}");
+        }
     }
 }
 Console.WriteLine($"OnShutdown: {app.OnShutdown(ui)}");
