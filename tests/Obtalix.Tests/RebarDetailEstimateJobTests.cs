@@ -606,6 +606,44 @@ public class RebarDetailEstimateJobTests
     }
 
     [Fact]
+    public void FootingRebarLaysThePileTemplatesBarsOnAThreePileCapWhosePilesComeWithItsFamily()
+    {
+        var doc = Project(out var level);
+        // A shared pile family, nested three times in a triangular cap family, 50 into the cap's foot.
+        string pile = Rfa("Pile 300", BuiltInCategory.OST_StructuralFoundation, Box(-150, -150, 150, 150), -6000, 0, folder: Folder("rfa"),
+            more: family => family.OwnerFamily!.get_Parameter(BuiltInParameter.FAMILY_SHARED)!.Set(1));
+        string cap = Rfa("Cap 3", BuiltInCategory.OST_StructuralFoundation, [(0, 0), (1800, 0), (900, 1560)], -600, 0, "F3", folder: Folder("rfa"),
+            more: family =>
+            {
+                family.LoadFamily(pile, out Family? piles);
+                foreach (var (x, y) in new[] { (450.0, 260.0), (1350.0, 260.0), (900.0, 1040.0) })
+                    family.FamilyCreate.NewFamilyInstance(Mm(x, y, -550), FirstType(family, piles!), StructuralType.Footing);
+            });
+        FamilyInstance footing;
+        using (var t = new Transaction(doc, "footing"))
+        {
+            t.Start();
+            footing = doc.Create.NewFamilyInstance(Mm(5000, 2000), Load(doc, cap), level, StructuralType.Footing);
+            t.Commit();
+        }
+
+        // The command's own steps: its templates, the cap's read, the grouping, and the bars in its transaction.
+        var (templates, _) = FootingTemplateViews.Templates();
+        var read = RevitFootingTemplates.Read(footing)!;
+        var group = Assert.Single(FootingTemplateGroups.Build([read.Info], templates, new Dictionary<string, FtGroupChoice>()));
+        using (var t = new Transaction(doc, "Footing Rebar: สร้างเหล็กตามเทมเพลต"))
+        {
+            t.Start();
+            RevitFootingTemplates.Make(read, group.Template, group.Sets, templates.Select(x => x.Id).ToList());
+            t.Commit();
+        }
+
+        Assert.Equal(["triangle-parallel · bottom-1", "triangle-parallel · bottom-2", "triangle-parallel · ring"],
+            RebarHostData.GetRebarHostData(footing)!.GetRebarsInHost().Select(r => r.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)!.AsString()).Distinct().Order());
+        Assert.Equal(50, RevitFootingTemplates.Read(footing)!.EmbedMm, 6);
+    }
+
+    [Fact]
     public void View3DBoxesEachStoreyToTheNextLevelOrItsWallsTopNamesTheViewsByLevelAndKeepsTheCutAtLeastATenthOfAMetreThick()
     {
         var doc = Project(out var level1);

@@ -39,6 +39,10 @@ public partial class ItemFactoryBase
         return group;
     }
 
+    // Also in a family document, where a family loaded into it is placed.
+    public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, StructuralType structuralType) =>
+        FamilyInstance.Place(_document, symbol, new LocationPoint(location), null, null, structuralType);
+
     public ReferencePlane NewReferencePlane(XYZ bubbleEnd, XYZ freeEnd, XYZ cutVec, View pView) =>
         _document.Add(new ReferencePlane(bubbleEnd, freeEnd, cutVec));
 }
@@ -49,8 +53,6 @@ public partial class Document : ItemFactoryBase
 
     public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Level level, StructuralType structuralType) =>
         FamilyInstance.Place(_document, symbol, new LocationPoint(location), level, null, structuralType);
-    public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, StructuralType structuralType) =>
-        FamilyInstance.Place(_document, symbol, new LocationPoint(location), null, null, structuralType);
     // An insert hosted on a wall is turned to run along it, as Revit sets it in its wall.
     public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, Level level, StructuralType structuralType) =>
         FamilyInstance.Place(_document, symbol, new LocationPoint(location, host.Location is LocationCurve { Curve: Line wall }
