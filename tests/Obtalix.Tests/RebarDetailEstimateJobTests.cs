@@ -581,22 +581,28 @@ public class RebarDetailEstimateJobTests
     }
 
     [Fact]
-    public void DetailLayoutOffersTheModelsTitleBlockAndKeepsTwoSavedLayoutsWithTheDefaultAndAnEmptyFolderHoldsNone()
+    public void DetailLayoutMeasuresTheModelsTitleBlockFromItsLinesAndFilledRegionAndKeepsTwoSavedLayoutsWithTheDefaultAndAnEmptyFolderHoldsNone()
     {
         var doc = Project(out _);
-        using (var t = new Transaction(doc, "title block"))
+        // An A3 title block drawn as its author would: the sheet's edge in detail lines, a filled title strip along its foot.
+        Load(doc, Rfa("A3 Frame", BuiltInCategory.OST_TitleBlocks, folder: Folder("rfa"), more: family =>
         {
-            t.Start();
-            Family(doc, "A3 Frame", BuiltInCategory.OST_TitleBlocks, 0, 0, 420, 297, 0, 1);
-            t.Commit();
-        }
-        var key = Assert.Single(DetailLayoutCommand.TitleBlocks(doc).Keys);
+            var view = family.ActiveView!;
+            XYZ[] edge = [Mm(0, 0), Mm(420, 0), Mm(420, 297), Mm(0, 297)], strip = [Mm(10, 10), Mm(410, 10), Mm(410, 40), Mm(10, 40)];
+            for (int i = 0; i < 4; i++) family.FamilyCreate.NewDetailCurve(view, Line.CreateBound(edge[i], edge[(i + 1) % 4]));
+            FilledRegion.Create(family, All<FilledRegionType>(family)[0].Id, view.Id,
+                [CurveLoop.Create([.. Enumerable.Range(0, 4).Select(i => (Curve)Line.CreateBound(strip[i], strip[(i + 1) % 4]))])]);
+        }));
+        var blocks = DetailLayoutCommand.TitleBlocks(doc);
+        var key = Assert.Single(blocks.Keys);
+        var shape = DetailLayoutCommand.Measure(doc, blocks, key)!;
+        Assert.Equal((420.0, 297.0, 8), (Math.Round(shape.W, 6), Math.Round(shape.H, 6), shape.Lines.Count));
         var folder = Folder("layout");
         Assert.Empty(DetailLayout.Load(folder));
 
-        var beam = DetailLayout.New(DlWork.Beam, "คาน A3", key, 420, 297);
+        var beam = DetailLayout.New(DlWork.Beam, "คาน A3", key, shape.W, shape.H);
         DetailLayout.Save(folder, beam);
-        DetailLayout.Save(folder, DetailLayout.New(DlWork.Footing, "ฐานราก A3", key, 420, 297));
+        DetailLayout.Save(folder, DetailLayout.New(DlWork.Footing, "ฐานราก A3", key, shape.W, shape.H));
         DetailLayout.SetDefault(folder, DlWork.Beam, beam.Name);
 
         Assert.Equal([DlWork.Footing, DlWork.Beam], DetailLayout.Load(folder).Select(l => l.Work).Order());

@@ -62,7 +62,7 @@ public sealed class DetailLayoutCommand : CommandBase
     /// <summary>
     /// ขนาดและ border ของกรอบนั้น (มม.) — เปิด family มาวัดแล้วปิด
     /// </summary>
-    private static DlTitleBlock? Measure(Document document, Dictionary<string, FamilySymbol> symbols, string key)
+    internal static DlTitleBlock? Measure(Document document, Dictionary<string, FamilySymbol> symbols, string key)
     {
         // ยังไม่มี symbol ในโมเดล — ใช้ขนาดกระดาษ เว้นขอบรอบด้าน
         if (!symbols.TryGetValue(key, out var symbol))
