@@ -581,28 +581,72 @@ public class RebarDetailEstimateJobTests
     }
 
     [Fact]
-    public void DetailLayoutOffersTheModelsTitleBlockAndKeepsTwoSavedLayoutsWithTheDefaultAndAnEmptyFolderHoldsNone()
+    public void DetailLayoutMeasuresTheModelsTitleBlockFromItsLinesAndFilledRegionAndKeepsTwoSavedLayoutsWithTheDefaultAndAnEmptyFolderHoldsNone()
     {
         var doc = Project(out _);
-        using (var t = new Transaction(doc, "title block"))
+        // An A3 title block drawn as its author would: the sheet's edge in detail lines, a filled title strip along its foot.
+        Load(doc, Rfa("A3 Frame", BuiltInCategory.OST_TitleBlocks, folder: Folder("rfa"), more: family =>
         {
-            t.Start();
-            Family(doc, "A3 Frame", BuiltInCategory.OST_TitleBlocks, 0, 0, 420, 297, 0, 1);
-            t.Commit();
-        }
-        var key = Assert.Single(DetailLayoutCommand.TitleBlocks(doc).Keys);
+            var view = family.ActiveView!;
+            XYZ[] edge = [Mm(0, 0), Mm(420, 0), Mm(420, 297), Mm(0, 297)], strip = [Mm(10, 10), Mm(410, 10), Mm(410, 40), Mm(10, 40)];
+            for (int i = 0; i < 4; i++) family.FamilyCreate.NewDetailCurve(view, Line.CreateBound(edge[i], edge[(i + 1) % 4]));
+            FilledRegion.Create(family, All<FilledRegionType>(family)[0].Id, view.Id,
+                [CurveLoop.Create([.. Enumerable.Range(0, 4).Select(i => (Curve)Line.CreateBound(strip[i], strip[(i + 1) % 4]))])]);
+        }));
+        var blocks = DetailLayoutCommand.TitleBlocks(doc);
+        var key = Assert.Single(blocks.Keys);
+        var shape = DetailLayoutCommand.Measure(doc, blocks, key)!;
+        Assert.Equal((420.0, 297.0, 8), (Math.Round(shape.W, 6), Math.Round(shape.H, 6), shape.Lines.Count));
         var folder = Folder("layout");
         Assert.Empty(DetailLayout.Load(folder));
 
-        var beam = DetailLayout.New(DlWork.Beam, "คาน A3", key, 420, 297);
+        var beam = DetailLayout.New(DlWork.Beam, "คาน A3", key, shape.W, shape.H);
         DetailLayout.Save(folder, beam);
-        DetailLayout.Save(folder, DetailLayout.New(DlWork.Footing, "ฐานราก A3", key, 420, 297));
+        DetailLayout.Save(folder, DetailLayout.New(DlWork.Footing, "ฐานราก A3", key, shape.W, shape.H));
         DetailLayout.SetDefault(folder, DlWork.Beam, beam.Name);
 
         Assert.Equal([DlWork.Footing, DlWork.Beam], DetailLayout.Load(folder).Select(l => l.Work).Order());
         var back = DetailLayout.DefaultOf(folder, DlWork.Beam)!;
         Assert.Equal((key, beam.Blocks.Count), (back.TitleBlock, back.Blocks.Count));
         Assert.Null(DetailLayout.DefaultOf(folder, DlWork.Footing));
+    }
+
+    [Fact]
+    public void FootingRebarLaysThePileTemplatesBarsOnAThreePileCapWhosePilesComeWithItsFamily()
+    {
+        var doc = Project(out var level);
+        // A shared pile family, nested three times in a triangular cap family, 50 into the cap's foot.
+        string pile = Rfa("Pile 300", BuiltInCategory.OST_StructuralFoundation, Box(-150, -150, 150, 150), -6000, 0, folder: Folder("rfa"),
+            more: family => family.OwnerFamily!.get_Parameter(BuiltInParameter.FAMILY_SHARED)!.Set(1));
+        string cap = Rfa("Cap 3", BuiltInCategory.OST_StructuralFoundation, [(0, 0), (1800, 0), (900, 1560)], -600, 0, "F3", folder: Folder("rfa"),
+            more: family =>
+            {
+                family.LoadFamily(pile, out Family? piles);
+                foreach (var (x, y) in new[] { (450.0, 260.0), (1350.0, 260.0), (900.0, 1040.0) })
+                    family.FamilyCreate.NewFamilyInstance(Mm(x, y, -550), FirstType(family, piles!), StructuralType.Footing);
+            });
+        FamilyInstance footing;
+        using (var t = new Transaction(doc, "footing"))
+        {
+            t.Start();
+            footing = doc.Create.NewFamilyInstance(Mm(5000, 2000), Load(doc, cap), level, StructuralType.Footing);
+            t.Commit();
+        }
+
+        // The command's own steps: its templates, the cap's read, the grouping, and the bars in its transaction.
+        var (templates, _) = FootingTemplateViews.Templates();
+        var read = RevitFootingTemplates.Read(footing)!;
+        var group = Assert.Single(FootingTemplateGroups.Build([read.Info], templates, new Dictionary<string, FtGroupChoice>()));
+        using (var t = new Transaction(doc, "Footing Rebar: สร้างเหล็กตามเทมเพลต"))
+        {
+            t.Start();
+            RevitFootingTemplates.Make(read, group.Template, group.Sets, templates.Select(x => x.Id).ToList());
+            t.Commit();
+        }
+
+        Assert.Equal(["triangle-parallel · bottom-1", "triangle-parallel · bottom-2", "triangle-parallel · ring"],
+            RebarHostData.GetRebarHostData(footing)!.GetRebarsInHost().Select(r => r.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)!.AsString()).Distinct().Order());
+        Assert.Equal(50, RevitFootingTemplates.Read(footing)!.EmbedMm, 6);
     }
 
     [Fact]
