@@ -46,8 +46,13 @@ public class SlipJobTests
             var plan = QsPlanner.Plan(input.Grids, input.Levels, settings, input.Existing);
 
             var result = Apply(document, QsChangeSet.Build(plan));
+            // Make's own check after commit, which rolls the group back unless it passes.
+            var check = RevitModelWriter.CheckQuickStructure(document, plan, out _);
+            var disturbed = QsCheck.Disturbed(input.Existing, RevitQuickStructureReader.Read(document).Existing);
 
             Assert.Empty(result.Failures.Select(f => f.Reason));
+            Assert.Empty(check.Physical.Concat(check.Analytical).Concat(disturbed));
+            Assert.Equal(12, check.NodesChecked);
             Assert.Equal((4, 8, 8), (plan.Count(QsKind.Footing), plan.Count(QsKind.Column), plan.Count(QsKind.Beam)));
             Assert.Equal(20, RevitQuickStructureReader.Read(document).Existing.Count);
         }

@@ -10,10 +10,37 @@ public partial class AnalyticalMember : Element
 {
     private Curve _curve = null!;
 
-    public static AnalyticalMember Create(Document document, Curve curve) => document.Add(new AnalyticalMember { _curve = curve.Clone() });
+    public static AnalyticalMember Create(Document document, Curve curve)
+    {
+        var member = document.Add(new AnalyticalMember { _curve = curve.Clone() });
+        member.Nodes(null);
+        return member;
+    }
 
     public Curve GetCurve() => _curve.Clone();
-    public void SetCurve(Curve curve) { var old = _curve; _curve = curve.Clone(); Document?.Changed(() => _curve = old); }
+    public void SetCurve(Curve curve) { var old = _curve; _curve = curve.Clone(); Document?.Changed(() => _curve = old); Nodes(old); }
+
+    // As Revit does, a node at each end, one node shared by the members ending at one point; an end
+    // that moves takes its node along where no other member ends there, else gets a node of its own.
+    private void Nodes(Curve? old)
+    {
+        for (int end = 0; end < 2; end++)
+        {
+            var at = _curve.GetEndPoint(end);
+            if (NodeAt(at) is not null) continue;
+            var node = old is null ? null : NodeAt(old.GetEndPoint(end));
+            if (node is not null && !Document.Elements.OfType<AnalyticalMember>().Any(m => m != this && m.EndsAt(node.Position)))
+            {
+                var was = node.Position;
+                node.Position = at;
+                Document.Changed(() => node.Position = was);
+            }
+            else Document.AddOf(new ReferencePoint { Position = at }, BuiltInCategory.OST_AnalyticalNodes);
+        }
+    }
+    private bool EndsAt(XYZ point) => _curve.GetEndPoint(0).IsAlmostEqualTo(point, 1e-3) || _curve.GetEndPoint(1).IsAlmostEqualTo(point, 1e-3);
+    private ReferencePoint? NodeAt(XYZ point) => Document.Elements.OfType<ReferencePoint>()
+        .FirstOrDefault(p => p.Category?.BuiltInCategory == BuiltInCategory.OST_AnalyticalNodes && p.Position.IsAlmostEqualTo(point, 1e-3));
     public bool IsSingleCurve() => true;
     public ElementId SectionTypeId { get; set; } = ElementId.InvalidElementId;
     public bool IsValidSectionTypeId(ElementId sectionTypeId) => Document.GetElement(sectionTypeId) is FamilySymbol;
