@@ -196,6 +196,12 @@ public class HostContentJobTests
     public void CopyGridLevelBringsTheLinksPickedGridsAndLevelIntoTheFile()
     {
         var (host, link) = Linked();
+        using (var t = new Transaction(host, "move the link"))
+        {
+            t.Start();
+            ElementTransformUtils.MoveElement(host, link.Id, new XYZ(F(1500), F(-2000), 0));
+            t.Commit();
+        }
         var choice = Assert.Single(RevitLinkDatums.Links(host));
         var picked = new FilteredElementCollector(link.GetLinkDocument()!).WherePasses(new LogicalOrFilter(new List<ElementFilter>
                 { new ElementClassFilter(typeof(Grid)), new ElementClassFilter(typeof(Level)) }))
@@ -213,7 +219,7 @@ public class HostContentJobTests
         Assert.Equal("Structure.rvt", choice.Name);
         Assert.True(result.Success);
         var grids = new FilteredElementCollector(host).OfClass(typeof(Grid)).Cast<Grid>().ToDictionary(g => g.Name);
-        Assert.Equal(6000, grids["2"].Curve.GetEndPoint(0).X * Mm, 3);
+        Assert.Equal((7500d, -2000d), (Math.Round(grids["2"].Curve.GetEndPoint(0).X * Mm, 3), Math.Round(grids["2"].Curve.GetEndPoint(0).Y * Mm, 3)));
         Assert.Contains("1", grids.Keys);
         Assert.Equal(3000, new FilteredElementCollector(host).OfClass(typeof(Level)).Cast<Level>().Single(l => l.Name == "ชั้น 2").Elevation * Mm, 3);
     }

@@ -792,6 +792,14 @@ public partial class RevitLinkInstance : Instance
         instance.Name = type.Name;
         return instance;
     }
+
+    // Moved as any placed element is (ElementTransformUtils); its transform follows.
+    internal void MoveBy(XYZ translation)
+    {
+        var old = _transform;
+        _transform = Transform.CreateTranslation(translation).Multiply(_transform);
+        Document.Changed(() => _transform = old);
+    }
 }
 
 public partial class CADLinkType : ElementType { }

@@ -23,6 +23,7 @@ public static partial class ElementTransformUtils
             case Grid grid: grid.SetModelCurve(grid.Curve.CreateTransformed(Transform.CreateTranslation(translation))); break;
             case CurveElement c: c.GeometryCurve = c.GeometryCurve.CreateTransformed(Transform.CreateTranslation(translation)); break;
             case Dimension d: d.Curve = d.Curve.CreateTransformed(Transform.CreateTranslation(translation)); break;
+            case RevitLinkInstance link: link.MoveBy(translation); break;
             default:
                 if (element.Location is null || !element.Location.Move(translation))
                     throw new Autodesk.Revit.Exceptions.ArgumentException("The element can't be moved.");
