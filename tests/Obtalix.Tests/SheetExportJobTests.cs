@@ -291,6 +291,9 @@ public class SheetExportJobTests
         {
             transaction.Start();
             var wall = Wall(document, 0, 0, 6000, 0);
+            // Level 2, at the wall's top: its plan doesn't show the wall.
+            var floorPlan = new FilteredElementCollector(document).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>().First(v => v.ViewFamily == ViewFamily.FloorPlan);
+            ViewPlan.Create(document, floorPlan.Id, Level.Create(document, 3000 / Ft).Id);
             var door = Load(document, Rfa("Door Single", BuiltInCategory.OST_Doors, folder: folder));
             Place(document, door, 1500, 0, wall);
             Place(document, door, 4000, 0, wall);

@@ -121,6 +121,8 @@ public class SlipJobTests
             foreach (var (name, a, b) in new[] { ("1", Mm(0, 0), Mm(0, 12000)), ("2", Mm(6000, 0), Mm(6000, 12000)),
                 ("A", Mm(-2000, 1000), Mm(8000, 1000)), ("B", Mm(-2000, 9000), Mm(8000, 9000)) })
                 Grid.Create(document, Line.CreateBound(a, b)).Name = name;
+            var floorPlan = new FilteredElementCollector(document).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>().First(v => v.ViewFamily == ViewFamily.FloorPlan);
+            ViewPlan.Create(document, floorPlan.Id, Level.Create(document, 3000 / Ft).Id);
             t.Commit();
         }
         var reader = new RevitDimensionReader(document);
@@ -133,7 +135,7 @@ public class SlipJobTests
         Assert.Empty(result.Failures.Select(f => f.Reason));
         var grid = RevitStandards.DimensionType(document, DimensionRole.Grid).Id;
         var dimensions = new FilteredElementCollector(document).OfClass(typeof(Dimension)).ToElements();
-        Assert.Equal(2, dimensions.Count);
+        Assert.Equal([("Level 1", 2), ("Level 2", 2)], dimensions.GroupBy(d => document.GetElement(d.OwnerViewId)!.Name).Select(g => (g.Key, g.Count())).Order());
         Assert.All(dimensions, d => Assert.Equal(grid, d.GetTypeId()));
     }
 

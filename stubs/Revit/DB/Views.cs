@@ -294,15 +294,18 @@ public partial class ViewPlan : View
     public PlanViewRange GetViewRange() => _range.Copy();
     public void SetViewRange(PlanViewRange newViewRange) => _range = newViewRange.Copy();
 
-    // A plan shows model elements that reach from its view depth up to its top clip plane.
+    // A plan shows model elements that reach from its view depth up to its top clip plane, and grids
+    // at any height; a wall only where the cut passes through it or it stands below the cut, above
+    // the view depth (a wall whose top is at the plan's level isn't seen).
     internal override bool Shows(Element element)
     {
         if (!base.Shows(element)) return false;
-        if (element.OwnerViewId == Id || GenLevel is null) return true;
+        if (element.OwnerViewId == Id || GenLevel is null || element is Grid) return true;
         var box = element.get_BoundingBox(null);
         if (box is null) return true;
         var bottom = GenLevel.Elevation + _range.GetOffset(PlanViewPlane.ViewDepthPlane);
         var top = GenLevel.Elevation + _range.GetOffset(PlanViewPlane.TopClipPlane);
+        if (element is Wall) return box.Max.Z > bottom + 1e-6 && box.Min.Z <= GenLevel.Elevation + _range.GetOffset(PlanViewPlane.CutPlane) + 1e-6;
         return box.Max.Z >= bottom - 1e-6 && box.Min.Z <= top + 1e-6;
     }
 }
