@@ -104,6 +104,7 @@ public class StandInJobTests
             Math.Round(type.get_Parameter(BuiltInParameter.TEXT_SIZE)!.AsDouble() * 304.8, 3), type.get_Parameter(BuiltInParameter.TEXT_STYLE_BOLD)!.AsInteger()));
         Assert.Equal("Diagonal 3mm", document.GetElement(RevitStandards.DimensionType(document, DimensionRole.General)
             .get_Parameter(BuiltInParameter.DIM_LEADER_ARROWHEAD)!.AsElementId())!.Name);
+        Assert.Equal("Gap to Element", RevitStandards.DimensionType(document, DimensionRole.Grid).get_Parameter(BuiltInParameter.DIM_WITNS_LINE_CNTRL_PARAM)!.AsValueString());
     }
 
     [Fact]

@@ -60,9 +60,14 @@ public partial class Parameter
     public ElementId AsElementId() => Value as ElementId ?? ElementId.InvalidElementId;
 
     // Revit formats the value for display with the project's units; the stand-in shows millimetres
-    // for lengths and the plain value otherwise.
+    // for lengths and the plain value otherwise. The witness-line control reads as its option's name
+    // (the numbers are the stand-in's own; the add-in finds the option by its name).
     public string? AsValueString() => Value switch
     {
+        _ when BuiltIn == BuiltInParameter.DIM_WITNS_LINE_CNTRL_PARAM => AsInteger() switch
+        {
+            0 => "Fixed to Dimension Line", 1 => "Gap to Element", var i => i.ToString(CultureInfo.InvariantCulture)
+        },
         null => null,
         double d when Definition.GetDataType() == SpecTypeId.Length => Math.Round(d * 304.8).ToString(CultureInfo.InvariantCulture) + " mm",
         double d => d.ToString("0.###", CultureInfo.InvariantCulture),
