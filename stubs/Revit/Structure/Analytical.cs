@@ -1,5 +1,5 @@
-// Stand-in for Revit (the host), which can't be had here: analytical members and panels, their
-// links to physical elements, and framing end joins, held as data.
+// Stand-in for Revit (the host), which can't be had here: analytical members (a node at each end)
+// and panels, their links to physical elements, and framing end joins, held as data.
 using System.Runtime.CompilerServices;
 
 namespace Autodesk.Revit.DB.Structure;
