@@ -1,0 +1,76 @@
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
+using Obtalix.Core.Rebar;
+using Obtalix.Revit.Adapter;
+using Xunit;
+using static Obtalix.Tests.StandInModel;
+
+namespace Obtalix.Tests;
+
+/// <summary>Beam Cantilever, each through the steps its
+/// command runs below its window, on a stand-in document; then what landed is read back.</summary>
+public class JobChainTests
+{
+    static Document Project()
+    {
+        var doc = new Document();
+        using var t = new Transaction(doc, "bar types");
+        t.Start();
+        BarTypes(doc, ("DB12", 12.0), ("DB16", 16.0), ("RB9", 9.0));
+        t.Commit();
+        return doc;
+    }
+
+    /// <summary>A 250 × 500 beam family <paramref name="length"/> long, made through the stand-in and loaded.</summary>
+    static FamilySymbol BeamType(Document doc, double length)
+    {
+        Assert.True(doc.LoadFamily(Rfa($"B 250x500 L{length}", BuiltInCategory.OST_StructuralFraming, Box(0, -125, length, 125), -500, 0,
+            folder: Folder("rfa")), out Family? family));
+        return FirstType(doc, family!);
+    }
+
+    /// <summary>A beam on the first level, its top at 3 m, from (x0, y0) to (x1, y1) (mm).</summary>
+    static FamilyInstance Beam(Document doc, FamilySymbol type, double x0, double y0, double x1, double y1) =>
+        doc.Create.NewFamilyInstance(Line.CreateBound(Mm(x0, y0, 3000), Mm(x1, y1, 3000)), type, Level1(doc), StructuralType.Beam);
+
+    [Fact]
+    public void BeamCantileverOffACrossingBeamAnchorsEachCantileversTopBarsAcrossThatBeam()
+    {
+        var doc = Project();
+        using var t = new Transaction(doc, "Beam Rebar: เหล็กเสริมคาน");
+        t.Start();
+        // A girder along y, and a cantilever 1.5 m out from its centre line on either side.
+        var girder = Beam(doc, BeamType(doc, 5000), 0, -2500, 0, 2500);
+        var cantilever = BeamType(doc, 1500);
+        FamilyInstance[] cantilevers = [Beam(doc, cantilever, 0, 0, 1500, 0), Beam(doc, cantilever, 0, 0, -1500, 0)];
+
+        // The Beam Cantilever command: its read finds the free ends from the beams crossed, each beam its own line ...
+        var s = BeamRebarSettings.For(BmKind.Cantilever);
+        var crossing = RevitBeamRebar.Crossing(cantilevers);
+        foreach (var line in RevitBeamRebar.Lines(cantilevers, false, crossing))
+        {
+            // ... then its Apply: covers, the line read again, planned, made, and the settings kept on the beam.
+            RevitBeamRebar.SetCovers(line, s.Covers);
+            doc.Regenerate();
+            var measured = RevitBeamRebar.Lines(line.Beams, true, crossing).FirstOrDefault() ?? line;
+            RevitBeamRebar.Make(measured, BeamRebarPlanner.Plan(measured.Line, s), s);
+            foreach (var beam in measured.Beams)
+                RevitRebarHosts.Write(beam, HostRebarSettings.Of("beam", BmKind.Cantilever.ToString(), s, null, [.. measured.Beams.Select(b => b.UniqueId)]));
+        }
+        t.Commit();
+
+        Assert.Equal([girder], crossing);
+        foreach (var (beam, away) in cantilevers.Zip(new[] { 1.0, -1.0 }))
+        {
+            Assert.Equal(("beam", "Cantilever"), (RevitRebarHosts.Read(beam)!.Tool, RevitRebarHosts.Read(beam)!.Kind));
+            // Along the cantilever (mm): its top bars turn a 40 d leg down in the girder's far half, then run straight out to the free end.
+            var top = Assert.Single(RevitBeamRebar.Owned(beam), r => RevitBeamRebar.SetOf(r) == "Top|0");
+            var curves = top.GetCenterlineCurves(false, false, false, MultiplanarOption.IncludeAllMultiplanarCurves, 0);
+            var (root, tip) = (curves[0].GetEndPoint(0), curves[^1].GetEndPoint(1));
+            Assert.InRange(root.X * Ft * away, -125, -1);
+            Assert.Equal(640, curves[0].Length * Ft, 3);
+            Assert.InRange(tip.X * Ft * away, 1400, 1500);
+            Assert.Equal(curves[0].GetEndPoint(1).Z, tip.Z, 6);
+        }
+    }
+}
