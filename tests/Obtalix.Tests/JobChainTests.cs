@@ -1,13 +1,17 @@
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Structure;
+using Obtalix.Core.Permits;
+using Obtalix.Core.ProjectInfo;
 using Obtalix.Core.Rebar;
 using Obtalix.Revit.Adapter;
+using Obtalix.Revit.App.Commands;
 using Xunit;
 using static Obtalix.Tests.StandInModel;
 
 namespace Obtalix.Tests;
 
-/// <summary>Beam Cantilever, each through the steps its
+/// <summary>Beam Cantilever, Stepped and Straight Stair, and Permit Docs, each through the steps its
 /// command runs below its window, on a stand-in document; then what landed is read back.</summary>
 public class JobChainTests
 {
@@ -72,5 +76,70 @@ public class JobChainTests
             Assert.InRange(tip.X * Ft * away, 1400, 1500);
             Assert.Equal(curves[0].GetEndPoint(1).Z, tip.Z, 6);
         }
+    }
+
+    /// <summary>Stairs drawn in a stairs edit scope as a user draws them: one straight run of 10 risers of 175 on
+    /// 250 goings, 1 m wide (a new run's width), from the first level to a floor 1.75 m up; its run type's underside smooth or stepped.</summary>
+    static Stairs DrawnStairs(Document doc, bool stepped)
+    {
+        using var t = new Transaction(doc, "stairs");
+        t.Start();
+        All<StairsRunType>(doc).Single().UndersideSurfaceStyle = stepped ? StairsUndersideSurfaceStyle.Stepped : StairsUndersideSurfaceStyle.Smooth;
+        var top = Level.Create(doc, 1750 / Ft);
+        using var scope = new StairsEditScope(doc, "stairs");
+        var id = scope.Start(Level1(doc).Id, top.Id);
+        var stairs = (Stairs)doc.GetElement(id)!;
+        stairs.DesiredRisersNumber = 10;
+        stairs.ActualTreadDepth = 250 / Ft;
+        var run = StairsRun.CreateStraightRun(doc, id, Line.CreateBound(Mm(0, 600), Mm(2250, 600)), StairsRunJustification.Center);
+        scope.Commit(null!);
+        t.Commit();
+        return RevitStairRebar.StairsOf(run)!;   // a picked run gives its stairs
+    }
+
+    /// <summary>The stair commands' Reread and Apply on the picked stairs, for the kind's default type.</summary>
+    static (StPlan Plan, IReadOnlyList<Rebar> Landed) StairRebar(Stairs stairs, StKind kind)
+    {
+        var read = RevitStairRebar.ReadStairs(stairs)!;
+        var type = StType.Default("ST1", kind);
+        var settings = new StairRebarSettings([type]);
+        using var t = new Transaction(stairs.Document, "Stair Rebar: เหล็กเสริมบันได");
+        t.Start();
+        Assert.True(RebarHostData.IsValidHost(read.Stairs));
+        var plan = StairRebarPlanner.Plan(read.FlightList, read.LandingList, type, read.Cover);
+        RevitStairRebar.Make(read, plan, settings);
+        RevitRebarHosts.Write(read.Stairs, HostRebarSettings.Of("stair", kind.ToString(), settings, type.Mark));
+        t.Commit();
+        Assert.Equal(kind.ToString(), RevitRebarHosts.Read(stairs)!.Kind);
+        return (plan, RevitStairRebar.Owned(stairs));
+    }
+
+    static string RoleOf(Rebar bar) => ManagedElementStorage.Read(bar)!.Side!;
+
+    [Fact]
+    public void StraightStairFromADrawnFlightBetweenFloorsLandsMainBarsAt150AlongTheSlopeAndDistributionAcross()
+    {
+        var doc = Project();
+        var (plan, landed) = StairRebar(DrawnStairs(doc, stepped: false), StKind.Straight);
+
+        StSet main = Assert.Single(plan.Sets, s => s.Role == "main");
+        Assert.Equal((150.0, 12.0), (main.Spacing, main.Bar.D));
+        Assert.True(main.Length > 2250); // runs the sloped length, past the plan run
+        Assert.Contains(plan.Sets, s => s.Role == "dist" && s.Across);
+        Assert.DoesNotContain(plan.Sets, s => s.Part.StartsWith("landing", StringComparison.Ordinal));
+        Assert.Equal(plan.Sets.Select(s => s.Role).Order(), landed.Select(RoleOf).Order());
+        Assert.Equal(8, Assert.Single(landed, b => RoleOf(b) == "main").NumberOfBarPositions); // (1000 - 2 x 25) / 150 -> 8 bars across
+    }
+
+    [Fact]
+    public void SteppedStairFromADrawnFlightWithASteppedUndersideLandsFoldedBarsAndNoSmoothMainBar()
+    {
+        var doc = Project();
+        var (plan, landed) = StairRebar(DrawnStairs(doc, stepped: true), StKind.Stepped);
+
+        Assert.Contains(plan.Sets, s => s.Role == "fold-top");
+        Assert.Contains(plan.Sets, s => s.Role == "fold-bottom");
+        Assert.DoesNotContain(plan.Sets, s => s.Role == "main");
+        Assert.Equal(plan.Sets.Select(s => s.Role).Order(), landed.Select(RoleOf).Order());
     }
 }
