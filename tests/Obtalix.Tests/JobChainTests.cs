@@ -142,4 +142,55 @@ public class JobChainTests
         Assert.DoesNotContain(plan.Sets, s => s.Role == "main");
         Assert.Equal(plan.Sets.Select(s => s.Role).Order(), landed.Select(RoleOf).Order());
     }
+
+    /// <summary>Permit Docs' save of what its form gave, then what it reads when opened again: the
+    /// project's values and the stored permit data; each form filled from them as the PDF writer is handed it.</summary>
+    static (ProjectInfoValues Project, Func<FormTemplate, Dictionary<string, FillItem>> Fill) Saved(Document doc, PermitData edited)
+    {
+        using (var t = new Transaction(doc, "OBTALIX: เอกสารราชการ"))
+        {
+            t.Start();
+            PermitStorage.Write(doc, edited);
+            t.Commit();
+        }
+        var project = PermitDocsCommand.ProjectValues(new RevitModelReader(doc));
+        var stored = PermitStorage.Read(doc) ?? PermitData.Empty;
+        return (project, form => FormFill.Plan(form, stored, project).ToDictionary(i => i.Slot.Id));
+    }
+
+    [Fact]
+    public void PermitDocsKeepTheirDataInTheModelAndFillN2AndB1ForAPersonThenForACompanyUnderTheProjectsFileNames()
+    {
+        var doc = new Document();
+        using (var t = new Transaction(doc, "Project Information"))
+        {
+            t.Start();
+            doc.ProjectInformation.Number = "P-01";
+            doc.ProjectInformation.get_Parameter(BuiltInParameter.CLIENT_NAME)!.Set("นายสมชาย ใจดี");
+            t.Commit();
+        }
+        var person = PermitData.Empty.With(PermitKeys.SubmitDate, "2024-05-09").With("applicant.kind", "person").With("applicant.house_no", "12/3");
+        var company = person.With("applicant.kind", "juristic").With(PermitKeys.ApplicantSameAsOwner, "false")
+            .With(PermitKeys.ApplicantName, "บริษัท ตัวอย่าง จำกัด").With("juristic.house_no", "99");
+
+        string code = "";
+        foreach (var (edited, applicant, kind) in new[] { (person, "นายสมชาย ใจดี", "person"), (company, "บริษัท ตัวอย่าง จำกัด", "juristic") })
+        {
+            var (project, fill) = Saved(doc, edited);
+            var (n2, b1) = (fill(PermitForms.N2), fill(PermitForms.B1));
+            Assert.Equal(("นายสมชาย ใจดี", applicant), (n2["Text71"].Text, n2["Text38"].Text)); // the owner is the project's client
+            Assert.Equal(("9", "พฤษภาคม", "2567", applicant), (b1["day"].Text, b1["month"].Text, b1["year"].Text, b1["applicant"].Text));
+            Assert.Equal((kind == "person", kind == "juristic"), (b1["applicant.person"].Checked, b1["applicant.juristic"].Checked));
+            // Only the applicant kind's own cells are filled; the other kind's stay blank, not reported missing.
+            Assert.Equal((kind == "person" ? "12/3" : "", kind == "juristic" ? "99" : ""), (b1["applicant.house_no"].Text, b1["juristic.house_no"].Text));
+            Assert.All(b1.Values.Where(i => i.Slot.OnlyWhen is { } when && when.Value != kind), i => Assert.Equal(("", false), (i.Text, i.Missing)));
+            code = project.Get(ProjectInfoField.ProjectCode);
+        }
+
+        // The export's files, one a form beside a name already in the folder, or one for both.
+        var at = new DateTime(2024, 5, 9);
+        Assert.Equal(["P-01_น.๒_20240509 (2).pdf", "P-01_ข.๑_20240509.pdf"],
+            PermitExport.Plan(PermitForms.All, false, code, at, ["P-01_น.๒_20240509.pdf"]).Select(f => f.FileName));
+        Assert.Equal("P-01_เอกสารราชการ_20240509.pdf", Assert.Single(PermitExport.Plan(PermitForms.All, true, code, at, [])).FileName);
+    }
 }
