@@ -164,7 +164,10 @@ public partial class StairsRun : StairsComponent
 {
     internal CurveLoop Path { get; set; } = new();
     public int ActualRisersNumber { get; internal set; }
-    public double ActualRunWidth { get; set; } = 1000 / 304.8;
+    private StairsRunJustification _justification;
+    private double _width = 1000 / 304.8;
+    // A new width reshapes the footprint beside the path, as justified.
+    public double ActualRunWidth { get => _width; set { _width = value; Shape(); } }
     public CurveLoop GetStairsPath() => CurveLoop.CreateViaCopy(Path);
 
     public double TopElevation => BaseElevation + ActualRisersNumber * GetStairs().ActualRiserHeight;
@@ -179,13 +182,20 @@ public partial class StairsRun : StairsComponent
             ActualRisersNumber = (int)Math.Round(locationPath.Length / stairs.ActualTreadDepth) + 1 }, BuiltInCategory.OST_StairsRuns);
         if (document.Elements.OfType<StairsRunType>().FirstOrDefault() is { } type) run.SetTypeId(type.Id);
         XYZ Flat(XYZ p) => new(p.X, p.Y, 0);
-        XYZ a = Flat(locationPath.GetEndPoint(0)), b = Flat(locationPath.GetEndPoint(1));
-        var left = XYZ.BasisZ.CrossProduct(b.Subtract(a)).Normalize().Multiply(run.ActualRunWidth);
-        var (from, to) = justification switch { StairsRunJustification.Left => (-1.0, 0.0), StairsRunJustification.Right => (0.0, 1.0), _ => (-0.5, 0.5) };
-        run.Path = CurveLoop.Create([Line.CreateBound(a, b)]);
-        XYZ[] c = [a.Add(left.Multiply(from)), b.Add(left.Multiply(from)), b.Add(left.Multiply(to)), a.Add(left.Multiply(to))];
-        run.Footprint = CurveLoop.Create(c.Select((p, i) => (Curve)Line.CreateBound(p, c[(i + 1) % 4])).ToList());
+        run.Path = CurveLoop.Create([Line.CreateBound(Flat(locationPath.GetEndPoint(0)), Flat(locationPath.GetEndPoint(1)))]);
+        run._justification = justification;
+        run.Shape();
         return run;
+    }
+
+    private void Shape()
+    {
+        if (Path.FirstOrDefault() is not Line path) return;
+        XYZ a = path.GetEndPoint(0), b = path.GetEndPoint(1);
+        var left = XYZ.BasisZ.CrossProduct(b.Subtract(a)).Normalize().Multiply(_width);
+        var (from, to) = _justification switch { StairsRunJustification.Left => (-1.0, 0.0), StairsRunJustification.Right => (0.0, 1.0), _ => (-0.5, 0.5) };
+        XYZ[] c = [a.Add(left.Multiply(from)), b.Add(left.Multiply(from)), b.Add(left.Multiply(to)), a.Add(left.Multiply(to))];
+        Footprint = CurveLoop.Create(c.Select((p, i) => (Curve)Line.CreateBound(p, c[(i + 1) % 4])).ToList());
     }
 }
 
