@@ -65,19 +65,27 @@ public class ModelJobTests
     }
 
     [Fact]
-    public void ProjectInfoSaveLeadsWithTheRecordAndWritesOnlyChangedFieldsTrimmed()
+    public void ProjectInfoSaveStoresTheRecordAndWritesOnlyChangedFieldsTrimmed()
     {
-        var model = new ProjectInfoValues(ProjectCode: "P-01", ProjectName: "บ้านเดิม");
+        var document = new Document();
+        using (var transaction = new Transaction(document, "typed"))
+        {
+            transaction.Start();
+            document.ProjectInformation.Number = "P-01";
+            transaction.Commit();
+        }
+        var reader = new RevitModelReader(document);
+        var model = reader.ReadProjectInfoFromModel();
         var edited = model with { ProjectName = " บ้านพักอาศัย 2 ชั้น ", ClientName = "คุณสมชาย", ProjectCode = "P-01 " };
-        var record = ProjectInfoRecord.Next(null, edited, Guid.NewGuid(), DateTimeOffset.Now);
+        var record = ProjectInfoRecord.Next(reader.ReadStoredProjectInfo(), edited, Guid.NewGuid(), DateTimeOffset.Now);
 
-        var set = ProjectInfoSync.BuildSaveChangeSet("pi", record, model);
+        ChangeSetResult result = Apply(document, ProjectInfoSync.BuildSaveChangeSet(reader.ProjectInfoGlobalId, record, model));
 
-        Assert.Same(record, Assert.IsType<SaveProjectInfoOperation>(set.Operations[0]).Record);
-        Assert.Equal(
-            [(ProjectInfoFields.RevitBuiltInParameter(ProjectInfoField.ProjectName), "บ้านพักอาศัย 2 ชั้น"),
-             (ProjectInfoFields.RevitBuiltInParameter(ProjectInfoField.ClientName), "คุณสมชาย")],
-            set.Operations.Skip(1).Cast<SetParameterOperation>().Select(o => (o.BuiltInParameter, o.Value)));
-        Assert.Empty(ProjectInfoSync.BuildChangeSet("pi", record.Values, record.Values).Operations);
+        Assert.Equal(3, result.Applied); // the record, the name and the client; the code differs only by a space
+        var after = reader.ReadProjectInfoFromModel();
+        Assert.Equal(("บ้านพักอาศัย 2 ชั้น", "คุณสมชาย", "P-01"), (after.ProjectName, after.ClientName, after.ProjectCode));
+        var stored = ProjectInfoStorage.Read(document)!;
+        Assert.Equal(record.ProjectIdentity, stored.ProjectIdentity);
+        Assert.All(ProjectInfoSync.Compare(stored.Values, after), c => Assert.Equal(FieldSyncStatus.InSync, c.Status));
     }
 }
