@@ -744,13 +744,14 @@ public class ModelStructureJobTests
             transaction.Start();
             var symbols = Enum.GetValues<TrussRole>().ToDictionary(r => r, r => RevitTruss.Symbol(document, lattice.Part(r))!);
             assemblies = RevitTruss.Make(document, lattice, TrussColumnLayout.World(spec, placed), symbols, "h18-column").parts;
-            RevitTruss.NameAssemblies(document, assemblies, i => $"Truss Column {placed[i].Name}");
+            RevitTruss.NameAssemblies(document, assemblies, i => Obtalix.Revit.App.Commands.TrussColumnCommand.AssemblyName(spec, placed[i]));
             transaction.Commit();
         }
 
         Assert.Equal(["Point 1", "Point 2", "Point 3"], placed.Select(p => p.Name));
         Assert.Equal(3, assemblies.Count);
-        Assert.Equal(["Truss Column Point 1", "Truss Column Point 2", "Truss Column Point 3"], assemblies.Select(x => x.Assembly.AssemblyTypeName).Order());
+        Assert.Equal(["Truss Column Rectangle 400x400 H3000", "Truss Column Rectangle 400x400 H3000 (2)", "Truss Column Rectangle 400x400 H3000 (3)"],
+            assemblies.Select(x => x.Assembly.AssemblyTypeName).Order());
         var members = All<FamilyInstance>(document).Where(f => f.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.AsString() == "h18-column").ToList();
         Assert.Equal(members.Count, assemblies.Sum(x => x.Assembly.GetMemberIds().Count));
         Assert.Equal([0d, 5000d, 10000d], members.GroupBy(m => Math.Round(((LocationCurve)m.Location!).Curve.GetEndPoint(0).X * Ft / 2500) * 2500).Select(g => g.Key).Order());

@@ -55,6 +55,10 @@ public sealed class TrussColumnCommand : CommandBase
 		return Result.Succeeded;
 	}
 
+	/// <summary>A built column's assembly name: its shape, its size and its height.</summary>
+	internal static string AssemblyName(TrussColumnSpec spec, TrussColumnPlace place) =>
+		$"Truss Column {spec.Shape} {spec.WidthMm:0}{(spec.Shape == TrussShape.Triangle ? "" : $"x{spec.DepthMm:0}")} H{place.Height:0}";
+
 	[DllImport("user32.dll", SetLastError = false)]
 	[return: MarshalAs(UnmanagedType.Bool)]
 	private static extern bool SetForegroundWindow(IntPtr window);
@@ -398,9 +402,7 @@ public sealed class TrussColumnCommand : CommandBase
 				using (Transaction names = new(_document, "Truss Column: assembly names"))
 				{
 					names.Start();
-					RevitTruss.NameAssemblies(_document, installed, i =>
-						$"Truss Column {spec.Shape} {spec.WidthMm:0}{(spec.Shape == TrussShape.Triangle ? "" : $"x{spec.DepthMm:0}")} H{placed[i].Height:0}"
-					);
+					RevitTruss.NameAssemblies(_document, installed, i => AssemblyName(spec, placed[i]));
 					names.Commit();
 				}
 
