@@ -678,7 +678,7 @@ public class ModelStructureJobTests
     }
 
     [Fact]
-    public void TrussBuilderMakesTwoTrussesOverTwoBeamsEachAsAnAssemblyOfChordsAndWebs()
+    public void TrussBuilderMakesATrussOnTheBearingsOfTwoBeamsAsAnAssemblyOfChordsAndWebs()
     {
         var document = new Document();
         var stud = Stud(document);
@@ -693,12 +693,8 @@ public class ModelStructureJobTests
         }
         var seats = RevitTruss.Bearings(a, b)!.Value;
         double span = (seats.B - seats.A).GetLength() * Ft;
-        var frames = new List<TrussFrame>
-        {
-            new(new FrPt(0, 1500, 3000), new FrPt(1, 0, 0), new FrPt(0, 1, 0), span),
-            new(new FrPt(0, 4500, 3000), new FrPt(1, 0, 0), new FrPt(0, 1, 0), span),
-        };
         var spec = TrussSpec.Default() with { Top = new TrussSection(custom), Bottom = new TrussSection(custom), Vertical = new TrussSection(custom), Diagonal = new TrussSection(custom) };
+        var frames = TrussLayout.Frames(spec, new TrussSource("beams", new FrPt(seats.A.X * Ft, seats.A.Y * Ft, seats.A.Z * Ft), new FrPt(seats.B.X * Ft, seats.B.Y * Ft, seats.B.Z * Ft)));
         Assert.Empty(TrussTopology.Check(spec.Geometry));
 
         IReadOnlyList<(AssemblyInstance Assembly, int Truss)> assemblies;
@@ -712,12 +708,14 @@ public class ModelStructureJobTests
         }
 
         Assert.Equal(8000, span, 1);
-        Assert.Equal([0, 1], assemblies.Select(x => x.Truss).Order());
+        var assembly = Assert.Single(assemblies).Assembly;
+        Assert.Equal("Truss Pratt Simple 8000x2400", assembly.AssemblyTypeName);
         var members = All<FamilyInstance>(document).Where(f => f.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.AsString() == "h18").ToList();
         Assert.True(members.Count > 10);
-        Assert.Equal(members.Count, assemblies.Sum(x => x.Assembly.GetMemberIds().Count));
+        Assert.Equal(members.Count, assembly.GetMemberIds().Count);
         var xs = members.SelectMany(m => new[] { ((LocationCurve)m.Location!).Curve.GetEndPoint(0).X, ((LocationCurve)m.Location!).Curve.GetEndPoint(1).X }).ToList();
-        Assert.Equal(8000, (xs.Max() - xs.Min()) * Ft, 1);
+        Assert.Equal((0, 8000), (Math.Round(xs.Min() * Ft), Math.Round(xs.Max() * Ft)));
+        Assert.All(members, m => Assert.Equal(3000, ((LocationCurve)m.Location!).Curve.GetEndPoint(0).Y * Ft, 1)); // the middle of the beams' overlap
     }
 
     [Fact]
