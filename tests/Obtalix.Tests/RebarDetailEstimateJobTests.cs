@@ -619,9 +619,7 @@ public class RebarDetailEstimateJobTests
                 All<WallType>(doc)[0].Id, level2.Id, 2200 / Ft, 0, false, false);
             t.Commit();
         }
-        // The command's Cut: a level's elevation in metres and whether it is a storey.
-        var levels = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>()
-            .Select(l => new CutLevel(l.Name, l.ProjectElevation * Ft / 1000, l.get_Parameter(BuiltInParameter.LEVEL_IS_BUILDING_STORY)?.AsInteger() != 0)).ToList();
+        var levels = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().Select(View3DCommand.Cut).ToList();
         var type = new FilteredElementCollector(doc).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>().First(v => v.ViewFamily == ViewFamily.ThreeDimensional);
 
         // The top storey reaches the top of the model in the box, found by the session's own ModelTop.
@@ -636,15 +634,7 @@ public class RebarDetailEstimateJobTests
         foreach (var (level, below, above) in new[] { (levels[0], 0.0, 0.0), (levels[0], 0.0, 0.0), (levels[1], 0.0, 0.0), (levels[1], 2.0, -0.5) })
         {
             var range = View3DCut.Range(levels, level, level == levels[1] ? modelTop : null, below, above);
-            var names = new FilteredElementCollector(doc).OfClass(typeof(View3D)).Cast<View3D>().Select(v => v.Name).ToList();
-            using var t = new Transaction(doc, "3D View");
-            t.Start();
-            var view = View3D.CreateIsometric(doc, type.Id);
-            view.Name = View3DCut.ViewName(level.Name, names);
-            view.SetSectionBox(new BoundingBoxXYZ { Min = Mm(-1000, -1000, range.Bottom * 1000), Max = Mm(11000, 6000, range.Top * 1000) });
-            view.IsSectionBoxActive = true;
-            t.Commit();
-            made.Add((view, range));
+            made.Add((View3DCommand.Make(doc, type, level.Name, Transform.Identity, (-1000 / Ft, 11000 / Ft, -1000 / Ft, 6000 / Ft), range, ElementId.InvalidElementId), range));
         }
 
         Assert.Equal(["3D_Level 1 - 001", "3D_Level 1 - 002", "3D_Level 2 - 001", "3D_Level 2 - 002"], made.Select(m => m.View.Name));

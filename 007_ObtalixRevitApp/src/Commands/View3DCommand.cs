@@ -56,6 +56,40 @@ public sealed class View3DCommand : CommandBase
         return Result.Succeeded;
     }
 
+    /// <summary>ชั้นของ Level สำหรับคำนวณช่วงความสูง — ระดับเป็นเมตร และเป็นชั้นอาคารหรือไม่.</summary>
+    internal static CutLevel Cut(Level level)
+        => new(level.Name, level.ProjectElevation / Ft, level.get_Parameter(BuiltInParameter.LEVEL_IS_BUILDING_STORY)?.AsInteger() != 0);
+
+    /// <summary>The 3D view of one storey, in a transaction of its own: named for its level apart from the
+    /// names taken, its section box the frame's (u, v) box between the range's heights, active, with the template.</summary>
+    internal static View3D Make(Document document, ViewFamilyType type, string level, Transform frame,
+        (double MinU, double MaxU, double MinV, double MaxV) box, CutRange range, ElementId template)
+    {
+        (double minU, double maxU, double minV, double maxV) = box;
+        // Names are read before the transaction so ViewName can choose one not already used.
+        List<string> existingNames = new FilteredElementCollector(document).OfClass(typeof(View3D))
+            .Cast<View3D>().Select(v => v.Name).ToList();
+        View3D view;
+        using (Transaction tx = new(document, "3D View"))
+        {
+            tx.Start();
+            view = View3D.CreateIsometric(document, type.Id);
+            view.Name = View3DCut.ViewName(level, existingNames);
+            // Min and Max are in the frame's coordinates (u, v), not model XY. Heights are
+            // converted from metres to feet.
+            view.SetSectionBox(new BoundingBoxXYZ
+            {
+                Transform = frame,
+                Min = new XYZ(minU, minV, range.Bottom * Ft),
+                Max = new XYZ(maxU, maxV, range.Top * Ft),
+            });
+            view.IsSectionBoxActive = true;
+            view.ViewTemplateId = template;
+            tx.Commit();
+        }
+        return view;
+    }
+
     /// <summary>แผงลอยหนึ่งรอบ: ลากกรอบบนแปลน ปรับมุม แล้วสร้าง 3D View.</summary>
     sealed class Session
     {
@@ -139,10 +173,6 @@ public sealed class View3DCommand : CommandBase
             _bar.Show();
             Task(Drag);                                    // เริ่มลากกรอบทันที
         }
-
-        /// <summary>ชั้นของ Level สำหรับคำนวณช่วงความสูง — ระดับเป็นเมตร และเป็นชั้นอาคารหรือไม่.</summary>
-        static CutLevel Cut(Level level)
-            => new(level.Name, level.ProjectElevation / Ft, level.get_Parameter(BuiltInParameter.LEVEL_IS_BUILDING_STORY)?.AsInteger() != 0);
 
         void ShowRange()
         {
@@ -339,28 +369,8 @@ public sealed class View3DCommand : CommandBase
 
             (double minU, double maxU, double minV, double maxV) = _box;
             CutRange range = View3DCut.Range(_levels, _level, _modelTop, _bar.Below, _bar.Above);
-            // Names are read before the transaction so ViewName can choose one not already used.
-            List<string> existingNames = new FilteredElementCollector(_document).OfClass(typeof(View3D))
-                .Cast<View3D>().Select(v => v.Name).ToList();
-            View3D view;
-            using (Transaction tx = new(_document, "3D View"))
-            {
-                tx.Start();
-                view = View3D.CreateIsometric(_document, _type.Id);
-                view.Name = View3DCut.ViewName(_level.Name, existingNames);
-                // Min and Max are in the frame's coordinates (u, v), not model XY. Heights are
-                // converted from metres to feet.
-                view.SetSectionBox(new BoundingBoxXYZ
-                {
-                    Transform = _frame,
-                    Min = new XYZ(minU, minV, range.Bottom * Ft),
-                    Max = new XYZ(maxU, maxV, range.Top * Ft),
-                });
-                view.IsSectionBoxActive = true;
-                view.ViewTemplateId = _templates.TryGetValue(_bar.Template, out ElementId template)
-                    ? template : ElementId.InvalidElementId;
-                tx.Commit();
-            }
+            View3D view = Make(_document, _type, _level.Name, _frame, _box, range,
+                _templates.TryGetValue(_bar.Template, out ElementId template) ? template : ElementId.InvalidElementId);
             Log.Information("3D View: {Name} {Label} {Bottom:0.00}–{Top:0.00} m, {W:0.00} x {D:0.00} m, template {Template}",
                              view.Name, range.Label, range.Bottom, range.Top,
                              (maxU - minU) / Ft, (maxV - minV) / Ft, _bar.Template);
