@@ -432,21 +432,22 @@ public class RebarDetailEstimateJobTests
     }
 
     [Fact]
-    public void BendingDetailDrawsOneDraftingViewPerHostWithBarsAndSkipsAHostWithout()
+    public void BendingDetailDrawsOneDraftingViewPerPickedColumnTypeAndBeamLineFromTheirBars()
     {
-        var doc = Reinforced(out var column, out var bare, out var beam);
-        var rows = new[] { ("C1", column), ("C2", bare), ("B1", beam) }
-            .Select(r => (Partition: r.Item1, Host: (Element)r.Item2, Bars: RevitRebarHosts.Owned(r.Item2, []).Select(doc.GetElement).OfType<Rebar>().Cast<Element>().ToList()))
-            .Where(r => r.Bars.Count > 0).ToList();
+        var doc = Reinforced(out var column, out _, out var beam);
+        // The session's Rows for a picked column and beam: a column type's stack, a beam's line.
+        var rows = DetailRows.Columns(doc, [column]).Select(c => (c.Partition, Hosts: c.Stack.Select(s => (Element)s.Column).ToList(), Bars: c.Bars.Cast<Element>().ToList()))
+            .Concat(BeamDetailSheets.Named(doc, [beam]).Select(b => (Partition: b.Name, Hosts: b.Line.Read.Beams.Cast<Element>().ToList(), Bars: b.Line.Bars.Cast<Element>().ToList())))
+            .ToList();
         using (var group = new TransactionGroup(doc, "bending"))
         {
             group.Start();
             foreach (var row in rows)
-                RevitBendingDraft.Draw(doc, row.Partition, row.Bars, [row.Host], RevitBendingDraft.Key(doc, row.Bars));
+                RevitBendingDraft.Draw(doc, row.Partition, row.Bars, row.Hosts, BendingDetailCommand.Key(doc, row.Bars));
             group.Assimilate();
         }
 
-        Assert.Equal(["C1", "B1"], rows.Select(r => r.Partition));
+        Assert.Equal(2, All<ViewDrafting>(doc).Count);
         foreach (var row in rows)
         {
             var view = RevitBendingDraft.ViewOf(doc, row.Partition)!;
@@ -455,7 +456,6 @@ public class RebarDetailEstimateJobTests
             Assert.NotEmpty(new FilteredElementCollector(doc, view.Id).OfClass(typeof(TextNote)));
             Assert.NotEmpty(new FilteredElementCollector(doc, view.Id).OfClass(typeof(CurveElement)));
         }
-        Assert.Null(RevitBendingDraft.ViewOf(doc, "C2"));
     }
 
     [Fact]
