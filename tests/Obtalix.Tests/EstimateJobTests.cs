@@ -1,11 +1,13 @@
+using Autodesk.Revit.DB;
 using Obtalix.Core.Estimate.Library;
 using Obtalix.Core.Estimate.Readiness;
-using Obtalix.Core.Estimate.Scan;
+using Obtalix.Revit.Adapter;
 using Xunit;
+using static Obtalix.Tests.StandInModel;
 
 namespace Obtalix.Tests;
 
-/// <summary>The estimate jobs, through the Core calls their App commands and windows make.</summary>
+/// <summary>The estimate jobs, through the reader and the Core calls their App commands and windows make.</summary>
 public sealed class EstimateJobTests
 {
     static readonly DateTimeOffset Now = new(2025, 1, 15, 9, 0, 0, TimeSpan.FromHours(7));
@@ -18,21 +20,28 @@ public sealed class EstimateJobTests
     }
 
     [Fact]
-    public void Readiness_flags_uncoded_types_and_zero_quantities()
+    public void Readiness_reads_the_model_and_flags_uncoded_types_and_demolished_elements()
     {
         var dir = TempFolder();
         using var library = LibraryStore.Open(LibraryStore.PathIn(dir), Now);
-        var walls = ScanCategories.All.First(c => c.Key == ScanCategory.Walls).BuiltIn;
-        var model = new ModelSnapshot(
-            [new ModelType(walls, "Walls", "Basic Wall", "Brick 10cm", "",
-                [new ModelElement("a", 12, true, false, false), new ModelElement("b", 0, true, false, false)])],
-            "", new HashSet<string>(), []);
+        var document = new Document();
+        Wall kept, gone;
+        using (var t = new Transaction(document, "walls"))
+        {
+            t.Start();
+            kept = Wall(document, 0, 0, 4000, 0);
+            gone = Wall(document, 0, 2000, 4000, 2000);
+            gone.DemolishedPhaseId = document.Phases[document.Phases.Size - 1].Id;
+            t.Commit();
+        }
 
-        var report = ReadinessCheck.Run(model, library.UniFormats(), library.UniFormatWbs());
+        var report = ReadinessCheck.Run(RevitReadinessReader.Read(document), library.UniFormats(), library.UniFormatWbs());
 
         var type = report.Categories.Single().Types.Single();
         Assert.Equal(TypeStatus.Guess, type.Status);
-        Assert.Equal(["b"], report.Issues.Single(i => i.Kind == IssueKind.NoQuantity).ElementIds);
+        Assert.Equal([kept.UniqueId], type.ElementIds);
+        Assert.Equal(12, type.Quantity, 3); // 4 m of wall, 3 m high
+        Assert.Equal([gone.UniqueId], report.Issues.Single(i => i.Kind == IssueKind.Demolished).ElementIds);
         Assert.Equal(0, report.Score);
     }
 }
