@@ -1,8 +1,13 @@
 using System.Runtime.CompilerServices;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
 using Obtalix.Core.Online;
+using Obtalix.Revit.App;
+using Obtalix.Revit.App.Commands;
 using Obtalix.Revit.App.Online;
 using Obtalix.Website.StandIn;
 using Xunit;
+using static Obtalix.Tests.StandInModel;
 
 namespace Obtalix.Tests;
 
@@ -34,9 +39,8 @@ public sealed class WebsiteFixture : IDisposable
 
     public WebsiteFixture()
     {
-        Directory.CreateDirectory(Path.Combine(Families, "Doors"));
-        File.WriteAllText(Path.Combine(Families, "Doors", "Door-Single.rfa"), "door");
-        File.WriteAllText(Path.Combine(Families, "Chair.rfa"), "chair");
+        Rfa("Door-Single", BuiltInCategory.OST_Doors, folder: Path.Combine(Families, "Doors"));
+        Rfa("Chair", BuiltInCategory.OST_Furniture, folder: Families);
         Site = new StandInWebsite([new StandInAccount("somchai@example.com", "right-password", "Somchai")], Families);
         var address = Site.Start();
         Directory.CreateDirectory(Path.GetDirectoryName(OnlineServices.SettingsFile)!);
@@ -67,12 +71,6 @@ public sealed class WebsiteTests
         public void Clear() => Held = null;
     }
 
-    private sealed class NoModel : IFamilyModel
-    {
-        public Task<IReadOnlyDictionary<int, int>> ReadVersionsAsync() => Task.FromResult<IReadOnlyDictionary<int, int>>(new Dictionary<int, int>());
-        public Task<FamilyLoadResult> LoadAsync(IReadOnlyList<FamilyLoad> loads, bool place) => throw new InvalidOperationException();
-    }
-
     private static async Task<(AccountSession Session, Tokens Tokens, string? Refusal)> SignIn(string password)
     {
         var tokens = new Tokens();
@@ -96,17 +94,26 @@ public sealed class WebsiteTests
     }
 
     [Fact]
-    public async Task FamilyLibraryListsTheWebsitesFamilies()
+    public async Task FamilyLibraryListsTheWebsitesFamiliesAndLoadsTheTickedOnesIntoTheModel()
     {
         var (_, tokens, _) = await SignIn("right-password");
         var api = OnlineServices.Api();
-        var library = new FamilyLibrarySession(api, () => tokens.Held?.Token, new FamilyFileStore(api, OnlineServices.Website()), new NoModel());
+        // Revit's API turn and its open model, where the App's own family model reads and loads.
+        RevitTask.Initialize();
+        var document = new UIApplication().ActiveUIDocument!.Document;
+        var library = new FamilyLibrarySession(api, () => tokens.Held?.Token, new FamilyFileStore(api, OnlineServices.Website()),
+            new OnlineCommand.RevitFamilyModel());
 
         await library.RefreshAsync();
+        foreach (var family in library.Visible) library.ToggleSelected(family.Id);
+        await library.LoadSelectedAsync();
 
         Assert.Equal(LibraryState.Ready, library.State);
         Assert.Equal(["Chair", "Door-Single"], library.Visible.Select(f => f.Name).Order());
         Assert.Contains(library.Catalog.Categories, c => c.Name == "Doors");
+        Assert.Null(library.Message);
+        Assert.Equal(["Chair", "Door-Single"], All<Family>(document).Select(f => f.Name).Order());
+        Assert.All(library.Visible, f => Assert.Equal(FamilyInModel.Current, library.StatusOf(f)));
     }
 
     [Fact]
