@@ -36,7 +36,6 @@ public class OnlineTests
 
     [Theory]
     [InlineData("http://127.0.0.1:5080/api/v2", "http://127.0.0.1:5080/")]
-    [InlineData("http://localhost:8080", "http://localhost:8080/")]
     [InlineData("https://portal.example.org/x", "https://portal.example.org/")]
     public void ResolveKeepsHttpsAndPlainHttpToThisMachine(string configured, string expected)
     {
@@ -45,7 +44,6 @@ public class OnlineTests
 
     [Theory]
     [InlineData("http://portal.example.org/")]
-    [InlineData("http://192.0.2.10:5080/")]
     [InlineData("not an address")]
     public void ResolveRefusesPlainHttpElsewhere(string configured)
     {

@@ -127,7 +127,7 @@ public class SheetExportJobTests
         string combined = Folder("export-combined"), each = Folder("export-each");
         File.WriteAllText(Path.Combine(each, "tower_a-01.dwg"), "already there");
 
-        var one = Export(document, new ExportRequest(sheets, "Tower", Pdf: true, CombinePdf: true, Dwg: false, PdfEngine: PdfEngine.RevitExport), combined);
+        var one = Export(document, new ExportRequest(sheets, "Tower", Pdf: true, CombinePdf: true, Dwg: false), combined);
         var split = Export(document, new ExportRequest(sheets, "Tower", Pdf: true, CombinePdf: false, Dwg: true, PdfEngine: PdfEngine.RevitExport), each);
 
         Assert.True(one.Result.Success && split.Result.Success);
