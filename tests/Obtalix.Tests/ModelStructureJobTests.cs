@@ -14,6 +14,7 @@ using Obtalix.Core.WallTies;
 using Obtalix.Core.WallJoins;
 using Obtalix.Core.Wiring;
 using Obtalix.Revit.Adapter;
+using Obtalix.Revit.App.Commands;
 using Xunit;
 using static Obtalix.Tests.StandInModel;
 
@@ -504,20 +505,22 @@ public class ModelStructureJobTests
         Load(document, Rfa("C LIP", BuiltInCategory.OST_StructuralFraming, Box(0, -25, 1000, 25), -100, 0, "C-100x50x20x2.3", [("b", 50), ("h", 100)],
             Directory.CreateTempSubdirectory("h18-clip").FullName, placement: FamilyPlacementType.CurveDrivenStructural));
         var c100 = Assert.Single(RevitRoofStructureReader.FramingTypes(document));
+        var post = Load(document, Rfa("Column 200", BuiltInCategory.OST_StructuralColumns, Box(-100, -100, 100, 100), 0, 2800, "200x200",
+            [("b", 200), ("h", 200)], Directory.CreateTempSubdirectory("h26-column").FullName));
         FootPrintRoof roof;
+        List<ElementId> columns;
         using (var transaction = new Transaction(document, "roof"))
         {
             transaction.Start();
+            columns = [.. new[] { (500, 500), (9500, 500), (9500, 5500), (500, 5500) }
+                .Select(c => document.Create.NewFamilyInstance(Mm(c.Item1, c.Item2), post, Level1(document), StructuralType.Column).Id)];
             roof = Roof(document, (_, _) => true);
             transaction.Commit();
         }
-        var faces = RevitRoofStructureReader.Faces(roof, false, out _);
-        var columns = new[] { (500, 500), (9500, 500), (9500, 5500), (500, 5500) }
-            .Select((c, i) => new RsColumn($"C{i}", $"C{i}", c.Item1, c.Item2, 2800, 200, 200)).ToList();
         var settings = new RsSettings(new[] { RsRole.RingBeam, RsRole.RidgeBeam, RsRole.HipRafter, RsRole.KingPost, RsRole.Rafter, RsRole.Purlin }
             .Select(r => new RsChoice(r, true, c100)).Append(new RsChoice(RsRole.Plate, true, RsSection.Plate(9))).ToList());
 
-        var plan = RsPlanner.Plan(faces, columns, settings, [], []);
+        var plan = RoofStructureModel.PlanOf(document, roof.Id, columns, settings);
         using (var transaction = new Transaction(document, "Roof Structure"))
         {
             transaction.Start();
@@ -526,12 +529,14 @@ public class ModelStructureJobTests
             transaction.Commit();
         }
 
-        Assert.Equal(4, faces.Count);
+        Assert.Equal(4, plan.Edges.Count(e => e.Kind == RsEdgeKind.Hip));
         Assert.True(plan.CanCreate);
         var made = RevitModelWriter.LastRoofMade;
         Assert.Equal(plan.ToMake.Count(), made.Count);
         Assert.Equal(4, made.Count(m => m.Member.Role == RsRole.RingBeam && !m.Member.Tie));
         Assert.Equal(4, made.Count(m => m.Member.Role == RsRole.HipRafter));
+        // At the hips both ends of the 16 purlins and the tops of 18 jack rafters are mitred through Steel Connections; none is left square.
+        Assert.Equal((50, 0), (RevitModelWriter.MitresCut, RevitModelWriter.EndsSquare));
         // A plate on each column, made through Steel Connections and found in the document.
         Assert.Equal(4, made.Where(m => m.Member.Role == RsRole.Plate).SelectMany(m => m.Pieces).Select(document.GetElement).OfType<Element>().Count());
         Assert.True(made.Count(m => m.Member.Role == RsRole.Rafter) > 20);
@@ -541,7 +546,7 @@ public class ModelStructureJobTests
         var ring = made.First(m => m.Member.Role == RsRole.RingBeam && !m.Member.Tie).Pieces.Select(document.GetElement).OfType<FamilyInstance>().First();
         Assert.Equal(2909 - 50, ((LocationCurve)ring.Location!).Curve.GetEndPoint(0).Z * Ft, 0.5);
         // No roof picked: nothing can be made.
-        Assert.False(RsPlanner.Plan([], columns, settings, [], []).CanCreate);
+        Assert.False(RoofStructureModel.PlanOf(document, null, columns, settings).CanCreate);
     }
 
     /// <summary>A footprint roof over 0..10000 × 0..6000 (mm) at 3000, its edges sloped 30° where asked.</summary>
@@ -742,7 +747,7 @@ public class ModelStructureJobTests
             transaction.Start();
             var symbols = Enum.GetValues<TrussRole>().ToDictionary(r => r, r => RevitTruss.Symbol(document, lattice.Part(r))!);
             assemblies = RevitTruss.Make(document, lattice, TrussColumnLayout.World(spec, placed), symbols, "h18-column").parts;
-            RevitTruss.NameAssemblies(document, assemblies, i => Obtalix.Revit.App.Commands.TrussColumnCommand.AssemblyName(spec, placed[i]));
+            RevitTruss.NameAssemblies(document, assemblies, i => TrussColumnCommand.AssemblyName(spec, placed[i]));
             transaction.Commit();
         }
 
