@@ -14,6 +14,7 @@ using Obtalix.Core.WallTies;
 using Obtalix.Core.WallJoins;
 using Obtalix.Core.Wiring;
 using Obtalix.Revit.Adapter;
+using Obtalix.Revit.App.Commands;
 using Xunit;
 using static Obtalix.Tests.StandInModel;
 
@@ -504,20 +505,22 @@ public class ModelStructureJobTests
         Load(document, Rfa("C LIP", BuiltInCategory.OST_StructuralFraming, Box(0, -25, 1000, 25), -100, 0, "C-100x50x20x2.3", [("b", 50), ("h", 100)],
             Directory.CreateTempSubdirectory("h18-clip").FullName, placement: FamilyPlacementType.CurveDrivenStructural));
         var c100 = Assert.Single(RevitRoofStructureReader.FramingTypes(document));
+        var post = Load(document, Rfa("Column 200", BuiltInCategory.OST_StructuralColumns, Box(-100, -100, 100, 100), 0, 2800, "200x200",
+            [("b", 200), ("h", 200)], Directory.CreateTempSubdirectory("h26-column").FullName));
         FootPrintRoof roof;
+        List<ElementId> columns;
         using (var transaction = new Transaction(document, "roof"))
         {
             transaction.Start();
+            columns = [.. new[] { (500, 500), (9500, 500), (9500, 5500), (500, 5500) }
+                .Select(c => document.Create.NewFamilyInstance(Mm(c.Item1, c.Item2), post, Level1(document), StructuralType.Column).Id)];
             roof = Roof(document, (_, _) => true);
             transaction.Commit();
         }
-        var faces = RevitRoofStructureReader.Faces(roof, false, out _);
-        var columns = new[] { (500, 500), (9500, 500), (9500, 5500), (500, 5500) }
-            .Select((c, i) => new RsColumn($"C{i}", $"C{i}", c.Item1, c.Item2, 2800, 200, 200)).ToList();
         var settings = new RsSettings(new[] { RsRole.RingBeam, RsRole.RidgeBeam, RsRole.HipRafter, RsRole.KingPost, RsRole.Rafter, RsRole.Purlin }
             .Select(r => new RsChoice(r, true, c100)).Append(new RsChoice(RsRole.Plate, true, RsSection.Plate(9))).ToList());
 
-        var plan = RsPlanner.Plan(faces, columns, settings, [], []);
+        var plan = RoofStructureModel.PlanOf(document, roof.Id, columns, settings);
         using (var transaction = new Transaction(document, "Roof Structure"))
         {
             transaction.Start();
@@ -526,12 +529,14 @@ public class ModelStructureJobTests
             transaction.Commit();
         }
 
-        Assert.Equal(4, faces.Count);
+        Assert.Equal(4, plan.Edges.Count(e => e.Kind == RsEdgeKind.Hip));
         Assert.True(plan.CanCreate);
         var made = RevitModelWriter.LastRoofMade;
         Assert.Equal(plan.ToMake.Count(), made.Count);
         Assert.Equal(4, made.Count(m => m.Member.Role == RsRole.RingBeam && !m.Member.Tie));
         Assert.Equal(4, made.Count(m => m.Member.Role == RsRole.HipRafter));
+        // At the hips both ends of the 16 purlins and the tops of 18 jack rafters are mitred through Steel Connections; none is left square.
+        Assert.Equal((50, 0), (RevitModelWriter.MitresCut, RevitModelWriter.EndsSquare));
         // A plate on each column, made through Steel Connections and found in the document.
         Assert.Equal(4, made.Where(m => m.Member.Role == RsRole.Plate).SelectMany(m => m.Pieces).Select(document.GetElement).OfType<Element>().Count());
         Assert.True(made.Count(m => m.Member.Role == RsRole.Rafter) > 20);
@@ -541,7 +546,7 @@ public class ModelStructureJobTests
         var ring = made.First(m => m.Member.Role == RsRole.RingBeam && !m.Member.Tie).Pieces.Select(document.GetElement).OfType<FamilyInstance>().First();
         Assert.Equal(2909 - 50, ((LocationCurve)ring.Location!).Curve.GetEndPoint(0).Z * Ft, 0.5);
         // No roof picked: nothing can be made.
-        Assert.False(RsPlanner.Plan([], columns, settings, [], []).CanCreate);
+        Assert.False(RoofStructureModel.PlanOf(document, null, columns, settings).CanCreate);
     }
 
     /// <summary>A footprint roof over 0..10000 × 0..6000 (mm) at 3000, its edges sloped 30° where asked.</summary>
@@ -678,7 +683,7 @@ public class ModelStructureJobTests
     }
 
     [Fact]
-    public void TrussBuilderMakesTwoTrussesOverTwoBeamsEachAsAnAssemblyOfChordsAndWebs()
+    public void TrussBuilderMakesATrussOnTheBearingsOfTwoBeamsAsAnAssemblyOfChordsAndWebs()
     {
         var document = new Document();
         var stud = Stud(document);
@@ -693,12 +698,8 @@ public class ModelStructureJobTests
         }
         var seats = RevitTruss.Bearings(a, b)!.Value;
         double span = (seats.B - seats.A).GetLength() * Ft;
-        var frames = new List<TrussFrame>
-        {
-            new(new FrPt(0, 1500, 3000), new FrPt(1, 0, 0), new FrPt(0, 1, 0), span),
-            new(new FrPt(0, 4500, 3000), new FrPt(1, 0, 0), new FrPt(0, 1, 0), span),
-        };
         var spec = TrussSpec.Default() with { Top = new TrussSection(custom), Bottom = new TrussSection(custom), Vertical = new TrussSection(custom), Diagonal = new TrussSection(custom) };
+        var frames = TrussLayout.Frames(spec, new TrussSource("beams", new FrPt(seats.A.X * Ft, seats.A.Y * Ft, seats.A.Z * Ft), new FrPt(seats.B.X * Ft, seats.B.Y * Ft, seats.B.Z * Ft)));
         Assert.Empty(TrussTopology.Check(spec.Geometry));
 
         IReadOnlyList<(AssemblyInstance Assembly, int Truss)> assemblies;
@@ -712,12 +713,14 @@ public class ModelStructureJobTests
         }
 
         Assert.Equal(8000, span, 1);
-        Assert.Equal([0, 1], assemblies.Select(x => x.Truss).Order());
+        var assembly = Assert.Single(assemblies).Assembly;
+        Assert.Equal("Truss Pratt Simple 8000x2400", assembly.AssemblyTypeName);
         var members = All<FamilyInstance>(document).Where(f => f.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.AsString() == "h18").ToList();
         Assert.True(members.Count > 10);
-        Assert.Equal(members.Count, assemblies.Sum(x => x.Assembly.GetMemberIds().Count));
+        Assert.Equal(members.Count, assembly.GetMemberIds().Count);
         var xs = members.SelectMany(m => new[] { ((LocationCurve)m.Location!).Curve.GetEndPoint(0).X, ((LocationCurve)m.Location!).Curve.GetEndPoint(1).X }).ToList();
-        Assert.Equal(8000, (xs.Max() - xs.Min()) * Ft, 1);
+        Assert.Equal((0, 8000), (Math.Round(xs.Min() * Ft), Math.Round(xs.Max() * Ft)));
+        Assert.All(members, m => Assert.Equal(3000, ((LocationCurve)m.Location!).Curve.GetEndPoint(0).Y * Ft, 1)); // the middle of the beams' overlap
     }
 
     [Fact]
@@ -744,13 +747,14 @@ public class ModelStructureJobTests
             transaction.Start();
             var symbols = Enum.GetValues<TrussRole>().ToDictionary(r => r, r => RevitTruss.Symbol(document, lattice.Part(r))!);
             assemblies = RevitTruss.Make(document, lattice, TrussColumnLayout.World(spec, placed), symbols, "h18-column").parts;
-            RevitTruss.NameAssemblies(document, assemblies, i => $"Truss Column {placed[i].Name}");
+            RevitTruss.NameAssemblies(document, assemblies, i => TrussColumnCommand.AssemblyName(spec, placed[i]));
             transaction.Commit();
         }
 
         Assert.Equal(["Point 1", "Point 2", "Point 3"], placed.Select(p => p.Name));
         Assert.Equal(3, assemblies.Count);
-        Assert.Equal(["Truss Column Point 1", "Truss Column Point 2", "Truss Column Point 3"], assemblies.Select(x => x.Assembly.AssemblyTypeName).Order());
+        Assert.Equal(["Truss Column Rectangle 400x400 H3000", "Truss Column Rectangle 400x400 H3000 (2)", "Truss Column Rectangle 400x400 H3000 (3)"],
+            assemblies.Select(x => x.Assembly.AssemblyTypeName).Order());
         var members = All<FamilyInstance>(document).Where(f => f.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.AsString() == "h18-column").ToList();
         Assert.Equal(members.Count, assemblies.Sum(x => x.Assembly.GetMemberIds().Count));
         Assert.Equal([0d, 5000d, 10000d], members.GroupBy(m => Math.Round(((LocationCurve)m.Location!).Curve.GetEndPoint(0).X * Ft / 2500) * 2500).Select(g => g.Key).Order());
