@@ -542,11 +542,25 @@ public class ModelStructureJobTests
         Assert.True(made.Count(m => m.Member.Role == RsRole.Rafter) > 20);
         var framing = All<FamilyInstance>(document).Where(f => f.Symbol.FamilyName == "C LIP").ToList();
         Assert.Equal(made.Where(m => m.Member.Role != RsRole.Plate).Sum(m => m.Pieces.Count), framing.Count);
+        // The mitres stand on the framing's steel beams, each a shortening with its cut plane set.
+        Assert.Equal(50, SteelCuts(document, framing));
         // The ring beam rests on plate and column, its top at 2800 + 9 + 100, its axis half its depth below.
         var ring = made.First(m => m.Member.Role == RsRole.RingBeam && !m.Member.Tie).Pieces.Select(document.GetElement).OfType<FamilyInstance>().First();
         Assert.Equal(2909 - 50, ((LocationCurve)ring.Location!).Curve.GetEndPoint(0).Z * Ft, 0.5);
         // No roof picked: nothing can be made.
         Assert.False(RoofStructureModel.PlanOf(document, null, columns, settings).CanCreate);
+    }
+
+    /// <summary>The shortenings with their cut plane set on the members' steel beams, found as the writer finds those
+    /// beams (a method of its own: the steel stand-in loads from Revit's add-in folder once the writer has hooked it).</summary>
+    private static int SteelCuts(Document document, IEnumerable<FamilyInstance> members)
+    {
+        using var steel = new Autodesk.SteelConnectionsDB.FabricationTransaction(document, false, "read", false);
+        var uids = Autodesk.AdvanceSteel.DocumentManagement.DocumentManager.GetCurrentDocument()!.CurrentDatabase.getUidDictionary();
+        return members.Where(f => Autodesk.Revit.DB.Steel.SteelElementProperties.GetSteelElementProperties(f) != null)
+            .SelectMany(f => ((Autodesk.AdvanceSteel.Modelling.Beam)Autodesk.AdvanceSteel.CADAccess.FilerObject.GetFilerObjectByHandle(
+                uids.GetHandle(Autodesk.Revit.DB.Steel.SteelElementProperties.GetFabricationUniqueID(document, new Reference(f))))!).Features)
+            .Count(c => c.Cut.Point is not null);
     }
 
     /// <summary>A footprint roof over 0..10000 × 0..6000 (mm) at 3000, its edges sloped 30° where asked.</summary>

@@ -686,6 +686,10 @@ public class RebarDetailEstimateJobTests
         Assert.Equal((0, 3.5, "Level 1 → Level 2"), (made[0].Range.Bottom, made[0].Range.Top, made[0].Range.Label));
         Assert.Equal((3.5, 5.7, "Level 2 → ยอดโมเดล"), (made[2].Range.Bottom, made[2].Range.Top, made[2].Range.Label));
         Assert.Equal((5.5, 5.6), (made[3].Range.Bottom, made[3].Range.Top));
+        // Each box is the frame's (u, v) box between its range's heights.
+        Assert.All(made, m => Assert.Equal((m.Range.Bottom, m.Range.Top, -1.0, 6.0),
+            (M(m.View.GetSectionBox()!.Min.Z), M(m.View.GetSectionBox()!.Max.Z), M(m.View.GetSectionBox()!.Min.Y), M(m.View.GetSectionBox()!.Max.Y))));
+        static double M(double feet) => Math.Round(feet * Ft / 1000, 6);
     }
 
     [Fact]

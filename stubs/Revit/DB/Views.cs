@@ -385,6 +385,7 @@ public partial class View3D : View
     public bool IsLocked { get; private set; }
     public void SetSectionBox(BoundingBoxXYZ boundingBoxXYZ) =>
         _sectionBox = new BoundingBoxXYZ { Min = boundingBoxXYZ.Min, Max = boundingBoxXYZ.Max, Transform = boundingBoxXYZ.Transform };
+    public BoundingBoxXYZ? GetSectionBox() => _sectionBox is null ? null : new BoundingBoxXYZ { Min = _sectionBox.Min, Max = _sectionBox.Max, Transform = _sectionBox.Transform };
 
     public void SetOrientation(ViewOrientation3D newViewOrientation3D)
     {
