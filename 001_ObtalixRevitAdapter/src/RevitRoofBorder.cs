@@ -26,30 +26,7 @@ public static class RevitRoofBorder
     /// </summary>
     public static RoofOutline? Read(FootPrintRoof roof)
     {
-        var shared = new Dictionary<string, (XYZ A, XYZ B, List<PlanarFace> Faces)>();
-
-        foreach (var geometry in roof.get_Geometry(new Options()) ?? Enumerable.Empty<GeometryObject>())
-        {
-            if (geometry is not Solid solid) continue;
-
-            foreach (var face in solid.Faces)
-            {
-                // Upper faces only, by the same 0.05 as the roof's covering: sides and soffits are
-                // left out.
-                if (face is not PlanarFace planar || planar.FaceNormal is not { Z: > 0.05 }) continue;
-
-                foreach (EdgeArray loop in planar.EdgeLoops)
-                foreach (Edge edge in loop)
-                {
-                    if (edge.AsCurve() is not Line line) continue;
-                    var a = line.GetEndPoint(0);
-                    var b = line.GetEndPoint(1);
-                    var key = Key(a, b);
-                    if (!shared.TryGetValue(key, out var entry)) shared[key] = entry = (a, b, new List<PlanarFace>());
-                    entry.Faces.Add(planar);
-                }
-            }
-        }
+        var shared = RevitRoofCovering.UpperEdges(roof);
 
         // An edge of only one upper face bounds the top; one shared by two is a ridge, hip or
         // valley.
@@ -109,16 +86,6 @@ public static class RevitRoofBorder
         return new RoofOutline(roof, edges, tops);
     }
 
-    /// <summary>Identity is the two ends rounded to whole millimetres, in either order.</summary>
-    private static string Key(XYZ a, XYZ b)
-    {
-        static string K(XYZ p) =>
-            $"{Math.Round(p.X * Mm)},{Math.Round(p.Y * Mm)},{Math.Round(p.Z * Mm)}";
-
-        var (p, q) = (K(a), K(b));
-        return string.CompareOrdinal(p, q) >= 0 ? q + "|" + p : p + "|" + q;
-    }
-
     private static bool Near(XYZ a, XYZ b) => a.DistanceTo(b) * Mm < 1;
 
     /// <summary>Twice the signed plan area; positive when counter-clockwise.</summary>
@@ -156,35 +123,10 @@ public static class RevitRoofBorder
                 Line.CreateBound(new XYZ(0, 0, z), new XYZ(10, 0, z)), symbol, level, StructuralType.Beam);
             document.Regenerate();
 
-            double y0 = 0, y1 = 0, z0 = z, z1 = z;
-            var any = false;
-            Visit(instance.get_Geometry(new Options { DetailLevel = ViewDetailLevel.Fine }));
-
             // With no solid the section is empty.
-            return any
+            return RevitWallCornice.Bounds(instance, XYZ.BasisY, XYZ.BasisZ) is (var y0, var y1, var z0, var z1)
                 ? new FlashingProfile(symbol.Id, Math.Max(0, y1) * Mm, Math.Max(0, -y0) * Mm, Math.Max(0, z - z0) * Mm, Math.Max(0, z1 - z) * Mm)
                 : new FlashingProfile(symbol.Id, 0, 0, 0, 0);
-
-            void Visit(GeometryElement? g)
-            {
-                if (g == null) return;
-                foreach (GeometryObject go in g)
-                    switch (go)
-                    {
-                        case Solid s when s.Volume > 1e-9:
-                            foreach (Edge e in s.Edges)
-                                foreach (var p in e.Tessellate())
-                                {
-                                    if (!any) { (y0, y1, z0, z1, any) = (p.Y, p.Y, p.Z, p.Z, true); }
-                                    y0 = Math.Min(y0, p.Y); y1 = Math.Max(y1, p.Y);
-                                    z0 = Math.Min(z0, p.Z); z1 = Math.Max(z1, p.Z);
-                                }
-                            break;
-                        // Family geometry usually sits inside a GeometryInstance, in model
-                        // coordinates through its instance geometry.
-                        case GeometryInstance gi: Visit(gi.GetInstanceGeometry()); break;
-                    }
-            }
         }
         finally { tx.RollBack(); }
     }

@@ -28,42 +28,7 @@ public static class RevitRoofCovering
     public static IReadOnlyList<RoofLine> Read(
         Document document, RoofBase roof, ICollection<ElementId>? ignore = null)
     {
-        var faces = new List<PlanarFace>();
-
-        foreach (var geometry in roof.get_Geometry(new Options()) ?? Enumerable.Empty<GeometryObject>())
-        {
-            if (geometry is not Solid solid) continue;
-
-            foreach (var face in solid.Faces)
-            {
-                if (face is not PlanarFace planar) continue;
-
-                var normal = planar.FaceNormal;
-                // The 0.05 threshold keeps faces whose normal points upward by roughly 3 degrees
-                // or more; vertical and downward faces are dropped.
-                if (normal is not null && normal.Z > 0.05) faces.Add(planar);
-            }
-        }
-
-        var shared = new Dictionary<string, (XYZ A, XYZ B, List<PlanarFace> Faces)>();
-
-        foreach (var face in faces)
-        {
-            foreach (EdgeArray loop in face.EdgeLoops)
-            foreach (Edge edge in loop)
-            {
-                if (edge.AsCurve() is not Line line) continue;
-
-                var a = line.GetEndPoint(0);
-                var b = line.GetEndPoint(1);
-
-                // Ends are rounded to whole millimetres, so two faces whose shared edge differs by
-                // float noise still land on one key; points less than about 0.5 mm apart merge.
-                var key = Key(a, b);
-                if (!shared.TryGetValue(key, out var entry)) shared[key] = entry = (a, b, new List<PlanarFace>());
-                entry.Faces.Add(face);
-            }
-        }
+        var shared = UpperEdges(roof);
 
         var caps = Caps(document, ignore);
         var lines = new List<RoofLine>();
@@ -115,6 +80,52 @@ public static class RevitRoofCovering
         }
 
         return lines;
+    }
+
+    /// <summary>
+    /// The straight edges of the roof's upper faces, each once under its <see cref="Key"/>, with
+    /// the faces that hold it.
+    /// </summary>
+    internal static Dictionary<string, (XYZ A, XYZ B, List<PlanarFace> Faces)> UpperEdges(RoofBase roof)
+    {
+        var faces = new List<PlanarFace>();
+
+        foreach (var geometry in roof.get_Geometry(new Options()) ?? Enumerable.Empty<GeometryObject>())
+        {
+            if (geometry is not Solid solid) continue;
+
+            foreach (var face in solid.Faces)
+            {
+                if (face is not PlanarFace planar) continue;
+
+                var normal = planar.FaceNormal;
+                // The 0.05 threshold keeps faces whose normal points upward by roughly 3 degrees
+                // or more; vertical and downward faces are dropped.
+                if (normal is not null && normal.Z > 0.05) faces.Add(planar);
+            }
+        }
+
+        var shared = new Dictionary<string, (XYZ A, XYZ B, List<PlanarFace> Faces)>();
+
+        foreach (var face in faces)
+        {
+            foreach (EdgeArray loop in face.EdgeLoops)
+            foreach (Edge edge in loop)
+            {
+                if (edge.AsCurve() is not Line line) continue;
+
+                var a = line.GetEndPoint(0);
+                var b = line.GetEndPoint(1);
+
+                // Ends are rounded to whole millimetres, so two faces whose shared edge differs by
+                // float noise still land on one key; points less than about 0.5 mm apart merge.
+                var key = Key(a, b);
+                if (!shared.TryGetValue(key, out var entry)) shared[key] = entry = (a, b, new List<PlanarFace>());
+                entry.Faces.Add(face);
+            }
+        }
+
+        return shared;
     }
 
     /// <summary>

@@ -255,11 +255,15 @@ public static class RevitWallCornice
 
     /// <summary>ขนาดของชิ้นตามแกน across และ up (ฟุต) จากขอบของ solid ทั้งหมด รวมเรขาคณิตซ้อน</summary>
     private static (double Across, double Up) Extents(FamilyInstance piece, XYZ across, XYZ up)
+        // With no solid of volume above 1e-9 the result is (0, 0).
+        => Bounds(piece, across, up) is { } b ? (b.A1 - b.A0, b.U1 - b.U0) : (0, 0);
+
+    /// <summary>Where the piece's solids reach along across and up (feet), nested geometry included; null with no solid.</summary>
+    internal static (double A0, double A1, double U0, double U1)? Bounds(FamilyInstance piece, XYZ across, XYZ up)
     {
         double a0 = double.MaxValue, a1 = double.MinValue, u0 = double.MaxValue, u1 = double.MinValue;
         visit(piece.get_Geometry(new Options { DetailLevel = ViewDetailLevel.Fine }));
-        // With no solid of volume above 1e-9 the result is (0, 0).
-        return a0 == double.MaxValue ? (0, 0) : (a1 - a0, u1 - u0);
+        return a0 == double.MaxValue ? null : (a0, a1, u0, u1);
 
         void visit(GeometryElement? g)
         {
