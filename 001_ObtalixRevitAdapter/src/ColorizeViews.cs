@@ -96,8 +96,13 @@ public static partial class RevitColorizeReader
       foreach (var element in new FilteredElementCollector(document).WhereElementIsNotElementType())
       {
         if (!Colourable(element)) continue;
-        // Unlike the first pass, a failure to make an id here is not caught.
-        var id = GlobalIds.Of(document, element);
+        // As in the first pass, an element whose id cannot be made is skipped.
+        string id;
+        try
+        {
+          id = GlobalIds.Of(document, element);
+        }
+        catch (ApplicationException) { continue; }
         // Remove both tests membership and shrinks the set, so each orphan is matched once and the
         // count drives the early stop.
         if (!gone.Remove(id)) continue;
