@@ -132,7 +132,8 @@ public static class RevitCleanup
                     ? $"รายการที่ต้องเก็บ {kept} รายการจะหายไปด้วย — ย้อนคืนทั้งหมดแล้ว ไม่มีอะไรถูกลบ"
                     : "มี Sheet หายไปด้วย — ย้อนคืนทั้งหมดแล้ว ไม่มีอะไรถูกลบ");
             }
-            transaction.Commit();
+            if (transaction.Commit() != TransactionStatus.Committed)
+                return new CleanupOutcome([], 0, [], failed, "Revit ย้อนคืนการลบ — ไม่มีอะไรถูกลบ");
         }
 
         var purged = new List<string>();
@@ -154,6 +155,7 @@ public static class RevitCleanup
             Quiet(transaction);
             transaction.Start();
             var rows = batch.ToDictionary(item => item.Id, StringComparer.Ordinal);
+            var roundItems = new List<CleanupItem>();
             DeleteChunked(document, [.. batch.Select(item => RevitCleanupReader.Id(item.Id))],
                 (id, reason) => failed.Add((rows[RevitCleanupReader.Text(id)], reason)), progress.Step);
             foreach (var item in batch)
@@ -163,9 +165,10 @@ public static class RevitCleanup
                 purged.Add(item.Id);
                 // Only items whose element is really gone after the batch count as purged.
                 if (document.GetElement(RevitCleanupReader.Id(item.Id)) is null)
-                    purgedItems.Add(item);
+                    roundItems.Add(item);
             }
-            transaction.Commit();
+            if (transaction.Commit() == TransactionStatus.Committed)
+                purgedItems.AddRange(roundItems);
         }
         return new CleanupOutcome(removed, deleted, purgedItems, failed, null);
     }
