@@ -134,7 +134,7 @@ namespace Obtalix.Revit.Adapter
             Color color = finished ? Blue : Brown;
             // Text size is set as 2 mm on the sheet, converted to feet.
             type.get_Parameter(BuiltInParameter.TEXT_SIZE)?.Set(0.002 / 0.3048);
-            type.get_Parameter(BuiltInParameter.TEXT_WIDTH_SCALE)?.Set(0);
+            type.get_Parameter(BuiltInParameter.TEXT_WIDTH_SCALE)?.Set(1.0);
             type.get_Parameter(BuiltInParameter.LEADER_OFFSET_SHEET)?.Set(0);
             // Revit stores text colour as an integer with red in the low byte, green shifted 8
             // bits and blue 16 bits.
