@@ -219,7 +219,7 @@ public sealed partial class RevitModelWriter
             var p = rod.GetEndPoint(0); var q = rod.GetEndPoint(1);
             var A = new XYZ(Units.ToFeet(cut.At.X), Units.ToFeet(cut.At.Y), 0);
             var n = new XYZ(cut.NX, cut.NY, 0);
-            var d = new XYZ(q.X - p.X, q.Y - p.Y, 0);
+            var d = new XYZ(q.X - p.X, q.Y - p.Y, q.Z - p.Z);
             // This intersects the rod's plan line with the cut line through At with normal n. For
             // p=(0,0), q=(10,0), A=(4,0), n=(1,0): den=10, dir=0.4, hit=(4,0).
             var den = d.X * n.X + d.Y * n.Y;
