@@ -152,7 +152,7 @@ public sealed partial class RevitModelWriter : IModelWriter
             // mid-depth below the top. Sizes are in millimetres with 300 mm added each side along
             // the reach and 400 mm each side in depth, so a 6000 mm reach gives a half-width of
             // 3300.
-            return ViewSection.CreateSection(this.bsx._document, this.bsx.NamedViewType(Obtalix.Core.Rebar.SlabSheet.ViewType(SdPart.Section), ViewFamily.Section), RevitModelWriter.Box(this.bta(this.reach / 2d - 300d, this.maxY / 2d, -this.depth / 2d), across, Autodesk.Revit.DB.XYZ.BasisZ, this.reach / 2d + 300d, this.depth / 2d + 400d, 100d, 100d));
+            return ViewSection.CreateSection(this.bsx._document, this.bsx.NamedViewType(Obtalix.Core.Rebar.SlabSheet.ViewType(SdPart.Section), ViewFamily.Section), RevitModelWriter.Box(this.bta(this.reach / 2d, this.maxY / 2d, -this.depth / 2d), across, Autodesk.Revit.DB.XYZ.BasisZ, this.reach / 2d + 300d, this.depth / 2d + 400d, 100d, 100d));
         }
     }
 
