@@ -34,6 +34,7 @@ public sealed partial class RevitModelWriter : IModelWriter
                     RebarHookOrientation.Left, RebarHookOrientation.Left, true, true);
                 // Tail lengths are set only when a tie hook exists and a start length is planned;
                 // the end length follows the start.
+                _document.Regenerate();   // the hooks exist only once regenerated
                 if (tieHook is not null && run.HookStart.LengthMm > 0) TailLengths(rebar, run.HookStart.LengthMm, run.HookEnd.LengthMm);
             }
             else
