@@ -150,8 +150,8 @@ public sealed partial class RevitModelWriter : IModelWriter
     /// footing and which reaches up to the footing's top; its width across x, or along y when asked.</summary>
     private double? ColumnWidth(FamilyInstance footing, Transform frame, double W, double L, bool alongLength = false)
     {
-        // The column must reach the height of the frame origin.
-        var top = frame.OfPoint(new XYZ(0, 0, 0)).Z;
+        // The column must reach the height of the footing's top.
+        var top = footing.get_BoundingBox(null)?.Max.Z ?? frame.Origin.Z;
         var inv = frame.Inverse;
         foreach (var c in new FilteredElementCollector(_document)
             .OfCategory(BuiltInCategory.OST_StructuralColumns).WhereElementIsNotElementType())

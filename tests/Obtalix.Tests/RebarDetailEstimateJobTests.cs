@@ -693,6 +693,35 @@ public class RebarDetailEstimateJobTests
     }
 
     [Fact]
+    public void FootingSectionLeavesTheEarthOpenForTheColumnAboveNotThePileBelow()
+    {
+        var doc = Project(out var level);
+        using (var t = new Transaction(doc, "footing"))
+        {
+            t.Start();
+            // A 400 pile 50 into the footing's foot, then a 300 column on its top.
+            doc.Create.NewFamilyInstance(Mm(0, 6000), Family(doc, "P 400", BuiltInCategory.OST_StructuralColumns, -200, -200, 200, 200, -6600, -550),
+                level, StructuralType.Column);
+            doc.Create.NewFamilyInstance(Mm(0, 6000), ColumnType(doc), level, StructuralType.Column);
+            var footing = doc.Create.NewFamilyInstance(Mm(0, 6000), Family(doc, "F 1500", BuiltInCategory.OST_StructuralFoundation, -750, -750, 750, 750, -600, 0),
+                level, StructuralType.Footing);
+            var read = RevitFootingBars.ReadFooting(footing)!;
+            var settings = new FootingRebarSettings([FoType.Default("F1", FoKind.Rectangular)]);
+            RevitFootingBars.SetCover(footing, settings.Cover, settings.CoverBottom, settings.CoverOther);
+            RevitFootingBars.Make(read, FootingRebarPlanner.Plan(read.Cap.WithCover(null, null, null), settings.Types[0]), "F1");
+            FootingDetailSheets.Draw(doc, FootingDetailSheets.Of(footing)!, "F1", FdQuick.AllParts, "F-", 1, FdQuick.DefaultPaper, true, null);
+            t.Commit();
+        }
+        var section = new FilteredElementCollector(doc).OfClass(typeof(ViewSection)).Cast<View>()
+            .Single(v => ManagedElementStorage.Read(v) is { Purpose: "footing-sheet-part", Source: "F1|Section" });
+        var xs = new FilteredElementCollector(doc).OfClass(typeof(FilledRegion)).Cast<FilledRegion>()
+            .Where(r => r.OwnerViewId == section.Id && doc.GetElement(r.GetTypeId())!.Name == "แบบขยาย_ดิน")
+            .SelectMany(r => r.GetBoundaries().SelectMany(l => l)).Select(c => Math.Abs(c.GetEndPoint(0).X) * 304.8).ToList();
+        // The earth stops at the column's faces, 150 either side of the footing's centre.
+        Assert.Equal(150, xs.Min(), 1);
+    }
+
+    [Fact]
     public void DetailListListsTheDrawnFootingAndBeamSheetsWithTheirState()
     {
         var doc = Reinforced(out _, out _, out var beam);
