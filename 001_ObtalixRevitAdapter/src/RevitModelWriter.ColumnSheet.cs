@@ -81,7 +81,7 @@ public sealed partial class RevitModelWriter
                 .Where(s => BelongsToUs(s.ScheduleId))
                 .Select(s => s.Id)).ToList();
         // Viewports on this sheet are deleted and recreated, so only viewports on other sheets
-        // stay as reuse candidates.
+        // stay in the list.
         vps = vps.Where(v => v.SheetId != sheet.Id).ToList();
         if (goneViews.Count > 0) _document.Delete(goneViews);
 
@@ -116,7 +116,7 @@ public sealed partial class RevitModelWriter
                 ? Pt(usable.X + usable.W / 2, usable.Y + usable.H - _elevationTopMm)
                 : Pt(usable.X + usable.W / 2, usable.Y + usable.H / 2);
 
-            var vp = vps.FirstOrDefault(v => v.ViewId == view.Id);
+            var vp = vps.FirstOrDefault(v => v.ViewId == view.Id && v.SheetId == sheet.Id);
             if (vp == null && Viewport.CanAddViewToSheet(_document, sheet.Id, view.Id))
             {
                 vp = Viewport.Create(_document, sheet.Id, view.Id, at);
