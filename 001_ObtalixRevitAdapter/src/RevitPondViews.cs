@@ -39,8 +39,8 @@ public static class RevitPondViews
             // claims; a new level is created only when all three miss.
             var level =
                 all.FirstOrDefault(l => l.Name == name)
-                ?? all.FirstOrDefault(l => l.Name.StartsWith(stem + " +", StringComparison.Ordinal))
-                ?? all.FirstOrDefault(l => Obtalix.Core.Pond.PondViews.IsLevelOf(pond, l.Name))
+                ?? all.FirstOrDefault(l => l.Name.StartsWith(stem + " +", StringComparison.Ordinal) && !result.Any(r => r.Id == l.Id))
+                ?? all.FirstOrDefault(l => Obtalix.Core.Pond.PondViews.IsLevelOf(pond, l.Name) && !result.Any(r => r.Id == l.Id))
                 ?? Level.Create(document, height);
             // Elevation is shifted by the gap to the project elevation, so a level whose base
             // differs still lands at the target height in project terms.
@@ -52,8 +52,8 @@ public static class RevitPondViews
         return result;
     }
 
-    /// <summary>The per-stage site plan: cut 5 m above the highest standing, clip and depth
-    /// unlimited; crop over the extent with a 20 m margin; last phase and Show Complete.
+    /// <summary>The per-stage site plan: cut 5 m above the highest standing, top clip and depth
+    /// unlimited, bottom clip at the plan's level; crop over the extent with a 20 m margin; last phase and Show Complete.
     /// Existing view reconciled in place; new on a fresh model.</summary>
     public static ViewPlan SitePlan(
         Document document,
@@ -88,7 +88,8 @@ public static class RevitPondViews
         range.SetLevelId(PlanViewPlane.TopClipPlane, PlanViewRange.Unlimited);
         range.SetLevelId(PlanViewPlane.CutPlane, level.Id);
         range.SetOffset(PlanViewPlane.CutPlane, cut);
-        range.SetLevelId(PlanViewPlane.BottomClipPlane, PlanViewRange.Unlimited);
+        range.SetLevelId(PlanViewPlane.BottomClipPlane, level.Id);
+        range.SetOffset(PlanViewPlane.BottomClipPlane, 0);
         range.SetLevelId(PlanViewPlane.ViewDepthPlane, PlanViewRange.Unlimited);
         view.SetViewRange(range);
 
