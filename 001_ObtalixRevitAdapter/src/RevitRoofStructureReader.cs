@@ -176,16 +176,18 @@ public static class RevitRoofStructureReader
     static double Area(CurveLoop loop)
     {
         var v = loop.Select(c => c.GetEndPoint(0)).ToList();
-        double sum = 0;
+        double x = 0, y = 0, z = 0;
         for (var i = 0; i < v.Count; i++)
         {
             var a = v[i];
             var b = v[(i + 1) % v.Count];
-            // The sum mixes all three coordinate planes, so it is only used to rank loops of one
-            // face, not as a true area.
-            sum += a.X * b.Y - b.X * a.Y + a.Y * b.Z - b.Y * a.Z + a.Z * b.X - b.Z * a.X;
+            // The summed cross products give a vector whose length is twice the loop area in any
+            // plane; it is only used to rank loops of one face.
+            x += a.Y * b.Z - b.Y * a.Z;
+            y += a.Z * b.X - b.Z * a.X;
+            z += a.X * b.Y - b.X * a.Y;
         }
-        return Math.Abs(sum);   // เทียบสัดส่วน ไม่ต้องแปลงหน่วย
+        return Math.Sqrt(x * x + y * y + z * z);   // เทียบสัดส่วน ไม่ต้องแปลงหน่วย
     }
 
     public static RsColumn? Column(Document document, FamilyInstance column)
