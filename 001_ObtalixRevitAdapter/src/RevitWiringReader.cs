@@ -28,7 +28,7 @@ public static class RevitWiringReader
         BuiltInCategory.OST_TelephoneDevices,
         BuiltInCategory.OST_MechanicalEquipment,
         BuiltInCategory.OST_FireAlarmDevices,    // แจ้งเหตุเพลิงไหม้
-        BuiltInCategory.OST_ElectricalCircuitTags,
+        BuiltInCategory.OST_GenericModel,        // Generic Models
         BuiltInCategory.OST_SecurityDevices,     // รักษาความปลอดภัย
         BuiltInCategory.OST_AudioVisualDevices
     ];
