@@ -76,7 +76,8 @@ namespace Obtalix.Revit.Adapter
             {
                 //the label each element's text came from, by the element's identity
                 var notes = marked.Where(x => x.Element is TextNote)
-                    .ToDictionary(x => x.Record.Source ?? "", x => (TextNote)x.Element);
+                    .GroupBy(x => x.Record.Source ?? "")
+                    .ToDictionary(g => g.Key, g => (TextNote)g.First().Element);
 
                 // Items with no matching text note are kept unchanged, and the item order stays
                 // the same.
