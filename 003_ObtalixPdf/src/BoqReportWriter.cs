@@ -276,7 +276,7 @@ public sealed class BoqReportWriter
             }
             // A heading coded the same as the division would duplicate the division band drawn
             // above.
-            if (heading.Wbs != division.Wbs)
+            if (heading.Wbs.Length == 0 || heading.Wbs != division.Wbs)
                 BandRow(heading.Wbs, heading.Name, heading.Money, Band2, 36);
             // Assemblies are grouped by building level, and the groups are ordered by their
             // smallest LevelOrder. A level subtotal row precedes the first assembly of each named
