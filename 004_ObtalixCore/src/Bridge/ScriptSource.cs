@@ -40,6 +40,7 @@ public static class ScriptSource
                 && t.EndsWith(';') && !t.Contains('('))
             {
                 declared.Add(t);
+                body.Add(string.Empty);
             }
             else
             {
@@ -47,7 +48,7 @@ public static class ScriptSource
             }
         }
 
-        var text = string.Join("\n", body).Trim();
+        var text = string.Join("\n", body).TrimEnd();
         // A lone expression is cast to object so value types box and the return type fits.
         var block = IsStatements(text)
             ? text + "\n        return null;"
