@@ -44,4 +44,27 @@ public sealed class EstimateJobTests
         Assert.Equal([gone.UniqueId], report.Issues.Single(i => i.Kind == IssueKind.Demolished).ElementIds);
         Assert.Equal(0, report.Score);
     }
+
+    [Fact]
+    public void Ai_suggestions_apply_with_a_catalog_that_lists_a_code_twice()
+    {
+        var dir = TempFolder();
+        using var library = LibraryStore.Open(LibraryStore.PathIn(dir), Now);
+        var document = new Document();
+        using (var t = new Transaction(document, "wall"))
+        {
+            t.Start();
+            Wall(document, 0, 0, 4000, 0);
+            t.Commit();
+        }
+        var catalog = library.UniFormats();
+        var report = ReadinessCheck.Run(RevitReadinessReader.Read(document), catalog, library.UniFormatWbs());
+        var type = report.Categories.Single().Types.Single();
+        var leaf = catalog.First(c => c.Level == 4 && c.Code != type.Suggestion?.Code);
+
+        var applied = AiClassify.Apply(report, new Dictionary<string, AiCode> { [AiClassify.KeyOf(type.Type)] = new(leaf.Code, leaf.NameTh, "high") },
+            [.. catalog, leaf]);
+
+        Assert.Equal(leaf.Code, applied.Categories.Single().Types.Single().Suggestion?.Code);
+    }
 }
