@@ -46,6 +46,10 @@ public sealed class EstimateJobTests
     }
 
     [Fact]
+    public void Suggest_reads_both_sizes_of_a_type_named_width_x_depth()
+        => Assert.Equal("B1001004", Suggest.For("OST_StructuralColumns", "Column", "200x300", LibrarySeed.UniFormats())?.Code);
+
+    [Fact]
     public void Ai_suggestions_apply_with_a_catalog_that_lists_a_code_twice()
     {
         var dir = TempFolder();

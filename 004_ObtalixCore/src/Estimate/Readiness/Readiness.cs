@@ -120,9 +120,10 @@ public static partial class Suggest
 {
     /// <summary>
     /// The lookbehind skips digits that follow a letter, digit, dot or comma, so "A53" gives no
-    /// number; thousands groups like "1,200" and decimals like "1.5" are matched as one number.
+    /// number, except an x between two digits, so "1200x600" gives both sizes; thousands groups
+    /// like "1,200" and decimals like "1.5" are matched as one number.
     /// </summary>
-    [GeneratedRegex(@"(?<![A-Za-z\d.,])(\d{1,3}(,\d{3})+|\d+)(\.\d+)?")]
+    [GeneratedRegex(@"(?:(?<![A-Za-z\d.,])|(?<=\d[xX]))(\d{1,3}(,\d{3})+|\d+)(\.\d+)?")]
     private static partial Regex Number();
 
     /// <summary>
