@@ -697,6 +697,19 @@ public class ModelStructureJobTests
     }
 
     [Fact]
+    public void FramingOpeningSidesStopAtTheHeadAndSillFacesOnTheOpening()
+    {
+        var panel = new FramingPanel([new(0, 0), new(3000, 0), new(3000, 3000), new(0, 3000)],
+            [[new PanelPt(1000, 1000), new(2000, 1000), new(2000, 2000), new(1000, 2000)]]);
+
+        var sides = FramingPlanner.Plan(panel, FramingSettings.Default(FramingHost.Wall))
+            .Where(m => m.Role == FramingRole.Opening && Math.Abs(m.A.U - m.B.U) < 1e-6).ToList();
+
+        Assert.Equal(2, sides.Count);
+        Assert.All(sides, m => Assert.Equal((1000d, 2000d), (Math.Round(Math.Min(m.A.V, m.B.V)), Math.Round(Math.Max(m.A.V, m.B.V)))));
+    }
+
+    [Fact]
     public void TrussBuilderMakesATrussOnTheBearingsOfTwoBeamsAsAnAssemblyOfChordsAndWebs()
     {
         var document = new Document();

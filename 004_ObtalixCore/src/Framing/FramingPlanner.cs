@@ -196,7 +196,7 @@ public static class FramingPlanner
         PanelPt Crossing(int i, PanelPt from, int j)
         {
             var dir = dirs[j];
-            var o = new PanelPt(centre[j].U - dir.Item2 * sign * half, centre[j].V + dir.Item1 * sign * half);
+            var o = new PanelPt(centre[j].U - dir.Item2 * (inward ? sign : -sign) * half, centre[j].V + dir.Item1 * (inward ? sign : -sign) * half);
             var det = dirs[i].Item1 * dir.Item2 - dirs[i].Item2 * dir.Item1;
             if (Math.Abs(det) < 1e-9) return from;
             var t = ((o.U - from.U) * dir.Item2 - (o.V - from.V) * dir.Item1) / det;
