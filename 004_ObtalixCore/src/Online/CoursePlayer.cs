@@ -96,16 +96,17 @@ public sealed class CoursePlayer
     {
         var token = _token();
         if (token is null) return "เข้าสู่ระบบที่แท็บบัญชีก่อน";
+        var lessonId = Current.Id;
         try
         {
-            var result = await _api.CompleteLessonAsync(token, Current.Id, cancellationToken);
+            var result = await _api.CompleteLessonAsync(token, lessonId, cancellationToken);
             if (!result.Ok) return result.Message ?? "บันทึกไม่สำเร็จ — ลองอีกครั้ง";
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException or IOException)
         { return "ติดต่อเว็บไซต์ไม่ได้ — ต่อเน็ตแล้วลองอีกครั้ง"; }
         // Only reached after the server accepted the completion; a failed or offline attempt
         // leaves the local mark unchanged.
-        _done.Add(Current.Id);
+        _done.Add(lessonId);
         return null;
     }
 
