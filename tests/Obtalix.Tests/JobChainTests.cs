@@ -193,4 +193,21 @@ public class JobChainTests
             PermitExport.Plan(PermitForms.All, false, code, at, ["P-01_น.๒_20240509.pdf"]).Select(f => f.FileName));
         Assert.Equal("P-01_เอกสารราชการ_20240509.pdf", Assert.Single(PermitExport.Plan(PermitForms.All, true, code, at, [])).FileName);
     }
+
+    [Fact]
+    public void PermitLibraryWarnsBeforeACodeThatNamesTheSameFileReplacesAnotherProject()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "obtalix-permits-" + Guid.NewGuid().ToString("N"));
+        var library = new FilePermitLibrary(dir);
+        try
+        {
+            library.Save(new PermitLibraryEntry("P_01", Guid.NewGuid(), ProjectInfoValues.Empty, PermitData.Empty, DateTimeOffset.Now));
+
+            Assert.True(library.WouldReplaceAnother(new PermitLibraryEntry("P/01", Guid.NewGuid(), ProjectInfoValues.Empty, PermitData.Empty, DateTimeOffset.Now)));
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
 }

@@ -64,9 +64,10 @@ public sealed class FilePermitLibrary
     public bool WouldReplaceAnother(PermitLibraryEntry entry)
     {
         ArgumentNullException.ThrowIfNull(entry);
-        // The lookup goes by the same key that names the file, so two codes differing only in what
-        // Key folds together collide here.
-        var existing = Find(entry.ProjectCode);
+        // The lookup goes by the file name itself, so two codes that Key or Sanitize fold together
+        // collide here.
+        var path = PathFor(entry.ProjectCode);
+        var existing = List().FirstOrDefault(e => PathFor(e.ProjectCode) == path);
         return existing is not null && existing.ProjectIdentity != entry.ProjectIdentity;
     }
 
