@@ -26,11 +26,10 @@ public sealed class PondDesign
 
     public PondDesign(IReadOnlyList<PondPoint> outline, IReadOnlyList<PondTier> tiers)
     {
-        // Checked on the raw points, so three points that collapse to fewer after dedup or hull
-        // still pass here.
-        if (outline.Count < 3) throw new ArgumentException("The bottom outline needs three points or more.", nameof(outline));
-
+        // Checked on the hull, so points that collapse to fewer than three after dedup or hull
+        // are refused here.
         Outline = Hull(outline);
+        if (Outline.Count < 3) throw new ArgumentException("The bottom outline needs three points or more.", nameof(outline));
         Tiers = tiers;
         Profile = PondProfile.From(tiers);
         // An empty tier list throws here, after the outline is already built.
