@@ -78,6 +78,28 @@ public class JobChainTests
         }
     }
 
+    [Fact]
+    public void BeamCantileverBendsItsBottomBarsUpAtTheColumn()
+    {
+        // A 250 × 500 beam off a 400 column, 1.6 m out to a free tip.
+        var line = new BmLine(250, 500, [new BmSupport(0, 400), new BmSupport(2000, 2000.5)], 25, 25, 25);
+        var plan = BeamRebarPlanner.Plan(line, BeamRebarSettings.For(BmKind.Cantilever));
+        var bottom = plan.Bars.Where(b => b.Set == BmSet.Bottom).ToList();
+        Assert.NotEmpty(bottom);
+        // Its leg turns up into the column, as the other beams' bottom bars do, never down below the soffit.
+        Assert.All(bottom.SelectMany(b => b.Points), p => Assert.True(p.Z > 0));
+    }
+
+    [Fact]
+    public void BeamCantileverPastAnInnerColumnKeepsMainBarsInTheBackSpan()
+    {
+        // Two columns 4 m apart, the beam running on 1.6 m past the second to a free tip.
+        var line = new BmLine(250, 500, [new BmSupport(0, 400), new BmSupport(4000, 4400), new BmSupport(6000, 6000.5)], 25, 25, 25);
+        var plan = BeamRebarPlanner.Plan(line, BeamRebarSettings.For(BmKind.Cantilever));
+        foreach (var set in new[] { BmSet.Top, BmSet.Bottom })
+            Assert.InRange(plan.Bars.Where(b => b.Set == set).SelectMany(b => b.Points).Min(p => p.X), 0, 400);
+    }
+
     /// <summary>Stairs drawn in a stairs edit scope as a user draws them: one straight run of 10 risers of 175 on
     /// 250 goings, 1 m wide (a new run's width), from the first level to a floor 1.75 m up; its run type's underside smooth or stepped.</summary>
     static Stairs DrawnStairs(Document doc, bool stepped)

@@ -110,7 +110,7 @@ public static class BeamRebarPlanner
         bool left = supports.Count >= 2 && supports[^1].Width < 1.0 && supports[0].Width >= 1.0;
         bool right = supports.Count >= 2 && supports[0].Width < 1.0 && supports[^1].Width >= 1.0;
         var cant = s.Cant;
-        if (cant is not null && (left || right))
+        if (cant is not null && (left || right) && supports.Count == 2)
         {
             // ลบเหล็กหลักบน-ล่างเดิม แล้ววางใหม่จากเสาตัวในออกไปถึงปลายยื่น
             bars.RemoveAll(b => b.Set is BmSet.Top or BmSet.Bottom);
@@ -133,7 +133,7 @@ public static class BeamRebarPlanner
             // straight. Otherwise it stops at the far face of that column with a leg of that
             // length.
             double end = cant.TopRoot == BmTopRoot.Into ? plane - (left ? 1 : -1) * bent : anchorEnd;
-            double end0 = cant.TopRoot == BmTopRoot.Into ? 0 : -bent;
+            double end0 = cant.TopRoot == BmTopRoot.Into ? 0 : (top ? -bent : bent);
             foreach (double y in Spread(count, line.B / 2 - line.CoverSide - d - d0 / 2))
             {
                 BmBar b2 = left
