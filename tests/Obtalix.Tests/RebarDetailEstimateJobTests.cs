@@ -459,6 +459,15 @@ public class RebarDetailEstimateJobTests
     }
 
     [Fact]
+    public void BendingDetailDrawsAStraightBarWhoseSetHasAZeroNormal()
+    {
+        var set = new BendingDraft.Set("DB12", 12, 4, 3000, "main", [new(0, 0, 0), new(3000, 0, 0)], new(0, 0, 0), []);
+        var (lines, _) = BendingDraft.Picture(set, 0, (0, 0, 72, 32));
+        Assert.NotEmpty(lines);
+        Assert.All(lines, l => Assert.True(double.IsFinite(l.X1 + l.Y1 + l.X2 + l.Y2)));
+    }
+
+    [Fact]
     public void RebarBomCollectsTheBarsOfAWallAndAFloorPlansTheirCutsDrawsBothViewsRefillsThemAndWritesTheWorkbook()
     {
         var doc = Project(out var level);

@@ -111,7 +111,7 @@ public static class BendingDraft
         // The set's normal is used only when it is square to the longest leg. Otherwise the plane
         // comes from the first leg that is clearly not parallel, and a straight bar falls back to
         // Z.
-        var up = s.Normal is { } n && Math.Abs(Dot(n, x)) < 0.01
+        var up = s.Normal is { } n && Len(n) > 1e-9 && Math.Abs(Dot(Norm(n), x)) < 0.01
             ? Norm(n)
             : legs.Select(l => Cross(x, l.Dir)).FirstOrDefault(v => Len(v) > 0.1) is { } c ? Norm(c) : new Pt(0, 0, 1);
         var yv = Norm(Cross(up, x));
