@@ -137,8 +137,8 @@ public static class FrSolid
             for (int k = 0; k < sides; k++)
             {
                 int k1 = (k + 1) % sides;
-                yield return new FrTri(r0[k].P, r1[k].P, r1[k1].P, r0[k].N, r1[k].N, r1[k1].N);
-                yield return new FrTri(r0[k].P, r1[k1].P, r0[k1].P, r0[k].N, r1[k1].N, r0[k1].N);
+                yield return new FrTri(r0[k].P, r1[k1].P, r1[k].P, r0[k].N, r1[k1].N, r1[k].N);
+                yield return new FrTri(r0[k].P, r0[k1].P, r1[k1].P, r0[k].N, r0[k1].N, r1[k1].N);
             }
         }
 
