@@ -72,6 +72,17 @@ public class RebarDetailEstimateJobTests
     }
 
     [Fact]
+    public void SlabRebarRunsACantileversMainBarsAwayFromItsBeamOnEitherSide()
+    {
+        var settings = new SlabRebarSettings([SbType.Default("S1", SbKind.Cantilever)]);
+        // A 1.5 m cantilever out of a beam on its left, and its mirror out of a beam on its right.
+        SbBay[] bays = [new(1, 0, 0, 1500, 4000, SbEdge.Beam, SbEdge.Free, SbEdge.Free, SbEdge.Free, LeftBeam: new SbSide(0, 200, 500)),
+            new(2, 0, 0, 1500, 4000, SbEdge.Free, SbEdge.Beam, SbEdge.Free, SbEdge.Free, RightBeam: new SbSide(1500, 200, 500))];
+        foreach (var bay in bays)
+            Assert.True(Assert.Single(SlabRebarPlanner.Plan([bay], new Dictionary<int, string> { [bay.No] = "S1" }, settings).Areas, a => a.Role == "main").MajorAlongX);
+    }
+
+    [Fact]
     public void WallRebarTicksStructuralAndPutsAreaReinforcementAndBarsInTwoWallsAndRefusesAnUnknownTypeMark()
     {
         var doc = Project(out var level);

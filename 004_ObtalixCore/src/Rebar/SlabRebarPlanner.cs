@@ -41,7 +41,7 @@ public static class SlabRebarPlanner
                 {
                     // For cantilevers this flag is taken from the edge kinds, not from
                     // ShortAlongX.
-                    bool dead = bay.Left == SbEdge.Free || bay.Right == SbEdge.Beam;
+                    bool dead = bay.Left == SbEdge.Beam || bay.Right == SbEdge.Beam;
                     areas.Add(new SbArea(bay.No, mark, "main", rect, dead,
                         Vis(t.BottomShort), Vis(t.BottomLong),
                         Vis(t.TopOver), Vis(t.TopDist), 0, false, false, SbLevel.Bottom));
