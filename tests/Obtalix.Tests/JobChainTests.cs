@@ -154,6 +154,15 @@ public class JobChainTests
     }
 
     [Fact]
+    public void StraightStairTopFootBarsReachAQuarterOfThePlanRun()
+    {
+        var stairs = DrawnStairs(Project(), stepped: false);
+        double run = RevitStairRebar.ReadStairs(stairs)!.FlightList.Single().Run;
+        var (plan, _) = StairRebar(stairs, StKind.Straight);
+        Assert.Equal(run / 4, plan.Sets.First(s => s.Role == "top-foot").Path[^1].U, 3);
+    }
+
+    [Fact]
     public void SteppedStairFromADrawnFlightWithASteppedUndersideLandsFoldedBarsAndNoSmoothMainBar()
     {
         var doc = Project();

@@ -93,7 +93,7 @@ public static partial class StairRebarPlanner
                 // run. Otherwise TopReach is a fraction of the run, and 1 or more means the full
                 // run.
                 double reach = t.TopReachMm > 0 ? Math.Min(f.Run, t.TopReachMm * f.Cos)
-                    : t.TopReach >= 1 ? f.Run : Math.Max(0, t.TopReach) * f.Run * f.Cos;
+                    : t.TopReach >= 1 ? f.Run : Math.Max(0, t.TopReach) * f.Run;
                 foreach (var (role, line, from, to) in TopEnds(f, t, cover, topLayer.Bar.D, reach))
                 {
                     sets.Add(new StSet(part, f.No, t.Mark, role, topLayer.Bar, false, line, v0, v1, topLayer.Spacing, 0, topLayer.HookStart, topLayer.HookEnd));
