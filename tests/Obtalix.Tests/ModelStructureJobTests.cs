@@ -81,6 +81,17 @@ public class ModelStructureJobTests
     }
 
     [Fact]
+    public void SitePlanImportKeepsAPinHigherOnTheImageFurtherNorth()
+    {
+        // A 100 × 50 px plot clicked from the image's top-left corner, pixels counted down; 1 m a pixel.
+        Pt[] pins = [new(0, 0), new(100, 0), new(100, 50), new(0, 50)];
+        var input = new SiteImportInput(200, 100, pins, ["1", "2", "3", "4"], 5000, MapPaper.Of("A4", true), 500, new Pt(50, 25), new SiteLabels(), false);
+        int n = 0;
+        var plan = SiteImport.Plan(input, new Pt(0, 0), () => (n++).ToString())!;
+        Assert.Equal(50000, plan.Data.Pins.Single(p => p.Id == "0").At.Y - plan.Data.Pins.Single(p => p.Id == "3").At.Y, 3);
+    }
+
+    [Fact]
     public void VicinityMapCreatesItsViewAndDrawsTheRoadTemplesAndOneProjectSite()
     {
         Rfa(Landmarks.FamilyName(Landmark.Temple), BuiltInCategory.OST_GenericAnnotation, Box(-1, -1, 1, 1), 0, 0.1, "1");

@@ -105,7 +105,7 @@ public static class SiteImport
         var centrePx = SiteGeometry.Centre(Pins(input.PinsPx));
         // Pixel offsets from the pins' centre become millimetres about the model centre: at 0.02 m
         // per pixel, a pin 50 px right of centre lands 1000 mm east of it.
-        Pt Model(Pt px) => new(modelCentre.X + ((px.X - centrePx.X) * mpp * 1000), modelCentre.Y + ((px.Y - centrePx.Y) * mpp * 1000));
+        Pt Model(Pt px) => new(modelCentre.X + ((px.X - centrePx.X) * mpp * 1000), modelCentre.Y - ((px.Y - centrePx.Y) * mpp * 1000));
 
         var data = new SitePlanData([]);
         foreach (var px in input.PinsPx) data = SiteEdits.AddPin(data, Model(px), newId());
