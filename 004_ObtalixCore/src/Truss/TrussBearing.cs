@@ -31,7 +31,7 @@ public static class TrussBearing
             // Other bottom chord members with a node at x; Abs keeps cos positive whatever their
             // node order.
             var topH = model.Members
-                .Where(o => o.Role is TrussRole.BottomChord && o != m && (Math.Abs(model.Node(o.A).X - x) < 1e-6 || Math.Abs(model.Node(o.B).X - x) < 1e-6))
+                .Where(o => o.Role is TrussRole.BottomChord && o != m && Math.Abs(model.Node(o.B).X - model.Node(o.A).X) >= 1e-9 && (Math.Abs(model.Node(o.A).X - x) < 1e-6 || Math.Abs(model.Node(o.B).X - x) < 1e-6))
                 .Select(o => { var p = model.Node(o.A); var q = model.Node(o.B); return spec.Bottom.Section.HMm / 2.0 / (Math.Abs(q.X - p.X) / Math.Sqrt(Math.Pow(q.X - p.X, 2) + Math.Pow(q.Y - p.Y, 2))); });
 
             // The first member covering x decides the height.
