@@ -66,6 +66,8 @@ public static partial class BoqWindow
     /// <summary>Wire the commit-on-leave and Enter-to-commit behaviour of a numeric cell.</summary>
     private static void Commit(TextBox box, Action<decimal> apply)
     {
+        var good = box.Text;
+
         void Go()
         {
             // Strips thousands separators before parsing, so a shown "1,250" reads back as 1250;
@@ -75,10 +77,10 @@ public static partial class BoqWindow
                     System.Globalization.CultureInfo.InvariantCulture,
                     out var v) || v < 0)
             {
-                // A rejected reading resets the text to 0 and marks the cell, but never calls
+                // A rejected reading resets the text to the last good number and marks the cell, but never calls
                 // apply, so the stored value keeps its last good number until a valid entry is
                 // committed.
-                box.Text = Num(0);
+                box.Text = good;
                 box.Background = Arctic.Brush("Danger");
                 box.ToolTip = "ใส่ตัวเลข (0 ขึ้นไป)";
                 return;
@@ -88,6 +90,7 @@ public static partial class BoqWindow
             // after a good entry.
             box.Background = Brushes.Transparent;
             box.ToolTip = null;
+            good = Num(v);
             apply(v);
         }
 
@@ -106,9 +109,13 @@ public static partial class BoqWindow
 
             if (e.Key == Key.Escape)
             {
-                // Escape passes on whatever the box currently parses to, or 0 if it does not
-                // parse; unlike Go, it strips no commas and does not change the box's look.
-                apply(CurrentNumberOrInvalid(box) ?? 0);
+                // Escape passes on whatever the box currently parses to, if it is 0 or more, and
+                // nothing otherwise; unlike Go, it strips no commas and does not change the box's look.
+                if (CurrentNumberOrInvalid(box) is { } current && current >= 0)
+                {
+                    apply(current);
+                }
+
                 e.Handled = true;
             }
         };
@@ -174,7 +181,12 @@ public static partial class BoqWindow
             NumbersRow("กำไร (% ของค่าแรง)", finance.ProfPct, v => finance = finance with { ProfPct = v }, Money(t.ProfVal));
             Row("รวมก่อนภาษี", Money(t.Amount), bold: true);
             var vat = new CheckBox { Content = "ภาษีมูลค่าเพิ่ม " + Pct(finance.VatPct) + "%", IsChecked = finance.VatOn, Margin = new Thickness(0, 6, 0, 6) };
-            vat.Click += (_, _) => store.SaveAndRerender();
+            vat.Click += (_, _) =>
+            {
+                finance = finance with { VatOn = vat.IsChecked == true };
+                store.SaveAndRerender();
+                RenderMoney();
+            };
 
             var vatRow = new DockPanel();
             var vatVal = Right(Money(t.VatVal), false);
