@@ -134,7 +134,10 @@ public sealed class ClaudeChatPanel
         root.Children.Add(_scroll);
         Element = root;
 
-        LoadHistory();
+        // A read that meets the other process mid-append leaves the cursors at the start, so the
+        // poller draws the record on its next tick.
+        try { LoadHistory(); }
+        catch (IOException) { }
 
         // Poll, not watch: the files are tiny, a tick keeps the UI thread doing nothing, and a
         // FileSystemWatcher would fire on the other process's writes and need the dispatcher
