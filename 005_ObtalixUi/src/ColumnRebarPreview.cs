@@ -67,7 +67,6 @@ public sealed class ColumnRebarPreview
             var canvas = NewCanvas();
             Grid.SetColumn(canvas, 0);
             var caption = Caption();
-            grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
             _sections[i] = canvas;
             _captions[i] = caption;
             right.Children.Add(new Grid { Children = { canvas, caption }, Height = 220 });
