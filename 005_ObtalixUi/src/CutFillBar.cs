@@ -60,7 +60,7 @@ public sealed class CutFillBar
         /// template without the remove button; popup rows get the one with it.
         /// </summary>
         public override DataTemplate SelectTemplate(object item, DependencyObject container)
-            => container is ComboBox ? _box : _row;
+            => (container as FrameworkElement)?.TemplatedParent is ComboBox ? _box : _row;
     }
 
     readonly Window _window;
