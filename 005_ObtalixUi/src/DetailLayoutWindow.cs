@@ -50,6 +50,7 @@ public sealed class DetailLayoutWindow
     DlTitleBlock? _tb;
     string? _picked;
     bool _landscape = true;
+    bool _customGrid;
     double _k = 1;
 
     public DetailLayoutWindow(IReadOnlyList<string> titleBlocks, Func<string, DlTitleBlock?> shape,
@@ -235,7 +236,7 @@ public sealed class DetailLayoutWindow
             var g = new StackPanel { Orientation = Orientation.Horizontal };
             // A grid value that is not one of the fixed steps selects "กำหนดเอง" and enables the
             // custom field.
-            var fixedStep = !DetailLayout.GridSteps.Contains(_layout.Grid);
+            var fixedStep = _customGrid || !DetailLayout.GridSteps.Contains(_layout.Grid);
             var grid = new KitSwitch(
                 DetailLayout.GridSteps.Select(s => (DetailLayout.GridText(s), (UIElement)new TextBlock { Text = DetailLayout.GridText(s), VerticalAlignment = VerticalAlignment.Center }))
                     .Concat([("set", (UIElement)new TextBlock { Text = "กำหนดเอง", VerticalAlignment = VerticalAlignment.Center })]).ToList(),
@@ -244,6 +245,7 @@ public sealed class DetailLayoutWindow
                 {
                     // The fixed-step keys come from GridText and are parsed back with the
                     // invariant culture, so GridText is expected to write invariant text.
+                    _customGrid = k == "set";
                     if (k != "set") { _layout = _layout with { Grid = double.Parse(k, System.Globalization.CultureInfo.InvariantCulture) }; Draw(); }
                     BuildLeft();
                 }, tiles: false).Element;
@@ -581,13 +583,14 @@ public sealed class DetailLayoutWindow
     void Drag(FrameworkElement handle, DlBlock block, Corner corner)
     {
         Point? from = null;
+        double left0 = 0, top0 = 0;
         bool resize = corner != Corner.None;
         handle.MouseLeftButtonDown += (_, e) =>
         {
             // Picking the block and capturing the mouse happen on press; e.Handled stops the
             // canvas handler, which would otherwise clear the selection when the press lands on
             // the canvas.
-            _picked = block.Kind; from = e.GetPosition(_canvas); handle.CaptureMouse(); e.Handled = true;
+            _picked = block.Kind; from = e.GetPosition(_canvas); left0 = Canvas.GetLeft(handle); top0 = Canvas.GetTop(handle); handle.CaptureMouse(); e.Handled = true;
             // A plain press on the box refreshes only the property panel, not the whole canvas, so
             // the element that holds the capture is not rebuilt at once.
             if (!resize) DrawProps();
@@ -620,9 +623,11 @@ public sealed class DetailLayoutWindow
             }
             else next = block with { X = DetailLayout.Snap(block.X + dx, gr), Y = DetailLayout.Snap(block.Y + dy, gr) };
             Put(next);
-            // Draw rebuilds every canvas child, including this handle; mouse capture keeps the
-            // move events coming to the captured element until the button is released.
-            Draw();
+            // Only this handle is moved while dragging, so it keeps the mouse capture; the canvas
+            // is rebuilt once the button is released.
+            Canvas.SetLeft(handle, left0 + (corner == Corner.BottomRight ? next.Right - block.Right : next.X - block.X) * _k);
+            Canvas.SetTop(handle, top0 + (corner == Corner.BottomRight ? block.Y - next.Y : block.Top - next.Top) * _k);
+            DrawProps();
         };
         // Clearing from on release ends the drag even when no move happened, and the final Draw
         // shows the snapped result.
