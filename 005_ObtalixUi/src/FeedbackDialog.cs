@@ -344,7 +344,17 @@ public static class FeedbackDialog
             // other drag data falls through.
             if (!sent && e.Data.GetData(DataFormats.FileDrop) is string[] files)
             {
-                Take(files);
+                try
+                {
+                    Take(files);
+                }
+                catch (Exception exception) when (
+                    exception is IOException or UnauthorizedAccessException)
+                {
+                    pictureNote.Text = "วางภาพไม่ได้ — ลองกด + แล้วเลือกไฟล์แทน";
+                    pictureNote.Visibility = Visibility.Visible;
+                    RefreshAttachments();
+                }
             }
         };
 
