@@ -152,9 +152,9 @@ public sealed class FootingRebarPreview
     {
         _plan.Children.Clear();
         var c = _cap;
-        // The view draws nothing until the canvas is at least 40 px each way, because the 60 px
+        // The view draws nothing until the canvas is at least 60 px each way, because the 60 px
         // margin would otherwise leave a negative scale.
-        if (c is null || _plan.ActualWidth < 40 || _plan.ActualHeight < 40) return;
+        if (c is null || _plan.ActualWidth < 60 || _plan.ActualHeight < 60) return;
         var x0 = c.Outline.Min(p => p.X); var x1 = c.Outline.Max(p => p.X);
         var y0 = c.Outline.Min(p => p.Y); var y1 = c.Outline.Max(p => p.Y);
         // The scale keeps 30 px of margin on each side and fits the tighter axis. The Max(1, …)
@@ -200,7 +200,7 @@ public sealed class FootingRebarPreview
     {
         _section.Children.Clear();
         var c = _cap;
-        if (c is null || _section.ActualWidth < 40 || _section.ActualHeight < 40) return;
+        if (c is null || _section.ActualWidth < 60 || _section.ActualHeight < 60) return;
         var middle = c.Outline.Average(p => p.Y);
         // The section cuts through the pile row nearest the outline's mean Y, so piles appear in
         // the section. Without piles it cuts at that mean.
