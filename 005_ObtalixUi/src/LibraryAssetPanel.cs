@@ -30,6 +30,7 @@ public sealed class LibraryAssetPanel
     readonly Action _openOnline;
     readonly Action<int, string>? _load;
     readonly Dictionary<string, Wpfm.ImageSource> _images = new();
+    readonly Dictionary<string, List<Action<Wpfm.ImageSource?>>> _waiting = new();
     readonly Wpfc.StackPanel _rail = new() { Margin = new(0, 8, 0, 8) };
     readonly Wpfc.TextBlock _title = new()
     {
@@ -882,11 +883,14 @@ public sealed class LibraryAssetPanel
         {
             image.Source = loaded;
             placeholder.Visibility = loaded is null ? Wpf.Visibility.Visible : Wpf.Visibility.Collapsed;
+            if (loaded is null && _waiting.TryGetValue(key, out var waiters))
+                waiters.Add(s => { image.Source = s; placeholder.Visibility = s is null ? Wpf.Visibility.Visible : Wpf.Visibility.Collapsed; });
             return hold;
         }
         // A null entry marks a fetch already in flight. Later lookups find the key and show the
         // placeholder instead of starting a second download.
         _images[key] = null!;
+        _waiting[key] = new();
         OnlineDialog.Run(async () =>
         {
             string? path = type is null ? await _session.Library.ImageAsync(family) : type.ImagePath;
@@ -896,6 +900,8 @@ public sealed class LibraryAssetPanel
             _images[key] = source;
             image.Source = source;
             placeholder.Visibility = source is null ? Wpf.Visibility.Visible : Wpf.Visibility.Collapsed;
+            if (_waiting.Remove(key, out var waiting))
+                foreach (var show in waiting) show(source);
         });
         return hold;
     }
