@@ -471,9 +471,9 @@ public sealed class MapBar
             // Commit on blur or Enter, not per keystroke: mid-typing "3." would set a nonsense width.
             void Commit()
             {
-                // The small tolerance keeps an unchanged value from raising WidthChanged. That
-                // matters on blur, where the text round-trips through the two-decimal formatting.
-                if (PaperMm(width.Text) is { } mm && Math.Abs(mm - selected.WidthMm) > 1e-6)
+                // Text left as it was shown, or a value within a small tolerance, raises no
+                // WidthChanged. That matters on blur, where the shown text is rounded to two decimals.
+                if (width.Text != Metres(selected.WidthMm) && PaperMm(width.Text) is { } mm && Math.Abs(mm - selected.WidthMm) > 1e-6)
                     WidthChanged?.Invoke(selected.Id, mm);
             }
             width.LostFocus += (_, _) => Commit();
