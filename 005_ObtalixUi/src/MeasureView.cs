@@ -107,7 +107,7 @@ public sealed class PictureTools
 		{
 			_seeText.Text = $"{_see.Value:0}%";
 			// setting the value is not a drag: loading the tools must not write the photo back out as it was read
-			if (!_setting && !_see.IsMouseCaptureWithin) Transparency?.Invoke((int)_see.Value);
+			if (!_setting && !(_see.IsMouseCaptureWithin && System.Windows.Input.Mouse.Captured is System.Windows.Controls.Primitives.Thumb)) Transparency?.Invoke((int)_see.Value);
 		};
 		// A drag reports once, when it ends, with the final snapped value.
 		_see.AddHandler(System.Windows.Controls.Primitives.Thumb.DragCompletedEvent, new System.Windows.Controls.Primitives.DragCompletedEventHandler((_, _) => Transparency?.Invoke((int)_see.Value)));
