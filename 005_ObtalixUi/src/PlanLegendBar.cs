@@ -448,12 +448,11 @@ public sealed class PlanLegendBar
     private sealed class ThemeTemplates : DataTemplateSelector
     {
         /// <summary>
-        /// The closed combo box shows the selected item through a container that is the ComboBox
-        /// itself, so that case gets the template without a delete button; dropdown rows get the
-        /// one with it.
+        /// Dropdown rows are shown through a container whose templated parent is a ComboBoxItem,
+        /// so they get the template with a delete button; the closed box gets the one without it.
         /// </summary>
         private readonly DataTemplate _row = ThemeTemplate(true), _box = ThemeTemplate(false);
         public override DataTemplate SelectTemplate(object item, DependencyObject container)
-            => container is ComboBox ? _box : _row;
+            => (container as FrameworkElement)?.TemplatedParent is ComboBoxItem ? _row : _box;
     }
 }
