@@ -924,7 +924,7 @@ public sealed class RebarBomWindow
             // open it, for example when no program handles .xlsx, is ignored.
             try { Process.Start(new ProcessStartInfo(save.FileName) { UseShellExecute = true }); } catch (System.ComponentModel.Win32Exception) { }
         }
-        catch (IOException ex) { SetStatus("Could not save (open in Excel?) · บันทึกไม่ได้: " + ex.Message, problem: true); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { SetStatus("Could not save (open in Excel?) · บันทึกไม่ได้: " + ex.Message, problem: true); }
     }
 
     private static string Safe(string name) => string.Concat(name.Select(c => System.IO.Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
