@@ -460,10 +460,18 @@ public static class ScanWindow
         {
             if (host.OpenLibrary == null) return new Dictionary<string, string>();
 
-            using var library = host.OpenLibrary();
-            return library.AllUniFormats()
-                .GroupBy(c => c.Code, StringComparer.Ordinal)
-                .ToDictionary(g => g.Key, g => g.First().NameTh, StringComparer.Ordinal);
+            try
+            {
+                using var library = host.OpenLibrary();
+                return library.AllUniFormats()
+                    .GroupBy(c => c.Code, StringComparer.Ordinal)
+                    .ToDictionary(g => g.Key, g => g.First().NameTh, StringComparer.Ordinal);
+            }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException
+                or Microsoft.Data.Sqlite.SqliteException)
+            {
+                return new Dictionary<string, string>();
+            }
         }
 
         void RefreshReadiness()
