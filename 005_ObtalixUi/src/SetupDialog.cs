@@ -128,7 +128,15 @@ public static class SetupDialog
                 if (dlg.ShowDialog(glass.Window) != true) return;
                 // The parsed file replaces every unsaved edit in current; it is not written to
                 // this file until Save is pressed.
-                current = Standards.Parse(File.ReadAllText(dlg.FileName));
+                try
+                {
+                    current = Standards.Parse(File.ReadAllText(dlg.FileName));
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                {
+                    said.Text = $"นำเข้า {Path.GetFileName(dlg.FileName)} ไม่ได้ — {ex.Message}";
+                    return;
+                }
                 said.Text = $"นำเข้า {Path.GetFileName(dlg.FileName)} แล้ว — กดบันทึกเพื่อใช้กับไฟล์นี้";
                 Refresh();
             });
