@@ -1086,12 +1086,12 @@ public sealed class TrussColumnWindow
         var g = new DrawingGroup();
         var (a, b) = (size * 0.32, size * 0.68);
         g.Children.Add(new GeometryDrawing(null, P(TrussWindow.Colour(TrussRole.TopChord), size / 14),
-            Geometry.Parse($"M{a},{size * 0.22} V{size * 0.78} M{b},{size * 0.22} V{size * 0.78}")));
+            Geometry.Parse(FormattableString.Invariant($"M{a},{size * 0.22} V{size * 0.78} M{b},{size * 0.22} V{size * 0.78}"))));
         g.Children.Add(new GeometryDrawing(null, P(TrussWindow.Colour(TrussRole.Diagonal), size / 26),
-            Geometry.Parse($"M{a},{size * 0.22} H{b} L{a},{size * 0.41} L{b},{size * 0.59} L{a},{size * 0.78} H{b}")));
+            Geometry.Parse(FormattableString.Invariant($"M{a},{size * 0.22} H{b} L{a},{size * 0.41} L{b},{size * 0.59} L{a},{size * 0.78} H{b}"))));
         // Orange marks the legs past the end rungs, matching the offset zones in the elevation.
         g.Children.Add(new GeometryDrawing(null, P(Orange, size / 14),
-            Geometry.Parse($"M{a},{size * 0.08} V{size * 0.22} M{b},{size * 0.08} V{size * 0.22} M{a},{size * 0.78} V{size * 0.92} M{b},{size * 0.78} V{size * 0.92}")));
+            Geometry.Parse(FormattableString.Invariant($"M{a},{size * 0.08} V{size * 0.22} M{b},{size * 0.08} V{size * 0.22} M{a},{size * 0.78} V{size * 0.92} M{b},{size * 0.78} V{size * 0.92}"))));
         g.Children.Add(new GeometryDrawing(null, new Pen(Brushes.Transparent, 0.1),
             new RectangleGeometry(new Rect(0, 0, size, size))));
         return RebarPictures.Picture(g, size, size);
