@@ -138,10 +138,11 @@ public sealed class TrussWindow
             // Subtract 1 to undo the placeholder offset. Index 1 opens the first saved standard.
             var (name, s) = _standards[_standardBox.SelectedIndex - 1];
             _name = name;
-            Set(s, refill: true);
+            _spec = s;
             // A standard keeps everything but the supports, so once it is loaded the span is
             // fitted back to any supports already picked.
             Follow();
+            Set(_spec, refill: true);
             SetStatus("Standard \"" + name + "\" opened");
         };
 
@@ -386,7 +387,14 @@ public sealed class TrussWindow
             remove.Click += (_, _) => DeleteStandard?.Invoke(which);
             DockPanel.SetDock(remove, Dock.Right);
             var open = RebarForm.Small("Open", () =>
-                _standardBox.SelectedIndex = _standards.FindIndex(x => x.Name == which) + 1, false);
+            {
+                // Moves off the row quietly first, so opening the standard already selected
+                // still reloads it.
+                _quiet = true;
+                _standardBox.SelectedIndex = 0;
+                _quiet = false;
+                _standardBox.SelectedIndex = _standards.FindIndex(x => x.Name == which) + 1;
+            }, false);
             DockPanel.SetDock(open, Dock.Right);
             row.Children.Add(remove);
             row.Children.Add(open);
