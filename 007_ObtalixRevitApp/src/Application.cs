@@ -309,7 +309,8 @@ public abstract class CommandBase : IExternalCommand
                 return new ChangeSetResult(0, mandatory);
             }
 
-            transaction.Commit();
+            if (transaction.Commit() != TransactionStatus.Committed)
+                throw new InvalidOperationException($"Revit ไม่ได้บันทึก \"{changeSet.Description}\" — ไม่มีการเปลี่ยนแปลงในโมเดล");
             // Assimilate merges the group into one undo step, so the user undoes the whole change
             // set at once.
             group.Assimilate();
@@ -322,7 +323,7 @@ public abstract class CommandBase : IExternalCommand
         }
         catch
         {
-            if (transaction.HasStarted()) transaction.RollBack();
+            if (transaction.HasStarted() && !transaction.HasEnded()) transaction.RollBack();
             if (group.HasStarted()) group.RollBack();
             // Rethrowing hands the exception to Execute, which logs it and shows the error window.
             throw;
