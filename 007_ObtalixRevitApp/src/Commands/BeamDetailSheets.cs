@@ -47,7 +47,7 @@ internal static class BeamDetailSheets
             GridAt(read, (s.From + s.To) / 2, grids)).ToList();
         return new Held(read,
             Grids: under!,
-            Bars: read.Beams.SelectMany(RevitBeamRebar.Owned).ToList());
+            Bars: read.Beams.SelectMany(RevitBeamRebar.Owned).GroupBy(e => e.UniqueId).Select(g => g.First()).ToList());
     }
 
     /// <summary>Each line of beam as its own named sheet set, named by the
