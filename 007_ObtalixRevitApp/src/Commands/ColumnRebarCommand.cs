@@ -574,7 +574,7 @@ public sealed class ColumnRebarCommand : CommandBase
             // Only the first three skipped columns and notes are shown in the status; repeated
             // notes from several columns count once.
             List<string> issues = [.. skipped.Concat(notes.Distinct()).Take(3)];
-            if (done > 0 && skipped.Count == 0)
+            if (done > 0 && skipped.Count == 0 && notes.Count == 0)
             {
                 // Full success -> back to the model. Leave the window up only when
                 // something needs attention (skipped columns / notes).
