@@ -510,9 +510,9 @@ public sealed class ContourCommand : CommandBase
         public bool AllowElement(Element elem) => elem is Toposolid;
 
         /// <summary>
-        /// Point picks rely on AllowElement alone, since references are always refused here.
+        /// Point picks rely on AllowElement alone, since every reference on an allowed element is accepted here.
         /// </summary>
-        public bool AllowReference(Reference reference, XYZ position) => false;
+        public bool AllowReference(Reference reference, XYZ position) => true;
     }
 
 }
