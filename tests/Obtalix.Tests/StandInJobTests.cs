@@ -86,6 +86,32 @@ public class StandInJobTests
     }
 
     [Fact]
+    public void KitchenBuilderCutsOnlyTheSinkOutOfTheCounterTop()
+    {
+        var document = WithTemplates("Metric Casework.rft");
+        var spec = new KitchenSpec { Name = "ครัวทดสอบ", WallOn = false };
+        KitchenLayout.Start(spec);
+        var place = new KitchenPlace(new XYZ(1, 2, 0), XYZ.BasisX, XYZ.BasisY, All<Level>(document)[0]);
+        var symbols = CounterBuilder.Families(document, spec, place, out _);
+        using (var transaction = new Transaction(document, "Kitchen Builder"))
+        {
+            transaction.Start();
+            CounterBuilder.Build(document, spec, place, symbols);
+            transaction.Commit();
+        }
+
+        // The top's sketch: its outline, then one opening per sink, each loop as its length in mm.
+        var outline = KitchenGeometry.Outline(spec, spec.Depth + spec.TopOverhang);
+        var sinks = KitchenGeometry.Parts(spec).Where(p => p.Role == PartRole.SinkCut)
+            .Select(p => Math.Round(2 * (p.Box.X1 - p.Box.X0 + p.Box.Y1 - p.Box.Y0))).ToList();
+        var top = Assert.Single(All<Floor>(document), f => f.FloorType.Name.StartsWith("CounterTop", StringComparison.Ordinal));
+        var loops = ((Sketch)document.GetElement(top.SketchId)!).Profile.Cast<CurveArray>()
+            .Select(a => Math.Round(a.Cast<Curve>().Sum(c => c.Length) * Ft)).ToList();
+        Assert.Single(sinks);
+        Assert.Equal([Math.Round(outline.Select((p, i) => Math.Sqrt(Math.Pow(outline[(i + 1) % outline.Count].X - p.X, 2) + Math.Pow(outline[(i + 1) % outline.Count].Y - p.Y, 2))).Sum()), .. sinks], loops);
+    }
+
+    [Fact]
     public void SetupSavesTheStandardsIntoTheFileAndItsTextTypesCarryThem()
     {
         var document = new Document();

@@ -108,7 +108,8 @@ internal static class CounterBuilder
 
         if (spec.BaseOn && spec.TopOn)
         {
-            var holes = KitchenGeometry.Parts(spec).Where(p => p.Role == PartRole.Top)
+            // The top's own parts make up the outline itself; only the sink cut-outs are openings.
+            var holes = KitchenGeometry.Parts(spec).Where(p => p.Role == PartRole.SinkCut)
                 .Select(p => p.Box).ToList();
             var metal = KitchenMaterials.Find(spec.TopMaterial);
             var topType = FloorType(document, $"CounterTop(ท็อปเคาน์เตอร์) {spec.TopThickness:0}mm {metal.Key}",
