@@ -198,9 +198,11 @@ namespace Obtalix.Revit.App.Commands
         {
             var level = plan.GenLevel;
             if (level is null) return null;
-            // The top clip offset is relative to the plan's level. The bar sits 0.1 ft (about 30
+            // The top clip offset is relative to the level of the top clip plane. The bar sits 0.1 ft (about 30
             // mm) below that plane so it stays inside the view range.
-            var top = level.ProjectElevation + plan.GetViewRange().GetOffset(PlanViewPlane.TopClipPlane);
+            var range = plan.GetViewRange();
+            var topLevel = plan.Document.GetElement(range.GetLevelId(PlanViewPlane.TopClipPlane)) as Level ?? level;
+            var top = topLevel.ProjectElevation + range.GetOffset(PlanViewPlane.TopClipPlane);
             var z = top - 0.1; // just under the top clip plane
             return (new XYZ(start.X, start.Y, z), new XYZ(end.X, end.Y, z));
         }
