@@ -26,6 +26,9 @@ public sealed class DoorWindowLegendCommand : CommandBase
     /// <summary>หน้าต่างหน้านี้ของแต่ละไฟล์ — เปิดซ้ำให้รื้อตาราง ให้เปิดหน้าเดิมขึ้นแทน</summary>
     private static readonly Dictionary<string, Window> Windows = new(StringComparer.OrdinalIgnoreCase);
 
+    /// <summary>ไฟล์ที่แต่ละหน้าต่างผูกอยู่</summary>
+    private static readonly Dictionary<Window, Document> Bound = new();
+
     protected override Result Run(ExternalCommandData commandData)
     {
         Document? document = commandData.Application.ActiveUIDocument?.Document;
@@ -38,9 +41,17 @@ public sealed class DoorWindowLegendCommand : CommandBase
         // เปิดไฟล์เดิมแล้วสั่งอีก — เดินมาบอกว่าเปิดอยู่ ไม่ให้มีหน้าซ้อนกัน
         if (Windows.TryGetValue(file, out Window? open))
         {
-            if (open.WindowState == WindowState.Minimized) open.WindowState = WindowState.Normal;
-            open.Activate();
-            return Result.Succeeded;
+            if (Bound.TryGetValue(open, out Document? bound) && !bound.IsValidObject)
+            {
+                open.Close();
+                Windows.Remove(file);
+            }
+            else
+            {
+                if (open.WindowState == WindowState.Minimized) open.WindowState = WindowState.Normal;
+                open.Activate();
+                return Result.Succeeded;
+            }
         }
 
         RevitLegendReader reader = new(document);
@@ -76,7 +87,12 @@ public sealed class DoorWindowLegendCommand : CommandBase
             LegendPageSetups.Load(), commandData.Application.MainWindowHandle,
             (chosen, settings, edits, placement) => Create(document, file, chosen, settings, edits, placement), space);
         Windows[file] = window;
-        window.Closed += (_, _) => Windows.Remove(file);
+        Bound[window] = document;
+        window.Closed += (_, _) =>
+        {
+            if (Windows.TryGetValue(file, out Window? current) && current == window) Windows.Remove(file);
+            Bound.Remove(window);
+        };
         return Result.Succeeded;
     }
 
