@@ -414,7 +414,7 @@ public sealed class InformationCommand : CommandBase
                     transaction.Start();
                     RevitInformationWriter.Apply(document, request);
                 }
-                catch (InvalidOperationException ex)
+                catch (Exception ex) when (ex is InvalidOperationException or Autodesk.Revit.Exceptions.InvalidOperationException)
                 {
                     // The rollback is guarded because Start itself may throw, leaving nothing to
                     // roll back.
