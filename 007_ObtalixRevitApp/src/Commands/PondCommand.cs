@@ -680,6 +680,12 @@ public sealed class PondCommand : CommandBase
                 {
                     return;
                 }
+                // A sketch cancelled in Revit rolls its changes back; the outline is then no
+                // longer awaited. An undo or redo inside the sketch keeps it awaited.
+                if (_awaitingDraw && e.Operation is UndoOperation.TransactionRolledBack or UndoOperation.TransactionGroupRolledBack)
+                {
+                    _awaitingDraw = false;
+                }
                 if (_awaitingDraw)
                 {
                     // The first new element not made by this window that is a Toposolid with no

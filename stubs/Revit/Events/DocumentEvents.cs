@@ -11,7 +11,11 @@ public partial class DocumentChangedEventArgs(Document document, ICollection<Ele
     public ICollection<ElementId> GetAddedElementIds() => added.ToList();
     public ICollection<ElementId> GetModifiedElementIds() => modified.ToList();
     public ICollection<ElementId> GetDeletedElementIds() => deleted.ToList();
+    // The stand-in has no undo: its only changes are committed transactions.
+    public UndoOperation Operation => UndoOperation.TransactionCommitted;
 }
+
+public enum UndoOperation { TransactionCommitted = 0, TransactionRolledBack = 1, TransactionGroupRolledBack = 2, TransactionUndone = 3, TransactionRedone = 4 }
 
 public partial class DocumentClosingEventArgs(Document document) : EventArgs
 {
