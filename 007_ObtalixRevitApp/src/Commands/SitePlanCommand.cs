@@ -535,7 +535,7 @@ public sealed class SitePlanCommand : CommandBase
             _bar.SetTool(SiteTool.None, false);
 
             // Cancelled, or nothing was clicked.
-            if (cancelled || working.Pins.Count == start.Pins.Count && !_data.Closed)
+            if (cancelled || working.Pins.Select(p => p.Id).SequenceEqual(start.Pins.Select(p => p.Id)) && !_data.Closed)
             {
                 group.RollBack();
                 _bar.SetStatus(cancelled ? "ยกเลิกหมุดที่คลิกแล้ว" : "ไม่ได้เพิ่มหมุด");
