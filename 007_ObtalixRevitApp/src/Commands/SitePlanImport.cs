@@ -213,6 +213,7 @@ window.chrome.webview.addEventListener('message', e => {
   const m = e.data;
   if (m.cmd === 'image') {
     W = m.w; H = m.h;
+    if (img) { img.remove(); img = null; }
     img = L.imageOverlay(m.url, [[0, 0], [H, W]]).addTo(map);
     map.fitBounds([[0, 0], [H, W]], { padding: [20, 20] });
   }
