@@ -186,7 +186,8 @@ public sealed class SlabPreview : IDirectContext3DServer
 		// a tenth of a foot; a 3D view draws each shape at its own top. Other views
 		// draw nothing.
 		var cutMm = view is ViewPlan plan && view.GenLevel is { } planLevel
-			? planLevel.ProjectElevation + plan.GetViewRange().GetOffset(PlanViewPlane.TopClipPlane) - 0.1
+			? ((plan.Document.GetElement(plan.GetViewRange().GetLevelId(PlanViewPlane.TopClipPlane)) as Level) ?? planLevel).ProjectElevation
+				+ plan.GetViewRange().GetOffset(PlanViewPlane.TopClipPlane) - 0.1
 			: (double?)null;
 		if (cutMm is null && view is not View3D)
 			return _built[view.Id] = null;
