@@ -101,12 +101,19 @@ internal sealed class ViewScreen
     public (double X, double Y) FromScreen(System.Windows.Point screen)
     {
         (XYZ origin, double width, double height) = Zoom();
-        // This is the inverse of ToScreen. The point comes out on the plane through the lower zoom
-        // corner, so its Z is whatever that corner holds. A zero-width or zero-height Area gives
-        // infinities or NaN here, because unlike ToScreen nothing checks for it.
+        // This is the inverse of ToScreen. The point is found on the plane through the lower zoom
+        // corner, then slid along the view direction onto the level plane. A zero-width or zero-height
+        // Area gives infinities or NaN here, because unlike ToScreen nothing checks for it.
         XYZ point = origin
                   + (_right * ((screen.X - Area.Left) / Area.Width * width))
                   + (_up * ((Area.Bottom - screen.Y) / Area.Height * height));
+
+        XYZ toward = _right.CrossProduct(_up);
+        double level = _view.IsValidObject && _view.GenLevel is { } genLevel ? genLevel.Elevation : 0.0;
+        if (Math.Abs(toward.Z) > 1e-9)
+        {
+            point -= toward * ((point.Z - level) / toward.Z);
+        }
 
         return (UnitUtils.ConvertFromInternalUnits(point.X, UnitTypeId.Millimeters),
                 UnitUtils.ConvertFromInternalUnits(point.Y, UnitTypeId.Millimeters));
