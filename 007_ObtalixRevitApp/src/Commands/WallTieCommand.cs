@@ -178,6 +178,7 @@ public sealed class WallTieCommand : CommandBase
                     // The scan is read again before every request, so each piece of work plans
                     // against the model as it is now and not as it was when the bar opened.
                     _scan = RevitWallTieReader.Read(_document);
+                    _ids = WallIds();
                     // A wall may be deleted since it was picked — it is just not counted.
                     foreach (var id in _picked.Keys
                                  .Where(id => _scan.Walls.All(w => w.Id != id)).ToList())
