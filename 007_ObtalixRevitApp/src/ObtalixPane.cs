@@ -86,9 +86,9 @@ internal static class ObtalixPane
         // Work always holds the latest content, even with chat on, so switching back to the work
         // tab shows it.
         Work.Child = content;
-        // Without chat there is no tab strip: the content goes straight into Host, and null
-        // empties the pane.
-        if (_chat == null) Host.Child = content;
+        // Without chat there is no tab strip: the Work border holding the content goes into Host,
+        // and null empties the pane.
+        if (_chat == null) Host.Child = content == null ? null : Work;
         else if (content != null) ShowTab(chat: false);
         try
         {
