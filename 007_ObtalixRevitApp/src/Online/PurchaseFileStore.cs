@@ -125,6 +125,7 @@ namespace Obtalix.Revit.App.Online
                 {
                     // The file is deleted so the next attempt starts from zero rather than
                     // resuming onto bytes that failed the check.
+                    await stream.DisposeAsync();
                     File.Delete(archive);
                     throw new InvalidDataException("ไฟล์ที่ได้ไม่ตรงกับบนเว็บ (checksum ไม่ตรง)");
                 }
