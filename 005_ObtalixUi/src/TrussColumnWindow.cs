@@ -324,7 +324,14 @@ public sealed class TrussColumnWindow
             DockPanel.SetDock(del, Dock.Right);
             row.Children.Add(del);
             var open = RebarForm.Small("Open", () =>
-                _standardBox.SelectedIndex = _standards.FindIndex(x => x.Name == which) + 1);
+            {
+                // Moves off the row quietly first, so opening the standard already selected
+                // still reloads it.
+                _quiet = true;
+                _standardBox.SelectedIndex = 0;
+                _quiet = false;
+                _standardBox.SelectedIndex = _standards.FindIndex(x => x.Name == which) + 1;
+            });
             DockPanel.SetDock(open, Dock.Right);
             row.Children.Add(open);
             row.Children.Add(new TextBlock
