@@ -10,9 +10,9 @@ public static class ReadinessCheck
         IReadOnlyDictionary<string, IReadOnlyList<string>> links,
         IReadOnlyDictionary<string, string>? matched = null)
     {
-        // ToDictionary throws if the catalog lists the same code twice; keys are matched
+        // A code the catalog lists twice keeps its first entry; keys are matched
         // case-sensitively.
-        var codes = catalog.ToDictionary(c => c.Code, StringComparer.Ordinal);
+        var codes = catalog.GroupBy(c => c.Code, StringComparer.Ordinal).ToDictionary(g => g.Key, g => g.First(), StringComparer.Ordinal);
 
         var noQuantity = new List<string>();
         var noLevel = new List<string>();
