@@ -122,8 +122,7 @@ public sealed partial class RevitModelWriter : IModelWriter
             marks.Add(new(head, 0, lab.Text, BarElements(lab.Run)));
         }
         Leaders(planView, marks, Origin(W, L / 2), scale);
-        var labels2 = labels;
-        scope.labels2 = labels2;
+        scope.labels2 = labels;
         // bar comments carry the same labels as the plan.
         foreach (var bar in bars)
             if (ManagedElementStorage.Read(bar)?.Side is { } key

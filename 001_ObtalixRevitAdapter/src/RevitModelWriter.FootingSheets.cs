@@ -150,7 +150,7 @@ public sealed partial class RevitModelWriter : IModelWriter
 		{
 			// Deletion is batched into one call after collecting, so no element is deleted while
 			// the collectors are still being read.
-			_document.Delete(pruned.Select(i => i).ToList());
+			_document.Delete(pruned);
 		}
 
 		global::Autodesk.Revit.DB.ViewSheet? first = null;
@@ -234,7 +234,7 @@ public sealed partial class RevitModelWriter : IModelWriter
 			.Where(e => ManagedElementStorage.Read(e)?.Purpose == "footing-sheet-part").Select(e => e.Id).ToList();
 		if (stale.Count > 0)
 		{
-			_document.Delete(stale.Select(i => i).ToList());
+			_document.Delete(stale);
 		}
 
 		var text = RevitStandards.TextType(_document, TextRole.Detail, true);
@@ -259,7 +259,7 @@ public sealed partial class RevitModelWriter : IModelWriter
 				.Where(s => ManagedElementStorage.Read(s)?.Purpose == ManagedElementRecord.FootingSheetPart).Where(s => !s.IsTitleblockRevisionSchedule).Select(s => s.Id)).ToList();
 		if (gone.Count > 0)
 		{
-			_document.Delete(gone.Select(i => i).ToList());
+			_document.Delete(gone);
 		}
 
 		viewports = viewports.Where(v => !gone.Contains(v.Id)).ToList();

@@ -159,8 +159,7 @@ public sealed partial class RevitModelWriter : IModelWriter
         var level = drawn.Floor.LevelId;
         var plan = DetailPart("slab-sheet-part", partition, "Plan", () =>
         {
-            var v = ViewPlan.Create(_document, FloorPlanType(), level);
-            return v;
+            return ViewPlan.Create(_document, FloorPlanType(), level);
         });
         DetailSetup(plan, Obtalix.Core.Rebar.SlabSheet.ViewName(partition, SdPart.Plan), null, Obtalix.Core.Rebar.SlabSheet.Heading(SdPart.Plan), planScale);
 
@@ -222,8 +221,7 @@ public sealed partial class RevitModelWriter : IModelWriter
         var depth = drawn.Beams.Count > 0 ? drawn.Beams.Max(b => b.Depth) : drawn.Thickness;
         var section = DetailPart("slab-sheet-part", partition, "Section", () =>
         {
-            var v = NewSection(structure, crossed, reach, top, depth);
-            return v;
+            return NewSection(structure, crossed, reach, top, depth);
         });
         DetailSetup(section, Obtalix.Core.Rebar.SlabSheet.ViewName(partition, SdPart.Section), Obtalix.Core.Rebar.SlabSheet.ViewType(SdPart.Section), Obtalix.Core.Rebar.SlabSheet.Heading(SdPart.Section), sectionScale);
         // Read back from the view after setup, so the clip and offsets below follow the scale
