@@ -276,8 +276,8 @@ public sealed partial class RevitModelWriter : IModelWriter
 
         // The arguments -7 and -8 select which view of the type the legend component shows for the
         // elevation and the plan copies.
-        Element elevation = CopyLegendComponent(view, type, -7);
-        Element plan = CopyLegendComponent(view, type, -8);
+        Element elevation = CopyLegendComponent(view, type, FrontElevation);
+        Element plan = CopyLegendComponent(view, type, FloorPlan);
         if (widthMm > 0)
         {
             foreach (Element component in new[] { elevation, plan })

@@ -145,7 +145,7 @@ public sealed partial class RevitModelWriter
                     rod.get_Parameter(BuiltInParameter.Z_OFFSET_VALUE)?.Set(0.0);
                     rod.get_Parameter(BuiltInParameter.Y_JUSTIFICATION)?.Set(1);
                     rod.get_Parameter(BuiltInParameter.Y_OFFSET_VALUE)?.Set(m.Paired
-                        ? Units.ToFeet((1) * (m.Type.WidthMm + m.PairGapMm) / 2) : 0);
+                        ? Units.ToFeet(PairSide * (m.Type.WidthMm + m.PairGapMm) / 2) : 0);
                     var roll = flip ? -m.RollRad : m.RollRad;
                     if (Math.Abs(roll) > 1e-9) SetRoll(rod, roll, m);
                     // A single rod whose opening faces the wrong way is redrawn reversed. The roll

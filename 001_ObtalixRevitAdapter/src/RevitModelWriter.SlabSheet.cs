@@ -12,8 +12,8 @@ public sealed partial class RevitModelWriter : IModelWriter
     private ElementId DashPattern() {
         var segments = new List<LinePatternSegment>
         {
-            new(LinePatternSegmentType.Dash, Units.ToFeet(1.5)),
-            new(LinePatternSegmentType.Space, Units.ToFeet(1.5))
+            new(LinePatternSegmentType.Dash, Units.ToFeet(DashMm)),
+            new(LinePatternSegmentType.Space, Units.ToFeet(GapMm))
         };
         var existing = LinePatternElement.GetLinePatternElementByName(_document, DashName);
         if (existing is not null) {
