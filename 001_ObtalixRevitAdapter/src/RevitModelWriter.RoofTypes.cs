@@ -11,7 +11,7 @@ namespace Obtalix.Revit.Adapter;
 
 public sealed partial class RevitModelWriter : IModelWriter
 {
-    // [spec 009 §10.2] ประเภทหลังคา (ตัวรวม) ด้วย family/type ที่เจาะจง — หา type นั้นก่อน, ไม่มี → โหลดประกาศในตัว
+    // ประเภทหลังคา (ตัวรวม) ด้วย family/type ที่เจาะจง — หา type นั้นก่อน, ไม่มี → โหลดประกาศในตัว
     public IReadOnlyDictionary<string, FamilySymbol> RoofTypes(IEnumerable<RsSection> types)
     {
         // Result is keyed by section Id; the same family symbol may appear under several Ids.
