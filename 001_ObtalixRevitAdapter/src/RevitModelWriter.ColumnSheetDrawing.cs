@@ -70,13 +70,13 @@ public sealed partial class RevitModelWriter : Obtalix.Core.Abstractions.IModelW
             // of the bars.
             DimLine(elev, Pt(-B / 2, z), Pt(-B / 2, z + c.Shape.Height), -elev.RightDirection * Units.ToFeet(8 * es), red);
         }
-        var red2 = RedText();
+        var redText = RedText();
         var gi = 0;                                                   // main-bar labels stacked downward
         foreach (var g in MainGroups(placed.Where(p => !p.tie).Select(p => p.bar)))
-            Label(elev, Pt(B / 2 + 10 * es, overallTop - (4 + gi++ * 4.5) * es), g.bars, red2, Pt(0, overallTop - 2 * es));
+            Label(elev, Pt(B / 2 + 10 * es, overallTop - (4 + gi++ * 4.5) * es), g.bars, redText, Pt(0, overallTop - 2 * es));
         // Ties in the footing zone get no elevation label.
         foreach (var p in placed.Where(p => p.tie && ZoneOf(p.words) != "ฐาน")) // ties outside the footing zone
-            Label(elev, Pt(B / 2 + 10 * es, (p.bot + p.top) / 2), TieWords(p.bar, p.words), red2, Pt((B / 2), (p.bot + p.top) / 2));
+            Label(elev, Pt(B / 2 + 10 * es, (p.bot + p.top) / 2), TieWords(p.bar, p.words), redText, Pt((B / 2), (p.bot + p.top) / 2));
         UseTemplate(elev, "elevation");
         sheetParts.Add((CdPart.Elevation, null, elev));
 

@@ -122,7 +122,7 @@ public sealed partial class RevitModelWriter : IModelWriter
             marks.Add(new(head, 0, lab.Text, BarElements(lab.Run)));
         }
         Leaders(planView, marks, Origin(W, L / 2), scale);
-        scope.labels2 = labels;
+        scope.labels = labels;
         // bar comments carry the same labels as the plan.
         foreach (var bar in bars)
             if (ManagedElementStorage.Read(bar)?.Side is { } key

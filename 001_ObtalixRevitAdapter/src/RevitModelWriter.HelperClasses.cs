@@ -21,7 +21,7 @@ public sealed partial class RevitModelWriter : IModelWriter
         public ISet<ElementId> startTangent = null!;
         public ISet<ElementId> endHook = null!;
         public ISet<ElementId> endTangent = null!;
-        public RevitModelWriter bwr = null!;
+        public RevitModelWriter writer = null!;
 
         /// <summary>Height range of the bar's centreline in the local frame, in millimetres.</summary>
         internal double Rise()
@@ -61,7 +61,7 @@ public sealed partial class RevitModelWriter : IModelWriter
                 Lengthen(endTangent.Count > 0 ? endTangent : endHook, mm);
             // The document is regenerated once after both ends change, so geometry read afterwards
             // reflects the new lengths.
-            bwr._document.Regenerate();
+            writer._document.Regenerate();
         }
     }
 
@@ -202,7 +202,7 @@ public sealed partial class RevitModelWriter : IModelWriter
         public double footingTopMm;
         public ElementId text = null!;
         public DimensionType dim = null!;
-        public IReadOnlyList<FdLabel> labels2 = null!;
+        public IReadOnlyList<FdLabel> labels = null!;
         public BoundingBoxXYZ box = null!;
         public Func<double, double, XYZ> S = null!;
 
@@ -347,7 +347,7 @@ public sealed partial class RevitModelWriter : IModelWriter
             var marks = new List<Mark>();
             if (column.HasValue)
                 marks.Add(new Mark(at(column.Value / 2d, T + groundAboveMm * 0.45), 0, "เสาโครงสร้างดูแบบขยาย", null));
-            foreach (FdLabel label in labels2)
+            foreach (FdLabel label in labels)
             {
                 // The middle bar of the run is used, so a set with one bar uses that bar.
                 IReadOnlyList<FrPt> middle = label.Run.Bars[label.Run.Bars.Count / 2];

@@ -177,7 +177,7 @@ public sealed partial class RevitModelWriter
 
     /// <summary>A section box on the plane across the flight at <paramref name="across"/> (mm), looking
     /// across it, reaching <paramref name="depth"/>.X mm to either side of the plane; the sheet crops it.</summary>
-    private static BoundingBoxXYZ FaceALong(Transform flight, double across, XYZ depth)
+    private static BoundingBoxXYZ FaceAlong(Transform flight, double across, XYZ depth)
     {
         var box = Transform.Identity;
         box.Origin = RevitStairRebar.World(flight, 0, across, 0);

@@ -161,7 +161,7 @@ public sealed partial class RevitModelWriter : Obtalix.Core.Abstractions.IModelW
 	                          bool hookStart, bool hookEnd)
 	{
 		var inv = frame.Inverse;
-		var extender = new HookExtender { set = set, inv = inv, hookStart = hookStart, hookEnd = hookEnd, bwr = this };
+		var extender = new HookExtender { set = set, inv = inv, hookStart = hookStart, hookEnd = hookEnd, writer = this };
 
 		// The bar's extent along its begins/ends axis (frame Z).
 		var local = run.Bars[0].Select(p => p.Z).ToList();

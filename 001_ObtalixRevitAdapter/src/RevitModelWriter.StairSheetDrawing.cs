@@ -76,7 +76,7 @@ public sealed partial class RevitModelWriter : IModelWriter
             ViewSection view = DetailPart("stair-sheet-part", partition, $"Section|{f.No}",
                 () => ViewSection.CreateDetail(_document,
                     SectionOf(stairs.Stairs.Document),
-                    FaceALong(host, mid, new(mid, 0, 0))));
+                    FaceAlong(host, mid, new(mid, 0, 0))));
             DetailSetup(view, Obtalix.Core.Rebar.StairSheet.ViewName(partition, TdPart.Sections, f.No), Obtalix.Core.Rebar.StairSheet.ViewType(TdPart.Sections),
                 Obtalix.Core.Rebar.StairSheet.Heading(TdPart.Sections, f.No), scale);
             int look = view.Scale;
