@@ -4,7 +4,7 @@ using Obtalix.Core.Naming;
 
 namespace Obtalix.Core.Colorizer
 {
-    /// <summary>ฟิลด์ที่แบ่งได้ – Phase 2E</summary>
+    /// <summary>ฟิลด์ที่แบ่งได้</summary>
     public static class ColorizeFields
     {
         public const string Family = "Family";

@@ -26,6 +26,6 @@ namespace Obtalix.Core.Colorizer
         }
     }
 
-    /// <summary>ผลของการใส่สีหนึ่ง Element – Step 12</summary>
+    /// <summary>ผลของการใส่สีหนึ่ง Element</summary>
     public sealed record ColorizeEntry(string ElementGlobalId, SurfaceOverride Original, Rgb Applied);
 }
