@@ -223,8 +223,7 @@ public sealed record CodePick(string Code, string ItemId, bool On)
             return recipe;
         // Items with no pick keep their own On; picks naming an item absent from the recipe are
         // ignored.
-        IReadOnlyList<RecipeItem> applied = recipe.Select(i => on.TryGetValue(i.Id, out var v) ? i with { On = v } : i).ToList();
-        return applied;
+        return recipe.Select(i => on.TryGetValue(i.Id, out var v) ? i with { On = v } : i).ToList();
     }
 
     /// <summary>
