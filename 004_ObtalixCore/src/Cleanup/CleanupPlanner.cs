@@ -77,7 +77,7 @@ public static class CleanupPlanner
             .ToDictionary(g => g.Key, g => g.Count(), StringComparer.Ordinal);
 
         var delete = new List<CleanupItem>();
-        var keep1 = new List<KeptItem>();
+        var keptItems = new List<KeptItem>();
 
         foreach (var view in model.Views.OrderBy(v => v.Group).ThenBy(v => v.Name, StringComparer.CurrentCulture))
         {
@@ -109,7 +109,7 @@ public static class CleanupPlanner
                 "ไม่ใช้แล้วหลังลบวิว", "—", Checked: !kept.Contains(purge.Id)));
         }
 
-        return new CleanupPlan(model.Sheets, delete, keep1, model.Checks);
+        return new CleanupPlan(model.Sheets, delete, keptItems, model.Checks);
 
         void PropagateKeep()
         {
@@ -160,7 +160,7 @@ public static class CleanupPlanner
             if (why == UserKeep)
                 delete.Add(new CleanupItem(id, name, typeName, group, reason, follow, Checked: false));
             else
-                keep1.Add(new KeptItem(id, name, typeName, group, why));
+                keptItems.Add(new KeptItem(id, name, typeName, group, why));
         }
     }
 
