@@ -336,16 +336,16 @@ public static class QuantityRules
     /// <summary>รวมแผ่นจากไฟล์ที่เก็บ = ส่วนของที่เก็บไว้ + default ที่ยังไม่ได้แก้</summary>
     public static IReadOnlyList<QuantityRule> Merge(IReadOnlyList<QuantityRule> stored)
     {
-        var kept = stored.ToDictionary(r => r.Code, StringComparer.Ordinal);
+        var storedByCode = stored.ToDictionary(r => r.Code, StringComparer.Ordinal);
         // A stored copy of a default keeps the user's name, formula, aggregate, active and main
         // flags. Order, Category and Kind always come from the default, and BuiltIn is forced on.
         // Two stored rules with the same code make ToDictionary throw.
-        var defaults = Defaults.Select(d => kept.TryGetValue(d.Code, out var r)
+        var defaults = Defaults.Select(d => storedByCode.TryGetValue(d.Code, out var r)
             ? r with { BuiltIn = true, Order = d.Order, Category = d.Category, Kind = d.Kind } : d);
         // A stored code that no longer matches any default becomes a user rule.
-        var kept2 = stored.Where(r => Defaults.All(d => d.Code != r.Code))
+        var userRules = stored.Where(r => Defaults.All(d => d.Code != r.Code))
             .Select(r => r with { BuiltIn = false });
-        var rules = Ordered(defaults.Concat(kept2)).ToList();
+        var rules = Ordered(defaults.Concat(userRules)).ToList();
         // หมวดที่ยังไม่มี main เลย ได้ main ตาม default คืน — หมวดที่เลือกเองไว้แล้วไม่ถูกแตะ
         var priced = rules.Where(r => r.Main).Select(r => r.Category).ToHashSet();
         // The default main is restored only in categories where no rule is marked main after
