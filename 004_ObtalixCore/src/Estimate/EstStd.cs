@@ -13,13 +13,13 @@ public static class EstStd
     {
         ArgumentNullException.ThrowIfNull(finance);
 
-        var labor2 = finance.Contract == ContractMode.Labor;
+        var laborOnly = finance.Contract == ContractMode.Labor;
         // In labour mode material drops out of the base, so Amount then holds only labour plus its
         // markups.
-        var consBase = labor2 ? 0m : mat;
+        var consBase = laborOnly ? 0m : mat;
         // Overhead applies to labour in labour mode and to material in turnkey mode. Example:
         // turnkey, mat 1000, 5% gives 50.
-        var consVal = (labor2 ? labor : consBase) * finance.ConsPct / 100m;
+        var consVal = (laborOnly ? labor : consBase) * finance.ConsPct / 100m;
         var profVal = labor * finance.ProfPct / 100m;
         // Example: mat 1000, labor 500, cons 50, prof 50, discount 0 gives 1600.
         var amount = consBase + labor + consVal + profVal - finance.Discount;
@@ -35,7 +35,7 @@ public static class EstStd
             Mat: consBase,
             Labor: labor,
             ConsPct: finance.ConsPct,
-            ConsBase: labor2 ? "labor" : "mat",
+            ConsBase: laborOnly ? "labor" : "mat",
             ConsVal: consVal,
             ProfPct: finance.ProfPct,
             ProfVal: profVal,
