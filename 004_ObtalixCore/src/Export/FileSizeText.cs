@@ -8,8 +8,8 @@ namespace Obtalix.Core.Export;
 public static class FileSizeText
 {
     private const double Kb = 1024d;
-    private const double Mb = 1024d * 1024d;
-    private const double Gb = 1024d * 1024d * 1024d;
+    private const double Mb = Kb * Kb;
+    private const double Gb = Kb * Kb * Kb;
 
     /// <summary>
     /// Bytes, <c>KB</c>, <c>MB</c> or <c>GB</c> — never what the file system
