@@ -52,7 +52,7 @@ public static class FramingPlanner
                     // Opening members whose midpoint is not at least 0.5 mm inside the panel are
                     // dropped, and the rest are trimmed to the frame's outer edge.
                     var m = new PanelPt((a.U + b.U) / 2, (a.V + b.V) / 2);
-                    if (Inside(outline, m, -0.5))
+                    if (Inside(outline, m, -Tiny))
                     {
                         foreach (var (s, t) in Clip(frameOuts, a, b))
                         {
@@ -106,7 +106,7 @@ public static class FramingPlanner
             foreach (var u in Positions(minU, maxU, settings.Vertical.SpacingMm, settings.Vertical.Start, clear)
                 .Where(u => kings.All(k => Math.Abs(u - k) >= vw))
                 .Concat(kings)
-                .Where(u => u - minU > clear + vw / 2 - 0.5 && maxU - u > clear + vw / 2 - 0.5)
+                .Where(u => u - minU > clear + vw / 2 - Tiny && maxU - u > clear + vw / 2 - Tiny)
                 .OrderBy(u => u))
             {
                 // The line runs 1 mm past the panel's extremes so Clip sees it enter and leave the
