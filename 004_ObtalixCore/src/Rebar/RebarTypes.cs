@@ -1,79 +1,380 @@
 namespace Obtalix.Core.Rebar;
 
-public sealed record FrCutRow(int Mark, FrSet Set, FrDir? Dir, string Bar, double DiameterMm,
-                              string Shape, int HookStart, int HookEnd, IReadOnlyList<double> Segments,
-                              double LengthMm, int PerFooting, int Footings, double TotalM, double Kg)
+public enum BdPart
 {
-    /// <summary>
-    /// Defaults to empty so a row built without an outline never holds null.
-    /// </summary>
-    public IReadOnlyList<(double X, double Y)> Outline { get; init; } = Array.Empty<(double X, double Y)>();
-
-    public bool Closed { get; init; }
+    Elevation,
+    Sections,
+    Iso,
+    Shape,
+    Schedule,
+    Other
 }
 
-public static class FrBars
+public enum BmKind
 {
-    // KG/M = D^2 x 0.006165. BEND = main bend diameter; TIEBEND = ties+spirals.
-    private static Lorrivan K(string size, double d, double area, double kg, double? bend, double? tie) =>
-        new(size, d, area, kg, size.StartsWith("RB", StringComparison.Ordinal), bend, tie);
+    Single,
+    Continuous,
+    Cantilever
+}
 
-    /// <summary>
-    /// DB40 has no bend or tie bend entry, so its BendMm and TieBendMm are null.
-    /// </summary>
-    public static readonly IReadOnlyList<Lorrivan> Catalog =
-    [
-        K("RB6", 6, 28.3, 0.222, 36, 24), K("RB8", 8, 50.3, 0.395, 48, 32),
-        K("RB9", 9, 63.6, 0.499, 54, 36), K("RB10", 10, 78.5, 0.616, 60, 40),
-        K("RB12", 12, 113.1, 0.888, 72, 48), K("RB15", 15, 176.7, 1.387, 90, 60),
-        K("RB19", 19, 283.5, 2.226, 114, 114), K("RB22", 22, 380.1, 2.984, 132, 132),
-        K("RB25", 25, 490.9, 3.853, 150, 150), K("RB28", 28, 615.8, 4.834, 224, 224),
-        K("RB34", 34, 907.9, 7.127, 272, 272),
-        K("DB6", 6, 28.3, 0.222, 36, 24), K("DB8", 8, 50.3, 0.395, 48, 32),
-        K("DB10", 10, 78.5, 0.616, 60, 40), K("DB12", 12, 113.1, 0.888, 72, 48),
-        K("DB16", 16, 201.1, 1.578, 96, 64), K("DB20", 20, 314.2, 2.466, 120, 120),
-        K("DB22", 22, 380.1, 2.984, 132, 132), K("DB25", 25, 490.9, 3.853, 150, 150),
-        K("DB28", 28, 615.8, 4.834, 224, 224), K("DB32", 32, 804.2, 6.313, 256, 256),
-        K("DB36", 36, 1017.9, 7.99, 288, 288), K("DB40", 40, 1256.6, 9.865, null, null),
-    ];
+public enum BmLapKind
+{
+    Straight,
+    Cranked
+}
 
-    public record Lorrivan(string Name, double DiameterMm, double AreaMm2,
-                      double KgPerM, bool Round,
-                      double? BendMm, double? TieBendMm);
+/// <summary>
+/// Ways of working out lap or anchor length.
+/// </summary>
+public enum BmLd
+{
+    D40,
+    Quarter,
+    Fixed
+}
 
-    /// <summary>Bend diameters and hook tails from the current bend table.</summary>
-    public static double BendDiameter(double d) => RebarBendTable.Current.MainD(d);
-    public static double TieBendDiameter(double d) => RebarBendTable.Current.TieD(d);
-    public static double HookTail(double d, double angle, bool tie) =>
-        RebarBendTable.Current.Tail(d, angle, tie);
+/// <summary>
+/// How far an end zone reaches: two beam depths, a fraction of the span, or a fixed length.
+/// </summary>
+public enum BmLenKind
+{
+    TwoH,
+    Fraction,
+    Fixed
+}
 
-    static string Bare(string name) => Naming.LorrivanNames.Bare(name);
-    public static FrBar? Find(string name, IEnumerable<FrBar> bars)
-    {
-        // Materialise once so both passes below enumerate the same sequence rather than re-running
-        // a lazy query.
-        var list = bars as IReadOnlyList<FrBar> ?? bars.ToList();
-        // An exact case-insensitive name match wins; the match on bare names is tried only if no
-        // exact match exists, so an exact entry is preferred over a look-alike.
-        return list.FirstOrDefault(b => string.Equals(b.Name, name, StringComparison.OrdinalIgnoreCase))
-               ?? list.FirstOrDefault(b => string.Equals(Bare(b.Name), Bare(name), StringComparison.OrdinalIgnoreCase));
-    }
-    /// <summary>Catalog entries for names absent from the bars table.</summary>
-    public static IReadOnlyList<Lorrivan> ToAdd(IEnumerable<string> names, IEnumerable<FrBar> bars) =>
-        names.Distinct().Where(n => Find(n, bars) == null)
-             .Select(n => Catalog.FirstOrDefault(k => string.Equals(Bare(k.Name), Bare(n), StringComparison.OrdinalIgnoreCase)))
-             .OfType<Lorrivan>().ToList();
+public enum BmRoot
+{
+    Column,
+    Beam,
+    Midspan
+}
 
-    /// <summary>Every bar the settings use.</summary>
-    public static IEnumerable<string> Used(FrSettings s)
-    {
-        // Each enabled mat contributes its short and long bar; the same name may be yielded more
-        // than once, and callers such as ToAdd deduplicate.
-        foreach (var m in new[] { s.Bottom, s.Top }.Where(m => m.On))
-        {
-            yield return m.Short.Bar;
-            yield return m.Long.Bar;
-        }
-        if (s.Ties.On) yield return s.Ties.Bar;
-    }
+public enum BmSet
+{
+    Top,
+    Bottom,
+    TopExtra,
+    BottomExtra,
+    Ties,
+    SpecialTies
+}
+
+public enum BmTieMode
+{
+    Uniform,
+    Zoned
+}
+
+public enum BmTiePattern
+{
+    Single,
+    Double
+}
+
+public enum BmTopRoot
+{
+    Bend,
+    Into
+}
+
+/// <summary>
+/// Zone names stored and shown to users; changing the text breaks matching with saved zones.
+/// </summary>
+public static class BmZones
+{
+    public const string Left = "ปลายซ้าย";
+    public const string Middle = "กลาง";
+    public const string Right = "ปลายขวา";
+}
+
+public enum CdPart
+{
+    Elevation,
+    Sections,
+    Iso,
+    Schedule
+}
+
+public enum CrDowelLeg
+{
+    Straight,
+    Diagonal,
+    Tangent
+}
+
+public enum CrEnd
+{
+    Cover,
+    Lap,
+    Bend
+}
+
+public enum CrLapKind
+{
+    Straight,
+    Cranked,
+    Coupler
+}
+
+public enum CrSet
+{
+    Main,
+    Ties,
+    Cross,
+    Dowels
+}
+
+public enum CrShape
+{
+    Rect,
+    Round
+}
+
+/// <summary>
+/// Where column bars are spliced.
+/// </summary>
+public enum CrSpliceMode
+{
+    Continuous,
+    AtFloor,
+    MidSpan
+}
+
+public enum CrTieMode
+{
+    Uniform,
+    Zoned
+}
+
+public enum CrTiePattern
+{
+    Single,
+    TwoTies,
+    Diamond
+}
+
+/// <summary>
+/// Zone names stored and shown to users; changing the text breaks matching with saved zones.
+/// </summary>
+public static class CrZones
+{
+    public const string Bottom = "ล่าง";
+    public const string Middle = "กลาง";
+    public const string Top = "บน";
+    public const string All = "ตลอด";
+    public const string Footing = "ฐาน";
+}
+
+/// <summary>
+/// What the bar cutting plan tries to minimise.
+/// </summary>
+public enum CutGoal
+{
+    FewestBars,
+    LeastScrap,
+    OffcutsFirst
+}
+
+/// <summary>
+/// Whether bars fit in the space: Full still fits, Over does not.
+/// </summary>
+public enum FdFitState
+{
+    Fits,
+    Full,
+    Over
+}
+
+/// <summary>
+/// Whether a drawn detail still matches its bars; AnchorGone means the element it hung on was
+/// removed.
+/// </summary>
+public enum FdStatus
+{
+    UpToDate,
+    BarsChanged,
+    AnchorGone,
+    Unknown
+}
+
+public enum FoEnd
+{
+    ToFace,
+    Leg,
+    Straight
+}
+
+public enum FoKind
+{
+    Rectangular,
+    Triangular
+}
+
+public enum FoPattern
+{
+    Parallel,
+    Fan
+}
+
+public enum FrDir
+{
+    Short,
+    Long
+}
+
+public enum FrInk
+{
+    Concrete,
+    Bar,
+    Hidden,
+    Thin
+}
+
+/// <summary>
+/// Rules for spreading bars across a width.
+/// </summary>
+public enum FrLayout
+{
+    MaximumSpacing,
+    Single,
+    FixedNumber,
+    NumberWithSpacing,
+    MinimumClearSpacing
+}
+
+public enum FrSet
+{
+    Bottom,
+    Top,
+    Tie,
+    Dowel,
+    Longitudinal,
+    TransverseCorner
+}
+
+public enum FrSheetPart
+{
+    Plan,
+    Section,
+    Shape,
+    Iso,
+    CutList,
+    LongSection
+}
+
+public enum FtAlong
+{
+    Short,
+    Long,
+    PileLine,
+    AcrossPileLine,
+    Edge1,
+    Edge2,
+    Edge3
+}
+
+public enum FtKind
+{
+    Mesh,
+    Parallel,
+    Fan,
+    Ring
+}
+
+public enum FtLegs
+{
+    None,
+    TopCover
+}
+
+public enum FtPlan
+{
+    Rectangle,
+    Triangle
+}
+
+public enum FtRule
+{
+    MaximumSpacing,
+    FixedNumber,
+    Single
+}
+
+/// <summary>
+/// Where a bar's length is measured from.
+/// </summary>
+public enum FtSpan
+{
+    CoverToCover,
+    AboveBottomBars
+}
+
+public enum SbEdge
+{
+    Beam,
+    Free
+}
+
+public enum SbKind
+{
+    OnBeams,
+    OnGround,
+    Topping,
+    Cantilever
+}
+
+/// <summary>
+/// Height of the bar layer within the slab.
+/// </summary>
+public enum SbLevel
+{
+    Middle,
+    Top,
+    Bottom
+}
+
+public enum SdPart
+{
+    Plan,
+    Section,
+    Schedule
+}
+
+public enum StFoldShape
+{
+    Zigzag,
+    Links
+}
+
+public enum StKind
+{
+    Straight,
+    Landing,
+    Stepped
+}
+
+public enum StStepShape
+{
+    Crossed,
+    Continuous
+}
+
+/// <summary>
+/// What the stair end rests on.
+/// </summary>
+public enum StSupport
+{
+    None,
+    Floor,
+    Beam,
+    Landing,
+    Ground
+}
+
+public enum TdPart
+{
+    Sections,
+    Plan,
+    Schedule
 }
