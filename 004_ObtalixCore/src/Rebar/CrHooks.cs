@@ -55,7 +55,6 @@ public static class CrHooks
         }
 
         // Hook points come first so the bar reads hook, then its own path.
-        IReadOnlyList<CrPt> points = [.. added, .. bar.Points];
-        return points;
+        return [.. added, .. bar.Points];
     }
 }

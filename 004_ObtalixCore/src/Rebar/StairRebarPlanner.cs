@@ -19,8 +19,7 @@ public static partial class StairRebarPlanner
         {
             // Beam depth rounds up to 50 mm and is at least 400; for example rise 170, plumb waist
             // 170 and 150 give 490, which rounds to 500. The foot end leaves out the rise.
-            double w = Math.Max(400, Math.Ceiling(((foot ? 0 : f.Rise) + off + 150) / 50) * 50);
-            return w;
+            return Math.Max(400, Math.Ceiling(((foot ? 0 : f.Rise) + off + 150) / 50) * 50);
         }
         StEnd As(StEnd e, StSupport? kind, bool foot)
         {

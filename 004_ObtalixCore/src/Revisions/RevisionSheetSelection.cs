@@ -46,8 +46,7 @@ public sealed class RevisionSheetSelection
             var wearsIt = count > 0 || sheet.AddedRevisions.Contains(revisionGlobalId);
             // Sheets that already carry the revision start ticked and locked, so Toggle can never
             // untick them.
-            var ticked = wearsIt;
-            return new RevisionSheetRow(sheet, count, Locked: wearsIt, Ticked: ticked);
+            return new RevisionSheetRow(sheet, count, Locked: wearsIt, Ticked: wearsIt);
         }).ToList();
 
         return new RevisionSheetSelection(revisionGlobalId, rows);
