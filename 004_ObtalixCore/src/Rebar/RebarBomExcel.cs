@@ -272,10 +272,10 @@ public static class RebarBomExcel
 		s.HeaderRow = s.Add(C("", Head), C("", Head), C("", Head), C("", Head), C("", Head), C("", Head), C("", Head), C("", Head), C("", Head), C("", Head), C("", Head), C("", Head));
 		s.Heights[s.HeaderRow.Value] = 30;
 		foreach (var p in plan.Patterns)
-			s.Add(C(p.Id), C(BarCut.GroupName(p.Group)), C((double)p.InputMm, Int), C(p.OffcutId is null ? "เส้นใหม่" : "เศษ " + p.OffcutId), C(p.Repeat, Int),
+			s.Add(C(p.Id), C(BarCut.GroupName(p.Group)), C(p.InputMm, Int), C(p.OffcutId is null ? "เส้นใหม่" : "เศษ " + p.OffcutId), C(p.Repeat, Int),
 				C(string.Join(" + ", p.Pieces.Select(x => $"{x.Code} {x.LengthMm:#,0}"))), C(string.Join(" | ", p.Pieces.Select(x => $"{x.From:#,0}–{x.To:#,0}"))),
 				C(p.Cuts, Int), C(p.TrimMm, Int), C(p.Loss, Int), C(p.Remainder, Int), C(p.Remainder <= 0 ? "–" : p.Kept ? "เก็บ" : "ทิ้ง"));
-		s.Add(C("", TotalText), C(null, TotalText), C((double)plan.InputMm, TotalInt), C(null, TotalText), C(plan.Patterns.Sum(p => p.Repeat), TotalInt), C(null, TotalText), C(null, TotalText),
+		s.Add(C("", TotalText), C(null, TotalText), C(plan.InputMm, TotalInt), C(null, TotalText), C(plan.Patterns.Sum(p => p.Repeat), TotalInt), C(null, TotalText), C(null, TotalText),
 			C(plan.Patterns.Sum(p => p.Cuts * p.Repeat), TotalInt), C(plan.TrimMm, TotalInt), C(plan.LossMm, TotalInt), C(plan.KeptMm + plan.ScrapMm, TotalInt), C(null, TotalText));
 		if (plan.Unfulfilled.Count > 0)
 		{
