@@ -196,7 +196,7 @@ public static class BarCut
          // 0.001 mm.
          double sum = p.TrimMm + p.FinishedMm + p.Loss + p.Remainder;
          if (Math.Abs(sum - p.InputMm) > 0.001) bad.Add($"{p.Id}: ความยาวไม่สมดุล {sum:0.###} ≠ {p.InputMm:0.###}");
-         if (p.Remainder < -1e-6) bad.Add(p.Id + ": เศษติดลบ");
+         if (p.Remainder < -Eps) bad.Add(p.Id + ": เศษติดลบ");
          for (int i = 0; i < p.Pieces.Count; i++)
          {
             var q = p.Pieces[i];
