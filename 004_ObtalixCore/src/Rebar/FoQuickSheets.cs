@@ -85,9 +85,9 @@ public static class FdQuick
         string txt = $"เลือก {types.Sum(t => t.Footings)} ฐาน · {types.Count} Type";
         // Only Types with bars count, so a pick of Types all without steel falls to the "no steel
         // yet" text.
-        int driew = Ready(types);
-        return driew <= 0 ? $"{txt} · ยังไม่มีเหล็ก — สร้างเหล็กด้วย ฐานราก(Footing) ก่อน"
-                          : $"{txt} · ทำได้ {driew} แผ่น";
+        int ready = Ready(types);
+        return ready <= 0 ? $"{txt} · ยังไม่มีเหล็ก — สร้างเหล็กด้วย ฐานราก(Footing) ก่อน"
+                          : $"{txt} · ทำได้ {ready} แผ่น";
     }
 
     /// <summary>One Type's caption on a panel card: 600×600×700 · 16 ฐาน.</summary>
