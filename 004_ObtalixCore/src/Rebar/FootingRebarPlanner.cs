@@ -295,7 +295,7 @@ public static class FootingRebarPlanner
     // Example: a span of 1000 at spacing 150 gives ceil(6.67)+1 = 8 bars. The 1e-6 keeps an exact
     // multiple, such as 1000 at 200, at 6 bars instead of 7. A count of at least 1 is always used.
     int count = byCount > 0 ? byCount : Math.Max(1, (int)Math.Ceiling((n1 - n0) / spacing - 1e-6) + 1);
-    var barsl = new List<IReadOnlyList<FrPt>>();
+    var bars = new List<IReadOnlyList<FrPt>>();
     for (int k = 0; k < count; k++)
     {
       double key = count == 1 ? (n0 + n1) / 2 : n0 + (n1 - n0) * k / (count - 1);
@@ -306,11 +306,11 @@ public static class FootingRebarPlanner
       var fin = new FoXY(origin.X + dirVec.X * hit.Value.max, origin.Y + dirVec.Y * hit.Value.max);
       // Chords shorter than two diameters, for instance near an acute corner, are dropped.
       if (hit.Value.max - hit.Value.min < 2 * d) { continue; } // แท่งสั้นกว่า 2 เท่าของเส้นผ่านศูนย์กลาง
-      barsl.Add(Ends(start, fin, z, end, legTo, d, up));
+      bars.Add(Ends(start, fin, z, end, legTo, d, up));
     }
-    if (barsl.Count == 0) { return null; }
+    if (bars.Count == 0) { return null; }
     // A step is recorded only if every bar is a shifted copy of the first.
-    return new FoSet(role, bar, barsl, false, StepOf(barsl));
+    return new FoSet(role, bar, bars, false, StepOf(bars));
   }
 
   /// <summary>เหล็กพัด: จากขอบยาว 3 ขอบ กระจายเส้นไปยังขอบสั้นหรือมุมฝั่งตรงข้าม</summary>
