@@ -107,16 +107,16 @@ public sealed class LibraryAssetSession
         else CloseFolder();                                            // 02 → แถว
     }
 
-    /// <summary>ชื่อปุ่มย้อนกลับ — null = ไม่ต้องโชว์ (PLAN.md: 01→02 → 02→แถว → แถว→ศูนย์)</summary>
+    /// <summary>ชื่อปุ่มย้อนกลับ — null = ไม่ต้องโชว์ (01→02 → 02→แถว → แถว→ศูนย์)</summary>
     public string? BackTitle =>
         _openFamily is not null ? ShelfName
         : SubId is not null ? Library.Catalog.Categories.FirstOrDefault(c => c.Id == CategoryId)?.Name
         : null;
 
-    /// <summary>โฟลเดอร์ย่อยของใบปัจจุบัน — "ใบปลายทาง (05.01,05.03,10.01) ไม่มีหมวดย่อย" ตามแผน</summary>
+    /// <summary>โฟลเดอร์ย่อยของใบปัจจุบัน — "ใบปลายทาง (05.01,05.03,10.01) ไม่มีหมวดย่อย"</summary>
     public IReadOnlyList<AssetFolder> Folders =>
         Shelf == AssetShelf.Category && CategoryId is { } id && SubId is null && Search.Length <= 0
-        && _openFamily is null // 01 ไม่มีโฟลเดอร์ (PLAN.md: "02" → 01 ลากได้เลย)
+        && _openFamily is null // 01 ไม่มีโฟลเดอร์ ("02" → 01 ลากได้เลย)
             ? Library.Catalog.Categories
                 .Where(c => c.ParentId == id)
                 .Select(c => new AssetFolder(c.Id, c.Name,
@@ -160,7 +160,7 @@ public sealed class LibraryAssetSession
     public IReadOnlyList<AssetCard> Cards =>
         Groups.SelectMany(g => g.Cards).ToList();
 
-    /// <summary>หมวดใหญ่ (subCategory ว่าง) — หมวดย่อยนับรวมเข้าตัวพ่อ (ตกลง Q4)</summary>
+    /// <summary>หมวดใหญ่ (subCategory ว่าง) — หมวดย่อยนับรวมเข้าตัวพ่อ</summary>
     public IReadOnlyList<FamilyCategory> MainCategories
     {
         get
@@ -177,7 +177,7 @@ public sealed class LibraryAssetSession
 
     /// <summary>
     /// กลุ่มการ์ดของชั้นที่เปิดอยู่ — 01 ซ้อนในตัวแฟมิลี่ (Obtalix).kh เดียวกัน
-    /// แยกกลุ่ม ต่อไฟล์ (PLAN.md "00 — การ์ด และการแยกกลุ่ม")
+    /// แยกกลุ่ม ต่อไฟล์
     /// </summary>
     public IReadOnlyList<AssetGroup> Groups
     {
@@ -196,7 +196,7 @@ public sealed class LibraryAssetSession
                     shelves.Add((null, Library.Catalog.Families.Where(f => f.CategoryId == id)));
                     // Only a main category with a search shows its subfolders' families, each as a
                     // group titled with the folder name, after the category's own families.
-                    if (Search.Length > 0) // PLAN.md "ค้น": ตัวตรง แล้วตัวในโฟลเดอร์ของมัน
+                    if (Search.Length > 0) // ค้น: ตัวตรง แล้วตัวในโฟลเดอร์ของมัน
                         foreach (FamilyCategory c in Library.Catalog.Categories.Where(c => c.ParentId == id))
                             shelves.Add(((string?)c.Name, Library.Catalog.Families.Where(f => f.CategoryId == c.Id)));
                 }
@@ -263,7 +263,7 @@ public sealed class LibraryAssetSession
         category.ParentId is not { } parent || all.All(c => c.Id != parent);
 
     /// <summary>
-    /// ก่อนเปิด — รีเฟรชคลัง แล้วป้ายตัวที่โหลดแล้วกลับเป็นปุ่ม ใช้ (PLAN.md "00 — 1 ครั้ง ต่อเซสชั่น")
+    /// ก่อนเปิด — รีเฟรชคลัง แล้วป้ายตัวที่โหลดแล้วกลับเป็นปุ่ม ใช้ (1 ครั้ง ต่อเซสชั่น)
     /// </summary>
     public async Task RefreshAsync()
     {
@@ -323,7 +323,7 @@ public sealed class LibraryAssetSession
         Keep(_picks with { Favourites = favourites });
     }
 
-    /// <summary>วางแล้ว — ขึ้นบนสุดของ "ใช้ล่าสุด" ไม่เกิน 30 (ตกลง Q7)</summary>
+    /// <summary>วางแล้ว — ขึ้นบนสุดของ "ใช้ล่าสุด" ไม่เกิน 30</summary>
     public void Placed(int id) => Keep(_picks with
     {
         Recent = new[] { id }.Concat(_picks.Recent.Where(r => r != id)).Take(30).ToList(),
@@ -355,7 +355,7 @@ public sealed class LibraryAssetSession
             // file as usable while the read runs. The finally clause removes it again when the
             // download throws.
             _downloading.Remove(id);
-            // ตกลง Q7 — ป้าย/แถบของใบเปิดอยู่ กลับเป็นปุ่ม ใช้ ทันที
+            // ป้าย/แถบของใบเปิดอยู่ กลับเป็นปุ่ม ใช้ ทันที
             if (path is not null && !Read(family))
                 await ReadTypes(family, path);
         }

@@ -1,13 +1,13 @@
 namespace Obtalix.Core.Rebar;
 
-/// <summary>FL-330/340 — the running list's bones, free of the FricadAddin/NetTopologySuite/Avalonia
-/// graph so the ARITHMETIC is tested cold (test/fd_list), the way {@link FdDrawing} is tested
-/// (FL-272). The geometry that stays in the add-in is the row NOTE read off the html (always-zero-
+/// <summary>The running list's bones, free of the FricadAddin/NetTopologySuite/Avalonia
+/// graph so the ARITHMETIC is tested cold (test/fd_list), the way {@link FdDrawing} is tested.
+/// The geometry that stays in the add-in is the row NOTE read off the html (always-zero-
 /// works — a missing tag is still a row with every other number), the marker offset, the ring gap,
 /// and the on-sheet lookup — each is named in its own method and nothing here reads them.</summary>
 public static class FdList
 {
-    /// <summary>Where the standing sheet stands against the model NOW (FL-331). [anchorFound] is
+    /// <summary>Where the standing sheet stands against the model NOW. [anchorFound] is
     /// whether the sheet's own point is still in the model — found the way Pick found it at first,
     /// the drawing UUID exactly or data@epoch once an insert moved it.</summary>
     public static FdStatus Status(FdSheetState? state, bool anchorFound, IReadOnlyCollection<FdBarNote> now)
@@ -22,7 +22,7 @@ public static class FdList
         return FdStatus.UpToDate;
     }
 
-    /// <summary>Whether the auto-scan should have TICKED the tool at start (FL-331): every state but
+    /// <summary>Whether the auto-scan should have TICKED the tool at start: every state but
     /// up-to-date. This test is the guard that ANY new drift has to reach the tick — a change made
     /// in the model with no tick is a silent "แก้แล้ว แต่แผ่นไม่รู้" (block 06 #5).</summary>
     public static bool TickedAtStart(FdStatus status) => status != FdStatus.UpToDate;
@@ -54,7 +54,7 @@ public static class FdList
             : side.EndsWith("Long", StringComparison.Ordinal) ? head + " ทางยาว" : head;
     }
 
-    /// <summary>FL-336 — what changed between two snapshots of the same column's rebar, named in
+    /// <summary>What changed between two snapshots of the same column's rebar, named in
     /// the sheet's own side words, for the hover (block 11: "เหล็กบน 4-D20 → 5-D20"). Written as a
     /// LINE, not a count kept in a record — next-060: a severed wire makes an empty list and the
     /// tooltip stays silent; it must never throw. Sameness is the one Key both the tick and the
@@ -96,7 +96,7 @@ public static class FdList
         return lines;
     }
 
-    /// <summary>FL-357 — "A-2" from where a column sits: the gridline across its line and the one
+    /// <summary>"A-2" from where a column sits: the gridline across its line and the one
     /// along it, the drawing's own names, and only when each gridline is within reach (beyond it is
     /// nobody's chart). No grids above the stand — plan off, or the anchor exposes none — is null:
     /// the row says no location rather than the plan's own bottom lines naming it.</summary>

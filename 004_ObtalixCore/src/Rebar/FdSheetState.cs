@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace Obtalix.Core.Rebar;
 
-/// <summary>FL-300 – a standing rebar sheet, kept WITH the model so a later trip (an update later,
+/// <summary>A standing rebar sheet, kept WITH the model so a later trip (an update later,
 /// a client's ask next month) can put it back up and see what moved, not re-type it.
 ///
 /// What goes to the cloud is JUST this plus the PDF — never the box's DSTV/3D/JSON, which hold the

@@ -5,7 +5,7 @@ namespace Obtalix.Core.RoofStructure;
 /// <summary>One structural line of the roof — a rail, purlin, strut or chev; <paramref name="TopZ"/> is its sloped top line.</summary>
 public sealed record RsSupportLine(string Id, RsSupportKind Kind, RsPt A, RsPt B, double TopZ, double WidthMm);
 
-/// <summary>A section type with exact R2017a <c>P-Section</c> sizes (ALL-ROLES.md §3.2; TIS 1227, 2005).</summary>
+/// <summary>A section type with exact R2017a <c>P-Section</c> sizes (TIS 1227, 2005).</summary>
 public sealed record RsSection(string Id, string Family, string Name, double WidthMm, double DepthMm, double LengthMm = 0)
 {
     /// <summary>Own-fab column plates (mm) — set to the post it caps; the &quot;Plate X mm&quot; dropdown.</summary>

@@ -3,7 +3,7 @@ using Obtalix.Core.Rebar;
 
 namespace Obtalix.Core.Truss;
 
-/// <summary>A truss in the plate group's own frame: the vertical plane, swept out through the board (§7 Q10).</summary>
+/// <summary>A truss in the plate group's own frame: the vertical plane, swept out through the board.</summary>
 public sealed record TrussFrame(FrPt Origin, FrPt Along, FrPt Out, double SpanMm, TrussGeometry? Geometry = null)
 {
     /// <summary>Span position (mm) and height above the heel (mm).</summary>
@@ -36,7 +36,7 @@ public sealed record TrussQuantity(
 public static class TrussQuantities
 {
     /// <summary>Totals the laid-out world pieces. The density comes off the section resolved into the
-    /// framing profile family (§2.5.5, §5.13 Q60) — it never rode in as a number.</summary>
+    /// framing profile family — it never rode in as a number.</summary>
     public static IReadOnlyList<TrussQuantity> Of(TrussSpec spec, IReadOnlyList<TrussFrame> frames)
     {
         // World pieces carry their own end cuts, so this overload never asks the spec for cuts
@@ -79,7 +79,7 @@ public static class TrussQuantities
 
     /// <summary>
     /// The same sums without a frame to lay out — nothing here needs an origin or an out direction;
-    /// only the cuts (§2.2.16) do.
+    /// only the cuts do.
     /// </summary>
     public static IReadOnlyList<TrussQuantity> Of(TrussSpec spec, IReadOnlyList<TrussModel> trusses)
     {

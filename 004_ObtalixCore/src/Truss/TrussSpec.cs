@@ -5,8 +5,8 @@ namespace Obtalix.Core.Truss;
 /// <summary>
 /// What the builder is told, and nothing more: a geometry, a section for each role, the Z model
 /// and the end preparation. Everything else — which member meets which, the cuts, the bolts, the
-/// piece mark — is derived from these, §2. Every member cut is measured from the chords it lands
-/// on, not from a nominal depth (§3.19).
+/// piece mark — is derived from these. Every member cut is measured from the chords it lands
+/// on, not from a nominal depth.
 /// </summary>
 public sealed record TrussSpec(
     TrussGeometry Geometry,
@@ -21,7 +21,7 @@ public sealed record TrussSpec(
     /// <summary>Section (3) in yard terms: a third member in the face's own plane. A null cross gives the simple one.</summary>
     public TrussCross Section3 => Cross ?? TrussCross.Simple;
 
-    /// <summary>The section chosen for a role — what the session's "type an angle next to a member" overwrites (§7 Q30).</summary>
+    /// <summary>The section chosen for a role — what the session's "type an angle next to a member" overwrites.</summary>
     public TrussSection Part(TrussRole role) => role switch
     {
         TrussRole.TopChord => Top,
@@ -57,8 +57,8 @@ public sealed record TrussSpec(
     }
 
     /// <summary>
-    /// Where a web's two ends are trimmed to. With cut-to-chord the whole member is cut to the chords
-    /// (§3.19). Without it each end is cut back by the gap. Chords are not trimmed.
+    /// Where a web's two ends are trimmed to. With cut-to-chord the whole member is cut to the chords.
+    /// Without it each end is cut back by the gap. Chords are not trimmed.
     /// </summary>
     public (double A, double B) Cuts(TrussModel model, TrussPiece web) =>
         web.Role is TrussRole.TopChord or TrussRole.BottomChord ? (0, 0)

@@ -3,7 +3,7 @@ using Obtalix.Core.Wiring;
 namespace Obtalix.Core.VicinityMap;
 
 /// <summary>
-/// พิมพ์เขียวพื้นที่แผนที่บริเวณงาน — ล้วนโดเมน ไม่แตะ SQLite (spec §5)
+/// พิมพ์เขียวพื้นที่แผนที่บริเวณงาน — ล้วนโดเมน ไม่แตะ SQLite
 ///
 /// ระบบพิกัด: microns เหมือนระบบลาก (Pt = (X,Y) หน่วย µm) และ "1:N บนขนาดจริง
 /// คือ ×N" — เลเอาต์ ×(10^6/N) ล้อระบบนี้พอดี เลยใช้ Pt เลย ไม่สร้างระบบพิกัด
@@ -39,7 +39,7 @@ public sealed record MapPaper(string Name, double WidthMm, double HeightMm)
     public static MapPaper Custom(double widthMm, double heightMm)
         => new("กำหนดเอง", widthMm, heightMm);
 
-    /// <summary>มาตราส่วนปัดสวย — spec §4.1 แถว default</summary>
+    /// <summary>มาตราส่วนปัดสวย — แถว default</summary>
     public static IReadOnlyList<int> Scales { get; } =
         [500, 1000, 1500, 2000, 2500, 3000, 4000, 5000, 7500, 10000, 15000, 20000, 25000, 50000];
 
