@@ -251,8 +251,7 @@ public sealed class DrawingDetailBar
         if (open) col.Children.Add(Settings(work));
         foreach (var item in rows) col.Children.Add(Row(item));
 
-        var cell = new Border { BorderBrush = new SolidColorBrush(open ? Brand : Line), BorderThickness = new System.Windows.Thickness(1), CornerRadius = new System.Windows.CornerRadius(6), Margin = new System.Windows.Thickness(0, 0, 0, 8), ClipToBounds = true, Child = col };
-        return cell;
+        return new Border { BorderBrush = new SolidColorBrush(open ? Brand : Line), BorderThickness = new System.Windows.Thickness(1), CornerRadius = new System.Windows.CornerRadius(6), Margin = new System.Windows.Thickness(0, 0, 0, 8), ClipToBounds = true, Child = col };
     }
 
     /// <summary>ชุด Layout ของงาน — หลายแผ่น เรียงตามลำดับ; [+ เพิ่มแผ่น] ต่อท้าย; แผ่นย่อตัวอย่างใต้แต่ละแถว.</summary>
