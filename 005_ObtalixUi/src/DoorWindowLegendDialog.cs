@@ -430,9 +430,9 @@ public static class DoorWindowLegendDialog
             grid.SelectedCells.Clear();
             // The current cell is set on the mark column, grid column 1, which is the first column
             // the user can edit.
-            grid.CurrentCell = new DataGridCellInfo(current, grid.Columns[1]);
+            grid.CurrentCell = new DataGridCellInfo(current, grid.Columns[MarkColumn]);
             grid.SelectedCells.Add(grid.CurrentCell);
-            grid.ScrollIntoView(current, grid.Columns[1]);
+            grid.ScrollIntoView(current, grid.Columns[MarkColumn]);
             refresh();
         }
 
