@@ -302,7 +302,7 @@ public static partial class BoqWindow
                 row.Children.Add(spacer);
             }
 
-            var label_ = new Button
+            var labelButton = new Button
             {
                 Template = Wide(),
                 Cursor = Cursors.Hand,
@@ -333,10 +333,10 @@ public static partial class BoqWindow
                 Foreground = Arctic.Brush(active ? "Accent" : "Text"),
             });
             inner.Child = dock;
-            label_.Content = inner;
-            AutomationProperties.SetName(label_, "แสดง " + label);
-            label_.Click += handlers.Select;
-            row.Children.Add(label_);
+            labelButton.Content = inner;
+            AutomationProperties.SetName(labelButton, "แสดง " + label);
+            labelButton.Click += handlers.Select;
+            row.Children.Add(labelButton);
             return row;
         }
 
