@@ -365,10 +365,9 @@ public static partial class RibbonIcons
             for (var i = 0; i < 8; i++)
             {
                 // Rotate about the gear's own centre, so each tooth marches around it.
-                var tooth_rect = new RectangleGeometry(new Rect(x - toothWidth / 2, y - radius - tooth + 0.6, toothWidth, tooth + 0.6), 0.7, 0.7);
-                tooth_rect.Transform = new RotateTransform(i * 45, x, y);
-                var t = tooth_rect;
-                g.Children.Add(new GeometryDrawing(teeth, pen, t));
+                var toothRect = new RectangleGeometry(new Rect(x - toothWidth / 2, y - radius - tooth + 0.6, toothWidth, tooth + 0.6), 0.7, 0.7);
+                toothRect.Transform = new RotateTransform(i * 45, x, y);
+                g.Children.Add(new GeometryDrawing(teeth, pen, toothRect));
             }
             g.Children.Add(new GeometryDrawing(body, pen, new EllipseGeometry(new Point(x, y), radius, radius)));
             // Highlight arc on the upper left at 0.85 of the radius. Invariant formatting keeps
