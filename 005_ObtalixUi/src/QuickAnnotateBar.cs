@@ -24,13 +24,13 @@ public sealed class QuickAnnotateBar
         var icon = new Image { Source = RibbonIcons.Bitmap("QuickAnnotate", 24), Width = 24, Height = 24,
                                Margin = new(2, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center };
 
-        var mode_ = new KitSegmented([
+        var modeSwitch = new KitSegmented([
             new("room", "คลิกห้อง", null, "คลิกในห้องทีละห้อง — ใส่ Tag และเส้นระยะของห้องนั้นทันที · Esc = จบ"),
             new("box",  "ลากครอบ", null, "ลากกรอบครอบส่วนอาคาร — ทุกห้องในกรอบ + เส้นระยะภายนอกของผนังในกรอบ"),
             new("view", "ทั้งวิว", null, "ทุกห้องในวิวนี้ + เส้นระยะภายนอกรอบอาคาร"),
         ], Key(mode), key => { Mode = key switch { "box" => QuickMode.Box, "view" => QuickMode.View, _ => QuickMode.Room }; Words(); Changed?.Invoke(); }, null, "อื่น");
         // Mode, choices, Go and gear all go into _actions so SetBusy can disable them together.
-        _actions.Add(mode_.Element);
+        _actions.Add(modeSwitch.Element);
 
         _what.Margin = new(8, 0, 0, 0);
         _what.ToolTip = "เลือกสิ่งที่จะใส่ — Tag แต่ละหมวด และเส้นระยะภายใน ภายนอก ระดับพื้น";
@@ -63,7 +63,7 @@ public sealed class QuickAnnotateBar
 
         var row = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
         row.Children.Add(icon);
-        row.Children.Add(mode_.Element);
+        row.Children.Add(modeSwitch.Element);
         row.Children.Add(_what);
         row.Children.Add(_go);
         row.Children.Add(_pickButtons.Element);
