@@ -242,7 +242,7 @@ public static class ScanWindow
             }
         };
 
-        var left_host = new Border { Width = 300, BorderBrush = Arctic.Brush("Hairline"),
+        var leftHost = new Border { Width = 300, BorderBrush = Arctic.Brush("Hairline"),
             BorderThickness = new Thickness(0, 0, 1, 0), Padding = new Thickness(0, 0, 14, 0), Margin = new Thickness(0, 0, 14, 0),
             Child = new ScrollViewer { Content = left, VerticalScrollBarVisibility = ScrollBarVisibility.Auto }
         };
@@ -260,8 +260,8 @@ public static class ScanWindow
         var split = new DockPanel();
         DockPanel.SetDock(band, Dock.Top);
         split.Children.Add(band);
-        DockPanel.SetDock(left_host, Dock.Left);
-        split.Children.Add(left_host);
+        DockPanel.SetDock(leftHost, Dock.Left);
+        split.Children.Add(leftHost);
         split.Children.Add(body);
         glass.Body = split;
 
