@@ -395,11 +395,11 @@ public sealed class RoofStructureBar
         if (role is RsRole.Rafter or RsRole.Purlin)
         {
             var flip = Icon("⇄", "");
-            void Paint2() { flip.Foreground = row.Flipped ? Kit.Brush("ChosenText") : Kit.Brush("Mute"); flip.ToolTip = role == RsRole.Purlin
+            void PaintFlip() { flip.Foreground = row.Flipped ? Kit.Brush("ChosenText") : Kit.Brush("Mute"); flip.ToolTip = role == RsRole.Purlin
                 ? (row.Flipped ? "ปาก C หันลงชายคา — คลิกเพื่อกลับเป็นหันขึ้นสัน" : "ปาก C หันขึ้นสัน — คลิกเพื่อกลับด้าน (หันลงชายคา)")
                 : (row.Flipped ? "ปาก C หันออกจากตะเข้ — คลิกเพื่อกลับเป็นหันเข้าตะเข้" : "ปาก C หันเข้าตะเข้ — คลิกเพื่อกลับด้าน"); }
-            Paint2();
-            flip.Click += (_, _) => { row.Flipped = !row.Flipped; Paint2(); Changed(); };
+            PaintFlip();
+            flip.Click += (_, _) => { row.Flipped = !row.Flipped; PaintFlip(); Changed(); };
             flip.Margin = new Thickness(2, 0, 0, 0); flip.VerticalAlignment = VerticalAlignment.Center;
             Put(flip, 7);
         }
