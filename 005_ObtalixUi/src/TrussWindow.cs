@@ -633,20 +633,20 @@ public sealed class TrussWindow
             span.Children.Add(RebarForm.Row("Overall", RebarForm.Value($"{g.SpanMm:#,0} mm (with overhangs)")));
 
         var done = TrussTopology.Resolve(g);
-        var risename = g.Type == TrussType.Mono ? "High-end rise" : g.Type == TrussType.Flat ? "Depth" : "Rise";
+        var riseLabel = g.Type == TrussType.Mono ? "High-end rise" : g.Type == TrussType.Flat ? "Depth" : "Rise";
         // The horizontal run to the high point: the whole span for a monopitch, the first hip
         // break for Flat, the apex station for apex shapes, otherwise half the span. This run and
         // the rise give the angle shown.
-        var halfex = g.Type == TrussType.Mono ? g.SpanMm : g.Type == TrussType.Hip && TrussTopology.Check(g).Count == 0
+        var runToHigh = g.Type == TrussType.Mono ? g.SpanMm : g.Type == TrussType.Hip && TrussTopology.Check(g).Count == 0
                 ? stations[TrussTopology.HipBreaks(g, stations).Item1] :
             TrussTopology.HasApex(g.Type) && TrussTopology.Check(g).Count == 0 ? stations[TrussTopology.Apex(g, stations)] : g.SpanMm / 2;
-        var angle = Math.Atan2(done.RiseMm, halfex) * 180 / Math.PI; // what a Slope of zero comes out as
+        var angle = Math.Atan2(done.RiseMm, runToHigh) * 180 / Math.PI; // what a Slope of zero comes out as
 
         // Warren, Pratt, bowstring and level-chord trusses are set by their rise only.
         if (g.Type is TrussType.Warren or TrussType.Bowstring or TrussType.Arch or TrussType.Flat)
         {
             // Setting a rise clears any slope, so these shapes are driven by the rise alone.
-            span.Children.Add(RebarForm.Row(risename, RebarForm.Num(g.RiseMm, "mm", v => Redo(_spec.Geometry with { RiseMm = v, SlopeDeg = 0 }), 110, false)));
+            span.Children.Add(RebarForm.Row(riseLabel, RebarForm.Num(g.RiseMm, "mm", v => Redo(_spec.Geometry with { RiseMm = v, SlopeDeg = 0 }), 110, false)));
         }
         else
         {
@@ -684,11 +684,11 @@ public sealed class TrussWindow
                         // without bound.
                         if (v < 89) Redo(_spec.Geometry with { SlopeDeg = v });
                     }, 110, false)));
-                span.Children.Add(RebarForm.Row(risename, RebarForm.Value($"{done.RiseMm:#,0} mm (from the angle)")));
+                span.Children.Add(RebarForm.Row(riseLabel, RebarForm.Value($"{done.RiseMm:#,0} mm (from the angle)")));
             }
             else
             {
-                span.Children.Add(RebarForm.Row(risename, RebarForm.Num(g.RiseMm, "mm", v => Redo(_spec.Geometry with { RiseMm = v }), 110, false)));
+                span.Children.Add(RebarForm.Row(riseLabel, RebarForm.Num(g.RiseMm, "mm", v => Redo(_spec.Geometry with { RiseMm = v }), 110, false)));
                 span.Children.Add(RebarForm.Row("Slope", RebarForm.Value($"{angle:0.0}° (from the rise)")));
             }
         }
