@@ -133,7 +133,7 @@ public sealed class BeamDetailCommand : CommandBase
                 l.Read.Line.Spans.Count, l.Read.Line.Supports[^1].To,
                 l.Bars.Count, writer.BeamSheetOf(l.Partition)?.SheetNumber)).ToList());
 
-            var boxes = new List<(XYZ[] Corners, ColorWithTransparency Line, ColorWithTransparency Fill)>();
+            var boxes = new List<(XYZ[] Corners, ColorWithTransparency Fill, ColorWithTransparency Line)>();
             var chosen = _bar.Chosen.Select(l => l.Partition).ToHashSet();
             foreach (var line in lines)
                 foreach (var member in line.Read.Beams)
@@ -166,7 +166,7 @@ public sealed class BeamDetailCommand : CommandBase
             else _bar.Workbench.HideNotice();
         }
 
-        private static (XYZ[] Corners, ColorWithTransparency Line, ColorWithTransparency Fill)? Box(
+        private static (XYZ[] Corners, ColorWithTransparency Fill, ColorWithTransparency Line)? Box(
             Element element, System.Windows.Media.Color colour, double fade)
         {
             // Elements with no bounding box in the model are skipped rather than drawn at the

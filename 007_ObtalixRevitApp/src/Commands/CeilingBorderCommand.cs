@@ -295,7 +295,7 @@ public sealed partial class CeilingBorderCommand : CommandBase
             var section = Section();
             (var pieces, var joins, var miters, var length, int curved) = section is null ? (new List<(CorniceFace Face, CornicePiece Piece)>(), new List<CorniceJoin>(), new List<CorniceMiter>(), 0d, 0) : Plan(section);
             _bar.SetFound(_ceilings.Count, pieces.Count);
-            var geometry = new List<(XYZ[] Outline, ColorWithTransparency Line, ColorWithTransparency Fill)>();
+            var geometry = new List<(XYZ[] Outline, ColorWithTransparency Fill, ColorWithTransparency Line)>();
             if (section is not null)
             {
                 var fill = new ColorWithTransparency(242, 163, 58, 90);

@@ -21,7 +21,7 @@ public sealed class StructurePreview : IDirectContext3DServer, IExternalServer
     /// </summary>
     private readonly System.Guid _id = System.Guid.NewGuid();
     private readonly Document _document;
-    private List<(XYZ[] Corners, ColorWithTransparency Edge, ColorWithTransparency Fill)> _boxes = new();
+    private List<(XYZ[] Corners, ColorWithTransparency Fill, ColorWithTransparency Edge)> _boxes = new();
     private List<XYZ[]> _veil = new();
     private ColorWithTransparency _veilColour = new(214, 222, 232, 150);
     private List<(XYZ P1, XYZ P2, XYZ P3, XYZ P4, XYZ P5, XYZ P6, ColorWithTransparency Colour)> _solid = new();
@@ -81,7 +81,7 @@ public sealed class StructurePreview : IDirectContext3DServer, IExternalServer
     }
 
     public void ShowBoxes(
-        IEnumerable<(XYZ[] Corners, ColorWithTransparency Edge, ColorWithTransparency Fill)> boxes)
+        IEnumerable<(XYZ[] Corners, ColorWithTransparency Fill, ColorWithTransparency Edge)> boxes)
     {
         // Dropping the cached chunks makes the next RenderScene rebuild them from the new list.
         // Clearing _bounds first means it is recomputed below.
@@ -392,7 +392,7 @@ public sealed class StructurePreview : IDirectContext3DServer, IExternalServer
     private static (int n, VertexBuffer, IndexBuffer, int tris,
         VertexBuffer, IndexBuffer, int lines,
         (VertexFormat F, EffectInstance E)) Build(
-        (XYZ[] Corners, ColorWithTransparency Edge, ColorWithTransparency Fill)[] chunk)
+        (XYZ[] Corners, ColorWithTransparency Fill, ColorWithTransparency Edge)[] chunk)
     {
         // Face 4,7,6,5 runs the other way round from 0,1,2,3, so both faces keep the same outward
         // winding as the side faces.
