@@ -14,8 +14,8 @@ namespace Obtalix.Revit.App.Commands;
 
 /// <summary>
 /// Join the walls that host window/door openings, so a frame cut through its host is cut only
-/// through the host's surface-layer plane and the wall behind it is left alone. The evidence
-/// (#296/#301): the Revit reference is <c>InstanceIsCuttingUsingInstanceGeometry</c>, whenever a
+/// through the host's surface-layer plane and the wall behind it is left alone. The evidence:
+/// the Revit reference is <c>InstanceIsCuttingUsingInstanceGeometry</c>, whenever a
 /// surface joint (or nothing) sits between the opening and a wall that touches it — and a
 /// body-level JoinGeometry would be wrong too, because a frame cut is a boolean <c>SolidCut</c>,
 /// Revit's cut-dominates match keeps both walls' cut halves, and the pocket runs the full body.
@@ -24,7 +24,7 @@ namespace Obtalix.Revit.App.Commands;
 /// The shape is the camera command's: pick, one undoable batch, live in a kit panel. The panel
 /// says what it is executing NOW (Revit serialises every caller through the External Event, so a
 /// run over several possible hosts reads as stuck while it works — a flashing colour is what a
-/// stuck command looks like too; #301/B), and the Join button is disabled until a pick has
+/// stuck command looks like too), and the Join button is disabled until a pick has
 /// actually been matched. Closing it puts back the colours, the walls and the joins it owns.
 /// </summary>
 [Transaction(TransactionMode.Manual)]
@@ -120,7 +120,7 @@ public sealed class WallJoinCommand : CommandBase
             _bar.PickWalls += () => Request("pick walls", PickWalls);
             // Revit's modeless pick pre-tokens no keys and keeps its own pop-up open over the
             // panel's buttons, so Finish / Cancel are keyboard input to that ACTIVE pick, not a
-            // second pick — see RevitPickKeys (#301/E).
+            // second pick — see RevitPickKeys.
             _bar.FinishPick += () => { if (_picking) RevitPickKeys.Finish(_revit); };
             _bar.CancelPick += () => { if (_picking) RevitPickKeys.Cancel(_revit); };
             _bar.ToleranceChanged += tol =>
@@ -176,7 +176,7 @@ public sealed class WallJoinCommand : CommandBase
                 "ผนังเดียวก็ได้ ผนังที่ประกบมันมาด้วยเอง) · ✓ Finish · แล้วกด Join");
         }
 
-        // Panel buttons (#301/B). While the modeless pick is up the panel is owned by it, so a
+        // Panel buttons. While the modeless pick is up the panel is owned by it, so a
         // click is parked (Cancel ends a withdrawal's pick) and run when the pick returns; on an
         // open model it runs at once. Every queued task re-checks the bar and the document.
         private void Request(string what, Action work)
@@ -234,7 +234,7 @@ public sealed class WallJoinCommand : CommandBase
         }
 
         /// <summary>
-        /// Walls only this time (#301). Revit's internal walk away from Wall Sweeps and Reveals:
+        /// Walls only this time. Revit's internal walk away from Wall Sweeps and Reveals:
         /// they never appear in a cutter's CanCutElements, and BeginAddCutOperation cut one
         /// ANYWAY — which is how Reveal 'Blind' ID 2152528, 1500 mm under its host's edge,
         /// obeyed it. (The Wall API is one adapter wide: it cannot say whether a wall is a cutter

@@ -127,7 +127,7 @@ internal sealed class TypeSetIndex : ITypeSetIndex
     /// The isometric picture Revit exported for a Type, squared on clear: pixels that join
     /// the picture's border through white go fully clear — the viewport edges sit a
     /// fraction past the canvas, so the picture's own rim is a white band rounded corners
-    /// would cut it to a sliver in (the wheelchair ramp's diagonals, #75).
+    /// would cut it to a sliver in (the wheelchair ramp's diagonals).
     /// </summary>
     /// <param name="exported">PNG Revit wrote — read, re-pixeled, resaved to
     /// <paramref name="target"/>; the exported file is left behind only on failure.</param>
