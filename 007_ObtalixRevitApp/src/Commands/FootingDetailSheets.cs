@@ -17,7 +17,7 @@ internal static class FootingDetailSheets
     /// <summary>
     /// Millimetres per foot. The API reports lengths in feet, so feet × 304.8 gives millimetres.
     /// </summary>
-    const double Feet = 304.8;
+    const double MillimetresPerFoot = 304.8;
 
     /// <summary>How many bars a footing element holds: the hosted rebar pool plus the literal sub-component bars.</summary>
     public static int BarsIn(FamilyInstance footing)
@@ -265,7 +265,7 @@ internal static class FootingDetailSheets
                 var type = document.GetElement(bar.GetTypeId()) as RebarBarType;
                 // A bar with no readable type gets diameter 0, which is passed on to the
                 // kg-per-metre lookup.
-                var diameter = type is null ? 0 : type.BarModelDiameter * Feet;
+                var diameter = type is null ? 0 : type.BarModelDiameter * MillimetresPerFoot;
                 // The length in feet × 0.3048 gives metres, and metres × kg/m gives kg. For
                 // example, 10 ft is 3.048 m, which at 0.888 kg/m comes to about 2.71 kg.
                 RevitModelWriter.Tag(bar, partition, bar.TotalLength * 0.3048
@@ -328,7 +328,7 @@ internal static class FootingDetailSheets
         }
         // A bar with no position that yields curves gives no made bar.
         return positions.Count == 0 ? null
-            : new FoMade(side, type.Name, Math.Round(type.BarModelDiameter * Feet, 2), positions,
+            : new FoMade(side, type.Name, Math.Round(type.BarModelDiameter * MillimetresPerFoot, 2), positions,
                          bar.NumberOfBarPositions, Math.Round(Spacing(bar)), Hook(0), Hook(1),
                          side.StartsWith("ring", StringComparison.Ordinal));
     }
@@ -396,7 +396,7 @@ internal static class FootingDetailSheets
         // bar or for a bar that is not shape-driven.
         return bar.NumberOfBarPositions > 1 && bar.IsRebarShapeDriven()
                && bar.GetShapeDrivenAccessor() is { } a
-            ? a.GetBarPositionTransform(1).Origin.DistanceTo(a.GetBarPositionTransform(0).Origin) * Feet
+            ? a.GetBarPositionTransform(1).Origin.DistanceTo(a.GetBarPositionTransform(0).Origin) * MillimetresPerFoot
             : 0;
     }
 

@@ -56,7 +56,7 @@ public sealed class FramingStructureCommand : CommandBase
 
     private sealed class Session
     {
-        private const double Ft = 304.8;
+        private const double MillimetresPerFoot = 304.8;
 
         private readonly string _name;
         private readonly UIDocument _ui;
@@ -284,13 +284,13 @@ public sealed class FramingStructureCommand : CommandBase
             _ui.RefreshActiveView();
         }
 
-        private static XYZ Xyz(FrPt p) => new(p.X / Ft, p.Y / Ft, p.Z / Ft);
+        private static XYZ Xyz(FrPt p) => new(p.X / MillimetresPerFoot, p.Y / MillimetresPerFoot, p.Z / MillimetresPerFoot);
 
         /// <summary>
         /// Revit works in decimal feet and the framing core in millimetres; 304.8 mm per foot, so a
         /// point 2 ft out becomes 609.6 mm and back again through Xyz.
         /// </summary>
-        private static FrPt Point(XYZ p) => new(p.X * Ft, p.Y * Ft, p.Z * Ft);
+        private static FrPt Point(XYZ p) => new(p.X * MillimetresPerFoot, p.Y * MillimetresPerFoot, p.Z * MillimetresPerFoot);
 
         /// <summary>ทิศเป็นเวกเตอร์หน่วย ไม่แปลงเป็นมิลลิ</summary>
         private static FrPt Dir(XYZ d) => new(d.X, d.Y, d.Z);
