@@ -1,5 +1,0 @@
-namespace Obtalix.Ui;
-
-public static partial class BoqWindow
-{
-}
