@@ -360,7 +360,7 @@ public static class RevitBeamRebar
         }
         foreach (var run in plan.Ties)
         {
-            var group5 = run.Set == BmSet.SpecialTies;
+            var special = run.Set == BmSet.SpecialTies;
             var stirrup = s.Ties.Of(run.Key).Bar;
             var type = RevitFootingTemplates.BarType(doc, stirrup);
             if (type is null) { notes.Add($"ไม่มีเหล็ก {stirrup} ในไฟล์ — ข้ามเหล็กปลอก"); continue; }
@@ -399,7 +399,7 @@ public static class RevitBeamRebar
                         circles.Add((bar, Math.Max(run.Spacing, spacingMm), run.Spacing * (run.Count - 1), run.Count));
                     }
                 }
-                group.Add((bar, run.Set, (group5 ? "ปลอกพิเศษ" : "ปลอก") + $" @{run.Spacing:0}", $"{run.Set}|{run.Span}|{run.Key}"));
+                group.Add((bar, run.Set, (special ? "ปลอกพิเศษ" : "ปลอก") + $" @{run.Spacing:0}", $"{run.Set}|{run.Span}|{run.Key}"));
             }
             catch (ApplicationException e) { notes.Add($"เหล็กปลอก ช่วง {run.Span + 1}: {e.Message}"); }
         }

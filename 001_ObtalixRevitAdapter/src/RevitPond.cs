@@ -351,16 +351,16 @@ public static class RevitPond
         var app = document.Application;
         // The shared parameter file is a blank temporary file. The GUIDs are fixed in code, so the
         // file's contents do not need to survive.
-        var security = Path.Combine(Path.GetTempPath(), "OBTALIX_PondVolumes.txt");
+        var parameterFile = Path.Combine(Path.GetTempPath(), "OBTALIX_PondVolumes.txt");
         // Emptying the file on every call means the group and definitions are always recreated
         // from nothing, with the same GUIDs.
-        File.WriteAllText(security, "");
+        File.WriteAllText(parameterFile, "");
         var original = app.SharedParametersFilename;
         try
         {
             // The application's shared parameter path is swapped temporarily. The finally block
             // restores it, even when an exception is thrown.
-            app.SharedParametersFilename = security;
+            app.SharedParametersFilename = parameterFile;
             var file = app.OpenSharedParameterFile()
                 ?? throw new InvalidOperationException("เปิดไฟล์ Shared Parameter ของ OBTALIX ไม่ได้");
             var group = file.Groups["OBTALIX Pond"] ?? file.Groups.Create("OBTALIX Pond");

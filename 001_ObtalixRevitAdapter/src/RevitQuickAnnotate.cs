@@ -453,14 +453,14 @@ public static partial class RevitQuickAnnotate
         var facing = opening.FacingOrientation;
         var ahead = P(view, view.Origin + new XYZ(facing.X, facing.Y, 0));
         var origin = P(view, view.Origin);
-        var F = new Point2(ahead.X - origin.X, ahead.Y - origin.Y);
-        var len = Math.Sqrt(F.X * F.X + F.Y * F.Y);
+        var dir = new Point2(ahead.X - origin.X, ahead.Y - origin.Y);
+        var len = Math.Sqrt(dir.X * dir.X + dir.Y * dir.Y);
         if (len < 1e-9) return centre;
-        F = new Point2(F.X / len, F.Y / len);
+        dir = new Point2(dir.X / len, dir.Y / len);
 
         var across = new (double X, double Y)[] { (bb.Min.X, bb.Min.Y), (bb.Max.X, bb.Min.Y), (bb.Max.X, bb.Max.Y), (bb.Min.X, bb.Max.Y) }
             .Select(c => P(view, new XYZ(c.X, c.Y, middle.Z)))
-            .Select(c => (c.X - centre.X) * F.X + (c.Y - centre.Y) * F.Y).ToList();
+            .Select(c => (c.X - centre.X) * dir.X + (c.Y - centre.Y) * dir.Y).ToList();
         // Wall.Width is in feet, so it becomes millimetres here to match the projected box.
         var halfWall = ((opening.Host as Wall)?.Width ?? 0) * Mm / 2;
         var back = across.Max();
@@ -474,7 +474,7 @@ public static partial class RevitQuickAnnotate
         var side = back >= front ? 1 : -1;
         // Halfway between the wall face and the furthest corner of the box on that side.
         var out_ = (halfWall + reach) / 2;
-        return new Point2(centre.X + F.X * side * out_, centre.Y + F.Y * side * out_);
+        return new Point2(centre.X + dir.X * side * out_, centre.Y + dir.Y * side * out_);
     }
 
     private static void ClearOfOpening(View view, IndependentTag tag, FamilyInstance opening, Point2 inward)
@@ -493,14 +493,14 @@ public static partial class RevitQuickAnnotate
         var axis = opening.FacingOrientation;
         var ahead = P(view, view.Origin + new XYZ(axis.X, axis.Y, 0));
         var origin = P(view, view.Origin);
-        var A = new Point2(ahead.X - origin.X, ahead.Y - origin.Y);
-        var P_ = Math.Sqrt(A.X * A.X + A.Y * A.Y);
-        if (P_ < 1e-9) return;
-        A = new Point2(A.X / P_, A.Y / P_);
+        var dir = new Point2(ahead.X - origin.X, ahead.Y - origin.Y);
+        var len = Math.Sqrt(dir.X * dir.X + dir.Y * dir.Y);
+        if (len < 1e-9) return;
+        dir = new Point2(dir.X / len, dir.Y / len);
         var middle = P(view, ((LocationPoint)opening.Location).Point);
-        var middleAlong = ((x0 + x1) / 2 - middle.X) * A.X + ((y0 + y1) / 2 - middle.Y) * A.Y;
+        var middleAlong = ((x0 + x1) / 2 - middle.X) * dir.X + ((y0 + y1) / 2 - middle.Y) * dir.Y;
         // Well off the opening's centre, keep going that way; otherwise away from the room side.
-        var side = Math.Abs(middleAlong) > 150 ? -Math.Sign(middleAlong) : (inward.X * A.X + inward.Y * A.Y > 0 ? -1 : 1);
+        var side = Math.Abs(middleAlong) > 150 ? -Math.Sign(middleAlong) : (inward.X * dir.X + inward.Y * dir.Y > 0 ? -1 : 1);
 
         // A quarter of the tag's height per step, never under 20 mm. It tries up to 2 m each way,
         // alternating sides, and leaves the tag where it is if no spot is clear.
@@ -509,9 +509,9 @@ public static partial class RevitQuickAnnotate
             foreach (int s in new[] { side, -side })
             {
                 var along = s * i * step;
-                if (!Clear(A.X * along, A.Y * along)) continue;
+                if (!Clear(dir.X * along, dir.Y * along)) continue;
                 var was = P(view, tag.TagHeadPosition);
-                tag.TagHeadPosition = U(view, new Point2(was.X + A.X * along, was.Y + A.Y * along));
+                tag.TagHeadPosition = U(view, new Point2(was.X + dir.X * along, was.Y + dir.Y * along));
                 return;
             }
     }

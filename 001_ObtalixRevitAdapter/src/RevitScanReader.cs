@@ -282,10 +282,10 @@ public static partial class RevitScanReader
         }
         if (category.Shape is ScanShape.Run or ScanShape.Line)
         {
-            var legal = Double(element, BuiltInParameter.CURVE_ELEM_LENGTH);
+            var stored = Double(element, BuiltInParameter.CURVE_ELEM_LENGTH);
             // Without a stored length, a railing sums its path segments and other curve-based
             // elements use their location curve.
-            if (legal > 0) return legal;
+            if (stored > 0) return stored;
             if (element is Railing rail)
                 return rail.GetPath().Sum(c => c.Length);
             if (element.Location is LocationCurve { Curve: { } curve })

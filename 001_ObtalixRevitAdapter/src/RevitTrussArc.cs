@@ -198,9 +198,9 @@ public static class RevitTrussArc
 	private static Extrusion Plumb(Document family, SketchPlane plane, double x, int side)
 	{
 		// 20000 mm is 20 m, reaching away from the chord on the given side.
-		var literal = side < 0 ? (x - 20000, x) : (x, x + 20000);
+		var span = side < 0 ? (x - 20000, x) : (x, x + 20000);
 		var loop = new CurveArray();
-		var corner = new[] {new XYZ(literal.Item1, 0, -20000), new XYZ(literal.Item2, 0, -20000), new XYZ(literal.Item2, 0, 20000), new XYZ(literal.Item1, 0, 20000)}
+		var corner = new[] {new XYZ(span.Item1, 0, -20000), new XYZ(span.Item2, 0, -20000), new XYZ(span.Item2, 0, 20000), new XYZ(span.Item1, 0, 20000)}
 			.Select(p => p / 304.8).ToArray();
 		for (var i = 0; i < 4; i++) loop.Append(Line.CreateBound(corner[i], corner[(i + 1) % 4]));
 		var prism = new CurveArrArray();

@@ -233,7 +233,7 @@ public static class RevitWallRebar
             var xs = reinforcement.GetBoundaryCurveIds().Select(doc.GetElement).OfType<AreaReinforcementCurve>().ToList();
             foreach (var e in xs)
             {
-                var way0 = e.Curve.Evaluate(0.5, true);
+                var middle = e.Curve.Evaluate(0.5, true);
                 var dir = (e.Curve.GetEndPoint(1) - e.Curve.GetEndPoint(0)).Normalize();
                 bool tagged = false;
                 foreach (var (_, _, _, hookEnd, bar, byLength) in w)
@@ -244,7 +244,7 @@ public static class RevitWallRebar
                     // edge in that direction. For vertical bars this is the top edge: with a top
                     // at 3000 mm, edges with midpoints below 2995 mm are skipped.
                     if (Math.Abs(dir.DotProduct(way)) > 0.01
-                        || way0.DotProduct(way) < xs.Max(x => x.Curve.Evaluate(0.5, true).DotProduct(way)) - Ft(5)) continue;
+                        || middle.DotProduct(way) < xs.Max(x => x.Curve.Evaluate(0.5, true).DotProduct(way)) - Ft(5)) continue;
                     // The override flag is set once per edge, even when several layers hook on
                     // that edge.
                     if (!tagged) { e.get_Parameter(BuiltInParameter.REBAR_SYSTEM_OVERRIDE)?.Set(1); tagged = true; }
