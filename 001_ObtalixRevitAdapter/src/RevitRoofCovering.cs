@@ -320,8 +320,8 @@ public static class RevitRoofCovering
         XYZ Q(XYZ at, double s, double u) => at + across * s + XYZ.BasisZ * u;
 
         // Half the 200 mm width, in feet.
-        const double half = 100 / 304.8;
-        const double thick = 100 / 304.8;
+        const double half = 100 / Mm;
+        const double thick = 100 / Mm;
 
         return new[]
         {

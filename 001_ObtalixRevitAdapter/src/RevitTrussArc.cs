@@ -201,7 +201,7 @@ public static class RevitTrussArc
 		var span = side < 0 ? (x - 20000, x) : (x, x + 20000);
 		var loop = new CurveArray();
 		var corner = new[] {new XYZ(span.Item1, 0, -20000), new XYZ(span.Item2, 0, -20000), new XYZ(span.Item2, 0, 20000), new XYZ(span.Item1, 0, 20000)}
-			.Select(p => p / 304.8).ToArray();
+			.Select(p => p / Mm).ToArray();
 		for (var i = 0; i < 4; i++) loop.Append(Line.CreateBound(corner[i], corner[(i + 1) % 4]));
 		var prism = new CurveArrArray();
 		prism.Append(loop);
