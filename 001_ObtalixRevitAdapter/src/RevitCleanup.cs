@@ -222,7 +222,7 @@ public static class RevitCleanup
                 for (var round = 0; round < PurgeRounds && measured.Purge.Count > 0; round++)
                 {
                     // Progress here is the round number out of five, matching PurgeRounds.
-                    progress.Step(round, 5);
+                    progress.Step(round, PurgeRounds);
                     var batch = CleanupApproval.PurgeRound(measured.Purge,
                         RevitCleanupReader.Unused(copy).Select(RevitCleanupReader.Text), purged);
                     if (batch.Count == 0) break;
