@@ -7,9 +7,10 @@ namespace Obtalix.Tests;
 public class PdfHistoryTests
 {
     // The store keeps its file under the user's local data, which here follows XDG_DATA_HOME; it
-    // is set before the store's folder is first read.
+    // is set before the store's folder is first read, and made first, as .NET reads a missing
+    // local data folder as none and the tests running beside this one would lose theirs.
     public PdfHistoryTests() => Environment.SetEnvironmentVariable("XDG_DATA_HOME",
-        Path.Combine(Path.GetTempPath(), "obtalix-history-" + Guid.NewGuid().ToString("N")));
+        Directory.CreateTempSubdirectory("obtalix-history-").FullName);
 
     [Fact]
     public void StoreKeepsExportsAcrossUpdateAndLoadAndReadsAnUnreadableFileAsEmpty()
