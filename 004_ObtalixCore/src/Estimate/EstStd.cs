@@ -2,7 +2,7 @@ namespace Obtalix.Core.Estimate;
 
 /// <summary>
 /// The path-free numeric core — obtalix/HDS/estimation.md §2.3. No SQLite, RNG, or file I/O, so
-/// the desktop parity fixtures and the property invariants run on it directly (EST-2/EST-3, EC-7).
+/// the desktop parity fixtures and the property invariants run on it directly.
 /// </summary>
 public static class EstStd
 {
@@ -27,7 +27,7 @@ public static class EstStd
         // grand total is 1712.
         var vatVal = finance.VatOn
             ? Math.Round(amount * finance.VatPct / 100m, 2, MidpointRounding.AwayFromZero)
-            : 0m; // VAT only when enabled (§2.3, EST-6)
+            : 0m; // VAT only when enabled (§2.3)
         var grandTotal = amount + vatVal;
         // A zero area gives 0 rather than dividing by zero.
         var priceSqm = finance.AreaSqm > 0 ? grandTotal / finance.AreaSqm : 0m;

@@ -2,7 +2,7 @@ namespace Obtalix.Core.Estimate;
 
 /// <summary>
 /// The <c>mc_calc</c> totals block, fields named as written to <c>est_grand</c> (§4.3) so these
-/// totals are exactly what gets persisted — DP-4: a money number has one source.
+/// totals are exactly what gets persisted: a money number has one source.
 /// </summary>
 public sealed record EstimateTotals(
     decimal Mat,

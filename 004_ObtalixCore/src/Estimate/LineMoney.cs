@@ -1,7 +1,7 @@
 namespace Obtalix.Core.Estimate;
 
 /// <summary>
-/// One BoQ line's money, split — EST-7. Material excludes labour (labour is the separate second
+/// One BoQ line's money, split. Material excludes labour (labour is the separate second
 /// list); material waste is priced, labour gets no waste (estimation.md §2.1). "Total cost" is
 /// always Mat + Lab.
 /// </summary>
