@@ -116,11 +116,9 @@ public sealed partial class RevitModelWriter
                 ? Pt(usable.X + usable.W / 2, usable.Y + usable.H - _elevationTopMm)
                 : Pt(usable.X + usable.W / 2, usable.Y + usable.H / 2);
 
-            var vp = vps.FirstOrDefault(v => v.ViewId == view.Id && v.SheetId == sheet.Id);
-            if (vp == null && Viewport.CanAddViewToSheet(_document, sheet.Id, view.Id))
-            {
-                vp = Viewport.Create(_document, sheet.Id, view.Id, at);
-            }
+            // This sheet's viewports were deleted above, so each view is placed anew.
+            var vp = Viewport.CanAddViewToSheet(_document, sheet.Id, view.Id)
+                ? Viewport.Create(_document, sheet.Id, view.Id, at) : null;
             // A view placed on another sheet cannot be added here. It is reported in the notes and
             // skipped.
             if (vp == null)
