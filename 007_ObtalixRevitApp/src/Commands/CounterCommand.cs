@@ -386,9 +386,7 @@ internal sealed class CounterPlacer : IDisposable
         if (_at is not { } at)
             return;
         // Just under the top of the view range, measured from the level its top is tied to.
-        var z = ((_plan.Document.GetElement(_plan.GetViewRange().GetLevelId(Autodesk.Revit.DB.PlanViewPlane.TopClipPlane))
-                as Autodesk.Revit.DB.Level ?? _plan.GenLevel)?.ProjectElevation ?? 0) +
-            _plan.GetViewRange().GetOffset(Autodesk.Revit.DB.PlanViewPlane.TopClipPlane) - 0.1;
+        var z = BoxPreview.TopClip(_plan) - 0.1;
         _preview.Show(Turn.Outline(_spec, at.X, at.Y).Select(p => new XYZ(p.Item1 / 304.8, p.Item2 / 304.8, z)).ToArray(), false);
         Refresh();
     }

@@ -196,14 +196,10 @@ namespace Obtalix.Revit.App.Commands
         /// plan has no level.</summary>
         private static (XYZ, XYZ)? GridIn(ViewPlan plan, XYZ start, XYZ end)
         {
-            var level = plan.GenLevel;
-            if (level is null) return null;
-            // The top clip offset is relative to the level of the top clip plane. The bar sits 0.1 ft (about 30
-            // mm) below that plane so it stays inside the view range.
-            var range = plan.GetViewRange();
-            var topLevel = plan.Document.GetElement(range.GetLevelId(PlanViewPlane.TopClipPlane)) as Level ?? level;
-            var top = topLevel.ProjectElevation + range.GetOffset(PlanViewPlane.TopClipPlane);
-            var z = top - 0.1; // just under the top clip plane
+            if (plan.GenLevel is null) return null;
+            // The bar sits 0.1 ft (about 30 mm) below the top clip plane so it stays inside the view
+            // range.
+            var z = BoxPreview.TopClip(plan) - 0.1;
             return (new XYZ(start.X, start.Y, z), new XYZ(end.X, end.Y, z));
         }
 

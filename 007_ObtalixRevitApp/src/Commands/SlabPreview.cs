@@ -185,9 +185,8 @@ public sealed class SlabPreview : IDirectContext3DServer
 		// A plan with a level draws everything at its view range's top clip offset less
 		// a tenth of a foot; a 3D view draws each shape at its own top. Other views
 		// draw nothing.
-		var cutMm = view is ViewPlan plan && view.GenLevel is { } planLevel
-			? ((plan.Document.GetElement(plan.GetViewRange().GetLevelId(PlanViewPlane.TopClipPlane)) as Level) ?? planLevel).ProjectElevation
-				+ plan.GetViewRange().GetOffset(PlanViewPlane.TopClipPlane) - 0.1
+		var cutMm = view is ViewPlan plan && view.GenLevel is not null
+			? BoxPreview.TopClip(plan) - 0.1
 			: (double?)null;
 		if (cutMm is null && view is not View3D)
 			return _built[view.Id] = null;

@@ -259,8 +259,7 @@ public sealed class View3DCommand : CommandBase
             _box = (minU, maxU, minV, maxV);
             // The box is drawn 0.1 ft below the plan's top clip plane so the preview stays inside
             // the view range and remains visible.
-            _z = ((_document.GetElement(_plan.GetViewRange().GetLevelId(PlanViewPlane.TopClipPlane)) as Level) ?? _plan.GenLevel).ProjectElevation
-                + _plan.GetViewRange().GetOffset(PlanViewPlane.TopClipPlane) - 0.1;
+            _z = BoxPreview.TopClip(_plan) - 0.1;
 
             if (_preview is null) _preview = BoxPreview.Start(_document, _plan);
             DrawBox();

@@ -42,6 +42,15 @@ public sealed class BoxPreview : IDirectContext3DServer
         _view = view;
     }
 
+    /// <summary>The height of the plan's top clip plane: its offset from the level the top is tied
+    /// to, or from the plan's own level when it is tied to none.</summary>
+    public static double TopClip(ViewPlan plan)
+    {
+        var range = plan.GetViewRange();
+        var level = plan.Document.GetElement(range.GetLevelId(PlanViewPlane.TopClipPlane)) as Level ?? plan.GenLevel;
+        return (level?.ProjectElevation ?? 0) + range.GetOffset(PlanViewPlane.TopClipPlane);
+    }
+
     /// <summary>Register the server with Revit's multi-server service; Stop takes it away.</summary>
     public static BoxPreview Start(Document document, Autodesk.Revit.DB.View view)
     {
