@@ -23,11 +23,8 @@ public sealed class DoorWindowLegendCommand : CommandBase
 {
     protected override string CommandName => "ประตูหน้าต่าง";
 
-    /// <summary>หน้าต่างหน้านี้ของแต่ละไฟล์ — เปิดซ้ำให้รื้อตาราง ให้เปิดหน้าเดิมขึ้นแทน</summary>
-    private static readonly Dictionary<string, Window> Windows = new(StringComparer.OrdinalIgnoreCase);
-
-    /// <summary>ไฟล์ที่แต่ละหน้าต่างผูกอยู่</summary>
-    private static readonly Dictionary<Window, Document> Bound = new();
+    /// <summary>หน้าต่างหน้านี้ของแต่ละไฟล์ และไฟล์ที่หน้าต่างผูกอยู่ — เปิดซ้ำให้รื้อตาราง ให้เปิดหน้าเดิมขึ้นแทน</summary>
+    private static readonly Dictionary<string, (Window Window, Document Document)> Windows = new(StringComparer.OrdinalIgnoreCase);
 
     protected override Result Run(ExternalCommandData commandData)
     {
@@ -39,17 +36,17 @@ public sealed class DoorWindowLegendCommand : CommandBase
         string file = document.PathName.Length > 0 ? document.PathName : document.Title;
 
         // เปิดไฟล์เดิมแล้วสั่งอีก — เดินมาบอกว่าเปิดอยู่ ไม่ให้มีหน้าซ้อนกัน
-        if (Windows.TryGetValue(file, out Window? open))
+        if (Windows.TryGetValue(file, out var open))
         {
-            if (Bound.TryGetValue(open, out Document? bound) && !bound.IsValidObject)
+            if (!open.Document.IsValidObject)
             {
-                open.Close();
+                open.Window.Close();
                 Windows.Remove(file);
             }
             else
             {
-                if (open.WindowState == WindowState.Minimized) open.WindowState = WindowState.Normal;
-                open.Activate();
+                if (open.Window.WindowState == WindowState.Minimized) open.Window.WindowState = WindowState.Normal;
+                open.Window.Activate();
                 return Result.Succeeded;
             }
         }
@@ -86,12 +83,10 @@ public sealed class DoorWindowLegendCommand : CommandBase
         Window window = DoorWindowLegendDialog.Show(openings, columns, LegendRows.Load(), last,
             LegendPageSetups.Load(), commandData.Application.MainWindowHandle,
             (chosen, settings, edits, placement) => Create(document, file, chosen, settings, edits, placement), space);
-        Windows[file] = window;
-        Bound[window] = document;
+        Windows[file] = (window, document);
         window.Closed += (_, _) =>
         {
-            if (Windows.TryGetValue(file, out Window? current) && current == window) Windows.Remove(file);
-            Bound.Remove(window);
+            if (Windows.TryGetValue(file, out var current) && current.Window == window) Windows.Remove(file);
         };
         return Result.Succeeded;
     }
