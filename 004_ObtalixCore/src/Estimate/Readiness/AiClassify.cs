@@ -123,7 +123,7 @@ public static class AiClassify
         IReadOnlyList<UniFormatCode> catalog)
     {
         if (ai.Count == 0) return report;
-        var codes = catalog.GroupBy(c => c.Code, StringComparer.Ordinal).ToDictionary(g => g.Key, g => g.First(), StringComparer.Ordinal);
+        var codes = CodeWrites.ByCode(catalog);
         List<CategoryCheck> categories = [.. report.Categories.Select(c => c with
         {
             Types = [.. c.Types.Select(t =>

@@ -19,6 +19,10 @@ public sealed record TableLoadResult(string? Project, int Codes, string? Problem
 
 public static class CodeWrites
 {
+    // รหัสซ้ำกันได้ในแคตตาล็อก — ใช้ตัวแรก
+    public static Dictionary<string, UniFormatCode> ByCode(IReadOnlyList<UniFormatCode> catalog)
+        => catalog.GroupBy(c => c.Code, StringComparer.Ordinal).ToDictionary(g => g.Key, g => g.First(), StringComparer.Ordinal);
+
     // เขียนได้ก็ต่อเมื่อยังไม่มีรหัส และใบเสนอตั้งชื่อรหัสมาให้เอง
     public static bool Writable(TypeCheck check) => !check.Coded && check.Suggestion != null;
 
@@ -37,8 +41,7 @@ public static class CodeWrites
         IReadOnlyDictionary<string, string> picks, IReadOnlyList<UniFormatCode> catalog)
     {
         if (picks.Count == 0) return report;
-        // รหัสซ้ำกันได้ในแคตตาล็อก — ใช้ตัวแรก
-        var codes = catalog.GroupBy(c => c.Code, StringComparer.Ordinal).ToDictionary(g => g.Key, g => g.First(), StringComparer.Ordinal);
+        var codes = ByCode(catalog);
         return report with
         {
             Categories = report.Categories.Select(c => c with

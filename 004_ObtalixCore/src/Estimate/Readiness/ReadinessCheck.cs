@@ -12,7 +12,7 @@ public static class ReadinessCheck
     {
         // A code the catalog lists twice keeps its first entry; keys are matched
         // case-sensitively.
-        var codes = catalog.GroupBy(c => c.Code, StringComparer.Ordinal).ToDictionary(g => g.Key, g => g.First(), StringComparer.Ordinal);
+        var codes = CodeWrites.ByCode(catalog);
 
         var noQuantity = new List<string>();
         var noLevel = new List<string>();
