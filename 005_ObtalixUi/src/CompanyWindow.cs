@@ -244,7 +244,16 @@ public static class CompanyWindow
 
                 // SetLogo gets Collect() rather than the stored record, so text typed but not yet
                 // saved goes in with the new logo instead of being lost.
-                current = library.SetLogo(Collect(), dlg.FileName);
+                try
+                {
+                    current = library.SetLogo(Collect(), dlg.FileName);
+                }
+                catch (System.Exception x) when (x is System.IO.IOException or System.UnauthorizedAccessException)
+                {
+                    // A picked file that cannot be read is not taken as the logo.
+                    status.Text = "อ่านไฟล์โลโก้ไม่ได้";
+                    return;
+                }
                 // The logo change is saved at once, even if Save is never pressed, so it also
                 // stores any pending text edits without running Problem().
                 library.Save(current);
@@ -374,7 +383,8 @@ public static class CompanyWindow
             return img;
         }
         catch (System.Exception x) when
-            (x is System.IO.IOException or System.NotSupportedException or System.UriFormatException)
+            (x is System.IO.IOException or System.NotSupportedException or System.UriFormatException
+                or System.IO.FileFormatException or System.ArgumentException or System.UnauthorizedAccessException)
         {
             return null;
         }
