@@ -107,7 +107,8 @@ public static partial class EstimateLibraryWindows
                 bitmap.Freeze();
                 image = bitmap;
             }
-            catch (Exception ex) when (ex is IOException or NotSupportedException or UriFormatException)
+            catch (Exception ex) when (ex is IOException or NotSupportedException or UriFormatException
+                or FileFormatException or ArgumentException or UnauthorizedAccessException)
             {
             }
             // A failed decode is stored as null too, so a broken file is not retried on every
@@ -350,7 +351,8 @@ public static partial class EstimateLibraryWindows
                     bitmap.EndInit();
                     picture.Source = bitmap;
                 }
-                catch (Exception ex) when (ex is IOException or NotSupportedException or UriFormatException)
+                catch (Exception ex) when (ex is IOException or NotSupportedException or UriFormatException
+                    or FileFormatException or ArgumentException or UnauthorizedAccessException)
                 { picture.Source = null; }
             }
             noPicture.Visibility = picture.Source is null ? Visibility.Visible : Visibility.Collapsed;

@@ -48,7 +48,8 @@ public static class FootingTemplatePictures
             using MemoryStream memory = new(File.ReadAllBytes(path));
             return Load(memory);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException
+            or FileFormatException or ArgumentException)
         {
             return null;
         }
