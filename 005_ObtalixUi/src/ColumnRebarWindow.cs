@@ -959,7 +959,9 @@ public sealed class ColumnRebarWindow
         box.Children.Add(picker.Element);
         if (end != CrEnd.Cover)
         {
-            var n = Num(d, "d", v => set(end, v), width: 110);
+            // The typed length is kept in d, so a later change of end kind carries it instead of
+            // the value the form was built with.
+            var n = Num(d, "d", v => set(end, d = v), width: 110);
             n.Margin = new Thickness(10, 0, 0, 0);
             n.VerticalAlignment = VerticalAlignment.Center;
             box.Children.Add(n);
