@@ -60,7 +60,7 @@ public sealed partial class RevitModelWriter : IModelWriter
     /// <summary>Optional lookup of a synced family file path; null falls back to the install folder.</summary>
     public static Func<string, string?>? SyncedAddinFamily { get; set; }
 
-    private Family LoadAddinFamily(string familyName)
+    private Family? LoadAddinFamily(string familyName)
     {
         // When an older-named copy of this family is already in the model it is returned as is,
         // and nothing is loaded from disk.
@@ -77,8 +77,11 @@ public sealed partial class RevitModelWriter : IModelWriter
             throw new InvalidOperationException("ไม่พบไฟล์สัญลักษณ์ " + familyName + ".rfa ในโฟลเดอร์ติดตั้ง");
 
         // Loading restamps assembly codes and descriptions afterwards, because a reload can bring
-        // in types whose parameters still hold the file's values.
-        _document.LoadFamily(path, new ReplaceAddinFamily(), out Family family);
+        // in types whose parameters still hold the file's values. A family already loaded and
+        // unchanged loads nothing and gives no family, so it is then taken from the model by name.
+        if (!_document.LoadFamily(path, new ReplaceAddinFamily(), out Family? family) || family == null)
+            family = new FilteredElementCollector(_document).OfClass(typeof(Family)).Cast<Family>()
+                .FirstOrDefault(f => f.Name == familyName);
         StampLorrivanAssemblyCodes(familyName);
         DropOldDescriptions(familyName);
         return family;

@@ -797,4 +797,33 @@ public class ModelStructureJobTests
         Assert.Equal(members.Count, assemblies.Sum(x => x.Assembly.GetMemberIds().Count));
         Assert.Equal([0d, 5000d, 10000d], members.GroupBy(m => Math.Round(((LocationCurve)m.Location!).Curve.GetEndPoint(0).X * Ft / 2500) * 2500).Select(g => g.Key).Order());
     }
+
+    [Fact]
+    public void QuickStructureFamiliesLoadedASecondTimeUnchangedAreStillListedAsLoaded()
+    {
+        string folder = Folder("qs-families");
+        string[] names = ["Footing(ฐานราก)", "Column(เสา)", "Beam(คาน)"];
+        // The Quick Structure job's own three families, synced into a folder of this test.
+        Rfa(names[0], BuiltInCategory.OST_StructuralFoundation, Box(-500, -500, 500, 500), -500, 0, names[0],
+            [("Width", 1000), ("Length", 1000), ("Foundation Thickness", 500)], folder);
+        Rfa(names[1], BuiltInCategory.OST_StructuralColumns, Box(-100, -100, 100, 100), 0, 3000, names[1], [("b", 200), ("h", 200)], folder);
+        Rfa(names[2], BuiltInCategory.OST_StructuralFraming, Box(0, -100, 1000, 100), -400, 0, names[2], [("b", 200), ("h", 400)], folder,
+            FamilyPlacementType.CurveDrivenStructural);
+        var synced = RevitModelWriter.SyncedAddinFamily;
+        RevitModelWriter.SyncedAddinFamily = name => names.Contains(name) ? Path.Combine(folder, name + ".rfa") : synced?.Invoke(name);
+        try
+        {
+            var document = new Document();
+            using var transaction = new Transaction(document, "families");
+            transaction.Start();
+            Assert.Equal(names, new RevitModelWriter(document).LoadQuickStructureFamilies());
+            // Pressed again with the files unchanged: the host loads nothing and gives no family, yet all three are in the model.
+            Assert.Equal(names, new RevitModelWriter(document).LoadQuickStructureFamilies());
+            transaction.Commit();
+        }
+        finally
+        {
+            RevitModelWriter.SyncedAddinFamily = synced;
+        }
+    }
 }
