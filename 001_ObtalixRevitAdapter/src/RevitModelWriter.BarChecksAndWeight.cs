@@ -47,7 +47,7 @@ public sealed partial class RevitModelWriter : IModelWriter
             }
             heightsMade.Add((bar.Max(p => p.Z) - bar.Min(p => p.Z)) * 304.8);
         }
-        var planAll = run.Bars.Select(bar => bar.Count).ToList();
+        var planAll = run.Bars.Select(positions.MeanAlong).ToList();
         // The planned height comes from the first planned bar alone and is compared with the mean
         // made height over all positions.
         var height = run.Bars[0].Max(p => p.Z) - run.Bars[0].Min(p => p.Z);

@@ -826,4 +826,35 @@ public class ModelStructureJobTests
             RevitModelWriter.SyncedAddinFamily = synced;
         }
     }
+
+    [Fact]
+    public void FootingRebarReportsEachPlannedBarAtItsAcrossPositionAgainstTheMadeOnes()
+    {
+        var document = new Document();
+        var symbol = Load(document, Rfa("F across", BuiltInCategory.OST_StructuralFoundation, Box(-750, -750, 750, 750), -600, 0, "F1",
+            folder: Folder("footing-across")));
+        BarTypes(document, ("DB16", 16), ("DB12", 12), ("RB9", 9));
+        using var transaction = new Transaction(document, "footing rebar");
+        transaction.Start();
+        var footing = document.Create.NewFamilyInstance(XYZ.Zero, symbol, Level1(document), StructuralType.Footing);
+        var (f, frame) = RevitFootingRebarReader.Read(footing)!.Value;
+        var plan = FrPlanner.Plan(f, FrSettings.Default, RevitFootingRebarReader.Bars(document));
+        RevitModelWriter.HookNotes.Clear();
+        new RevitModelWriter(document).PlaceFootingRebar(footing, frame, plan, All<RebarBarType>(document).ToDictionary(b => b.Name), null);
+        transaction.Commit();
+
+        // Each mesh's note: its ten bars planned at their own across positions (mm, whole), from the first made one a spacing apart.
+        var notes = RevitModelWriter.HookNotes.Where(n => n.Contains("across made")).ToList();
+        Assert.Equal(2, notes.Count);
+        double spacing = plan.Runs.First(r => r.Set == FrSet.Bottom).Spacing;
+        foreach (var note in notes)
+        {
+            var match = System.Text.RegularExpressions.Regex.Match(note, @"across made \[(.*?)\] plan \[(.*?)\]");
+            var made = match.Groups[1].Value.Split(' ').Select(double.Parse).ToList();
+            var planned = match.Groups[2].Value.Split(' ').Select(double.Parse).ToList();
+            Assert.Equal(10, planned.Count);
+            Assert.Equal(made[0], planned[0]);
+            Assert.All(planned.Skip(1).Zip(planned), pair => Assert.InRange(pair.First - pair.Second, spacing - 1, spacing + 1));
+        }
+    }
 }
