@@ -17,19 +17,20 @@ public sealed partial class RevitModelWriter : IModelWriter
         var zMade = new List<double>();
         var heightsMade = new List<double>();
         double bodyMade = 0, lowest = 0, highest = 0;
-        // A set counts as placed (no moved-bar transform) when it has under two positions or when
+        // A set counts as placed (no position transform) when it has under two positions or when
         // position 1's first curve starts at a different point from position 0's; equal start
-        // points mean positions share geometry and need GetMovedBarTransform to reach their real
-        // place.
+        // points mean positions share geometry and need their bar position transform to reach their
+        // real place.
         var ends = set.NumberOfBarPositions < 2
                    || !set.GetCenterlineCurves(false, true, true, MultiplanarOption.IncludeAllMultiplanarCurves, 1)[0].GetEndPoint(0)
                         .IsAlmostEqualTo(set.GetCenterlineCurves(false, true, true, MultiplanarOption.IncludeAllMultiplanarCurves, 0)[0].GetEndPoint(0));
+        positions.placed = ends;
         for (var i = 0; i < set.NumberOfBarPositions; i++)
         {
             var planar = set.GetCenterlineCurves(false, true, true, MultiplanarOption.IncludeAllMultiplanarCurves, i)
-                            .Select(c => c.CreateTransformed(ends ? Transform.Identity : set.GetMovedBarTransform(i))).ToList();
+                            .Select(c => positions.Positioned(c, i)).ToList();
             var bar = set.GetCenterlineCurves(false, false, false, MultiplanarOption.IncludeOnlyPlanarCurves, i)
-                         .Select(c => c.CreateTransformed(ends ? Transform.Identity : set.GetMovedBarTransform(i)))
+                         .Select(c => positions.Positioned(c, i))
                          .SelectMany(c => c.Tessellate()).Select(inverse.OfPoint).ToList();
             // The longest planar segment stands in for the bar body; its midpoint gives the body
             // level.

@@ -843,7 +843,7 @@ public class ModelStructureJobTests
         new RevitModelWriter(document).PlaceFootingRebar(footing, frame, plan, All<RebarBarType>(document).ToDictionary(b => b.Name), null);
         transaction.Commit();
 
-        // Each mesh's note: its ten bars planned at their own across positions (mm, whole), from the first made one a spacing apart.
+        // Each mesh's note: its ten bars planned and made at the same across positions (mm, whole), a spacing apart.
         var notes = RevitModelWriter.HookNotes.Where(n => n.Contains("across made")).ToList();
         Assert.Equal(2, notes.Count);
         double spacing = plan.Runs.First(r => r.Set == FrSet.Bottom).Spacing;
@@ -853,7 +853,7 @@ public class ModelStructureJobTests
             var made = match.Groups[1].Value.Split(' ').Select(double.Parse).ToList();
             var planned = match.Groups[2].Value.Split(' ').Select(double.Parse).ToList();
             Assert.Equal(10, planned.Count);
-            Assert.Equal(made[0], planned[0]);
+            Assert.Equal(planned, made);
             Assert.All(planned.Skip(1).Zip(planned), pair => Assert.InRange(pair.First - pair.Second, spacing - 1, spacing + 1));
         }
     }
